@@ -1,0 +1,13 @@
+namespace BrineTo.DataModel
+{
+    /// <summary>
+    /// Uninitialized is zero, the default before setup.
+    /// </summary>
+    public enum ClampMotorState
+    {
+        Uninitialized = 0,
+        Idle,
+        Error,
+        Busy,
+    }
+}

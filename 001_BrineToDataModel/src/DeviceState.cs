@@ -1,0 +1,24 @@
+namespace BrineTo.DataModel
+{
+    /// <summary>
+    /// Values are implicit and sequential; inserting a member shifts every later number.
+    /// </summary>
+    public enum DeviceState
+    {
+        DoorIsOpen = 0,
+        DoorIsClosed,
+
+        ThermalControlIsOn,
+
+        CartrideIsUnclamped,
+        CartridgeIsClamped,
+        CartridgeIsNotPresent,
+        CartridgeIsPresent,
+        PumpIsIdle,
+        PumpIsBusy,
+
+        AtHome,
+        AtReady,
+        InProgress,
+    }
+}

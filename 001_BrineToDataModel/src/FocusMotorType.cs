@@ -1,0 +1,11 @@
+namespace BrineTo.DataModel
+{
+    /// <summary>
+    /// Focus is zero, the default value.
+    /// </summary>
+    public enum FocusMotorType
+    {
+        Focus = 0,
+        StageY,
+    }
+}

@@ -1,0 +1,13 @@
+namespace BrineTo.DataModel
+{
+    /// <summary>
+    /// NoWait is zero, so an unset value skips waiting.
+    /// </summary>
+    public enum FocusStageWaitType
+    {
+        NoWait = 0,
+        WaitUntilIdle,
+        WaitUntilCloseForRoughFocus,
+        WaitUntilCloseForFineFocus,
+    }
+}

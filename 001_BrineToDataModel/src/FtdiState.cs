@@ -1,0 +1,12 @@
+namespace BrineTo.DataModel
+{
+    /// <summary>
+    /// Uninitialized is zero, the default before setup.
+    /// </summary>
+    public enum FtdiState
+    {
+        Uninitialized = 0,
+        Initialized,
+        Error,
+    }
+}

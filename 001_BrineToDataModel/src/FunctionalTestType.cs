@@ -1,0 +1,14 @@
+namespace BrineTo.DataModel
+{
+    /// <summary>
+    /// Implicit numbering from zero; reordering changes stored numeric values.
+    /// </summary>
+    public enum FunctionalTestType
+    {
+        ClampLimitSwitches,
+        Focus,
+        PressureLoss,
+        DoorMonitor,
+        XYZStage,
+    }
+}

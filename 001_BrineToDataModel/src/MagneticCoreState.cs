@@ -1,0 +1,15 @@
+namespace BrineTo.DataModel
+{
+    /// <summary>
+    /// Uninitialized is zero, the default before setup.
+    /// </summary>
+    public enum MagneticCoreState
+    {
+        Uninitialized = 0,
+        Idle,
+        Error,
+        Busy,
+        Clamped,
+        Unclamped,
+    }
+}

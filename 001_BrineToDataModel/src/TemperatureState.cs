@@ -1,0 +1,14 @@
+namespace BrineTo.DataModel
+{
+    /// <summary>
+    /// Uninitialized is zero, the default before setup.
+    /// </summary>
+    public enum TemperatureState
+    {
+        Uninitialized = 0,
+        Idle,
+        Error,
+        Busy,
+        OnTarget,
+    }
+}

@@ -1,0 +1,14 @@
+using System.ComponentModel;
+namespace SolmetoCal.DataModel.Devices
+{
+    /// <summary>
+    /// How a device differs from the previous history version.
+    /// </summary>
+    public enum DeviceChangeTracking
+    {
+        [Description("None")] None,
+        [Description("Added")] Added,
+        [Description("Modified")] Modified,
+        [Description("Removed")] Removed
+    }
+}

@@ -1,0 +1,23 @@
+using System.Collections.Generic;
+
+using BrineTo.DataModel;
+
+namespace SolmetoCal.Controls
+{
+    /// <summary>
+    /// Calibration operations exposed to callers; clamp and unclamp live only on the concrete
+    /// class.
+    /// </summary>
+    public interface ICalManager
+    {
+        Dictionary<string, string> LoadPageParameters(string pgName);
+        void OnInitCalSystem(CalibrateType cType);
+        void OnHomeAllCalSystem(CalibrateType cType);
+        void OnAutoFocusCalSystem(AutoFocusParameters parameter);
+
+        /// <summary>
+        /// Sleeps for timeDelay_ms, then switches off all lights.
+        /// </summary>
+        void OnDelayTurnOffLight(int timeDelay_ms);
+    }
+}
