@@ -402,6 +402,7 @@ namespace LanleVan
         /// These are bit flags; ModeBits is the union of the four mode bits and can be used to mask
         /// them out of a flags value.
         /// </summary>
+        None = 0x0000,
         Presence = 0x0001,
         /// <summary>
         /// Manual, Auto, OnePush and Off are the mode bits gathered into ModeBits.

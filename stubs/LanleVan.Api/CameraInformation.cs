@@ -1,0 +1,20 @@
+// Stand-in for the LanleVan camera API (device SDK): no hardware here; written from this repo's callers.
+// Compiled into 008_LanleVan's LanleVan assembly, next to the SDK structs 008 already holds.
+using System;
+using System.Runtime.InteropServices;
+
+namespace LanleVan
+{
+    /// <summary>
+    /// Identity of an initialised camera, filled by Api.GetCameraInformation.
+    /// </summary>
+    [StructLayout(LayoutKind.Sequential)]
+    [Serializable]
+    public struct CameraInformation
+    {
+        public string SerialNumber;
+        public string CameraName;
+        public string FirmwareVersion;
+        public string FpgaVersion;
+    }
+}
