@@ -140,7 +140,7 @@ namespace BranoTro.Experiment
             }
             else if (Directory.Exists(query))
             {
-                string[] ExpFiles = Directory.GetFiles(query, "*.exp", SearchOption.AllDirectories);
+                string[] ExpFiles = Directory.GetFiles(query, "*", SearchOption.AllDirectories).Where(x => x.EndsWith(".exp", StringComparison.OrdinalIgnoreCase)).ToArray();
 
                 await Task.Run(() =>
                 {
@@ -220,7 +220,7 @@ namespace BranoTro.Experiment
         /// LoadExperimentImages reads the image files later. The progress callback is not used
         /// here.
         /// </summary>
-        public async Task<IExperimentRunData> LoadExperiment(IExperimentDataListItem expDataItem, Action<double> callbackProgress)
+        public async Task<IExperimentRunData> LoadExperiment(IExperimentDataListItem expDataItem, Action<double> callbackProgress = null)
         {
             // List items from a folder scan may hold only a path, so the experiment file is read
             // on demand.

@@ -46,7 +46,7 @@ namespace BranoTro.Experiment
         /// <summary>
         /// Builds run data and image sets for a listed experiment without reading image pixel data.
         /// </summary>
-        Task<IExperimentRunData> LoadExperiment(IExperimentDataListItem expDataItem, Action<double> callbackProgress);
+        Task<IExperimentRunData> LoadExperiment(IExperimentDataListItem expDataItem, Action<double> callbackProgress = null);
 
 
         /// <summary>

@@ -96,7 +96,7 @@ namespace BranoTro.Experiment
         /// Returns the folder size in bytes; recalculate asks for a fresh measurement instead of
         /// the stored ExperimentFolderBytes.
         /// </summary>
-        long GetExperimentFolderBytes(bool recalculate);
+        long GetExperimentFolderBytes(bool recalculate = false);
 
         /// <summary>
         /// A list of the samples used in the experiment

@@ -6,7 +6,7 @@ using BranoTro.Common;
 
 
 
-namespace BranoTro.SignalProcessing
+namespace BranoTro.Common
 {
     public class CurveFitting
     {

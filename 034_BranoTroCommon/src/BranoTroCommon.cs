@@ -17,6 +17,7 @@ namespace BranoTro.Common
         /// The valid axis values 0 to 2 double as array indices, so their order matters.
         /// </summary>
         Invalid = -1,
+        NONE = Invalid,
         X = 0,
         Y,
         Z
@@ -33,23 +34,82 @@ namespace BranoTro.Common
         None = 0,
         [EnumMember(Value = "Brightfield")]
         Brightfield = 1,
+        BF = Brightfield,
+        BrightField = Brightfield,
         [EnumMember(Value = "Green fluorescence")]
         GreenFluorescence = 2,
+        FL1 = GreenFluorescence,
+        FLBlue = GreenFluorescence,
+        Fluorescent_Green = GreenFluorescence,
+        FluoroGreen1 = GreenFluorescence,
+        G = GreenFluorescence,
+        Green = GreenFluorescence,
+        GreenFL = GreenFluorescence,
+        Greenfield = GreenFluorescence,
         [EnumMember(Value = "Red fluorescence")]
-        RedFluorescence = 3
+        RedFluorescence = 3,
+        FL2 = RedFluorescence,
+        FLRed = RedFluorescence,
+        Fluorescent_Red = RedFluorescence,
+        FluoroRed = RedFluorescence,
+        R = RedFluorescence,
+        Red = RedFluorescence,
+        RedFL = RedFluorescence,
+        Redfield = RedFluorescence,
+        [EnumMember(Value = "DOD")] DOD = RedFluorescence + 1,
+        [EnumMember(Value = "DartClassic")] DartClassic = DOD + 1,
+        [EnumMember(Value = "G3_Trajectory")] G3_Trajectory = DartClassic + 1,
+        [EnumMember(Value = "GLS")] GLS = G3_Trajectory + 1,
+        [EnumMember(Value = "MLS")] MLS = GLS + 1,
+        [EnumMember(Value = "Metadata")] Metadata = MLS + 1,
+        [EnumMember(Value = "Multifluor")] Multifluor = Metadata + 1,
+        [EnumMember(Value = "Normal")] Normal = Multifluor + 1,
+        [EnumMember(Value = "Padding")] Padding = Normal + 1,
+        [EnumMember(Value = "StainA")] StainA = Padding + 1,
+        [EnumMember(Value = "StainB")] StainB = StainA + 1,
     }
 
     public enum ScanType
     {
         None = 0,
+        NotDefined = None,
+        New = None,
         FullChannelScan = 1,
+        FullChannel = FullChannelScan,
+        FullScan1 = FullChannelScan,
         FastChannelScan = 2,
         ResumeChannelScan = 3,
+        ResumeScanSepChannel = ResumeChannelScan,
         PreChannelScan = 4,
+        PreScan = PreChannelScan,
+        PrescanIdentification = PreChannelScan,
+        PreScanSepChannel = PreChannelScan,
+        NonTipPreScan = PreChannelScan,
         SampleFlowScan = 5,
+        SampleFlow = SampleFlowScan,
+        SampleFlowSingleChannel = SampleFlowScan,
+        FlowScan_5th = SampleFlowScan,
         CoreFiducialScan = 6,
         CoreMagnetScan = 7,
-        FullChannel3DScan = 8
+        FullChannel3DScan = 8,
+        Scan3D = FullChannel3DScan,
+        BF_Full = FullChannel3DScan + 1,
+        BackgroundCarrier = BF_Full + 1,
+        ExperimentScan_2nd = BackgroundCarrier + 1,
+        FIDUCIAL_JIG_FOCUS_STACK = ExperimentScan_2nd + 1,
+        FOCUS_STACK = FIDUCIAL_JIG_FOCUS_STACK + 1,
+        FocusOverlay = FOCUS_STACK + 1,
+        Fractionation_TrajectoryCapture = FocusOverlay + 1,
+        FullScan2 = Fractionation_TrajectoryCapture + 1,
+        Global = FullScan2 + 1,
+        GreyScale = Global + 1,
+        ImageScan = GreyScale + 1,
+        MONTAGE = ImageScan + 1,
+        SingleChannelMontage = MONTAGE + 1,
+        SingleZ = SingleChannelMontage + 1,
+        SubScan = SingleZ + 1,
+        SubScanRecirculated = SubScan + 1,
+        ZStack = SubScanRecirculated + 1,
     }
 
     /// <summary>
@@ -68,7 +128,10 @@ namespace BranoTro.Common
         Unknown = -2,
         FromFile = -1,
         Success = 0,
-        TimeOutError = 1
+        OK = Success,
+        Succeeded = Success,
+        TimeOutError = 1,
+        Timeout = TimeOutError,
     };
     
     /// <summary>
@@ -216,7 +279,13 @@ namespace BranoTro.Common
         [IsCool(false)]
         [IsWarm(false)]
         [EnumMember(Value = "Invalid")]
-        Invalid = -999
+        Invalid = -999,
+
+        // Names other files use for "no temperature chosen" / "no setting" (aliases, same values).
+        None = Invalid,
+        NotSet = Invalid,
+        NoTemperatureDefined = Invalid,
+        Default = IdleByTemperature
     }
 
     [JsonConverter(typeof(StringEnumConverter))]

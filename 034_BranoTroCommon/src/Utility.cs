@@ -508,7 +508,7 @@ namespace BranoTro.Common
         /// Format is year, then two-digit month and day, "-", two-digit hour and minute, and
         /// optionally two-digit seconds. The year is not padded.
         /// </summary>
-        public static string DateTimeToFileName(DateTimeOffset dt, bool add_sec = false)
+        public static string DateTimeToFileName(this DateTimeOffset dt, bool add_sec = false)
         {
             string res = string.Format("{0}{1}{2}-{3}{4}",
                 dt.Year, dt.Month.ToString("00"), dt.Day.ToString("00"),

@@ -1,6 +1,5 @@
-using BranoTro.Common.Alignment;
 using BranoTro.Common.OS;
-using BranoTro.Common.Utility;
+using static BranoTro.Common.Utility;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;

@@ -1,5 +1,5 @@
 using BranoTro.Common.OS;
-using BranoTro.Common.Utility;
+using static BranoTro.Common.Utility;
 using Newtonsoft.Json;
 using System.Collections.Generic;
 using System.IO;

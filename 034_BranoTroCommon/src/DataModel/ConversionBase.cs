@@ -1,5 +1,4 @@
-using BranoTro.Common.Alignment;
-using BranoTro.Common.Utility;
+using static BranoTro.Common.Utility;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;

@@ -17,6 +17,9 @@ namespace BranoTro.Common.DataModel
         [EnumMember(Value = "Linear")]
         Linear,
         [EnumMember(Value = "Poly2")]
-        Poly2
+        Poly2,
+        [EnumMember(Value = "Polynomial3")] Polynomial3 = Poly2 + 1,
+        [EnumMember(Value = "LabView")] LabView = Polynomial3 + 1,
+        [EnumMember(Value = "BranotroInternal")] BranotroInternal = LabView + 1,
     }
 }

@@ -11,6 +11,7 @@ namespace BranoTro.Common.DataModel
     {
         ByMaxStepParams,
         ByStepAnalysis,
-        ByHistory
+        ByHistory,
+        ByCoefficientModel = ByHistory + 1,
     }
 }

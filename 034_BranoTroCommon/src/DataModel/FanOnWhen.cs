@@ -10,8 +10,14 @@ namespace BranoTro.Common.DataModel
     {
         Never,
         Immediate,
+        Immediately = Immediate,
         WhenTemperatureReady,
+        IfMeetTemperature = WhenTemperatureReady,
         ChanegFanSpeedWhenHeatSinkTemperatureReady,
-        NoChange
+        IfMeetHeatSinkTemperature = ChanegFanSpeedWhenHeatSinkTemperatureReady,
+        NoChange,
+        IfMeetAgreedTemperature = NoChange + 1,
+        CurrentToTarget = IfMeetAgreedTemperature + 1,
+        PreviousToTarget = CurrentToTarget + 1,
     }
 }

@@ -24,9 +24,13 @@ namespace BranoTro.Common.DataModel
         /// </summary>
         [EnumMember(Value = "LevitationLeadMeniscus")]
         LevitationLeadMensicus,
+        LevitationLead = LevitationLeadMensicus,
         [EnumMember(Value = "SampleFlowLeadMeniscus")]
         SampleFlowLeadMeniscus,
+        SampleFlowLead = SampleFlowLeadMeniscus,
         [EnumMember(Value = "SampleFlowTrailMeniscus")]
-        SampleFlowTrailMeniscus
+        SampleFlowTrailMeniscus,
+        SampleFlowTrail = SampleFlowTrailMeniscus,
+        [EnumMember(Value = "LevitationTrail")] LevitationTrail = SampleFlowTrailMeniscus + 1,
     }
 }

@@ -6,7 +6,6 @@ using BranoTro.Common.Attributes;
 
 using BranoTro.Common;
 using BranoTro.Common.Extensions;
-using static BranoTro.Common.Extensions.AttributeExtensions;
 
 namespace BranoTro.Common.DataModel
 {
@@ -30,11 +29,15 @@ namespace BranoTro.Common.DataModel
         [EnumMember(Value = "Square")]
         [ScottPlotMarkerShape(2)]
         Square,
+        Rectangle = Square,
         [EnumMember(Value = "Diamond")]
         [ScottPlotMarkerShape(5)]
         Diamond,
         [EnumMember(Value = "Asterisk")]
         [ScottPlotMarkerShape(7)]
-        Asterisk
+        Asterisk,
+        [EnumMember(Value = "Cross")] [ScottPlotMarkerShape(9)] Cross = Asterisk + 1,
+        [EnumMember(Value = "UpArrow")] [ScottPlotMarkerShape(14)] UpArrow = Cross + 1,
+        [EnumMember(Value = "DownArrow")] [ScottPlotMarkerShape(15)] DownArrow = UpArrow + 1,
     }
 }

@@ -18,6 +18,7 @@ namespace BranoTro.Common.DataModel
         None,
         [EnumMember(Value = "FanSpeed")]
         FanSpeed,
+        FanSpeedMeasurement = FanSpeed,
         [EnumMember(Value = "ObjectAndHeatSinkTemperatureAgreement")]
         ObjectAndHeatSinkTemperatureAgreement,
         [EnumMember(Value = "AllTemperatureAgreement")]
@@ -28,17 +29,22 @@ namespace BranoTro.Common.DataModel
         RampRate,
         [EnumMember(Value = "TemperatureReachedWithCurrentDirection")]
         TemperatureReachedWithCurrentDirection,
+        TemperatureReached = TemperatureReachedWithCurrentDirection,
         [EnumMember(Value = "AmbientTemperature")]
         AmbientTemperature,
+        AmbientTemperatureAccuracy = AmbientTemperature,
         [EnumMember(Value = "AmbientHumidity")]
         AmbientHumidity,
+        AmbientHumidityAccuracy = AmbientHumidity,
         [EnumMember(Value = "ACOutputTemperatureChange")]
         ACOutputTemperatureChange,
         [EnumMember(Value = "CartridgeTemperature")]
         CartridgeTemperature,
+        Cartridge = CartridgeTemperature,
         [EnumMember(Value = "Power")]
         Power,
         [EnumMember(Value = "PowerToAmbientRatio")]
-        PowerToAmbientRatio
+        PowerToAmbientRatio,
+        [EnumMember(Value = "COMMISSIONING")] COMMISSIONING = PowerToAmbientRatio + 1,
     }
 }

@@ -10,8 +10,16 @@ namespace BranoTro.Common.DataModel
     {
         Unknown,
         Control,
+        ExperimentRun = Control,
+        MainRun = Control,
         PostRun,
         Testing,
-        Conditioning
+        Conditioning,
+        PreCondition = Conditioning,
+        PreRun = Conditioning,
+        Analysis = Conditioning + 1,
+        Custom = Analysis + 1,
+        INLINE = Custom + 1,
+        LoopClosedProtocol = INLINE + 1,
     }
 }

@@ -1,4 +1,3 @@
-using BranoTro.Common.EnumCmdProtocol;
 using BranoTro.Common.Event;
 using Prism.Events;
 using System;

@@ -1,4 +1,3 @@
-using BranoTro.Common.DataModel.LevitationEngineInterface;
 using System;
 using System.Collections.Generic;
 

@@ -1,4 +1,3 @@
-using BranoTro.Common.Constants;
 using BranoTro.Common.Extensions;
 using Microsoft.Win32;
 using Prism.Events;

@@ -12,7 +12,9 @@ namespace BranoTro.Common.DataModel.Protocol
     {
         [EnumMember(Value = "AUTO")]
         AUTO,
+        AUTO_ADVANCE = AUTO,
         [EnumMember(Value = "NEXT")]
-        NEXT
+        NEXT,
+        MANUAL = NEXT,
     }
 }

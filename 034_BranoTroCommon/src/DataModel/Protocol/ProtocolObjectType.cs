@@ -20,6 +20,8 @@ namespace BranoTro.Common.DataModel.Protocol
         [EnumMember(Value = "Bead")]
         Bead,
         [EnumMember(Value = "CartridgeQC")]
-        CartridgeQC
+        CartridgeQC,
+        [EnumMember(Value = "K18")] K18 = CartridgeQC + 1,
+        [EnumMember(Value = "K20")] K20 = K18 + 1,
     }
 }

@@ -15,21 +15,34 @@ namespace BranoTro.Common.DataModel.Protocol
         /// protocols readable; changing a Value string does not.
         /// </summary>
         [EnumMember(Value = "PENDING")] PENDING,
+        NEW = PENDING,
 
         [EnumMember(Value = "RUNNING")] RUNNING,
+        ACTIVE = RUNNING,
+        ActiveExecution = RUNNING,
+        Running = RUNNING,
+        Protocol = RUNNING,
 
         [EnumMember(Value = "CANCELLED")] CANCELLED,
+        CANCELED = CANCELLED,
 
         [EnumMember(Value = "COMPLETED")] COMPLETED,
+        COMPLETE = COMPLETED,
+        Completed = COMPLETED,
 
         [EnumMember(Value = "ERRORED")] ERRORED,
+        ERROR = ERRORED,
 
         [EnumMember(Value = "ABORTED")] ABORTED,
+        Aborted = ABORTED,
 
         /// <summary>
         /// NEXT is read by the state machine along with the terminal states. Its text must stay as
         /// is for existing data.
         /// </summary>
         [EnumMember(Value = "NEXT")] NEXT,
+        [EnumMember(Value = "PreProtocol")] PreProtocol = NEXT + 1,
+        [EnumMember(Value = "SKIP_PENDING")] SKIP_PENDING = PreProtocol + 1,
+        [EnumMember(Value = "UNKNOWN")] UNKNOWN = SKIP_PENDING + 1,
     }
 }
