@@ -35,8 +35,20 @@ namespace BranoTro.MessagingInterfaces
                 _commandid = value;
                 // Setting the ID always rewrites CommandName, so the name follows the ID. An ID
                 // that has no CommandType member gives its number as text, for example "57".
-                CommandName = ((CommandType)_commandid).ToString();
+                CommandName = CanonicalName(_commandid);
             }
+        }
+
+        // CommandType gives several names to one number (each caller's own spelling). Enum.ToString
+        // may return any of them, so names are taken from the first member declared for a number.
+        private static readonly Dictionary<int, string> _canonicalNames = typeof(CommandType)
+            .GetFields(System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Static)
+            .GroupBy(f => (int)f.GetRawConstantValue())
+            .ToDictionary(g => g.Key, g => g.First().Name);
+
+        private static string CanonicalName(int cmdid)
+        {
+            return _canonicalNames.TryGetValue(cmdid, out string name) ? name : cmdid.ToString();
         }
 
         /// <summary>
@@ -91,7 +103,7 @@ namespace BranoTro.MessagingInterfaces
         public CommandMessage(int cmdid)
         {
             CommandID = cmdid;
-            CommandName = ((CommandType)CommandID).ToString();
+            CommandName = CanonicalName(CommandID);
             parameters = new Dictionary<string, string>();
             parameterobjects = new Dictionary<string, object>();
             parameters_byte = new Dictionary<string, byte[]>();
@@ -102,7 +114,7 @@ namespace BranoTro.MessagingInterfaces
         public CommandMessage(CommandType cmdid)
         {
             CommandID = (int)cmdid;
-            CommandName = ((CommandType)CommandID).ToString();
+            CommandName = CanonicalName(CommandID);
             parameters = new Dictionary<string, string>();
             parameterobjects = new Dictionary<string, object>();
             parameters_byte = new Dictionary<string, byte[]>();
@@ -110,11 +122,16 @@ namespace BranoTro.MessagingInterfaces
             timeStamp = DateTime.Now;
         }
 
+        public CommandMessage(int cmdid, StatusCode statusCode) : this(cmdid)
+        {
+            CommandStatusCode = statusCode;
+        }
+
         public CommandMessage(CommandType cmdid, StatusCode statusCode)
         {
             CommandID = (int)cmdid;
             CommandStatusCode = statusCode;
-            CommandName = ((CommandType)CommandID).ToString();
+            CommandName = CanonicalName(CommandID);
             parameterobjects = new Dictionary<string, object>();
             parameters = new Dictionary<string, string>();
             parameters_byte = new Dictionary<string, byte[]>();
@@ -130,7 +147,7 @@ namespace BranoTro.MessagingInterfaces
         {
             CommandID = (int)cmdid;
             CommandStatusCode = statusCode;
-            CommandName = ((CommandType)CommandID).ToString();
+            CommandName = CanonicalName(CommandID);
             parameterobjects = new Dictionary<string, object>();
             parameters = new Dictionary<string, string>();
             parameters.Add("Error", errorMessage);
@@ -154,7 +171,7 @@ namespace BranoTro.MessagingInterfaces
                 SourceIPAddress = temp.SourceIPAddress;
                 TargetIPAddress = temp.TargetIPAddress;
                 // Recomputed from the ID, so a CommandName carried in the JSON is not kept.
-                CommandName = ((CommandType)CommandID).ToString();
+                CommandName = CanonicalName(CommandID);
                 // The dictionaries are taken from the parsed object without copying. A dictionary
                 // missing from the JSON stays null here.
                 parameters = temp.CommandParams;
@@ -179,7 +196,7 @@ namespace BranoTro.MessagingInterfaces
         public CommandMessage(CommandMessage one)
         {
             CommandID = one.CommandID;
-            CommandName = ((CommandType)CommandID).ToString();
+            CommandName = CanonicalName(CommandID);
             CommandStatusCode = one.CommandStatusCode;
             SourceIPAddress = one.SourceIPAddress;
             TargetIPAddress = one.TargetIPAddress;
@@ -206,7 +223,7 @@ namespace BranoTro.MessagingInterfaces
                 CommandMessage temp = Encoding.UTF8.GetString(bValue).FromJson<CommandMessage>();
 
                 CommandID = temp.CommandID;
-                CommandName = ((CommandType)CommandID).ToString();
+                CommandName = CanonicalName(CommandID);
                 SourceIPAddress = temp.SourceIPAddress;
                 TargetIPAddress = temp.TargetIPAddress;
                 parameterobjects = temp.CommandParamObjects;
@@ -232,7 +249,7 @@ namespace BranoTro.MessagingInterfaces
             StringBuilder sb = new StringBuilder();
 
             sb.AppendLine();
-            sb.AppendLine(string.Format("  CommandID: {0}", (CommandType)CommandID));
+            sb.AppendLine(string.Format("  CommandID: {0}", CanonicalName(CommandID)));
             sb.AppendLine(string.Format("  CommandStatus: {0} ", CommandStatusCode));
 
             if (CommandParams.Count() > 0)

@@ -12,7 +12,6 @@ using BranoTro.TecanPump;
 using System.IO;
 using BrineTo.DataModel;
 using BranoTro.Common.Strategy.Operation;
-using BranoTro.Common.UI.Convertor;
 using BranoTro.DerivedDevices;
 using BranoTro.ClampMotor;
 using BranoTro.TecTemperature;

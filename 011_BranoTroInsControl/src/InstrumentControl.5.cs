@@ -14,7 +14,6 @@ namespace BranoTro.InsControl
     using BranoTro.Common.OS;
     using BranoTro.Common.OS.Win32;
     using BranoTro.Common.Project;
-    using BranoTro.Common.UI.Extension;
     using BranoTro.DAQmx;
     using BranoTro.DerivedDevices;
     using BranoTro.ExceptionHandler;
@@ -33,10 +32,8 @@ namespace BranoTro.InsControl
     using log4net.Core;
     using BranoTro.ClampMotor;
     using BranoTro.Common.DataModel.Protocol;
-    using BranoTro.Common.UI.ViewModel;
     using BranoTro.Imaging;
     using BranoTro.InsProtocol;
-    using BranoTro.Common.UI.UserControl;
     using BranoTro.BodSpeedCalibration;
     using BranoTro.Analysis;
     using BranoTro.Imaging.AccuStream;

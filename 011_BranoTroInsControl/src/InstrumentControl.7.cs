@@ -17,7 +17,6 @@ using BranoTro.Common.Instrument;
 using BranoTro.Common.OS;
 using BranoTro.Common.Service;
 using BranoTro.Common.UI;
-using BranoTro.Common.UI.Controls;
 using BranoTro.DAQDevice;
 using BranoTro.DAQDevice.MagneticCoreControl;
 using BranoTro.DerivedDevices;

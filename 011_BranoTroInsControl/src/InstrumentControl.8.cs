@@ -7,7 +7,6 @@ using System.Timers;
 using BranoTro.Common;
 using BranoTro.Common.DataModel;
 using BranoTro.Common.DataModel.Protocol;
-using BranoTro.Common.DataModel.UI;
 using BranoTro.Common.Service;
 using BranoTro.Common.Strings;
 using BranoTro.ExceptionHandler;

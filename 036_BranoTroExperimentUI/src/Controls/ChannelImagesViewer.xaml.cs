@@ -1,7 +1,5 @@
 using BranoTro.Common;
-using BranoTro.Common.Constructs;
 using BranoTro.Common.Interfaces;
-using BranoTro.Common.UI.Controls;
 using BranoTro.Common.Strings.Properties;
 using BranoTro.Experiment.UI.ViewModels;
 using log4net;

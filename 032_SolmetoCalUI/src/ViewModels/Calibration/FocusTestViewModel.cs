@@ -4,7 +4,6 @@ namespace SolmetoCal.UI.ViewModels.Calibration
     using BranoTro.Common;
     using BranoTro.Common.Enums;
     using BranoTro.Common.UI;
-    using BranoTro.Common.ViewModels.Dialogs;
     using BranoTro.DataModel;
     using BranoTro.DataModel.Event;
     using BranoTro.MessagingInterfaces;

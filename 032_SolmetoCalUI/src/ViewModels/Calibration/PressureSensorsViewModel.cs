@@ -23,7 +23,6 @@ using Prism.Regions;
 using Prism.Services.Dialogs;
 using Unity;
 using System.Timers;
-using BranoTro.Common.UI.Controls.ScottPlotControls;
 using System.Drawing.Imaging;
 using System.Drawing;
 using System.IO;

@@ -16,7 +16,7 @@ namespace BranoTro.Theme.Resources.Controls
 
             // The colour effect is chosen once, at construction. A later change in the setting
             // does not affect a control that already exists.
-            if (ComputerConfig.GetSystemVideoRGBRangeCorrection())
+            if (ComputerConfig.GetSystemVideoRGBRangeCorrection() && WPFMediaKit.Effects.DeeperColorEffect.IsShaderAvailable)
             {
                 videoPlayer.Effect = new WPFMediaKit.Effects.DeeperColorEffect();
             }

@@ -45,7 +45,7 @@ namespace BranoTro.Theme.Resources.Controls
         {
             InitializeComponent();
             
-            if (ComputerConfig.GetSystemVideoRGBRangeCorrection())
+            if (ComputerConfig.GetSystemVideoRGBRangeCorrection() && WPFMediaKit.Effects.DeeperColorEffect.IsShaderAvailable)
             {
                 videoPlayer.Effect = new WPFMediaKit.Effects.DeeperColorEffect();
             }

@@ -26,6 +26,15 @@ namespace WPFMediaKit.Effects
         #region Fields
         static string m_assemblyShortName;
         #endregion
+        /// <summary>
+        /// Whether the compiled shader Effects/DeeperColor.ps was embedded at build time; it is art
+        /// that is not in the repository, and without it the effect cannot be constructed.
+        /// </summary>
+#if DEEPER_COLOR_SHADER
+        public static bool IsShaderAvailable => true;
+#else
+        public static bool IsShaderAvailable => false;
+#endif
         #region Properties
         private static string AssemblyShortName
         {
