@@ -1,3 +1,4 @@
+using BranoTro.Common;
 namespace BrineTo.DataModel
 {
     public class AutoFocusParameters

@@ -21,6 +21,14 @@ namespace BrineTo.DataModel
         public delegate CommandMessage COMMAND_HANDLER(CommandMessage theCmd);
         public delegate void COMMAND_RETURN_HANDLER(CommandMessage theCmd);
 
+        /// <summary>
+        /// Shared device components, keys of <see cref="ComponentDictionary"/>.
+        /// </summary>
+        public enum ShareFxComponents
+        {
+            Focus,
+        }
+
         public COMMAND_RETURN_HANDLER OnReturnMessage;
         public readonly log4net.ILog LCLog = log4net.LogManager.GetLogger("CmdProc");
 

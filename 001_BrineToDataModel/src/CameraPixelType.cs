@@ -14,5 +14,13 @@ namespace BrineTo.DataModel
         Mono8,
         [EnumMember(Value = ("Mono16"))]
         Mono16,
+        // Names used by 022 (LanleVanCamera, CameraControl), 011 (ImagingLx, DoTestWorkflow) and SolmetoCameraCaptureSettings.
+        Mono8Bpp = Mono8,
+        Monochrome8 = Mono8,
+        PixelFormat8 = Mono8,
+        Mono12 = Mono16,
+        Gray16 = Mono16,
+        UnsignedSixteenBitU16 = Mono16,
+        Bgra32 = 2,
     }
 }

@@ -10,5 +10,12 @@ namespace BrineTo.DataModel
         Error,
         In,
         Out,
+        // Names used by 027 (CartridgeLx, CartridgeControl), 011 (SampleProcessorLx) and 021 (CentralControl).
+        NOT_INITIALIZED = Uninitialized,
+        UNDEFINED = Uninitialized,
+        ERROR = Error,
+        INSTALLED = In,
+        Inserted = In,
+        REMOVED = Out,
     }
 }

@@ -341,7 +341,7 @@ namespace BrineTo.DataModel
             var protocol = new TemperatureControlProtocol("main", 1, tpStep);
             var postProtocol = new TemperatureControlProtocol("post main", 1, postStep);
 
-            var tempParam = new TemperatureControlParameters(10, true, protocol, postProtocol);
+            var tempParam = new TemperatureControlParameters((Temperature)10, true, protocol, postProtocol);
             tempProfile.Add(tempParam);
 
             // Tec mode
@@ -446,13 +446,13 @@ namespace BrineTo.DataModel
         public DateTimeOffset? ScheduledRunTime;
         public double Duration { get; set; }
 
-        public BranoTroTask(BranoTroTaskType type, string notification, bool allowDuplicate, bool silent, DateTimeOffset? schedule, double duration)
+        public BranoTroTask(BranoTroTaskType type, string notification, bool allowDuplicate = false, bool silent = false, DateTimeOffset? scheduledRunTime = null, double duration = 0)
         {
             TaskType = type;
             Notification = notification;
             AllowDuplicateTasks = allowDuplicate;
             Silent = silent;
-            ScheduledRunTime = schedule;
+            ScheduledRunTime = scheduledRunTime;
             Duration = duration;
         }
     }

@@ -25,7 +25,7 @@ namespace BrineTo.DataModel
         /// way to set them.
         /// </summary>
         public DeviceSensor(string label, int lineID, BranoTro.Common.DataModel.ConversionBase conversion, string unit, SensorType type,
-            string moduleID, string connectionID, object param1, object param2)
+            string moduleID, string connectionID, object param1 = null, object param2 = null)
             : base(label, lineID, conversion, unit, type)
         {
             ModuleID = moduleID;

@@ -10,5 +10,12 @@ namespace BrineTo.DataModel
         Error,
         Open,
         Close,
+        // Names used by 027 (DoorLx, DoorControl), 011 (HousingLx) and 021 (CentralControl).
+        NOT_INITIALIZED = Uninitialized,
+        UNDEFINED = Uninitialized,
+        ERROR = Error,
+        OPEN = Open,
+        CLOSED = Close,
+        CLOSED_AND_LATCHED = Close,
     }
 }

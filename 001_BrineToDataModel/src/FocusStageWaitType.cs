@@ -9,5 +9,16 @@ namespace BrineTo.DataModel
         WaitUntilIdle,
         WaitUntilCloseForRoughFocus,
         WaitUntilCloseForFineFocus,
+        // Names used by 019 (DmcmMotor, FocusControl, IFocus) and 011 (DoScan, DoTestWorkflow).
+        Fine = WaitUntilIdle,
+        UNTIL_COMPLETED = WaitUntilIdle,
+        Wait = WaitUntilIdle,
+        NormalSettleTime = WaitUntilIdle,
+        MovementAndSettlingTime = WaitUntilIdle,
+        Rough = WaitUntilCloseForRoughFocus,
+        FineTarget = WaitUntilCloseForFineFocus,
+        None = NoWait,
+        // SimulatedFocus default; DmcmMotor treats it like NoWait.
+        MayAbort = 4,
     }
 }

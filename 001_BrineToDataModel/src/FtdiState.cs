@@ -8,5 +8,11 @@ namespace BrineTo.DataModel
         Uninitialized = 0,
         Initialized,
         Error,
+        // Names used by 018 (FtdiDevice, SimulateFtdi).
+        Closed = Uninitialized,
+        Disconnect = Uninitialized,
+        Open = Initialized,
+        MpsseChecked = Initialized,
+        Fail = Error,
     }
 }

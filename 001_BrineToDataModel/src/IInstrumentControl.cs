@@ -30,11 +30,23 @@ namespace BrineTo.DataModel
         /// to start a scheduled task.
         /// </summary>
         bool CanInstrumentShutDown(out List<string> msgs, out bool showAsInfo, out bool startScheduledTask);
-        bool SaveSystemConfig(bool backup_config, string backup_reason, bool send_config_to_client);
+        bool SaveSystemConfig(bool backup_config = false, string backup_reason = "", bool send_config_to_client = false);
         bool ScanComPort();
         void SaveAndClearScheduledTasks();
 
         void WakeUpDisplay();
         void SetDisplayIdle();
+    }
+
+    /// <summary>
+    /// The call form SaveSystemConfig(attachDateTime:, backupReason, blocking:) used by 027 MagneticCoreLx.
+    /// The save always runs to completion before returning, and the config is not sent to the client.
+    /// </summary>
+    public static class InstrumentControlExtensions
+    {
+        public static bool SaveSystemConfig(this IInstrumentControl insControl, bool attachDateTime, string backup_reason, bool blocking)
+        {
+            return insControl.SaveSystemConfig(attachDateTime, backup_reason, false);
+        }
     }
 }

@@ -8,6 +8,10 @@ namespace BrineTo.DataModel
         Uninitialized = 0,
         Idle,
         Error,
-        Busy
+        Busy,
+        // Names used by 027 (LightSourceLx).
+        NotInitialized = Uninitialized,
+        ReadyToLight = Idle,
+        Lighting = Busy,
     }
 }

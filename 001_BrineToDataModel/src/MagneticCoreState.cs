@@ -11,5 +11,9 @@ namespace BrineTo.DataModel
         Busy,
         Clamped,
         Unclamped,
+        // Names used by 027 (MagneticCoreLx).
+        Unintialized = Uninitialized,
+        Initialized = Idle,
+        Standby = Idle,
     }
 }

@@ -9,5 +9,8 @@ namespace BrineTo.DataModel
         Idle,
         Error,
         Busy,
+        // Names used by 025 (XMPPump, SimulatedPump).
+        NotConfigured = Uninitialized,
+        Ready = Idle,
     }
 }

@@ -7,5 +7,14 @@ namespace BrineTo.DataModel
     {
         XYZStageMove = 0,
         Unclamp,
+        // Names used by 011 (InstrumentControl, DoEMCWorkflow, DoScan, CalibratorModule), 023 (MimeliaXYZStage) and 031 (TmclMotor).
+        XYZCoordinate = XYZStageMove,
+        INSTRUMENT_ORIGIN = XYZStageMove,
+        ClampOperation = Unclamp,
+        ClampMotorMovement = Unclamp,
+        UnClamp = Unclamp,
+        None = 2,
+        AllMovement = 3,
+        SimpleMoveType = 4,
     }
 }

@@ -2,7 +2,6 @@ using System.ComponentModel;
 using System.Runtime.CompilerServices;
 
 using BranoTro.Common.DataModel;
-using BranoTro.Common.CommPorts;
 using BranoTro.ExceptionHandler;
 using BranoTro.Common.Strings;
 

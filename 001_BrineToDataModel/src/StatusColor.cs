@@ -22,7 +22,7 @@ namespace BrineTo.DataModel
         {
         }
 
-        public StatusColor(LEDColorType displayType, int red, int green, int blue, double value, bool isSolid, double maxValue, double minValue)
+        public StatusColor(LEDColorType displayType, int red, int green, int blue, double value, bool isSolid, double maxValue = -1, double minValue = -1)
         {
             DisplayType = displayType;
             Red = red;

@@ -1,7 +1,6 @@
 using log4net;
 using BranoTro.Common;
 using BranoTro.Common.DataModel;
-using BranoTro.Common.Instrument;
 using BranoTro.Common.OS;
 using BranoTro.MessagingInterfaces;
 using Newtonsoft.Json;

@@ -33,5 +33,19 @@ namespace BrineTo.DataModel
         MinFanSpeed = 6220,
         MaxFanSpeed = 6221,
         RampRate = 3003,
+        // Names used by 012 (SimulatedTecTemperature).
+        PID_DEVICE_SERIAL_NUMBER = SerialNumber,
+        STATUS_MESSAGE = DriverStatus,
+        ERROR_MESSAGE = ErrorNumber,
+        PID_ACTUAL_TEMPERATURE = CurrentObjectTemperature,
+        PID_SINK_TEMPERATURE = CurrentSinkTemperature,
+        PID_ACTUAL_OUTPUT_CURRENT = ActualOutputCurrent,
+        PID_ACTUAL_OUTPUT_VOLTAGE = ActualOutputVoltage,
+        PID_FAN_SPEED = ActualFanSpeed,
+        TEMPERATURE_STABLE = TemperatureIsStable,
+        PID_COOLER = OutputStageEnableStatus,
+        FAN_MODE = FanControlEnableStatus,
+        PID_FAN_SPEED_SET1 = MinFanSpeed,
+        PID_FAN_SPEED_SET2 = MaxFanSpeed,
     }
 }

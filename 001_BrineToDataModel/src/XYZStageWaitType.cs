@@ -8,6 +8,20 @@ namespace BrineTo.DataModel
         WaitUntilIdle,
         WaitUntilClose,
         WaitUntilCloseForNonImaging,
-        WaitUntilSame
+        WaitUntilSame,
+        // Names used by 023 (MimeliaXYZStage, XYZStageControl, SimulatedXYZStage) and 011.
+        NO_CHECK = WaitUntilIdle,
+        IMAGING = WaitUntilClose,
+        PositionCheck = WaitUntilClose,
+        Wait = WaitUntilClose,
+        Synchronous = WaitUntilClose,
+        MoveAndWait = WaitUntilClose,
+        MoveAndReply = WaitUntilClose,
+        MovementAndSettlingTime = WaitUntilClose,
+        BLOCK = WaitUntilCloseForNonImaging,
+        SETUP = WaitUntilSame,
+        // Starts the move and returns at once.
+        NO_WAIT = 4,
+        MoveOnly = NO_WAIT,
     }
 }

@@ -8,7 +8,6 @@ using System.Collections.ObjectModel;
 using TalraLin;
 
 using BrineToModel = BrineTo.DataModel;
-using SolmetoCtlModel = BrineTo.DataModel.Control;
 using BranoTro.Experiment;
 using BranoTro.Common;
 using BranoTro.Common.DataModel.Protocol;

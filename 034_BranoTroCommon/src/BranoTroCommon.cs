@@ -285,7 +285,10 @@ namespace BranoTro.Common
         None = Invalid,
         NotSet = Invalid,
         NoTemperatureDefined = Invalid,
-        Default = IdleByTemperature
+        Default = IdleByTemperature,
+        // 027 MagneticCore's names for the uncontrolled room temperature (aliases, same value).
+        Room = Ambient,
+        MC_Temp_25C = Ambient
     }
 
     [JsonConverter(typeof(StringEnumConverter))]

@@ -20,7 +20,7 @@ namespace BranoTro.Common
         public Point3D Position { get; set; }
         public FiducialIndex Index { get; set; }
 
-        public Fiducial(FiducialImageShape shape, Size2D size, Point3D pos, FiducialIndex index)
+        public Fiducial(FiducialImageShape shape, Size2D size, Point3D pos = null, FiducialIndex index = FiducialIndex.Center)
         { Shape = shape; ImageSize = size; Position = pos; Index = index; }
         public Fiducial(Fiducial fiducial)
         {

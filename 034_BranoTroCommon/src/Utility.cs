@@ -485,7 +485,7 @@ namespace BranoTro.Common
         /// <summary>
         /// Formats as "(1,2,3)". A null or empty list gives "" rather than "()".
         /// </summary>
-        public static string ListToString<T>(List<T> l)
+        public static string ListToString<T>(this List<T> l)
         {
             if (l == null || l.Count == 0)
                 return "";

@@ -16,7 +16,7 @@ namespace BranoTro.Common
         /// <summary>
         /// A stain imaged in this mode may also show up in other modes' images (emission bleeding into their band).
         /// </summary>
-        public bool StainUsingThisImagingModeMayIntroduceCrosstalkToOtherImagingModes { get; set; }
+        public bool? StainUsingThisImagingModeMayIntroduceCrosstalkToOtherImagingModes { get; set; }
 
         public ImagingMode Copy()
         {
@@ -63,7 +63,7 @@ namespace BranoTro.Common
     /// imaging offsets and the image correction for it.
     /// </summary>
     [System.Serializable]
-    public class ImagingModeEx : ImagingMode
+    public class ImagingModeEx : ImagingMode, Interfaces.IConfigurationExport
     {
         public double ExposureTime { get; set; }
         public int DefaultExposureTime { get; set; }
@@ -87,6 +87,25 @@ namespace BranoTro.Common
             copy.PeriscopeImagingOffset = PeriscopeImagingOffset?.Copy();
             copy.Correction = Correction?.Copy(copy_capture_mode_list);
             return copy;
+        }
+
+        public System.Collections.Generic.List<Tuple<string, string>> Export(System.Collections.Generic.List<Tuple<string, string>> commonItems, int type = 0, object param = null)
+        {
+            var list = new System.Collections.Generic.List<Tuple<string, string>>
+            {
+                new Tuple<string, string>("Module Name", GetNameLabel(Name) + " Imaging"),
+            };
+            list.AddRange(commonItems);
+            list.Add(new Tuple<string, string>("Exposure Time", ExposureTime.ToString("F0")));
+            list.Add(new Tuple<string, string>("Pixel Resolution X", PixelResolution?.X.ToString("F6")));
+            list.Add(new Tuple<string, string>("Pixel Resolution Y", PixelResolution?.Y.ToString("F6")));
+            list.Add(new Tuple<string, string>("Bottom Imaging Offset X", BottomImagingOffset?.X.ToString("F3")));
+            list.Add(new Tuple<string, string>("Bottom Imaging Offset Y", BottomImagingOffset?.Y.ToString("F3")));
+            list.Add(new Tuple<string, string>("Bottom Focus Offset", BottomFocusOffset.ToString("F3")));
+            list.Add(new Tuple<string, string>("Periscope Imaging Offset X", PeriscopeImagingOffset?.X.ToString("F3")));
+            list.Add(new Tuple<string, string>("Periscope Imaging Offset Y", PeriscopeImagingOffset?.Y.ToString("F3")));
+            list.Add(new Tuple<string, string>("Periscope Focus Offset", PeriscopeFocusOffset.ToString("F3")));
+            return list;
         }
     }
 }
