@@ -41,7 +41,7 @@ namespace BranoTro.SolmetoCamera
                      : base("Camera Control", theCtl, instrumentData)
         {
             // Create the camera.
-            if (InstrumentControl.SystemConfig.IsSimulated)
+            if (InstrumentControl.SystemConfig.Camera.IsSimulated)
             {
                 // The simulated camera is chosen before the driver name is read, so a simulated
                 // instrument needs no LanleVan driver configured.

@@ -668,7 +668,8 @@ namespace BranoTro.SolmetoCamera
             LCLog.Info(string.Format("OneShot start..."));
             // Null channel and mode ask the simulation for its default image file.
             CameraImage img = new CameraImage(this._simulatedCameraImage.GetSimulatedImageFilename(null, null));
-            img.ExposureTime = exposureTime_us;
+            // Zero or less keeps the current exposure, as on the real camera.
+            img.ExposureTime = exposureTime_us > 0 ? exposureTime_us : (this._cameraConfiguration?.ExposureTime ?? exposureTime_us);
             img.CaptureTime = DateTimeOffset.Now;
             img.Result = ImageCaptureResult.Succeeded;
             LCLog.Info(string.Format("OneShot end."));

@@ -5,7 +5,6 @@ using Mimelia.Motion.Ascii;
 using BranoTro.Common;
 using log4net;
 using BranoTro.ExceptionHandler;
-using BranoTro.ExceptionHandler.Exceptions;
 using Unity;
 
 namespace BranoTro.XYZStage

@@ -94,10 +94,10 @@ namespace BranoTro.XYZStage
             {
                 str = cmd.CommandParams[ApiConstants.apiKeys[ParamsId.XYZSTAGE_COMMAND]];
 
-                // This cast assumes the real Mimelia stage. In simulation the object is a
-                // SimulatedXYZStage, and the cast would throw an InvalidCastException, which this
-                // handler does not catch.
-                if(((MimeliaXYZStage)XYZStage).SendCommand(str) == true)
+                // Goes through IStageDevice, so the real Mimelia stage and the SimulatedXYZStage
+                // both handle the string; an exception from the device is not caught by this
+                // handler.
+                if(StageDevice.SendCommand(str) == true)
                 {
                     rCode = StatusCode.SUCCESS;
                 }
@@ -417,10 +417,10 @@ namespace BranoTro.XYZStage
                     deviceID = Int32.Parse(cmd.CommandParams[ApiConstants.apiKeys[ParamsId.DEVICE_ID]], CultureInfo.InvariantCulture);
                 }
 
-                // This goes through the Mimelia cast, unlike MoveToMinPosition, which uses
-                // IStageDevice. Under simulation the cast throws, the catch turns it into FAILED,
-                // and the position stays -1.
-                if (((MimeliaXYZStage)XYZStage).MoveDeviceToMax(deviceID) == true)
+                // Goes through IStageDevice like MoveToMinPosition, so it works on the simulated
+                // stage too. If the move throws, the catch turns it into FAILED and the position
+                // stays -1.
+                if (StageDevice.MoveDeviceToMax(deviceID) == true)
                 {
                     rCode = StatusCode.SUCCESS;
                 }
