@@ -306,7 +306,7 @@ namespace BranoTro.TecTemperature
                 return (int)thisDevice.CurrObjectTemperature;
             }
 
-            if (parameterId == 1010)
+            if (parameterId == 1010 || parameterId == 3000)
             {
                 return (int)thisDevice.CurrSetTemperature;
             }
@@ -333,8 +333,8 @@ namespace BranoTro.TecTemperature
             if (thisDevice == null)
                 return;
 
-            // Writes to 3000 change the target that reads of 1010 return. The ID used for writing
-            // differs from the one used for reading.
+            // Writes to 3000 change the target that reads of 1010 (and of 3000 itself) return, as
+            // the controller reports the nominal target it was given.
             if (parameterId == 3000)
             {
                 thisDevice.CurrSetTemperature = (float)value;
@@ -377,7 +377,7 @@ namespace BranoTro.TecTemperature
                 return (float)thisDevice.CurrObjectTemperature;
             }
 
-            if (parameterId == 1010)
+            if (parameterId == 1010 || parameterId == 3000)
             {
                 return (float)thisDevice.CurrSetTemperature;
             } 
@@ -441,7 +441,7 @@ namespace BranoTro.TecTemperature
                 return thisDevice.CurrObjectTemperature;
             }
 
-            if (parameterId == 1010)
+            if (parameterId == 1010 || parameterId == 3000)
             {
                 return thisDevice.CurrSetTemperature;
             }

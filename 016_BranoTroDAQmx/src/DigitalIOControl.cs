@@ -86,8 +86,8 @@ namespace BranoTro.DAQmx
             {
                 // The non-short-circuit & makes both ports get read even when port 0 fails, so
                 // each byte is filled before the response is built.
-                if ((((NI6001Driver)_NIDriver).ReadDIOLinesByPort(0, out dataArray[0])) &
-                    (((NI6001Driver)_NIDriver).ReadDIOLinesByPort(1, out dataArray[1])))
+                if ((_NIDriver.ReadDIOLinesByPort(0, out dataArray[0])) &
+                    (_NIDriver.ReadDIOLinesByPort(1, out dataArray[1])))
                     retCode = StatusCode.OK;
             }
             catch (Exception ex)
@@ -120,7 +120,7 @@ namespace BranoTro.DAQmx
                 // Lines that are absent or whose value does not parse as a boolean are skipped and
                 // leave success untouched, so an empty request still returns OK.
                 if (cmd.CommandParams.ContainsKey(key) && Boolean.TryParse(cmd.CommandParams[key], out lineState))
-                    success &= ((NI6001Driver)_NIDriver).SetSingleLineDIO(paramName, lineState);
+                    success &= _NIDriver.SetSingleLineDIO(paramName, lineState);
             }
 
             if (success)
@@ -156,7 +156,7 @@ namespace BranoTro.DAQmx
                 }
             }
 
-            if (((NI6001Driver)_NIDriver).ConfigDIOLines(config))
+            if (_NIDriver.ConfigDIOLines(config))
                 retCode = StatusCode.OK;
 
             response = new CommandMessage(CommandType.NI_CONFIG_RSP, retCode);

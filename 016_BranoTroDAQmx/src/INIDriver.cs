@@ -65,5 +65,10 @@ namespace BranoTro.DAQmx
         bool CreateDigitalSelector(int port1, int line1, 
             int port2, int line2, int port3, int line3,
             out DigitalSelector3Driver dsd);
+
+        // Used by DigitalIOControl's read, set and config handlers, for the real and the simulated driver alike.
+        bool ReadDIOLinesByPort(int port, out byte outData);
+        bool SetSingleLineDIO(BranoTro.MessagingInterfaces.ParamsId line, bool state);
+        bool ConfigDIOLines(bool[] config);
     }
 }

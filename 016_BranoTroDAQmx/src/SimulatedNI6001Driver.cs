@@ -61,10 +61,12 @@ namespace BranoTro.DAQmx
         {
             // Every line other than the door and cartridge lines reads as true.
             status = true;
-            if ((port == _insControl.SystemConfig.Simulation.DoorDIOPort) && (line == _insControl.SystemConfig.Simulation.DoorDIOLine))
-                status = !InstrumentData.SimulatedInstrumentData.DoorOpened;
-            else if ((port == _insControl.SystemConfig.Simulation.CartridgeDIOPort) && (line == _insControl.SystemConfig.Simulation.CartridgeDIOLine))
-                status = InstrumentData.SimulatedInstrumentData.CartridgeInserted;
+            // The door and cartridge lines are those DoorLx and CartridgeLx open (Door/Cartridge settings), at the
+            // level the sensor gives, so their Inverted setting turns it back into closed / inserted.
+            if ((port == _insControl.SystemConfig.Door.Port) && (line == _insControl.SystemConfig.Door.Line))
+                status = !InstrumentData.SimulatedInstrumentData.DoorOpened ^ _insControl.SystemConfig.Door.Inverted;
+            else if ((port == _insControl.SystemConfig.Cartridge.Port) && (line == _insControl.SystemConfig.Cartridge.Line))
+                status = InstrumentData.SimulatedInstrumentData.CartridgeInserted ^ _insControl.SystemConfig.Cartridge.Inverted;
 
             Thread.Sleep(_insControl.SystemConfig.Simulation.SimulatedDelayShort);
             LCLog.Debug("SimulatedNI6001Driver GetDIOStatus.");
@@ -127,12 +129,23 @@ namespace BranoTro.DAQmx
         }
 
         /// <summary>
-        /// Always yields 0 for the port data, whatever lines have been set.
+        /// Packs the port's simulated lines the way NI6001Driver packs a port read (port 0: lines 0 to 7, any
+        /// other port: port1 lines 0 to 3): an output line gives its last set value, an input line what
+        /// GetDIOStatus reads for it.
         /// </summary>
         public bool ReadDIOLinesByPort(int port, out Byte outData)
         {
             bool success = true;
-            outData = 0;
+            bool[] lines = new bool[port == 0 ? 8 : 4];
+            for (int line = 0; line < lines.Length; line++)
+            {
+                IOChannelState channel = _DIOChannels[ParamsId.NI_LINE_0 + (port == 0 ? 0 : 8) + line];
+                if (channel.IsOutputChannel)
+                    lines[line] = channel.OutputChannelValue;
+                else
+                    GetDIOStatus(port == 0 ? 0 : 1, line, out lines[line]);
+            }
+            outData = Utility.ConvertBoolArrayToByte(lines);
             Thread.Sleep(_insControl.SystemConfig.Simulation.SimulatedDelayShort);
 
             LCLog.Debug("SimulatedNI6001Driver ReadDIOLinesByPort.");

@@ -1,6 +1,5 @@
 using System;
 using BranoTro.MessagingInterfaces;
-using BranoTro.MessagingInterfaces.DelegateTypes;
 using BrineTo.DataModel;
 namespace BranoTro.FTDI {
     public class FTDIControl : BaseCommandProcessor {

@@ -6,7 +6,6 @@ using log4net;
 using Unity;
 using BrineTo.DataModel;
 using BranoTro.Common;
-using BranoTro.CommEngine.COMM;
 
 namespace BranoTro.TecanPump
 {

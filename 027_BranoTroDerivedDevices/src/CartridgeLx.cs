@@ -114,7 +114,7 @@ namespace BranoTro.DerivedDevices
                 }
                 if (success &&
                     !_nI6001Driver.CreateDigitalInputDevice(_cartridgeData.Port, _cartridgeData.Line,
-                        _cartridgeData.Inverted, ref _cartridgePresentReader))
+                        _cartridgeData.Inverted, out _cartridgePresentReader))
                 {
                     _cartridgePresentReader = null;
                     success = false;

@@ -113,7 +113,7 @@ namespace BranoTro.DerivedDevices
                     success = false;
                 }
                 else if (!_nI6001Driver.CreateDigitalInputDevice(_doorData.Port, _doorData.Line, 
-                            _doorData.Inverted, ref _doorStatusReader))
+                            _doorData.Inverted, out _doorStatusReader))
                 {
                     _doorStatusReader = null;
                     success = false;

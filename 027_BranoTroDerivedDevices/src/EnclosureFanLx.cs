@@ -75,7 +75,7 @@ namespace BranoTro.DerivedDevices
                 {
                     success = false;
                 }
-                else if (!_nI6001Driver.CreateDigitalOutputDevice(_fanData.Port, _fanData.Line, ref _fanControl))
+                else if (!_nI6001Driver.CreateDigitalOutputDevice(_fanData.Port, _fanData.Line, out _fanControl))
                 {
                     _fanControl = null;
                     success = false;

@@ -83,7 +83,7 @@ namespace BranoTro.DerivedDevices
                         _lightsourceData.Lights[0].Port, _lightsourceData.Lights[0].Line,
                         _lightsourceData.Lights[1].Port, _lightsourceData.Lights[1].Line,
                         _lightsourceData.Lights[2].Port, _lightsourceData.Lights[2].Line,
-                        ref _lightSelector))
+                        out _lightSelector))
                     {
                         _lightSelector = null;
                         result = false;

@@ -249,11 +249,11 @@ namespace BranoTro.DerivedDevices
 			{
 				throw new BranoTroException(SolmetoErrorCodes.MagneticCore_CannotBeInitialized, "Magnet Core cannot be initialized", null);
 			}
-			if (!_nI6001Driver.CreateDigitalInputDevice(_coreData.ClampCondition1Port, _coreData.ClampCondition1Line, _coreData.ClampCondition1Inverted, ref _condition1Reader))
+			if (!_nI6001Driver.CreateDigitalInputDevice(_coreData.ClampCondition1Port, _coreData.ClampCondition1Line, _coreData.ClampCondition1Inverted, out _condition1Reader))
 			{
 				throw new BranoTroException(SolmetoErrorCodes.MagneticCore_CannotBeInitialized, "Magnet Core cannot be initialized because Condition1 port cannot be created");
 			}
-			if (!_nI6001Driver.CreateDigitalInputDevice(_coreData.ClampCondition2Port, _coreData.ClampCondition2Line, _coreData.ClampCondition2Inverted, ref _condition2Reader))
+			if (!_nI6001Driver.CreateDigitalInputDevice(_coreData.ClampCondition2Port, _coreData.ClampCondition2Line, _coreData.ClampCondition2Inverted, out _condition2Reader))
 			{
 				throw new BranoTroException(SolmetoErrorCodes.MagneticCore_CannotBeInitialized, "Magnet Core cannot be initialized because Condition2 port cannot be created");
 			}
@@ -312,12 +312,12 @@ namespace BranoTro.DerivedDevices
 				// In simulation no power output is created, so SetupPower receives null.
 				if (!((ModuleData)_insControl.SystemConfig.Thermal).IsSimulated)
 				{
-					flag &= _nI6001Driver.CreateDigitalOutputDevice(_insControl.SystemConfig.MgCore.ThermalPowerPort, _insControl.SystemConfig.MgCore.ThermalPowerLine, ref _thermalPowerControl);
+					flag &= _nI6001Driver.CreateDigitalOutputDevice(_insControl.SystemConfig.MgCore.ThermalPowerPort, _insControl.SystemConfig.MgCore.ThermalPowerLine, out _thermalPowerControl);
 				}
 				_temperatureLx.SetupPower(_thermalPowerControl);
 				flag &= _temperatureLx.Initialize(_temperatureControlDevices.Values.ToList());
 				ResetThermalControls();
-				_thermalExecutor = new ThermalExecutor(_magneticCoreControl, this, _temperatureLx, _temperatureControlDevices, TECParamsDefinition.GetParams(ref tecCalibOn));
+				_thermalExecutor = new ThermalExecutor(_magneticCoreControl, this, _temperatureLx, _temperatureControlDevices, TECParamsDefinition.GetParams(out tecCalibOn));
 				// Taking one reading right away means GetAmbientTemperature has a value before the
 				// first 60 s tick. The timer then fires every 60 000 ms on a thread-pool thread,
 				// which is why the stored value is guarded by a lock.
@@ -772,12 +772,12 @@ namespace BranoTro.DerivedDevices
 				int connectionParam = Convert.ToInt16(deviceSensor.ConnectionParam1);
 				if (deviceSensor.ConnectionID == "Channel")
 				{
-					tecParam = new FloatTECParam("AdditionalTemp", parameterCode, isWriteCommand: false, isSigned: true, rspContainsReadOnlyChannel: false, float.NaN);
+					tecParam = new FloatTECParam("AdditionalTemp", parameterCode, isWritable: false, hasMultiInstance: true, isSetting: false, float.NaN);
 					result = _temperatureLx.GetParameterInstance(airCondControlDevice, (byte)connectionParam, tecParam, out value);
 				}
 				else if (deviceSensor.ConnectionID == "GPIO")
 				{
-					tecParam = new IntTECParam("GPIOReadout", parameterCode, isWriteCommand: false, rspContainsRw: false, rspContainsReadOnlyChannel: false);
+					tecParam = new IntTECParam("GPIOReadout", parameterCode, isWritable: false, hasMultiInstance: false, isSetting: false);
 					result = _temperatureLx.GetParameterInstance(airCondControlDevice, 1, tecParam, out float value2);
 					// Extracts the single GPIO bit numbered by ConnectionParam1, counting from 1,
 					// and yields 0 or 1. For example, with param 3 and readout 0b0110 the mask is
@@ -788,7 +788,7 @@ namespace BranoTro.DerivedDevices
 			}
 			else if (deviceSensor.ModuleID == "Trinamic")
 			{
-				result = _clampMotor.GetSensorReading(ref value);
+				result = _clampMotor.GetSensorReading(out value);
 			}
 			// The conversion is applied even when the read failed or the module ID is not
 			// recognised, in which case the raw value is NaN.
