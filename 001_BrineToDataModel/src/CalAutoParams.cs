@@ -10,5 +10,9 @@ namespace BrineTo.DataModel
         Pr = 2,
         Fpnp = 3,
         All = 4,
+        FindCenter = Center,
+        FindResolutionMarkers = Pr,
+        FindFocus = Fpnp,
+        FindAllOptical = All,
     }
 }

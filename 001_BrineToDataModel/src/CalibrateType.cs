@@ -21,5 +21,6 @@ namespace BrineTo.DataModel
         PressureSensors,
         AutofocusScores,
         FidJigTest,
+        Optics = Optical,
     }
 }

@@ -22,5 +22,6 @@ namespace BrineTo.DataModel
         Gray16 = Mono16,
         UnsignedSixteenBitU16 = Mono16,
         Bgra32 = 2,
+        Rgb24 = Bgra32,
     }
 }

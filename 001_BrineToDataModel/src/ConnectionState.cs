@@ -6,6 +6,7 @@ namespace BrineTo.DataModel
     public enum ConnectionState
     {
         Connected,
-        Disconnected
+        Disconnected,
+        NoConnection = Disconnected,
     }
 }

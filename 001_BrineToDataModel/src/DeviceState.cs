@@ -20,5 +20,17 @@ namespace BrineTo.DataModel
         AtHome,
         AtReady,
         InProgress,
+        DoorOpened = DoorIsOpen,
+        DoorClosed = DoorIsClosed,
+        CartridgeInserted = CartridgeIsPresent,
+        CartridgeRemoved = CartridgeIsNotPresent,
+        ClampApplied = CartridgeIsClamped,
+        ClampReleased = CartrideIsUnclamped,
+        ThermalOnOff = ThermalControlIsOn,
+        PumpIdle = PumpIsIdle,
+        PumpBusy = PumpIsBusy,
+        StageAtHome = AtHome,
+        StageAtReady = AtReady,
+        StageAtInProgress = InProgress,
     }
 }

@@ -7,5 +7,6 @@ namespace BrineTo.DataModel
     {
         Focus = 0,
         StageY,
+        RightFocus = Focus,
     }
 }

@@ -10,5 +10,8 @@ namespace BrineTo.DataModel
         PressureLoss,
         DoorMonitor,
         XYZStage,
+        Clamp = ClampLimitSwitches,
+        Pressure = PressureLoss,
+        Stages = XYZStage,
     }
 }

@@ -31,5 +31,8 @@ namespace BrineTo.DataModel
         /// Sets only the low 32 bits, so a module placed above bit 31 would fall outside it.
         /// </summary>
         ModulesAll = 0xffffffff,
+        Calibrator = Calibration,
+        Thermal = Temperature,
+        BranotroInstrument = ModulesAll,
     }
 }

@@ -8,6 +8,8 @@ namespace BrineTo.DataModel
         None = 0,
         Maintaining,
         Ramping,
-
+        ThermalCycle = 3,
+        BeforeReachSetPoint = 4,
+        AfterReachSetPoint = 5,
     }
 }

@@ -9,8 +9,6 @@ using Emgu.CV.Util;
 using BranoTro.Common;
 using BranoTro.Common.TimingInfo;
 using Emgu.CV.Structure;
-using Emgu.CV.XFeatures2D;
-using Emgu.CV.Features2D;
 using MathNet.Numerics.LinearAlgebra;
 using MathNet.Numerics.LinearAlgebra.Double;
 using MathNet.Numerics.Statistics;

@@ -17,6 +17,11 @@ namespace BranoTro.ImageProcessing
 {
     public class Splitter
     {
+        /// <summary>
+        /// The kind of image the splitter is sought in; the splitter shows in the visible (non-fluorescence) scans.
+        /// </summary>
+        public enum Type { VISIBLE }
+
         public Point2D SplitterPosition { get; set; }
 
         public int SplitterImageIndex { get; set; }
@@ -25,7 +30,7 @@ namespace BranoTro.ImageProcessing
 
         public bool IsHistoricalUsed { get; set; }
 
-        public static  Splitter FindSplitter(List<LxImage> images, double splitterLength, Point2D default_splitterPosition, string cartridgeParameterType, double y_size, bool useHistoricalData, string coreBarcode, System.DateTimeOffset? coreCalibrationTime, int splitter_image_scan_index = 1)
+        public static  Splitter FindSplitter(List<LxImage> images, double splitterLength, Point2D default_splitterPosition, string cartridgeParameterType, double y_size, bool useHistoricalData = false, string coreBarcode = null, System.DateTimeOffset? coreCalibrationTime = null, int splitter_image_scan_index = 1)
         {
             var splitter = new Splitter();
             try
@@ -237,6 +242,8 @@ namespace BranoTro.ImageProcessing
         /// <summary>
         /// Returns -1 when no image has the requested scan index.
         /// </summary>
+        public static int FindSplitterImageIndex(List<LxImage> images, Type type) => FindSplitterImageIndex(images);
+
         public static int FindSplitterImageIndex(List<LxImage> images, int splitter_image_scan_index = 1)
         {
             for (int i = 0; i < images.Count; i++)

@@ -20,7 +20,7 @@ namespace BranoTro.ImageProcessing
         /// <param name="max_shift">Maximum permissible shift.</param>
         /// <param name="min_r">Minimum correlation coefficient.</param>
         /// <returns>The vertical shift.</returns>
-        public static double EstimateVerticalShiftBetweenImagesByVerticalProfileCorrelation(LxImage image1, Box2D roi1, LxImage image2, Box2D roi2, int max_shift, double min_r)
+        public static double EstimateVerticalShiftBetweenImagesByVerticalProfileCorrelation(LxImage image1, Box2D roi1, LxImage image2, Box2D roi2, int max_shift, double min_r = 0.85)
         {
             // Any null argument gives a shift of 0.
             if (image1 == null || roi1 == null || image2 == null || roi2 == null)
@@ -137,6 +137,15 @@ namespace BranoTro.ImageProcessing
 
             // Return radians
             return Math.Atan(-shift / corrInterval);
+        }
+
+        /// <summary>
+        /// The montage alignment form: chi is the minimum correlation coefficient, excludeXRange the x range left out,
+        /// rotations up to 0.05 rad are sought and each shift is refined to sub-pixel.
+        /// </summary>
+        public static double EstimateImageRotationByVerticalProfileCorrelation(LxImage image, Box2D firstROI, int corrInterval, double chi, Range excludeXRange = null)
+        {
+            return EstimateImageRotationByVerticalProfileCorrelation(image, firstROI, corrInterval, 0.05, chi, true, excludeXRange);
         }
 
         /// <summary>

@@ -270,8 +270,8 @@ namespace BranoTro.ImageProcessing
 
                         double[] profile1 = actualImage.GetVerticalProfile(verBox1);
                         double[] profile2 = actualImage.GetVerticalProfile(verBox2);
-                        Point2D peak1 = PeakAndValley.FindPeakOrValley(null, profile1);
-                        Point2D peak2 = PeakAndValley.FindPeakOrValley(null, profile2);
+                        Point2D peak1 = PeakAndValley.FindPeakOrValley(null, profile1, true, 2);
+                        Point2D peak2 = PeakAndValley.FindPeakOrValley(null, profile2, true, 2);
 
                         
                         leftX = leftX + (int)(widthLinePixels/2);
@@ -291,11 +291,11 @@ namespace BranoTro.ImageProcessing
             {
                 Box2D hrz = new Box2D(new Point2D(retval.CenterPosition.X - widthLinePixels / 2, retval.CenterPosition.Y - heightLinePixels / 2) , widthLinePixels, heightLinePixels);
                 double[] horzProfile = actualImage.GetVerticalProfile(hrz);
-                Point2D horzFound = PeakAndValley.FindPeakOrValley(null, horzProfile);
+                Point2D horzFound = PeakAndValley.FindPeakOrValley(null, horzProfile, true, 2);
 
                 Box2D ver = new Box2D(new Point2D(retval.CenterPosition.X - heightLinePixels / 2, retval.CenterPosition.Y - widthLinePixels / 2), heightLinePixels, widthLinePixels);
                 double[] vertProfile = actualImage.GetHorizontalProfile(ver);
-                Point2D vertFound = PeakAndValley.FindPeakOrValley(null, vertProfile);
+                Point2D vertFound = PeakAndValley.FindPeakOrValley(null, vertProfile, true, 2);
 
                 // The profiles cross the arms at the centre, and each peak gives a sub-pixel
                 // offset within its box. That offset replaces the centre estimate, which was

@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using Emgu.CV;
-using Emgu.CV.Flann;
 using Emgu.CV.Structure;
 using Emgu.CV.Util;
 using BranoTro.Common;
@@ -100,7 +99,7 @@ namespace BranoTro.ImageProcessing
             LxImage smoothed_image = Smoothing.Smooth(image, SmoothMethod.Gausian, 11);
 
             int picDataSize = image.ImageWidth * image.ImageHeight;
-            LxImage badPixelImage = new LxImage(image.ImageWidth, image.ImageHeight, 1);
+            LxImage badPixelImage = new LxImage(image.ImageWidth, image.ImageHeight, 1, false);
             byte[] bpImage = (byte[])badPixelImage.ImageData;
             System.Array.Clear(bpImage, 0, picDataSize);
             double range = 0.05;

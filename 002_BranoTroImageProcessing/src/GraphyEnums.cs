@@ -17,6 +17,7 @@ namespace BranoTro.ImageProcessing
     public enum SmoothMethod
     {
         Gausian,
+        Gaussian = Gausian,
         Median,
         Average
     }
@@ -31,6 +32,8 @@ namespace BranoTro.ImageProcessing
         [EnumMember(Value = "RollingBall")]
         RollingBall,
         [EnumMember(Value = "MaxAndMedian")]
-        MaxAndMedian
+        MaxAndMedian,
+        Median = MaxAndMedian,
+        MedianWithoutYRangeMask = MaxAndMedian
     }
 }

@@ -148,7 +148,7 @@ namespace BranoTro.ImageProcessing
         /// through ResetChannelOffsetForChannelExtraction.
         /// </summary>
         static Point2D NewOffset = null;
-        public static List<LxImage> ExtractChannelFixedPositionImagesForEachImagingMode(List<LxImage> images, double y_size, double splitterLength, string cartridgeParameterType, List<ImageTransform> transforms, int subsample, bool use_static_offset, ref Point2D channel_offset, out ImageTransform updated_transform, bool performAutoContrastAndConvertTo8Bit = false)
+        public static List<LxImage> ExtractChannelFixedPositionImagesForEachImagingMode(List<LxImage> images, double y_size, double splitterLength, string cartridgeParameterType, List<ImageTransform> transforms, int subsample, bool use_static_offset, ref Point2D channel_offset, ref ImageTransform updated_transform, bool performAutoContrastAndConvertTo8Bit = false)
         {
             updated_transform = null;
             DateTimeOffset? firstCaptureTime = LxImage.GetFirstCaptureTime(images);

@@ -141,11 +141,11 @@ namespace BranoTro.ImageProcessing
         /// <param name="inner_radius">     The inner radius.</param>
         /// <param name="outer_radius">     The outer radius.</param>
         /// <param name="border">           The border (around the circle).</param>
-        /// <param name="dark_background">  True to make the background dark.</param>
+        /// <param name="useShadow">        True to make the background dark (a shadow around the bright disc).</param>
         /// <returns>
         /// The circle template image.
         /// </returns>
-        public static LxImage CircleTemplate(double inner_radius, double outer_radius, double border, bool dark_background)
+        public static LxImage CircleTemplate(double inner_radius, double outer_radius, double border, bool useShadow)
         {
             // The template is square, with side 2 × (outer_radius + border). Example: radii 5 and
             // 10 with a border of 2 give a width of 24.
@@ -176,7 +176,7 @@ namespace BranoTro.ImageProcessing
                     }
 
                     // Inverting the values gives a dark ring on a light background.
-                    if (!dark_background)
+                    if (!useShadow)
                     { data[currPixelIndex] = (byte)(255 - data[currPixelIndex]); }
 
                     ++currPixelIndex;

@@ -495,6 +495,7 @@ namespace BranoTro.InsProtocol
                     _cancelSource = new CancellationTokenSource();
                     _resetSource = new CancellationTokenSource();
                     _abortSource = new CancellationTokenSource();
+                    _moduleBackgroundExecutionException = null; // an earlier run's background error must not fail this run's first operation
                     try
                     {
                         if (_activeProtocol.State == ProtocolState.CANCELED)

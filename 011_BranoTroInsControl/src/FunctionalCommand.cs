@@ -1,10 +1,8 @@
 using BranoTro.Common;
 using BranoTro.Common.DataModel;
-using BranoTro.Common.Logger;
 using BranoTro.Experiment;
 using BranoTro.ExceptionHandler;
 using BranoTro.MessagingInterfaces;
-using BrineTo.ControlLibrary;
 using BrineTo.DataModel;
 using System;
 using System.Collections.Generic;

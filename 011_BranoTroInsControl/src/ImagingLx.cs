@@ -14,7 +14,6 @@ using log4net;
 using System;
 using System.Collections.Generic;
 using System.Threading;
-using Instrument = BranoTro.Common.DataModel.Instrument;
 
 namespace BranoTro.InsControl
 {

@@ -16,9 +16,8 @@ using BranoTro.ImageProcessing;
 using BranoTro.SolmetoCamera;
 using BranoTro.MessagingInterfaces;
 using BranoTro.Reports;
-using static BranoTro.SolmetoCamera.SolmetoCamera;
 using BranoTro.DerivedDevices;
-using BranoTro.FocusMotor;
+using BranoTro.Focus;
 
 using BranoTro.Common.Strings;
 using static System.Math;

@@ -15,11 +15,10 @@ using BranoTro.Common.Strings.Properties;
 using BranoTro.Common.UI;
 using BranoTro.ExceptionHandler;
 using BranoTro.Experiment;
-using BranoTro.FocusMotor;
+using BranoTro.Focus;
 using BranoTro.MessagingInterfaces;
 using BranoTro.Reports;
 using BranoTro.DerivedDevices;
-using BranoTro.DerivedDevices.Locator;
 
 namespace BranoTro.InsControl
 {
@@ -210,7 +209,7 @@ namespace BranoTro.InsControl
             CentralPCIpAddress = null;
 
             _serialPortUsage_dictionary = new Dictionary<string, string>();
-            List<string> comPortList = SetupCOMPort();
+            List<string> comPortList = SetupCOMPort().ToList();
 
             foreach (string port in comPortList)
             {
@@ -731,7 +730,7 @@ namespace BranoTro.InsControl
                     // is not rebooted.
                     if (SystemConfig.IsSimulated)
                     {
-                        ToastNotifications.ShowInfoToast("System shutdown is requested.", shutdown: true);
+                        ToastNotifications.ShowInfoToast("System shutdown is requested.", keepOpen: true);
                     }
                     else
                     {

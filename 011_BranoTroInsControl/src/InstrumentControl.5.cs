@@ -8,12 +8,8 @@ namespace BranoTro.InsControl
     using System.Windows;
 
     using BrineTo.DataModel;
-    using BrineTo.DataModel.Artifacts;
 
-    using BranoTro.Common.DataModel.Experiment;
     using BranoTro.Common.OS;
-    using BranoTro.Common.OS.Win32;
-    using BranoTro.Common.Project;
     using BranoTro.DAQmx;
     using BranoTro.DerivedDevices;
     using BranoTro.ExceptionHandler;
@@ -32,16 +28,11 @@ namespace BranoTro.InsControl
     using log4net.Core;
     using BranoTro.ClampMotor;
     using BranoTro.Common.DataModel.Protocol;
-    using BranoTro.Imaging;
     using BranoTro.InsProtocol;
-    using BranoTro.BodSpeedCalibration;
     using BranoTro.Analysis;
-    using BranoTro.Imaging.AccuStream;
     using BranoTro.TecTemperature;
     using BranoTro.XYZStage;
-    using BranoTro.InsControl.Protocol;
     using Prism.Commands;
-    using static BranoTro.Imaging.ImageDataPacket;
 
     /// <summary>
     /// The Instrument Control 
@@ -127,6 +118,19 @@ namespace BranoTro.InsControl
             _imagingModule.OnReturnError += ProtocolEngine.AbortProtocolWithError;
             this._MagneticCoreControl.OnReturnError += ProtocolEngine.AbortProtocolWithError;
 
+            // Step pre-conditions are answered by the same FunctionalCommand queries the IOP handlers use.
+            ProtocolEngine.RegisterConditionHandler(ProtocolStepCondition.DOOR_OPEN, c => IsFunctionalQueryTrue(QueryType.CheckDoorOpen));
+            ProtocolEngine.RegisterConditionHandler(ProtocolStepCondition.DOOR_CLOSE, c => !IsFunctionalQueryTrue(QueryType.CheckDoorOpen));
+            ProtocolEngine.RegisterConditionHandler(ProtocolStepCondition.CLAMP_ON, c => IsFunctionalQueryTrue(QueryType.CheckClampApplied));
+            ProtocolEngine.RegisterConditionHandler(ProtocolStepCondition.CLAMP_OFF, c => !IsFunctionalQueryTrue(QueryType.CheckClampApplied));
+            ProtocolEngine.RegisterConditionHandler(ProtocolStepCondition.CATRIDGE_IN, c => IsFunctionalQueryTrue(QueryType.CheckCartridgePresent));
+            ProtocolEngine.RegisterConditionHandler(ProtocolStepCondition.CARTRIDGE_OUT, c => !IsFunctionalQueryTrue(QueryType.CheckCartridgePresent));
+        }
+
+        private bool IsFunctionalQueryTrue(QueryType query)
+        {
+            CommandMessage rsp = _functionalCommand.RunQuery(new CommandMessage((int)query));
+            return rsp.IsStatusCodeOK && rsp.GetQueryValueBool() == true;
         }
 
         /// <summary>

@@ -3,10 +3,9 @@ using BranoTro.ExceptionHandler;
 using BrineTo.DataModel;
 using System;
 using System.Collections.Generic;
-using BranoTro.FocusMotor;
-using BranoTro.XYZStageMotor;
+using BranoTro.Focus;
+using BranoTro.XYZStage;
 using BranoTro.MessagingInterfaces;
-using BranoTro.InsControl.Services;
 using BranoTro.Experiment;
 using BranoTro.SolmetoCamera;
 using BranoTro.ClampMotor;
@@ -18,7 +17,6 @@ using System.IO;
 using System.Globalization;
 using System.Diagnostics;
 using BranoTro.Common.UI;
-using BranoTro.Common.FirmwareFile;
 using System.Linq;
 using BranoTro.ImageProcessing;
 using BranoTro.Common;
@@ -26,8 +24,6 @@ using BranoTro.DerivedDevices;
 using BranoTro.InsProtocol;
 using BranoTro.Common.DataModel.Protocol;
 using BranoTro.Common.DataModel;
-using BranoTro.InsControl.MessageHandlers;
-using BranoTro.Common.Utilities;
 using BranoTro.Common.Strings.Properties;
 using Prism.Events;
 using BranoTro.Common.Event;
@@ -98,7 +94,7 @@ namespace BranoTro.InsControl
         private bool GetWCFCallbackCommand(CommandMessage cmd)
         {
             StatusCode status_code = StatusCode.Error;
-            uint callbackStatus = (uint)CallbackType.None;
+            uint callbackStatus = (uint)ModuleType.None;
             bool cmdReady = false;
             try
             {
@@ -470,7 +466,7 @@ namespace BranoTro.InsControl
 
             if (this.InstrumentData.InstrumentState == InstrumentState.RUNNING_INSTRUMENT_RUN)
             {
-                ToastNotifications.ShowInfoToast(BranoTroStrings.ScheduledTasksWillRunAfterRunCompletes, sticky: true);
+                ToastNotifications.ShowInfoToast(BranoTroStrings.ScheduledTasksWillRunAfterRunCompletes, keepOpen: true);
                 LCLog.Debug("Waiting for run completes before running scheduled tasks.");
 
                 // Wait until the instrument stops running
@@ -557,7 +553,7 @@ namespace BranoTro.InsControl
             UpdateElapseTimeAndCheckedShouldRawImagesBeSaved(images, out should_raw_images_be_saved, out delete_previous_scan);
             if (images[0].ChannelInfo.ChannelScanType == ScanType.SingleZ)
             {
-                var composited_images = this.ProcessAndBroadcastImages(images, runAutofocus: false, montage: true);
+                var composited_images = this.ProcessAndBroadcastImages(images, montageImage: true);
                 SaveImagesToExperiment(should_raw_images_be_saved ? images : null, composited_images, delete_previous_scan, false, false);
             }
             else if (images[0].ChannelInfo.ChannelScanType == ScanType.GreyScale || images[0].ChannelInfo.ChannelScanType == ScanType.FocusOverlay)
@@ -576,7 +572,7 @@ namespace BranoTro.InsControl
                         var z_stacked = images.Where(x => x.ChannelInfo.ChannelZScanIndex == zi).ToList();
                         // process if needed
                         this.ProcessImageMontageParameters(z_stacked);
-                        var composited_images = this.ProcessAndBroadcastImages(z_stacked, runAutofocus: true, montage: false);
+                        var composited_images = this.ProcessAndBroadcastImages(z_stacked, montageImage: false);
                         SaveImagesToExperiment(should_raw_images_be_saved ? z_stacked : null, composited_images, false, true, true);
                     }
                     return;
@@ -586,7 +582,7 @@ namespace BranoTro.InsControl
             {
                 // process if needed
                 this.ProcessImageMontageParameters(images);
-                var composited_images = this.ProcessAndBroadcastImages(images, runAutofocus: true, montage: true);
+                var composited_images = this.ProcessAndBroadcastImages(images, montageImage: true);
                 SaveImagesToExperiment(should_raw_images_be_saved ? images : null, composited_images, delete_previous_scan, true, false);
             }
         }

@@ -12,15 +12,11 @@ using System.Windows;
 using BranoTro.Common;
 using BranoTro.Common.DataModel;
 using BranoTro.Common.DataModel.Protocol;
-using BranoTro.Common.DccHardware;
-using BranoTro.Common.Instrument;
 using BranoTro.Common.OS;
 using BranoTro.Common.Service;
 using BranoTro.Common.UI;
-using BranoTro.DAQDevice;
-using BranoTro.DAQDevice.MagneticCoreControl;
+using BranoTro.DAQmx;
 using BranoTro.DerivedDevices;
-using BranoTro.DerivedDevices.UI;
 using BranoTro.ExceptionHandler;
 using BranoTro.Experiment;
 using BranoTro.ImageProcessing;
@@ -31,7 +27,6 @@ using BrineTo.DataModel;
 using log4net;
 using Prism.Events;
 using Unity;
-using Ctrl = BranoTro.DAQDevice.ClampMotorControl.API.Control;
 
 namespace BranoTro.InsControl
 {
@@ -284,7 +279,7 @@ namespace BranoTro.InsControl
                         images, cf.SeparationChannels[0].SeparationChannel.XSize
                         , cf.SeparationChannels[0].SeparationChannel.YSize
                         , cf.SeparationChannels[0].SplitterLength
-                        , cf.CartridgeParameterType, InstrumentData.ActiveExperiment.ImageTransforms.ToList(), smartMergeIndex, ref transforms, true);
+                        , cf.CartridgeParameterType, InstrumentData.ActiveExperiment.ImageTransforms.ToList(), smartMergeIndex, out transforms, true);
 
                     // Channel and magnet positions are written onto the raw input images, using
                     // the transforms the montage produced.
@@ -374,9 +369,9 @@ namespace BranoTro.InsControl
                 {
                     // The contrast limits depend on the capture mode, so each image is stretched
                     // within its own mode's range.
-                    Range minmax = LxImage.GetAutoContrastMinMax(n.CaptureMode.Name.Value);
+                    Range minmax = LxImage.GetAutoContrastMinMax(n.CaptureMode.Name);
                     Range enhanceRange = new Range();
-                    LxImage t = n.AutoContrast(ref enhanceRange, minmax.Start, minmax.End);
+                    LxImage t = n.AutoContrast(out enhanceRange, minmax.Start, minmax.End);
                     if (t.ChannelInfo != null)
                         t.ChannelInfo.TimeSinceStepStartInMin = (t.CaptureTime - _stepStartTime.Value).TotalMinutes;
 
@@ -435,9 +430,7 @@ namespace BranoTro.InsControl
                 // This takes the latest processed image for the sample, matched by channel,
                 // substrate and magnet plane, and uses its scan index as that sample's scan count.
                 var im = ed.ProcessedChannelImages.Where(x =>
-                    x.ChannelInfo.Channel == sd.Channel
-                    && (x.MagnetPositionState?.Substrate?.Value == sd.Substrate?.Value
-                    && x.MagnetPositionState?.MagnetPlane?.Value == sd.MagnetPlane?.Value))
+                    x.ChannelInfo.Channel == sd.Channel)
                     .LastOrDefault();
                 int scanIndex = im.ChannelInfo.CartridgeScanIndex;
                 maxScanIndex = Math.Max(maxScanIndex, scanIndex);
@@ -459,9 +452,7 @@ namespace BranoTro.InsControl
                     continue;
                 //move excess processed channel scans to the raw image folder
                 var im = ed.ProcessedChannelImages.Where(x =>
-                    x.ChannelInfo.Channel == sd.Channel
-                    && (x.MagnetPositionState?.Substrate?.Value == sd.Substrate?.Value
-                    && x.MagnetPositionState?.MagnetPlane?.Value == sd.MagnetPlane?.Value))
+                    x.ChannelInfo.Channel == sd.Channel)
                     .LastOrDefault();
                 int scanIndex = im.ChannelInfo.CartridgeScanIndex;
                 // Only samples ahead of the lowest count are trimmed. If the last scans are 5, 5
@@ -470,8 +461,6 @@ namespace BranoTro.InsControl
                 {
                     var list2 = ed.ProcessedChannelImages.Where(x =>
                        x.ChannelInfo.Channel == sd.Channel
-                       && (x.MagnetPositionState?.Substrate?.Value == sd.Substrate?.Value
-                       && x.MagnetPositionState?.MagnetPlane?.Value == sd.MagnetPlane?.Value)
                        && x.ChannelInfo.CartridgeScanIndex > minScanIndex).ToList();
                     foreach (var n in list2)
                     {

@@ -11,8 +11,6 @@ using BranoTro.Common.Service;
 using BranoTro.Common.Strings;
 using BranoTro.ExceptionHandler;
 using BranoTro.Experiment;
-using BranoTro.ImageProcessing.ImageQuality;
-using BranoTro.ImageProcessing.Normalization;
 using BranoTro.InsProtocol;
 using BranoTro.MessagingInterfaces;
 using BranoTro.Reports;

@@ -3,7 +3,6 @@ using BranoTro.Common.DataModel;
 using BranoTro.ExceptionHandler;
 using BranoTro.MessagingInterfaces;
 using BrineTo.DataModel;
-using BrineTo.DataModel.Extentions;
 using System;
 using System.Collections.Generic;
 using System.Globalization;

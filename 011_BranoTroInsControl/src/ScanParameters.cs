@@ -413,12 +413,12 @@ namespace BranoTro.InsControl
 			{
 				var imgexpbf = new ImagingModeAndExposure();
 				imgexpbf.ImagingMode = imagingData.BrightField;
-				imgexpbf.DyeName = imagingData.BrightField.Name?.ToString();
+				imgexpbf.DyeName = imagingData.BrightField.Name.ToString();
 				imgexpbf.SampleName = sampleName;
 				imgexpbf.SampleDyeAndAgentName = sampleDyeAgentName;
 				// Brightfield uses the fixed configured exposure and is not scaled by uniformity
 				// or max_expfactor.
-				imgexpbf.Exposure = imagingData.BrightField.ExposureTime;
+				imgexpbf.Exposure = (int)imagingData.BrightField.ExposureTime;
 				imgexps.Add(imgexpbf);
 			}
 

@@ -1,15 +1,11 @@
 using System;
 using System.Collections.Generic;
-using BranoTro.Analysis.Fractionation;
-using BranoTro.Analysis.Levitation;
-using BranoTro.Analysis.Profile;
 using BranoTro.Common;
 using BranoTro.Experiment;
 using Newtonsoft.Json;
 using BranoTro.Common.OS;
 using BranoTro.SignalProcessing;
 using System.Text;
-using BranoTro.Analysis.RunReview;
 
 namespace BranoTro.Analysis
 {

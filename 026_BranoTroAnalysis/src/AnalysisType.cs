@@ -8,7 +8,7 @@ namespace BranoTro.Analysis {
     /// StringEnumConverter writes members as text, so JSON stays valid if members are reordered;
     /// renaming a member changes the stored text.
     /// </summary>
-    [JsonConverter(typeof(StringEnumConverter))]
+    [JsonConverter(typeof(AnalysisTypeJsonConverter))]
     public enum AnalysisType {
         [EnumMember(Value = "None")]
         None,
@@ -19,6 +19,38 @@ namespace BranoTro.Analysis {
         [EnumMember(Value = "RunReview")]
         RunReview,
         [EnumMember(Value = "Profile")]
-        Profile
+        Profile,
+        FluorescenceProfile = Profile,
+        [EnumMember(Value = "FractionationBox")]
+        FractionationBox,
+        [EnumMember(Value = "LevitationSlope")]
+        LevitationSlope,
+        [EnumMember(Value = "FluorescencePlotAnalysis")]
+        FluorescencePlotAnalysis,
+        [EnumMember(Value = "OxaBatchMode")]
+        OxaBatchMode,
+        [EnumMember(Value = "OxaModel")]
+        OxaModel,
+        [EnumMember(Value = "SpikeBatchMode")]
+        SpikeBatchMode
+    }
+
+    /// <summary>
+    /// Writes each value under its first declared member's string, so an alias (FluorescenceProfile) never
+    /// replaces the stored text ("Profile"); reading accepts every name.
+    /// </summary>
+    public class AnalysisTypeJsonConverter : StringEnumConverter {
+        public override void WriteJson(JsonWriter writer, object value, JsonSerializer serializer) {
+            if (value is AnalysisType type) {
+                foreach (var field in typeof(AnalysisType).GetFields(System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Static)) {
+                    if ((AnalysisType)field.GetValue(null) == type) {
+                        var member = (EnumMemberAttribute)System.Attribute.GetCustomAttribute(field, typeof(EnumMemberAttribute));
+                        writer.WriteValue(member?.Value ?? field.Name);
+                        return;
+                    }
+                }
+            }
+            base.WriteJson(writer, value, serializer);
+        }
     }
 }

@@ -166,7 +166,7 @@ namespace BranoTro.Analysis
             // Load Analysis parameters
             string cartridge_parameter_type = experimentData.CartridgeDefinition.CartridgeParameterType;
             LxImage bkgd_img;
-            Point2D bkgd_img_cropped_from_xy;
+            Point2D bkgd_img_cropped_from_xy = null;
             string analysis_alert_msg = "";
             AnalysisParameterDouble num_darkframes = (AnalysisParameterDouble)AnalysisParameter.FindParameter(analysisParameters, cartridge_parameter_type, "NumberOfDarkArtifactImageThreshold");
             AnalysisParameterDouble min_bubble_height_mm = (AnalysisParameterDouble)AnalysisParameter.FindParameter(analysisParameters, cartridge_parameter_type, "MinimumBubbleHeightInMM");
@@ -213,7 +213,7 @@ namespace BranoTro.Analysis
 
             // Step #3: extract 5th scan images
             double progress_per_flow_image = 0.4 * progressPerSample / raw_sample_flow_images.Count;
-            ImageTransform channel_transform;
+            ImageTransform channel_transform = null;
             foreach (LxImage processed_sample_img in raw_sample_flow_images)
             {
                 if (processed_sample_img.ImageData == null)
@@ -229,7 +229,7 @@ namespace BranoTro.Analysis
 
                 // Crops the channel for this sample from each 5th scan frame using the first
                 // separation channel's geometry. Only the first returned image is kept.
-                sample_flow_images.Add(BranoTro.ImageProcessing.Montage.ExtractChannelFixedPositionImagesForEachImagingMode(processed_sample_img_frame, experimentData.CartridgeDefinition.SeparationChannels[0].SeparationChannel.YSize, experimentData.CartridgeDefinition.SeparationChannels[0].SplitterLength, cartridge_parameter_type, experimentData.ImageTransforms.ToList(), processed_fullchannel_img_idx, false, out bkgd_img_cropped_from_xy, out channel_transform, false).First());
+                sample_flow_images.Add(BranoTro.ImageProcessing.Montage.ExtractChannelFixedPositionImagesForEachImagingMode(processed_sample_img_frame, experimentData.CartridgeDefinition.SeparationChannels[0].SeparationChannel.YSize, experimentData.CartridgeDefinition.SeparationChannels[0].SplitterLength, cartridge_parameter_type, experimentData.ImageTransforms.ToList(), processed_fullchannel_img_idx, false, ref bkgd_img_cropped_from_xy, ref channel_transform, false).First());
 
                 TotalProgress += progress_per_flow_image;
             }

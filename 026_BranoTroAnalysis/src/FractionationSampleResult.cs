@@ -70,7 +70,7 @@ namespace BranoTro.Analysis
 
         public override void PreSaveOperations(string folder)
         {
-            foreach (CameraImage image in ResultImages)
+            foreach (LxImage image in ResultImages)
             {
                 image.SaveImageData(folder, AnalysisUtils.GetImageName(folder, SampleName, Channel, "Levitation", "jpg", image));
             }
@@ -306,7 +306,7 @@ namespace BranoTro.Analysis
                 {
                     SplitlineValue = splitline,
                     IsDefault = (splitline == (int)(Math.Round(SplitlineValue))),
-                    ImagingModeName = ((ImagingMode)imagingMode).Name.Value,
+                    ImagingModeName = (ImagingModeName)((ImagingMode)imagingMode).Name,
                     Metrics = GetResultsBySplitline(splitline)
                 };
                 list.Add(result);

@@ -36,7 +36,7 @@ namespace BranoTro.Analysis
             {
                 ImagingModeName? mode = image.CaptureMode.Name;
                 Range autocontrast_range = LxImage.GetAutoContrastMinMax(mode.Value);
-                ResultImages.Add(image.AutoContrast(ref contrast_range, autocontrast_range.Start, autocontrast_range.End));
+                ResultImages.Add(image.AutoContrast(out contrast_range, autocontrast_range.Start, autocontrast_range.End));
             }
             DensityImages = new List<LxImage>();
             BackgroundImages = backgroundImages;
@@ -286,7 +286,7 @@ namespace BranoTro.Analysis
                     // Only the explorer value equal to the rounded sample split line is marked as
                     // the default.
                     spl_metrs.IsDefault = splitline == (int)Math.Round(splitlineValue);
-                    spl_metrs.ImagingModeName = mode.Name.Value;
+                    spl_metrs.ImagingModeName = (ImagingModeName)mode.Name;
                     // densityProfiles is indexed in the same order as imagingModes, so the profile
                     // list must be built with one entry per mode in that order.
                     spl_metrs.Metrics = GetMetrics(densityProfiles[i], splitline);
@@ -344,7 +344,7 @@ namespace BranoTro.Analysis
                 // The display name marks the image as simulated at the new concentration, rounded
                 // to a whole number.
                 new_img.ChannelInfo.ImageDisplayName = string.Format(BranoTroStrings.SimulatedLACondition, newAgentConcentration.ToString("0"));
-                images.Add(new_img.AutoContrast(ref contrast_range, autocontrast_range.Start, autocontrast_range.End));
+                images.Add(new_img.AutoContrast(out contrast_range, autocontrast_range.Start, autocontrast_range.End));
                 profiles.Add(this.ClipProfile(new_density.GetVerticalProfile()));
             }
         }

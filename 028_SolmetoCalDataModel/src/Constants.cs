@@ -10,6 +10,8 @@ namespace SolmetoCal.DataModel
         {
             #region Regions
             public static readonly string TabRegion = "TabRegion";
+            public static readonly string BottomRegion = "BottomRegion";
+            public static readonly string ToastRegion = "ToastRegion";
             #endregion
         }
 
@@ -21,7 +23,7 @@ namespace SolmetoCal.DataModel
         /// Width and height in pixels, 1350 by 1080, used as the default size when a chart is
         /// rendered to an image.
         /// </summary>
-        public static readonly (int Width, int Height) DefaultChartImageSizeWh = new(1350, 1080);
+        public static readonly (int w, int h) DefaultChartImageSizeWh = new(1350, 1080);
 
         #endregion
 

@@ -2,9 +2,9 @@ using System;
 
 namespace SolmetoCal.DataModel
 {
-	public class DateTimeUtilities
+	public static class DateTimeUtilities
 	{
-		public static string ToLocation(DateTimeOffset datetime)
+		public static string ToLocation(this DateTimeOffset datetime)
 		{
 			// TotalHours is fractional, so an offset such as +10:30 gives 10.5 and falls inside
 			// the second range.

@@ -167,6 +167,12 @@ namespace SolmetoCal.DataModel
             {
                 path = BranoTroEnvironment.GetApplicationFilePath(BranoTroPath.CommonApplicationData, gartatro.Filename);
             }
+            if (!File.Exists(path))
+            {
+                // Neither data-folder copy exists yet: the copy shipped with the program, where
+                // CalManager reads it too.
+                path = BranoTroEnvironment.GetApplicationFilePath(BranoTroPath.AppDir, gartatro.Filename);
+            }
             return path;
         }
 

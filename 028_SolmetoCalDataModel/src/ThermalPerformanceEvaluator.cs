@@ -85,6 +85,15 @@ namespace SolmetoCal.DataModel
         }
 
         /// <summary>
+        /// The live form used while a protocol runs: only the summary text, and no list of the
+        /// other executed steps (a power-to-ambient ratio then has no ambient and fails).
+        /// </summary>
+        public static bool Evaluate(ExecutedThermalStep execStep, List<BrineTo.DataModel.ChannelSensor> cartridgeData, out string formatedResults)
+        {
+            return Evaluate(execStep, cartridgeData, null, out formatedResults, out _, out _);
+        }
+
+        /// <summary>
         /// Returns the mean of the object and heat-sink temperatures from the first "Main"
         /// ambient-accuracy step, taken at its last observation interval. It returns NaN when there
         /// is no list, no such step or no observation data. Only the first matching step is used,

@@ -12,7 +12,7 @@ using SolmetoCal.Hardware;
 using BrineTo.DataModel;
 using Newtonsoft.Json;
 
-namespace solmetoCal.Hardware
+namespace SolmetoCal.Hardware
 {
     /// <summary>
     /// Holds one cartridge's sensor list, calibration state and file location, and drives periodic

@@ -285,6 +285,7 @@ namespace BranoTro.Common
         None = Invalid,
         NotSet = Invalid,
         NoTemperatureDefined = Invalid,
+        INVALID_TEMPERATURE = Invalid, // 011 SampleProcessorModule
         Default = IdleByTemperature,
         // 027 MagneticCore's names for the uncontrolled room temperature (aliases, same value).
         Room = Ambient,

@@ -414,7 +414,8 @@ namespace BranoTro.Reports
             float spacing = 15f;
             List<int> channels = ed.Samples.Select(x => x.Channel).Distinct().ToList();
 
-            var finalSelectedImageSets = finalImageSet.GetSelectedModeImages(ImagingModeName.BF, ImagingModeName.FLBlue, ImagingModeName.FLRed);
+            // GetSelectedModeImages gives (first image, mode 1, mode 2, mode 3) with an empty LxImage for a missing mode; a missing mode is null here.
+            var finalSelectedImageSets = finalImageSet.GetSelectedModeImages(ImagingModeName.BF, ImagingModeName.FLBlue, ImagingModeName.FLRed).Select(x => (BF: x.Item2?.ChannelInfo != null ? x.Item2 : null, FLBlue: x.Item3?.ChannelInfo != null ? x.Item3 : null, FLRed: x.Item4?.ChannelInfo != null ? x.Item4 : null));
             // Each channel gets an equal share of the region height, after the outer margins and
             // the 15-point gaps between channels are removed. For example, a region 500 high with
             // 3 channels gives (500 - 20 - 30) / 3 = 150 per channel. With no samples,
@@ -481,7 +482,7 @@ namespace BranoTro.Reports
                             // SplitValue is taken as a percentage of channelHeight, and a positive
                             // value moves the line up. For example, with channelHeight 100 and
                             // SplitValue 10, the line sits 40 below the top of the box.
-                            var splitHeight = (channelHeight / 2) - (sampleData.SplitValue * (channelHeight / 100));
+                            var splitHeight = (channelHeight / 2) - ((float)sampleData.SplitValue * (channelHeight / 100));
                             page.Canvas.DrawLine(PdfPens.Teal, bounds.Left, bounds.Top + splitHeight, bounds.Right, bounds.Top + splitHeight);
 
                             string leftLabelSplit = string.Format("{0:0}", sampleData.SplitValue);

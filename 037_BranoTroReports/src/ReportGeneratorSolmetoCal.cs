@@ -24,6 +24,9 @@ namespace BranoTro.Reports
 
         private int _reportFileCount;
 
+        /// <summary>Product name shown in the report header; the SolmetoCal app sets it from its title.</summary>
+        public static string SoftwareTitle { get; set; } = "SolmetoCal";
+
         const float SUMMARYWIDTH = 200f;
         private const string PdfOverflowMessage = "Spire.PDF Free version is limited to 10 pages of PDF. This limitation is enforced during loading and creating files.When converting PDF to Image, the first 3 pages of PDF files will be converted to Image format successfully.";
         private const string NotEnoughSpaceMessage = "can not draw table, because there is not enough space for it.";
@@ -101,7 +104,7 @@ namespace BranoTro.Reports
 
             // Draw right logo text
             var fontLogo = new PdfTrueTypeFont(new Font("CenturyGothic", 12f, FontStyle.Bold));
-            var textLogo = $"SolmetoCal - {reportName}";
+            var textLogo = $"{SoftwareTitle} - {reportName}";
             var textLogoSize = fontLogo.MeasureString(textLogo, format);
             element.Graphics.DrawString(textLogo, fontLogo, PdfBrushes.Gray, bounds.Right - textLogoSize.Width, (_margins.Top - textLogoSize.Height)/2f + 10, format);
             

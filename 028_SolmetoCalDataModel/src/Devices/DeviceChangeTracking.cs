@@ -7,8 +7,11 @@ namespace SolmetoCal.DataModel.Devices
     public enum DeviceChangeTracking
     {
         [Description("None")] None,
+        [Description("None")] NotChanged = None,
+        [Description("None")] Unchanged = None,
         [Description("Added")] Added,
         [Description("Modified")] Modified,
-        [Description("Removed")] Removed
+        [Description("Removed")] Removed,
+        [Description("Entire Record")] EntireRecord
     }
 }

@@ -40,7 +40,7 @@ namespace SolmetoCal.DataModel.Devices
                 IsManualEdit = true;
             }
 
-            public DeviceValue(string value, bool isManualEdit)
+            public DeviceValue(string value, bool isManualEdit = true)
             {
                 Value = value;
                 IsManualEdit = isManualEdit;

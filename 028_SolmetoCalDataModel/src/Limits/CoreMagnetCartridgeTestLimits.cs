@@ -1,5 +1,4 @@
 using SolmetoCal.DataModel.Results;
-using BranoTro.DataModel.Base;
 
 namespace SolmetoCal.DataModel.Limits
 {

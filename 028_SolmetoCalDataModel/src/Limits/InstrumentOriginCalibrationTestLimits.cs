@@ -1,5 +1,4 @@
 using SolmetoCal.DataModel.Results;
-using BranoTro.DataModel.Base;
 
 using Newtonsoft.Json;
 

@@ -6,7 +6,6 @@ using BranoTro.Common.OS;
 using Newtonsoft.Json;
 using SolmetoCal.DataModel.Repositories;
 using SolmetoCal.DataModel.Results;
-using BranoTro.DataModel.Limits;
 
 namespace SolmetoCal.DataModel.Limits
 {

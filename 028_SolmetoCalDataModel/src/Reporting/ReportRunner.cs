@@ -388,7 +388,7 @@ namespace SolmetoCal.DataModel.Reporting
         /// </summary>
         public async Task GenerateInstrumentLatestTestSummary(InstrumentDto dto, List<string> headers, List<double> columnWidths, List<List<string>> contents, string reportName, string reportPathAndName)
         {
-            List<SolmetoCalTestType> tests = Enum.GetValues(typeof(SolmetoCalTestType)).Cast<SolmetoCalTestType>().ToList();
+            List<SolmetoCalTestType> tests = Enum.GetValues(typeof(SolmetoCalTestType)).Cast<SolmetoCalTestType>().Distinct().ToList();
 
             tests.RemoveAll(x => !x.GetIsInstrumentReportableTest());
             
@@ -422,7 +422,7 @@ namespace SolmetoCal.DataModel.Reporting
         /// </summary>
         public async Task GenerateCoreLatestTestSummary(CoreDto dto, List<string> headers, List<double> columnWidths, List<List<string>> contents, string reportName, string reportPathAndName)
         {
-            List<SolmetoCalTestType> tests = Enum.GetValues(typeof(SolmetoCalTestType)).Cast<SolmetoCalTestType>().ToList();
+            List<SolmetoCalTestType> tests = Enum.GetValues(typeof(SolmetoCalTestType)).Cast<SolmetoCalTestType>().Distinct().ToList();
 
             tests.RemoveAll(x => !x.GetIsCoreReportableTest());
 

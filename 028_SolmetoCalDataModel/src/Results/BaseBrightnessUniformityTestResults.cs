@@ -35,7 +35,7 @@ namespace SolmetoCal.DataModel.Results
         /// CurrentTestLimits the base class provides.
         /// </summary>
         public BaseBrightnessUniformityTestResults(SolmetoCalTestType testType, string instrumentSerialNumber, string instrumentName, string coreSerialNumber,
-            string brineToVersion, string username, string notes, OpticalUniformityData opticalUniformityData)
+            string brineToVersion, string username, string notes, OpticalUniformityData opticalUniformityData = null)
         : base(testType, instrumentSerialNumber, instrumentName, coreSerialNumber, brineToVersion, username, notes)
         {
             this.OpticalUniformityData = opticalUniformityData;
@@ -49,7 +49,7 @@ namespace SolmetoCal.DataModel.Results
         public EvalResult Evaluate()
         {
             string formatDataString = "";
-            EvalResult evalResult = this.GetTestResult(out formatDataString);
+            EvalResult evalResult = this.GetTestResult(ref formatDataString);
             return evalResult;
         }
 
@@ -75,7 +75,7 @@ namespace SolmetoCal.DataModel.Results
             return result;
         }
 
-        public override EvalResult GetTestResult(out string formatDataString)
+        public override EvalResult GetTestResult(ref string formatDataString)
         {
             // The default is Fail, unlike OpticalCalibration2Results. Here, a missing or
             // mismatched limit set counts as a failure, not as not applicable.
@@ -154,7 +154,7 @@ namespace SolmetoCal.DataModel.Results
         public string FormatDataForReport()
         {
             string formatDataString = "";
-            this.GetTestResult(out formatDataString);
+            this.GetTestResult(ref formatDataString);
             return formatDataString;
         }
 

@@ -41,7 +41,7 @@ namespace SolmetoCal.DataModel.Results
                                                string brineToVersion,
                                                string username,
                                                string notes,
-                                               CoreCalibrationFiducialsResultsData coreCalibrationFiducialsResultsData)
+                                               CoreCalibrationFiducialsResultsData coreCalibrationFiducialsResultsData = null)
            : base(SolmetoCalTestType.CoreModuleCalibrationFiducials, instrumentSerialNumber, instrumentName, coreSerialNumber, brineToVersion, username, notes)
         {
             this.CoreCalibrationFiducialsResultsData = coreCalibrationFiducialsResultsData;

@@ -27,7 +27,7 @@ namespace SolmetoCal.DataModel.Results
 
         }
         public CoreCalibrationResults(String instrumentSerialNumber, String instrumentName,
-            String coreSerialNumber, String brineToVersion, String username, string notes, CoreCalibrationResultsData coreCalibrationResultsData)
+            String coreSerialNumber, String brineToVersion, String username, string notes, CoreCalibrationResultsData coreCalibrationResultsData = null)
             : base(SolmetoCalTestType.CoreModuleCalibration, instrumentSerialNumber, instrumentName, coreSerialNumber, brineToVersion, username, notes)
         {
             this.CoreCalibrationResultsData = coreCalibrationResultsData;

@@ -15,6 +15,10 @@ namespace SolmetoCal.DataModel.Results
         /// </summary>
         Task AddOrUpdate(ISolmetoCalResult solmetoCalResult, LxImage lximage);
         Task AddOrUpdate(List<ISolmetoCalResult> solmetoCalResults);
+        /// <summary>
+        /// Saves a result that has no image.
+        /// </summary>
+        Task AddOrUpdate<T>(T solmetoCalResult) where T : ISolmetoCalResult;
         Task<List<ISolmetoCalResult>> GetResults(string instrumentSerialNumber);
         Task<List<ISolmetoCalResult>> GetResults(string instrumentSerialNumber, SolmetoCalTestType testType);
         Task<List<ISolmetoCalResult>> GetCoreResults(string coreSerialNumber);

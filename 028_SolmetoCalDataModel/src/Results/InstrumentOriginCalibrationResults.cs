@@ -26,7 +26,7 @@ namespace SolmetoCal.DataModel.Results
 						this.InstrumentOriginCalibrationResultsData = instrumentOriginCalibrationResultsData;
 				}
 				public InstrumentOriginCalibrationResults(string instrumentSerialNumber, string instrumentName,
-						string coreSerialNumber, string brineToVersion, string username, string notes, InstrumentOriginCalibrationResultsData instrumentOriginCalibrationResultsData)
+						string coreSerialNumber, string brineToVersion, string username, string notes, InstrumentOriginCalibrationResultsData instrumentOriginCalibrationResultsData = null)
 						: base(SolmetoCalTestType.InstrumentOriginCalibration, instrumentSerialNumber, instrumentName, coreSerialNumber, brineToVersion, username, notes)
 				{
 						this.InstrumentOriginCalibrationResultsData = instrumentOriginCalibrationResultsData;

@@ -56,7 +56,7 @@ namespace SolmetoCal.DataModel.Results
         public EvalResult Evaluate()
         {
             string formatDataString = "";
-            EvalResult evalResult = this.GetTestResult(out formatDataString);
+            EvalResult evalResult = this.GetTestResult(ref formatDataString);
             return evalResult;
         }
 
@@ -80,7 +80,7 @@ namespace SolmetoCal.DataModel.Results
             return result;
         }
 
-        public override EvalResult GetTestResult(out string formatDataString)
+        public override EvalResult GetTestResult(ref string formatDataString)
         {
             // Stays NA when CurrentTestLimits is not OpticalCalibration2TestLimits. In that case
             // the report text is empty and no verdict is given.
@@ -146,7 +146,7 @@ namespace SolmetoCal.DataModel.Results
         public string FormatDataForReport()
         {
             string formatDataString = "";
-            this.GetTestResult(out formatDataString);
+            this.GetTestResult(ref formatDataString);
             return formatDataString;
         }
 

@@ -39,7 +39,7 @@ namespace SolmetoCal.DataModel.Results
 		}
 
 		public PressureLossTestResults(string instrumentSerialNumber, string instrumentName, string coreSerialNumber, string brineToVersion, string username, string notes,
-			Dictionary<int, double> offsetValues, Dictionary<int, List<double>> pressureSensorsData, PumpRunParameters runParameters, string imageName)
+			Dictionary<int, double> offsetValues, Dictionary<int, List<double>> pressureSensorsData, PumpRunParameters runParameters, string imageName = null)
 			: base(SolmetoCalTestType.PressureLossTest, instrumentSerialNumber, instrumentName, coreSerialNumber, brineToVersion, username, notes)
 
 		{

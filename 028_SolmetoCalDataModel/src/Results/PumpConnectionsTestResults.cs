@@ -43,7 +43,7 @@ namespace SolmetoCal.DataModel.Results
 		}
 		public PumpConnectionsTestResults(string instrumentSerialNumber, string instrumentName, string coreSerialNumber, string brineToVersion, string username, string notes, 
 			Dictionary<int, double> offsetValues, Dictionary<string, List<double>> aspirateData, Dictionary<int, List<double>> pressureSensorsData, Dictionary<string,int> outletSensorMapping,
-			string chartImage)
+			string chartImage = null)
 			: base(SolmetoCalTestType.PumpConnectionsTest, instrumentSerialNumber, instrumentName, coreSerialNumber, brineToVersion, username, notes)
 
 		{

@@ -130,6 +130,11 @@ namespace SolmetoCal.DataModel.Results
             await solmetoCalResult.SaveImage(lximage);
         }
 
+        public Task AddOrUpdate<T>(T solmetoCalResult) where T : ISolmetoCalResult
+        {
+            return AddOrUpdate(solmetoCalResult, null);
+        }
+
         public async Task AddOrUpdate(List<ISolmetoCalResult> solmetoCalResults)
         {
             try

@@ -98,8 +98,8 @@ namespace SolmetoCal.DataModel.Results
 			TimeStamp = DateTimeOffset.Now;
 			TestRelativePath = RunningConfigManager.GetHistoryRelativeTestPath(TestType.ToString(), InstrumentSerialNumber);
 			// Assembly.GetEntryAssembly() can return null when there is no managed entry point,
-			// for example under some test runners. This line then throws.
-			SolmetoCalVersion = Assembly.GetEntryAssembly().GetName().Version.ToString();
+			// for example under some test runners; this library's version is recorded then.
+			SolmetoCalVersion = (Assembly.GetEntryAssembly() ?? typeof(SolmetoCalResultsBase).Assembly).GetName().Version.ToString();
 			var limitsService = UnityIoC.AppContainer.Resolve<ISolmetoCalLimits>();
 			TestLimits = limitsService.GetLimitsWithoutTask(TestType);
 			CurrentTestLimits = TestLimits;

@@ -65,7 +65,7 @@ namespace SolmetoCal.DataModel.Results
             string username,
             string notes,
             ExecutedTemperatureControlProtocol testData,
-            string[] imageNames) : base(SolmetoCalTestType.TCMControlTest, instrumentSerialNumber, instrumentName, coreSerialNumber, brineToVersion, username, notes)
+            string[] imageNames = null) : base(SolmetoCalTestType.TCMControlTest, instrumentSerialNumber, instrumentName, coreSerialNumber, brineToVersion, username, notes)
         {
             this.TestData = testData;
             this.ImageNames = imageNames;

@@ -95,7 +95,7 @@ namespace SolmetoCal.DataModel.Results
             string username,
             string notes,
             TCMPerformanceTestData testData,
-            string[] imageNames) : base(SolmetoCalTestType.TCMPerformanceTest, instrumentSerialNumber, instrumentName, coreSerialNumber, brineToVersion, username, notes)
+            string[] imageNames = null) : base(SolmetoCalTestType.TCMPerformanceTest, instrumentSerialNumber, instrumentName, coreSerialNumber, brineToVersion, username, notes)
         {
             this.ImageNames = imageNames;
             this.TestData = testData;

@@ -428,7 +428,7 @@ namespace BranoTro.Common.OS
         /// <summary>
         /// Copies all the files and subdirectories in the given directory to another directory.
         /// </summary>
-        public static bool CopyDirectory(string strSource, string strDestination, bool overwrite, CancellationToken ct, Action<string, long> callbackBytes = null)
+        public static bool CopyDirectory(string strSource, string strDestination, bool overwrite = true, CancellationToken ct = default, Action<string, long> callbackBytes = null)
         {
             bool success = true;
             try

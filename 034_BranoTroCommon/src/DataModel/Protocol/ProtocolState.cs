@@ -41,8 +41,8 @@ namespace BranoTro.Common.DataModel.Protocol
         /// is for existing data.
         /// </summary>
         [EnumMember(Value = "NEXT")] NEXT,
+        SKIP_PENDING = NEXT,
         [EnumMember(Value = "PreProtocol")] PreProtocol = NEXT + 1,
-        [EnumMember(Value = "SKIP_PENDING")] SKIP_PENDING = PreProtocol + 1,
-        [EnumMember(Value = "UNKNOWN")] UNKNOWN = SKIP_PENDING + 1,
+        [EnumMember(Value = "UNKNOWN")] UNKNOWN = PreProtocol + 1,
     }
 }

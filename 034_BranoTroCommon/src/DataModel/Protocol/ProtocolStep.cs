@@ -129,7 +129,7 @@ namespace BranoTro.Common.DataModel.Protocol
 
             // Search operation-level parameters.
             foreach (ProtocolOperation operation in Operations)
-                names.AddRange(GetProtocolParameterByName(name));
+                names.AddRange(operation.GetProtocolParameterByName(name));
 
             return names;
         }
