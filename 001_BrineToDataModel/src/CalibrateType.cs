@@ -22,5 +22,19 @@ namespace BrineTo.DataModel
         AutofocusScores,
         FidJigTest,
         Optics = Optical,
+        // Names used by 032 (SolmetoCal calibration view models and CalManager).
+        OpticalCalibration = Optical,
+        BottomReticleOpticalModule = Bottom,
+        Core = MagneticCore,
+        IlluminationBrightness = Brightness,
+        OpticalCenterCalibration = Alignment,
+        OpticalUniformity = FocusTest,
+        IsolateDyedCellHolder = FidJigTest,
+        CoreMagnetCartridge = FidJigTest + 1,
+        OpticalBackground,
+        Periscope,
+        InitSystem,
+        RobotAll,
+        AUTO,
     }
 }

@@ -23,5 +23,9 @@ namespace BrineTo.DataModel
         UnsignedSixteenBitU16 = Mono16,
         Bgra32 = 2,
         Rgb24 = Bgra32,
+        // Names used by 032 (CameraControlViewModel, ImageModuleViewModel).
+        Mono = Mono8,
+        Color = Bgra32,
+        Color8 = Bgra32,
     }
 }

@@ -17,5 +17,7 @@ namespace BrineTo.DataModel
         INSTALLED = In,
         Inserted = In,
         REMOVED = Out,
+        // Names used by 032 (SensorsViewModel).
+        Invalid = Uninitialized,
     }
 }

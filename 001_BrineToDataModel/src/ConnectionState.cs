@@ -8,5 +8,6 @@ namespace BrineTo.DataModel
         Connected,
         Disconnected,
         NoConnection = Disconnected,
+        CONNECTION_STATE_CONNECTED = Connected,
     }
 }

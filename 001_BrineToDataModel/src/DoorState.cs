@@ -17,5 +17,8 @@ namespace BrineTo.DataModel
         OPEN = Open,
         CLOSED = Close,
         CLOSED_AND_LATCHED = Close,
+        // Names used by 032 (SensorsViewModel).
+        Invalid = Uninitialized,
+        Closed = Close,
     }
 }

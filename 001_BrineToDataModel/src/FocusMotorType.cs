@@ -8,5 +8,13 @@ namespace BrineTo.DataModel
         Focus = 0,
         StageY,
         RightFocus = Focus,
+        // Names used by 032 (SolmetoCal calibration view models).
+        AutoFocus = Focus,
+        ObjectiveFocusMotor = Focus,
+        Coarse = Focus,
+        ImagingStage = StageY,
+        Piezo = StageY + 1,
+        Periscope,
+        TopAndBottomMotorLinkedTo31Whenever,
     }
 }

@@ -13,5 +13,10 @@ namespace BrineTo.DataModel
         Clamp = ClampLimitSwitches,
         Pressure = PressureLoss,
         Stages = XYZStage,
+        // Names used by 032 (TestViewModel, PressureSensorsViewModel).
+        ClampLimitSwitch = ClampLimitSwitches,
+        FocusReliability = Focus,
+        XYZStagesReliability = XYZStage,
+        PressureLossTest = PressureLoss,
     }
 }

@@ -34,5 +34,8 @@ namespace BrineTo.DataModel
         Calibrator = Calibration,
         Thermal = Temperature,
         BranotroInstrument = ModulesAll,
+        // Names used by 032 (ConnectionViewModel).
+        All = ModulesAll,
+        CC = 0x100000,
     }
 }

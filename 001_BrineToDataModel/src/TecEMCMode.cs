@@ -11,5 +11,8 @@ namespace BrineTo.DataModel
         ThermalCycle = 3,
         BeforeReachSetPoint = 4,
         AfterReachSetPoint = 5,
+        // Names used by 032 (EMCViewModel).
+        RampInit = Ramping,
+        MaintainInit = Maintaining,
     }
 }

@@ -7,7 +7,6 @@ using System.Drawing;
 using Emgu.CV;
 using Emgu.CV.Util;
 using BranoTro.Common;
-using BranoTro.Common.TimingInfo;
 using Emgu.CV.Structure;
 using MathNet.Numerics.LinearAlgebra;
 using MathNet.Numerics.LinearAlgebra.Double;

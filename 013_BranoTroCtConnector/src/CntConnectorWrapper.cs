@@ -67,7 +67,7 @@ namespace BranoTro.CtConnector
       lock (_serverHosts)
       {
         CloseAll(false);
-        if (Utility.GetAllLocalIPv4(NetworkInterfaceType.Ethernet).Contains(serverIpAddress))
+        if (Utility.GetAllLocalIPv4(NetworkInterfaceType.Ethernet).Contains(serverIpAddress) || Utility.GetAllLocalIPv4(NetworkInterfaceType.Loopback).Contains(serverIpAddress))
         {
           _IpAddress = serverIpAddress;
         }
@@ -76,7 +76,7 @@ namespace BranoTro.CtConnector
           _IpAddress = Utility.GetIP4Address(null, null);
         }
         string svrpath = "net.tcp://" + _IpAddress + string.Format(":{0}", port);
-        var serverHost = new ServiceHost(typeof(CntConnectorWrapper), new Uri(svrpath));
+        var serverHost = new ServiceHost(this, new Uri(svrpath)); // host this instance, the singleton the App registers
         var smb = new System.ServiceModel.Description.ServiceMetadataBehavior();
         smb.HttpGetEnabled = false;
         serverHost.Description.Behaviors.Add(smb);
@@ -124,7 +124,7 @@ namespace BranoTro.CtConnector
         theData.SourceIPAddress = _IpAddress;
 
 
-        string ep = "net.tcp://" + theData.TargetIPAddress + ":9001/CentralToInstrument";
+        string ep = "net.tcp://" + theData.TargetIPAddress + string.Format(":{0}/CentralToInstrument", _centralController.SystemData.CentralPCConfig.InstrumentPort);
 
         NetTcpBinding cliNetTcp = new NetTcpBinding();
         cliNetTcp.Security.Mode = SecurityMode.None;

@@ -701,6 +701,9 @@ namespace BranoTro.DataModel
         /// </summary>
         public string HostIP { get; set; } = "10.88.255.1";
         public int HostPort { get; set; } = 9000;
+        public int InstrumentPort { get; set; } = 9001;
+        public int AutoDisconnectTimeoutSec { get; set; } = 120;
+        public int FileTransferAutoDisconnectTimeoutSec { get; set; } = 360;
 
         public StainConfiguration StainConfiguration { get; set; } = new StainConfiguration();
 

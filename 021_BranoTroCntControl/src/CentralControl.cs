@@ -76,7 +76,7 @@ namespace BranoTro.CntControl
         private Guid _activeInstrumentID = Guid.Empty;
         public CentralControl()
         {
-            _serverSoftwareVersion = Assembly.GetEntryAssembly().GetName().Version.ToString();
+            _serverSoftwareVersion = (Assembly.GetEntryAssembly() ?? Assembly.GetExecutingAssembly()).GetName().Version.ToString();
 
             _stopper = new AutoResetEvent(false);
             _qMainJobs = new SafeQueue<CommandMessage>();
@@ -2665,7 +2665,7 @@ namespace BranoTro.CntControl
                     cmd.CommandParams[ApiConstants.apiKeys[ParamsId.PARAM_TIME]] = DateTime.Now.ToString("HH:mm:ss.ff");
                     cmd.CommandParams[ApiConstants.apiKeys[ParamsId.PARAM_DATE]] = DateTime.Now.ToString("MM-dd-yyyy");
                     cmd.CommandParams.Add(ApiConstants.apiKeys[ParamsId.PARAM_KEY_INST_NAME], insSession.InstrumentProductInfo.InstrumentName);
-                    cmd.CommandParams[ApiConstants.apiKeys[ParamsId.PARAM_CAL_CONTENT_MESSAGE]] = Assembly.GetEntryAssembly().GetName().Version.ToString();
+                    cmd.CommandParams[ApiConstants.apiKeys[ParamsId.PARAM_CAL_CONTENT_MESSAGE]] = (Assembly.GetEntryAssembly() ?? Assembly.GetExecutingAssembly()).GetName().Version.ToString();
                     cmd.CommandParams[ApiConstants.apiKeys[ParamsId.PARAM_DEVICE_ID]] = BranoTroEnvironment.ApplicationType.ToString();
                     cmd.TargetIPAddress = insSession.IPAddress;
                     SendToInstrument(cmd);
@@ -3098,7 +3098,7 @@ namespace BranoTro.CntControl
                     cmdSetDate.CommandParams[ApiConstants.apiKeys[ParamsId.PARAM_TIMEZONE]] = TimeZone.CurrentTimeZone.StandardName;
                     cmdSetDate.CommandParams[ApiConstants.apiKeys[ParamsId.PARAM_TIME]] = DateTime.Now.ToString("HH:mm:ss.ff");
                     cmdSetDate.CommandParams[ApiConstants.apiKeys[ParamsId.PARAM_DATE]] = DateTime.Now.ToString("MM-dd-yyyy");
-                    cmdSetDate.CommandParams[ApiConstants.apiKeys[ParamsId.PARAM_CAL_CONTENT_MESSAGE]] = Assembly.GetEntryAssembly().GetName().Version.ToString();
+                    cmdSetDate.CommandParams[ApiConstants.apiKeys[ParamsId.PARAM_CAL_CONTENT_MESSAGE]] = (Assembly.GetEntryAssembly() ?? Assembly.GetExecutingAssembly()).GetName().Version.ToString();
                     cmdSetDate.CommandParams[ApiConstants.apiKeys[ParamsId.PARAM_DEVICE_ID]] = BranoTroEnvironment.ApplicationType.ToString();
                     if (insData.ActiveExperiment != null)
                     {
@@ -3194,11 +3194,11 @@ namespace BranoTro.CntControl
         {
             if (!AnyInstrumentFileTransferRunning)
             {
-                return _defaultAutoDisconnectTimeoutSec; 
+                return SystemData.CentralPCConfig?.AutoDisconnectTimeoutSec ?? _defaultAutoDisconnectTimeoutSec; 
             }
             else
             {
-                return _fileTransferAutoDisconnectTimeoutSec;
+                return SystemData.CentralPCConfig?.FileTransferAutoDisconnectTimeoutSec ?? _fileTransferAutoDisconnectTimeoutSec;
             }
         }
         private bool UpdateInstrumentConnect(CommandMessage cmd)

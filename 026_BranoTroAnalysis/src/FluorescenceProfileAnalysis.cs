@@ -1,6 +1,5 @@
 using Emgu.CV.CvEnum;
 using BranoTro.Common;
-using BranoTro.Common.Logging;
 using BranoTro.Common.Strings.Properties;
 using BranoTro.Experiment;
 using BranoTro.ImageProcessing;

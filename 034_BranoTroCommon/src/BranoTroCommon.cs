@@ -289,7 +289,10 @@ namespace BranoTro.Common
         Default = IdleByTemperature,
         // 027 MagneticCore's names for the uncontrolled room temperature (aliases, same value).
         Room = Ambient,
-        MC_Temp_25C = Ambient
+        MC_Temp_25C = Ambient,
+        AMBIENT = Ambient,
+        // 032 TemperatureViewModel's name for a display name that matches no setting.
+        Unknown = Invalid
     }
 
     [JsonConverter(typeof(StringEnumConverter))]

@@ -1,6 +1,5 @@
 using BranoTro.Common;
 using BranoTro.Common.Extensions;
-using BranoTro.Common.Logging;
 using SolmetoCal.DataModel.Limits;
 using SolmetoCal.DataModel.Results;
 using Newtonsoft.Json;

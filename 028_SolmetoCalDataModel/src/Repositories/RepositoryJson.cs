@@ -1,5 +1,4 @@
 using BranoTro.Common;
-using BranoTro.Common.Logging;
 using BranoTro.Common.UI;
 using BranoTro.DataModel.Event;
 using Newtonsoft.Json;
