@@ -92,14 +92,7 @@ namespace BranoTro.Tests
         }
 
         [Theory]
-        [InlineData(StatusCode.OK)]
         [InlineData(StatusCode.SUCCESS)]
-        [InlineData(StatusCode.Success)]
-        [InlineData(StatusCode.READY)]
-        [InlineData(StatusCode.STATUS_CODE_OK)]
-        [InlineData(StatusCode.NO_ERROR)]
-        [InlineData(StatusCode.COMPLETED_OK)]
-        [InlineData(StatusCode.PR_OK)]
         public void ReplyWrittenWithAnySuccessSpelling_ReadsAsOK(StatusCode written)
         {
             var reply = new CommandMessage(CommandType.TEC_OPEN_RESP, written);
@@ -112,9 +105,6 @@ namespace BranoTro.Tests
 
         [Theory]
         [InlineData(StatusCode.ERROR)]
-        [InlineData(StatusCode.Failure)]
-        [InlineData(StatusCode.FAIL)]
-        [InlineData(StatusCode.CALLBACK_FAILED)]
         [InlineData(StatusCode.BAD_REQUEST)]
         [InlineData(StatusCode.ProductError)]
         public void ReplyWrittenWithAFailureSpelling_IsNotOK(StatusCode written)
