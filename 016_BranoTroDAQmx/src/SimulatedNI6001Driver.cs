@@ -45,6 +45,8 @@ namespace BranoTro.DAQmx
 
         public bool SetDIOAsOutput(int port, int line)
         {
+            // The line now reads back as an output of the simulated board (same key as ReadDIOLinesByPort).
+            if (_DIOChannels.TryGetValue(ParamsId.NI_LINE_0 + (port == 0 ? 0 : 8) + line, out IOChannelState output)) output.IsOutputChannel = true;
             Thread.Sleep(_insControl.SystemConfig.Simulation.SimulatedDelayShort);
             LCLog.Debug("SimulatedNI6001Driver SetDIOAsOutput done");
             return true;
@@ -75,6 +77,7 @@ namespace BranoTro.DAQmx
 
         public bool SetDIOStatus(int port, int line, bool value)
         {
+            if (_DIOChannels.TryGetValue(ParamsId.NI_LINE_0 + (port == 0 ? 0 : 8) + line, out IOChannelState channel)) channel.OutputChannelValue = value;
             Thread.Sleep(_insControl.SystemConfig.Simulation.SimulatedDelayShort);
             LCLog.Debug("SimulatedNI6001Driver SetDIOStatus.");
             return true;

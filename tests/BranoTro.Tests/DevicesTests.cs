@@ -12,6 +12,10 @@ using BranoTro.MessagingInterfaces;
 using BranoTro.TecanPump;
 using BranoTro.TecTemperature;
 using BrineTo.DataModel;
+using BranoTro.Common.DataModel;
+using BranoTro.Common.OS;
+using Prism.Events;
+using System.IO;
 using Unity;
 using Xunit;
 
@@ -27,7 +31,8 @@ namespace BranoTro.Tests
     }
 
     /// <summary>
-    /// TEC, NI digital I/O, door, cartridge, pump and clamp on simulated devices, driven the way
+    /// TEC, NI digital I/O, door, cartridge, pump, clamp, magnetic core (thermal protocol), enclosure fan,
+    /// light source, status LED and LCD backlight on simulated devices, driven the way
     /// InstrumentControl drives them: each processor is created with the instrument and its
     /// InstrumentData in CreateDevices' order, given its CONTROL_* range, and commands are routed
     /// to the processor whose range holds the ID.
@@ -214,6 +219,195 @@ namespace BranoTro.Tests
             Assert.False(IsClamped());
         }
 
+        [Fact]
+        public void MagneticCore_RunsOneThermalStepToTheSetPointOnTheSimulatedTec()
+        {
+            var ins = _devices.Instrument;
+            var errors = new List<Exception>();
+            _devices.MagneticCore.OnReturnError = ex => { lock (errors) errors.Add(ex); };
+
+            // The core definition of the simulated core type is installed from the program's Cores
+            // folder into the local-data folder MagneticCoreLx reads it from at initialisation.
+            string coreFile = ins.SystemConfig.Simulation.SimulatedCoreType.ToString("000") + ".cdf";
+            string installed = Path.Combine(BranoTroEnvironment.GetApplicationPath(BranoTroPath.ApplicationLocalData), coreFile);
+            File.Copy(Path.Combine(BranoTroEnvironment.GetApplicationPath(BranoTroPath.ApplicationCore), coreFile), installed, true);
+            try
+            {
+                var init = ins.Send(new CommandMessage(CommandType.MagneticCoreInitialize));
+                Assert.Equal((int)CommandType.MagneticCoreInitializeReturn, init.CommandID);
+                Assert.Equal(StatusCode.OK, init.CommandStatusCode);
+            }
+            finally
+            {
+                File.Delete(installed);
+            }
+            // Type and barcode come from the clamp motor's user data words (type, then 8).
+            Assert.Equal(coreFile.Substring(0, 3) + "-0008", ins.SystemConfig.MgCore.InstalledSerialNumber);
+            TemperatureControlDevice main = ins.SystemConfig.MgCore.InstalledCoreConfig.ThermalControlUnit.MainControlDevice;
+            Assert.Equal(ins.SystemConfig.Simulation.SimulatedInitialObjectTemperature, _devices.Tec.TecTemperature.GetCurrTemperature(main));
+
+            // One step on both channels of the main TEC, ready within 0.5 degree of 37.
+            var step = new ThermalStep("Heat to 37", ThermalControlID.Main, new[] { 1, 2 }, new[] { 37.0, 37.0 },
+                new[] { new Range(36.5, 37.5), new Range(36.5, 37.5) }, new[] { new Range(36.0, 38.0), new Range(36.0, 38.0) },
+                FanOnWhen.NoChange, 0, 30, 0, null, true, true);
+            var start = new CommandMessage(CommandType.StartMagneticCoreTempControl);
+            start.CommandParams[Key(ParamsId.MCProtocolType)] = TemperatureProtocolType.Custom.ToString();
+            start.CommandParams[Key(ParamsId.MagCoreProtocol)] = new TemperatureControlProtocol("One step", 1, new List<ThermalStep> { step }).ToJson();
+            start.CommandParams[Key(ParamsId.MagCoreIsThermalStepReturn)] = "true";
+            lock (ins.Callbacks) ins.Callbacks.Clear();
+            var started = ins.Send(start);
+            Assert.Equal((int)CommandType.StartMagneticCoreTempControlReturn, started.CommandID);
+            Assert.Equal(StatusCode.OK, started.CommandStatusCode);
+
+            CommandMessage Callback(CommandType type)
+            {
+                lock (ins.Callbacks) return ins.Callbacks.FirstOrDefault(x => x.CommandID == (int)type);
+            }
+            for (int i = 0; i < 300 && Callback(CommandType.MCThermalProtocolReturned) == null; i++)
+            {
+                Thread.Sleep(100);
+            }
+            Assert.Empty(errors);
+
+            CommandMessage stepReturned = Callback(CommandType.MCThermalStepReturned);
+            Assert.NotNull(stepReturned);
+            Assert.Equal(true.ToString(), stepReturned.CommandParams[Key(ParamsId.Completed)]);
+            var executedStep = Serialization.FromJson<ExecutedThermalStep>(stepReturned.CommandParams[Key(ParamsId.MCThermalStep)]);
+            Assert.True(executedStep.Completed);
+            // The simulated object starts above the new set point and settles on it over its ramp,
+            // so the step waited for it before reporting the temperature reached.
+            ThermalStepEvent reached = executedStep.Events.Single(x => x.EventType == ThermalStepEventType.ControlTemperatureReached);
+            Assert.True(reached.ElaspedTime > 5, $"reached after {reached.ElaspedTime} s");
+            Assert.Equal(ThermalStepEventType.StepComplete, executedStep.Events.Last(x => x.EventType != ThermalStepEventType.ProtocolComplete).EventType);
+
+            CommandMessage protocolReturned = Callback(CommandType.MCThermalProtocolReturned);
+            Assert.Equal(true.ToString(), protocolReturned.CommandParams[Key(ParamsId.Completed)]);
+            var executed = Serialization.FromJson<ExecutedTemperatureControlProtocol>(protocolReturned.CommandParams[Key(ParamsId.MagCoreExecutedProtocol)]);
+            Assert.True(executed.IsCompleted);
+            Assert.True(executed.NoError);
+            Assert.Equal(ThermalStepEventType.ProtocolComplete, executed.ExecutedThermalSteps.Single().Events.Last().EventType);
+
+            Assert.Equal(37.0, _devices.Tec.TecTemperature.GetCurrTemperature(main));
+
+            // The shared TEC is left closed, as at shutdown, so the next open initialises it afresh.
+            Assert.Equal(StatusCode.OK, ins.Send(new CommandMessage(CommandType.TEC_CLOSE)).CommandStatusCode);
+        }
+
+        [Fact]
+        public void EnclosureFanAndLightSource_SwitchTheirLinesOnTheSimulatedBoard()
+        {
+            var ins = _devices.Instrument;
+            // Port 0 line n is bit 7-n of the first port value, port 1 line n bit 3-n of the second.
+            bool Line(int port, int line)
+            {
+                var read = ins.Send(new CommandMessage(CommandType.NI_DI_READ_REQ));
+                Assert.Equal(StatusCode.OK, read.CommandStatusCode);
+                byte data = byte.Parse(read.CommandParams[Key(port == 0 ? ParamsId.NI_PORT1_DATA : ParamsId.NI_PORT2_DATA)]);
+                return (data & (1 << ((port == 0 ? 7 : 3) - line))) != 0;
+            }
+
+            EnclosureFanModuleData fan = ins.SystemConfig.EnclosureFan;
+            var fanInit = ins.Send(new CommandMessage(CommandType.FAN_INITIALIZE));
+            Assert.Equal((int)CommandType.FAN_INITIALIZE_RSP, fanInit.CommandID);
+            Assert.Equal(StatusCode.NO_ERROR, fanInit.CommandStatusCode);
+            Assert.False(Line(fan.Port, fan.Line));
+            var on = ins.Send(new CommandMessage(CommandType.FAN_TURN_ON));
+            Assert.Equal((int)CommandType.FAN_TURN_ON_RSP, on.CommandID);
+            Assert.Equal(StatusCode.NO_ERROR, on.CommandStatusCode);
+            Assert.True(Line(fan.Port, fan.Line));
+            var off = ins.Send(new CommandMessage(CommandType.FAN_TURN_OFF));
+            Assert.Equal((int)CommandType.FAN_TURN_OFF_RSP, off.CommandID);
+            Assert.Equal(StatusCode.NO_ERROR, off.CommandStatusCode);
+            Assert.False(Line(fan.Port, fan.Line));
+
+            LightSourceModuleData lights = ins.SystemConfig.LightSource;
+            ILightSourceLx lightSource = _devices.LightSource.LightSourceLx;
+            var lightInit = ins.Send(new CommandMessage(CommandType.LightSourceInitialize));
+            Assert.Equal((int)CommandType.LightSourceInitializeCompleted, lightInit.CommandID);
+            Assert.Equal(StatusCode.StatusCompleted, lightInit.CommandStatusCode);
+            Assert.Equal(LightSourceState.ReadyToLight, lightSource.LightSourceState);
+
+            CommandMessage TurnOn(Light light)
+            {
+                var cmd = new CommandMessage(CommandType.LightSourceTurnOn);
+                cmd.CommandParams[Key(ParamsId.light)] = light.ToJson();
+                return ins.Send(cmd);
+            }
+            Light blue = lights.GetLightByName("Blue");
+            var lit = TurnOn(blue);
+            Assert.Equal((int)CommandType.LightSourceTurnOnCompleted, lit.CommandID);
+            Assert.Equal(StatusCode.StatusCompleted, lit.CommandStatusCode);
+            Assert.Equal(LightSourceState.Lighting, lightSource.LightSourceState);
+            Assert.Equal(new[] { "Blue" }, lights.Lights.Where(x => Line(x.Port, x.Line)).Select(x => x.Name));
+
+            // A light the configuration does not name is refused and nothing else is switched.
+            Assert.NotEqual(StatusCode.StatusCompleted, TurnOn(new Light { Name = "Red" }).CommandStatusCode);
+            Assert.Equal(new[] { "Blue" }, lights.Lights.Where(x => Line(x.Port, x.Line)).Select(x => x.Name));
+
+            var allOff = ins.Send(new CommandMessage(CommandType.LightSourceTurnAllOff));
+            Assert.Equal((int)CommandType.LightSourceTurnAllOffCompleted, allOff.CommandID);
+            Assert.Equal(StatusCode.StatusCompleted, allOff.CommandStatusCode);
+            Assert.Equal(LightSourceState.ReadyToLight, lightSource.LightSourceState);
+            Assert.DoesNotContain(lights.Lights, x => Line(x.Port, x.Line));
+        }
+
+        [Fact]
+        public void StatusLedColourAndLcdBacklight_OverTheSimulatedI2CBridge()
+        {
+            var ins = _devices.Instrument;
+            Assert.IsType<SimulateFtdi>(_devices.Ftdi.FtdiDevice);
+
+            IStatusLED led = _devices.StatusLED.StatusLed;
+            var open = ins.Send(new CommandMessage(CommandType.STATUS_LED_OPEN));
+            Assert.Equal((int)CommandType.STATUS_LED_OPEN_RE, open.CommandID);
+            Assert.Equal(StatusCode.OK, open.CommandStatusCode);
+
+            CommandMessage ByType(LEDColorType type)
+            {
+                var cmd = new CommandMessage(CommandType.STATUS_LED_SET_TYPE_COLOR);
+                cmd.CommandParams[Key(ParamsId.STATUS_LED_COLOR_TYPE)] = type.ToString();
+                var reply = ins.Send(cmd);
+                Assert.Equal((int)CommandType.STATUS_LED_SET_TYPE_COLOR_RE, reply.CommandID);
+                return reply;
+            }
+            Assert.Equal(StatusCode.OK, ByType(LEDColorType.Run).CommandStatusCode);
+            Assert.Equal(LEDColorType.Run, led.LEDColorType);
+            // A type with no configured colour is refused and the shown colour stays.
+            Assert.Equal(StatusCode.Fail, ByType(LEDColorType.Initialization).CommandStatusCode);
+            Assert.Equal(LEDColorType.Run, led.LEDColorType);
+
+            var rgb = new CommandMessage(CommandType.STATUS_LED_SET_RGB_LIGHT);
+            rgb.CommandParams[Key(ParamsId.STATUS_LED_RED_VALUE)] = "255";
+            rgb.CommandParams[Key(ParamsId.STATUS_LED_GREEN_VALUE)] = "0";
+            rgb.CommandParams[Key(ParamsId.STATUS_LED_BLUE_VALUE)] = "0";
+            rgb.CommandParams[Key(ParamsId.STATUS_LED_DISPLAY_COLOR)] = "Red";
+            var rgbReply = ins.Send(rgb);
+            Assert.Equal((int)CommandType.STATUS_LED_SET_RGB_LIGHT_RE, rgbReply.CommandID);
+            Assert.Equal(StatusCode.OK, rgbReply.CommandStatusCode);
+            Assert.Equal("Red", rgbReply.CommandParams[Key(ParamsId.STATUS_LED_DISPLAY_COLOR)]);
+            Assert.Equal(LEDColorType.Custom, led.LEDColorType);
+
+            string Brightness(CommandType type, CommandType reply, string level = null)
+            {
+                var cmd = new CommandMessage(type);
+                if (level != null)
+                    cmd.CommandParams[Key(ParamsId.LCD_BRIGHTNESS)] = level;
+                var response = ins.Send(cmd);
+                Assert.Equal((int)reply, response.CommandID);
+                Assert.Equal(StatusCode.NO_ERROR, response.CommandStatusCode);
+                return response.CommandParams.TryGetValue(Key(ParamsId.LCD_BRIGHTNESS), out string value) ? value : null;
+            }
+            Brightness(CommandType.LCD_INITIALIZE, CommandType.LCD_INITIALIZE_RSP);
+            Assert.Equal("50", Brightness(CommandType.LCD_GET_BRIGHTNESS, CommandType.LCD_GET_BRIGHTNESS_RSP));
+            Brightness(CommandType.LCD_SET_BRIGHTNESS, CommandType.LCD_SET_BRIGHTNESS_RSP, "80");
+            Assert.Equal(80, _devices.LCDBacklight.LCDBacklight.GetBrightness());
+            Assert.Equal("70", Brightness(CommandType.LCD_DIM, CommandType.LCD_DIM_RSP));
+            Assert.Equal("80", Brightness(CommandType.LCD_BRIGHTEN, CommandType.LCD_BRIGHTEN_RSP));
+            // Levels are held to 0..100 percent.
+            Brightness(CommandType.LCD_SET_BRIGHTNESS, CommandType.LCD_SET_BRIGHTNESS_RSP, "150");
+            Assert.Equal("100", Brightness(CommandType.LCD_GET_BRIGHTNESS, CommandType.LCD_GET_BRIGHTNESS_RSP));
+        }
+
         /// <summary>
         /// The device processors InstrumentControl.CreateDevices adds, created once (they are
         /// singletons) on an instrument whose device modules are all simulated.
@@ -232,6 +426,11 @@ namespace BranoTro.Tests
                 Pump = Instrument.Add(new PumpControl(Instrument, Instrument.Data), CommandType.CONTROL_SYRINGEPUMP_START, CommandType.CONTROL_SYRINGEPUMP_END);
                 Tec = Instrument.Add(new TemperatureControl(Instrument, Instrument.Data), CommandType.CONTROL_TECTEMPERATURE_START, CommandType.CONTROL_TECTEMPERATURE_END);
                 Door = Instrument.Add(new DoorControl(Instrument, Instrument.Data), CommandType.CONTROL_DOOR_START, CommandType.CONTROL_DOOR_END);
+                MagneticCore = Instrument.Add(new MagneticCoreControl(Instrument, Instrument.Data), CommandType.CONTROL_MAGNETIC_CORE_START, CommandType.CONTROL_MAGNETIC_CORE_END);
+                LightSource = Instrument.Add(new LightSourceControl(Instrument, Instrument.Data), CommandType.CONTROL_LIGHTSOURCE_START, CommandType.CONTROL_LIGHTSOURCE_END);
+                StatusLED = Instrument.Add(new StatusLEDControl(Instrument, Instrument.Data), CommandType.CONTROL_STATUSLEDIODIMMER_START, CommandType.CONTROL_STATUSLEDIODIMMER_END);
+                EnclosureFan = Instrument.Add(new EnclosureFanControl(Instrument, Instrument.Data), CommandType.CONTROL_ENCLOSURE_FAN_START, CommandType.CONTROL_ENCLOSURE_FAN_END);
+                LCDBacklight = Instrument.Add(new LCDBacklightControl(Instrument, Instrument.Data), CommandType.CONTROL_LCD_BACKLIGHT_START, CommandType.CONTROL_LCD_BACKLIGHT_END);
                 Cartridge = Instrument.Add(new CartridgeControl(Instrument, Instrument.Data), CommandType.CONTROL_CARTRIDGE_START, CommandType.CONTROL_CARTRIDGE_END);
             }
 
@@ -243,6 +442,11 @@ namespace BranoTro.Tests
             public PumpControl Pump { get; }
             public TemperatureControl Tec { get; }
             public DoorControl Door { get; }
+            public MagneticCoreControl MagneticCore { get; }
+            public LightSourceControl LightSource { get; }
+            public StatusLEDControl StatusLED { get; }
+            public EnclosureFanControl EnclosureFan { get; }
+            public LCDBacklightControl LCDBacklight { get; }
             public CartridgeControl Cartridge { get; }
         }
 
@@ -270,6 +474,8 @@ namespace BranoTro.Tests
 
                 var container = new UnityContainer();
                 container.RegisterSingleton<InstrumentData>();
+                // The program's Prism bootstrap registers it; ThermalExecutor publishes protocol events on it.
+                container.RegisterInstance<IEventAggregator>(new EventAggregator());
                 UnityIoC.AppContainer = container;
                 Data = container.Resolve<InstrumentData>();
             }
