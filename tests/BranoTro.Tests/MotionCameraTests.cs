@@ -11,6 +11,7 @@ using BranoTro.XYZStage;
 using BrineTo.DataModel;
 using Unity;
 using Xunit;
+using Instrument = BranoTro.Tests.DevicesTests.Instrument;
 
 namespace BranoTro.Tests
 {
@@ -192,85 +193,6 @@ namespace BranoTro.Tests
             Assert.Equal(4, described.ImageWidth);
             Assert.Equal(3, described.ImageHeight);
             Assert.Equal(2500.0, described.ExposureTime);
-        }
-
-        /// <summary>
-        /// The parts of InstrumentControl the processors use: the system config with the named
-        /// modules simulated (as running.xml marks them), the app container holding InstrumentData,
-        /// routing by command range, and the callback that receives replies and grabbed images.
-        /// </summary>
-        private sealed class Instrument : IInstrumentControl
-        {
-            private readonly List<BaseCommandProcessor> _processors = new List<BaseCommandProcessor>();
-
-            public Instrument(params string[] simulatedModules)
-            {
-                SystemConfig = new SystemConfig();
-                SystemConfig.InitWithDefault();
-                SystemConfig.Simulation.SimulatedDelayShort = 0;
-                SystemConfig.Simulation.SimulatedDelayFast = 0;
-                SystemConfig.Simulation.SimulatedDelayNormal = 0;
-                SystemConfig.Simulation.SimulatedDelayLong = 0;
-                foreach (string name in simulatedModules)
-                {
-                    SystemConfig.GetModuleDataByName(name).IsSimulated = true;
-                }
-
-                var container = new UnityContainer();
-                container.RegisterSingleton<InstrumentData>();
-                UnityIoC.AppContainer = container;
-                Data = container.Resolve<InstrumentData>();
-            }
-
-            public InstrumentData Data { get; }
-            public List<CommandMessage> Callbacks { get; } = new List<CommandMessage>();
-
-            public T Add<T>(T processor, CommandType start, CommandType end) where T : BaseCommandProcessor
-            {
-                processor.StartCommandType = start;
-                processor.EndCommandType = end;
-                processor.EnableWCFCallback = true;
-                _processors.Add(processor);
-                return processor;
-            }
-
-            public CommandMessage Send(CommandMessage cmd)
-            {
-                var processor = _processors.First(x => cmd.CommandID >= (int)x.StartCommandType && cmd.CommandID <= (int)x.EndCommandType);
-                return processor.RunActions(cmd);
-            }
-
-            public SystemConfig SystemConfig { get; }
-            public bool IsReleaseMode => false;
-            public string LocalIPAddress => "127.0.0.1";
-            public Dictionary<string, string> SerialPortsUsage { get; set; } = new Dictionary<string, string>();
-            public bool RunActions(CommandMessage theCmd) => Send(theCmd).IsStatusCodeOK;
-            public bool InsertCommand(CommandType cmdID, byte[] byteArrayP) => false;
-
-            public bool RunCallbackCommand(CommandMessage theData)
-            {
-                lock (Callbacks) Callbacks.Add(theData);
-                return true;
-            }
-
-            public bool ValidateDeviceState(DeviceOperation action) => true;
-            public bool EnableSafeMoveCheck(SafeMoveType sf_type, bool enable) => true;
-            public void UpdateSafeZonesInDeviceCoordinates(List<SafeZone> safeZones) { }
-            public bool IsMoveSafe(SafeMoveType move, Point3D currDevicePos, Point3D newDevicePos) => true;
-
-            public bool CanInstrumentShutDown(out List<string> msgs, out bool showAsInfo, out bool startScheduledTask)
-            {
-                msgs = new List<string>();
-                showAsInfo = false;
-                startScheduledTask = false;
-                return true;
-            }
-
-            public bool SaveSystemConfig(bool backup_config, string backup_reason, bool send_config_to_client) => true;
-            public bool ScanComPort() => true;
-            public void SaveAndClearScheduledTasks() { }
-            public void WakeUpDisplay() { }
-            public void SetDisplayIdle() { }
         }
     }
 }
