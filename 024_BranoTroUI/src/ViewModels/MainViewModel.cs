@@ -31,6 +31,8 @@ namespace BranoTro.UI.ViewModels
         {
             LCLog.Debug("MainViewModel created");
             DateTimeCommand = new DelegateCommand(OnDateTime);
+            // The menu's About entry opens the about page over the screens, like the settings pages.
+            AboutCommand = new DelegateCommand(() => RegionManager.RequestNavigate("SettingsRegion", nameof(AboutView)));
 
             Now = DateTime.Now;
             var dispatcherTimer = new DispatcherTimer();

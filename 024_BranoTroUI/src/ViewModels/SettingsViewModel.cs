@@ -14,11 +14,7 @@ using System.Collections.ObjectModel;
 using System.Collections.Generic;
 using static BranoTro.Common.UI.BranoTroMessageBoxes;
 using BranoTro.Common.DataModel;
-using BranoTro.Common.Setting;
-using BranoTro.DataModel.LocalDataBase.Setting;
 using System.Linq;
-using BranoTro.DataModel.RetakeImages;
-using BranoTro.UI.Helper;
 
 namespace BranoTro.UI.ViewModels
 {

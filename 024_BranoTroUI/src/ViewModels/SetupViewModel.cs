@@ -7,7 +7,6 @@ using BranoTro.Common.Extensions;
 using BranoTro.Common.UI;
 using BranoTro.CntControl;
 using BranoTro.Experiment;
-using BranoTro.Experiment.Persistance;
 using BranoTro.Reports;
 using System;
 using System.Diagnostics;
@@ -298,7 +297,7 @@ namespace BranoTro.UI.ViewModels
                         SystemData.SetupExperimentData.TrimSampleNames();
                         switch (SystemData.SetupExperimentData.AnalysisScanMode)
                         {
-                            case AnalysisMode.Continous:
+                            case AnalysisMode.ContinuousScan:
                                 AnalysisScanMode = "Continuous Scan";
                                 break;
                             case AnalysisMode.LastScan:

@@ -6,6 +6,7 @@ using BranoTro.DataModel;
 using BranoTro.DataModel.Event;
 using BranoTro.Experiment;
 using BranoTro.UI.Views;
+using BranoTro.UI.Views.History;
 using BrineTo.DataModel;
 using Prism.Commands;
 using Prism.Regions;

@@ -56,10 +56,6 @@ namespace BranoTro.ViewModels
             {
 
 
-                CntConnectorWrapper connector = (CntConnectorWrapper)UnityIoC.AppContainer.Resolve(typeof(CntConnectorWrapper)) as CntConnectorWrapper;
-
-                // Connector must be initialized first for connection
-                connector.Initializer(_centralSystemData.CentralPCConfig.HostIP, _centralSystemData.CentralPCConfig.HostPort);
 
                 // load all the cartridge definitions from
                 _centralSystemData.LoadCartridgeDefinitions(BranoTroEnvironment.GetApplicationPath
@@ -94,6 +90,11 @@ namespace BranoTro.ViewModels
                         "DefaultConfig.json");
                 }
                 _centralSystemData.LoadDefaultConfiguration(userConfigPath);
+
+                CntConnectorWrapper connector = (CntConnectorWrapper)UnityIoC.AppContainer.Resolve(typeof(CntConnectorWrapper)) as CntConnectorWrapper;
+
+                // Connector is initialized once the configuration holding its host IP and port is loaded
+                connector.Initializer(_centralSystemData.CentralPCConfig.HostIP, _centralSystemData.CentralPCConfig.HostPort);
 
                 // Loading stains configuration file
                 string userStainPath =

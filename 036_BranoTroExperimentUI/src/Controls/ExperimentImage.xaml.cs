@@ -3,11 +3,9 @@ using System.Windows.Media.Imaging;
 using BranoTro.Common;
 using BranoTro.Analysis;
 using System.Windows;
-using BranoTro.Experiment.UI.Common;
 using Prism.Mvvm;
 using BranoTro.Experiment.UI.ViewModels;
 using System.Windows.Controls.Primitives;
-using BranoTro.Experiment.UI.MVVM;
 using System.Windows.Threading;
 
 namespace BranoTro.Experiment.UI.Controls

@@ -1437,8 +1437,8 @@ namespace BranoTro.Experiment.UI.ViewModels
                 _runSummaryItems.Add(new Tuple<string, string>(BranoTroStrings.UpdatedTimeReportLabel, UpdatedTimeFull));
             }
 
-            OnPropertyChanged(nameof(RunSummaryBottomItems));
-            OnPropertyChanged(nameof(RunSummaryTopItems));
+            OnPropertyChanged(nameof(RunSummaryItems));
+            OnPropertyChanged(nameof(RunSummaryCompactItems));
         }
 
         /// <summary>

@@ -6,7 +6,6 @@ namespace BranoTro.Experiment.UI.ViewModels
     using System.Linq;
     using System.Runtime.CompilerServices;
     using BranoTro.Analysis;
-    using BranoTro.Common.DataModel.Analysis;
 
     /// <summary>
     /// View model data for experiment run sample to help manage data reporting and visualization to/from UI.

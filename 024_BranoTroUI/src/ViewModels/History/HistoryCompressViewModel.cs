@@ -165,7 +165,7 @@ namespace BranoTro.UI.ViewModels.History
 
             _compressionTask = ExperimentLogControl
                 .CompressExperiments(uncompressedRoot.Select(x => x.ExperimentLogQueue),
-                    includeObsoleteImages: true,
+                    show_notice: true,
                     _cancellationTokenSource.Token,
                     startedRun => UpdateCompressingRun(startedRun),
                     completedRun => UpdateProgress());

@@ -1,10 +1,7 @@
 using BranoTro.Common;
 using BranoTro.Common.UI;
-using BranoTro.Common.Utils;
 using BranoTro.CntControl;
 using BranoTro.Experiment;
-using BranoTro.UI.Event;
-using BranoTro.UI.ViewModels.Settings;
 using Ookii.Dialogs.Wpf;
 using Prism.Commands;
 using Prism.Common;
@@ -683,7 +680,7 @@ namespace BranoTro.UI.ViewModels.History
             // The selection is copied to a list before the await so the set being deleted cannot
             // change while the deletion runs.
             var selectedVms = _experimentVMs.Where(x => x.IsSelected).ToList();
-            await ExperimentLogControl.DeleteExperiments(selectedVms.Select(x => x.ExperimentLogQueue));
+            await ExperimentLogControl.DeleteExperiments(selectedVms.Select(x => x.ExperimentLogQueue), show_notice: true);
         }
 
         /// <summary>

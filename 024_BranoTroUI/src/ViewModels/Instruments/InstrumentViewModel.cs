@@ -770,7 +770,7 @@ namespace BranoTro.UI.ViewModels.Instruments
 
 			string versionOut = "";
 			string buildOut = "";
-			_insData.InstrumentProductInfo.GetSoftwareVersionAndBuild(ref versionOut, ref buildOut );
+			_insData.InstrumentProductInfo.GetSoftwareVersionAndBuild(out versionOut, out buildOut );
 			SoftwareVersionAndBuild = "Version: " + versionOut + " / Build: " + buildOut;
 			SoftwareVersion = _insData.InstrumentProductInfo.SoftwareVersion;
 
@@ -1110,7 +1110,8 @@ namespace BranoTro.UI.ViewModels.Instruments
 				{
 					LCLog.Info("OnTransmitDownloadLogsCommand");
 				
-					var msg = new CommandMessage(CommandType.DownloadLog);
+					// The request code (38): DownloadLog is the instrument's reply code (39) in 006 and 011.
+					var msg = new CommandMessage(CommandType.DownloadLogFiles);
 					// The file name is the instrument name, "_Logs_" and the current time, then
 					// made path-safe. This gives each request its own file in the chosen folder.
 					var nameString = _insData.InstrumentProductInfo.InstrumentName + "_Logs_" + Utility.DateTimeToFileName(DateTimeOffset.Now, false);

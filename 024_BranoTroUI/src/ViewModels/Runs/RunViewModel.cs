@@ -13,7 +13,6 @@ using BranoTro.DataModel;
 using BranoTro.DataModel.Event;
 using BranoTro.Common.Event;
 using BranoTro.Common.DataModel.Protocol;
-using BranoTro.Common.Utilities;
 using BranoTro.Common.UI;
 using BranoTro.Experiment.UI.ViewModels;
 using BranoTro.MessagingInterfaces;
@@ -24,7 +23,6 @@ using System.Collections.ObjectModel;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
-using BranoTro.Common.Configuration;
 using BranoTro.Experiment;
 
 namespace BranoTro.UI.ViewModels.Runs

@@ -37,7 +37,7 @@ namespace BranoTro.UI.ViewModels.Setup
             {
                 // This handler only marks the step stale; the second handler below skips its work
                 // until OnNavigatedTo clears the flag.
-                if (e.PropertyName == nameof(SetupExperimentData.CartridgeDefinition))
+                if (e.PropertyName == nameof(SystemData.SetupExperimentData.CartridgeDefinition))
                 {
                     State = ViewStepStates.Incomplete;
                     _updateCartridgeDefinition = true;
@@ -178,13 +178,13 @@ namespace BranoTro.UI.ViewModels.Setup
             }
 
 
-            if (e.PropertyName == nameof(SetupExperimentData.CartridgeDefinition))
+            if (e.PropertyName == nameof(SystemData.SetupExperimentData.CartridgeDefinition))
             {
                 Instruments.Clear();
 
 
                 // Only instruments in the Ready connection state are listed.
-                foreach (SessionInsData instrument in SystemData.ConnectedInstrumentList.Where(x => x.InstrumentConnectionState == BrineTo.DataModel.ConnectionState.Ready))
+                foreach (SessionInsData instrument in SystemData.ConnectedInstrumentList.Where(x => x.InstrumentConnectionState == BrineTo.DataModel.ConnectionState.Connected))
                 {
                     InstrumentViewModel insVM = new InstrumentViewModel(RegionManager, DialogService, instrument);
 
@@ -244,7 +244,7 @@ namespace BranoTro.UI.ViewModels.Setup
             ExperimentName = "";
             StartedBy = "";
             ExperimentNotes = "";
-            SetupExperimentData_PropertyChanged(null, new System.ComponentModel.PropertyChangedEventArgs(nameof(SetupExperimentData.CartridgeDefinition)));
+            SetupExperimentData_PropertyChanged(null, new System.ComponentModel.PropertyChangedEventArgs(nameof(SystemData.SetupExperimentData.CartridgeDefinition)));
         }
 
     }

@@ -56,12 +56,12 @@ namespace BranoTro.UI.ViewModels.Setup
             {
                 // A new cartridge can invalidate the protocol list and the chosen protocol, so the
                 // step drops back to Incomplete until it is revisited.
-                if (e.PropertyName == nameof(SetupExperimentData.CartridgeDefinition))
+                if (e.PropertyName == nameof(SystemData.SetupExperimentData.CartridgeDefinition))
                 {
                     State = ViewStepStates.Incomplete;
                     _updateCartridgeDefinition = true;
                 }
-                else if (e.PropertyName == nameof(SetupExperimentData.InstrumentIPAddress))
+                else if (e.PropertyName == nameof(SystemData.SetupExperimentData.InstrumentIPAddress))
                 {
                     // Temperature options come from the selected instrument, so a new instrument
                     // address forces them to be rebuilt.

@@ -6,7 +6,6 @@ using BranoTro.Common.Strings.Properties;
 using Prism.Regions;
 using Prism.Services.Dialogs;
 using BranoTro.Common;
-using BranoTro.Common.DataModel.Config;
 using BranoTro.Experiment;
 
 namespace BranoTro.UI.ViewModels.Setup

@@ -1,13 +1,11 @@
 using Prism.Regions;
 using Prism.Services.Dialogs;
-using BranoTro.UI.ViewModels.Experiment;
 using System.Resources;
 using BranoTro.Common.DataModel.Protocol;
 using BranoTro.DataModel;
 using BranoTro.Common;
 using BranoTro.Experiment;
 using BrineTo.DataModel;
-using BranoTro.UI.Helpers;
 using BranoTro.Common.Strings.Properties;
 using BranoTro.Experiment.UI.ViewModels;
 using BranoTro.UI.ViewModels;

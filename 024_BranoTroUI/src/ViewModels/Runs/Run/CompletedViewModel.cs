@@ -1,7 +1,6 @@
 using System.Resources;
 using Prism.Regions;
 using Prism.Services.Dialogs;
-using BranoTro.UI.ViewModels.Experiment;
 using BranoTro.Common.DataModel.Protocol;
 using BranoTro.DataModel;
 using BranoTro.Common;
@@ -19,12 +18,9 @@ using System.Windows.Interop;
 using BranoTro.Reports;
 using System.Windows.Documents;
 using System.Timers;
-using BranoTro.UI.Helpers;
 using BranoTro.Common.Strings.Properties;
 using BranoTro.Experiment.UI.ViewModels;
-using BranoTro.Experiment.UI.Views;
 using BranoTro.UI.ViewModels;
-using BranoTro.UI.ViewModels.Execution;
 
 namespace BranoTro.UI.ViewModels.Runs.Run
 {

@@ -1,7 +1,6 @@
 using System;
 using Prism.Regions;
 using Prism.Services.Dialogs;
-using BranoTro.UI.ViewModels.Experiment;
 using System.Resources;
 using BranoTro.Common.DataModel.Protocol;
 using BranoTro.DataModel;
@@ -9,7 +8,6 @@ using BranoTro.Common;
 using System.ComponentModel;
 using BrineTo.DataModel;
 using BranoTro.Common.Event;
-using BranoTro.UI.Helpers;
 using BranoTro.Common.Strings.Properties;
 using BranoTro.Experiment.UI.ViewModels;
 using BranoTro.UI.ViewModels;

@@ -15,18 +15,14 @@ using BranoTro.Common;
 using BranoTro.Common.DataModel.Protocol;
 using BranoTro.Common.Event;
 using BranoTro.Common.Interfaces;
-using BranoTro.Common.LInternational.Extensions;
 using BranoTro.Common.OS;
 using BranoTro.Common.Strings.Properties;
 using BranoTro.DataModel;
 using BranoTro.Experiment;
 using BranoTro.Experiment.UI.ViewModels;
 using BranoTro.MessagingInterfaces;
-using BranoTro.Reports.Imaging;
-using BranoTro.UI.ViewingUtil;
 using BranoTro.Experiment.DataModel;
 
-using LCIErrors = BranoTro.Common.LInternational;
 using System.Runtime;
 
 namespace BranoTro.UI.ViewModels.Runs.Run
@@ -114,9 +110,9 @@ namespace BranoTro.UI.ViewModels.Runs.Run
             SplitLineValueLabel = BranoTroStrings.SplitLineValueLabel;
             TimeRemainingLabel = BranoTroStrings.TimeRemainingLabel;
 
-            BrightFieldButtonLabel = SystemData.CentralPCConfig.ImagingConfiguration?.BrightFieldImageMode?.Name?.ToString();
-            GreenFieldButtonLabel = SystemData.CentralPCConfig.ImagingConfiguration?.StainAImageMode?.Name?.ToString();
-            RedFieldButtonLabel = SystemData.CentralPCConfig.ImagingConfiguration?.StainBImageMode?.Name?.ToString();
+            BrightFieldButtonLabel = SystemData.CentralPCConfig.ImagingConfiguration?.BrightFieldImageMode?.Name.ToString();
+            GreenFieldButtonLabel = SystemData.CentralPCConfig.ImagingConfiguration?.StainAImageMode?.Name.ToString();
+            RedFieldButtonLabel = SystemData.CentralPCConfig.ImagingConfiguration?.StainBImageMode?.Name.ToString();
 
 
             // Step Progress timer

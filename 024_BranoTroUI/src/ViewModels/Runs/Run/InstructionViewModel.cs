@@ -1,4 +1,3 @@
-using BranoTro.Common.Enums;
 using BranoTro.Common.Strings.Properties;
 using BranoTro.DataModel;
 using BranoTro.Experiment.UI.ViewModels;

@@ -64,9 +64,9 @@ namespace BranoTro.UI.ViewModels.Runs.Run
             TimeRemainingLabel = BranoTroStrings.TimeRemainingLabel;
             // Button labels come from the configured imaging modes; a mode missing from
             // configuration leaves its label null.
-            BrightFieldButtonLabel = SystemData.CentralPCConfig.ImagingConfiguration?.BrightFieldImageMode?.Name?.ToString();
-            GreenFieldButtonLabel = SystemData.CentralPCConfig.ImagingConfiguration?.StainAImageMode?.Name?.ToString();
-            RedFieldButtonLabel = SystemData.CentralPCConfig.ImagingConfiguration?.StainBImageMode?.Name?.ToString();
+            BrightFieldButtonLabel = SystemData.CentralPCConfig.ImagingConfiguration?.BrightFieldImageMode?.Name.ToString();
+            GreenFieldButtonLabel = SystemData.CentralPCConfig.ImagingConfiguration?.StainAImageMode?.Name.ToString();
+            RedFieldButtonLabel = SystemData.CentralPCConfig.ImagingConfiguration?.StainBImageMode?.Name.ToString();
             _stepRemainingTime = "00:00";
             _progressTimer = new Timer();
             _progressTimer.Enabled = false;
@@ -261,7 +261,7 @@ namespace BranoTro.UI.ViewModels.Runs.Run
 
         public override bool IsNavigationTarget(NavigationContext navigationContext)
         {
-            SessionInsData newInsData = (SessionInsData)navigationContext.Parameters[nameof(ActiveInstrument)];
+            SessionInsData newInsData = (SessionInsData)navigationContext.Parameters["ActiveInstrument"];
             // Matches on instrument ID only; if either side has no instrument data the view is not
             // reused and Prism creates a new one.
             return newInsData != null && _insData != null && newInsData.InstrumentID == _insData.InstrumentID;

@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using Prism.Regions;
 using Prism.Services.Dialogs;
-using BranoTro.Experiment.Templates;
 using BranoTro.Common.Interfaces;
 using BranoTro.Experiment;
 using BranoTro.DataModel;

@@ -1,12 +1,10 @@
 using System.Resources;
 using Prism.Regions;
 using Prism.Services.Dialogs;
-using BranoTro.UI.ViewModels.Experiment;
 using BranoTro.DataModel;
 using BranoTro.Common;
 using BrineTo.DataModel;
 using System.Timers;
-using BranoTro.UI.Helpers;
 using BranoTro.Common.Strings.Properties;
 using BranoTro.Experiment.UI.ViewModels;
 using BranoTro.UI.ViewModels;
@@ -86,7 +84,7 @@ namespace BranoTro.UI.ViewModels.Runs.Run
             // While the instrument is still connected, the user is sent back to the instrument
             // list with a notification to remove the instrument. A disconnected instrument skips
             // this navigation.
-            if(InsData.InstrumentConnectionState != ConnectionState.NotConnected)
+            if(InsData.InstrumentConnectionState != ConnectionState.Disconnected)
             {
                 NavigationParameters navParam = new NavigationParameters();
                 navParam.Add("NotificationMessage", string.Format(BranoTroStrings.NOTIFICATION_ShippingProtocolIsCompletedAndInstrumentMayBeRemoved, _insData.InstrumentProductInfo.InstrumentName));
@@ -109,7 +107,7 @@ namespace BranoTro.UI.ViewModels.Runs.Run
                 return;
             }
 
-            if( InsData.InstrumentConnectionState == ConnectionState.NotConnected )
+            if( InsData.InstrumentConnectionState == ConnectionState.Disconnected )
             {
                 InstructionMessage = BranoTroStrings.ShippingPrepWaitingForDisconnect;
                 ShowIcon = false;
