@@ -28,6 +28,11 @@ namespace TalraLin
 			{
 				return _apiURI;
 			}
+			// Set by the program from its settings (IxraNo: appSettings "TalraLinWebApiAddress").
+			set
+			{
+				_apiURI = value;
+			}
 		}
 
 		/// <summary>

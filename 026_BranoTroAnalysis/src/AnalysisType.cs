@@ -21,12 +21,10 @@ namespace BranoTro.Analysis {
         [EnumMember(Value = "Profile")]
         Profile,
         FluorescenceProfile = Profile,
-        [EnumMember(Value = "FractionationBox")]
-        FractionationBox,
-        [EnumMember(Value = "LevitationSlope")]
-        LevitationSlope,
-        [EnumMember(Value = "FluorescencePlotAnalysis")]
-        FluorescencePlotAnalysis,
+        // IxraNo's names for its three analyses (F-report): the same analyses, so saved results match.
+        FractionationBox = Fractionation,
+        LevitationSlope = Levitation,
+        FluorescencePlotAnalysis = Profile,
         [EnumMember(Value = "OxaBatchMode")]
         OxaBatchMode,
         [EnumMember(Value = "OxaModel")]

@@ -13,6 +13,7 @@ using BranoTro.Analysis;
 using BranoTro.Common;
 using BranoTro.Common.Interfaces;
 using BranoTro.Common.Strings.Properties;
+using BranoTro.Experiment.UI.Controls;
 using BranoTro.Experiment.UI.ViewModels;
 using log4net;
 

@@ -1,7 +1,5 @@
 using BranoTro.Common;
-using BranoTro.Common.Enums;
 using BranoTro.Common.Interfaces;
-using BranoTro.Common.Image;
 using BranoTro.Common.OS;
 using BranoTro.Common.Strings.Properties;
 using BranoTro.Common.UI;
@@ -9,6 +7,7 @@ using BranoTro.Experiment;
 using BranoTro.Experiment.UI.ViewModels;
 using BranoTro.Reports;
 using log4net;
+using Prism;
 using Prism.Commands;
 using Prism.Events;
 using Prism.Mvvm;
@@ -491,6 +490,30 @@ namespace IxraNo.ViewModels
                 ToastNotifications.ShowInfoToast(string.Format(BranoTro.Common.Strings.Properties.BranoTroStrings.SUCCESS_ViewReportCompleted, path), true);
             }
             catch(Exception ex)
+            {
+                LCLog.Error(BranoTro.Common.Strings.Properties.BranoTroStrings.ERROR_GeneratingReport + ex.Message, ex);
+                ToastNotifications.ShowErrorToast(BranoTro.Common.Strings.Properties.BranoTroStrings.ERROR_GeneratingReport + ex.Message, false);
+            }
+        }
+        /// <summary>
+        /// The report without a view capture: the run's summary with its final images. Views with
+        /// stored analysis results override it with their analysis report.
+        /// </summary>
+        public virtual async Task SaveReportToFile(string path)
+        {
+            if (_experimentRunDataVM == null)
+            {
+                ToastNotifications.ShowErrorToast(BranoTro.Common.Strings.Properties.BranoTroStrings.ERROR_GeneratingReport + BranoTro.Common.Strings.Properties.BranoTroStrings.ERROR_ExperimentNull, false);
+                return;
+            }
+            try
+            {
+                var generator = new PDFReportGenerator();
+                await generator.PrepareSummaryReportPDF(_experimentRunDataVM.ExperimentRunData.ExperimentData, _experimentRunDataVM.FinalImageSet);
+                await generator.SavePDF(path);
+                ToastNotifications.ShowInfoToast(string.Format(BranoTro.Common.Strings.Properties.BranoTroStrings.SUCCESS_ViewReportCompleted, path), true);
+            }
+            catch (Exception ex)
             {
                 LCLog.Error(BranoTro.Common.Strings.Properties.BranoTroStrings.ERROR_GeneratingReport + ex.Message, ex);
                 ToastNotifications.ShowErrorToast(BranoTro.Common.Strings.Properties.BranoTroStrings.ERROR_GeneratingReport + ex.Message, false);

@@ -1,6 +1,5 @@
 using BranoTro.Common.OS;
 using BranoTro.Experiment;
-using BranoTro.Experiment.FileIO;
 using BranoTro.Experiment.UI.ViewModels;
 using Prism.Commands;
 using Prism.Events;

@@ -14,8 +14,6 @@ using BranoTro.Experiment;
 using BranoTro.Experiment.UI.ViewModels;
 using BranoTro.Common.Strings.Properties;
 using System.Windows.Media;
-using BranoTro.Common.Utilities;
-using OxyPlot.Wpf;
 using OxyPlot;
 using BranoTro.Common.Licensing;
 using BranoTro.Reports;

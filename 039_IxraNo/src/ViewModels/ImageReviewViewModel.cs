@@ -21,6 +21,7 @@ using System.Windows.Media.Imaging;
 using BranoTro.Common.UI;
 using System.Timers;
 using static IxraNo.ViewModels.ExperimentMenuViewModel;
+using ICartridgeDefinition = BranoTro.Common.DataModel.CartridgeConfig;
 
 namespace IxraNo.ViewModels
 {
