@@ -9,6 +9,8 @@ namespace BrineTo.DataModel
     public class NetworkModuleData : ModuleData
     {
         public List<string> CentralPCIpAddresses { get; set; }
+        public int CentralPCPort { get; set; } = 9000; // net.tcp port of the central PC's InstrumentToCentral service
+        public int InstrumentPort { get; set; } = 9001; // net.tcp port of this instrument's CentralToInstrument service
         public string InstrumentIPAddressRegex { get; set; }
         public string DataShare { get; set; }
         public string DataShareUser { get; set; }

@@ -1,6 +1,7 @@
 using BranoTro.Common;
 using BranoTro.Common.OS;
 using BranoTro.Common.Strings.Properties;
+using BranoTro.Common.UI;
 using BranoTro.ExceptionHandler;
 using BranoTro.Experiment;
 using BranoTro.InsControl;
@@ -52,6 +53,10 @@ namespace BrineTo
                 containerRegistry.RegisterSingleton(typeof(RmConnectorWrapper));
                 containerRegistry.RegisterSingleton(typeof(ProtocolEngine));
                 containerRegistry.RegisterSingleton(typeof(ExperimentLogController));
+                // Views that the view models navigate to by name in ContentRegion, and the toast view.
+                containerRegistry.RegisterForNavigation<InstrumentView>();
+                containerRegistry.RegisterForNavigation<CentralControl>();
+                containerRegistry.RegisterForNavigation<NotificationsView>();
             }
             catch (Exception ex)
             {

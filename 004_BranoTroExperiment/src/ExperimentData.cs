@@ -113,6 +113,7 @@ namespace BranoTro.Experiment
         /// </summary>
         public string ResumeStepID { get; set; }
 
+        [JsonProperty]
         public CartridgeConfig CartridgeDefinition
         {
             get => _cartridgeDefinition;

@@ -84,7 +84,7 @@ namespace BranoTro.RmConnector
 
                     cmd.SourceIPAddress = _instrumentController.LocalIPAddress;
 
-                    int port = 9000;
+                    int port = _instrumentController.SystemConfig?.Network?.CentralPCPort ?? 9000;
                     string endpoint = "net.tcp://" + target_ip + string.Format(":{0}/InstrumentToCentral", port);
 
                     NetTcpBinding binding = new NetTcpBinding();
@@ -125,7 +125,7 @@ namespace BranoTro.RmConnector
                         finally
                         {
                             //Either method call or Close() could throw an exception
-                            CloseChannel(proxy);
+                            CloseChannel((ICommunicationObject)proxy);
                         }
                     }
                 }
@@ -161,7 +161,7 @@ namespace BranoTro.RmConnector
                 if (logMessages)
                     RunActionsLog(cmd.CommandID, cmd.CommandName + " " + cmd.SourceIPAddress + " -> " + target_ip, true);
 
-                int port = 9000;
+                int port = _instrumentController.SystemConfig?.Network?.CentralPCPort ?? 9000;
                 string endpoint = "net.tcp://" + target_ip + string.Format(":{0}/InstrumentToCentral", port);
 
                 NetTcpBinding binding = new NetTcpBinding();
@@ -186,7 +186,7 @@ namespace BranoTro.RmConnector
                     finally
                     {
                         //Either method call or Close() could throw an exception
-                        CloseChannel(proxy);
+                        CloseChannel((ICommunicationObject)proxy);
                     }
                 }
             }
@@ -230,9 +230,9 @@ namespace BranoTro.RmConnector
                 _IpAddress = Utility.GetIP4Address(null, null);
             }
 
-            string endPoint_callback = "net.tcp://" + _IpAddress + ":9001";
+            string endPoint_callback = "net.tcp://" + _IpAddress + string.Format(":{0}", _instrumentController.SystemConfig?.Network?.InstrumentPort ?? 9001);
 
-            _serverHost = new ServiceHost(typeof(RmConnectorWrapper), new Uri(endPoint_callback));
+            _serverHost = new ServiceHost(this, new Uri(endPoint_callback)); // host this instance, the singleton the App registers
 
             ServiceMetadataBehavior behavior = new System.ServiceModel.Description.ServiceMetadataBehavior();
             behavior.HttpGetEnabled = false;
@@ -243,6 +243,7 @@ namespace BranoTro.RmConnector
             bindingServer.Security.Mode = SecurityMode.None;
             bindingServer.MaxReceivedMessageSize = int.MaxValue;
             bindingServer.MaxBufferSize = int.MaxValue;
+            bindingServer.ReaderQuotas = System.Xml.XmlDictionaryReaderQuotas.Max; // experiment and config JSON exceed the default array quota
             _serverHost.AddServiceEndpoint(typeof(IFromCentralToInstrument), bindingServer, "CentralToInstrument");
 
             _serverHost.Open();
@@ -271,9 +272,9 @@ namespace BranoTro.RmConnector
         void RunActionsLog(int command_id, string msg, bool is_debug, bool force_log = false)
         {
             bool onlyTurnOff = force_log
-                               || command_id != (int)CommandType.GetAllTurnOffDataSet
-                               && command_id != (int)CommandType.TurnOff
-                               && command_id != (int)CommandType.StopService;
+                               || command_id != (int)CommandType.PING
+                               && command_id != (int)CommandType.PING_RETURN
+                               && command_id != (int)CommandType.PingInstrument;
 
             bool debug_log = is_debug && onlyTurnOff;
             bool warn_log = !is_debug && onlyTurnOff;

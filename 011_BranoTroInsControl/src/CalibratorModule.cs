@@ -1006,6 +1006,7 @@ namespace BranoTro.InsControl
             {
                 fromPosition = cmd.CommandParams[ApiConstants.apiKeys[ParamsId.INS_AXIS_POSITION]];
             }
+            else if (cmd.CommandParams.ContainsKey(ApiConstants.apiKeys[ParamsId.STEP_ID])) fromPosition = cmd.CommandParams[ApiConstants.apiKeys[ParamsId.STEP_ID]]; // protocol steps send their step id
 
             // A position parameter switches to the calibration-protocol path. Per-fiducial images
             // then go to OnReturnImageList instead of over the socket, and the fiducials are kept
@@ -1083,6 +1084,7 @@ namespace BranoTro.InsControl
             {
                 fromPosition = cmd.CommandParams[ApiConstants.apiKeys[ParamsId.INS_AXIS_POSITION]];
             }
+            else if (cmd.CommandParams.ContainsKey(ApiConstants.apiKeys[ParamsId.STEP_ID])) fromPosition = cmd.CommandParams[ApiConstants.apiKeys[ParamsId.STEP_ID]]; // protocol steps send their step id
             bool overrideExposure = false;
             if (cmd.CommandParams.ContainsKey(ApiConstants.apiKeys[ParamsId.OVERRIDE_EXPOSURE]))
             {

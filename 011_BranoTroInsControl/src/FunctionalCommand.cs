@@ -163,7 +163,7 @@ namespace BranoTro.InsControl
             // imaging module load.
             _sampleProcessorModule.RunActions(msg);
 
-            CommandMessage imgMsg = new CommandMessage((int)CommandType.ImagingModuleLoadSamples);
+            CommandMessage imgMsg = new CommandMessage((int)CommandType.UPDATE_IMAGING); // ImagingModule.OnUpdate reads the cartridge definition
             imgMsg.CommandParams[ApiConstants.apiKeys[ParamsId.CatridgeDefinition]] = cmdMsg.CommandParams[ApiConstants.apiKeys[ParamsId.CatridgeDefinition]];
             imgMsg.CommandParams[ApiConstants.apiKeys[ParamsId.ExperimentUId]] = cmdMsg.CommandParams[ApiConstants.apiKeys[ParamsId.ExperimentUId]];
 
@@ -206,7 +206,7 @@ namespace BranoTro.InsControl
                     );
             }
 
-            CommandMessage imgMsg = new CommandMessage((int)CommandType.LoadChannelModes);
+            CommandMessage imgMsg = new CommandMessage((int)CommandType.INITIALIZE_RUN_IMAGING); // ImagingModule.OnInitializeRun reads the ImagingModes
             imgMsg.CommandParamObjects["ImagingModes"] = imgModeList;
             return _imagingModule.RunActions(imgMsg);
         }

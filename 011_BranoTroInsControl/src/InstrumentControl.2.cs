@@ -185,7 +185,7 @@ namespace BranoTro.InsControl
                 }
             }
 
-            if (_systemConfig.IsSimulated)
+            if (_systemConfig.Camera.IsSimulated)
             {
                 UpdateSimulationImages();
             }
@@ -209,7 +209,7 @@ namespace BranoTro.InsControl
             CentralPCIpAddress = null;
 
             _serialPortUsage_dictionary = new Dictionary<string, string>();
-            List<string> comPortList = SetupCOMPort().ToList();
+            List<string> comPortList = new List<string>(); try { comPortList = SetupCOMPort().ToList(); } catch (Exception exp) { LCLog.Error("SetupCOMPort error: " + exp.Message, exp); } // no WMI (Mono): no COM ports, as simulation expects
 
             foreach (string port in comPortList)
             {

@@ -224,7 +224,7 @@ namespace BranoTro.InsControl
 
                 if (cmd.CommandParamObjects.ContainsKey(ApiConstants.apiKeys[ParamsId.TllinePositionList]))
                 {
-                    List<double> tlplist = (List<double>) cmd.CommandParamObjects[ApiConstants.apiKeys[ParamsId.TllinePositionList]];
+                    List<double> tlplist = Newtonsoft.Json.Linq.JToken.FromObject(cmd.CommandParamObjects[ApiConstants.apiKeys[ParamsId.TllinePositionList]]).ToObject<List<double>>();
                     // The list is applied only when its length matches the sample count. Unlike
                     // the single value above, this path and the flag paths below do not check for
                     // a missing active experiment.
@@ -317,7 +317,7 @@ namespace BranoTro.InsControl
 
                 if (cmd.CommandParamObjects.ContainsKey(ApiConstants.apiKeys[ParamsId.TllinePositionList]))
                 {
-                    List<double> tlplist = (List<double>) cmd.CommandParamObjects[ApiConstants.apiKeys[ParamsId.TllinePositionList]];
+                    List<double> tlplist = Newtonsoft.Json.Linq.JToken.FromObject(cmd.CommandParamObjects[ApiConstants.apiKeys[ParamsId.TllinePositionList]]).ToObject<List<double>>();
                     // The list is applied only when it has exactly one entry per sample, in sample
                     // order. A null list or a list of the wrong length is ignored, and the reply
                     // still goes out.

@@ -535,6 +535,7 @@ namespace BranoTro.InsControl
                 // When no stopper has been assigned, nothing happens.
                 Stopper.Set();
             }
+            _pingTimer?.Dispose(); // a closed instrument no longer pings the central PC
         }
 
         /// <summary>
@@ -763,7 +764,7 @@ namespace BranoTro.InsControl
             {
                 CommandMessage theCmd = new CommandMessage(CommandType.SEND_INFO, StatusCode.SUCCESS);
                 // The config is sent together with the product info in a single SEND_INFO message.
-                theCmd.CommandParams.Add(ApiConstants.apiKeys[ParamsId.DetailedResults], Serialization.ToJson(_systemConfig));
+                theCmd.CommandParams.Add(ApiConstants.apiKeys[ParamsId.ConfigFile], Serialization.ToJson(_systemConfig));
                 theCmd.CommandParams.Add(ApiConstants.apiKeys[ParamsId.ProductInfo], Serialization.ToJson(ProductInfo.GetInstrumentProductInfo()));
 
                 RunCallbackCommand(theCmd);
@@ -798,7 +799,7 @@ namespace BranoTro.InsControl
             if (_scheduledTasks.HaveTasks())
             {
                 // save it
-                string logFile = BranoTroEnvironment.GetApplicationFilePath(BranoTroPath.ROOT_DATA, "ScheduledTasks.json");
+                string logFile = BranoTroEnvironment.GetApplicationFilePath(BranoTroPath.AppDataLocal, "ScheduledTasks.json");
                 Serialization.ToJsonFile(logFile, _scheduledTasks);
 
                 // clear it

@@ -26,9 +26,9 @@ namespace BranoTro.InsControl
             StatusCode returnStatus = StatusCode.ERROR;
             try
             {
-                if (cmd.CommandParams.ContainsKey(ApiConstants.apiKeys[ParamsId.path]))
+                if (cmd.CommandParams.ContainsKey(ApiConstants.apiKeys[ParamsId.ConfigFile]))
                 {
-                    path = cmd.CommandParams[ApiConstants.apiKeys[ParamsId.path]];
+                    path = cmd.CommandParams[ApiConstants.apiKeys[ParamsId.ConfigFile]];
                 }
 
                 bool IsSimulated = false;
@@ -79,7 +79,7 @@ namespace BranoTro.InsControl
                 // The reply carries the current configuration and product info even when the write
                 // failed or no path was given, with the ERROR status in that case.
                 var returnMessage = new CommandMessage(CommandType.WRITE_INSTRUMENT_CONFIG_FILE_RETURN, returnStatus);
-                returnMessage.CommandParams.Add(ApiConstants.apiKeys[ParamsId.path], Serialization.ToJson(_systemConfig));
+                returnMessage.CommandParams.Add(ApiConstants.apiKeys[ParamsId.ConfigFile], Serialization.ToJson(_systemConfig));
                 returnMessage.CommandParams.Add(ApiConstants.apiKeys[ParamsId.InstrumentProductInfo], Serialization.ToJson<ProductInfo>(ProductInfo.GetInstrumentProductInfo()));
                 RunCallbackCommand(returnMessage);
                 // Once the reply has been sent, true is returned whatever the write result was.
@@ -248,15 +248,15 @@ namespace BranoTro.InsControl
             {
                 // The cartridge definition must reach the hardware before the core is prepared for
                 // the experiment. Both are wrapped, so any failure surfaces as InvalidData.
-                var controlCmd = new CommandMessage(CommandType.SET_CARTRIDGE_DEFINITION_START_EXPERIMENT);
-                controlCmd.CommandParams.Add(ApiConstants.apiKeys[ParamsId.definition], experiment.CartridgeDefinition.ToJson());
-                controlCmd.CommandParams.Add(ApiConstants.apiKeys[ParamsId.analysisMode], experiment.ExperimentType.ToString());
+                var controlCmd = new CommandMessage(CommandType.UpdateInstrument); // FunctionalCommand.UpdateInstrument: sample processor and imaging
+                controlCmd.CommandParams.Add(ApiConstants.apiKeys[ParamsId.CatridgeDefinition], experiment.CartridgeDefinition.ToJson());
+                controlCmd.CommandParams.Add(ApiConstants.apiKeys[ParamsId.ExperimentUId], experiment.ExperimentGuid.ToString());
 
                 // Control core to set cartridge definitions
                 FunctionalCommand.RunActions(controlCmd);
 
                 // Control core prepare for experiment
-                CommandMessage expCmd = new CommandMessage(CommandType.PREPARE_FOR_EXPERIMENT_CORE);
+                CommandMessage expCmd = new CommandMessage(CommandType.InitializeRun); // FunctionalCommand.OnInitializeRun
                 expCmd.CommandParamObjects[ApiConstants.apiKeys[ParamsId.experiment]] = experiment;
                 FunctionalCommand.RunActions(expCmd);
             }
@@ -323,7 +323,7 @@ namespace BranoTro.InsControl
                     // present.
                     if (cmd.CommandParamObjects.ContainsKey(ApiConstants.apiKeys[ParamsId.SplitValueList]))
                     {
-                        List<double> splitValues = (List<double>)cmd.CommandParamObjects[ApiConstants.apiKeys[ParamsId.SplitValueList]];
+                        List<double> splitValues = Newtonsoft.Json.Linq.JToken.FromObject(cmd.CommandParamObjects[ApiConstants.apiKeys[ParamsId.SplitValueList]]).ToObject<List<double>>();
 
                         // The per-sample list is applied only when its length equals the sample
                         // count, and it overrides the single value set above. A null list or a

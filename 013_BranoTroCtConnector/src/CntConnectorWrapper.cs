@@ -85,6 +85,7 @@ namespace BranoTro.CtConnector
         netTcp.Security.Mode = SecurityMode.None;
         netTcp.MaxReceivedMessageSize = 2147483647;
         netTcp.MaxBufferSize = Int32.MaxValue;
+        netTcp.ReaderQuotas = System.Xml.XmlDictionaryReaderQuotas.Max; // the instrument's connect reply (its config JSON) exceeds the default array quota
 
         serverHost.AddServiceEndpoint(typeof(IFromInstrumentToCentral), netTcp, "InstrumentToCentral");
 

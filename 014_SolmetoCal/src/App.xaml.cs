@@ -18,7 +18,6 @@ using BranoTro.Common;
 using SolmetoCal.DataModel;
 using System.Threading;
 using BranoTro.Common.OS;
-using SolmetoCal.DataModel.Sample;
 
 
 namespace SolmetoCal
@@ -69,9 +68,17 @@ namespace SolmetoCal
                 central.CalibrationSoftwareMode = true;
 
                 _connectorWrapper = UnityIoC.AppContainer.Resolve<CntConnectorWrapper>() as CntConnectorWrapper;
+                // The host address and port are the central PC settings (CentralPCConfig, defaults
+                // 10.88.255.1:9000), read from Config/Config.json when that file exists.
+                CentralSystemData systemData = UnityIoC.AppContainer.Resolve<CentralSystemData>() as CentralSystemData;
+                string centralConfigPath = BranoTroEnvironment.GetApplicationFilePath(BranoTroPath.Config, "Config.json");
+                if (System.IO.File.Exists(centralConfigPath))
+                {
+                    systemData.LoadDefaultConfiguration(centralConfigPath);
+                }
                 // The connector is initialized here, during registration, so the instrument
                 // connection is set up before the shell window is created.
-                _connectorWrapper.Initializer("10.88.255.1", 9000);
+                _connectorWrapper.Initializer(systemData.CentralPCConfig.HostIP, systemData.CentralPCConfig.HostPort);
 
                 DeviceService DeviceService = containerRegistry.GetContainer().Resolve<IDeviceService>() as DeviceService;
             }

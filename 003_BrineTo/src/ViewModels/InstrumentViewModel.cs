@@ -11,7 +11,6 @@ using System.Xml.Serialization;
 using System.Timers;
 using System.Windows.Media.Animation;
 using System.Windows.Media.Media3D;
-using BrineTo.Messages;
 using BrineTo.DataModel;
 using Prism.Events;
 using Prism.Regions;

@@ -6,7 +6,6 @@ using System;
 using System.ComponentModel;
 using System.Reflection;
 using BranoTro.Common.DataModel.Protocol;
-using BranoTro.Common.DataModel.Protocol.Operations;
 using BranoTro.Common.Strings.Properties;
 using BrineTo.DataModel;
 using BranoTro.Common.UI;
@@ -14,9 +13,6 @@ using BranoTro.Common.OS;
 using BranoTro.Common;
 using BranoTro.Common.Event;
 using BranoTro.InsProtocol;
-using BranoTro.Common.ServiceModel;
-using BranoTro.Common.Utilities;
-using BranoTro.Common.Cell;
 using BranoTro.Common.Extensions;
 using BranoTro.Common.Strings;
 using BranoTro.InsControl;
@@ -32,7 +28,7 @@ namespace BrineTo.ViewModels
     /// View model for the main screen. Shows state, experiment, operator and set point, and drives
     /// one context button whose action depends on the instrument state.
     /// </summary>
-    internal class MainWindowViewModel : BaseViewModel
+    public class MainWindowViewModel : BaseViewModel
     {
         #region Private members
         private readonly IRegionManager _regionManager;
@@ -305,7 +301,7 @@ namespace BrineTo.ViewModels
 
             // This title stays until InstrumentData reports an IP address, which then replaces the
             // prefix.
-            Title = "BrineTo - " + Assembly.GetEntryAssembly().GetName().Version.ToString();
+            Title = "BrineTo - " + Assembly.GetEntryAssembly()?.GetName().Version.ToString();
             // Subscribed before ConfigureProtocolEngine runs, so instrument data changes raised
             // during engine setup are already handled.
             InstrumentData.PropertyChanged += InstrumentData_PropertyChanged;
@@ -416,7 +412,7 @@ namespace BrineTo.ViewModels
 
             if (e.PropertyName == "IPAddress")
             {
-                Title = InstrumentData.IPAddress + " - " + Assembly.GetEntryAssembly().GetName().Version.ToString();
+                Title = InstrumentData.IPAddress + " - " + Assembly.GetEntryAssembly()?.GetName().Version.ToString();
                 IsSimulated = InstrumentControl.SystemConfig.NI6001.IsSimulated;
             }
 

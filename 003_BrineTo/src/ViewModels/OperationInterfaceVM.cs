@@ -1,5 +1,3 @@
-using BranoTro.Common.DataModel.Protocol.Operations;
-using BranoTro.Common.Utilities;
 using BranoTro.MessagingInterfaces;
 using BranoTro.Common.UI;
 using System;

@@ -155,9 +155,6 @@ namespace BrineTo.Views
         {
             _connectorWrapper = UnityIoC.AppContainer.Resolve<RmConnectorWrapper>();
             InstrumentControl instrumentController = UnityIoC.AppContainer.Resolve<InstrumentControl>();
-            // The connector is set up with the instrument's local IP address, so it must be
-            // initialized after the instrument controller is resolved.
-            _connectorWrapper.Initializer(instrumentController.LocalIPAddress);
             _instrumentData = UnityIoC.AppContainer.Resolve<InstrumentData>();
 
             _viewCentralControl = _container.Resolve<CentralControl>();
@@ -172,12 +169,16 @@ namespace BrineTo.Views
             _instrumentData.ReceivedText = "";
             _instrumentData.LocalCmdText = "";
 
-            // Send GetChangedParameters to instrument
+            // Send INITIALIZE to instrument: InitSystem creates the devices, the command queue,
+            // the ping timer and the local IP address.
 
             Task.Run(() =>
             {
-                CommandMessage command = new CommandMessage(CommandType.GetChangedParameters);
+                CommandMessage command = new CommandMessage(CommandType.INITIALIZE);
                 instrumentController.RunActions(command);
+                // The connector is set up with the instrument's local IP address, so it must be
+                // initialized after InitSystem has found it (on the UI thread, as before).
+                Dispatcher.BeginInvoke(new Action(() => _connectorWrapper.Initializer(instrumentController.LocalIPAddress)));
             });
 
 

@@ -25,7 +25,6 @@ using Prism.Commands;
 using Prism.Mvvm;
 using Prism.Regions;
 using BranoTro.Common.OS;
-using BranoTro.Common.Strings.Constants;
 using BranoTro.DataModel;
 using SolmetoCal.DataModel;
 using SolmetoCal.DataModel.Results;

@@ -16,37 +16,39 @@ namespace SolmetoCal.UI.Helpers
             switch (testType)
             {
                 // virtual / Internal tests
-                case SolmetoCalTestType.NotStartedYet: return null;
+                case SolmetoCalTestType.Unknown: return null;
 
                 // process tests
-                case SolmetoCalTestType.OpticalAlignment: return "OpticalAlignmentView";
-                case SolmetoCalTestType.FocusTest: return "FocusTestView";
-                case SolmetoCalTestType.IlluminationTest:
-                case SolmetoCalTestType.IlluminationTest1:
-                case SolmetoCalTestType.IlluminationTest2: return "IlluminationBrightnessView";
-                case SolmetoCalTestType.OpticalBackgroundTopSyringeStep:
-                case SolmetoCalTestType.OpticalBackgroundBottomStep:
-                case SolmetoCalTestType.OpticalBackgroundTest: return "OpticalBackgroundView";
-                case SolmetoCalTestType.LaserIntensitySensor:
-                case SolmetoCalTestType.SampleIntensitySensor:
-                case SolmetoCalTestType.IlluminationIntensitySensor:
-                case SolmetoCalTestType.BottomSensor:
-                case SolmetoCalTestType.TopSensor:
-                case SolmetoCalTestType.TemperatureSensor:
-                case SolmetoCalTestType.ThermistorMicroHeater:
-                case SolmetoCalTestType.CoreMagnetCartridgeSkippedTest: return "SensorsView";
-                case SolmetoCalTestType.BottomOpticalCalibration: return "OpticalCalibrationView";
-                case SolmetoCalTestType.BottomSensors: return "BottomOpticalCalibrationView";
-                case SolmetoCalTestType.OriginCalibration: return "OriginCalibrationView";
-                case SolmetoCalTestType.SyringeLoading:
-                case SolmetoCalTestType.OpticalCalibration:
-                case SolmetoCalTestType.OpticalCalibrationD: return "CoreCalibrationView";
+                case SolmetoCalTestType.OpticsAlignment: return "OpticalAlignmentView";
+                case SolmetoCalTestType.OpticalFocusUniformity: return "FocusTestView";
+                case SolmetoCalTestType.BrightfieldOpticalBrightnessUniformity:
+                case SolmetoCalTestType.GreenFluorescenceOpticalBrightnessUniformity:
+                case SolmetoCalTestType.RedFluorescenceOpticalBrightnessUniformity: return "IlluminationBrightnessView";
+                case SolmetoCalTestType.BrightfieldOpticalBackgroundUniformityTest:
+                case SolmetoCalTestType.GreenFluorescenceOpticalBackgroundUniformityTest:
+                case SolmetoCalTestType.RedFluorescenceOpticalBackgroundUniformityTest: return "OpticalBackgroundView";
+                case SolmetoCalTestType.LedStatus:
+                case SolmetoCalTestType.DoorSensor:
+                case SolmetoCalTestType.CartridgeSensor:
+                case SolmetoCalTestType.Clamp:
+                case SolmetoCalTestType.LCDBacklight:
+                case SolmetoCalTestType.LCDResponsiveness:
+                case SolmetoCalTestType.ChassisFan:
+                case SolmetoCalTestType.BlowerFanTest: return "SensorsView";
+                // Optical calibration part 1 runs in OpticalCalibrationView, part 2 (bottom) in
+                // BottomOpticalCalibrationView.
+                case SolmetoCalTestType.OpticalCalibration1: return "OpticalCalibrationView";
+                case SolmetoCalTestType.OpticalCalibration2: return "BottomOpticalCalibrationView";
+                case SolmetoCalTestType.InstrumentOriginCalibration: return "OriginCalibrationView";
+                case SolmetoCalTestType.CoreModuleCalibrationFiducials:
+                case SolmetoCalTestType.CoreModuleCalibration:
+                case SolmetoCalTestType.ChannelScanlines: return "CoreCalibrationView";
                 case SolmetoCalTestType.CoreMagnetCartridgeTest: return "CoreMagnetCartridgeTestView";
-                case SolmetoCalTestType.PositivePressureTest:
-                case SolmetoCalTestType.NegativePressureTest: return "PressureSensorsView";
-                case SolmetoCalTestType.PressureSensorsPQTest: return "PQView";
-                case SolmetoCalTestType.TCMIntegrationTopSyringeStep:
-                case SolmetoCalTestType.TCMIntegrationBottomStep:
+                case SolmetoCalTestType.PressureLossTest:
+                case SolmetoCalTestType.PumpConnectionsTest: return "PressureSensorsView";
+                case SolmetoCalTestType.PerformanceQualificationTest: return "PQView";
+                case SolmetoCalTestType.TCMControlTest:
+                case SolmetoCalTestType.TCMPerformanceTest:
                 case SolmetoCalTestType.TCMIntegrationTest: return "TCMIntegrationTestView";
                 // Any new SolmetoCalTestType needs a case here; otherwise it logs a warning and
                 // returns null.

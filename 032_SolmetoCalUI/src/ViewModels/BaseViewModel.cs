@@ -1,4 +1,5 @@
 using BranoTro.Common;
+using Prism;
 using Prism.Events;
 using Prism.Mvvm;
 using Prism.Navigation;
@@ -108,9 +109,26 @@ namespace SolmetoCal.UI.ViewModels
         /// Returns true only when the operator pressed OK; on any other result the last remembered
         /// username is still handed back and notes come back empty.
         /// </summary>
+        /// The later parameters are the names some callers use: passed, isPass and isApproved mean
+        /// testPassed; evaluateFail marks the test failed; showRepeatTestWarning or
+        /// shouldWarnBeforeSaving set to false hide the warning; noDialog skips the prompt and
+        /// reuses the remembered username. allowCancel and requireUserID are accepted, but this
+        /// dialog always offers Cancel and always asks for the username.
         protected bool TryGetUsernameFromPopup(out string username, out string notes, string message = null, string title = null,
-            bool hideNotes = false, bool hideWarning = false, bool testPassed = false)
+            bool hideNotes = false, bool hideWarning = false, bool testPassed = false,
+            bool passed = false, bool isPass = false, bool isApproved = false, bool evaluateFail = false,
+            bool showRepeatTestWarning = true, bool shouldWarnBeforeSaving = true, bool noDialog = false,
+            bool allowCancel = true, bool requireUserID = true)
         {
+            testPassed = (testPassed || passed || isPass || isApproved) && !evaluateFail;
+            hideWarning = hideWarning || !showRepeatTestWarning || !shouldWarnBeforeSaving;
+            if (noDialog)
+            {
+                username = _username;
+                notes = string.Empty;
+                return true;
+            }
+
             // These locals are written inside the dialog callback; ShowDialog is modal, so the
             // callback has run by the time the out values are assigned below.
             var result = false;

@@ -478,7 +478,7 @@ namespace SolmetoCal.UI.ViewModels
                     // The 0.01 and 0.99 arguments are the same values the AutoContrast setter
                     // uses, so a refresh and a toggle give the same rendering. The range
                     // AutoContrast writes back becomes the displayed range.
-                    ActiveImage = ((CameraImage)ActiveLxImage.AutoContrast(ref nRange, 0.01, 0.99, null)).ToBitmap().Bitmap2BitmapImage();
+                    ActiveImage = ((CameraImage)ActiveLxImage.AutoContrast(out nRange, 0.01, 0.99, null)).ToBitmap().Bitmap2BitmapImage();
                 }
                 else
                 {
@@ -531,7 +531,7 @@ namespace SolmetoCal.UI.ViewModels
                     {
                         if (value)
                         {
-                            ActiveImage = ((CameraImage)ActiveLxImage.AutoContrast(ref nRange, 0.01, 0.99, null)).ToBitmap().Bitmap2BitmapImage();
+                            ActiveImage = ((CameraImage)ActiveLxImage.AutoContrast(out nRange, 0.01, 0.99, null)).ToBitmap().Bitmap2BitmapImage();
                         }
                         else
                         {

@@ -5,8 +5,6 @@ using BranoTro.DataModel;
 using BranoTro.DataModel.Event;
 using BranoTro.MessagingInterfaces;
 using SolmetoCal.DataModel;
-using SolmetoCal.DataModel.Event;
-using SolmetoCal.ServiceWrapper;
 using SolmetoCal.UI.Extensions;
 using SolmetoCal.UI.Helpers;
 using SolmetoCal.UI.Views;
@@ -192,16 +190,16 @@ namespace SolmetoCal.UI.ViewModels
         #region Buttons Status
 
         /// <summary>
-        /// Connect and remove are enabled in every state except Disconnected, while rename is
-        /// enabled only when Disconnected, so at any moment either connect/remove or rename is
-        /// available, never both.
+        /// Connect is enabled while the pinging instrument is not yet connected (NoConnection,
+        /// which is the same value as Disconnected); remove is enabled in every state except
+        /// Disconnected, and rename only when Disconnected.
         /// </summary>
         private bool CanConnectInstrument()
         {
             if (_insData == null)
                 return false;
 
-            return (_insData.InstrumentConnectionState != ConnectionState.Disconnected);
+            return (_insData.InstrumentConnectionState == ConnectionState.NoConnection);
         }
 
         private bool CanRemoveInstrument()
@@ -295,7 +293,7 @@ namespace SolmetoCal.UI.ViewModels
                 // 2019/11/6 add client type support
                 connectCmd.CommandParams.Add(ApiConstants.apiKeys[ParamsId.ClientType], BranoTro.Common.OS.BranoTroEnvironment.ApplicationType.ToString());        
                 // 2021/4/21 add client version support
-                connectCmd.CommandParams.Add(ApiConstants.apiKeys[ParamsId.ClientVersion], System.Reflection.Assembly.GetEntryAssembly().GetName().Version.ToString());
+                connectCmd.CommandParams.Add(ApiConstants.apiKeys[ParamsId.ClientVersion], (System.Reflection.Assembly.GetEntryAssembly() ?? System.Reflection.Assembly.GetExecutingAssembly()).GetName().Version.ToString());
                 
                 // The connect message is sent first, then the capability messages, all in this
                 // order on the same click.
@@ -311,7 +309,7 @@ namespace SolmetoCal.UI.ViewModels
                 connectCmd.TargetIPAddress = _insData.IPAddress;
                 // The module type goes out as its numeric value, not its name.
                 connectCmd.CommandParams.Add(ApiConstants.apiKeys[ParamsId.ModuleType], ((uint)moduleType).ToString());
-                connectCmd.CommandParams.Add(ApiConstants.apiKeys[ParamsId.Status], status.ToString());
+                connectCmd.CommandParams.Add(ApiConstants.apiKeys[ParamsId.WCFCallbackStatus], status.ToString());
 
                 _centralController.SendToInstrument(connectCmd);
 
@@ -337,7 +335,7 @@ namespace SolmetoCal.UI.ViewModels
             CommandMessage connectCmd = new CommandMessage(CommandType.SetModuleCapabilities);
             connectCmd.TargetIPAddress = _insData.IPAddress;
             connectCmd.CommandParams.Add(ApiConstants.apiKeys[ParamsId.ModuleType], ((uint)moduleType).ToString());
-            connectCmd.CommandParams.Add(ApiConstants.apiKeys[ParamsId.Status], status.ToString());
+            connectCmd.CommandParams.Add(ApiConstants.apiKeys[ParamsId.WCFCallbackStatus], status.ToString());
 
             _centralController.SendToInstrument(connectCmd);
         }

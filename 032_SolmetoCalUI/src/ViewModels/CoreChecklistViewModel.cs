@@ -224,7 +224,7 @@ namespace SolmetoCal.UI.ViewModels {
             try {
                 var resultTypes =
                 Enum.GetValues(typeof(SolmetoCalTestType))
-                    .Cast<SolmetoCalTestType>()
+                    .Cast<SolmetoCalTestType>().Distinct()
                     .ToList();
 
                 // Only test types flagged as core-reportable appear on the checklist.

@@ -12,7 +12,6 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Threading;
 using Unity;
-using SolmetoCal.DataModel.Instrument;
 using System.Linq.Expressions;
 using BranoTro.Common;
 using log4net;

@@ -5,7 +5,6 @@ using Prism.Regions;
 using System;
 using System.Linq;
 using System.Collections.ObjectModel;
-using UI = BranoTro.Common.UI;
 using Misc = BranoTro.Common;
 using BranoTro.DataModel;
 using BranoTro.DataModel.Event;
@@ -21,6 +20,8 @@ using System.Reflection;
 
 namespace SolmetoCal.UI.ViewModels
 {
+    // Declared inside the namespace so that UI means BranoTro.Common.UI, not SolmetoCal.UI.
+    using UI = BranoTro.Common.UI;
     /// <summary>
     /// Imaging module screen. Initialise is always available, and home, run and abort are enabled
     /// only after the camera reports success. The parameter table shows camera data and is the

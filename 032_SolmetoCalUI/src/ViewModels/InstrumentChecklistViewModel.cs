@@ -224,7 +224,7 @@ namespace SolmetoCal.UI.ViewModels
             {
                 // Starts from every test type and keeps only those marked as
                 // instrument-reportable.
-                var testTypes = Enum.GetValues(typeof(SolmetoCalTestType)).Cast<SolmetoCalTestType>().ToList();
+                var testTypes = Enum.GetValues(typeof(SolmetoCalTestType)).Cast<SolmetoCalTestType>().Distinct().ToList();
                 testTypes.RemoveAll(x => x.GetIsInstrumentReportableTest() == false);
                 var processes = new List<ReportProcessModel>();
 

@@ -16,7 +16,7 @@ using System.Windows;
 using Prism.Events;
 using BrineTo.DataModel;
 using log4net;
-using solmetoCal.Hardware;
+using SolmetoCal.Hardware;
 
 namespace SolmetoCal.UI.ViewModels
 {

@@ -12,9 +12,7 @@ using BranoTro.Common.Extensions;
 using BranoTro.Common.UI;
 using SolmetoCal.DataModel;
 using SolmetoCal.DataModel.Charts;
-using SolmetoCal.DataModel.Constants;
 using SolmetoCal.DataModel.Devices;
-using SolmetoCal.DataModel.Experiment;
 using SolmetoCal.DataModel.Limits;
 using SolmetoCal.DataModel.Reporting;
 using SolmetoCal.DataModel.Results;
@@ -273,7 +271,7 @@ public class InstrumentHistoryViewModel : BaseViewModel
 	{
 		if (string.IsNullOrEmpty(SerialNumber))
 		{
-			ToastNotifications.ShowInfoToast("Please select an instrument.", animateFade: true);
+			ToastNotifications.ShowInfoToast("Please select an instrument.", keepOpen: false);
 			return;
 		}
 		// The query is stored before the reload so ApplyFilters sees it; an empty or whitespace
@@ -286,7 +284,7 @@ public class InstrumentHistoryViewModel : BaseViewModel
 	{
 		if (string.IsNullOrEmpty(SerialNumber))
 		{
-			ToastNotifications.ShowInfoToast("Please select an instrument first.", animateFade: true);
+			ToastNotifications.ShowInfoToast("Please select an instrument first.", keepOpen: false);
 			return;
 		}
 		VistaFolderBrowserDialog vistaFolderBrowserDialog = new VistaFolderBrowserDialog();
@@ -315,7 +313,7 @@ public class InstrumentHistoryViewModel : BaseViewModel
 				// The timestamp keeps repeated exports apart, for example an instrument shown as
 				// "X" exported at 14:05:09 on a given day becomes "X_yyyyMMdd-140509.pdf".
 				string reportPathAndName = Path.Combine(folderPath, instrumentDto.DisplayName + "_" + System.DateTime.Now.ToString("yyyyMMdd-HHmmss") + ".pdf");
-				ToastNotifications.ShowInfoToast("Generating pdf...", animateFade: true);
+				ToastNotifications.ShowInfoToast("Generating pdf...", keepOpen: false);
 				await _reportRunner.GenerateHistoricalAll(instrumentDto, reportPathAndName);
 				// Opens the finished file in the viewer the system associates with PDF.
 				Process.Start(reportPathAndName);
@@ -323,7 +321,7 @@ public class InstrumentHistoryViewModel : BaseViewModel
 		}
 		catch (Exception ex)
 		{
-			ToastNotifications.ShowErrorToast("Export error: " + ex.Message, staysOpen: false);
+			ToastNotifications.ShowErrorToast("Export error: " + ex.Message, keepOpen: false);
 			throw new Exception("Error printing instrument history", ex);
 		}
 	}
@@ -348,7 +346,7 @@ public class InstrumentHistoryViewModel : BaseViewModel
 		}
 		catch (Exception ex)
 		{
-			ToastNotifications.ShowErrorToast("Result loading error: " + ex.Message, staysOpen: false);
+			ToastNotifications.ShowErrorToast("Result loading error: " + ex.Message, keepOpen: false);
 			_log.Error((object)"Error loading instrument history", (Exception)ex);
 			throw;
 		}

@@ -5,7 +5,6 @@ using Prism.Regions;
 using System;
 using System.Linq;
 using System.Collections.ObjectModel;
-using UI = BranoTro.Common.UI;
 using Misc = BranoTro.Common;
 using BranoTro.DataModel;
 using BranoTro.DataModel.Event;
@@ -16,6 +15,8 @@ using BrineTo.DataModel;
 
 namespace SolmetoCal.UI.ViewModels
 {
+    // Declared inside the namespace so that UI means BranoTro.Common.UI, not SolmetoCal.UI.
+    using UI = BranoTro.Common.UI;
     /// <summary>
     /// Screen for one light source: picks a colour, opens the device, then turns lights on or all
     /// off. Every action targets the instrument whose ID matches the active instrument at the time

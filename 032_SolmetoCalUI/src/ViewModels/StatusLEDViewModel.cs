@@ -1,5 +1,6 @@
 using SolmetoCal.UI.ViewModels.Calibration;
 using BranoTro.Common.DataModel;
+using BranoTro.Common;
 using BranoTro.Common.UI;
 using BranoTro.CntControl;
 using BranoTro.DataModel;

@@ -22,7 +22,7 @@ using SolmetoCal.UI.Views;
 using SolmetoCal.Controls;
 using SolmetoCal.DataModel;
 using SolmetoCal.UI.Extensions;
-using solmetoCal.Hardware;
+using SolmetoCal.Hardware;
 using Unity;
 using BranoTro.Common.UI;
 

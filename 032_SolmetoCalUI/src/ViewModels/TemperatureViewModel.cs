@@ -1,4 +1,5 @@
 using BranoTro.Common.DataModel;
+using BranoTro.DataModel;
 using BranoTro.CntControl;
 using BranoTro.MessagingInterfaces;
 using SolmetoCal.Controls;
@@ -19,7 +20,7 @@ using System.Text;
 using Prism.Regions;
 using BrineTo.DataModel;
 using BranoTro.Common;
-using solmetoCal.Hardware;
+using SolmetoCal.Hardware;
 using System.Timers;
 using Prism.Services.Dialogs;
 using SolmetoCal.DataModel;
@@ -30,7 +31,6 @@ using log4net;
 using SolmetoCal.UI.Views.Charts;
 using BranoTro.Common.OS;
 using BranoTro.Common.Extensions;
-using BranoTro.Common.Calibration;
 using Unity;
 
 namespace SolmetoCal.UI.ViewModels
@@ -1085,7 +1085,7 @@ namespace SolmetoCal.UI.ViewModels
                 string errMsg = null;
                 // Cartridge creation runs on the thread pool while this thread blocks for the
                 // result. errMsg is read only after GetResult has returned.
-                temperatureCartridge = Task.Run(() => solmetoCal.Hardware.TemperatureCartridge.CreateTemperatureCartridge(_conversionModel, false, out errMsg)).GetAwaiter().GetResult();
+                temperatureCartridge = Task.Run(() => SolmetoCal.Hardware.TemperatureCartridge.CreateTemperatureCartridge(_conversionModel, false, out errMsg)).GetAwaiter().GetResult();
                 if (!string.IsNullOrEmpty(errMsg))
                 {
                     ToastNotifications.ShowErrorToast(errMsg, false);

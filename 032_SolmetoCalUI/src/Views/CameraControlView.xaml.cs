@@ -4,14 +4,8 @@ using System.Runtime.CompilerServices;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Interop;
-using Emgu.CV;
-using Emgu.CV.Structure;
-using BranoTro.Common.Input;
-using BranoTro.ImageProcessing.Cameras;
 using SolmetoCal.UI.ViewModels;
 using System.Windows.Markup;
-using Emgu.CV.OCR;
-using BranoTro.ImageProcessing.CameraSpinnaker;
 
 
 

@@ -1,14 +1,10 @@
 using SolmetoCal.DataModel;
-using BrineTo.DataModel.CommandOptions;
-using BrineTo.DataModel.Communication;
 using SolmetoCal.UI.ViewModels;
 using System.Windows.Controls;
 using System.Windows;
 using System.Windows.Markup;
-using SolmetoCal.DataModel.Controllers;
 using SolmetoCal.Hardware;
 using System.IO.Ports;
-using SolmetoCal.DataModel.Protocols;
 
 namespace SolmetoCal.UI.Views
 {

@@ -1,5 +1,4 @@
 using SolmetoCal.DataModel;
-using SolmetoCal.UI.Converters;
 using SolmetoCal.UI.ViewModels;
 using log4net;
 using System.Windows.Controls;

@@ -1,6 +1,3 @@
-using BranoTro.Common.Input;
-using BrineTo.DataModel.CommandOptions;
-using BrineTo.DataModel.Communication;
 using SolmetoCal.DataModel;
 using SolmetoCal.UI.ViewModels;
 using System.IO.Ports;

@@ -1,7 +1,7 @@
 using System.Collections.Concurrent;
 using System.Windows;
 using System.Windows.Controls;
-using BranoTro.CntConnector;
+using BranoTro.CtConnector;
 using SolmetoCal.DataModel;
 using SolmetoCal.Hardware;
 using log4net;

@@ -5,8 +5,7 @@ using BrineTo.DataModel;
 namespace SolmetoCal.Controls
 {
     /// <summary>
-    /// Calibration operations exposed to callers; clamp and unclamp live only on the concrete
-    /// class.
+    /// Calibration operations exposed to callers.
     /// </summary>
     public interface ICalManager
     {
@@ -14,6 +13,8 @@ namespace SolmetoCal.Controls
         void OnInitCalSystem(CalibrateType cType);
         void OnHomeAllCalSystem(CalibrateType cType);
         void OnAutoFocusCalSystem(AutoFocusParameters parameter);
+        void OnClamp();
+        void OnUnclamp();
 
         /// <summary>
         /// Sleeps for timeDelay_ms, then switches off all lights.

@@ -8,9 +8,8 @@ using BranoTro.DataModel.Event;
 using BranoTro.CntControl;
 using BranoTro.Common;
 using BranoTro.DataModel;
-using BranoTro.ImageProcessing.Analysis;
 using BranoTro.Common.UI;
-using BranoTro.CntConnector;
+using BranoTro.CtConnector;
 using BranoTro.MessagingInterfaces;
 using Prism.Commands;
 using Prism.Events;
@@ -28,6 +27,7 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using SolmetoCal.UI.Views.Calibration;
 using System.Windows.Threading;
+using Unity;
 
 namespace SolmetoCal.UI.ViewModels.Calibration
 {

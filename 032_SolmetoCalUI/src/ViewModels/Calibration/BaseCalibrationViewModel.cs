@@ -13,6 +13,7 @@ using Prism.Commands;
 using Prism.Events;
 using Prism.Regions;
 using System;
+using Unity;
 using System.Diagnostics;
 using System.Globalization;
 using System.Linq;
@@ -259,7 +260,7 @@ namespace SolmetoCal.UI.ViewModels.Calibration
                     {
                         // The range is filled by AutoContrast from the 1% and 99% intensity points
                         // of the image, and the same range is shown in DisplayRange below.
-                        ActiveImage = ActiveLxImage.AutoContrast(ref range, 0.01, 0.99).ToBitmap().Bitmap2BitmapImage();
+                        ActiveImage = ActiveLxImage.AutoContrast(out range, 0.01, 0.99).ToBitmap().Bitmap2BitmapImage();
                     }
                     else
                     {
@@ -984,7 +985,7 @@ namespace SolmetoCal.UI.ViewModels.Calibration
                         Range range = new Range(0, 1);
                         if (AutoContrast)
                         {
-                            ActiveImage = data.image.AutoContrast(ref range, 0.01, 0.99).ToBitmap().Bitmap2BitmapImage();
+                            ActiveImage = data.image.AutoContrast(out range, 0.01, 0.99).ToBitmap().Bitmap2BitmapImage();
                         }
                         else
                         {
@@ -1057,7 +1058,7 @@ namespace SolmetoCal.UI.ViewModels.Calibration
                 ActiveLxImage = SessionInsData.CurrentLxImage;
                 if (AutoContrast)
                 {
-                    ActiveImage = ActiveLxImage.AutoContrast(ref range, 0.01, 0.99).ToBitmap().Bitmap2BitmapImage();
+                    ActiveImage = ActiveLxImage.AutoContrast(out range, 0.01, 0.99).ToBitmap().Bitmap2BitmapImage();
                 }
                 else
                 {

@@ -492,7 +492,7 @@ namespace SolmetoCal.UI.ViewModels.Calibration
             // Read the preference settings
             try
             {
-                var pageParams = LoadPageParameters("CoreCalibration");
+                var pageParams = jq.LoadPageParameters("CoreCalibration");
                 if (pageParams.Any())
                 {
                     // Required keys throw when they are missing, and the catch logs the error,
@@ -600,7 +600,7 @@ namespace SolmetoCal.UI.ViewModels.Calibration
                 SessionInsData.CalibrationText += "Init System.\n";
 
                 CalibrateType = CalibrateType.Core;
-                OnInitCalSystem(CalibrateType);
+                jq.OnInitCalSystem(CalibrateType);
                 // always turn off the overlay at beginning
                 CurrentOverlay = null;
             }
@@ -658,12 +658,12 @@ namespace SolmetoCal.UI.ViewModels.Calibration
                 // for that type.
                 if (IsClamped)
                 {
-                    OnUnclamp();
+                    jq.OnUnclamp();
                     ClampActionLabel = "Unclamping";
                 }
                 else
                 {
-                    OnClamp();
+                    jq.OnClamp();
                     ClampActionLabel = "Clamping";
                 }
             }
@@ -1612,7 +1612,7 @@ namespace SolmetoCal.UI.ViewModels.Calibration
             bool bc = false;
             // IsCartridgeBarcodeMatch may set _cartridgeConfig; the branches below clear it again
             // unless the type is supported and bc holds.
-            bool bres = SystemData.IsCartridgeBarcodeMatch(Barcode, ref bc, ref _cartridgeConfig);
+            bool bres = SystemData.IsCartridgeBarcodeMatch(Barcode, out bc, out _cartridgeConfig);
 
             // A type supported by the connected instrument with a barcode match shows the
             // cartridge name. An unsupported type shows "Unknown" but keeps the config, so Calc

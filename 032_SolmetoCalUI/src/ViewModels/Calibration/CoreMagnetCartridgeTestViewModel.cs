@@ -13,7 +13,6 @@ using Prism.Events;
 using Prism.Regions;
 using SolmetoCal.DataModel.Results;
 using BrineTo.DataModel;
-using LifeCell.Hardware;
 using System.Security.Principal;
 using BranoTro.CntControl;
 using Prism.Services.Dialogs;
@@ -25,9 +24,8 @@ using System.Windows.Resources;
 using BranoTro.ImageProcessing;
 using System.Windows.Controls;
 using SolmetoCal.UI.Views.Calibration;
-using SolmetoCal.UI.Models;
 
-using ParameterModel = SolmetoCal.UI.Models.ParameterModel;
+using ParameterModel = SolmetoCal.UI.ViewModels.ParameterModel;
 
 namespace SolmetoCal.UI.ViewModels.Calibration
 {

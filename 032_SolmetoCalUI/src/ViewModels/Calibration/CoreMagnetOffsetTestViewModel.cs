@@ -8,7 +8,6 @@ using BranoTro.Common;
 using BrineTo.DataModel;
 using BranoTro.DataModel.Event;
 using BranoTro.Common.UI;
-using BranoTro.Common.LevSys;
 using SolmetoCal.DataModel;
 using SolmetoCal.UI.Extensions;
 using BranoTro.MessagingInterfaces;

@@ -290,12 +290,12 @@ namespace SolmetoCal.UI.ViewModels.Calibration
                 // choice uses the last state the instrument confirmed.
                 if (IsClamped)
                 {
-                    OnUnclamp();
+                    jq.OnUnclamp();
                     ClampActionLabel = "Unclamping";
                 }
                 else
                 {
-                    OnClamp();
+                    jq.OnClamp();
                     ClampActionLabel = "Clamping";
                 }
             }
@@ -734,6 +734,22 @@ namespace SolmetoCal.UI.ViewModels.Calibration
         {
             get => _enableTECParameters;
             set => SetProperty(ref _enableTECParameters, value);
+        }
+        #endregion
+
+        #region Disabled Methods
+        // The EMC runs drive the instrument themselves; the base view's home, live-image and
+        // autofocus buttons do nothing here.
+        protected override void OnHomeAll()
+        {
+        }
+
+        protected override void OnLiveImage()
+        {
+        }
+
+        protected override void OnAutoFocus()
+        {
         }
         #endregion
     }

@@ -1,6 +1,5 @@
 using BranoTro.Common;
 using BranoTro.CntControl;
-using BranoTro.Common.LevSys;
 using BranoTro.Common.UI;
 using BranoTro.DataModel;
 using BranoTro.DataModel.Event;
@@ -21,11 +20,8 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Threading;
 using Unity;
-using BranoTro.DataModel.DAO;
 using Prism.Mvvm;
-using BrineTo.DataModel.Base;
 using Unity.Lifetime;
-using SolmetoCal.UI.Models;
 
 namespace SolmetoCal.UI.ViewModels.Calibration
 {

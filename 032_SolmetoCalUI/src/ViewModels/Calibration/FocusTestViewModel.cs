@@ -2,7 +2,6 @@ namespace SolmetoCal.UI.ViewModels.Calibration
 {
     using BranoTro.CntControl;
     using BranoTro.Common;
-    using BranoTro.Common.Enums;
     using BranoTro.Common.UI;
     using BranoTro.DataModel;
     using BranoTro.DataModel.Event;
@@ -17,6 +16,7 @@ namespace SolmetoCal.UI.ViewModels.Calibration
     using System.Collections.Generic;
     using System.Collections.ObjectModel;
     using System.Data;
+    using CommandType = BranoTro.MessagingInterfaces.CommandType;
     using System.Globalization;
     using System.Linq;
     using System.Threading;
@@ -260,7 +260,7 @@ namespace SolmetoCal.UI.ViewModels.Calibration
                     LightName = "Green"
                 };
 
-                _hardwareConnector.OnAutoFocusCalSystem(param);
+                jq.OnAutoFocusCalSystem(param);
             }
             catch (Exception ex)
             {
@@ -549,7 +549,7 @@ namespace SolmetoCal.UI.ViewModels.Calibration
                 }
                 LCLog.Debug("OnInitSystem");
                 SessionInsData.CalibrationText += "Init System.\n";
-                _hardwareConnector.OnInitCalSystem(CalibrateType.OpticalUniformity);
+                jq.OnInitCalSystem(CalibrateType.OpticalUniformity);
             }
             catch (Exception ex)
             {
@@ -568,7 +568,7 @@ namespace SolmetoCal.UI.ViewModels.Calibration
                 }
 
                 SessionInsData.CalibrationText += "Home System.\n";
-                _hardwareConnector.OnHomeAllCalSystem(CalibrateType.OpticalUniformity);
+                jq.OnHomeAllCalSystem(CalibrateType.OpticalUniformity);
 
                 // Homing also sends CloseCover tagged with the Periscope calibrate type, not
                 // OpticalUniformity.
@@ -613,7 +613,7 @@ namespace SolmetoCal.UI.ViewModels.Calibration
                     // is not blocked while streaming stops.
                     ThreadPool.QueueUserWorkItem((func) =>
                     {
-                        _hardwareConnector.OnDelayTurnOffLight(1000);
+                        jq.OnDelayTurnOffLight(1000);
                     });
                 }
                 // The flag flips after the command is chosen, so each call alternates start and
@@ -632,7 +632,7 @@ namespace SolmetoCal.UI.ViewModels.Calibration
 
         private void UpdateParameters()
         {
-            var pars = _hardwareConnector.LoadPageParameters("FocusTest");
+            var pars = jq.LoadPageParameters("FocusTest");
             // If the page has no stored parameters, the current exposure, focus limits and step
             // size are kept, and the step size stays at its default of 0.2.
             if (pars.Count() > 0)

@@ -1,4 +1,4 @@
-using BranoTro.CntConnector;
+using BranoTro.CtConnector;
 using BranoTro.Common;
 using BranoTro.Common.Extensions;
 using BranoTro.Common.UI;
@@ -363,11 +363,11 @@ namespace SolmetoCal.UI.ViewModels.Calibration
             IDictionary<string, EvalResult> results = new BaseBrightnessUniformityTestResults(SolmetoCalTestType.OpticalBrightness, SessionInsData?.InstrumentProductInfo?.InstrumentSN, SessionInsData?.InstrumentProductInfo?.InstrumentName, SessionInsData?.InstrumentConfiguration?.MgCore?.InstalledSerialNumber, SessionInsData?.InstrumentProductInfo?.SoftwareVersion, null, null, new OpticalUniformityData(uniformity)).EvaluateAll();
             // The result text is looked up by property name. A metric with no tolerance defined
             // gives a missing key, and its cell is left blank instead of throwing.
-            datatable.Add(new ParameterModel("Uniformity Brightfield", "TextBox", valid_data ? $"{uniformity.MinMaxRatio * 100:N0} %" : "", "Uniformity", true, results.ContainsKey(nameof(BaseBrightnessUniformityTestResults.MinMaxRatio)) && valid_data ? results[nameof(BaseBrightnessUniformityTestResults.MinMaxRatio)].GetEnumDesc() : ""));
-            datatable.Add(new ParameterModel("Sensitivity Brightfield", "TextBox", valid_data ? uniformity.Sensitivity.ToString("N2") : "", "Sensitivity (Intensity / us)", true, results.ContainsKey(nameof(BaseBrightnessUniformityTestResults.Sensitivity)) && valid_data ? results[nameof(BaseBrightnessUniformityTestResults.Sensitivity)].GetEnumDesc() : ""));
-            datatable.Add(new ParameterModel("Average Brightness Brightfield", "TextBox", valid_data ? uniformity.AverageIntensity.ToString("0") : "", "Average Intensity", true, results.ContainsKey(nameof(BaseBrightnessUniformityTestResults.AverageIntensity)) && valid_data ? results[nameof(BaseBrightnessUniformityTestResults.AverageIntensity)].GetEnumDesc() : ""));
-            datatable.Add(new ParameterModel("Max Brightfield Pos X", "TextBox", valid_data ? uniformity.MaxPos.X.ToString("0") : "", "Max Position X", true, results.ContainsKey(nameof(BaseBrightnessUniformityTestResults.MaxPosX)) && valid_data ? results[nameof(BaseBrightnessUniformityTestResults.MaxPosX)].GetEnumDesc() : ""));
-            datatable.Add(new ParameterModel("Max Brightfield Pos Y", "TextBox", valid_data ? uniformity.MaxPos.Y.ToString("0") : "", "Max Position Y", true, results.ContainsKey(nameof(BaseBrightnessUniformityTestResults.MaxPosY)) && valid_data ? results[nameof(BaseBrightnessUniformityTestResults.MaxPosY)].GetEnumDesc() : ""));
+            datatable.Add(new ParameterModel("Uniformity Brightfield", "TextBox", valid_data ? $"{uniformity.MinMaxRatio * 100:N0} %" : "", "Uniformity", true, results.ContainsKey("MinMaxRatio") && valid_data ? results["MinMaxRatio"].GetEnumDesc() : ""));
+            datatable.Add(new ParameterModel("Sensitivity Brightfield", "TextBox", valid_data ? uniformity.Sensitivity.ToString("N2") : "", "Sensitivity (Intensity / us)", true, results.ContainsKey("Sensitivity") && valid_data ? results["Sensitivity"].GetEnumDesc() : ""));
+            datatable.Add(new ParameterModel("Average Brightness Brightfield", "TextBox", valid_data ? uniformity.AverageIntensity.ToString("0") : "", "Average Intensity", true, results.ContainsKey("AverageIntensity") && valid_data ? results["AverageIntensity"].GetEnumDesc() : ""));
+            datatable.Add(new ParameterModel("Max Brightfield Pos X", "TextBox", valid_data ? uniformity.MaxPos.X.ToString("0") : "", "Max Position X", true, results.ContainsKey("MaxPosX") && valid_data ? results["MaxPosX"].GetEnumDesc() : ""));
+            datatable.Add(new ParameterModel("Max Brightfield Pos Y", "TextBox", valid_data ? uniformity.MaxPos.Y.ToString("0") : "", "Max Position Y", true, results.ContainsKey("MaxPosY") && valid_data ? results["MaxPosY"].GetEnumDesc() : ""));
             // The flat-field flag is passed in by the caller. For the saved table it is set only
             // when a stored correction exists.
             datatable.Add(new ParameterModel("FlatField Image", "TextBox", flatFieldSavedBrightfield ? "Defined" : "", "FlatField", false));
@@ -389,11 +389,11 @@ namespace SolmetoCal.UI.ViewModels.Calibration
             List<ParameterModel> datatable = new List<ParameterModel>();
             bool valid_data = (uniformity.AverageIntensity > 0);
             IDictionary<string, EvalResult> results = new BaseBrightnessUniformityTestResults(SolmetoCalTestType.OpticalBrightness_Blue, SessionInsData?.InstrumentProductInfo?.InstrumentSN, SessionInsData?.InstrumentProductInfo?.InstrumentName, SessionInsData?.InstrumentConfiguration?.MgCore?.InstalledSerialNumber, SessionInsData?.InstrumentProductInfo?.SoftwareVersion, null, null, new OpticalUniformityData(uniformity)).EvaluateAll();
-            datatable.Add(new ParameterModel("Uniformity Green Fluoro", "TextBox", valid_data ? $"{uniformity.MinMaxRatio * 100:N0} %" : "", "Uniformity", true, results.ContainsKey(nameof(BaseBrightnessUniformityTestResults.MinMaxRatio)) && valid_data ? results[nameof(BaseBrightnessUniformityTestResults.MinMaxRatio)].GetEnumDesc() : ""));
-            datatable.Add(new ParameterModel("Sensitivity Green Fluoro", "TextBox", valid_data ? uniformity.Sensitivity.ToString("N2") : "", "Sensitivity (Intensity / us)", true, results.ContainsKey(nameof(BaseBrightnessUniformityTestResults.Sensitivity)) && valid_data ? results[nameof(BaseBrightnessUniformityTestResults.Sensitivity)].GetEnumDesc() : ""));
-            datatable.Add(new ParameterModel("Average Brightness Green Fluoro", "TextBox", valid_data ? uniformity.AverageIntensity.ToString("0") : "", "Average Intensity", true, results.ContainsKey(nameof(BaseBrightnessUniformityTestResults.AverageIntensity)) && valid_data ? results[nameof(BaseBrightnessUniformityTestResults.AverageIntensity)].GetEnumDesc() : ""));
-            datatable.Add(new ParameterModel("Max Green Fluoro Pos X", "TextBox", valid_data ? uniformity.MaxPos.X.ToString("0") : "", "Max Position X", true, results.ContainsKey(nameof(BaseBrightnessUniformityTestResults.MaxPosX)) && valid_data ? results[nameof(BaseBrightnessUniformityTestResults.MaxPosX)].GetEnumDesc() : ""));
-            datatable.Add(new ParameterModel("Max Green Fluoro Pos Y", "TextBox", valid_data ? uniformity.MaxPos.Y.ToString("0") : "", "Max Position Y", true, results.ContainsKey(nameof(BaseBrightnessUniformityTestResults.MaxPosY)) && valid_data ? results[nameof(BaseBrightnessUniformityTestResults.MaxPosY)].GetEnumDesc() : ""));
+            datatable.Add(new ParameterModel("Uniformity Green Fluoro", "TextBox", valid_data ? $"{uniformity.MinMaxRatio * 100:N0} %" : "", "Uniformity", true, results.ContainsKey("MinMaxRatio") && valid_data ? results["MinMaxRatio"].GetEnumDesc() : ""));
+            datatable.Add(new ParameterModel("Sensitivity Green Fluoro", "TextBox", valid_data ? uniformity.Sensitivity.ToString("N2") : "", "Sensitivity (Intensity / us)", true, results.ContainsKey("Sensitivity") && valid_data ? results["Sensitivity"].GetEnumDesc() : ""));
+            datatable.Add(new ParameterModel("Average Brightness Green Fluoro", "TextBox", valid_data ? uniformity.AverageIntensity.ToString("0") : "", "Average Intensity", true, results.ContainsKey("AverageIntensity") && valid_data ? results["AverageIntensity"].GetEnumDesc() : ""));
+            datatable.Add(new ParameterModel("Max Green Fluoro Pos X", "TextBox", valid_data ? uniformity.MaxPos.X.ToString("0") : "", "Max Position X", true, results.ContainsKey("MaxPosX") && valid_data ? results["MaxPosX"].GetEnumDesc() : ""));
+            datatable.Add(new ParameterModel("Max Green Fluoro Pos Y", "TextBox", valid_data ? uniformity.MaxPos.Y.ToString("0") : "", "Max Position Y", true, results.ContainsKey("MaxPosY") && valid_data ? results["MaxPosY"].GetEnumDesc() : ""));
             datatable.Add(new ParameterModel("FlatField Image", "TextBox", flatFieldSavedGreenFluoro ? "Defined" : "", "FlatField", false));
             if (capturetime.HasValue) 
             { 
@@ -412,11 +412,11 @@ namespace SolmetoCal.UI.ViewModels.Calibration
             List<ParameterModel> datatable = new List<ParameterModel>();
             bool valid_data = (uniformity.AverageIntensity > 0);
             IDictionary<string, EvalResult> results = new BaseBrightnessUniformityTestResults(SolmetoCalTestType.OpticalBrightness_Yellow, SessionInsData?.InstrumentProductInfo?.InstrumentSN, SessionInsData?.InstrumentProductInfo?.InstrumentName, SessionInsData?.InstrumentConfiguration?.MgCore?.InstalledSerialNumber, SessionInsData?.InstrumentProductInfo?.SoftwareVersion, null, null, new OpticalUniformityData(uniformity)).EvaluateAll();
-            datatable.Add(new ParameterModel("Uniformity Red Fluoro", "TextBox", valid_data ? $"{uniformity.MinMaxRatio * 100:N0} %" : "", "Uniformity", true, results.ContainsKey(nameof(BaseBrightnessUniformityTestResults.MinMaxRatio)) && valid_data ? results[nameof(BaseBrightnessUniformityTestResults.MinMaxRatio)].GetEnumDesc() : ""));
-            datatable.Add(new ParameterModel("Sensitivity Red Fluoro", "TextBox", valid_data ? uniformity.Sensitivity.ToString("N2") : "", "Sensitivity (Intensity / us)", true, results.ContainsKey(nameof(BaseBrightnessUniformityTestResults.Sensitivity)) && valid_data ? results[nameof(BaseBrightnessUniformityTestResults.Sensitivity)].GetEnumDesc() : ""));
-            datatable.Add(new ParameterModel("Average Brightness Red Fluoro", "TextBox", valid_data ? uniformity.AverageIntensity.ToString("0") : "", "Average Intensity", true, results.ContainsKey(nameof(BaseBrightnessUniformityTestResults.AverageIntensity)) && valid_data ? results[nameof(BaseBrightnessUniformityTestResults.AverageIntensity)].GetEnumDesc() : ""));
-            datatable.Add(new ParameterModel("Max Red Fluoro Pos X", "TextBox", valid_data ? uniformity.MaxPos.X.ToString("0") : "", "Max Position X", true, results.ContainsKey(nameof(BaseBrightnessUniformityTestResults.MaxPosX)) && valid_data ? results[nameof(BaseBrightnessUniformityTestResults.MaxPosX)].GetEnumDesc() : ""));
-            datatable.Add(new ParameterModel("Max Red Fluoro Pos Y", "TextBox", valid_data ? uniformity.MaxPos.Y.ToString("0") : "", "Max Position Y", true, results.ContainsKey(nameof(BaseBrightnessUniformityTestResults.MaxPosY)) && valid_data ? results[nameof(BaseBrightnessUniformityTestResults.MaxPosY)].GetEnumDesc() : ""));
+            datatable.Add(new ParameterModel("Uniformity Red Fluoro", "TextBox", valid_data ? $"{uniformity.MinMaxRatio * 100:N0} %" : "", "Uniformity", true, results.ContainsKey("MinMaxRatio") && valid_data ? results["MinMaxRatio"].GetEnumDesc() : ""));
+            datatable.Add(new ParameterModel("Sensitivity Red Fluoro", "TextBox", valid_data ? uniformity.Sensitivity.ToString("N2") : "", "Sensitivity (Intensity / us)", true, results.ContainsKey("Sensitivity") && valid_data ? results["Sensitivity"].GetEnumDesc() : ""));
+            datatable.Add(new ParameterModel("Average Brightness Red Fluoro", "TextBox", valid_data ? uniformity.AverageIntensity.ToString("0") : "", "Average Intensity", true, results.ContainsKey("AverageIntensity") && valid_data ? results["AverageIntensity"].GetEnumDesc() : ""));
+            datatable.Add(new ParameterModel("Max Red Fluoro Pos X", "TextBox", valid_data ? uniformity.MaxPos.X.ToString("0") : "", "Max Position X", true, results.ContainsKey("MaxPosX") && valid_data ? results["MaxPosX"].GetEnumDesc() : ""));
+            datatable.Add(new ParameterModel("Max Red Fluoro Pos Y", "TextBox", valid_data ? uniformity.MaxPos.Y.ToString("0") : "", "Max Position Y", true, results.ContainsKey("MaxPosY") && valid_data ? results["MaxPosY"].GetEnumDesc() : ""));
             datatable.Add(new ParameterModel("FlatField Image", "TextBox", flatFieldSavedRedFluoro ? "Defined" : "", "FlatField", false));
             if (capturetime.HasValue) 
             { 
@@ -516,7 +516,7 @@ namespace SolmetoCal.UI.ViewModels.Calibration
 
                 LCLog.Debug("OnInitSystem");
                 SessionInsData.CalibrationText += "Init System.\n";
-                CalibrationHelper.OnInitCalSystem(CalibrateType.IlluminationBrightness);
+                jq.OnInitCalSystem(CalibrateType.IlluminationBrightness);
             }
             catch (Exception ex)
             {
@@ -532,7 +532,7 @@ namespace SolmetoCal.UI.ViewModels.Calibration
         /// </summary>
         private void UpdateParameters()
         {
-            var dictP = CalibrationHelper.LoadPageParameters("IlluminationBrightnessGeneral");
+            var dictP = jq.LoadPageParameters("IlluminationBrightnessGeneral");
             if (dictP.Count() > 0)
             {
                 MinExpValue = double.Parse(dictP["exposureMin"], System.Globalization.CultureInfo.InvariantCulture);

@@ -401,7 +401,7 @@ namespace SolmetoCal.UI.ViewModels.Calibration
         CalibrateType = CalibrateType.OpticalCenterCalibration;
         SessionInsData.CalibrationText += "Init System.\n";
 
-        CommunicationServer.Instance.OnInitCalSystem(CalibrateType.OpticalCenterCalibration);
+        jq.OnInitCalSystem(CalibrateType.OpticalCenterCalibration);
       }
       catch (Exception ex)
       {
@@ -443,7 +443,7 @@ namespace SolmetoCal.UI.ViewModels.Calibration
     }
     private void UpdateParameters()
     {
-      Dictionary<string, string> param = CommunicationServer.Instance.LoadPageParameters("OpticalAlignment");
+      Dictionary<string, string> param = jq.LoadPageParameters("OpticalAlignment");
       // An empty parameter set leaves the field defaults in place, for example SplitWidth 0.020
       // and XFOV 7.065. A set that lacks any of these keys throws on lookup.
       if (param.Count() > 0)

@@ -19,7 +19,6 @@ using BranoTro.Common;
 using BranoTro.Common.Extensions;
 using BranoTro.Common.UI;
 using BranoTro.DataModel.Event;
-using BranoTro.DataModel.Results;
 using BranoTro.CntControl;
 
 namespace SolmetoCal.UI.ViewModels.Calibration
@@ -163,7 +162,7 @@ namespace SolmetoCal.UI.ViewModels.Calibration
                 LCLog.Debug("OnInitSystem");
                 SessionInsData.CalibrationText += "Init System.\n";
 
-                CalCentralController.OnInitCalSystem(CalibrateType.OpticalBackground);
+                jq.OnInitCalSystem(CalibrateType.OpticalBackground);
             }
             catch (Exception ex)
             {
@@ -241,7 +240,7 @@ namespace SolmetoCal.UI.ViewModels.Calibration
         private void UpdateParameters()
         {
             //read parameters for testing ...
-            var dictionaryTestParams = CalCentralController.LoadPageParameters("BrightfieldBackground");
+            var dictionaryTestParams = jq.LoadPageParameters("BrightfieldBackground");
             // Brightfield uses the instrument's configured brightfield exposure. Green and red
             // take their exposure from the "TestExposure" page parameter.
             _brightfieldTestExpVal = _sessionInsData.InstrumentConfiguration.Imaging.BrightField.ExposureTime;
@@ -253,14 +252,14 @@ namespace SolmetoCal.UI.ViewModels.Calibration
             _brightfieldObjectROIYSize = double.Parse(dictionaryTestParams["ArtifactObjectROIYSize"], CultureInfo.InvariantCulture);
             _brightfieldObjectThreSDScaler = double.Parse(dictionaryTestParams["ArtifactObjectThreSDScaler"], CultureInfo.InvariantCulture);
 
-            dictionaryTestParams = CalCentralController.LoadPageParameters("GreenFluoroBackground");
+            dictionaryTestParams = jq.LoadPageParameters("GreenFluoroBackground");
             _greenFluoroTestExpVal = double.Parse(dictionaryTestParams["TestExposure"], CultureInfo.InvariantCulture);
             _greenFluoroSubtraction = bool.Parse(dictionaryTestParams["IlluminationPatternSubtraction"]);
             _greenFluoroObjectSize = double.Parse(dictionaryTestParams["MinArtifactObjectArea"], CultureInfo.InvariantCulture);
             _greenFluoroObjectROIYSize = double.Parse(dictionaryTestParams["ArtifactObjectROIYSize"], CultureInfo.InvariantCulture);
             _greenFluoroObjectThreSDScaler = double.Parse(dictionaryTestParams["ArtifactObjectThreSDScaler"], CultureInfo.InvariantCulture);
 
-            dictionaryTestParams = CalCentralController.LoadPageParameters("RedFluoroBackground");
+            dictionaryTestParams = jq.LoadPageParameters("RedFluoroBackground");
             _redFluoroTestExpVal = double.Parse(dictionaryTestParams["TestExposure"], CultureInfo.InvariantCulture);
             _redFluoroSubtraction = bool.Parse(dictionaryTestParams["IlluminationPatternSubtraction"]);
             _redFluoroObjectSize = double.Parse(dictionaryTestParams["MinArtifactObjectArea"], CultureInfo.InvariantCulture);

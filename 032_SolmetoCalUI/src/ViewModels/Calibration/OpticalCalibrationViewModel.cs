@@ -1,7 +1,7 @@
 using BranoTro.CntControl;
 using BranoTro.Common;
 using BranoTro.Common.UI;
-using BranoTro.Common.UnityIoC;
+using static BranoTro.Common.UnityIoC;
 using BranoTro.DataModel;
 using BranoTro.DataModel.Event;
 using BranoTro.MessagingInterfaces;
@@ -987,7 +987,7 @@ namespace SolmetoCal.UI.ViewModels.Calibration
                                             SessionInsData.CurrentLxImage);
                     return;
                 }
-                CalibrateType calParam = data.CalParam;
+                CalAutoParams calParam = data.CalParam;
                 FocusValue = data.FocusPos;
                 ExpValue = data.Exp;
                 SystemConfig config = SessionInsData.InstrumentConfiguration;

@@ -1,6 +1,5 @@
 using BranoTro.Common;
 using BranoTro.CntControl;
-using BranoTro.CntControl.Interface;
 using BranoTro.Common.UI;
 using BranoTro.DataModel;
 using BranoTro.DataModel.Event;
@@ -10,7 +9,6 @@ using SolmetoCal.DataModel;
 using SolmetoCal.DataModel.Results;
 using SolmetoCal.UI.Extensions;
 using BrineTo.DataModel;
-using BrineTo.DataModel.Results;
 using Prism.Commands;
 using Prism.Regions;
 using Prism.Services.Dialogs;

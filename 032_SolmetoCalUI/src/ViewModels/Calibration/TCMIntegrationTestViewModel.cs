@@ -1,4 +1,5 @@
 using System;
+using Unity;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Drawing;
@@ -16,14 +17,14 @@ using System.Windows.Input;
 using BranoTro.Common;
 using BranoTro.Common.DataModel;
 using BranoTro.Common.OS;
-using BranoTro.Common.UnityIoC;
+using static BranoTro.Common.UnityIoC;
 using BranoTro.Common.UI;
 using BranoTro.CntControl;
 using BranoTro.DataModel;
 using BranoTro.DataModel.Event;
 using BranoTro.MessagingInterfaces;
 
-using solmetoCal.Hardware;
+using SolmetoCal.Hardware;
 
 using SolmetoCal.Controls;
 using SolmetoCal.DataModel;
@@ -37,12 +38,7 @@ using Prism.Commands;
 using Prism.Regions;
 using Prism.Services.Dialogs;
 
-using Emgu.CV;
-using Emgu.CV.CvEnum;
-using Emgu.CV.Structure;
-using ScottPlot.Plottables;
 using Unity.Injection;
-using BrineTo.DataModel.Helpers;
 using System.Windows.Threading;
 using SolmetoCal.UI.Views.Charts;
 using System.Windows.Documents;
@@ -733,7 +729,7 @@ namespace SolmetoCal.UI.ViewModels.Calibration
 
             // The cartridge is clamped before the protocol starts. OnProtocolCompletionReturn
             // unclamps it.
-            CartridgeDevice.OnClamp();
+            jq.OnClamp();
 
             CommandMessage cmdPayload = new CommandMessage(CommandType.RUN_TEMPERATURE_CONTROL_PROTOCOL);
             cmdPayload.CommandParams.Add(ApiConstants.apiKeys[ParamsId.TemperatureProtocolTypeApiKey], TemperatureProtocolType.INLINE.ToString()); //i.e. a new protocol in json format
@@ -962,7 +958,7 @@ namespace SolmetoCal.UI.ViewModels.Calibration
             bool is_control_test = _isTecTestProtocolRunning;
             _isTecTestProtocolRunning = false;
             _isPerformanceTestProtocolRunning = false;
-            CartridgeDevice.OnUnclamp();
+            jq.OnUnclamp();
             Application.Current.Dispatcher.BeginInvoke(
             (Action)delegate
             {
@@ -1024,8 +1020,8 @@ namespace SolmetoCal.UI.ViewModels.Calibration
                     // If the user cancels the popup, the method returns early, so no result, chart
                     // image or CSV is saved.
                     if (!TryGetUsernameFromPopup(out inputUser, out inputNotes,
-                        text: $"{testCompleteMsg}\nTest results = {result.Evaluate()}",
-                        caption: "TCM Control Test", false, true, result.Evaluate() == EvalResult.Fail))
+                        message: $"{testCompleteMsg}\nTest results = {result.Evaluate()}",
+                        title: "TCM Control Test", false, true, result.Evaluate() == EvalResult.Fail))
                     {
                         return;
                     }
@@ -1050,8 +1046,8 @@ namespace SolmetoCal.UI.ViewModels.Calibration
                                     SessionInsData?.InstrumentProductInfo?.SoftwareVersion, "", "", new TCMPerformanceTestData(data.Item2, _cartridgeData));
 
                     if (!TryGetUsernameFromPopup(out inputUser, out inputNotes,
-                        text: $"{testCompleteMsg}\nTest results = {result.Evaluate()}",
-                        caption: "TCM Performance Test", false, true, result.Evaluate() == EvalResult.Fail))
+                        message: $"{testCompleteMsg}\nTest results = {result.Evaluate()}",
+                        title: "TCM Performance Test", false, true, result.Evaluate() == EvalResult.Fail))
                     {
                         return;
                     }

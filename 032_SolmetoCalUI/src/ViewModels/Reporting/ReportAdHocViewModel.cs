@@ -123,7 +123,7 @@ namespace SolmetoCal.UI.ViewModels.Reporting
         {
             ReportItems.Clear();
 
-            foreach (SolmetoCalTestType testType in Enum.GetValues(typeof(SolmetoCalTestType)))
+            foreach (SolmetoCalTestType testType in Enum.GetValues(typeof(SolmetoCalTestType)).Cast<SolmetoCalTestType>().Distinct())
             {
                 if (testType.GetIsCoreReportableTest() || testType.GetIsInstrumentReportableTest())
                 {

@@ -1,5 +1,5 @@
-using SolmetoCal.ServiceWrapper;
 using SolmetoCal.UI.Views;
+using SolmetoCal.UI.Views.Reporting;
 using Prism.Regions;
 
 

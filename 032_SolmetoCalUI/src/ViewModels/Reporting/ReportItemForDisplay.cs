@@ -5,6 +5,7 @@ using SolmetoCal.UI.Helpers;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
+using System.Linq;
 
 namespace SolmetoCal.UI.ViewModels.Reporting
 {
@@ -28,7 +29,7 @@ namespace SolmetoCal.UI.ViewModels.Reporting
                 if (_reportableTestTypes == null)
                 {
                     _reportableTestTypes = new List<ValueDescription>();
-                    foreach (SolmetoCalTestType testType in Enum.GetValues(typeof(SolmetoCalTestType)))
+                    foreach (SolmetoCalTestType testType in Enum.GetValues(typeof(SolmetoCalTestType)).Cast<SolmetoCalTestType>().Distinct())
                     {
                         if (testType.GetIsCoreReportableTest() || testType.GetIsInstrumentReportableTest())
                         {

@@ -3,7 +3,6 @@ using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Forms;
 using SolmetoCal.UI.Views.Charts;
-using ScottPlot.Plottables;
 namespace SolmetoCal.UI.Views.Calibration
 {
     /// <summary>

@@ -3,12 +3,8 @@ using System.Windows.Controls;
 using System.Windows.Forms;
 using BranoTro.DataModel;
 using BranoTro.ImageProcessing;
-using BranoTro.UI.ViewModels;
-using SolmetoCal.Cam;
 using SolmetoCal.DataModel;
 using SolmetoCal.Hardware;
-using SolmetoCal.UI.Configurations;
-using SolmetoCal.UI.Infrastructure;
 using SolmetoCal.UI.InstrumentSelector;
 using SolmetoCal.UI.Views.Charts;
 

@@ -1,5 +1,3 @@
-using BranoTro.UI.ViewModels;
-using BranoTro.UI.Views;
 using System.Windows.Controls;
 
 using MessageBox = System.Windows.Forms.MessageBox;

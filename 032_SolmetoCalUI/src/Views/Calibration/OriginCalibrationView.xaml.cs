@@ -1,7 +1,6 @@
 using System.Windows.Controls;
 using System.Windows;
 using System.Windows.Data;
-using ScottPlot.Plottables;
 
 namespace SolmetoCal.UI.Views.Calibration
 {

@@ -188,7 +188,7 @@ namespace SolmetoCal.UI.Views.Charts
                             color: dataPoint.LineColor,
                             lineWidth: 1.0f,
                             markerSize: (float)dataPoint.MarkerSize,
-                            markerShape: dataPoint.MarkerShape.GetScottPlotMarkerShape(),
+                            markerShape: (MarkerShape)dataPoint.MarkerShape.GetScottPlotMarkerShape(),
                             label: dataPoint.Series);
                     }
                     // A NaN point breaks the line into a gap instead of joining across it.

@@ -1,0 +1,171 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading;
+using BranoTro.CntControl;
+using BranoTro.Common;
+using BranoTro.Common.DataModel.Protocol;
+using BranoTro.Common.OS;
+using BranoTro.CtConnector;
+using BranoTro.DataModel;
+using BranoTro.DataModel.Event;
+using BranoTro.Experiment;
+using BranoTro.InsControl;
+using BranoTro.InsProtocol;
+using BranoTro.MessagingInterfaces;
+using BranoTro.RmConnector;
+using BrineTo.DataModel;
+using Prism.Events;
+using Unity;
+using Xunit;
+
+namespace BranoTro.Tests
+{
+    /// <summary>
+    /// Both ends of the central-instrument link on loopback, each the project's own code: InstrumentControl
+    /// (every device simulated) with RmConnectorWrapper serving CentralToInstrument on its port, and
+    /// CentralControl with CntConnectorWrapper serving InstrumentToCentral on another. Addresses and ports
+    /// come from the settings each side reads: the instrument's Network settings (the central PC at 127.0.0.1;
+    /// the instrument takes this machine's other IPv4 address as its own) and CentralPCConfig.
+    /// </summary>
+    [Collection("UnityIoC.AppContainer")]
+    public class InstrumentLinkTests : IDisposable
+    {
+        private const string Loopback = "127.0.0.1";
+        private static readonly TimeSpan Wait = TimeSpan.FromSeconds(30);
+        private readonly IUnityContainer _container;
+        private readonly InstrumentControl _instrument;
+        private readonly RmConnectorWrapper _instrumentConnector;
+        private readonly CntConnectorWrapper _centralConnector;
+        private readonly CentralSystemData _central;
+        private bool _instrumentStopped;
+
+        public InstrumentLinkTests()
+        {
+            int hostPort = InstrumentControlTests.FreePort();
+            int instrumentPort = InstrumentControlTests.FreePort();
+
+            // The instrument program: devices simulated, the central PC looked for at 127.0.0.1.
+            _container = InstrumentControlTests.StartInstrumentApp(config =>
+            {
+                config.Network.CentralPCIpAddresses = new List<string> { Loopback };
+                config.Network.CentralPCPort = hostPort;
+                config.Network.InstrumentPort = instrumentPort;
+            });
+            _instrument = _container.Resolve<InstrumentControl>();
+            InstrumentControlTests.Initialize(_instrument);
+
+            // The central program (021 CentralControl, 013 connector), in the same process and container.
+            BranoTroEnvironment.Initialize(BranoTroApplicationType.CentralWorkstationApplication);
+            _container.RegisterSingleton<CentralSystemData>();
+            _container.RegisterSingleton<CentralControl>();
+            _container.RegisterSingleton<BranoTro.CntControl.ExperimentLogController>();
+            _container.RegisterSingleton<CntConnectorWrapper>();
+            _central = _container.Resolve<CentralSystemData>();
+            var config = _central.CentralPCConfig;
+            config.HostIP = Loopback;
+            config.HostPort = hostPort;
+            config.InstrumentPort = instrumentPort;
+            config.AutoDisconnectTimeoutSec = 3;
+            _centralConnector = _container.Resolve<CntConnectorWrapper>();
+            _centralConnector.Initializer(config.HostIP, config.HostPort);
+
+            // As the instrument's main window does once it is loaded.
+            _instrumentConnector = _container.Resolve<RmConnectorWrapper>();
+            _instrumentConnector.Initializer(_instrument.LocalIPAddress);
+        }
+
+        public void Dispose()
+        {
+            StopInstrument();
+            _centralConnector.CloseAll();
+        }
+
+        private void StopInstrument()
+        {
+            if (!_instrumentStopped)
+            {
+                _instrumentStopped = true;
+                InstrumentControlTests.StopInstrument(_container);
+                _instrumentConnector.CloseAll();
+            }
+        }
+
+        /// <summary>The instrument finds the central PC and pings it; the central side then pairs with it.</summary>
+        private SessionInsData PairedSession()
+        {
+            var session = WaitFor(() => _central.GetInstrumentByIPAddress(_instrument.LocalIPAddress));
+            _container.Resolve<CentralControl>().ConnectInstrument(session.InstrumentID);
+            return WaitFor(() => session.IsConnected && session.InstrumentPaired ? session : null);
+        }
+
+        [Fact]
+        public void InstrumentFindsCentralAndPing_CreatesSession()
+        {
+            var session = WaitFor(() => _central.GetInstrumentByIPAddress(_instrument.LocalIPAddress));
+
+            Assert.Equal(ProductInfo.GetInstrumentProductInfo().InstrumentName, session.InstrumentProductInfo.InstrumentName);
+            Assert.False(string.IsNullOrEmpty(_instrument.CentralPCIpAddress));
+            Assert.Equal(ConnectionState.Connected, WaitFor(() => _instrument.InstrumentData.ServerConnectionState == ConnectionState.Connected ? (object)ConnectionState.Connected : null));
+        }
+
+        [Fact]
+        public void ExperimentStartedFromCentral_RunsOnInstrument_StatusReachesCentral_AndCancelStopsIt()
+        {
+            var session = PairedSession();
+            var prompt = InstrumentControlTests.Op("insert", ProtocolAdvance.MANUAL);
+            var protocol = InstrumentControlTests.Protocol(InstrumentControlTests.Step("INSERT", "SCAN", prompt), InstrumentControlTests.Step("SCAN", null, InstrumentControlTests.Op("scan")));
+            var start = InstrumentControlTests.Start(protocol);
+            var ed = Serialization.FromJson<ExperimentData>(start.CommandParams[ApiConstants.apiKeys[ParamsId.experiment]]);
+            ed.InstrumentIPAddress = session.IPAddress;
+
+            _container.Resolve<CentralControl>().StartExperiment(ed);
+
+            // The run starts on the instrument and waits at its manual step; the step reaches the central side.
+            var engine = _container.Resolve<ProtocolEngine>();
+            Assert.True(SpinWait.SpinUntil(() => engine.ProtocolRunning && engine.ActiveProtocol?.GetActiveProtocolStep()?.GetActiveProtocolOperation()?.NextCommand.Enabled == true, Wait));
+            Assert.Equal(ed.ExperimentGuid, _instrument.InstrumentData.ActiveExperiment.ExperimentGuid);
+            WaitFor(() => session.ActiveExperiment?.ExperimentGuid == ed.ExperimentGuid
+                          && session.ActiveExperiment.Protocol?.GetActiveProtocolStep()?.StepID == "INSERT" ? session : null);
+
+            // Cancel as the central run view sends it.
+            var cancel = new CommandMessage(CommandType.CANCEL_RUN);
+            cancel.CommandParams.Add(ApiConstants.apiKeys[ParamsId.CURRENT_PROTOCOL_GUID], session.ActiveExperiment.Protocol.GUID.ToString());
+            cancel.TargetIPAddress = session.IPAddress;
+            _container.Resolve<CentralControl>().SendToInstrument(cancel);
+
+            Assert.True(SpinWait.SpinUntil(() => !engine.ProtocolRunning, Wait), "the run did not stop");
+            Assert.Equal(ProtocolState.CANCELLED, engine.ActiveProtocol.State);
+            WaitFor(() => session.ActiveExperiment?.Protocol?.State == ProtocolState.CANCELLED ? session : null);
+        }
+
+        [Fact]
+        public void StoppedInstrument_IsDroppedAfterMissedPings()
+        {
+            var disconnected = new ManualResetEventSlim(false);
+            _container.Resolve<IEventAggregator>().GetEvent<InstrumentDisconnectedEvent>().Subscribe(id => disconnected.Set());
+            var session = PairedSession();
+            Assert.False(disconnected.IsSet);
+
+            StopInstrument();
+
+            Assert.True(disconnected.Wait(TimeSpan.FromSeconds(15)), "the central side kept the stopped instrument");
+            Assert.False(session.IsConnected);
+        }
+
+        private static T WaitFor<T>(Func<T> probe) where T : class
+        {
+            var end = DateTime.UtcNow + Wait;
+            while (DateTime.UtcNow < end)
+            {
+                var value = probe();
+                if (value != null)
+                {
+                    return value;
+                }
+                Thread.Sleep(50);
+            }
+            throw new TimeoutException("Condition not reached in time.");
+        }
+    }
+}
