@@ -640,11 +640,11 @@ namespace BranoTro.CntControl
             try
             {
                 var insData = GetInstrumentByCommandIP(cmd);
-                if (insData != null && cmd.CommandParams.ContainsKey(ApiConstants.apiKeys[ParamsId.PARAM_INFO_MESSAGE]) && cmd.CommandStatusCode == StatusCode.OK)
+                if (insData != null && cmd.CommandParams.ContainsKey(ApiConstants.apiKeys[ParamsId.ConfigFile]) && cmd.CommandStatusCode == StatusCode.OK)
                 {
-                    if (cmd.CommandParams.ContainsKey(ApiConstants.apiKeys[ParamsId.PARAM_INFO_MESSAGE]))
+                    if (cmd.CommandParams.ContainsKey(ApiConstants.apiKeys[ParamsId.ConfigFile]))
                     {
-                        insData.InstrumentConfiguration = Serialization.FromJson<SystemConfig>(cmd.CommandParams[ApiConstants.apiKeys[ParamsId.PARAM_INFO_MESSAGE]]);
+                        insData.InstrumentConfiguration = Serialization.FromJson<SystemConfig>(cmd.CommandParams[ApiConstants.apiKeys[ParamsId.ConfigFile]]);
                     }
                     if (cmd.CommandParams.ContainsKey(ApiConstants.apiKeys[ParamsId.PARAM_PRODUCT_MESSAGE]))
                     {
@@ -3084,9 +3084,9 @@ namespace BranoTro.CntControl
                 var insData = GetInstrumentByCommandIP(cmd);
                 if (!_calibrationModeSoftware && insData != null && !insData.IsConnected && insData.InstrumentPaired) // connect to a known instrument
                 {
-                    if (cmd.CommandParams.ContainsKey(ApiConstants.apiKeys[ParamsId.PARAM_INFO_MESSAGE]))
+                    if (cmd.CommandParams.ContainsKey(ApiConstants.apiKeys[ParamsId.ConfigFile]))
                     {
-                        insData.InstrumentConfiguration = Serialization.FromJson<SystemConfig>(cmd.CommandParams[ApiConstants.apiKeys[ParamsId.PARAM_INFO_MESSAGE]]);
+                        insData.InstrumentConfiguration = Serialization.FromJson<SystemConfig>(cmd.CommandParams[ApiConstants.apiKeys[ParamsId.ConfigFile]]);
                     }
                     if (cmd.CommandParams.ContainsKey(ApiConstants.apiKeys[ParamsId.PARAM_PRODUCT_MESSAGE]))
                     {
@@ -3220,9 +3220,9 @@ namespace BranoTro.CntControl
                 SessionInsData insData = GetInstrumentByCommandIP(cmd);
                 if (insData != null && insData.InstrumentConnectionState != ConnectionState.CONNECTION_STATE_CONNECTED)
                 {
-                    if (cmd.CommandParams.ContainsKey(ApiConstants.apiKeys[ParamsId.PARAM_INFO_MESSAGE]))
+                    if (cmd.CommandParams.ContainsKey(ApiConstants.apiKeys[ParamsId.ConfigFile]))
                     {
-                        insData.InstrumentConfiguration = Serialization.FromJson<SystemConfig>(cmd.CommandParams[ApiConstants.apiKeys[ParamsId.PARAM_INFO_MESSAGE]]);
+                        insData.InstrumentConfiguration = Serialization.FromJson<SystemConfig>(cmd.CommandParams[ApiConstants.apiKeys[ParamsId.ConfigFile]]);
                     }
                     if (cmd.CommandParams.ContainsKey(ApiConstants.apiKeys[ParamsId.PARAM_PRODUCT_MESSAGE]))
                     {

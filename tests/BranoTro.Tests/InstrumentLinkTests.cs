@@ -113,6 +113,8 @@ namespace BranoTro.Tests
         public void ExperimentStartedFromCentral_RunsOnInstrument_StatusReachesCentral_AndCancelStopsIt()
         {
             var session = PairedSession();
+            // The instrument's configuration comes back with the pairing.
+            Assert.Equal(_instrument.SystemConfig.Network.InstrumentPort, session.InstrumentConfiguration.Network.InstrumentPort);
             var prompt = InstrumentControlTests.Op("insert", ProtocolAdvance.MANUAL);
             var protocol = InstrumentControlTests.Protocol(InstrumentControlTests.Step("INSERT", "SCAN", prompt), InstrumentControlTests.Step("SCAN", null, InstrumentControlTests.Op("scan")));
             var start = InstrumentControlTests.Start(protocol);
