@@ -184,7 +184,7 @@ namespace BranoTro.Tests
             Assert.Equal(3, ((OpticalCalibration2Results)reloaded).BottomCalibrationResultsData.DetectedFocus);
         }
 
-        private static DeviceDto Device(string name, string serial)
+        internal static DeviceDto Device(string name, string serial)
         {
             return new DeviceDto
             {

@@ -117,23 +117,12 @@ namespace BranoTro.Tests
             }
         }
 
-        private static DeviceDto Device(string name, string serial)
-        {
-            return new DeviceDto
-            {
-                Name = name,
-                SerialNumber = new DeviceDto.DeviceValue(serial),
-                HardwareId = new DeviceDto.DeviceValue("hw-" + name),
-                SoftwareVersion = new DeviceDto.DeviceValue("1.0"),
-            };
-        }
-
         [Fact]
         public async Task DevicesScreen_AChangedValueNeedsANote_ThenIsSavedAsANewVersionSignedByTheUser()
         {
             var container = AppContainer();
             var service = container.Resolve<IDeviceService>();
-            await service.SaveDeviceList("DS1", new List<DeviceDto> { Device("Camera", "C-1"), Device("Pump", "P-1") }, "alice");
+            await service.SaveDeviceList("DS1", new List<DeviceDto> { CalibrationDataTests.Device("Camera", "C-1"), CalibrationDataTests.Device("Pump", "P-1") }, "alice");
             var signing = new SigningDialogService("bob");
             container.RegisterInstance<IDialogService>(signing);
 
