@@ -540,6 +540,10 @@ namespace BranoTro.InsControl
                 }
             }
 
+            // CalManager (032) sends the type under the central's CalibrateType key.
+            if (cmd.CommandParams.TryGetValue(ApiConstants.apiKeys[ParamsId.CalibrateType], out var centralType) && Enum.TryParse(centralType, out CalibrateType ct))
+                type = ct;
+
             ScanPoint4D scanPoint = null;
             var result = _calibratorLx.InitCalibratorSystem(type, out scanPoint);
 
@@ -554,7 +558,10 @@ namespace BranoTro.InsControl
                     {
                         ApiConstants.apiKeys[ParamsId.CAL_DATA],
                         Serialization.ToJson(scanPoint)
-                    }
+                    },
+                    // The central's reading of the same reply (CentralControl.UpdateCalSystemStatus).
+                    { ApiConstants.apiKeys[ParamsId.PARAM_CALIBRATION_TYPE], $"{type}" },
+                    { ApiConstants.apiKeys[ParamsId.PARAM_CAM_ATTRIBUTE], Serialization.ToJson(scanPoint) }
                 }
             };
             return message;
@@ -821,6 +828,8 @@ namespace BranoTro.InsControl
             {
                 SendBackImage(img);
                 resultMessage.CommandParams.Add(ApiConstants.apiKeys[ParamsId.CAL_DATA], Serialization.ToJson(opticalValues));
+                // The central reads the metrics under its own key (CentralControl.UpdateUniformity).
+                resultMessage.CommandParams.Add(ApiConstants.apiKeys[ParamsId.PARAM_CAM_ATTRIBUTE], Serialization.ToJson(opticalValues));
             }
 
             return resultMessage;
@@ -924,6 +933,9 @@ namespace BranoTro.InsControl
             {
                 calType = cmd.CommandParams[ApiConstants.apiKeys[ParamsId.CAL_PROTOCOL]];
             }
+            // CoreCalibrationViewModel (032) sends the type under the central's CalibrateType key.
+            if (calType == null && cmd.CommandParams.ContainsKey(ApiConstants.apiKeys[ParamsId.CalibrateType]))
+                calType = cmd.CommandParams[ApiConstants.apiKeys[ParamsId.CalibrateType]];
             if (cmd.CommandParams.ContainsKey(ApiConstants.apiKeys[ParamsId.CAL_CORE_LOCATION_ON_DECK]))
             {
                 displayDetectedFiducial = bool.Parse(cmd.CommandParams[ApiConstants.apiKeys[ParamsId.CAL_CORE_LOCATION_ON_DECK]]);
@@ -944,7 +956,9 @@ namespace BranoTro.InsControl
                 CommandStatusCode = result ? StatusCode.SUCCESS : StatusCode.FAIL,
                 CommandParams =
                 {
-                    {ApiConstants.apiKeys[ParamsId.CAL_PROTOCOL], calType}
+                    {ApiConstants.apiKeys[ParamsId.CAL_PROTOCOL], calType},
+                    // The central reads the type under its own key (CentralControl.UpdateDetectedFiducialList).
+                    {ApiConstants.apiKeys[ParamsId.PARAM_CALIBRATION_TYPE], calType}
                 }
             };
         }

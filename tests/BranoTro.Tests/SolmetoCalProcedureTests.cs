@@ -1,0 +1,296 @@
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using BranoTro.CntControl;
+using BranoTro.Common;
+using BranoTro.Common.OS;
+using BranoTro.CtConnector;
+using BranoTro.DataModel;
+using BranoTro.DataModel.Event;
+using BranoTro.MessagingInterfaces;
+using BrineTo.DataModel;
+using Prism.Events;
+using Prism.Services.Dialogs;
+using SolmetoCal.Controls;
+using SolmetoCal.DataModel;
+using SolmetoCal.DataModel.Limits;
+using SolmetoCal.DataModel.Results;
+using SolmetoCal.UI.ViewModels;
+using Unity;
+using Xunit;
+
+namespace BranoTro.Tests
+{
+    /// <summary>
+    /// SolmetoCal's commissioning procedures from the command that starts them to the judged, stored result, one per
+    /// family, against the simulated instrument (011) on loopback. The procedure view models (032 ViewModels/Calibration,
+    /// SensorsViewModel, ...) all derive from BaseCalibrationViewModel, whose live image field is a PresentationCore
+    /// BitmapImage, so Mono cannot load them: each test drives the next level down as those view models do: CalManager
+    /// and CentralControl's calibration branch send the start command, the branch's return event carries the
+    /// instrument's answer, and the procedure's 028 result is judged against 028's limits and stored in the results
+    /// repository, then read back.
+    /// </summary>
+    [Collection("CalibrationData")]
+    public class SolmetoCalProcedureTests : IDisposable
+    {
+        private const string Loopback = "127.0.0.1";
+        private static readonly TimeSpan Wait = TimeSpan.FromSeconds(10);
+        private readonly CalibrationDataTests.CalibrationData _data;
+        private Bench _bench;
+
+        public SolmetoCalProcedureTests(CalibrationDataTests.CalibrationData data)
+        {
+            _data = data;
+            UnityIoC.AppContainer = data.Container;
+        }
+
+        /// <summary>
+        /// Each test starts and stops its own bench on its own thread, as SolmetoCalTests does.
+        /// </summary>
+        private void StartBench()
+        {
+            _bench = new Bench();
+            _bench.Start(_data);
+        }
+
+        public void Dispose()
+        {
+            UnityIoC.AppContainer = _data.Container;
+        }
+
+        /// <summary>
+        /// The calibration PC (SolmetoCal's App registrations) connected to one simulated instrument.
+        /// </summary>
+        public sealed class Bench : IDisposable
+        {
+            private AppDomain _domain;
+            private SolmetoCalTests.SimulatedInstrumentHost _instrument;
+            private CntConnectorWrapper _connector;
+            public IUnityContainer Container { get; private set; }
+            public SessionInsData Session { get; private set; }
+            public CalManager CalManager { get; private set; }
+            public IEventAggregator Events => Container.Resolve<IEventAggregator>();
+            public ISolmetoCalResults Results => Container.Resolve<ISolmetoCalResults>();
+            public CentralControl Central => Container.Resolve<CentralControl>();
+
+            public void Start(CalibrationDataTests.CalibrationData data)
+            {
+                if (Container != null) return;
+                _domain = AppDomain.CreateDomain("SimulatedInstrumentProcedures", null, new AppDomainSetup
+                {
+                    ApplicationBase = AppDomain.CurrentDomain.BaseDirectory,
+                    ConfigurationFile = AppDomain.CurrentDomain.SetupInformation.ConfigurationFile,
+                });
+                _instrument = (SolmetoCalTests.SimulatedInstrumentHost)_domain.CreateInstanceAndUnwrap(
+                    typeof(SolmetoCalTests.SimulatedInstrumentHost).Assembly.FullName, typeof(SolmetoCalTests.SimulatedInstrumentHost).FullName);
+
+                var container = data.Container.CreateChildContainer();
+                container.RegisterSingleton<CentralControl>();
+                container.RegisterSingleton<CntConnectorWrapper>();
+                container.RegisterInstance<IDialogService>(new NoDialogs());
+                Container = container;
+                UnityIoC.AppContainer = container;
+                container.Resolve<CentralControl>().CalibrationSoftwareMode = true;
+                BranoTroEnvironment.Initialize(BranoTroApplicationType.SolmetoCal);
+                var config = container.Resolve<CentralSystemData>().CentralPCConfig;
+                config.HostIP = Loopback;
+                config.HostPort = FreePort();
+                config.InstrumentPort = FreePort();
+                _connector = container.Resolve<CntConnectorWrapper>();
+                _connector.Initializer(config.HostIP, config.HostPort);
+
+                // Sessions left by an earlier simulated instrument in this process (same address and ID) are gone.
+                Central.SystemData.ListInsData.Clear();
+                var started = _instrument.Start(config.InstrumentPort, config.HostPort);
+                Assert.Null(started);
+                SessionInsData session = null;
+                Assert.True(SpinWait.SpinUntil(() => (session = Central.SystemData.ListInsData.FirstOrDefault()) != null, Wait),
+                    "the simulated instrument never pinged the calibration PC");
+                var connection = new ConnectionViewModel(null, null, session.InstrumentID);
+                Assert.True(SpinWait.SpinUntil(() => connection.ConnectInstrumentCommand.CanExecute(), Wait), "Connect not offered");
+                connection.ConnectInstrumentCommand.Execute();
+                Assert.True(SpinWait.SpinUntil(() => session.IsConnected, Wait), "not connected");
+                Central.UpdateActiveInstrument(session.InstrumentID);
+                Session = session;
+                // As the App registers it: one CalManager, built once the active instrument is known.
+                container.RegisterSingleton<CalManager>();
+                CalManager = container.Resolve<CalManager>();
+            }
+
+            public void Dispose()
+            {
+                try { _connector?.CloseAll(); } catch (Exception) { }
+                if (Session != null) Central.SystemData.ListInsData.Remove(Session);
+                // SimulatedInstrumentHost.Stop crashes Mono here once calibration commands have run; unloading the
+                // domain stops the instrument instead.
+                if (_domain != null)
+                {
+                    try { AppDomain.Unload(_domain); } catch (Exception) { }
+                }
+            }
+        }
+
+        /// <summary>No operator here: every dialog is answered OK.</summary>
+        private sealed class NoDialogs : IDialogService
+        {
+            public void Show(string name, IDialogParameters parameters, Action<IDialogResult> callback) =>
+                ShowDialog(name, parameters, callback);
+
+            public void ShowDialog(string name, IDialogParameters parameters, Action<IDialogResult> callback) =>
+                callback?.Invoke(new DialogResult(ButtonResult.OK, new DialogParameters { { "Username", "tester" }, { "Notes", "" } }));
+        }
+
+        private static int FreePort()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
+        }
+
+        /// <summary>Subscribes to a return event, runs the start action and waits for the first answer.</summary>
+        private T SendAndAwait<TEvent, T>(Action start, Func<T, bool> accept = null) where TEvent : PubSubEvent<T>, new()
+        {
+            var answer = new List<T>();
+            var gate = new ManualResetEventSlim();
+            Action<T> handler = v =>
+            {
+                if (accept != null && !accept(v)) return;
+                lock (answer) { if (answer.Count == 0) { answer.Add(v); gate.Set(); } }
+            };
+            var token = _bench.Events.GetEvent<TEvent>().Subscribe(handler);
+            try
+            {
+                start();
+                if (!gate.Wait(Wait))
+                    Assert.Fail(typeof(TEvent).Name + " never came: " + _bench.Session.CalibrationText + _bench.Session.SensorsText + _bench.Session.ImageStatusText);
+                return answer[0];
+            }
+            finally
+            {
+                _bench.Events.GetEvent<TEvent>().Unsubscribe(token);
+                // The aggregator holds its subscribers weakly, as Prism's does.
+                GC.KeepAlive(handler);
+            }
+        }
+
+        private CommandMessage ToInstrument(CommandType type)
+        {
+            return new CommandMessage(type) { TargetIPAddress = _bench.Session.IPAddress };
+        }
+
+        /// <summary>Init through CalManager, as each calibration screen's init does; the instrument answers for the type.</summary>
+        private void InitCalSystem(CalibrateType type)
+        {
+            var init = SendAndAwait<CalSystemInitReturnEvent, (bool success, CalibrateType calType, ScanPoint4D pos)>(
+                () => _bench.CalManager.OnInitCalSystem(type), r => r.calType == type);
+            Assert.True(init.success, "init " + type + ": " + _bench.Session.CalibrationText);
+        }
+
+        private string SN => _bench.Session.InstrumentProductInfo?.InstrumentSN;
+
+        /// <summary>Stores the result as the screens do and reads the latest of its type back.</summary>
+        private ISolmetoCalResult StoreAndReadBack(ISolmetoCalResult result)
+        {
+            _bench.Results.AddOrUpdate(result, null).Wait();
+            var stored = _bench.Results.GetResultsMostRecent(result.InstrumentSerialNumber, result.TestType).Result;
+            Assert.NotNull(stored);
+            Assert.Equal(result.Id, stored.Id);
+            return stored;
+        }
+
+        [Fact]
+        public void Sensors_ClampState_IsReadJudgedAndStored()
+        {
+            StartBench();
+            try
+            {
+                // SensorsViewModel's clamp test reads the clamp's state (IsClamped) after each move; the test passes
+                // when every read answers.
+                var clamp = SendAndAwait<IsClampedReturnEvent, (bool success, bool state)>(
+                    () => _bench.Central.SendToInstrument(ToInstrument(CommandType.IsClamped)));
+                Assert.True(clamp.success, _bench.Session.SensorsText);
+
+                var stored = StoreAndReadBack(new ClampTestResult(SN, _bench.Session.InstrumentProductInfo.InstrumentName,
+                    _bench.Session.InstrumentConfiguration?.MgCore?.InstalledSerialNumber, _bench.Session.InstrumentProductInfo.SoftwareVersion,
+                    "tester", "", clamp.success));
+                Assert.Equal(EvalResult.Pass, stored.Evaluate());
+            }
+            finally
+            {
+                _bench.Dispose();
+            }
+        }
+
+        [Fact]
+        public void OpticalBackgroundUniformity_Brightfield_IsJudgedAndStored()
+        {
+            StartBench();
+            try
+            {
+                // OpticalBackgroundViewModel: init through CalManager, then OPTICAL_ARTIFACT_TEST for one channel.
+                InitCalSystem(CalibrateType.OpticalBackground);
+                var data = SendAndAwait<BackgroundUniformityMetricsReturnEvent, BackgroundUniformityData>(() =>
+                {
+                    var msg = ToInstrument(CommandType.OPTICAL_ARTIFACT_TEST);
+                    msg.CommandParams.Add(ApiConstants.apiKeys[ParamsId.IMAGING_MODE], nameof(ImagingModeName.Brightfield));
+                    msg.CommandParams.Add(ApiConstants.apiKeys[ParamsId.EXP_TIME], 10.0.ToString(CultureInfo.InvariantCulture));
+                    msg.CommandParams.Add(ApiConstants.apiKeys[ParamsId.CELL_SIZE], 20.0.ToString(CultureInfo.InvariantCulture));
+                    msg.CommandParams.Add(ApiConstants.apiKeys[ParamsId.CELL_ROI_WIDTH], 1.0.ToString(CultureInfo.InvariantCulture));
+                    msg.CommandParams.Add(ApiConstants.apiKeys[ParamsId.CELL_THRE_SCALE], 3.0.ToString(CultureInfo.InvariantCulture));
+                    msg.CommandParams.Add(ApiConstants.apiKeys[ParamsId.EXP_SUBTRACT_BACKGROUND], true.ToString());
+                    _bench.Central.SendToInstrument(msg);
+                });
+                // This build's instrument has no background-artifact routine (CalibratorLx.CalculateBackgroundUniformity),
+                // so the answer carries no metrics: the screen records the run as failed.
+                Assert.Null(data);
+
+                var stored = StoreAndReadBack(new BaseOpticalBackgroundUniformityTestResults(SolmetoCalTestType.BKGD_UNIFORM_BF, SN,
+                    _bench.Session.InstrumentProductInfo.InstrumentName, _bench.Session.InstrumentConfiguration?.MgCore?.InstalledSerialNumber,
+                    _bench.Session.InstrumentProductInfo.SoftwareVersion, "tester", "", data));
+                Assert.Equal(EvalResult.Fail, stored.Evaluate());
+            }
+            finally
+            {
+                _bench.Dispose();
+            }
+        }
+
+        [Fact]
+        public void CoreFiducials_AutoDetection_IsJudgedAndStored()
+        {
+            StartBench();
+            try
+            {
+                // CoreCalibrationViewModel: init through CalManager, then AutoFidDetect for the core.
+                InitCalSystem(CalibrateType.Core);
+                var found = SendAndAwait<DetectedFiducialListReturnEvent, (bool success, List<DetectedFiducial> fiducials, CalibrateType calType)>(() =>
+                {
+                    var msg = ToInstrument(CommandType.AutoFidDetect);
+                    msg.CommandParams.Add(ApiConstants.apiKeys[ParamsId.CalibrateType], CalibrateType.Core.ToString());
+                    _bench.Central.SendToInstrument(msg);
+                });
+                // The simulated origin reticle yields no fiducial, so the instrument answers with a failure.
+                Assert.False(found.success);
+
+                // The screen's rule: no list, or a fiducial without a detected position, is a failed detection,
+                // stored without data.
+                bool detected = found.fiducials != null && found.fiducials.All(f => f.DetectedPosition != null);
+                Assert.False(detected, "the simulated core's fiducials carry no detected list in this build");
+                var stored = StoreAndReadBack(new CoreCalibrationFiducialsResults(SN, _bench.Session.InstrumentProductInfo.InstrumentName,
+                    _bench.Session.InstrumentConfiguration?.MgCore?.InstalledSerialNumber, _bench.Session.InstrumentProductInfo.SoftwareVersion,
+                    "tester", ""));
+                Assert.Equal(EvalResult.Fail, stored.Evaluate());
+            }
+            finally
+            {
+                _bench.Dispose();
+            }
+        }
+    }
+}
