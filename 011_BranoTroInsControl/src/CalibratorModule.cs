@@ -408,8 +408,8 @@ namespace BranoTro.InsControl
         }
 
         /// <summary>
-        /// Accepts two forms. The group form needs all five integers (group, sequence, action,
-        /// stage, resolution). The cartridge form needs a single integer. If the test id is
+        /// Accepts two forms. The pressure form needs all five integers (volume, test time, speed,
+        /// ramp-down time, settle time), as the pressure sensors screen sends them. The cartridge form needs a single integer. If the test id is
         /// missing, the indexer throws and the catch reports FAIL.
         /// </summary>
         private CommandMessage OnCalTest(CommandMessage cmd)
@@ -423,19 +423,19 @@ namespace BranoTro.InsControl
             {
                 InstrumentData.LocalCmdText += "OnCalTest start...\n";
 
-                if (Enum.TryParse(cmd.CommandParams[ApiConstants.apiKeys[ParamsId.INS_TEST_ID]], out FunctionalTestType testType))
+                if (Enum.TryParse(cmd.CommandParams[ApiConstants.apiKeys[ParamsId.FunctionTestType]], out FunctionalTestType testType))
                 {
-                    if (cmd.CommandParams.ContainsKey(ApiConstants.apiKeys[ParamsId.CAL_TEST_GROUP]))
+                    if (cmd.CommandParams.ContainsKey(ApiConstants.apiKeys[ParamsId.Volume]))
                     {
                         // Group, sequence, action, stage and resolution are parsed with the
                         // invariant culture. If one is missing the indexer throws, and if one is
                         // malformed the test is not started.
                         if (
-                            int.TryParse(cmd.CommandParams[ApiConstants.apiKeys[ParamsId.CAL_TEST_GROUP]], System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out group)
-                            && int.TryParse(cmd.CommandParams[ApiConstants.apiKeys[ParamsId.CAL_TEST_SEQUENCE]], System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out sequence)
-                            && int.TryParse(cmd.CommandParams[ApiConstants.apiKeys[ParamsId.CAL_TEST_ACTION]], System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out action)
-                            && int.TryParse(cmd.CommandParams[ApiConstants.apiKeys[ParamsId.CAL_TEST_STAGE]], System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out stage)
-                            && int.TryParse(cmd.CommandParams[ApiConstants.apiKeys[ParamsId.CAL_TEST_RESOLUTION]], System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out resolution)
+                            int.TryParse(cmd.CommandParams[ApiConstants.apiKeys[ParamsId.Volume]], System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out group)
+                            && int.TryParse(cmd.CommandParams[ApiConstants.apiKeys[ParamsId.TestTime]], System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out sequence)
+                            && int.TryParse(cmd.CommandParams[ApiConstants.apiKeys[ParamsId.Speed]], System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out action)
+                            && int.TryParse(cmd.CommandParams[ApiConstants.apiKeys[ParamsId.RampDownTimeLimit]], System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out stage)
+                            && int.TryParse(cmd.CommandParams[ApiConstants.apiKeys[ParamsId.SettlingTime]], System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out resolution)
                         )
                         {
                             result = _calibratorLx.StartTest(testType, group, sequence, action, stage, resolution);
@@ -502,7 +502,7 @@ namespace BranoTro.InsControl
             }
 
             var message = new CommandMessage(CommandType.INS_CAL_TEST_COMPLETE_NOTIFY) { CommandStatusCode = result ? StatusCode.SUCCESS : StatusCode.FAIL };
-            message.CommandParams.Add(ApiConstants.apiKeys[ParamsId.INS_TEST_ID], testType.ToString());
+            message.CommandParams.Add(ApiConstants.apiKeys[ParamsId.PARAM_FUNC_TEST_TYPE], testType.ToString());
             ProcessResult(message);
         }
         #endregion Socket Messages

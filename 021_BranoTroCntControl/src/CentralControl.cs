@@ -1508,7 +1508,7 @@ namespace BranoTro.CntControl
                     }
                     else if (cmd.CommandID == (int)CommandType.DEV_LCD_TEST_RESPONSIVENESS)
                     {
-                        if (bool.TryParse(cmd.CommandParams[ApiConstants.apiKeys[ParamsId.PARAM_ALLOW_SLEEP]], out bool responsive))
+                        if (bool.TryParse(cmd.CommandParams[ApiConstants.apiKeys[ParamsId.TEST_BUTTON_PRESSED]], out bool responsive))
                         {
                             EventAggregator.GetEvent<LCDTestResponsivenessReturnEvent>().Publish((cmd.CommandStatusCode == StatusCode.OK, responsive));
                         }
@@ -1653,12 +1653,12 @@ namespace BranoTro.CntControl
                         return isSucceed;
                     }
                 }
-                else if (cmd.CommandID == (int)CommandType.DEV_TEC_TEMP_SET_TEC_TEMP_STOP)
+                if (cmd.CommandID == (int)CommandType.DEV_TEC_TEMP_SET_TEC_TEMP_STOP || cmd.CommandID == (int)CommandType.MCThermalProtocolReturned)
                 {
                     bool stopTemperatureProfile = false;
-                    if (cmd.CommandParams.ContainsKey(ApiConstants.apiKeys[ParamsId.PARAM_TEC_STATUS]))
+                    if (cmd.CommandParams.ContainsKey(ApiConstants.apiKeys[ParamsId.Completed]))
                     {
-                        stopTemperatureProfile = bool.Parse(cmd.CommandParams[ApiConstants.apiKeys[ParamsId.PARAM_TEC_STATUS]]);
+                        stopTemperatureProfile = bool.Parse(cmd.CommandParams[ApiConstants.apiKeys[ParamsId.Completed]]);
                     }
                     ExecutedTemperatureControlProtocol executedTemperatureProtocol = null;
                     if (cmd.CommandParams.ContainsKey(ApiConstants.apiKeys[ParamsId.PARAM_COMPLETED_TEC_PROTOCOL]))

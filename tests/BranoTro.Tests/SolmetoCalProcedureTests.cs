@@ -8,6 +8,7 @@ using System.Threading;
 using BranoTro.CntControl;
 using BranoTro.Common;
 using BranoTro.Common.OS;
+using CommonModel = BranoTro.Common.DataModel;
 using BranoTro.CtConnector;
 using BranoTro.DataModel;
 using BranoTro.DataModel.Event;
@@ -154,7 +155,7 @@ namespace BranoTro.Tests
         }
 
         /// <summary>Subscribes to a return event, runs the start action and waits for the first answer.</summary>
-        private T SendAndAwait<TEvent, T>(Action start, Func<T, bool> accept = null) where TEvent : PubSubEvent<T>, new()
+        private T SendAndAwait<TEvent, T>(Action start, Func<T, bool> accept = null, TimeSpan? wait = null) where TEvent : PubSubEvent<T>, new()
         {
             var answer = new List<T>();
             var gate = new ManualResetEventSlim();
@@ -167,7 +168,7 @@ namespace BranoTro.Tests
             try
             {
                 start();
-                if (!gate.Wait(Wait))
+                if (!gate.Wait(wait ?? Wait))
                     Assert.Fail(typeof(TEvent).Name + " never came: " + _bench.Session.CalibrationText + _bench.Session.SensorsText + _bench.Session.ImageStatusText);
                 return answer[0];
             }
@@ -286,6 +287,123 @@ namespace BranoTro.Tests
                     _bench.Session.InstrumentConfiguration?.MgCore?.InstalledSerialNumber, _bench.Session.InstrumentProductInfo.SoftwareVersion,
                     "tester", ""));
                 Assert.Equal(EvalResult.Fail, stored.Evaluate());
+            }
+            finally
+            {
+                _bench.Dispose();
+            }
+        }
+
+        [Fact]
+        public void PressureLoss_PumpRun_IsJudgedAndStored()
+        {
+            StartBench();
+            try
+            {
+                // PressureSensorsViewModel: zero the (simulated) hub, send FunctionalTest with the pump's run
+                // parameters, record the sensors every refresh until the instrument reports the run complete.
+                int volume = 1, speed = 60, testTime = 2, rampDownTime = 10, settleTime = 0;
+                var hub = new SolmetoCal.UI.Hardware.SimulatedPressureSensorsHub();
+                Assert.True(hub.Initialize() && hub.GetOffsetValues());
+                var pressures = new Dictionary<int, List<double>>();
+                var recording = new CancellationTokenSource();
+                var recorder = System.Threading.Tasks.Task.Run(() =>
+                {
+                    while (!recording.IsCancellationRequested)
+                    {
+                        lock (pressures)
+                            for (int i = 1; i <= 8; i++)
+                            {
+                                if (!pressures.ContainsKey(i)) pressures[i] = new List<double>();
+                                pressures[i].Add(hub.GetSensorValue(i));
+                            }
+                        Thread.Sleep(Constants.PressureSensorRefreshInMs);
+                    }
+                });
+                bool started = false;
+                var startToken = _bench.Events.GetEvent<TestStartReturnEvent>().Subscribe(v => started = (bool)v);
+                var done = SendAndAwait<TestCompletedReturnEvent, (bool success, FunctionalTestType type)>(() =>
+                {
+                    var msg = ToInstrument(CommandType.FunctionalTest);
+                    msg.CommandParams.Add(ApiConstants.apiKeys[ParamsId.FunctionTestType], FunctionalTestType.PressureLossTest.ToString());
+                    msg.CommandParams.Add(ApiConstants.apiKeys[ParamsId.Volume], volume.ToString());
+                    msg.CommandParams.Add(ApiConstants.apiKeys[ParamsId.TestTime], testTime.ToString());
+                    msg.CommandParams.Add(ApiConstants.apiKeys[ParamsId.Speed], speed.ToString());
+                    msg.CommandParams.Add(ApiConstants.apiKeys[ParamsId.RampDownTimeLimit], rampDownTime.ToString());
+                    msg.CommandParams.Add(ApiConstants.apiKeys[ParamsId.SettlingTime], settleTime.ToString());
+                    _bench.Central.SendToInstrument(msg);
+                }, r => r.type == FunctionalTestType.PressureLossTest, TimeSpan.FromSeconds(40));
+                recording.Cancel();
+                recorder.Wait();
+                _bench.Events.GetEvent<TestStartReturnEvent>().Unsubscribe(startToken);
+                Assert.True(started, _bench.Session.ImageStatusText);
+                Assert.True(done.success, _bench.Session.ImageStatusText);
+
+                // The pump ran for its hold, ramp and ramp-down times, so the recording covers every window the
+                // limits judge; the simulated sensors never see the pump's pressure, so the run is a failed one.
+                var stored = StoreAndReadBack(new PressureLossTestResults(SN, _bench.Session.InstrumentProductInfo.InstrumentName,
+                    _bench.Session.InstrumentConfiguration?.MgCore?.InstalledSerialNumber, _bench.Session.InstrumentProductInfo.SoftwareVersion,
+                    "tester", "", new Dictionary<int, double>(hub.OffsetValues), pressures,
+                    new BranoTro.Common.DataModel.PumpRunParameters(volume, speed, settleTime)));
+                Assert.Equal(EvalResult.Fail, stored.Evaluate());
+            }
+            finally
+            {
+                _bench.Dispose();
+            }
+        }
+
+        [Fact]
+        public void Sensors_LcdResponsiveness_IsAnsweredJudgedAndStored()
+        {
+            StartBench();
+            try
+            {
+                // SensorsViewModel's LCD test: LCDTestResponsiveness; the instrument waits 30 s for the front panel's
+                // button. No one presses it here, so the answer is "not responsive" and the test is stored as failed.
+                var lcd = SendAndAwait<LCDTestResponsivenessReturnEvent, (bool success, bool resp)>(
+                    () => _bench.Central.SendToInstrument(ToInstrument(CommandType.LCDTestResponsiveness)), null, TimeSpan.FromSeconds(45));
+                Assert.False(lcd.resp, _bench.Session.LCDText);
+
+                var stored = StoreAndReadBack(new LCDResponsivenessTestResult(SN, _bench.Session.InstrumentProductInfo.InstrumentName,
+                    _bench.Session.InstrumentConfiguration?.MgCore?.InstalledSerialNumber, _bench.Session.InstrumentProductInfo.SoftwareVersion,
+                    "tester", "", lcd.resp));
+                Assert.Equal(EvalResult.Fail, stored.Evaluate());
+            }
+            finally
+            {
+                _bench.Dispose();
+            }
+        }
+
+        [Fact]
+        public void TcmControl_ProtocolRun_IsJudgedAndStored()
+        {
+            StartBench();
+            try
+            {
+                // TCMIntegrationTestViewModel's control test: RUN_TEMPERATURE_CONTROL_PROTOCOL with an inline protocol run
+                // step-wise; the instrument's end-of-protocol reply carries the executed protocol, which is judged.
+                var step = new CommonModel.ThermalStep("Heat to 37", BrineTo.DataModel.ThermalControlID.Main, new[] { 1, 2 }, new[] { 37.0, 37.0 },
+                    new[] { new BranoTro.Common.Range(36.5, 37.5), new BranoTro.Common.Range(36.5, 37.5) },
+                    new[] { new BranoTro.Common.Range(36.0, 38.0), new BranoTro.Common.Range(36.0, 38.0) },
+                    CommonModel.FanOnWhen.NoChange, 0, 30, 0, null, true, true);
+                var protocol = new CommonModel.TemperatureControlProtocol("TCM control", 1, new List<CommonModel.ThermalStep> { step });
+                var done = SendAndAwait<TecRunProtocolCompletionReturnEvent, (bool completed, CommonModel.ExecutedTemperatureControlProtocol executed)>(() =>
+                {
+                    var msg = ToInstrument(CommandType.RUN_TEMPERATURE_CONTROL_PROTOCOL);
+                    msg.CommandParams.Add(ApiConstants.apiKeys[ParamsId.TemperatureProtocolTypeApiKey], CommonModel.TemperatureProtocolType.INLINE.ToString());
+                    msg.CommandParams.Add(ApiConstants.apiKeys[ParamsId.TemperatureProtocolRunStepWiseApiKey], "True");
+                    msg.CommandParams.Add(ApiConstants.apiKeys[ParamsId.TemperatureProtocolStringApiKey], Serialization.ToJson(protocol));
+                    _bench.Central.SendToInstrument(msg);
+                }, null, TimeSpan.FromSeconds(45));
+                Assert.True(done.completed, _bench.Session.TemperatureText);
+                Assert.NotNull(done.executed);
+
+                var stored = StoreAndReadBack(new TCMControlTestResults(SN, _bench.Session.InstrumentProductInfo.InstrumentName,
+                    _bench.Session.InstrumentConfiguration?.MgCore?.InstalledSerialNumber, _bench.Session.InstrumentProductInfo.SoftwareVersion,
+                    "tester", "", done.executed));
+                Assert.Equal(EvalResult.Pass, stored.Evaluate());
             }
             finally
             {
