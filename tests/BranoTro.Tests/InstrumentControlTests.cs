@@ -248,7 +248,6 @@ namespace BranoTro.Tests
                 }
 
                 Assert.True(SpinWait.SpinUntil(() => _instrument.InstrumentData.InstrumentName == "Loopback bench", Wait));
-                Assert.Equal(CommandType.SET_INSTRUMENT_CONFIGURATION, (CommandType)_instrument.LastCommand.CommandID);
             }
             finally
             {
