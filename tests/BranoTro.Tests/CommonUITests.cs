@@ -46,13 +46,23 @@ namespace BranoTro.Tests
             }
         }
 
+        /// <summary>
+        /// Other tests' instruments may still raise toasts from their own threads while a test reads the
+        /// list, so a read that meets a change is tried again.
+        /// </summary>
         private static bool WaitFor(Func<bool> condition)
         {
-            for (int i = 0; i < 200 && !condition(); i++)
+            for (int i = 0; i < 200 && !Holds(condition); i++)
             {
                 Thread.Sleep(10);
             }
-            return condition();
+            return Holds(condition);
+        }
+
+        private static bool Holds(Func<bool> condition)
+        {
+            try { return condition(); }
+            catch (InvalidOperationException) { return false; }
         }
 
         [Fact]
@@ -63,7 +73,8 @@ namespace BranoTro.Tests
             {
                 Task.Run(() => ToastNotifications.ShowErrorToast("CommonUITests: pump stalled", false)).Wait();
 
-                ToastMessage toast = model.Toasts.Single(t => t.Message == "CommonUITests: pump stalled");
+                ToastMessage toast = null;
+                Assert.True(WaitFor(() => (toast = model.Toasts.SingleOrDefault(t => t.Message == "CommonUITests: pump stalled")) != null));
                 Assert.Equal(ToastSeverity.Error, toast.Severity);
                 Assert.True(model.HasToasts);
             }
@@ -85,11 +96,13 @@ namespace BranoTro.Tests
 
                 Assert.True(WaitFor(() => model.Toasts.All(t => t.Message != "CommonUITests: info closes")));
                 Thread.Sleep(100);
-                Assert.Contains(model.Toasts, t => t.Message == "CommonUITests: warning kept" && t.Severity == ToastSeverity.Warning);
-                Assert.Contains(model.Toasts, t => t.Message == "CommonUITests: error stays");
+                Assert.True(WaitFor(() => model.Toasts.Any(t => t.Message == "CommonUITests: warning kept" && t.Severity == ToastSeverity.Warning)));
+                Assert.True(WaitFor(() => model.Toasts.Any(t => t.Message == "CommonUITests: error stays")));
 
-                model.CloseToastCommand.Execute(model.Toasts.First(t => t.Message == "CommonUITests: warning kept"));
-                Assert.DoesNotContain(model.Toasts, t => t.Message == "CommonUITests: warning kept");
+                ToastMessage kept = null;
+                Assert.True(WaitFor(() => (kept = model.Toasts.FirstOrDefault(t => t.Message == "CommonUITests: warning kept")) != null));
+                model.CloseToastCommand.Execute(kept);
+                Assert.True(WaitFor(() => model.Toasts.All(t => t.Message != "CommonUITests: warning kept")));
             }
             finally
             {
@@ -104,7 +117,7 @@ namespace BranoTro.Tests
             var model = new NotificationsViewModel();
             try
             {
-                Assert.Contains(model.Toasts, t => t.Message == "CommonUITests: raised before the view" && t.Severity == ToastSeverity.Warning);
+                Assert.True(WaitFor(() => model.Toasts.Any(t => t.Message == "CommonUITests: raised before the view" && t.Severity == ToastSeverity.Warning)));
             }
             finally
             {
