@@ -120,9 +120,10 @@ namespace BranoTro.Tests
         public void PairedInstrument_IsDisconnectedAfterMissedPings()
         {
             var disconnected = new ManualResetEventSlim(false);
-            _container.Resolve<IEventAggregator>().GetEvent<InstrumentDisconnectedEvent>().Subscribe(id => disconnected.Set());
             _instrument.Ping(InstrumentState.Idle);
             var session = WaitFor(() => _container.Resolve<CentralSystemData>().GetInstrumentByIPAddress(Loopback));
+            // Only this instrument's disconnection counts: instruments of earlier tests may still be timing out.
+            _container.Resolve<IEventAggregator>().GetEvent<InstrumentDisconnectedEvent>().Subscribe(id => { if (id == session.InstrumentID) disconnected.Set(); });
 
             var initReturn = new CommandMessage(CommandType.INS_INIT_RETURN, StatusCode.OK);
             initReturn.CommandParams[ApiConstants.apiKeys[ParamsId.PARAM_STATE_MESSAGE]] = InstrumentState.Idle.ToString();
