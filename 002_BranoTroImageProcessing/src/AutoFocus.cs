@@ -69,7 +69,7 @@ namespace BranoTro.ImageProcessing
                 Mat m_img = LxImage.LxImageToCvImage(images[i]);
 
                 // Empty images add no score and no position, so they can never be chosen as best.
-                if (m_img.IsEmpty)
+                if (m_img == null || m_img.IsEmpty)
                     continue;
 
                 // Trim image according to ROI
@@ -199,7 +199,7 @@ namespace BranoTro.ImageProcessing
                 }
 
                 Mat m_img = LxImage.LxImageToCvImage(images[i]);
-                if (m_img.IsEmpty)
+                if (m_img == null || m_img.IsEmpty)
                     continue;
 
                 // Trim image according to ROI

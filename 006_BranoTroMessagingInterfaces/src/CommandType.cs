@@ -432,7 +432,8 @@ namespace BranoTro.MessagingInterfaces
         START_TECAN_PUMP_ASPIRATE_OUTLET_COMPLETED = INS_TECAN_ASPIRATE_OUTLET_RTN,
         DEV_TECAN_PUMP_ASPIRATE_RETURN = INS_TECAN_ASPIRATE_OUTLET_RTN,
         // Names the callers use that have no counterpart above
-        TecanAspirateInlet = 414,
+        // PressureSensorsViewModel's valve-to-inlet command (PumpId + PumpInlet): the pump module's set-pump-data form.
+        TecanAspirateInlet = INS_TECAN_SET_PUMP_DATA,
         /// <summary>
         /// Upper bound of the 400–499 pump range.
         /// </summary>
@@ -1510,7 +1511,7 @@ namespace BranoTro.MessagingInterfaces
         INS_STATUSLED_SETLEDCOLOR_BYTYPE                        = 2207,
         STATUS_LED_SET_TYPE_COLOR = INS_STATUSLED_SETLEDCOLOR_BYTYPE,
         CALI_LED_SET_LED_STATUS = INS_STATUSLED_SETLEDCOLOR_BYTYPE,
-        SetV2StatusLEDColour = INS_STATUSLED_SETLEDCOLOR_BYTYPE,
+        SetV2StatusLEDColour = INS_STATUSLED_SETRGBVALUE,
         INS_STATUSLED_SETLEDCOLOR_BYTYPE_RTN                    = 2208,
         STATUS_LED_SET_TYPE_COLOR_RE = INS_STATUSLED_SETLEDCOLOR_BYTYPE_RTN,
         DEV_STATUS_LED_SET_SETTINGS_RETURN = INS_STATUSLED_SETLEDCOLOR_BYTYPE_RTN,
@@ -1576,6 +1577,8 @@ namespace BranoTro.MessagingInterfaces
         CalSysAutoFocus = INS_CAL_AUTO_FOCUS,
         INS_CAL_AUTO_FOCUS_RTN                                  = 2509,
         INS_CAL_AUTO_FOCUS_START_RESPONDED = INS_CAL_AUTO_FOCUS_RTN,
+        // The central's name for the autofocus reply (focus position, type and image: CentralControl.UpdateCalibrationFocusValue).
+        ALCT_REPLY_FOCUS_SLICE_VALUE = INS_CAL_AUTO_FOCUS_RTN,
         INS_CAL_AUTO_FOCUS_SCORES                               = 2510,
         INS_CAL_AUTO_FOCUS_SCORES_START = INS_CAL_AUTO_FOCUS_SCORES,
         StartAutofocus = INS_CAL_AUTO_FOCUS_SCORES,
@@ -1595,7 +1598,7 @@ namespace BranoTro.MessagingInterfaces
         INS_CAL_DETECTED_CORE_FIDUCIAL                          = 2516,
         INS_CAL_SEND_BACK_FIDUCIAL = INS_CAL_DETECTED_CORE_FIDUCIAL,
         ALCT_REPLY_IMAGE_FIDUCIAL_JIG_FIDUCIAL = INS_CAL_DETECTED_CORE_FIDUCIAL,
-        JqSystem_DetectedFiducialSetup = INS_CAL_DETECTED_CORE_FIDUCIAL,
+        JqSystem_DetectedFiducialSetup = INS_CAL_AUTO_FIDUCIAL_DETECTION,
         INS_CAL_DETECTED_CORE_FIDUCIAL_RTN                      = 2517,
         INS_CAL_AUTO_FIDUCIAL_DETECTION                         = 2518,
         INS_CAL_AUTO_FIDUCIAL_DETECTION_START = INS_CAL_AUTO_FIDUCIAL_DETECTION,
@@ -1721,11 +1724,12 @@ namespace BranoTro.MessagingInterfaces
         INS_CAL_TEST_CYCLE_INQUIRY_RTN                          = 2565,
         // Names the callers use that have no counterpart above
         INS_CAL_SEND_BACK_IMAGE = 2566,
-        ALCT_REPLY_FOCUS_SLICE_VALUE = INS_CAL_SEND_BACK_IMAGE,
         CalibrationSystemDetermineFocusImagingCenter = 2567,
-        AutoCalibratePeriscope = 2568,
+        // OpticalCalibrationViewModel's name for the instrument's auto-parameter calibration (CalAutoParams Center/Pr/Fpnp/All).
+        AutoCalibratePeriscope = INS_CAL_AUTO_PARAMETERS,
         GetPeriCalReticleProfileData = 2569,
-        GoToCoreMagnetOffset = 2570,
+        // CoreCalibrationViewModel's drive/align to a magnet notch: the magnet check, whose reply the central reads (ALCT_REPLY_MAG_CHECK).
+        GoToCoreMagnetOffset = INS_CAL_MAGNET_CHECK,
         CloseCover = 2571,
         GET_RETICLE_IMAGE = 2572,
         GET_TRANSILLUMINATION_OPTICAL_RETICLE_IMAGE = 2573,

@@ -288,6 +288,8 @@ namespace BranoTro.MessagingInterfaces
         CAL_EXPOSURE_TIME = ExposureTime,
         EXP_TIME = ExposureTime,
         INS_CAMERA_EXPOSURE = ExposureTime,
+        // The central reads the auto-parameter reply's exposure as its value (CentralControl.UpdateCalParameters).
+        PARAM_CAL_AUTO_PARAM_VALUE = ExposureTime,
 
         TimeZone,                                           //string
         PARAM_TIMEZONE = TimeZone,
@@ -418,7 +420,6 @@ namespace BranoTro.MessagingInterfaces
         CAL_PARAMS = CalibrateParameter,
         CalParam = CalibrateParameter,
         CalibrationParameter = CalibrateParameter,
-        PARAM_CAL_AUTO_PARAM_VALUE = CalibrateParameter,
         AutoFocusParameter,
         AutofocusParameters = AutoFocusParameter,
         AutoFocusOptions = AutoFocusParameter,

@@ -59,14 +59,14 @@ namespace BranoTro.InsControl
         public void SendMonitoringChangeResult(int number)
         {
             var result = new CommandMessage(CommandType.INS_CAL_DOOR_MONITOR_NOTIFY) { CommandStatusCode = StatusCode.SUCCESS };
-            result.CommandParams.Add(ApiConstants.apiKeys[ParamsId.CAL_DOOR_MONITOR_NOTIFICATION_COUNT], number.ToString());
+            result.CommandParams.Add(ApiConstants.apiKeys[ParamsId.PARAM_CYCLE_OR_LENGTH], number.ToString());
             ProcessResult(result);
         }
 
         public void SendTestCycleChangeResult(int number)
         {
             var result = new CommandMessage(CommandType.INS_CAL_CYCLE_NOTIFY) { CommandStatusCode = StatusCode.SUCCESS };
-            result.CommandParams.Add(ApiConstants.apiKeys[ParamsId.CAL_CYCLE_NOTIFICATION_COUNT], number.ToString());
+            result.CommandParams.Add(ApiConstants.apiKeys[ParamsId.PARAM_CYCLE_OR_LENGTH], number.ToString());
             ProcessResult(result);
         }
 
@@ -88,6 +88,7 @@ namespace BranoTro.InsControl
             command_dictionary.Add((Int32)CommandType.INS_CAL_AUTO_UNIFORMITY_START, OnCalCalculateUniformity);
             command_dictionary.Add((Int32)CommandType.INS_CAL_SAVE_FLAT_FIELD_CORRECTION, OnCalSaveFlatField);
             command_dictionary.Add((Int32)CommandType.INS_CAL_AUTO_PARAMETER_CALIBRATION, OnCalAutoParameters);
+            command_dictionary.Add((Int32)CommandType.CalibrationSystemDetermineFocusImagingCenter, OnCalDetermineFocusImagingCenter);
             command_dictionary.Add((Int32)CommandType.INS_CAL_MAGNET_CHECK_START, OnCalMagentCheck);
             command_dictionary.Add((int)CommandType.INS_CAL_AUTO_FIDUCIAL_JIG_DETECTION_START, OnCalAutoFiducialJigDetection);
             command_dictionary.Add((int)CommandType.INS_CAL_CALCULATE_BACKGROUND_CALIBRATION_START, OnCalCalculateBackgroundUniformity);
@@ -140,7 +141,7 @@ namespace BranoTro.InsControl
                 LCLog.Error($"INS_CAL_DOOR_MONITOR_STOP error: " + ex.Message, ex);
             }
             var resultMessage = new CommandMessage(CommandType.INS_CAL_DOOR_MONITOR_STOP_RESPONDED) { CommandStatusCode = result ? StatusCode.SUCCESS : StatusCode.FAIL };
-            resultMessage.CommandParams.Add(ApiConstants.apiKeys[ParamsId.CAL_DOOR_MONITOR_NOTIFICATION_COUNT], count.ToString());
+            resultMessage.CommandParams.Add(ApiConstants.apiKeys[ParamsId.PARAM_CYCLE_OR_LENGTH], count.ToString());
             return resultMessage;
         }
 
@@ -267,7 +268,7 @@ namespace BranoTro.InsControl
                 result &= SetTecParams(cmd);
 
                 // The ramp is started even when result is false.
-                if (_tecMode == TecEMCMode.ThermalCycle)
+                if (_tecMode == TecEMCMode.ThermalCycle || _tecMode == TecEMCMode.MaintainInit)
                 {
                     _ = Task.Run(() =>
                     {
@@ -591,7 +592,8 @@ namespace BranoTro.InsControl
             {
                 var autoFocusParams = Serialization.FromJson<AutoFocusParameters>(cmd.CommandParams[ApiConstants.apiKeys[ParamsId.CAL_DATA]]);
                 CalibrateType type = autoFocusParams.CalibrateType;
-                cmdResult.CommandParams.Add(ApiConstants.apiKeys[ParamsId.CAL_PROTOCOL], string.Format("{0}", type));
+                // Under the keys the central reads (CentralControl.UpdateCalibrationFocusValue).
+                cmdResult.CommandParams.Add(ApiConstants.apiKeys[ParamsId.PARAM_CALIBRATION_TYPE], string.Format("{0}", type));
 
                 try
                 {
@@ -603,16 +605,16 @@ namespace BranoTro.InsControl
 
                     // Invariant formatting so the receiver can parse the focus position whatever
                     // the instrument's locale.
-                    cmdResult.CommandParams.Add(ApiConstants.apiKeys[ParamsId.CAL_FOCUS_POS], $"{focusPos.ToString(System.Globalization.CultureInfo.InvariantCulture)}");
-                    cmdResult.CommandParams.Add(ApiConstants.apiKeys[ParamsId.CAL_IMAGE], Serialization.ToJson(img));
+                    cmdResult.CommandParams.Add(ApiConstants.apiKeys[ParamsId.PARAM_FOCUS_POSITION], $"{focusPos.ToString(System.Globalization.CultureInfo.InvariantCulture)}");
+                    cmdResult.CommandParams.Add(ApiConstants.apiKeys[ParamsId.PARAM_IMAGE_META_DATA], Serialization.ToJson(img));
 
                     if (img.PixelByteDepth == 1)
                     {
-                        cmdResult.CommandParamsByte.Add(ApiConstants.apiKeys[ParamsId.CAL_COMMAND_BYTE], (byte[])img.ImageData);
+                        cmdResult.CommandParamsByte.Add(ApiConstants.apiKeys[ParamsId.PARAM_IMAGE], (byte[])img.ImageData);
                     }
                     else if (img.PixelByteDepth == 2)
                     {
-                        cmdResult.CommandParamsUshort.Add(ApiConstants.apiKeys[ParamsId.CAL_COMMAND_BYTE], (ushort[])img.ImageData);
+                        cmdResult.CommandParamsUshort.Add(ApiConstants.apiKeys[ParamsId.PARAM_IMAGE], (ushort[])img.ImageData);
                     }
                 }
                 catch (Exception)
@@ -693,7 +695,7 @@ namespace BranoTro.InsControl
             CommandMessage resultMessage = new CommandMessage(CommandType.INS_CAL_AUTO_FOCUS_TEST_START_RESPONDED) { CommandStatusCode = result ? StatusCode.SUCCESS : StatusCode.FAIL };
             if (result && mtfResults != null)
             {
-                resultMessage.CommandParams.Add(ApiConstants.apiKeys[ParamsId.CAL_DATA], Serialization.ToJson(mtfResults));
+                resultMessage.CommandParams.Add(ApiConstants.apiKeys[ParamsId.PARAM_CAM_ATTRIBUTE], Serialization.ToJson(mtfResults));
             }
             return resultMessage;
         }
@@ -702,11 +704,10 @@ namespace BranoTro.InsControl
         {
             CalibrateType type = default(CalibrateType);
 
-            // Indexing a missing key throws, so the null check only covers keys that are present
-            // with a null value.
-            if (cmd.CommandParams[ApiConstants.apiKeys[ParamsId.CAL_PROTOCOL]] != null)
+            // The optical calibration view models (032) send the type under the central's CalibrateType key.
+            if (cmd.CommandParams.TryGetValue(ApiConstants.apiKeys[ParamsId.CAL_PROTOCOL], out var protocol) || cmd.CommandParams.TryGetValue(ApiConstants.apiKeys[ParamsId.CalibrateType], out protocol))
             {
-                type = (CalibrateType)Enum.Parse(typeof(CalibrateType), cmd.CommandParams[ApiConstants.apiKeys[ParamsId.CAL_PROTOCOL]]);
+                type = (CalibrateType)Enum.Parse(typeof(CalibrateType), protocol);
             }
 
             CalAutoParams calAutoType = default(CalAutoParams);
@@ -784,9 +785,14 @@ namespace BranoTro.InsControl
             var resultMessage = new CommandMessage(CommandType.INS_CAL_AUTO_PARAMETER_CALIBRATION_RESPONDED, result == null ? StatusCode.FAIL : StatusCode.SUCCESS);
             resultMessage.CommandParams.Add(ApiConstants.apiKeys[ParamsId.CAL_PROTOCOL], type.ToString());
             resultMessage.CommandParams.Add(ApiConstants.apiKeys[ParamsId.CAL_PARAMS], calAutoType.ToString());
+            // The central reads type and parameter under its own keys (CentralControl.UpdateCalParameters).
+            resultMessage.CommandParams.Add(ApiConstants.apiKeys[ParamsId.PARAM_CALIBRATION_TYPE], type.ToString());
+            resultMessage.CommandParams.Add(ApiConstants.apiKeys[ParamsId.PARAM_CAL_AUTO_PARAM_ENUM], calAutoType.ToString());
             if (result != null)
             {
                 resultMessage.CommandParams.Add(ApiConstants.apiKeys[ParamsId.CAL_FOCUS_POS], focusPos.ToString(System.Globalization.CultureInfo.InvariantCulture));
+                resultMessage.CommandParams.Add(ApiConstants.apiKeys[ParamsId.PARAM_POSITION], focusPos.ToString(System.Globalization.CultureInfo.InvariantCulture));
+                resultMessage.CommandParams.Add(ApiConstants.apiKeys[ParamsId.PARAM_CAM_ATTRIBUTE], result);
                 // Assumes an image came back whenever a result exists. A null img here would
                 // throw.
                 resultMessage.CommandParams.Add(ApiConstants.apiKeys[ParamsId.CAL_EXPOSURE_TIME], img.ExposureTime.ToString(System.Globalization.CultureInfo.InvariantCulture));
@@ -794,6 +800,24 @@ namespace BranoTro.InsControl
             }
 
             return resultMessage;
+        }
+
+        /// <summary>
+        /// BottomOpticalCalibrationViewModel's auto detection: the detected centre fiducial comes
+        /// back as a fiducial (DetectedFiducialReturnEvent), the outcome as the fiducial detection
+        /// reply (DetectedFiducialListReturnEvent).
+        /// </summary>
+        private CommandMessage OnCalDetermineFocusImagingCenter(CommandMessage cmd)
+        {
+            cmd.CommandParams.TryGetValue(ApiConstants.apiKeys[ParamsId.CalType], out string calType);
+            var result = _calibratorLx.OnBottomCenterDetection(out DetectedFiducial detectedFiducial, out LxImage image);
+            SendBackImage(image);
+            if (result)
+                SendBackFiducial(detectedFiducial, calType);
+            return new CommandMessage(CommandType.INS_CAL_AUTO_FIDUCIAL_DETECTION_START_RESPONDED, result ? StatusCode.SUCCESS : StatusCode.FAIL)
+            {
+                CommandParams = { { ApiConstants.apiKeys[ParamsId.PARAM_CALIBRATION_TYPE], calType } }
+            };
         }
 
         private CommandMessage OnCalCalculateUniformity(CommandMessage cmd)
@@ -806,14 +830,14 @@ namespace BranoTro.InsControl
                 light = Serialization.FromJson<Light>(cmd.CommandParams[ApiConstants.apiKeys[ParamsId.CAL_LIGHT]]);
             }
             bool saveAndDisplayImage = false;
-            if (cmd.CommandParams.ContainsKey(ApiConstants.apiKeys[ParamsId.CAL_SAVE_IMAGE]))
+            if (cmd.CommandParams.ContainsKey(ApiConstants.apiKeys[ParamsId.UsingOriginJig]))
             {
-                saveAndDisplayImage = bool.Parse(cmd.CommandParams[ApiConstants.apiKeys[ParamsId.CAL_SAVE_IMAGE]]);
+                saveAndDisplayImage = bool.Parse(cmd.CommandParams[ApiConstants.apiKeys[ParamsId.UsingOriginJig]]);
             }
             bool calibrateBackground = false;
-            if (cmd.CommandParams.ContainsKey(ApiConstants.apiKeys[ParamsId.CAL_INCLUDE_BACKGROUND]))
+            if (cmd.CommandParams.ContainsKey(ApiConstants.apiKeys[ParamsId.CheckInstrumentOrigin]))
             {
-                calibrateBackground = bool.Parse(cmd.CommandParams[ApiConstants.apiKeys[ParamsId.CAL_INCLUDE_BACKGROUND]]);
+                calibrateBackground = bool.Parse(cmd.CommandParams[ApiConstants.apiKeys[ParamsId.CheckInstrumentOrigin]]);
             }
 
             OpticalUniformityData opticalValues = null;
@@ -840,18 +864,18 @@ namespace BranoTro.InsControl
             Light light = null;
             light = Serialization.FromJson<Light>(cmd.CommandParams[ApiConstants.apiKeys[ParamsId.CAL_LIGHT]]);
 
-            LxImage scanImage = Serialization.FromJson<LxImage>(cmd.CommandParams[ApiConstants.apiKeys[ParamsId.CAL_IMAGE]]);
+            LxImage scanImage = Serialization.FromJson<LxImage>(cmd.CommandParams[ApiConstants.apiKeys[ParamsId.CurrentImage]]);
 
             // Both pixel arrays are checked. If both are present, the byte array is applied last
             // and wins.
-            if (cmd.CommandParamsUshort.ContainsKey(ApiConstants.apiKeys[ParamsId.CAL_COMMAND_BYTE]))
+            if (cmd.CommandParamsUshort.ContainsKey(ApiConstants.apiKeys[ParamsId.ImageByteData]))
             {
-                scanImage.ImageData = cmd.CommandParamsUshort[ApiConstants.apiKeys[ParamsId.CAL_COMMAND_BYTE]];
+                scanImage.ImageData = cmd.CommandParamsUshort[ApiConstants.apiKeys[ParamsId.ImageByteData]];
             }
 
-            if (cmd.CommandParamsByte.ContainsKey(ApiConstants.apiKeys[ParamsId.CAL_COMMAND_BYTE]))
+            if (cmd.CommandParamsByte.ContainsKey(ApiConstants.apiKeys[ParamsId.ImageByteData]))
             {
-                scanImage.ImageData = cmd.CommandParamsByte[ApiConstants.apiKeys[ParamsId.CAL_COMMAND_BYTE]];
+                scanImage.ImageData = cmd.CommandParamsByte[ApiConstants.apiKeys[ParamsId.ImageByteData]];
             }
 
             bool result = _calibratorLx.SaveFlatField(light, scanImage, out var data);
@@ -861,6 +885,8 @@ namespace BranoTro.InsControl
             if (result)
             {
                 resultMessage.CommandParams.Add(ApiConstants.apiKeys[ParamsId.CAL_DATA], Serialization.ToJson(data));
+                // The central reads the flat field under its own key (CentralControl.UpdateFlatField).
+                resultMessage.CommandParams.Add(ApiConstants.apiKeys[ParamsId.PARAM_CAM_ATTRIBUTE], Serialization.ToJson(data));
             }
 
             return resultMessage;
@@ -878,29 +904,29 @@ namespace BranoTro.InsControl
             var thresholdStandardDev = 5.0;
             var goldenExposure = 2.5;
 
-            if (cmd.CommandParams.ContainsKey(ApiConstants.apiKeys[ParamsId.INS_TEST_MODE]))
+            if (cmd.CommandParams.ContainsKey(ApiConstants.apiKeys[ParamsId.IMAGING_MODE]))
             {
-                imageMode = (ImagingModeName)Enum.Parse(typeof(ImagingModeName), cmd.CommandParams[ApiConstants.apiKeys[ParamsId.INS_TEST_MODE]]);
+                imageMode = (ImagingModeName)Enum.Parse(typeof(ImagingModeName), cmd.CommandParams[ApiConstants.apiKeys[ParamsId.IMAGING_MODE]]);
             }
             if (cmd.CommandParams.ContainsKey(ApiConstants.apiKeys[ParamsId.INS_CAMERA_EXPOSURE]))
             {
                 exposure = double.Parse(cmd.CommandParams[ApiConstants.apiKeys[ParamsId.INS_CAMERA_EXPOSURE]], System.Globalization.CultureInfo.InvariantCulture);
             }
-            if (cmd.CommandParams.ContainsKey(ApiConstants.apiKeys[ParamsId.INS_DEBUG_MODE]))
+            if (cmd.CommandParams.ContainsKey(ApiConstants.apiKeys[ParamsId.EXP_SUBTRACT_BACKGROUND]))
             {
-                saveAndDisplayImage = bool.Parse(cmd.CommandParams[ApiConstants.apiKeys[ParamsId.INS_DEBUG_MODE]]);
+                saveAndDisplayImage = bool.Parse(cmd.CommandParams[ApiConstants.apiKeys[ParamsId.EXP_SUBTRACT_BACKGROUND]]);
             }
-            if (cmd.CommandParams.ContainsKey(ApiConstants.apiKeys[ParamsId.CAL_UNIFORMITY_SPATIAL_STDDEV]))
+            if (cmd.CommandParams.ContainsKey(ApiConstants.apiKeys[ParamsId.CELL_SIZE]))
             {
-                spatialStandardDev = double.Parse(cmd.CommandParams[ApiConstants.apiKeys[ParamsId.CAL_UNIFORMITY_SPATIAL_STDDEV]], System.Globalization.CultureInfo.InvariantCulture);
+                spatialStandardDev = double.Parse(cmd.CommandParams[ApiConstants.apiKeys[ParamsId.CELL_SIZE]], System.Globalization.CultureInfo.InvariantCulture);
             }
-            if (cmd.CommandParams.ContainsKey(ApiConstants.apiKeys[ParamsId.CAL_GOLDEN_EXPOSURE_TIME]))
+            if (cmd.CommandParams.ContainsKey(ApiConstants.apiKeys[ParamsId.CELL_ROI_WIDTH]))
             {
-                goldenExposure = double.Parse(cmd.CommandParams[ApiConstants.apiKeys[ParamsId.CAL_GOLDEN_EXPOSURE_TIME]], System.Globalization.CultureInfo.InvariantCulture);
+                goldenExposure = double.Parse(cmd.CommandParams[ApiConstants.apiKeys[ParamsId.CELL_ROI_WIDTH]], System.Globalization.CultureInfo.InvariantCulture);
             }
-            if (cmd.CommandParams.ContainsKey(ApiConstants.apiKeys[ParamsId.CAL_FILTER_THRESHOLD]))
+            if (cmd.CommandParams.ContainsKey(ApiConstants.apiKeys[ParamsId.CELL_THRE_SCALE]))
             {
-                thresholdStandardDev = double.Parse(cmd.CommandParams[ApiConstants.apiKeys[ParamsId.CAL_FILTER_THRESHOLD]], System.Globalization.CultureInfo.InvariantCulture);
+                thresholdStandardDev = double.Parse(cmd.CommandParams[ApiConstants.apiKeys[ParamsId.CELL_THRE_SCALE]], System.Globalization.CultureInfo.InvariantCulture);
             }
 
             BackgroundUniformityData backgroundData = null;
@@ -915,6 +941,8 @@ namespace BranoTro.InsControl
             {
                 SendBackImage(img);
                 resultMessage.CommandParams.Add(ApiConstants.apiKeys[ParamsId.CAL_DATA], Serialization.ToJson(backgroundData));
+                // The central reads the metrics under its own key (CentralControl.UpdateBackgroundUniformity).
+                resultMessage.CommandParams.Add(ApiConstants.apiKeys[ParamsId.PARAM_CAM_ATTRIBUTE], Serialization.ToJson(backgroundData));
             }
 
             return resultMessage;
@@ -941,9 +969,19 @@ namespace BranoTro.InsControl
                 displayDetectedFiducial = bool.Parse(cmd.CommandParams[ApiConstants.apiKeys[ParamsId.CAL_CORE_LOCATION_ON_DECK]]);
             }
 
-            result = _calibratorLx.OnAutoFiducialDetection(
-                displayDetectedFiducial,
-                out detectedFiducial, out image);
+            // Caught here, as the neighbouring handlers do, so a failed detection is still
+            // answered with its calibration type (the base handler's reply carries none).
+            try
+            {
+                result = _calibratorLx.OnAutoFiducialDetection(
+                    displayDetectedFiducial,
+                    out detectedFiducial, out image);
+            }
+            catch (Exception ex)
+            {
+                LCLog.Error("OnCalAutoFiducialDetection error: " + ex.Message, ex);
+                result = false;
+            }
 
             if (result)
             {
@@ -966,26 +1004,26 @@ namespace BranoTro.InsControl
         private CommandMessage OnCalAutoFiducialJigDetection(CommandMessage cmd)
         {
             string calType = null;
-            calType = cmd.CommandParams[ApiConstants.apiKeys[ParamsId.CAL_PROTOCOL]];
+            calType = cmd.CommandParams[ApiConstants.apiKeys[ParamsId.CalibrateModule]];
 
             // Every jig parameter is required. A missing key or a malformed number throws, and the
-            // base exception handler takes over.
-            int rows = int.Parse( cmd.CommandParams[ApiConstants.apiKeys[ParamsId.CAL_FIDUCIAL_NUMBER_OF_ROWS]] );
-            int columns = int.Parse( cmd.CommandParams[ApiConstants.apiKeys[ParamsId.CAL_FIDUCIAL_NUMBER_OF_COLUMNS]] );
+            // base exception handler takes over. Keys and meanings as FidJigViewModel (032) sends them.
+            int columns = int.Parse( cmd.CommandParams[ApiConstants.apiKeys[ParamsId.ColumnCount]] );
+            int rows = int.Parse( cmd.CommandParams[ApiConstants.apiKeys[ParamsId.RowCount]] );
             string fromPosition = cmd.CommandParams[ApiConstants.apiKeys[ParamsId.INS_AXIS_POSITION]];
 
-            double pitchMM = double.Parse( cmd.CommandParams[ApiConstants.apiKeys[ParamsId.CAL_FIDUCIAL_PITCH]] );
-            double diameterMM = double.Parse( cmd.CommandParams[ApiConstants.apiKeys[ParamsId.CAL_FIDUCIAL_DIAMETER]] );
-            double referenceOffsetMM = double.Parse( cmd.CommandParams[ApiConstants.apiKeys[ParamsId.CAL_SCAN_REFERENCE_OFFSET]] );
-            double referenceDimensionOffsetMM = double.Parse( cmd.CommandParams[ApiConstants.apiKeys[ParamsId.CAL_SCAN_REFERENCE_DIM_OFFSET]] );
+            double xIncrement = double.Parse( cmd.CommandParams[ApiConstants.apiKeys[ParamsId.XDelta]] );
+            double zIncrement = double.Parse( cmd.CommandParams[ApiConstants.apiKeys[ParamsId.ZDelta]] );
+            double deviationMM = double.Parse( cmd.CommandParams[ApiConstants.apiKeys[ParamsId.IsCoreInstalled]] );
+            double matchingScore = double.Parse( cmd.CommandParams[ApiConstants.apiKeys[ParamsId.YFOffset]] );
             Point3D fromPos = Serialization.FromJson<Point3D>( fromPosition );
 
             List<DetectedFiducial> detectedFiducials = null;
             List<LxImage> images = new List<LxImage>();
 
             var result = _calibratorLx.OnAutoFiducialJigDetection(
-                 fromPos, rows, columns,
-                pitchMM, diameterMM, referenceDimensionOffsetMM, referenceOffsetMM,
+                 fromPos, columns, rows,
+                xIncrement, zIncrement, deviationMM, matchingScore,
                 out detectedFiducials, out images,
                 (detectedFidcuial) => SendBackFiducial( detectedFidcuial, calType )
             );
@@ -999,9 +1037,11 @@ namespace BranoTro.InsControl
             // apart by the protocol and jig data.
             var response = new CommandMessage( CommandType.INS_CAL_AUTO_FIDUCIAL_DETECTION_START_RESPONDED, status );
             response.CommandParams.Add( ApiConstants.apiKeys[ParamsId.CAL_PROTOCOL], calType );
+            // The central reads the type and the list under its own keys (CentralControl.UpdateDetectedFiducialList).
+            response.CommandParams.Add( ApiConstants.apiKeys[ParamsId.PARAM_CALIBRATION_TYPE], calType );
 
             if (result)
-                response.CommandParams.Add(ApiConstants.apiKeys[ParamsId.CAL_JIG_DATA], Serialization.ToJson(detectedFiducials));
+                response.CommandParams.Add(ApiConstants.apiKeys[ParamsId.PARAM_DETECTED_FIDUCIAL], Serialization.ToJson(detectedFiducials));
 
             return response;
         }
@@ -1100,9 +1140,10 @@ namespace BranoTro.InsControl
             }
             else if (cmd.CommandParams.ContainsKey(ApiConstants.apiKeys[ParamsId.STEP_ID])) fromPosition = cmd.CommandParams[ApiConstants.apiKeys[ParamsId.STEP_ID]]; // protocol steps send their step id
             bool overrideExposure = false;
-            if (cmd.CommandParams.ContainsKey(ApiConstants.apiKeys[ParamsId.OVERRIDE_EXPOSURE]))
+            // CoreCalibrationViewModel (032) sends the save-images flag under SaveFocusStackImages.
+            if (cmd.CommandParams.ContainsKey(ApiConstants.apiKeys[ParamsId.SaveFocusStackImages]))
             {
-                overrideExposure = bool.Parse(cmd.CommandParams[ApiConstants.apiKeys[ParamsId.OVERRIDE_EXPOSURE]]);
+                overrideExposure = bool.Parse(cmd.CommandParams[ApiConstants.apiKeys[ParamsId.SaveFocusStackImages]]);
             }
 
             var fromCalibrationProtocol = fromPosition != null;
@@ -1177,17 +1218,19 @@ namespace BranoTro.InsControl
 
         private CommandMessage OnCalMagentCheck(CommandMessage cmd)
         {
-            var detected = int.Parse(cmd.CommandParams[ApiConstants.apiKeys[ParamsId.DETECTED]]);
+            // CoreCalibrationViewModel (032) sends the notch pair, the align (view) flag and the
+            // magnet-offset-view flag under its own keys.
+            var detected = int.Parse(cmd.CommandParams[ApiConstants.apiKeys[ParamsId.CoreNotchPairID]]);
 
             bool depthWiseImage = false;
             bool displayDetectedMagnets = false;
-            if (cmd.CommandParams.ContainsKey(ApiConstants.apiKeys[ParamsId.CAL_GET_DEPTH_WISE_PEAKS]))
+            if (cmd.CommandParams.ContainsKey(ApiConstants.apiKeys[ParamsId.SelectActive]))
             {
-                depthWiseImage = bool.Parse(cmd.CommandParams[ApiConstants.apiKeys[ParamsId.CAL_GET_DEPTH_WISE_PEAKS]]);
+                depthWiseImage = bool.Parse(cmd.CommandParams[ApiConstants.apiKeys[ParamsId.SelectActive]]);
             }
-            if (cmd.CommandParams.ContainsKey(ApiConstants.apiKeys[ParamsId.CAL_DISPLAY_DETECTED_MAGNETS]))
+            if (cmd.CommandParams.ContainsKey(ApiConstants.apiKeys[ParamsId.IsMagnetOffsetViewOnly]))
             {
-                displayDetectedMagnets = bool.Parse(cmd.CommandParams[ApiConstants.apiKeys[ParamsId.CAL_DISPLAY_DETECTED_MAGNETS]]);
+                displayDetectedMagnets = bool.Parse(cmd.CommandParams[ApiConstants.apiKeys[ParamsId.IsMagnetOffsetViewOnly]]);
             }
 
             var result = true;
@@ -1208,9 +1251,10 @@ namespace BranoTro.InsControl
             var resultMessage = new CommandMessage(CommandType.INS_CAL_MAGNET_CHECK_START_RESPONDED, result ? StatusCode.SUCCESS : StatusCode.FAIL);
             if (result)
             {
-                resultMessage.CommandParams.Add(ApiConstants.apiKeys[ParamsId.DETECTED], detected.ToString());
-                resultMessage.CommandParams.Add(ApiConstants.apiKeys[ParamsId.CAL_GET_DEPTH_WISE_PEAKS], depthWiseImage.ToString());
-                resultMessage.CommandParams.Add(ApiConstants.apiKeys[ParamsId.CAL_DISPLAY_DETECTED_MAGNETS], displayDetectedMagnets.ToString());
+                // The central reads them under its own keys (CentralControl.UpdateMagnetPosition).
+                resultMessage.CommandParams.Add(ApiConstants.apiKeys[ParamsId.PARAM_CYCLE_OR_LENGTH], detected.ToString());
+                resultMessage.CommandParams.Add(ApiConstants.apiKeys[ParamsId.PARAM_IS_VIEW_POSITION], depthWiseImage.ToString());
+                resultMessage.CommandParams.Add(ApiConstants.apiKeys[ParamsId.PARAM_WARNING_TOAST], displayDetectedMagnets.ToString());
             }
             return resultMessage;
         }
@@ -1221,9 +1265,10 @@ namespace BranoTro.InsControl
             LxImage image = null;
             string errorMessage = null;
             bool overrideExposure = false;
-            if (cmd.CommandParams.ContainsKey(ApiConstants.apiKeys[ParamsId.OVERRIDE_EXPOSURE]))
+            // CoreMagnetCartridgeTestViewModel (032) sends its save-focus-stack flag under ExternalUse.
+            if (cmd.CommandParams.ContainsKey(ApiConstants.apiKeys[ParamsId.ExternalUse]))
             {
-                overrideExposure = bool.Parse(cmd.CommandParams[ApiConstants.apiKeys[ParamsId.OVERRIDE_EXPOSURE]]);
+                overrideExposure = bool.Parse(cmd.CommandParams[ApiConstants.apiKeys[ParamsId.ExternalUse]]);
             }
 
             var result = _calibratorLx.OnAutoMagnetCartridgeDetection(overrideExposure, out detectedMagnetCartridgePositions, out image, out errorMessage,
@@ -1246,7 +1291,7 @@ namespace BranoTro.InsControl
             }
             else if (errorMessage != null)
             {
-                resultMessage.CommandParams.Add(ApiConstants.apiKeys[ParamsId.CAL_ERROR_MESSAGE], errorMessage);
+                resultMessage.CommandParams.Add(ApiConstants.apiKeys[ParamsId.PARAM_RESULT_MESSAGE], errorMessage);
             }
 
             return resultMessage;
@@ -1266,15 +1311,16 @@ namespace BranoTro.InsControl
             // JSON metadata, with no pixel payload.
             if (dfImage == null) { return; }
             var result = new CommandMessage(CommandType.INS_CAL_SEND_BACK_IMAGE, StatusCode.SUCCESS);
+            // Under the keys the central reads (CentralControl.UpdateImageRawDataStream), as the focus stack.
             if (dfImage.PixelByteDepth == 1)
             {
-                result.CommandParamsByte.Add(ApiConstants.apiKeys[ParamsId.CAL_COMMAND_BYTE], (byte[])dfImage.ImageData);
+                result.CommandParamsByte.Add(ApiConstants.apiKeys[ParamsId.PARAM_IMAGE], (byte[])dfImage.ImageData);
             }
             else if (dfImage.PixelByteDepth == 2)
             {
-                result.CommandParamsUshort.Add(ApiConstants.apiKeys[ParamsId.CAL_COMMAND_BYTE], (ushort[])dfImage.ImageData);
+                result.CommandParamsUshort.Add(ApiConstants.apiKeys[ParamsId.PARAM_IMAGE], (ushort[])dfImage.ImageData);
             }
-            result.CommandParams.Add(ApiConstants.apiKeys[ParamsId.CAL_IMAGE], Serialization.ToJson(dfImage));
+            result.CommandParams.Add(ApiConstants.apiKeys[ParamsId.PARAM_IMAGE_META_DATA], Serialization.ToJson(dfImage));
             ProcessResult(result);
         }
 
@@ -1297,13 +1343,13 @@ namespace BranoTro.InsControl
                 var result = new CommandMessage(CommandType.INS_CAL_AUTO_FOCUS_TEST_SEND_BACK_IMAGE_STACK, StatusCode.SUCCESS);
                 if (value.PixelByteDepth == 1)
                 {
-                    result.CommandParamsByte.Add(ApiConstants.apiKeys[ParamsId.CAL_COMMAND_BYTE], (byte[])value.ImageData);
+                    result.CommandParamsByte.Add(ApiConstants.apiKeys[ParamsId.PARAM_IMAGE], (byte[])value.ImageData);
                 }
                 else if (value.PixelByteDepth == 2)
                 {
-                    result.CommandParamsUshort.Add(ApiConstants.apiKeys[ParamsId.CAL_COMMAND_BYTE], (ushort[])value.ImageData);
+                    result.CommandParamsUshort.Add(ApiConstants.apiKeys[ParamsId.PARAM_IMAGE], (ushort[])value.ImageData);
                 }
-                result.CommandParams.Add(ApiConstants.apiKeys[ParamsId.CAL_IMAGE], Serialization.ToJson(value));
+                result.CommandParams.Add(ApiConstants.apiKeys[ParamsId.PARAM_IMAGE_META_DATA], Serialization.ToJson(value));
                 ProcessResult(result);
             }
         }
@@ -1320,16 +1366,17 @@ namespace BranoTro.InsControl
                 value.ChannelInfo.LastCartridgeScan = i == images.Count - 1;
 
                 var result = new CommandMessage(CommandType.INS_CAL_AUTO_FIDUCIAL_JIG_SEND_BACK_IMAGE_STACK, StatusCode.SUCCESS);
+                // Under the keys the central reads (CentralControl.UpdateImageRawDataStream).
                 if (value.PixelByteDepth == 1)
                 {
-                    result.CommandParamsByte.Add(ApiConstants.apiKeys[ParamsId.CAL_COMMAND_BYTE], (byte[])value.ImageData);
+                    result.CommandParamsByte.Add(ApiConstants.apiKeys[ParamsId.PARAM_IMAGE], (byte[])value.ImageData);
                 }
                 else if (value.PixelByteDepth == 2)
                 {
-                    result.CommandParamsUshort.Add(ApiConstants.apiKeys[ParamsId.CAL_COMMAND_BYTE], (ushort[])value.ImageData);
+                    result.CommandParamsUshort.Add(ApiConstants.apiKeys[ParamsId.PARAM_IMAGE], (ushort[])value.ImageData);
                 }
 
-                result.CommandParams.Add(ApiConstants.apiKeys[ParamsId.CAL_IMAGE], Serialization.ToJson(value));
+                result.CommandParams.Add(ApiConstants.apiKeys[ParamsId.PARAM_IMAGE_META_DATA], Serialization.ToJson(value));
 
                 ProcessResult(result);
             }
@@ -1339,8 +1386,9 @@ namespace BranoTro.InsControl
         {
             if (detectedFiducial == null) { return; }
             var result = new CommandMessage(CommandType.INS_CAL_SEND_BACK_FIDUCIAL, StatusCode.SUCCESS);
-            result.CommandParams.Add(ApiConstants.apiKeys[ParamsId.CAL_PROTOCOL], calType);
-            result.CommandParams.Add(ApiConstants.apiKeys[ParamsId.CAL_JIG_DATA], Serialization.ToJson(detectedFiducial));
+            // Under the keys the central reads (CentralControl.UpdateDetectedFiducial).
+            result.CommandParams.Add(ApiConstants.apiKeys[ParamsId.PARAM_CALIBRATION_TYPE], calType);
+            result.CommandParams.Add(ApiConstants.apiKeys[ParamsId.PARAM_DETECTED_SP], Serialization.ToJson(detectedFiducial));
             ProcessResult(result);
         }
 
@@ -1360,7 +1408,8 @@ namespace BranoTro.InsControl
             // Per-cartridge updates share the final response type as well. Only the last message
             // carries the full position list.
             var result = new CommandMessage(CommandType.INS_CAL_AUTO_MAGNET_CARTRIDGE_DETECTION_START_RESPONDED, StatusCode.SUCCESS);
-            result.CommandParams.Add(ApiConstants.apiKeys[ParamsId.CAL_MAGNET_CARTRIDGE_POSITIONS], Serialization.ToJson(dcc));
+            // Under the single-position key; the list key is the final reply's (CentralControl.UpdateDetectedMagnetCartridgePositions).
+            result.CommandParams.Add(ApiConstants.apiKeys[ParamsId.PARAM_CARTRIDGE_DETECTION], Serialization.ToJson(dcc));
             ProcessResult(result);
         }
         #endregion CalibratorModule Commands

@@ -26,6 +26,7 @@ namespace BranoTro.InsControl {
         bool OnAutoFocusScores(AutoFocusParameters parameter, bool returnImages, out Dictionary<double, double> varianceScores, out Dictionary<double, double> laplacianScores, Action<List<LxImage>> returnFocusStackList);
         bool OnFocusTest(AutoFocusParameters parameter, out LxImage all_targets_image,out List<MTFTargetResult> mtf_results, Action<List<LxImage>> returnFocusStackList);
         bool OnAutoFiducialDetection(bool moveXYZ,out DetectedFiducial detected_fiducial, out LxImage fiducial_image);
+        bool OnBottomCenterDetection(out DetectedFiducial detected_fiducial, out LxImage fiducial_image);
         bool CalculateUniformity(Light light, bool usingOriginJig, bool checkOrigin,out OpticalUniformityData uniformity_data, out LxImage uniformity_image);
         bool SaveFlatField(Light light, LxImage flatfield_image, out ImageCorrectionComponent flatfield);
         bool CalculateBackgroundUniformity(ImagingModeName imagingModeName, double expTime, bool subtraction, double minArtifactArea, double sd_scaler, double roi_y_size_in_mm, out BackgroundUniformityData uniformity_data, out LxImage uniformity_image);

@@ -408,6 +408,7 @@ namespace BranoTro.CntControl
                 command_dictionary.Add((Int32)CommandType.DEV_TEC_TEMP_SET_TEC_TEMP_STOP, UpdateTemperatureStatus);
                 command_dictionary.Add((Int32)CommandType.DEV_TEC_TEMP_PROGRAMMED_SETTINGS, UpdateTemperatureStatus);
                 command_dictionary.Add((Int32)CommandType.DEV_TEC_TEMP_RUN_TEMP_PROFILE, UpdateTemperatureStatus);
+                command_dictionary.Add((Int32)CommandType.StartMagneticCoreTempControlReturn, UpdateTemperatureStatus);
                 command_dictionary.Add((Int32)CommandType.DEV_TEC_TEMP_READ_THERMAL_STEP, UpdateTemperatureStatus);
 
                 command_dictionary.Add((Int32)CommandType.DEV_PHANTOM_CAMERA_INIT, UpdateImageStatus);
@@ -417,6 +418,9 @@ namespace BranoTro.CntControl
                 command_dictionary.Add((Int32)CommandType.ALCT_INIT_RETURN, UpdateCalSystemStatus);
                 command_dictionary.Add((Int32)CommandType.INS_TAKE_FOCUS_STACK_PICTURES_COMPLETE, UpdateCalSystemStatus);
                 command_dictionary.Add((Int32)CommandType.ALCT_REPLY_FOCUS_SLICE_VALUE, UpdateCalibrationFocusValue);
+                // The calibrator's intermediate images land as the session's current image, in order with the replies.
+                command_dictionary.Add((Int32)CommandType.INS_CAL_SEND_BACK_IMAGE, UpdateImageRawDataStream);
+                command_dictionary.Add((Int32)CommandType.INS_CAL_HOME_RESPONDED, UpdateHomeSystemReturn);
                 command_dictionary.Add((Int32)CommandType.ALCT_REPLY_AUTOFOCUS_IMAGE, UpdateAutofocusScores);
                 command_dictionary.Add((Int32)CommandType.ALCT_REPLY_IMAGE_FIDUCIAL_JIG_SAMPLE_LIST, UpdateDetectedFiducialList);
                 command_dictionary.Add((Int32)CommandType.ALCT_REPLY_IMAGE_FIDUCIAL_JIG_FIDUCIAL, UpdateDetectedFiducial);
@@ -1420,8 +1424,8 @@ namespace BranoTro.CntControl
                 }
                 else if (cmd.CommandID == (int)CommandType.DEV_TECAN_PUMP_ASPIRATE_RETURN)
                 {
-                    if (int.TryParse(cmd.CommandParams[ApiConstants.apiKeys[ParamsId.PARAM_VOLUME_UL]], NumberStyles.Any, CultureInfo.InvariantCulture, out int desiredVol)
-                        && int.TryParse(cmd.CommandParams[ApiConstants.apiKeys[ParamsId.PARAM_TIMEOUT]], NumberStyles.Any, CultureInfo.InvariantCulture, out int timeout))
+                    if (int.TryParse(cmd.CommandParams[ApiConstants.apiKeys[ParamsId.PUMP_ID]], NumberStyles.Any, CultureInfo.InvariantCulture, out int desiredVol)
+                        && int.TryParse(cmd.CommandParams[ApiConstants.apiKeys[ParamsId.PUMP_OUTLET]], NumberStyles.Any, CultureInfo.InvariantCulture, out int timeout))
                     {
                         EventAggregator.GetEvent<TecanAspirateOutletReturnEvent>().Publish((cmd.CommandStatusCode == StatusCode.OK, desiredVol, timeout));
                     }
@@ -1611,12 +1615,12 @@ namespace BranoTro.CntControl
             try
             {
                 var insData = GetInstrumentByCommandIP(cmd);
-                if (cmd.CommandID == (int)CommandType.DEV_TEC_TEMP_RUN_TEMP_PROFILE)
+                if (cmd.CommandID == (int)CommandType.DEV_TEC_TEMP_RUN_TEMP_PROFILE || cmd.CommandID == (int)CommandType.StartMagneticCoreTempControlReturn)
                 {
                     bool? coldStart = null;
-                    if (cmd.CommandParams.ContainsKey(ApiConstants.apiKeys[ParamsId.PARAM_TEC_STATUS]))
+                    if (cmd.CommandParams.ContainsKey(ApiConstants.apiKeys[ParamsId.Completed]))
                     {
-                        coldStart = bool.Parse(cmd.CommandParams[ApiConstants.apiKeys[ParamsId.PARAM_TEC_STATUS]]);
+                        coldStart = bool.Parse(cmd.CommandParams[ApiConstants.apiKeys[ParamsId.Completed]]);
                     }
                     EventAggregator.GetEvent<TecRunProtocolReturnEvent>().Publish((cmd.CommandStatusCode == StatusCode.OK, coldStart));
                 }
@@ -1705,9 +1709,9 @@ namespace BranoTro.CntControl
         private bool UpdateCoreTemperatureStatus(CommandMessage cmd)
         {
             bool isSucceed = false;
-            if (cmd.CommandParams.ContainsKey(ApiConstants.apiKeys[ParamsId.PARAM_CAM_ATTRIBUTE]))
+            if (cmd.CommandParams.ContainsKey(ApiConstants.apiKeys[ParamsId.MagneticCoreTemp]))
             {
-                var payload = cmd.CommandParams[ApiConstants.apiKeys[ParamsId.PARAM_CAM_ATTRIBUTE]];
+                var payload = cmd.CommandParams[ApiConstants.apiKeys[ParamsId.MagneticCoreTemp]];
                 var data = Serialization.FromJson<TCMData>(payload);
                 EventAggregator.GetEvent<TecDeviceDataReturnEvent>().Publish((cmd.CommandStatusCode == StatusCode.OK, data));
                 isSucceed = true;
@@ -1985,12 +1989,12 @@ namespace BranoTro.CntControl
                     }
                     else if (cmd.CommandID == (int)CommandType.ALCT_REPLY_TEMP_CONTROL_EMC_STEP)
                     {
-                        bool isEq = cmd.CommandParams[ApiConstants.apiKeys[ParamsId.PARAM_TEMP_EQ]].ToUpper() == "TRUE";
-                        bool isPD = cmd.CommandParams[ApiConstants.apiKeys[ParamsId.PARAM_TEMP_Pulse]].ToUpper() == "TRUE";
-                        bool isPM = cmd.CommandParams[ApiConstants.apiKeys[ParamsId.PARAM_TEMP_MPulse]].ToUpper() == "TRUE";
-                        bool isD = cmd.CommandParams[ApiConstants.apiKeys[ParamsId.PARAM_TEMP_Dwell]].ToUpper() == "TRUE";
-                        bool isRTCHD = cmd.CommandParams[ApiConstants.apiKeys[ParamsId.PARAM_TEMP_ReachCHDwell]].ToUpper() == "TRUE";
-                        bool isRTMD = cmd.CommandParams[ApiConstants.apiKeys[ParamsId.PARAM_TEMP_ReachMDwell]].ToUpper() == "TRUE";
+                        bool isEq = cmd.CommandParams[ApiConstants.apiKeys[ParamsId.EMC_CHECK_IMAGE_PATTERN]].ToUpper() == "TRUE";
+                        bool isPD = cmd.CommandParams[ApiConstants.apiKeys[ParamsId.EMC_CHECK_CLAMP_CYCLED]].ToUpper() == "TRUE";
+                        bool isPM = cmd.CommandParams[ApiConstants.apiKeys[ParamsId.EMC_CHECK_SLED_MOVED]].ToUpper() == "TRUE";
+                        bool isD = cmd.CommandParams[ApiConstants.apiKeys[ParamsId.EMC_CHECK_SENSOR_IMAGE_CHECK]].ToUpper() == "TRUE";
+                        bool isRTCHD = cmd.CommandParams[ApiConstants.apiKeys[ParamsId.EMC_CHECK_PUMP_RESET]].ToUpper() == "TRUE";
+                        bool isRTMD = cmd.CommandParams[ApiConstants.apiKeys[ParamsId.EMC_CHECK_TEC_RESET]].ToUpper() == "TRUE";
                         EventAggregator.GetEvent<EMCCompletedEvent>().Publish((cmd.CommandStatusCode == StatusCode.OK, isEq, isPD, isPM, isD, isRTCHD, isRTMD));
                         insData.CalibrationText += string.Format("EMC Completed return: {0}\n", cmd.CommandStatusCode);
 
@@ -2097,7 +2101,8 @@ namespace BranoTro.CntControl
                     if (cmd.CommandID == (int)CommandType.DEV_INSTRUMENT_CARTRIDGE_GET_STATE)
                     {
                         CartridgeState resultState = CartridgeState.UNDEFINED;
-                        if (Enum.TryParse<CartridgeState>(cmd.CommandParams[ApiConstants.apiKeys[ParamsId.PARAM_CARTRIDGE_STATE]], out state))
+                        // The instrument leaves the state out when the sensor read fails; the error status is still published.
+                        if (cmd.CommandParams.TryGetValue(ApiConstants.apiKeys[ParamsId.PARAM_CARTRIDGE_STATE], out var stateText) && Enum.TryParse<CartridgeState>(stateText, out state))
                         {
                             resultState = state;
                         }
@@ -2207,13 +2212,13 @@ namespace BranoTro.CntControl
                 {
                     if (cmd.CommandStatusCode == StatusCode.OK)
                     {
-                        if (cmd.CommandParams.ContainsKey(ApiConstants.apiKeys[ParamsId.PARAM_AUTOFOCUS_SCORES]))
+                        if (cmd.CommandParams.ContainsKey(ApiConstants.apiKeys[ParamsId.CAL_UNORMALIZED_FOCUS_SCORES]))
                         {
-                            scores = Serialization.FromJson<Dictionary<double, double>>(cmd.CommandParams[ApiConstants.apiKeys[ParamsId.PARAM_AUTOFOCUS_SCORES]]);
+                            scores = Serialization.FromJson<Dictionary<double, double>>(cmd.CommandParams[ApiConstants.apiKeys[ParamsId.CAL_UNORMALIZED_FOCUS_SCORES]]);
                         }
-                        if (cmd.CommandParams.ContainsKey(ApiConstants.apiKeys[ParamsId.PARAM_AUTOFOCUS_IMAGE_SCORES]))
+                        if (cmd.CommandParams.ContainsKey(ApiConstants.apiKeys[ParamsId.CAL_NORMALIZED_FOCUS_SCORES]))
                         {
-                            expanded_img_scores = Serialization.FromJson<Dictionary<double, double>>(cmd.CommandParams[ApiConstants.apiKeys[ParamsId.PARAM_AUTOFOCUS_IMAGE_SCORES]]);
+                            expanded_img_scores = Serialization.FromJson<Dictionary<double, double>>(cmd.CommandParams[ApiConstants.apiKeys[ParamsId.CAL_NORMALIZED_FOCUS_SCORES]]);
                         }
                     }
                     EventAggregator.GetEvent<AutoFocusScoresReturnEvent>().Publish((cmd.CommandStatusCode == StatusCode.OK, scores, expanded_img_scores));
@@ -2474,9 +2479,10 @@ namespace BranoTro.CntControl
                     {
                         foundMagnetNotch = Serialization.FromJson<DetectedMagnetNotchPair>(cmd.CommandParams[ApiConstants.apiKeys[ParamsId.PARAM_DETECTED_MAGNET]]);
                     }
-                    if (cmd.CommandParams.ContainsKey(ApiConstants.apiKeys[ParamsId.PARAM_FIDUCIAL_MAGNET_LIST]))
+                    // The instrument sends the detected notch pairs under CAL_CARTRIDGE_LOCATION_FROM_MAGNETS (CalibratorModule).
+                    if (cmd.CommandParams.ContainsKey(ApiConstants.apiKeys[ParamsId.CAL_CARTRIDGE_LOCATION_FROM_MAGNETS]))
                     {
-                        mgNotchPairs = Serialization.FromJson<List<DetectedMagnetNotchPair>>(cmd.CommandParams[ApiConstants.apiKeys[ParamsId.PARAM_FIDUCIAL_MAGNET_LIST]]);
+                        mgNotchPairs = Serialization.FromJson<List<DetectedMagnetNotchPair>>(cmd.CommandParams[ApiConstants.apiKeys[ParamsId.CAL_CARTRIDGE_LOCATION_FROM_MAGNETS]]);
                     }
                     EventAggregator.GetEvent<CalibrationMagnetReturnEvent>().Publish((foundMagnetNotch, mgNotchPairs));
                     insData.ImageStatusText += string.Format("On Auto Magnet Detection : {0}\n", cmd.CommandStatusCode);

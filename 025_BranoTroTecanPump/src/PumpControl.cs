@@ -426,13 +426,13 @@ namespace BranoTro.TecanPump
                 int iSpeed;
                 int iOutlet;
                 // All four keys must be present and parse as integers, or the steps are skipped
-                // and the reply is ERROR. The value of PUMP_SPEED_ASPIRATE goes into iPumpId,
+                // and the reply is ERROR. The value of Volume goes into iPumpId,
                 // which is then passed to Aspirate as the volume.
                 if (Int32.TryParse(cmd.CommandParams[ApiConstants.apiKeys[ParamsId.PUMP_ID]],
                         NumberStyles.Any, CultureInfo.InvariantCulture, out idPump) &&
                     Int32.TryParse(cmd.CommandParams[ApiConstants.apiKeys[ParamsId.PUMP_OUTLET]],
                         NumberStyles.Any, CultureInfo.InvariantCulture, out iOutlet) &&
-                    Int32.TryParse(cmd.CommandParams[ApiConstants.apiKeys[ParamsId.PUMP_SPEED_ASPIRATE]],
+                    Int32.TryParse(cmd.CommandParams[ApiConstants.apiKeys[ParamsId.Volume]],
                         NumberStyles.Any, CultureInfo.InvariantCulture, out iPumpId) &&
                     Int32.TryParse(cmd.CommandParams[ApiConstants.apiKeys[ParamsId.PUMP_TOP_SPEED_ULPERMIN]],
                         NumberStyles.Any, CultureInfo.InvariantCulture, out iSpeed)

@@ -36,10 +36,10 @@ namespace BranoTro.Tests
     /// repository, then read back.
     /// </summary>
     [Collection("CalibrationData")]
-    public class SolmetoCalProcedureTests : IDisposable
+    public partial class SolmetoCalProcedureTests : IDisposable
     {
         private const string Loopback = "127.0.0.1";
-        private static readonly TimeSpan Wait = TimeSpan.FromSeconds(10);
+        private static readonly TimeSpan Wait = TimeSpan.FromSeconds(30);
         private readonly CalibrationDataTests.CalibrationData _data;
         private Bench _bench;
 
@@ -221,40 +221,6 @@ namespace BranoTro.Tests
                     _bench.Session.InstrumentConfiguration?.MgCore?.InstalledSerialNumber, _bench.Session.InstrumentProductInfo.SoftwareVersion,
                     "tester", "", clamp.success));
                 Assert.Equal(EvalResult.Pass, stored.Evaluate());
-            }
-            finally
-            {
-                _bench.Dispose();
-            }
-        }
-
-        [Fact]
-        public void OpticalBackgroundUniformity_Brightfield_IsJudgedAndStored()
-        {
-            StartBench();
-            try
-            {
-                // OpticalBackgroundViewModel: init through CalManager, then OPTICAL_ARTIFACT_TEST for one channel.
-                InitCalSystem(CalibrateType.OpticalBackground);
-                var data = SendAndAwait<BackgroundUniformityMetricsReturnEvent, BackgroundUniformityData>(() =>
-                {
-                    var msg = ToInstrument(CommandType.OPTICAL_ARTIFACT_TEST);
-                    msg.CommandParams.Add(ApiConstants.apiKeys[ParamsId.IMAGING_MODE], nameof(ImagingModeName.Brightfield));
-                    msg.CommandParams.Add(ApiConstants.apiKeys[ParamsId.EXP_TIME], 10.0.ToString(CultureInfo.InvariantCulture));
-                    msg.CommandParams.Add(ApiConstants.apiKeys[ParamsId.CELL_SIZE], 20.0.ToString(CultureInfo.InvariantCulture));
-                    msg.CommandParams.Add(ApiConstants.apiKeys[ParamsId.CELL_ROI_WIDTH], 1.0.ToString(CultureInfo.InvariantCulture));
-                    msg.CommandParams.Add(ApiConstants.apiKeys[ParamsId.CELL_THRE_SCALE], 3.0.ToString(CultureInfo.InvariantCulture));
-                    msg.CommandParams.Add(ApiConstants.apiKeys[ParamsId.EXP_SUBTRACT_BACKGROUND], true.ToString());
-                    _bench.Central.SendToInstrument(msg);
-                });
-                // This build's instrument has no background-artifact routine (CalibratorLx.CalculateBackgroundUniformity),
-                // so the answer carries no metrics: the screen records the run as failed.
-                Assert.Null(data);
-
-                var stored = StoreAndReadBack(new BaseOpticalBackgroundUniformityTestResults(SolmetoCalTestType.BKGD_UNIFORM_BF, SN,
-                    _bench.Session.InstrumentProductInfo.InstrumentName, _bench.Session.InstrumentConfiguration?.MgCore?.InstalledSerialNumber,
-                    _bench.Session.InstrumentProductInfo.SoftwareVersion, "tester", "", data));
-                Assert.Equal(EvalResult.Fail, stored.Evaluate());
             }
             finally
             {

@@ -1283,10 +1283,10 @@ namespace SolmetoCal.UI.ViewModels
                 // request tec test
                 CommandMessage cm = new CommandMessage(CommandType.TecRunProtocol);
                 // The loaded protocol is sent as a JSON payload, together with the closed-loop
-                // protocol type and state verification.
+                // protocol type, run step-wise so each finished step reaches OnProtocolStepCompletionReturn.
                 cm.CommandParams.Add(ApiConstants.apiKeys[ParamsId.ProtocolType], ((int)TemperatureProtocolType.LoopClosedProtocol).ToString());
-                cm.CommandParams.Add(ApiConstants.apiKeys[ParamsId.VerifyState], true.ToString());
-                cm.CommandParams.Add(ApiConstants.apiKeys[ParamsId.Payload], Serialization.ToJson(_blowerFanProtocol));
+                cm.CommandParams.Add(ApiConstants.apiKeys[ParamsId.TemperatureProtocolRunStepWiseApiKey], true.ToString());
+                cm.CommandParams.Add(ApiConstants.apiKeys[ParamsId.TemperatureProtocolStringApiKey], Serialization.ToJson(_blowerFanProtocol));
                 cm.TargetIPAddress = SessionInsData.IPAddress;
                 _centralController.SendToInstrument(cm);
 

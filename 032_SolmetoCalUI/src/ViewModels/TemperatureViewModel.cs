@@ -548,7 +548,7 @@ namespace SolmetoCal.UI.ViewModels
                 var openTECMessage = new CommandMessage(CommandType.InitTemperatureControl);
                 // The air-conditioning device is sent only when the configuration has one. The
                 // main device is always first in the list.
-                openTECMessage.CommandParamObjects.Add(ApiConstants.apiKeys[ParamsId.ObjectKey], controlDevices);
+                openTECMessage.CommandParamObjects.Add(ApiConstants.apiKeys[ParamsId.TemperatureDevicesInfo], controlDevices);
                 openTECMessage.TargetIPAddress = SessionInsData.IPAddress;
                 _centralController.SendToInstrument(openTECMessage);
 

@@ -41,10 +41,10 @@ namespace BranoTro.Common.DataModel
         [EnumMember(Value = "CartridgeTemperature")]
         CartridgeTemperature,
         Cartridge = CartridgeTemperature,
+        COMMISSIONING = CartridgeTemperature,
         [EnumMember(Value = "Power")]
         Power,
         [EnumMember(Value = "PowerToAmbientRatio")]
         PowerToAmbientRatio,
-        [EnumMember(Value = "COMMISSIONING")] COMMISSIONING = PowerToAmbientRatio + 1,
     }
 }

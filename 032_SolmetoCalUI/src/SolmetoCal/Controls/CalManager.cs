@@ -188,8 +188,8 @@ namespace SolmetoCal.Controls
             var cmdMsg = new BranoTro.MessagingInterfaces.CommandMessage(BranoTro.MessagingInterfaces.CommandType.CalSysAutoFocus);
             cmdMsg.TargetIPAddress = _sessionInsData.IPAddress;
 
-            // Autofocus settings travel as one JSON string under the AutofocusParameters key.
-            cmdMsg.CommandParams.Add(BranoTro.MessagingInterfaces.ApiConstants.apiKeys[BranoTro.MessagingInterfaces.ParamsId.AutofocusParameters], parameter.ToJson());
+            // Autofocus settings travel as one JSON string under the CAL_DATA key the instrument's autofocus reads.
+            cmdMsg.CommandParams.Add(BranoTro.MessagingInterfaces.ApiConstants.apiKeys[BranoTro.MessagingInterfaces.ParamsId.CAL_DATA], parameter.ToJson());
 
             _centralController.SendToInstrument(cmdMsg);
         }

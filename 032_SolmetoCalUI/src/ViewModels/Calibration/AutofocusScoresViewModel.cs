@@ -418,11 +418,11 @@ namespace SolmetoCal.UI.ViewModels.Calibration
                 // The autofocus options travel as JSON under the shared API key. The save-images
                 // flag travels as the bool's string form, "True" or "False".
                 commandMessage.CommandParams.Add(
-                    ApiConstants.apiKeys[ParamsId.AutoFocusOptions],
+                    ApiConstants.apiKeys[ParamsId.CAL_DATA],
                     focusParams.ToJson());
 
                 // add this flag to save the image to disk
-                commandMessage.CommandParams.Add(ApiConstants.apiKeys[ParamsId.SaveScoresImages],
+                commandMessage.CommandParams.Add(ApiConstants.apiKeys[ParamsId.INS_DEBUG_MODE],
                     SaveImages.ToString());
 
                 commandMessage.TargetIPAddress = SessionInsData.IPAddress;

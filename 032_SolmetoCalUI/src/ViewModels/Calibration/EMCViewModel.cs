@@ -470,11 +470,11 @@ namespace SolmetoCal.UI.ViewModels.Calibration
                 LCLog.Debug("OnTEC_EMCStart");
                 SessionInsData.CalibrationText += "Start TEC\n";
                 var cmdMsg = new CommandMessage(CommandType.EMCTecTestReq);
-                cmdMsg.CommandParams.Add(ApiConstants.apiKeys[ParamsId.MainTempSP], MainTemp.ToString());
-                cmdMsg.CommandParams.Add(ApiConstants.apiKeys[ParamsId.AmbientTempSP], ACTemp.ToString());
+                cmdMsg.CommandParams.Add(ApiConstants.apiKeys[ParamsId.CAL_TEC_MIN_MAIN_TEMP], MainTemp.ToString());
+                cmdMsg.CommandParams.Add(ApiConstants.apiKeys[ParamsId.CAL_TEC_MIN_AC_TEMP], ACTemp.ToString());
                 cmdMsg.CommandParams.Add(ApiConstants.apiKeys[ParamsId.MainSpeedSP], MainSpeed.ToString());
                 cmdMsg.CommandParams.Add(ApiConstants.apiKeys[ParamsId.AmbientSpeedSP], ACSpeed.ToString());
-                cmdMsg.CommandParams.Add(ApiConstants.apiKeys[ParamsId.ToleranceTemperature], TempThreshold.ToString());
+                cmdMsg.CommandParams.Add(ApiConstants.apiKeys[ParamsId.CAL_TEC_TEMP_THRESHOLD], TempThreshold.ToString());
                 cmdMsg.CommandParams.Add(ApiConstants.apiKeys[ParamsId.EMCMode], TecEMCMode.RampInit.ToString());
                 if (MaintainingChecked)
                 {

@@ -327,7 +327,7 @@ namespace SolmetoCal.UI.ViewModels.Calibration
                     ExposureTime = SessionInsData.InstrumentConfiguration.PeriscopeReticleConfig.DetectedOpticalCenterFiducial.DetectedExposureTime
                 };
 
-                commandMessage.CommandParams.Add(ApiConstants.apiKeys[ParamsId.AutoFocusParameter], param.ToJson());
+                commandMessage.CommandParams.Add(ApiConstants.apiKeys[ParamsId.CAL_DATA], param.ToJson());
                 _centralController.SendToInstrument(commandMessage);
 
                 // The button is disabled and relabelled until OnFocusTestReturn runs. If that

@@ -531,7 +531,7 @@ namespace SolmetoCal.UI.ViewModels.Calibration
         commandMessage.TargetIPAddress = SessionInsData.IPAddress;
         commandMessage.CommandParams.Add(ApiConstants.apiKeys[ParamsId.CalibrateType], $"{CalibrateType}");
         commandMessage.CommandParams.Add(ApiConstants.apiKeys[ParamsId.CalibrationParameter], param ?? "");
-        commandMessage.CommandParams.Add(ApiConstants.apiKeys[ParamsId.ParamsConfig], BranoTro.Common.Serialization.ToJson(param2));
+        commandMessage.CommandParams.Add(ApiConstants.apiKeys[ParamsId.AutoFocusData], BranoTro.Common.Serialization.ToJson(param2));
         _centralController.SendToInstrument(commandMessage);
 
         // The button stays disabled as "Detecting..." until a calibration parameters reply resets

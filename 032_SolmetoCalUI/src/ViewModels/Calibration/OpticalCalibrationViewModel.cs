@@ -991,7 +991,10 @@ namespace SolmetoCal.UI.ViewModels.Calibration
                 FocusValue = data.FocusPos;
                 ExpValue = data.Exp;
                 SystemConfig config = SessionInsData.InstrumentConfiguration;
-                List<ResolutionMarker> markerList = BranoTro.Common.Serialization.FromJson<List<ResolutionMarker>>(data.ParamStr);
+                // "All" answers with the cross and the markers (the instrument's FindAllOptical); this page uses the markers.
+                List<ResolutionMarker> markerList = calParam == CalAutoParams.All
+                    ? BranoTro.Common.Serialization.FromJson<Tuple<BranoTro.ImageProcessing.Cross, List<ResolutionMarker>>>(data.ParamStr).Item2
+                    : BranoTro.Common.Serialization.FromJson<List<ResolutionMarker>>(data.ParamStr);
                 ResolutionMarker marker1 = null;
                 ResolutionMarker marker2 = null;
                 ResolutionMarker marker3 = null;

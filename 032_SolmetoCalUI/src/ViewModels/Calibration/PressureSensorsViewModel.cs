@@ -713,7 +713,7 @@ namespace SolmetoCal.UI.ViewModels.Calibration
             tecanAspirateOutletMsg.CommandParams.Add(ApiConstants.apiKeys[ParamsId.PumpId], _pumpId.ToString());
             tecanAspirateOutletMsg.CommandParams.Add(ApiConstants.apiKeys[ParamsId.PumpOutlet], _pumpOutlet.ToString());
             tecanAspirateOutletMsg.CommandParams.Add(ApiConstants.apiKeys[ParamsId.Volume], Volume.ToString());
-            tecanAspirateOutletMsg.CommandParams.Add(ApiConstants.apiKeys[ParamsId.Speed], Speed.ToString());
+            tecanAspirateOutletMsg.CommandParams.Add(ApiConstants.apiKeys[ParamsId.PUMP_TOP_SPEED_ULPERMIN], Speed.ToString());
             tecanAspirateOutletMsg.TargetIPAddress = SessionInsData.IPAddress;
             LCLog.Debug($"SendAspirateOutletCmd - _pumpid: {_pumpId}, _pumpOutlet: {_pumpOutlet}");
             _centralController.SendToInstrument(tecanAspirateOutletMsg);

@@ -330,8 +330,8 @@ namespace SolmetoCal.UI.ViewModels.Calibration
                     CommandMessage request = new CommandMessage(CommandType.MCTStartTest);
                     // The cycle count and test type travel under these parameter keys; the
                     // instrument side reads them by the same keys.
-                    request.CommandParams.Add(ApiConstants.apiKeys[ParamsId.MgClampActive], CyclesStr);
-                    request.CommandParams.Add(ApiConstants.apiKeys[ParamsId.MgCoreCmd2DOF], MySelectedCommand.CommandType.ToString());
+                    request.CommandParams.Add(ApiConstants.apiKeys[ParamsId.CAL_TEST_CARTRIDGE], CyclesStr);
+                    request.CommandParams.Add(ApiConstants.apiKeys[ParamsId.FunctionTestType], MySelectedCommand.CommandType.ToString());
                     request.TargetIPAddress = SessionInsData.IPAddress;
                     _centralController.SendToInstrument(request);
 

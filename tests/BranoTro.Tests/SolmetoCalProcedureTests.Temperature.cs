@@ -1,0 +1,193 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
+using BranoTro.Common;
+using CommonModel = BranoTro.Common.DataModel;
+using BranoTro.DataModel.Event;
+using BranoTro.MessagingInterfaces;
+using BrineTo.DataModel;
+using Newtonsoft.Json.Linq;
+using SolmetoCal.DataModel.Results;
+using SolmetoCal.Hardware;
+using Xunit;
+
+namespace BranoTro.Tests
+{
+    public partial class SolmetoCalProcedureTests
+    {
+        /// <summary>
+        /// A temperature cartridge file of twelve sensors (four lanes of three) in its own folder, loaded the way the
+        /// screens load it (TemperatureCartridge.CreateTemperatureCartridge). The folder stands in for the one the
+        /// operator picks or the drive scan finds.
+        /// </summary>
+        private static TemperatureCartridge LoadCartridge(string folder)
+        {
+            Directory.CreateDirectory(folder);
+            typeof(TemperatureCartridge).GetField("TemperatureCartridgeFileFullPath", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, folder);
+            var file = new TemperatureCartridge();
+            for (int line = 0; line < 12; line++)
+                file.ChannelSensors.Add(new ChannelSensor(line, new CommonModel.Poly2Conversion("°C", new List<double> { 0.0, 1.0, 0.0 }), "°C", line / 3 + 1, line % 3 + 1));
+            Assert.NotNull(file.Save("setup"));
+            var cartridge = TemperatureCartridge.CreateTemperatureCartridge(CommonModel.ConversionModel.Poly2, false, out var err);
+            Assert.Null(err);
+            return cartridge;
+        }
+
+        private static void ForgetCartridgeFolder(TemperatureCartridge cartridge, string folder)
+        {
+            cartridge?.Close();
+            typeof(TemperatureCartridge).GetField("TemperatureCartridgeFileFullPath", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
+            try { Directory.Delete(folder, true); } catch (Exception) { }
+        }
+
+        [Fact]
+        public void TcmPerformance_ProtocolRunWithCartridge_IsJudgedAndStored()
+        {
+            var folder = Path.Combine(Path.GetTempPath(), "h18tec_cartridge_" + Guid.NewGuid().ToString("N"));
+            TemperatureCartridge cartridge = null;
+            StartBench();
+            try
+            {
+                // TCMIntegrationTestViewModel's performance test: the PC-side cartridge on the (simulated) NI card, the
+                // TEC devices opened, then RUN_TEMPERATURE_CONTROL_PROTOCOL run step-wise with polling; at the cartridge
+                // step the cartridge's readings are kept, and the executed protocol with them is judged.
+                cartridge = LoadCartridge(folder);
+                Assert.True(cartridge.Initialize(true, "Dev1"));
+
+                var tcm = _bench.Session.InstrumentConfiguration.MgCore.InstalledCoreConfig.ThermalControlUnit;
+                Assert.True(SendAndAwait<TecOpenDeviceReturnEvent, bool>(() =>
+                {
+                    var open = ToInstrument(CommandType.OPEN_CONNECTION);
+                    open.CommandParamObjects.Add(ApiConstants.apiKeys[ParamsId.TemperatureDevicesInfo],
+                        new List<TemperatureControlDevice> { tcm.MainControlDevice, tcm.AirCondControlDevice });
+                    _bench.Central.SendToInstrument(open);
+                }), _bench.Session.TemperatureText);
+
+                // The simulated card reads 0.65–1.88 V, shown as °C through the identity conversion; the limits take
+                // any such cartridge.
+                var step = new CommonModel.ThermalStep("Heat to 37", ThermalControlID.Main, new[] { 1, 2 }, new[] { 37.0, 37.0 },
+                    new[] { new BranoTro.Common.Range(36.5, 37.5), new BranoTro.Common.Range(36.5, 37.5) }, new[] { new BranoTro.Common.Range(36.0, 38.0), new BranoTro.Common.Range(36.0, 38.0) },
+                    CommonModel.FanOnWhen.NoChange, 0, 30, 0, null, true, true);
+                var json = JObject.Parse(Serialization.ToJson(new CommonModel.TemperatureControlProtocol("TCM Performance Test Protocol", 1, new List<CommonModel.ThermalStep> { step })));
+                json["ThermalSteps"][0]["Tag"] = "Cartridge";
+                json["ThermalSteps"][0]["PerformanceCriteria"] = JObject.FromObject(new
+                {
+                    Type = "CartridgeTemperature",
+                    Limits = new[]
+                    {
+                        new { Name = "Lane spread", Start = 0.0, End = 1.5, UID = "h18tec-lane" },
+                        new { Name = "Cartridge spread", Start = 0.0, End = 1.5, UID = "h18tec-spread" },
+                        new { Name = "Cartridge range", Start = 0.5, End = 2.0, UID = "h18tec-range" },
+                    },
+                });
+                var protocol = Serialization.FromJson<CommonModel.TemperatureControlProtocol>(json.ToString());
+
+                var started = new List<(bool, bool?)>();
+                int polled = 0;
+                List<ChannelSensor> cartridgeData = null;
+                Action<(bool, bool?)> onRun = r => { lock (started) started.Add(r); };
+                Action<(bool, TCMData)> onPoll = d => { if (d.Item1 && d.Item2 != null) Interlocked.Increment(ref polled); };
+                Action<(bool, CommonModel.ExecutedThermalStep, List<CommonModel.ExecutedThermalStep>)> onStep = s =>
+                {
+                    if (s.Item2?.ModelStep?.PerformanceCriteria?.Type == CommonModel.PerformanceType.Cartridge)
+                        cartridgeData = ChannelSensor.CopyList(cartridge.ChannelSensors);
+                };
+                var runToken = _bench.Events.GetEvent<TecRunProtocolReturnEvent>().Subscribe(onRun);
+                var pollToken = _bench.Events.GetEvent<TecDeviceDataReturnEvent>().Subscribe(onPoll);
+                var stepToken = _bench.Events.GetEvent<TecRunProtocolStepCompletionReturnEvent>().Subscribe(onStep);
+                (bool completed, CommonModel.ExecutedTemperatureControlProtocol executed) done;
+                try
+                {
+                    done = SendAndAwait<TecRunProtocolCompletionReturnEvent, (bool completed, CommonModel.ExecutedTemperatureControlProtocol executed)>(() =>
+                    {
+                        var msg = ToInstrument(CommandType.RUN_TEMPERATURE_CONTROL_PROTOCOL);
+                        msg.CommandParams.Add(ApiConstants.apiKeys[ParamsId.TemperatureProtocolTypeApiKey], CommonModel.TemperatureProtocolType.INLINE.ToString());
+                        msg.CommandParams.Add(ApiConstants.apiKeys[ParamsId.TemperatureProtocolRunStepWiseApiKey], "True");
+                        msg.CommandParams.Add(ApiConstants.apiKeys[ParamsId.TemperatureProtocolStringApiKey], Serialization.ToJson(protocol));
+                        _bench.Central.SendToInstrument(msg);
+                        _bench.Central.SendToInstrument(ToInstrument(CommandType.POLL_TEMP));
+                    }, null, TimeSpan.FromSeconds(45));
+                    _bench.Central.SendToInstrument(ToInstrument(CommandType.STOP_POLL_TEMP));
+                }
+                finally
+                {
+                    _bench.Events.GetEvent<TecRunProtocolReturnEvent>().Unsubscribe(runToken);
+                    _bench.Events.GetEvent<TecDeviceDataReturnEvent>().Unsubscribe(pollToken);
+                    _bench.Events.GetEvent<TecRunProtocolStepCompletionReturnEvent>().Unsubscribe(stepToken);
+                    GC.KeepAlive(onRun); GC.KeepAlive(onPoll); GC.KeepAlive(onStep);
+                }
+
+                // The run's start reply arrives as an acknowledgement (no end state), then the end-of-protocol reply as
+                // completed.
+                Assert.True(SpinWait.SpinUntil(() => { lock (started) return started.Count >= 2; }, Wait), _bench.Session.TemperatureText);
+                lock (started)
+                    Assert.Equal(new List<(bool, bool?)> { (true, null), (true, true) }, started);
+                Assert.True(polled > 0, "no TCM data came from polling: " + _bench.Session.TemperatureText);
+                Assert.True(done.completed, _bench.Session.TemperatureText);
+                Assert.NotNull(done.executed);
+                Assert.NotNull(cartridgeData);
+
+                var stored = StoreAndReadBack(new TCMPerformanceTestResults(SN, _bench.Session.InstrumentProductInfo.InstrumentName,
+                    _bench.Session.InstrumentConfiguration?.MgCore?.InstalledSerialNumber, _bench.Session.InstrumentProductInfo.SoftwareVersion,
+                    "tester", "", new TCMPerformanceTestData(done.executed, cartridgeData)));
+                Assert.Equal(EvalResult.Pass, stored.Evaluate());
+            }
+            finally
+            {
+                ForgetCartridgeFolder(cartridge, folder);
+                _bench.Dispose();
+            }
+        }
+
+        [Fact]
+        public void TemperatureCartridge_CalibrateAllSensors_IsJudgedAndStored()
+        {
+            var folder = Path.Combine(Path.GetTempPath(), "h18tec_cartridge_" + Guid.NewGuid().ToString("N"));
+            TemperatureCartridge cartridge = null;
+            try
+            {
+                // TemperatureCartridgeViewModel: init the cartridge on the simulated NI card, add one point per sensor at
+                // each expected temperature from its averaged raw reading, then CalibrateAllSensors: every sensor must
+                // have enough points, Calibrate, back up and save.
+                cartridge = LoadCartridge(folder);
+                Assert.False(cartridge.IsCalibrated);
+                Assert.True(cartridge.Initialize(true, "Dev1"));
+                var points = new Dictionary<string, List<CommonModel.CalibrationPair>>();
+                foreach (var expected in new[] { 20.0, 37.0, 50.0 })
+                {
+                    Thread.Sleep(1200);
+                    foreach (var sensor in cartridge.GetSensorReadings())
+                    {
+                        var pair = new CommonModel.CalibrationPair { Expected = expected, Measured = sensor.RawValue };
+                        cartridge.AddCalibrationPoint(sensor.Label, pair);
+                        if (!points.ContainsKey(sensor.Label)) points[sensor.Label] = new List<CommonModel.CalibrationPair>();
+                        points[sensor.Label].Add(pair);
+                    }
+                }
+                Assert.All(cartridge.ChannelSensors, s => Assert.True(s.Conversion.CanCalibration(), s.Label));
+                Assert.True(cartridge.Calibrate());
+                Assert.True(cartridge.Backup("tester", out _));
+                Assert.NotNull(cartridge.Save("tester", false));
+                cartridge.Close();
+
+                // Stored: the cartridge read back is calibrated on this card, and each sensor's conversion turns its
+                // measured readings into the expected temperatures.
+                cartridge = TemperatureCartridge.CreateTemperatureCartridge(CommonModel.ConversionModel.Poly2, false, out var err);
+                Assert.Null(err);
+                Assert.True(cartridge.IsCalibrated);
+                Assert.Equal("123456", cartridge.NICardSN);
+                Assert.Equal("tester", cartridge.Username);
+                foreach (var sensor in cartridge.ChannelSensors)
+                    foreach (var pair in points[sensor.Label])
+                        Assert.Equal(pair.Expected, sensor.Conversion.Convert(pair.Measured), 3);
+            }
+            finally
+            {
+                ForgetCartridgeFolder(cartridge, folder);
+            }
+        }
+    }
+}
