@@ -1594,6 +1594,8 @@ namespace BranoTro.MessagingInterfaces
         INS_CAL_AUTO_CORE_DETECTION                             = 2514,
         INS_CAL_AUTO_CORE_DETECTION_START = INS_CAL_AUTO_CORE_DETECTION,
         CalibratorModuleDetectFiducials = INS_CAL_AUTO_CORE_DETECTION,
+        // CoreCalibrationViewModel's fiducial detection: every alignment fiducial of the installed core.
+        AutoFidDetect = INS_CAL_AUTO_CORE_DETECTION,
         INS_CAL_AUTO_CORE_DETECTION_RTN                         = 2515,        
         INS_CAL_DETECTED_CORE_FIDUCIAL                          = 2516,
         INS_CAL_SEND_BACK_FIDUCIAL = INS_CAL_DETECTED_CORE_FIDUCIAL,
@@ -1602,7 +1604,6 @@ namespace BranoTro.MessagingInterfaces
         INS_CAL_DETECTED_CORE_FIDUCIAL_RTN                      = 2517,
         INS_CAL_AUTO_FIDUCIAL_DETECTION                         = 2518,
         INS_CAL_AUTO_FIDUCIAL_DETECTION_START = INS_CAL_AUTO_FIDUCIAL_DETECTION,
-        AutoFidDetect = INS_CAL_AUTO_FIDUCIAL_DETECTION,
         INS_CAL_AUTO_FIDUCIAL_DETECTION_RTN                     = 2519,
         INS_CAL_AUTO_FIDUCIAL_DETECTION_START_RESPONDED = INS_CAL_AUTO_FIDUCIAL_DETECTION_RTN,
         ALCT_REPLY_IMAGE_FIDUCIAL_JIG_SAMPLE_LIST = INS_CAL_AUTO_FIDUCIAL_DETECTION_RTN,

@@ -1056,6 +1056,9 @@ namespace BranoTro.InsControl
             {
                 calType = cmd.CommandParams[ApiConstants.apiKeys[ParamsId.CAL_PROTOCOL]];
             }
+            // CoreCalibrationViewModel (032) sends the type under the central's CalibrateType key.
+            if (calType == null && cmd.CommandParams.ContainsKey(ApiConstants.apiKeys[ParamsId.CalibrateType]))
+                calType = cmd.CommandParams[ApiConstants.apiKeys[ParamsId.CalibrateType]];
             if (cmd.CommandParams.ContainsKey(ApiConstants.apiKeys[ParamsId.INS_AXIS_POSITION]))
             {
                 fromPosition = cmd.CommandParams[ApiConstants.apiKeys[ParamsId.INS_AXIS_POSITION]];
@@ -1122,9 +1125,11 @@ namespace BranoTro.InsControl
 
             var response = new CommandMessage(CommandType.INS_CAL_AUTO_FIDUCIAL_DETECTION_START_RESPONDED, status);
             response.CommandParams.Add(ApiConstants.apiKeys[ParamsId.CAL_PROTOCOL], calType);
+            // The central reads the type and the list under its own keys (CentralControl.UpdateDetectedFiducialList).
+            response.CommandParams.Add(ApiConstants.apiKeys[ParamsId.PARAM_CALIBRATION_TYPE], calType);
 
             if (result)
-                response.CommandParams.Add(ApiConstants.apiKeys[ParamsId.CAL_JIG_DATA], Serialization.ToJson(detectedFiducials));
+                response.CommandParams.Add(ApiConstants.apiKeys[ParamsId.PARAM_DETECTED_FIDUCIAL], Serialization.ToJson(detectedFiducials));
 
             return response;
         }

@@ -42,6 +42,7 @@ namespace BranoTro.Tests
                 _bench.Dispose();
             }
         }
+
         [Fact]
         public void CoreMagnets_DriveToNotch_IsAnsweredToTheScreen()
         {
@@ -60,30 +61,6 @@ namespace BranoTro.Tests
                 });
                 Assert.Null(answer.one);
                 Assert.Null(answer.pairs);
-            }
-            finally
-            {
-                _bench.Dispose();
-            }
-        }
-
-        [Fact]
-        public void CoreFiducials_FailedDetection_AnswersWithItsCalibrationType()
-        {
-            StartBench();
-            try
-            {
-                // The screen drops a fiducial answer of another calibration type, so a failed core detection must
-                // still come back typed Core.
-                InitCalSystem(CalibrateType.Core);
-                var found = SendAndAwait<DetectedFiducialListReturnEvent, (bool success, List<DetectedFiducial> fiducials, CalibrateType calType)>(() =>
-                {
-                    var msg = ToInstrument(CommandType.AutoFidDetect);
-                    msg.CommandParams.Add(ApiConstants.apiKeys[ParamsId.CalibrateType], CalibrateType.Core.ToString());
-                    _bench.Central.SendToInstrument(msg);
-                });
-                Assert.False(found.success);
-                Assert.Equal(CalibrateType.Core, found.calType);
             }
             finally
             {

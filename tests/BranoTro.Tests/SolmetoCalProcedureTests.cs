@@ -242,8 +242,10 @@ namespace BranoTro.Tests
                     msg.CommandParams.Add(ApiConstants.apiKeys[ParamsId.CalibrateType], CalibrateType.Core.ToString());
                     _bench.Central.SendToInstrument(msg);
                 });
-                // The simulated origin reticle yields no fiducial, so the instrument answers with a failure.
+                // The simulated core yields no fiducial, so the instrument answers with a failure, typed Core
+                // (the screen drops answers of another calibration type).
                 Assert.False(found.success);
+                Assert.Equal(CalibrateType.Core, found.calType);
 
                 // The screen's rule: no list, or a fiducial without a detected position, is a failed detection,
                 // stored without data.
