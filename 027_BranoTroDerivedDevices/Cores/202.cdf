@@ -20,6 +20,32 @@
   "ThermalControlUnit": {
     "HasThermalControl": true,
     "MainControlDevice": { "Address": 2, "Channels": [ 1, 2 ] },
-    "IncubationTemperatures": []
+    "IncubationTemperatures": [
+      {
+        "ProtocolTemperature": "T10C",
+        "RequireControl": false,
+        "ControlProtocol": {
+          "Version": "1.0",
+          "Name": "Incubation at 10",
+          "NumberOfCycles": 1,
+          "ThermalSteps": [
+            {
+              "Name": "Cool to 10",
+              "Tag": "Transition",
+              "DeviceID": "Main",
+              "ControlChannels": [ 1, 2 ],
+              "ControlTemperatures": [ 10.0, 10.0 ],
+              "ReadyRanges": [ { "Start": 9.5, "End": 10.5 }, { "Start": 9.5, "End": 10.5 } ],
+              "AllowableDeviationRanges": [ { "Start": 9.0, "End": 11.0 }, { "Start": 9.0, "End": 11.0 } ],
+              "FanOnSchedule": 4,
+              "MaximumWaitForReadyDuration": 600,
+              "HoldDurationAfterReady": 0,
+              "ThermalReadyWhenStepComplete": true,
+              "StopProtocolIfStepFailed": true
+            }
+          ]
+        }
+      }
+    ]
   }
 }

@@ -66,7 +66,8 @@ namespace BranoTro.Tests
             config.HostIP = Loopback;
             config.HostPort = hostPort;
             config.InstrumentPort = instrumentPort;
-            config.AutoDisconnectTimeoutSec = 3;
+            // Longer than the instrument's 10 s ping period, so only an instrument that stops pinging is dropped.
+            config.AutoDisconnectTimeoutSec = 12;
             _centralConnector = _container.Resolve<CntConnectorWrapper>();
             _centralConnector.Initializer(config.HostIP, config.HostPort);
 
@@ -151,7 +152,7 @@ namespace BranoTro.Tests
 
             StopInstrument();
 
-            Assert.True(disconnected.Wait(TimeSpan.FromSeconds(15)), "the central side kept the stopped instrument");
+            Assert.True(disconnected.Wait(TimeSpan.FromSeconds(30)), "the central side kept the stopped instrument");
             Assert.False(session.IsConnected);
         }
 
