@@ -103,6 +103,10 @@ namespace BranoTro.InsControl
         /// </summary>
         private LxImage CaptureImage(string lightName, double exposure)
         {
+            var mode = string.IsNullOrEmpty(lightName) ? null : _config.Imaging.GetImageMode(lightName);
+            // Screens that send no exposure (optical alignment, calibration part 1) image at the light's own.
+            if (exposure <= 0 && mode != null)
+                exposure = mode.ExposureTime;
             LightSource.TurnAllOff();
             if (!string.IsNullOrEmpty(lightName))
                 LightSource.TurnOn(lightName);
@@ -112,7 +116,6 @@ namespace BranoTro.InsControl
                 return null;
 
             var img = new LxImage(cameraImage, XYZStage.CurrentPosition?.Copy(), FocusMotor.CurrPosition, false);
-            var mode = string.IsNullOrEmpty(lightName) ? null : _config.Imaging.GetImageMode(lightName);
             if (mode != null)
                 img.CaptureMode = mode.Copy(false);
             return img;

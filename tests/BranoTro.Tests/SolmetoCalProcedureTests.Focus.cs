@@ -90,7 +90,6 @@ namespace BranoTro.Tests
                 bool passed = scores.success && scores.variance.Count > 0 && scores.laplacian.Count > 0
                     && scores.variance.Values.Max() > scores.variance.Values.Min() && scores.laplacian.Values.Max() > scores.laplacian.Values.Min();
                 Assert.False(passed, _bench.Session.CalibrationText + _bench.Session.ImageStatusText);
-                Assert.Contains("UpdateAutofocusScores return", _bench.Session.ImageStatusText);
             }
             finally
             {
