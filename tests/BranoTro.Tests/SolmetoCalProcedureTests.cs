@@ -185,11 +185,14 @@ namespace BranoTro.Tests
             return new CommandMessage(type) { TargetIPAddress = _bench.Session.IPAddress };
         }
 
-        /// <summary>Init through CalManager, as each calibration screen's init does; the instrument answers for the type.</summary>
+        /// <summary>
+        /// Init through CalManager, as each calibration screen's init does; the instrument answers for the type. The
+        /// instrument may still be busy with the initialisation its connection started, so the wait is long.
+        /// </summary>
         private void InitCalSystem(CalibrateType type)
         {
             var init = SendAndAwait<CalSystemInitReturnEvent, (bool success, CalibrateType calType, ScanPoint4D pos)>(
-                () => _bench.CalManager.OnInitCalSystem(type), r => r.calType == type);
+                () => _bench.CalManager.OnInitCalSystem(type), r => r.calType == type, TimeSpan.FromSeconds(90));
             Assert.True(init.success, "init " + type + ": " + _bench.Session.CalibrationText);
         }
 
