@@ -128,9 +128,14 @@ namespace BranoTro.Tests
                 if (Session != null) Central.SystemData.ListInsData.Remove(Session);
                 // SimulatedInstrumentHost.Stop crashes Mono here once calibration commands have run; unloading the
                 // domain stops the instrument instead.
+                // Under Mono an unload can wait forever on an instrument thread it cannot abort, so it is given a
+                // bounded time; a domain left behind only keeps its own ports.
                 if (_domain != null)
                 {
-                    try { AppDomain.Unload(_domain); } catch (Exception) { }
+                    var domain = _domain;
+                    var unload = new Thread(() => { try { AppDomain.Unload(domain); } catch (Exception) { } }) { IsBackground = true };
+                    unload.Start();
+                    unload.Join(TimeSpan.FromSeconds(30));
                 }
             }
         }
