@@ -145,15 +145,13 @@ namespace BranoTro.Tests
         [Fact]
         public void StoppedInstrument_IsDroppedAfterMissedPings()
         {
-            var disconnected = new ManualResetEventSlim(false);
-            _container.Resolve<IEventAggregator>().GetEvent<InstrumentDisconnectedEvent>().Subscribe(id => disconnected.Set());
+            // This session's own state: the disconnection event also carries the drops of earlier tests' central sides.
             var session = PairedSession();
-            Assert.False(disconnected.IsSet);
+            Assert.True(session.IsConnected);
 
             StopInstrument();
 
-            Assert.True(disconnected.Wait(TimeSpan.FromSeconds(30)), "the central side kept the stopped instrument");
-            Assert.False(session.IsConnected);
+            Assert.True(SpinWait.SpinUntil(() => !session.IsConnected, TimeSpan.FromSeconds(30)), "the central side kept the stopped instrument");
         }
 
         private static T WaitFor<T>(Func<T> probe) where T : class
