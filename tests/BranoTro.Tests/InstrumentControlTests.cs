@@ -89,7 +89,9 @@ namespace BranoTro.Tests
             var instrument = container.Resolve<InstrumentControl>();
             if (container.Resolve<ProtocolEngine>().ProtocolRunning)
             {
-                container.Resolve<ProtocolEngine>().ApplyCancelCommand();
+                // The run may end between the check and the cancel; the engine then refuses the cancel.
+                try { container.Resolve<ProtocolEngine>().ApplyCancelCommand(); }
+                catch (BranoTro.ExceptionHandler.BranoTroException) { }
             }
             if (instrument.SerialPortsUsage != null)
             {
