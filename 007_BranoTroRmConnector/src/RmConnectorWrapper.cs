@@ -90,6 +90,7 @@ namespace BranoTro.RmConnector
                     NetTcpBinding binding = new NetTcpBinding();
                     binding.OpenTimeout = new TimeSpan(0, 0, 10);
                     binding.Security.Mode = SecurityMode.None;
+                    binding.TransferMode = TransferMode.Streamed; // as the central's service; see OpenWCFServer
                     using (ChannelFactory<IFromInstrumentToCentral> cf = new ChannelFactory<IFromInstrumentToCentral>(binding, new EndpointAddress(endpoint)))
                     {
                         IFromInstrumentToCentral proxy = cf.CreateChannel();
@@ -167,6 +168,7 @@ namespace BranoTro.RmConnector
                 NetTcpBinding binding = new NetTcpBinding();
                 binding.OpenTimeout = new TimeSpan(0, 0, 5);
                 binding.Security.Mode = SecurityMode.None;
+                binding.TransferMode = TransferMode.Streamed; // as the central's service; see OpenWCFServer
                 using (ChannelFactory<IFromInstrumentToCentral> cf = new ChannelFactory<IFromInstrumentToCentral>(binding, new EndpointAddress(endpoint)))
                 {
                     IFromInstrumentToCentral proxy = cf.CreateChannel();
@@ -241,6 +243,9 @@ namespace BranoTro.RmConnector
 
             NetTcpBinding bindingServer = new NetTcpBinding();
             bindingServer.Security.Mode = SecurityMode.None;
+            // Streamed on both ends of the link (013 too): under Mono a buffered (session) channel's open can stall
+            // for good, the listener leaving a new connection's preamble unanswered.
+            bindingServer.TransferMode = TransferMode.Streamed;
             bindingServer.MaxReceivedMessageSize = int.MaxValue;
             bindingServer.MaxBufferSize = int.MaxValue;
             bindingServer.ReaderQuotas = System.Xml.XmlDictionaryReaderQuotas.Max; // experiment and config JSON exceed the default array quota

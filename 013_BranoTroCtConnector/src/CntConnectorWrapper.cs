@@ -83,6 +83,9 @@ namespace BranoTro.CtConnector
 
         NetTcpBinding netTcp = new NetTcpBinding();
         netTcp.Security.Mode = SecurityMode.None;
+        // Streamed on both ends of the link (007 too): under Mono a buffered (session) channel's open can stall
+        // for good, the listener leaving a new connection's preamble unanswered.
+        netTcp.TransferMode = TransferMode.Streamed;
         netTcp.MaxReceivedMessageSize = 2147483647;
         netTcp.MaxBufferSize = Int32.MaxValue;
         netTcp.ReaderQuotas = System.Xml.XmlDictionaryReaderQuotas.Max; // the instrument's connect reply (its config JSON) exceeds the default array quota
@@ -129,6 +132,7 @@ namespace BranoTro.CtConnector
 
         NetTcpBinding cliNetTcp = new NetTcpBinding();
         cliNetTcp.Security.Mode = SecurityMode.None;
+        cliNetTcp.TransferMode = TransferMode.Streamed; // as the instrument's service; see OpenWCFServers
 
 
         using (var factory = new ChannelFactory<IFromCentralToInstrument>(cliNetTcp, new EndpointAddress(ep)))
