@@ -121,6 +121,20 @@ namespace BranoTro.InsControl
             return img;
         }
 
+        /// <summary>CaptureImage in a one-shot capture stream of its own.</summary>
+        private LxImage CaptureOneImage(string lightName, double exposure)
+        {
+            Camera.StartOneShotCaptureStream(CameraPixelType.Gray16);
+            try
+            {
+                return CaptureImage(lightName, exposure);
+            }
+            finally
+            {
+                Camera.EndOneShotCaptureStream();
+            }
+        }
+
         /// <summary>
         /// Focus stack from MinPosition to MaxPosition in StepSize steps at the parameters' stage
         /// position (when one is given).
@@ -399,15 +413,7 @@ namespace BranoTro.InsControl
             double exposure = mode != null ? mode.ExposureTime : 0;
 
             FocusMotor.Move(target.ImagingZFocusPos);
-            Camera.StartOneShotCaptureStream(CameraPixelType.Gray16);
-            try
-            {
-                uniformity_image = CaptureImage(light.Name, exposure);
-            }
-            finally
-            {
-                Camera.EndOneShotCaptureStream();
-            }
+            uniformity_image = CaptureOneImage(light.Name, exposure);
             // A frame without pixels has no metrics to measure.
             if (uniformity_image?.ImageData == null)
                 return false;
@@ -442,15 +448,7 @@ namespace BranoTro.InsControl
             if (mode == null)
                 return false;
 
-            Camera.StartOneShotCaptureStream(CameraPixelType.Gray16);
-            try
-            {
-                uniformity_image = CaptureImage(mode.LightName, expTime);
-            }
-            finally
-            {
-                Camera.EndOneShotCaptureStream();
-            }
+            uniformity_image = CaptureOneImage(mode.LightName, expTime);
             if (uniformity_image?.ImageData == null)
                 return false;
 
@@ -485,15 +483,7 @@ namespace BranoTro.InsControl
         /// </summary>
         private DetectedFiducial DetectFiducialHere(Fiducial fiducial, string lightName, double exposure, out LxImage image)
         {
-            Camera.StartOneShotCaptureStream(CameraPixelType.Gray16);
-            try
-            {
-                image = CaptureImage(lightName, exposure);
-            }
-            finally
-            {
-                Camera.EndOneShotCaptureStream();
-            }
+            image = CaptureOneImage(lightName, exposure);
             if (image == null)
                 return null;
 
@@ -848,15 +838,7 @@ namespace BranoTro.InsControl
                 return null;
             FocusMotor.Move(pair.DetectedLowerNotchTopLeftInF);
             var reticle = _config.PeriscopeReticleConfig;
-            Camera.StartOneShotCaptureStream(CameraPixelType.Gray16);
-            try
-            {
-                return CaptureImage(reticle.FiducialDetectionLightSource, pair.DetectedExposureTime);
-            }
-            finally
-            {
-                Camera.EndOneShotCaptureStream();
-            }
+            return CaptureOneImage(reticle.FiducialDetectionLightSource, pair.DetectedExposureTime);
         }
 
         /// <summary>
