@@ -479,7 +479,7 @@ namespace BranoTro.InsControl
 
         /// <summary>
         /// Images one fiducial at the current position and returns it with the detected centre as
-        /// an imaging offset (mm from the image centre), or null when no circle is found.
+        /// its imaging offset (image pixels), or null when no circle is found.
         /// </summary>
         private DetectedFiducial DetectFiducialHere(Fiducial fiducial, string lightName, double exposure, out LxImage image)
         {
@@ -508,19 +508,13 @@ namespace BranoTro.InsControl
 
         /// <summary>
         /// Bottom optical calibration (part 2): images the bottom reticle's centre fiducial at the
-        /// current position and focus; the imaging offset is the circle centre's distance from the
-        /// image centre in pixels, as OpticalCalibration2Results judges it.
+        /// current position and focus; its imaging offset is in image pixels, as the screen draws it.
         /// </summary>
         public bool OnBottomCenterDetection(out DetectedFiducial detected_fiducial, out LxImage fiducial_image)
         {
             var bottom = _config.BottomReticleConfig;
             detected_fiducial = DetectFiducialHere(bottom.OpticalCenterFiducial, bottom.FiducialDetectionLightSource, bottom.FiducialDetectionExposureTime, out fiducial_image);
-            if (detected_fiducial == null)
-                return false;
-            double resX = fiducial_image.CaptureMode?.PixelResolution?.X > 0 ? fiducial_image.CaptureMode.PixelResolution.X : 0.0017;
-            double resY = fiducial_image.CaptureMode?.PixelResolution?.Y > 0 ? fiducial_image.CaptureMode.PixelResolution.Y : resX;
-            detected_fiducial.DetectedImagingOffset = new Point2D(detected_fiducial.DetectedImagingOffset.X / resX, detected_fiducial.DetectedImagingOffset.Y / resY);
-            return true;
+            return detected_fiducial != null;
         }
 
         public bool OnAutoFiducialDetection(bool moveXYZ, out DetectedFiducial detected_fiducial, out LxImage fiducial_image)
