@@ -783,20 +783,16 @@ namespace BranoTro.InsControl
             // Status depends only on whether a result string was produced. For FindFocus that
             // happens only when success is true.
             var resultMessage = new CommandMessage(CommandType.INS_CAL_AUTO_PARAMETER_CALIBRATION_RESPONDED, result == null ? StatusCode.FAIL : StatusCode.SUCCESS);
-            resultMessage.CommandParams.Add(ApiConstants.apiKeys[ParamsId.CAL_PROTOCOL], type.ToString());
-            resultMessage.CommandParams.Add(ApiConstants.apiKeys[ParamsId.CAL_PARAMS], calAutoType.ToString());
-            // The central reads type and parameter under its own keys (CentralControl.UpdateCalParameters).
+            // Type, parameter, focus and result under the keys the central reads (CentralControl.UpdateCalParameters).
             resultMessage.CommandParams.Add(ApiConstants.apiKeys[ParamsId.PARAM_CALIBRATION_TYPE], type.ToString());
             resultMessage.CommandParams.Add(ApiConstants.apiKeys[ParamsId.PARAM_CAL_AUTO_PARAM_ENUM], calAutoType.ToString());
             if (result != null)
             {
-                resultMessage.CommandParams.Add(ApiConstants.apiKeys[ParamsId.CAL_FOCUS_POS], focusPos.ToString(System.Globalization.CultureInfo.InvariantCulture));
                 resultMessage.CommandParams.Add(ApiConstants.apiKeys[ParamsId.PARAM_POSITION], focusPos.ToString(System.Globalization.CultureInfo.InvariantCulture));
-                resultMessage.CommandParams.Add(ApiConstants.apiKeys[ParamsId.PARAM_CAM_ATTRIBUTE], result);
                 // Assumes an image came back whenever a result exists. A null img here would
                 // throw.
                 resultMessage.CommandParams.Add(ApiConstants.apiKeys[ParamsId.CAL_EXPOSURE_TIME], img.ExposureTime.ToString(System.Globalization.CultureInfo.InvariantCulture));
-                resultMessage.CommandParams.Add(ApiConstants.apiKeys[ParamsId.CAL_DATA], result);
+                resultMessage.CommandParams.Add(ApiConstants.apiKeys[ParamsId.PARAM_CAM_ATTRIBUTE], result);
             }
 
             return resultMessage;
@@ -884,7 +880,6 @@ namespace BranoTro.InsControl
 
             if (result)
             {
-                resultMessage.CommandParams.Add(ApiConstants.apiKeys[ParamsId.CAL_DATA], Serialization.ToJson(data));
                 // The central reads the flat field under its own key (CentralControl.UpdateFlatField).
                 resultMessage.CommandParams.Add(ApiConstants.apiKeys[ParamsId.PARAM_CAM_ATTRIBUTE], Serialization.ToJson(data));
             }
@@ -940,7 +935,6 @@ namespace BranoTro.InsControl
             if (result)
             {
                 SendBackImage(img);
-                resultMessage.CommandParams.Add(ApiConstants.apiKeys[ParamsId.CAL_DATA], Serialization.ToJson(backgroundData));
                 // The central reads the metrics under its own key (CentralControl.UpdateBackgroundUniformity).
                 resultMessage.CommandParams.Add(ApiConstants.apiKeys[ParamsId.PARAM_CAM_ATTRIBUTE], Serialization.ToJson(backgroundData));
             }
@@ -994,7 +988,6 @@ namespace BranoTro.InsControl
                 CommandStatusCode = result ? StatusCode.SUCCESS : StatusCode.FAIL,
                 CommandParams =
                 {
-                    {ApiConstants.apiKeys[ParamsId.CAL_PROTOCOL], calType},
                     // The central reads the type under its own key (CentralControl.UpdateDetectedFiducialList).
                     {ApiConstants.apiKeys[ParamsId.PARAM_CALIBRATION_TYPE], calType}
                 }
@@ -1036,7 +1029,6 @@ namespace BranoTro.InsControl
             // The response uses the same type as plain fiducial detection. The receiver tells them
             // apart by the protocol and jig data.
             var response = new CommandMessage( CommandType.INS_CAL_AUTO_FIDUCIAL_DETECTION_START_RESPONDED, status );
-            response.CommandParams.Add( ApiConstants.apiKeys[ParamsId.CAL_PROTOCOL], calType );
             // The central reads the type and the list under its own keys (CentralControl.UpdateDetectedFiducialList).
             response.CommandParams.Add( ApiConstants.apiKeys[ParamsId.PARAM_CALIBRATION_TYPE], calType );
 
@@ -1124,7 +1116,6 @@ namespace BranoTro.InsControl
             var status = result ? StatusCode.SUCCESS : StatusCode.FAIL;
 
             var response = new CommandMessage(CommandType.INS_CAL_AUTO_FIDUCIAL_DETECTION_START_RESPONDED, status);
-            response.CommandParams.Add(ApiConstants.apiKeys[ParamsId.CAL_PROTOCOL], calType);
             // The central reads the type and the list under its own keys (CentralControl.UpdateDetectedFiducialList).
             response.CommandParams.Add(ApiConstants.apiKeys[ParamsId.PARAM_CALIBRATION_TYPE], calType);
 
