@@ -48,7 +48,6 @@ namespace BranoTro.Common.OS
         /// Path to the application protocols
         /// </summary>
         ApplicationProtocols,
-        DataOfficialProtocolsDirectory = ApplicationProtocols,
         DataProtocolBaseDirectory = ApplicationProtocols,
         Operational = ApplicationProtocols,
 
@@ -61,6 +60,7 @@ namespace BranoTro.Common.OS
         /// Path to the application protocol configurations
         /// </summary>
         ApplicationProtocolsConfiguration,
+        DataOfficialProtocolsDirectory = ApplicationProtocolsConfiguration,
 
         /// <summary>
         /// Path to the application data

@@ -1,0 +1,157 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using BranoTro.CntControl;
+using BranoTro.Common;
+using BranoTro.Common.DataModel;
+using BranoTro.Common.DataModel.Protocol;
+using BranoTro.Common.OS;
+using BranoTro.CtConnector;
+using BranoTro.DataModel;
+using BranoTro.Experiment;
+using BranoTro.InsControl;
+using BranoTro.InsProtocol;
+using BranoTro.RmConnector;
+using BranoTro.ViewModels;
+using Newtonsoft.Json.Linq;
+using Unity;
+using Xunit;
+
+namespace BranoTro.Tests
+{
+    /// <summary>
+    /// The central workstation (029) on a fresh install: only the files it ships, found where its output puts them
+    /// (Config/DefaultConfig.json, Protocols, Protocols/Configuration, Cartridges), with the cartridge definitions
+    /// copied to its data folder and, for a run on one machine, the user's Config.json made from DefaultConfig.json
+    /// with the host on 127.0.0.1, as the README says. The start path is ShellViewModel's load command itself; the
+    /// instrument is InstrumentLinkTests' simulated one on loopback.
+    /// </summary>
+    [Collection("UnityIoC.AppContainer")]
+    public class CentralFreshInstallTests : IDisposable
+    {
+        private const string Loopback = "127.0.0.1";
+        private const string ShippedCartridge = "012.cdf";
+        private static readonly TimeSpan Wait = TimeSpan.FromSeconds(30);
+        private readonly IUnityContainer _container;
+        private readonly InstrumentControl _instrument;
+        private readonly RmConnectorWrapper _instrumentConnector;
+        private readonly CentralSystemData _central;
+        private readonly string _userConfig;
+        private readonly string _installedCartridge;
+
+        public CentralFreshInstallTests()
+        {
+            int hostPort = InstrumentControlTests.FreePort();
+            int instrumentPort = InstrumentControlTests.FreePort();
+            _container = InstrumentControlTests.StartInstrumentApp(config =>
+            {
+                config.Network.CentralPCIpAddresses = new List<string> { Loopback };
+                config.Network.CentralPCPort = hostPort;
+                config.Network.InstrumentPort = instrumentPort;
+            });
+            _instrument = _container.Resolve<InstrumentControl>();
+            InstrumentControlTests.Initialize(_instrument);
+
+            // The central program's registrations (029 App.RegisterTypes), in the same container.
+            BranoTroEnvironment.Initialize(BranoTroApplicationType.CentralWorkstationApplication);
+            _container.RegisterSingleton<CntConnectorWrapper>();
+            _container.RegisterSingleton<CentralControl>();
+            _container.RegisterSingleton<CentralSystemData>();
+            _container.RegisterSingleton<BranoTro.CntControl.ExperimentLogController>();
+            _central = _container.Resolve<CentralSystemData>();
+
+            // The install steps of the README: the shipped cartridge definition into the data folder, and the
+            // one-machine Config.json (DefaultConfig.json with the host on loopback, here on free ports).
+            _installedCartridge = BranoTroEnvironment.GetApplicationFilePath(BranoTroPath.DataCartridgeBaseDirectory, ShippedCartridge);
+            File.Copy(Path.Combine(BranoTroEnvironment.GetApplicationPath(BranoTroPath.ApplicationCatridge), ShippedCartridge), _installedCartridge, true);
+            var config = JObject.Parse(File.ReadAllText(BranoTroEnvironment.GetApplicationFilePath(BranoTroPath.DataBaseDirectory, "DefaultConfig.json")));
+            config["HostIP"] = Loopback;
+            config["HostPort"] = hostPort;
+            config["InstrumentPort"] = instrumentPort;
+            _userConfig = BranoTroEnvironment.GetApplicationFilePath(BranoTroPath.ConfigFilesDirectory, "Config.json");
+            File.WriteAllText(_userConfig, config.ToString());
+
+            new ShellViewModel(null).LoadApplicationCommand.Execute();
+
+            _instrumentConnector = _container.Resolve<RmConnectorWrapper>();
+            _instrumentConnector.Initializer(_instrument.LocalIPAddress);
+        }
+
+        public void Dispose()
+        {
+            InstrumentControlTests.StopInstrument(_container);
+            _instrumentConnector.CloseAll();
+            _container.Resolve<CntConnectorWrapper>().CloseAll();
+            _container.Resolve<BranoTro.CntControl.ExperimentLogController>().CloseAll();
+            File.Delete(_userConfig);
+            File.Delete(_installedCartridge);
+        }
+
+        [Fact]
+        public void StartPath_WithTheShippedFiles_HostsTheLinkAndLoadsTheCartridgeAndProtocols()
+        {
+            // The definitions load on pool tasks the start path does not wait for.
+            var cartridge = WaitFor(() => _central.GetCartridgeConfigurations().FirstOrDefault(c => c.CartridgeType == "012"));
+            var run = WaitFor(() => _central.GetExperimentProtocols().FirstOrDefault(p => p.CartridgeTypes.Contains(cartridge.CartridgeType)));
+            foreach (var name in new[] { ConfigurationProtocolNames.ShippingPreparation, ConfigurationProtocolNames.ShippingPreparationWithoutCore, ConfigurationProtocolNames.CoreCalibration })
+            {
+                WaitFor(() => _central.GetConfigurationProtocols().FirstOrDefault(p => p.Name == name));
+            }
+            Assert.DoesNotContain(_central.GetExperimentProtocols(), p => ConfigurationProtocolNames.IsConfigurationProtocol(p.Name));
+            Assert.NotEmpty(run.Steps);
+
+            // The imaging modes the set-up, settings and imaging screens read.
+            var imaging = _central.CentralPCConfig.ImagingConfiguration;
+            Assert.Equal(ImagingModeName.GreenFluorescence, imaging.StainAImageMode.Name);
+            Assert.Equal(ImagingModeName.RedFluorescence, imaging.StainBImageMode.Name);
+            Assert.Equal(ImagingModeName.Brightfield, imaging.BrightFieldImageMode.Name);
+
+            // The link is hosted: the instrument finds the central and pings it.
+            WaitFor(() => _central.GetInstrumentByIPAddress(_instrument.LocalIPAddress));
+        }
+
+        [Fact]
+        public void ShippedProtocol_SetUpAndStartedFromCentral_RunsToCompletionOnTheSimulatedInstrument()
+        {
+            var session = WaitFor(() => _central.GetInstrumentByIPAddress(_instrument.LocalIPAddress));
+            var centralControl = _container.Resolve<CentralControl>();
+            centralControl.ConnectInstrument(session.InstrumentID);
+            WaitFor(() => session.IsConnected && session.InstrumentPaired ? session : null);
+
+            // As the set-up wizard fills the run in (barcode, instrument, protocol and temperature).
+            var cartridge = WaitFor(() => _central.GetCartridgeConfigurations().FirstOrDefault(c => c.CartridgeType == "012"));
+            var protocol = WaitFor(() => _central.GetExperimentProtocols().FirstOrDefault(p => p.CartridgeTypes.Contains(cartridge.CartridgeType)));
+            var temperature = session.InstrumentConfiguration.MgCore.GetAvailableTemperatureOptions.First(t => t.IsActive).ProtocolTemperature;
+            var ed = _central.SetupExperimentData;
+            ed.SetCartridgeConfiguration(cartridge, _central.CentralPCConfig.ImagingConfiguration.BrightFieldImageMode?.Name);
+            ed.InstrumentIPAddress = session.IPAddress;
+            ed.ExperimentName = "Fresh install run " + Guid.NewGuid().ToString("N").Substring(0, 6);
+            ed.SetInstrumentProtocol(protocol, temperature);
+
+            centralControl.StartExperiment(ed);
+
+            var engine = _container.Resolve<ProtocolEngine>();
+            Assert.True(SpinWait.SpinUntil(() => _instrument.InstrumentData.ActiveExperiment?.ExperimentGuid == ed.ExperimentGuid
+                                                 && engine.ActiveProtocol?.State == ProtocolState.COMPLETED, Wait), "the shipped protocol did not run to completion");
+            Assert.All(engine.ActiveProtocol.Steps, s => Assert.Equal(ProtocolState.COMPLETED, s.State));
+            WaitFor(() => session.ActiveExperiment?.ExperimentGuid == ed.ExperimentGuid && session.ActiveExperiment.Protocol?.State == ProtocolState.COMPLETED ? session : null);
+        }
+
+        private static T WaitFor<T>(Func<T> probe) where T : class
+        {
+            var end = DateTime.UtcNow + Wait;
+            while (DateTime.UtcNow < end)
+            {
+                var value = probe();
+                if (value != null)
+                {
+                    return value;
+                }
+                Thread.Sleep(50);
+            }
+            throw new TimeoutException("Condition not reached in time.");
+        }
+    }
+}
