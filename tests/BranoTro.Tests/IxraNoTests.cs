@@ -1,8 +1,11 @@
 using System;
 using System.Net;
 using System.Net.Sockets;
+using System.Linq;
 using System.Threading.Tasks;
+using BranoTro.Analysis;
 using BranoTro.Common.Licensing;
+using IxraNo.Controllers;
 using TalraLin;
 using TalraLinLicenseServer;
 using Xunit;
@@ -89,6 +92,20 @@ namespace BranoTro.Tests
             Assert.False(license.IsLicensePerpetual);
             Assert.False(license.IsLicenseTemporary);
             Assert.Equal(LicensedFeature.None, license.LicensedFeatures);
+        }
+
+        [Fact]
+        public void WithoutALicenceTheThreeAnalysesStayClosed()
+        {
+            // LicenseController's gate (IsAnalysisEnabled) on the licence it starts from and keeps
+            // after a refused key. Only the licensed feature holds the three; None holds none of them.
+            var analyses = new[] { AnalysisType.FractionationBox, AnalysisType.LevitationSlope, AnalysisType.Profile };
+            foreach (var analysis in analyses)
+            {
+                Assert.False(LicensedAnalyses.IsAnalysisEnabled(new FeatureLicense(), analysis), analysis + " opened without a licence");
+            }
+            Assert.Equal(analyses, LicensedAnalyses.FeatureToAnalysisMatrix[LicensedFeature.Feature1]);
+            Assert.Empty(LicensedAnalyses.FeatureToAnalysisMatrix[LicensedFeature.None].Intersect(analyses));
         }
 
         [Fact]

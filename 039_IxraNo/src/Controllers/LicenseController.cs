@@ -32,15 +32,9 @@ namespace IxraNo.Controllers
         /// and slot i is the label for the i-th value.
         /// </summary>
         private List<(string Text, StreamGeometry Icon)> _licensedFeatureLables = new List<(string Text, StreamGeometry Icon)>();
-        private Dictionary<LicensedFeature, BranoTro.Analysis.AnalysisType[]> _featureToAnalysisMatrix = new Dictionary<LicensedFeature, BranoTro.Analysis.AnalysisType[]>();
         public IEventAggregator EventAggregator => UnityIoC.AppContainer.Resolve(typeof(IEventAggregator)) as IEventAggregator;
         public LicenseController()
         {
-
-            // Analyses under None are always available, because IsFeaturedLicensed returns true
-            // for None.
-            _featureToAnalysisMatrix[LicensedFeature.None] = new BranoTro.Analysis.AnalysisType[] { BranoTro.Analysis.AnalysisType.OxaBatchMode, BranoTro.Analysis.AnalysisType.OxaModel };
-            _featureToAnalysisMatrix[LicensedFeature.NeuroBatchMode] = new BranoTro.Analysis.AnalysisType[] { BranoTro.Analysis.AnalysisType.SpikeBatchMode };
 
             // Each time the licence object is replaced it is registered again, so resolvers get
             // the current instance.
@@ -94,25 +88,12 @@ namespace IxraNo.Controllers
         }
         public bool IsFeaturedLicensed(LicensedFeature feature)
         {
-            if (feature == LicensedFeature.None)
-            {
-                return true;
-            }
-            // HasFlag is true only if every bit of the feature is set in the licence.
-            return _featureLicense.IsValidLicense && _featureLicense.LicensedFeatures.HasFlag(feature);
+            return LicensedAnalyses.IsFeatureLicensed(_featureLicense, feature);
         }
 
         public bool IsAnalysisEnabled(BranoTro.Analysis.AnalysisType analysisType)
         {
-            foreach (var kv in _featureToAnalysisMatrix)
-            {
-                if (IsFeaturedLicensed(kv.Key) && _featureToAnalysisMatrix[kv.Key].Contains(analysisType))
-                {
-                    return true;
-                }
-
-            }
-            return false;
+            return LicensedAnalyses.IsAnalysisEnabled(_featureLicense, analysisType);
         }
         /// <summary>
         /// Wipes the stored key so that Initialize will not load it again on the next start.
