@@ -127,21 +127,19 @@ namespace Spire.Pdf.Tables
             }
         }
 
+        /// <summary>The columns' widths are relative: the columns share the table's width in their proportions (equal when none is set).</summary>
         private float[] ColumnWidths(float totalWidth)
         {
             var widths = new float[Columns.Count];
-            bool anySet = false;
+            float sum = 0f;
             for (int i = 0; i < widths.Length; i++)
             {
-                widths[i] = Columns[i].Width;
-                anySet |= widths[i] > 0f;
+                widths[i] = Math.Max(Columns[i].Width, 0f);
+                sum += widths[i];
             }
-            if (!anySet && widths.Length > 0)
+            for (int i = 0; i < widths.Length; i++)
             {
-                for (int i = 0; i < widths.Length; i++)
-                {
-                    widths[i] = totalWidth / widths.Length;
-                }
+                widths[i] = sum > 0f ? totalWidth * widths[i] / sum : totalWidth / widths.Length;
             }
             return widths;
         }

@@ -312,5 +312,36 @@ namespace BranoTro.Tests
                 cartridge.Close();
             }
         }
+
+        [Fact]
+        public async Task ReportRunner_TestTableSpreadsItsRelativeColumnWidthsAcrossThePage()
+        {
+            var results = _data.Container.Resolve<ISolmetoCalResults>();
+            await results.AddOrUpdate(new LedStatusTestResults("RP2", "Bench", "", "1.0", "tester", "", true));
+
+            var pdf = Path.Combine(_data.Root, "RP2_Summary.pdf");
+            await _data.Container.Resolve<IReportRunner>().GenerateInstrumentLatestTestSummary(new InstrumentDto("Bench", "RP2"),
+                new List<string> { "Instrument", "Serial Number" }, new List<double> { 1, 1 },
+                new List<List<string>> { new List<string> { "Bench", "RP2" } }, "Latest Test Summary", pdf);
+
+            // The cells of the test table's header row (the topmost rectangles on its page): ReportRunner's
+            // 11 widths add up to 208 and share the page's width less the 10-point side margins, so the
+            // Result column (width 8) is 8/208 of it, not 8 points.
+            using (var doc = PdfSharp.Pdf.IO.PdfReader.Open(pdf, PdfSharp.Pdf.IO.PdfDocumentOpenMode.Import))
+            {
+                var page = doc.Pages[doc.PageCount - 1];
+                var cells = PdfSharp.Pdf.Content.ContentReader.ReadContent(page).OfType<PdfSharp.Pdf.Content.Objects.COperator>()
+                    .Where(op => op.OpCode.Name == "re")
+                    .Select(op => op.Operands.Select(o => o is PdfSharp.Pdf.Content.Objects.CReal r ? r.Value : ((PdfSharp.Pdf.Content.Objects.CInteger)o).Value).ToArray())
+                    .ToList();
+                var top = cells.Max(c => c[1]);
+                var header = cells.Where(c => c[1] == top).GroupBy(c => c[0]).Select(g => g.First()).OrderBy(c => c[0]).ToList();
+
+                var tableWidth = page.Width.Point - 20;
+                Assert.Equal(11, header.Count);
+                Assert.Equal(tableWidth, header.Sum(c => c[2]), 1);
+                Assert.Equal(tableWidth * 8 / 208, header[9][2], 1);
+            }
+        }
     }
 }
