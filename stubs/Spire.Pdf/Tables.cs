@@ -134,7 +134,7 @@ namespace Spire.Pdf.Tables
             float sum = 0f;
             for (int i = 0; i < widths.Length; i++)
             {
-                widths[i] = Math.Max(Columns[i].Width, 0f);
+                widths[i] = Columns[i].Width;
                 sum += widths[i];
             }
             for (int i = 0; i < widths.Length; i++)
