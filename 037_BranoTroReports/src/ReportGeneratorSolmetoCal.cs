@@ -242,9 +242,9 @@ namespace BranoTro.Reports
 
             if (columnWidths == null)
             {
-                // Without given widths each column is as wide as its widest cell, with headers
-                // padded by 5 points; rows longer than the header list would run past the widths
-                // list.
+                // Without given widths each column's share of the table follows its widest cell,
+                // with headers padded by 5 points; rows longer than the header list would run past
+                // the widths list.
                 columnWidths = CalculateTableColumnWidths(headers, contents, table.Style.DefaultStyle.Font);
             }
 
