@@ -51,6 +51,7 @@ namespace BranoTro.Common.DataModel
         [EnumMember(Value = "HoldTimeCompleted")]
         HoldTimeCompleted,
         HoldEnd = HoldTimeCompleted,
+        ObservationInterval = HoldTimeCompleted,
         [EnumMember(Value = "IsStepCompleted")]
         IsStepCompleted,
         StepComplete = IsStepCompleted,
@@ -86,6 +87,5 @@ namespace BranoTro.Common.DataModel
         [EnumMember(Value = "HoldTemperatureLog")]
         HoldTemperatureLog,
         DataLogHold = HoldTemperatureLog,
-        [EnumMember(Value = "ObservationInterval")] ObservationInterval = HoldTemperatureLog + 1,
     }
 }
