@@ -189,5 +189,105 @@ namespace BranoTro.Tests
                 ForgetCartridgeFolder(cartridge, folder);
             }
         }
+
+        [Fact]
+        public void TcmControl_ShippedProtocol_IsJudgedFromMeasuredValues()
+        {
+            StartBench();
+            try
+            {
+                // The shipped TCM control protocol (its holds shortened) run as TCMIntegrationTestViewModel runs it: each
+                // finished step is judged as it comes (handleStepResult), the executed protocol is stored and judged.
+                // The simulated TEC starts at 25 °C and settles on 37 °C within 10 s, so the heating step's ramp rate
+                // is 12 °C over the step's time, inside the shipped 0.01–2.0 °C/s.
+                var run = RunShippedTcmControlProtocol(steps => { });
+                var heat = run.executed.ExecutedThermalSteps.Single(s => s.ModelStep.Name == "Heat to 37");
+                var rate = 12.0 / (heat.EndTime.Value - heat.StartTime.Value).TotalSeconds;
+                var measured = $"CH1:  {rate:F3} {(char)176}C/s\nCH2:  {rate:F3} {(char)176}C/s";
+                Assert.Equal(new[] { ("Cool to 25", true, ""), ("Heat to 37", true, measured) }, run.live);
+
+                var stored = StoreAndReadBack(new TCMControlTestResults(SN, _bench.Session.InstrumentProductInfo.InstrumentName,
+                    _bench.Session.InstrumentConfiguration?.MgCore?.InstalledSerialNumber, _bench.Session.InstrumentProductInfo.SoftwareVersion,
+                    "tester", "", run.executed));
+                Assert.Equal(EvalResult.Pass, stored.Evaluate());
+                Assert.Contains($"    Ramp Rate (CH1, CH2):  {rate:F3} {(char)176}C/s, {rate:F3} {(char)176}C/s", stored.FormatDataForReport().Split('\n').Select(l => l.TrimEnd('\r')));
+            }
+            finally
+            {
+                _bench.Dispose();
+            }
+        }
+
+        [Fact]
+        public void TcmControl_UnmetCriterion_IsJudgedFailWithItsText()
+        {
+            StartBench();
+            try
+            {
+                // The shipped heating step alone, its ramp rate held to 5–10 °C/s, which the simulated TEC (12 °C in
+                // about 10 s) cannot reach: the step and the stored run fail, and both texts carry the measured rate.
+                var run = RunShippedTcmControlProtocol(steps =>
+                {
+                    steps.RemoveAt(0);
+                    steps[0]["PerformanceCriteria"]["Limits"][0] = JObject.FromObject(new { Name = "Fast Ramp Rate", Start = 5.0, End = 10.0, UID = "i26-unmet-ramp" });
+                });
+                var heat = run.executed.ExecutedThermalSteps.Single();
+                var rate = 12.0 / (heat.EndTime.Value - heat.StartTime.Value).TotalSeconds;
+                Assert.Equal(new[] { ("Heat to 37", false, $"CH1:  {rate:F3} {(char)176}C/s\nCH2:  {rate:F3} {(char)176}C/s") }, run.live);
+
+                var stored = StoreAndReadBack(new TCMControlTestResults(SN, _bench.Session.InstrumentProductInfo.InstrumentName,
+                    _bench.Session.InstrumentConfiguration?.MgCore?.InstalledSerialNumber, _bench.Session.InstrumentProductInfo.SoftwareVersion,
+                    "tester", "", run.executed));
+                Assert.Equal(EvalResult.Fail, stored.Evaluate());
+                Assert.Contains($"    Fast Ramp Rate (CH1, CH2):  {rate:F3} {(char)176}C/s, {rate:F3} {(char)176}C/s - OUT OF TOLERANCE",
+                    stored.FormatDataForReport().Split('\n').Select(l => l.TrimEnd('\r')));
+            }
+            finally
+            {
+                _bench.Dispose();
+            }
+        }
+
+        /// <summary>
+        /// Runs 014's shipped TCMControlTest.json (installed next to the binaries), holds cut to 3 s and changed by <paramref name="change"/>, on the
+        /// simulated instrument as the TCM screen does (inline, step-wise), judging each finished step as the screen
+        /// does. Returns the executed protocol and each step's (name, passed, text).
+        /// </summary>
+        private (CommonModel.ExecutedTemperatureControlProtocol executed, List<(string, bool, string)> live) RunShippedTcmControlProtocol(Action<JArray> change)
+        {
+            var json = JObject.Parse(File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Protocols", "TCMControlTest.json")));
+            var steps = (JArray)json["ThermalSteps"];
+            foreach (var step in steps)
+                step["HoldDurationAfterReady"] = 3;
+            change(steps);
+            var protocol = Serialization.FromJson<CommonModel.TemperatureControlProtocol>(json.ToString());
+
+            var live = new List<(string, bool, string)>();
+            Action<(bool, CommonModel.ExecutedThermalStep, List<CommonModel.ExecutedThermalStep>)> onStep = s =>
+            {
+                bool passed = SolmetoCal.DataModel.ThermalPerformanceEvaluator.Evaluate(s.Item2, null, out string reason);
+                lock (live) live.Add((s.Item2.ModelStep.Name, passed, reason));
+            };
+            var stepToken = _bench.Events.GetEvent<TecRunProtocolStepCompletionReturnEvent>().Subscribe(onStep);
+            try
+            {
+                var done = SendAndAwait<TecRunProtocolCompletionReturnEvent, (bool completed, CommonModel.ExecutedTemperatureControlProtocol executed)>(() =>
+                {
+                    var msg = ToInstrument(CommandType.RUN_TEMPERATURE_CONTROL_PROTOCOL);
+                    msg.CommandParams.Add(ApiConstants.apiKeys[ParamsId.TemperatureProtocolTypeApiKey], CommonModel.TemperatureProtocolType.INLINE.ToString());
+                    msg.CommandParams.Add(ApiConstants.apiKeys[ParamsId.TemperatureProtocolRunStepWiseApiKey], "True");
+                    msg.CommandParams.Add(ApiConstants.apiKeys[ParamsId.TemperatureProtocolStringApiKey], Serialization.ToJson(protocol));
+                    _bench.Central.SendToInstrument(msg);
+                }, null, TimeSpan.FromSeconds(45));
+                Assert.True(done.completed, _bench.Session.TemperatureText);
+                Assert.True(SpinWait.SpinUntil(() => { lock (live) return live.Count == steps.Count; }, Wait), _bench.Session.TemperatureText);
+                lock (live) return (done.executed, live.ToList());
+            }
+            finally
+            {
+                _bench.Events.GetEvent<TecRunProtocolStepCompletionReturnEvent>().Unsubscribe(stepToken);
+                GC.KeepAlive(onStep);
+            }
+        }
     }
 }
