@@ -87,7 +87,6 @@ namespace BranoTro.MessagingInterfaces
         DeviceNumber,                                       //int
         DEVICE_ID = DeviceNumber,
         MimeliaDeviceNumber = DeviceNumber,
-        PARAM_DEVICE_ID = DeviceNumber,
         Position,                                           //int
         FocusPosition = Position,
         PARAM_FOCUS_POSITION = Position,
@@ -325,10 +324,12 @@ namespace BranoTro.MessagingInterfaces
         Error,                                              //double
         ErrorText = Error,
         InstrumentError = Error,
+        PARAM_MESSAGE = Error,
         SampleStepType,                                     //string
         ARG_SAMPLE_STEP = SampleStepType,
         SoftwareVersion,                                    //string
         ClientVersion = SoftwareVersion,
+        PARAM_CAL_CONTENT_MESSAGE = SoftwareVersion,
 
         MD5Hash,                                            //string
         CheckSum = MD5Hash,
@@ -518,9 +519,7 @@ namespace BranoTro.MessagingInterfaces
         UsingOriginJig = SystemOriginCalibrationJig,
         Message,
         EVENT_TEXT = Message,
-        PARAM_MESSAGE = Message,
         StatusBarMessage = Message,
-        PARAM_CAL_CONTENT_MESSAGE = Message,
         PARAM_TOAST_MESSAGE = Message,
         PARAM_INFO_MESSAGE = Message,
         PARAM_WARNING_TOAST = Message,
@@ -536,6 +535,7 @@ namespace BranoTro.MessagingInterfaces
         ApplicationType,
         ConnectedAppType = ApplicationType,
         ClientType = ApplicationType,
+        PARAM_DEVICE_ID = ApplicationType,
         ExperimentGUID,
         ExperimentUId = ExperimentGUID,
         experimentId = ExperimentGUID,
