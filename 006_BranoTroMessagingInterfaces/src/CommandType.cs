@@ -76,7 +76,6 @@ namespace BranoTro.MessagingInterfaces
         INS_GET_SETTINGS_RET = INS_READ_CONFIG_RTN,
         INS_WRITE_CONFIG = 18,
         UPDATE_DEVICE_CONFIG = INS_WRITE_CONFIG,
-        INS_UPDATE_SETTINGS = INS_WRITE_CONFIG,
         SET_SYSTEM_CONFIGURATION = INS_WRITE_CONFIG,
         CmdToInstrument_UpdateSystemConfiguration = INS_WRITE_CONFIG,
         UpdateConfiguration = INS_WRITE_CONFIG,
@@ -105,6 +104,7 @@ namespace BranoTro.MessagingInterfaces
         INS_PING_INSTRUMENT_RTN = 25,
         INS_SET_INSTRUMENT_USERCONFIG = 26,
         SET_INSTRUMENT_CONFIGURATION = INS_SET_INSTRUMENT_USERCONFIG,
+        INS_UPDATE_SETTINGS = INS_SET_INSTRUMENT_USERCONFIG,
         INS_SET_INSTRUMENT_USERCONFIG_RTN = 27,
         SET_INSTRUMENT_CONFIGURATION_RETURN = INS_SET_INSTRUMENT_USERCONFIG_RTN,
         INS_SET_WCF_CALLBACK = 28,
@@ -136,10 +136,10 @@ namespace BranoTro.MessagingInterfaces
         DEBUG_LOG_DATA_RETURN = INS_DOWNLOAD_LOG_FILE_START_RTN,
         INS_DOWNLOAD_FILE = 40,
         REQUEST_DOWNLOAD_FILE = INS_DOWNLOAD_FILE,
-        DEBUG_LOG_FILE = INS_DOWNLOAD_FILE,
         INS_DOWNLOAD_FILE_RTN = 41,
         DownloadFile = INS_DOWNLOAD_FILE_RTN,
         DEBUG_LOG_FILE_RETURN = INS_DOWNLOAD_FILE_RTN,
+        DownloadAllLogs = INS_DOWNLOAD_FILE_RTN,
         INS_INSTRUMENT_SHUTDOWN    = 42,
         SYS_REBOOT = INS_INSTRUMENT_SHUTDOWN,
         INS_INSTRUMENT_SHUTDOWN_RTN = 43,
@@ -163,6 +163,7 @@ namespace BranoTro.MessagingInterfaces
         INS_USER_WARN_MSG_RTN      = 53,
         INS_SEND_LOG_FILES         = 54,
         REQUEST_SEND_LOGS = INS_SEND_LOG_FILES,
+        DEBUG_LOG_FILE = INS_SEND_LOG_FILES,
         INS_SEND_LOG_FILES_RTN     = 55,
         AskInstrumentLogFiles = INS_SEND_LOG_FILES_RTN,
         INS_SEND_LOG_CANCEL        = 56,
@@ -172,7 +173,6 @@ namespace BranoTro.MessagingInterfaces
         /// into the next group at 100.
         /// </summary>
         INS_SEND_LOG_CANCEL_RTN    = 57,
-        DownloadAllLogs = INS_SEND_LOG_CANCEL_RTN,
         // Names the callers use that have no counterpart above
         StopService = 58,
         TurnOff = 59,
