@@ -311,10 +311,11 @@ namespace BranoTro.CntControl
         {
             command_dictionary = new Dictionary<Int32, COMMAND_HANDLER>();
             command_dictionary.Add((Int32)CommandType.SBC_TIME_SYNCED, UpdateStateSystem);
+            command_dictionary.Add((Int32)CommandType.CNT_STATUS_UPDATE, UpdateStateSystem);
             command_dictionary.Add((Int32)CommandType.PING, OnInstrumentPing);
             command_dictionary.Add((Int32)CommandType.SYS_REBOOT, OnInstrumentShutdown);
             command_dictionary.Add((Int32)CommandType.SERVER_FIND, OnServerFind);
-            command_dictionary.Add((Int32)CommandType.PING_RETURN, OnInstrumentPingReturn);
+            command_dictionary.Add((Int32)CommandType.PingInstrument, OnInstrumentPingReturn);
             command_dictionary.Add((Int32)CommandType.DEBUG_LOG_DATA_RETURN, OnDownloadLogsReturn);
             command_dictionary.Add((Int32)CommandType.DEBUG_LOG_FILE_RETURN, OnDownloadFileReturn);
             command_dictionary.Add((Int32)CommandType.INS_INIT_RETURN, UpdateInstrumentConnect);
@@ -2925,7 +2926,7 @@ namespace BranoTro.CntControl
                 }
                 if (!_calibrationModeSoftware && !insData.IsConnected && insData.InstrumentPaired) // auto reconnect after restart/power up
                 {
-                    var cmdInitReq = new CommandMessage(CommandType.INS_GET_SETTINGS);
+                    var cmdInitReq = new CommandMessage(CommandType.PING);
                     cmdInitReq.TargetIPAddress = cmd.SourceIPAddress;
                     SendToInstrument(cmdInitReq);
                 }
