@@ -43,6 +43,6 @@ namespace BranoTro.Common.OS
         BootLoader = 4,
         EOSManager = BootLoader + 1,
         DebugCommandConsole = EOSManager + 1,
-        Dev = DebugCommandConsole + 1,
+        Dev = DebugCommandConsole,
     }
 }

@@ -70,7 +70,6 @@ namespace BranoTro.Common.OS
                 case BranoTroApplicationType.BootLoader: return "BootLoader";
                 case BranoTroApplicationType.EOSManager: return "EOS Manager";
                 case BranoTroApplicationType.DebugCommandConsole: return "Debug Command Console";
-                case BranoTroApplicationType.Dev: return "Dev";
                 default: return ProductName;
             }
         }
