@@ -789,9 +789,9 @@ namespace SolmetoCal.ViewModels
                                 Directory.CreateDirectory(detinationFolder);
                             }
 
-                            // The destination folder is passed under the Records key of the
-                            // command parameters.
-                            msg.CommandParams[BranoTro.MessagingInterfaces.ApiConstants.apiKeys[BranoTro.MessagingInterfaces.ParamsId.Records]] = detinationFolder;
+                            // The destination folder is passed under the target path key, which
+                            // the central's download-logs reply handler reads.
+                            msg.CommandParams[BranoTro.MessagingInterfaces.ApiConstants.apiKeys[BranoTro.MessagingInterfaces.ParamsId.PARAM_DESTINATION_FOLDER]] = detinationFolder;
                             msg.TargetIPAddress = sessionInsData.IPAddress;
                             // send it to the target device
                             _centralController.SendToInstrument(msg);
