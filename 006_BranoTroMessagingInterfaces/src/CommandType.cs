@@ -618,7 +618,7 @@ namespace BranoTro.MessagingInterfaces
         OperationGotoReturn = INS_PROTOCOL_OPERATION_GOTO_RTN,
         INS_PROTOCOL_STEP_RESET                            = 906,
         PROTOCOL_RESET_COMMAND = INS_PROTOCOL_STEP_RESET,
-        ResetOperation = INS_PROTOCOL_STEP_RESET,
+        ResetOperation = INS_PROTOCOL_OPERATION_NEXT,
         cmdResetProtocolStepInput = INS_PROTOCOL_STEP_RESET,
         INS_PROTOCOL_STEP_RESET_RTN                        = 907,
         OperationResetReturn = INS_PROTOCOL_STEP_RESET_RTN,

@@ -29,7 +29,7 @@ namespace BranoTro.Tests
     /// the instrument takes this machine's other IPv4 address as its own) and CentralPCConfig.
     /// </summary>
     [Collection("UnityIoC.AppContainer")]
-    public class InstrumentLinkTests : IDisposable
+    public partial class InstrumentLinkTests : IDisposable
     {
         private const string Loopback = "127.0.0.1";
         private static readonly TimeSpan Wait = TimeSpan.FromSeconds(30);
