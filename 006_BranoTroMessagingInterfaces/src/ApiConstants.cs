@@ -385,7 +385,6 @@ namespace BranoTro.MessagingInterfaces
             { ParamsId.SaveScoresImages, "SaveScoresImages" },
             { ParamsId.SelectActive, "SelectActive" },
             { ParamsId.SetVal, "SetVal" },
-            { ParamsId.SetVal1, "SetVal1" },
             { ParamsId.SkipStartTemperatureProtocol, "SkipStartTemperatureProtocol" },
             { ParamsId.SolmetoCalUsername, "SolmetoCalUsername" },
             { ParamsId.Status, "Status" },

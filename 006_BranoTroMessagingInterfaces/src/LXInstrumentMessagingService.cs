@@ -176,6 +176,7 @@ namespace BranoTro.MessagingInterfaces
         ParamMotor = TrinamicMotorID,
         TrinamicCommandValue,                                 //int
         ClampModuleValue = TrinamicCommandValue,
+        SetVal1 = TrinamicCommandValue,
         /// <summary>
         /// Keys from here to TmclCCO carry a whole command structure rather than a single value.
         /// </summary>
@@ -833,7 +834,6 @@ namespace BranoTro.MessagingInterfaces
         SaveScoresImages,
         SelectActive,
         SetVal,
-        SetVal1,
         SkipStartTemperatureProtocol,
         SolmetoCalUsername,
         Status,

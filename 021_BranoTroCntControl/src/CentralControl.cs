@@ -383,6 +383,7 @@ namespace BranoTro.CntControl
 
                 command_dictionary.Add((Int32)CommandType.DEV_TRINAMIC_CLAMP_INIT, UpdateTrinamicStatus);
                 command_dictionary.Add((Int32)CommandType.DEV_TRINAMIC_CLAMP_GOTO, UpdateTrinamicStatus);
+                command_dictionary.Add((Int32)CommandType.TrinmaicExecuteCommandStatus, UpdateTrinamicStatus);
                 command_dictionary.Add((Int32)CommandType.DEV_TRINAMIC_CLAMP_OPEN, UpdateTrinamicStatus);
                 command_dictionary.Add((Int32)CommandType.DEV_TRINAMIC_CLAMP_SET_CURRENT, UpdateTrinamicStatus);
                 command_dictionary.Add((Int32)CommandType.DEV_TRINAMIC_CLAMP_READ_SETTINGS, UpdateTrinamicStatus);
@@ -1477,9 +1478,9 @@ namespace BranoTro.CntControl
                 else if (cmd.CommandID == (int)CommandType.DEV_TRINAMIC_CLAMP_IS_CLAMPED)
                 {
                     bool isClamped = false;
-                    if (cmd.CommandParams.ContainsKey(ApiConstants.apiKeys[ParamsId.PARAM_STATUS_MESSAGE]))
+                    if (cmd.CommandParams.ContainsKey(ApiConstants.apiKeys[ParamsId.QueryBool]))
                     {
-                        isClamped = cmd.CommandParams[ApiConstants.apiKeys[ParamsId.PARAM_STATUS_MESSAGE]].ToUpper() == "TRUE";
+                        isClamped = cmd.CommandParams[ApiConstants.apiKeys[ParamsId.QueryBool]].ToUpper() == "TRUE";
                     }
                     EventAggregator.GetEvent<IsClampedReturnEvent>().Publish((cmd.CommandStatusCode == StatusCode.OK, isClamped));
                 }

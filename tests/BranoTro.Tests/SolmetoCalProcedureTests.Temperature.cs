@@ -189,5 +189,29 @@ namespace BranoTro.Tests
                 ForgetCartridgeFolder(cartridge, folder);
             }
         }
+
+        [Fact]
+        public void TemperatureProtocol_RefusedByInstrument_ReachesTheScreen()
+        {
+            StartBench();
+            try
+            {
+                // The screens' RUN_TEMPERATURE_CONTROL_PROTOCOL with a protocol the instrument cannot read: the start
+                // reply's refusal is what TemperatureViewModel.OnRunProtocolReturn shows ("failed to start").
+                var run = SendAndAwait<TecRunProtocolReturnEvent, (bool, bool?)>(() =>
+                {
+                    var msg = ToInstrument(CommandType.RUN_TEMPERATURE_CONTROL_PROTOCOL);
+                    msg.CommandParams.Add(ApiConstants.apiKeys[ParamsId.TemperatureProtocolTypeApiKey], CommonModel.TemperatureProtocolType.INLINE.ToString());
+                    msg.CommandParams.Add(ApiConstants.apiKeys[ParamsId.TemperatureProtocolRunStepWiseApiKey], "True");
+                    msg.CommandParams.Add(ApiConstants.apiKeys[ParamsId.TemperatureProtocolStringApiKey], "{ \"ThermalSteps\": [");
+                    _bench.Central.SendToInstrument(msg);
+                });
+                Assert.Equal((false, (bool?)null), run);
+            }
+            finally
+            {
+                _bench.Dispose();
+            }
+        }
     }
 }
