@@ -354,7 +354,6 @@ namespace BranoTro.MessagingInterfaces
             { ParamsId.PARAM_SCAN_PERIOD, "PARAM_SCAN_PERIOD" },
             { ParamsId.PARAM_SCAN_STOP_TIME_OFFSET, "PARAM_SCAN_STOP_TIME_OFFSET" },
             { ParamsId.PARAM_START_TIME, "PARAM_START_TIME" },
-            { ParamsId.PARAM_TEC_STATUS, "PARAM_TEC_STATUS" },
             { ParamsId.PARAM_TEMP_Dwell, "PARAM_TEMP_Dwell" },
             { ParamsId.PARAM_TEMP_EQ, "PARAM_TEMP_EQ" },
             { ParamsId.PARAM_TEMP_MPulse, "PARAM_TEMP_MPulse" },

@@ -617,6 +617,7 @@ namespace BranoTro.MessagingInterfaces
         ViewMagnetBottom,
         IsCompleted,
         Completed = IsCompleted,
+        PARAM_TEC_STATUS = IsCompleted,
         DelayInSecs,
         DELAY_IN_SEC = DelayInSecs,
 
@@ -803,7 +804,6 @@ namespace BranoTro.MessagingInterfaces
         PARAM_SCAN_PERIOD,
         PARAM_SCAN_STOP_TIME_OFFSET,
         PARAM_START_TIME,
-        PARAM_TEC_STATUS,
         PARAM_TEMP_Dwell,
         PARAM_TEMP_EQ,
         PARAM_TEMP_MPulse,

@@ -309,6 +309,7 @@ namespace SolmetoCal.UI.ViewModels.Calibration
             _ = EventAggregator.GetEvent<TecRunProtocolStepCompletionReturnEvent>().Subscribe(OnProtocolStepCompletionReturn);
             _ = EventAggregator.GetEvent<TecRunProtocolCompletionReturnEvent>().Subscribe(OnProtocolCompletionReturn);
             _ = EventAggregator.GetEvent<TecStopProtocolReturnEvent>().Subscribe(OnStopProtocolReturn);
+            _ = EventAggregator.GetEvent<TecRunProtocolReturnEvent>().Subscribe(OnRunProtocolReturn);
         }
 
         /// <summary>
@@ -323,6 +324,7 @@ namespace SolmetoCal.UI.ViewModels.Calibration
             EventAggregator.GetEvent<TecRunProtocolStepCompletionReturnEvent>().Unsubscribe(OnProtocolStepCompletionReturn);
             EventAggregator.GetEvent<TecRunProtocolCompletionReturnEvent>().Unsubscribe(OnProtocolCompletionReturn);
             EventAggregator.GetEvent<TecStopProtocolReturnEvent>().Unsubscribe(OnStopProtocolReturn);
+            EventAggregator.GetEvent<TecRunProtocolReturnEvent>().Unsubscribe(OnRunProtocolReturn);
 
             // This assumes ChartLoadedCommand has already supplied the view. Otherwise
             // _tcmIntegrationTestView is null here.
@@ -1070,6 +1072,28 @@ namespace SolmetoCal.UI.ViewModels.Calibration
                 }
 
             }, priority: DispatcherPriority.Render);         
+        }
+
+        /// <summary>
+        /// The start reply: only a refusal (failed, no end state) is handled here; it ends the run as a stop does.
+        /// </summary>
+        private void OnRunProtocolReturn((bool, bool?) data)
+        {
+            if (data.Item1 || data.Item2.HasValue || !(_isTecTestProtocolRunning || _isPerformanceTestProtocolRunning))
+            {
+                return;
+            }
+            if (_isPerformanceTestProtocolRunning)
+            {
+                jq.OnUnclamp();
+            }
+            ToastNotifications.ShowErrorToast("Test Protocol failed to start.");
+            TestStatus = "Aborted";
+            ShowCurrentStep = Visibility.Collapsed;
+            _isTecTestProtocolRunning = false;
+            _isPerformanceTestProtocolRunning = false;
+            StopPollTCM();
+            OnStopRecording();
         }
 
         /// <summary>
