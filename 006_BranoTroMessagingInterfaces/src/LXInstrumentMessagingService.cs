@@ -80,7 +80,6 @@ namespace BranoTro.MessagingInterfaces
         /// </summary>
         CmdString,                                          //int
         XYZSTAGE_COMMAND = CmdString,
-        ParamCommand = CmdString,
         PortCommand = CmdString,
         ListDevices,                                        //List
         XYZSTAGE_LIST_DEVICES = ListDevices,
@@ -169,14 +168,17 @@ namespace BranoTro.MessagingInterfaces
         NameLCD,                                            //string
         TrinamicCommandID,                                    //int
         ClampModuleCommandIdParameter = TrinamicCommandID,
+        ParamCommand = TrinamicCommandID,
         TrinamicTypeID,                                       //int
         ClampModuleTypeParameter = TrinamicTypeID,
+        ParamType = TrinamicTypeID,
         TrinamicMotorID,                                      //int
         ClampModuleMotorParameter = TrinamicMotorID,
         ParamMotor = TrinamicMotorID,
         TrinamicCommandValue,                                 //int
         ClampModuleValue = TrinamicCommandValue,
         SetVal1 = TrinamicCommandValue,
+        ParamValue = TrinamicCommandValue,
         /// <summary>
         /// Keys from here to TmclCCO carry a whole command structure rather than a single value.
         /// </summary>
@@ -392,6 +394,7 @@ namespace BranoTro.MessagingInterfaces
         LCDBrightnessPercentage,                             //int
         CALI_LCD_BRIGHTNESS_PERCENT = LCDBrightnessPercentage,
         LCD_BRIGHTNESS = LCDBrightnessPercentage,
+        SetVal = LCDBrightnessPercentage,
         PARAM_LCD_SCREEN_BRIGHT_PERCENT_VAL = LCDBrightnessPercentage,
         LCDIsResponsive,                                     //bool
         TEST_BUTTON_PRESSED = LCDIsResponsive,
@@ -816,8 +819,6 @@ namespace BranoTro.MessagingInterfaces
         ParamFrame1,
         ParamLast,
         ParamReport,
-        ParamType,
-        ParamValue,
         Param_Float1,
         Payload,
         PixelShift,
@@ -833,7 +834,6 @@ namespace BranoTro.MessagingInterfaces
         SaveFocusStackImages,
         SaveScoresImages,
         SelectActive,
-        SetVal,
         SkipStartTemperatureProtocol,
         SolmetoCalUsername,
         Status,
