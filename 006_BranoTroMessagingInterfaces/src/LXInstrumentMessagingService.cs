@@ -71,9 +71,10 @@ namespace BranoTro.MessagingInterfaces
         Image,                                              //string
         CAL_IMAGE = Image,
         ImageByteData = Image,
-        ParamImage = Image,
+        ParamImage = LxImageJson,
         PARAMS_IMAGE_DATA = Image,
         PARAM_IMAGE = Image,
+        ParamFrame1 = Image,
         /// <summary>
         /// The comment says int even though the name suggests text; the type must match on both
         /// sides.
@@ -313,6 +314,7 @@ namespace BranoTro.MessagingInterfaces
         StepID,                                             //int
         STEP_ID = StepID,
         TempControlStepID = StepID,
+        PARAM_T_SETTING = StepID,
         InstrumentState,                                    //string
         PARAM_STATE_MESSAGE = InstrumentState,
         ModuleType,                                         //string
@@ -529,6 +531,7 @@ namespace BranoTro.MessagingInterfaces
         PARAM_INFO_MESSAGE = Message,
         PARAM_WARNING_TOAST = Message,
         PARAM_STATUS_MESSAGE = Message,
+        ParamLast = Message,
         PARAM_RESULT_MESSAGE = Message,
         LastScanIndex,
 
@@ -559,6 +562,7 @@ namespace BranoTro.MessagingInterfaces
         TllinePositionIndividualFlag = IndividualSplitLines,
         NextScanInMin,
         PARAM_MINUTES_TO_SCAN = NextScanInMin,
+        ParamReport = NextScanInMin,
         /// <summary>
         /// These lower-case names stay as they are, because code on both sides refers to them by
         /// name.
@@ -814,11 +818,7 @@ namespace BranoTro.MessagingInterfaces
         PARAM_TEMP_ReachCHDwell,
         PARAM_TEMP_ReachMDwell,
         PARAM_TIMEOUT,
-        PARAM_T_SETTING,
         PARAM_XY_STAGE_OFFSET,
-        ParamFrame1,
-        ParamLast,
-        ParamReport,
         Param_Float1,
         Payload,
         PixelShift,
