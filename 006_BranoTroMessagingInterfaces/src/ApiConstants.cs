@@ -383,7 +383,6 @@ namespace BranoTro.MessagingInterfaces
             { ParamsId.TempOriolesFileName, "TempOriolesFileName" },
             { ParamsId.To_database, "To_database" },
             { ParamsId.ToleranceTemperature, "ToleranceTemperature" },
-            { ParamsId.UID, "UID" },
             { ParamsId.ValidateCustomProtocol, "ValidateCustomProtocol" },
             { ParamsId.VerifyState, "VerifyState" },
             { ParamsId.WellAction, "WellAction" },
@@ -394,7 +393,6 @@ namespace BranoTro.MessagingInterfaces
             { ParamsId.canSerial, "canSerial" },
             { ParamsId.definition, "definition" },
             { ParamsId.exposureTime, "exposureTime" },
-            { ParamsId.offloadDate, "offloadDate" },
             { ParamsId.strThermal, "strThermal" }
         };
 

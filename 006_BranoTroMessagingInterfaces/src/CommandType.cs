@@ -1214,7 +1214,7 @@ namespace BranoTro.MessagingInterfaces
         StopExperiment = 1932,
         SYS_PAUSE = 1933,
         SYS_RESUME = 1934,
-        API_RUN_TRANSFER_VERIFIED = 1935,
+        API_RUN_TRANSFER_VERIFIED = INS_EXPERIMENT_SET_TRANSFERTIME,
         Experiment_SampleListUpdated = 1936,
         SET_CARTRIDGE_DEFINITION_START_EXPERIMENT = 1937,
         PREPARE_FOR_EXPERIMENT_CORE = 1938,

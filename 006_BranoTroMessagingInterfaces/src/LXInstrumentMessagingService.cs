@@ -304,6 +304,7 @@ namespace BranoTro.MessagingInterfaces
         PARAM_TIME = Time,
         syncTime = Time,
         TIME = Time,
+        offloadDate = Time,
         Date,                                               //string
         SystemDate = Date,
         PARAM_DATE = Date,
@@ -548,6 +549,7 @@ namespace BranoTro.MessagingInterfaces
         ExperimentGUID,
         ExperimentUId = ExperimentGUID,
         experimentId = ExperimentGUID,
+        UID = ExperimentGUID,
         VarianceJson,
         PARAM_AUTOFOCUS_SCORES = VarianceJson,
         LaplacianJson,
@@ -843,7 +845,6 @@ namespace BranoTro.MessagingInterfaces
         TempOriolesFileName,
         To_database,
         ToleranceTemperature,
-        UID,
         ValidateCustomProtocol,
         IsPostRunFromSystem = ValidateCustomProtocol,
         VerifyState,
@@ -855,7 +856,6 @@ namespace BranoTro.MessagingInterfaces
         canSerial,
         definition,
         exposureTime,
-        offloadDate,
         strThermal,
 
     }
