@@ -402,7 +402,6 @@ namespace BranoTro.CntControl
                 command_dictionary.Add((Int32)CommandType.DEV_TEC_TEMP_SET_SETTINGS, UpdateTemperatureStatus);
                 command_dictionary.Add((Int32)CommandType.DEV_TEC_TEMP_READ_STATUS, UpdateTemperatureStatus);
                 command_dictionary.Add((Int32)CommandType.DEV_TEC_TEMP_READ_STATUS_RETURN, UpdateTemperatureStatus);
-                command_dictionary.Add((Int32)CommandType.DEV_TEC_TEMP_READ_PARAMS, UpdateTemperatureStatus);
                 command_dictionary.Add((Int32)CommandType.DEV_TEC_TEMP_SET_PARAMS, UpdateTemperatureStatus);
                 command_dictionary.Add((Int32)CommandType.SYS_UPDATE_CORE_TEMP_COMPLETE, UpdateCoreTemperatureStatus);
                 /*Thermal profile */
@@ -1636,9 +1635,9 @@ namespace BranoTro.CntControl
                 }
                 else if (cmd.CommandID == (int)CommandType.DEV_TEC_TEMP_SET_SETTINGS)
                 {
-                    if (cmd.CommandParams.ContainsKey(ApiConstants.apiKeys[ParamsId.PARAM_TEMPERATURE]))
+                    if (cmd.CommandParams.ContainsKey(ApiConstants.apiKeys[ParamsId.TemperatureDevice]))
                     {
-                        var payload = cmd.CommandParams[ApiConstants.apiKeys[ParamsId.PARAM_TEMPERATURE]];
+                        var payload = cmd.CommandParams[ApiConstants.apiKeys[ParamsId.TemperatureDevice]];
                         var data = Serialization.FromJson<TemperatureControlDevice>(payload);
                         DateTimeOffset? targetTime = null;
                         if (cmd.CommandParamObjects.ContainsKey(ApiConstants.apiKeys[ParamsId.PARAM_START_TIME]))
