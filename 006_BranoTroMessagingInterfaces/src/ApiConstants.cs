@@ -327,7 +327,6 @@ namespace BranoTro.MessagingInterfaces
             { ParamsId.OVERRIDE_EXPOSURE, "OVERRIDE_EXPOSURE" },
             { ParamsId.ObjectKey, "ObjectKey" },
             { ParamsId.PARAMS_GRAB_ATTEMPTS, "PARAMS_GRAB_ATTEMPTS" },
-            { ParamsId.PARAMS_VALUE, "PARAMS_VALUE" },
             { ParamsId.PARAM_3D_SCAN_DEFINITIONS, "PARAM_3D_SCAN_DEFINITIONS" },
             { ParamsId.PARAM_ALLOW_SLEEP, "PARAM_ALLOW_SLEEP" },
             { ParamsId.PARAM_CAL_AUTO_PARAM_ENUM, "PARAM_CAL_AUTO_PARAM_ENUM" },

@@ -84,10 +84,12 @@ namespace BranoTro.MessagingInterfaces
         PortCommand = CmdString,
         ListDevices,                                        //List
         XYZSTAGE_LIST_DEVICES = ListDevices,
+        PARAM_CHANNELS = ListDevices,
         DeviceNumber,                                       //int
         DEVICE_ID = DeviceNumber,
         MimeliaDeviceNumber = DeviceNumber,
         PARAM_DEVICE_ID = DeviceNumber,
+        PARAM_CHANNEL = DeviceNumber,
         Position,                                           //int
         FocusPosition = Position,
         PARAM_FOCUS_POSITION = Position,
@@ -129,6 +131,7 @@ namespace BranoTro.MessagingInterfaces
         cameraCaptureSetting = JsonObject,
         CAMERACONFIG = JsonObject,
         PARAM_CAM_ATTRIBUTE = JsonObject,
+        PARAMS_VALUE = JsonObject,
         /// <summary>
         /// Each of these "2 ints" keys expects a pair of integers under one key.
         /// </summary>
@@ -246,11 +249,9 @@ namespace BranoTro.MessagingInterfaces
         TEC_SETTEMPERATURE = TecTemperature,
         Channel,                                            //int
         ChannelNum = Channel,
-        PARAM_CHANNEL = Channel,
         SAMPLE_CHANNEL = Channel,
         Channels,                                           //int[]
         ChannelsToLoad = Channels,
-        PARAM_CHANNELS = Channels,
         SAMPLE_CHANNELS = Channels,
         TimeStamp,                                          //string
         CameraType,                                         //int
@@ -789,7 +790,6 @@ namespace BranoTro.MessagingInterfaces
         OVERRIDE_EXPOSURE,
         ObjectKey,
         PARAMS_GRAB_ATTEMPTS,
-        PARAMS_VALUE,
         PARAM_3D_SCAN_DEFINITIONS,
         PARAM_ALLOW_SLEEP,
         PARAM_CAL_AUTO_PARAM_ENUM,

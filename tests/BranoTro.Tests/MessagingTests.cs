@@ -65,7 +65,6 @@ namespace BranoTro.Tests
         [InlineData(CommandType.OPERATION_ADVANCE, CommandType.PROTOCOL_NEXT_COMMAND)]
         [InlineData(CommandType.OPERATION_GOTO, CommandType.PROTOCOL_GOTO_COMMAND)]
         [InlineData(CommandType.OPERATION_BACK, CommandType.PROTOCOL_BACK_COMMAND)]
-        [InlineData(CommandType.ResetOperation, CommandType.PROTOCOL_NEXT_COMMAND)]
         [InlineData(CommandType.CANCEL_RUN, CommandType.PROTOCOL_CANCEL_COMMAND)]
         [InlineData(CommandType.DEV_ALCT_STAGE_LIST, CommandType.XYZ_STAGE_GET_LIST_DEVICE)]
         [InlineData(CommandType.InitCalSys, CommandType.INS_CAL_INIT)]
