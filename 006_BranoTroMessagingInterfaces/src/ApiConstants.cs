@@ -263,7 +263,6 @@ namespace BranoTro.MessagingInterfaces
             { ParamsId.NumberOfImages, "NumberOfImages" },
             { ParamsId.Interval, "Interval" },
             { ParamsId.ZPositions, "ZPositions" },
-            { ParamsId.ACCESS_REQUIRED, "ACCESS_REQUIRED" },
             { ParamsId.ARG_EJECT, "ARG_EJECT" },
             { ParamsId.ARG_FLOW_SAMPLES_STARTUP_JUMP, "ARG_FLOW_SAMPLES_STARTUP_JUMP" },
             { ParamsId.ARG_KIT_LIST, "ARG_KIT_LIST" },

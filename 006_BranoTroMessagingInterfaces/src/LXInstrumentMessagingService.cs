@@ -536,6 +536,7 @@ namespace BranoTro.MessagingInterfaces
         PARAM_WARNING_TOAST = Message,
         PARAM_STATUS_MESSAGE = Message,
         ParamLast = Message,
+        ACCESS_REQUIRED = Message,
         PARAM_RESULT_MESSAGE = Message,
         LastScanIndex,
 
@@ -723,7 +724,6 @@ namespace BranoTro.MessagingInterfaces
         ZPositions,
         ZSTACK_SPECIAL_POSITIONS = ZPositions,
         // Keys the callers use that have no counterpart above; their wire key is the name itself
-        ACCESS_REQUIRED,
         ARG_EJECT,
         ARG_FLOW_SAMPLES_STARTUP_JUMP,
         ARG_KIT_LIST,
