@@ -132,6 +132,7 @@ namespace BranoTro.MessagingInterfaces
         CAMERACONFIG = JsonObject,
         PARAM_CAM_ATTRIBUTE = JsonObject,
         PARAMS_VALUE = JsonObject,
+        CameraData = JsonObject,
         /// <summary>
         /// Each of these "2 ints" keys expects a pair of integers under one key.
         /// </summary>
@@ -255,7 +256,6 @@ namespace BranoTro.MessagingInterfaces
         SAMPLE_CHANNELS = Channels,
         TimeStamp,                                          //string
         CameraType,                                         //int
-        CameraData = CameraType,
         SystemConfigJson,                                   //string
         ConfigFile = SystemConfigJson,
         Config = SystemConfigJson,
@@ -603,7 +603,6 @@ namespace BranoTro.MessagingInterfaces
         Scaler,
 
         PollingPeriod,
-        MagCorePollInterval = PollingPeriod,
 
         TECControlDevice,
         TEMPERATUREDEVICE = TECControlDevice,
@@ -718,6 +717,7 @@ namespace BranoTro.MessagingInterfaces
         PARAM_NUM_SCANNING_REPEATS = NumberOfImages,
         Interval,
         FlowSampleImageCaptureInterval = Interval,
+        MagCorePollInterval = Interval,
         /// <summary>
         /// New keys go after this member so that the numbers of existing keys stay the same.
         /// </summary>
