@@ -71,22 +71,24 @@ namespace BranoTro.MessagingInterfaces
         Image,                                              //string
         CAL_IMAGE = Image,
         ImageByteData = Image,
-        ParamImage = Image,
+        ParamImage = LxImageJson,
         PARAMS_IMAGE_DATA = Image,
         PARAM_IMAGE = Image,
+        ParamFrame1 = Image,
         /// <summary>
         /// The comment says int even though the name suggests text; the type must match on both
         /// sides.
         /// </summary>
         CmdString,                                          //int
         XYZSTAGE_COMMAND = CmdString,
-        ParamCommand = CmdString,
         PortCommand = CmdString,
         ListDevices,                                        //List
         XYZSTAGE_LIST_DEVICES = ListDevices,
+        PARAM_CHANNELS = ListDevices,
         DeviceNumber,                                       //int
         DEVICE_ID = DeviceNumber,
         MimeliaDeviceNumber = DeviceNumber,
+        PARAM_CHANNEL = DeviceNumber,
         Position,                                           //int
         FocusPosition = Position,
         PARAM_FOCUS_POSITION = Position,
@@ -94,6 +96,8 @@ namespace BranoTro.MessagingInterfaces
         POSITION = Position,
         PARAM_POSITION = Position,
         INS_AXIS_POSITION = Position,
+        MovementValue = Position,
+        DestinationDistance = Position,
         StartPosition = Position,
         /// <summary>
         /// Carries a MovementType value.
@@ -126,6 +130,8 @@ namespace BranoTro.MessagingInterfaces
         cameraCaptureSetting = JsonObject,
         CAMERACONFIG = JsonObject,
         PARAM_CAM_ATTRIBUTE = JsonObject,
+        PARAMS_VALUE = JsonObject,
+        CameraData = JsonObject,
         /// <summary>
         /// Each of these "2 ints" keys expects a pair of integers under one key.
         /// </summary>
@@ -168,13 +174,17 @@ namespace BranoTro.MessagingInterfaces
         NameLCD,                                            //string
         TrinamicCommandID,                                    //int
         ClampModuleCommandIdParameter = TrinamicCommandID,
+        ParamCommand = TrinamicCommandID,
         TrinamicTypeID,                                       //int
         ClampModuleTypeParameter = TrinamicTypeID,
+        ParamType = TrinamicTypeID,
         TrinamicMotorID,                                      //int
         ClampModuleMotorParameter = TrinamicMotorID,
         ParamMotor = TrinamicMotorID,
         TrinamicCommandValue,                                 //int
         ClampModuleValue = TrinamicCommandValue,
+        SetVal1 = TrinamicCommandValue,
+        ParamValue = TrinamicCommandValue,
         /// <summary>
         /// Keys from here to TmclCCO carry a whole command structure rather than a single value.
         /// </summary>
@@ -239,15 +249,12 @@ namespace BranoTro.MessagingInterfaces
         TEC_SETTEMPERATURE = TecTemperature,
         Channel,                                            //int
         ChannelNum = Channel,
-        PARAM_CHANNEL = Channel,
         SAMPLE_CHANNEL = Channel,
         Channels,                                           //int[]
         ChannelsToLoad = Channels,
-        PARAM_CHANNELS = Channels,
         SAMPLE_CHANNELS = Channels,
         TimeStamp,                                          //string
         CameraType,                                         //int
-        CameraData = CameraType,
         SystemConfigJson,                                   //string
         ConfigFile = SystemConfigJson,
         Config = SystemConfigJson,
@@ -297,6 +304,7 @@ namespace BranoTro.MessagingInterfaces
         PARAM_TIME = Time,
         syncTime = Time,
         TIME = Time,
+        offloadDate = Time,
         Date,                                               //string
         SystemDate = Date,
         PARAM_DATE = Date,
@@ -309,6 +317,7 @@ namespace BranoTro.MessagingInterfaces
         StepID,                                             //int
         STEP_ID = StepID,
         TempControlStepID = StepID,
+        PARAM_T_SETTING = StepID,
         InstrumentState,                                    //string
         PARAM_STATE_MESSAGE = InstrumentState,
         ModuleType,                                         //string
@@ -392,6 +401,7 @@ namespace BranoTro.MessagingInterfaces
         LCDBrightnessPercentage,                             //int
         CALI_LCD_BRIGHTNESS_PERCENT = LCDBrightnessPercentage,
         LCD_BRIGHTNESS = LCDBrightnessPercentage,
+        SetVal = LCDBrightnessPercentage,
         PARAM_LCD_SCREEN_BRIGHT_PERCENT_VAL = LCDBrightnessPercentage,
         LCDIsResponsive,                                     //bool
         TEST_BUTTON_PRESSED = LCDIsResponsive,
@@ -524,6 +534,8 @@ namespace BranoTro.MessagingInterfaces
         PARAM_INFO_MESSAGE = Message,
         PARAM_WARNING_TOAST = Message,
         PARAM_STATUS_MESSAGE = Message,
+        ParamLast = Message,
+        ACCESS_REQUIRED = Message,
         PARAM_RESULT_MESSAGE = Message,
         LastScanIndex,
 
@@ -539,6 +551,7 @@ namespace BranoTro.MessagingInterfaces
         ExperimentGUID,
         ExperimentUId = ExperimentGUID,
         experimentId = ExperimentGUID,
+        UID = ExperimentGUID,
         VarianceJson,
         PARAM_AUTOFOCUS_SCORES = VarianceJson,
         LaplacianJson,
@@ -555,6 +568,7 @@ namespace BranoTro.MessagingInterfaces
         TllinePositionIndividualFlag = IndividualSplitLines,
         NextScanInMin,
         PARAM_MINUTES_TO_SCAN = NextScanInMin,
+        ParamReport = NextScanInMin,
         /// <summary>
         /// These lower-case names stay as they are, because code on both sides refers to them by
         /// name.
@@ -589,7 +603,6 @@ namespace BranoTro.MessagingInterfaces
         Scaler,
 
         PollingPeriod,
-        MagCorePollInterval = PollingPeriod,
 
         TECControlDevice,
         TEMPERATUREDEVICE = TECControlDevice,
@@ -600,22 +613,23 @@ namespace BranoTro.MessagingInterfaces
         TecParamId,
         PARAM = TecParamId,
         TemperatureParam = TecParamId,
-        PARAM_TEC_PARAM = TecParamId,
         TecParamValue,
         PARAMVAL = TecParamValue,
         TemperatureParamValue = TecParamValue,
+        PARAM_TEC_PARAM = TecParamValue,
         TecParamInstance,
         INSTANCE = TecParamInstance,
         TemperatureDeviceInstance = TecParamInstance,
         TecParamIds,
         PARAMLIST = TecParamIds,
         TemperatureParams = TecParamIds,
-        PARAM_TEC_PARAM_LIST = TecParamIds,
         TecParamValues,
         PARAMLISTVAL = TecParamValues,
+        PARAM_TEC_PARAM_LIST = TecParamValues,
         ViewMagnetBottom,
         IsCompleted,
         Completed = IsCompleted,
+        PARAM_TEC_STATUS = IsCompleted,
         DelayInSecs,
         DELAY_IN_SEC = DelayInSecs,
 
@@ -703,18 +717,19 @@ namespace BranoTro.MessagingInterfaces
         PARAM_NUM_SCANNING_REPEATS = NumberOfImages,
         Interval,
         FlowSampleImageCaptureInterval = Interval,
+        MagCorePollInterval = Interval,
         /// <summary>
         /// New keys go after this member so that the numbers of existing keys stay the same.
         /// </summary>
         ZPositions,
         ZSTACK_SPECIAL_POSITIONS = ZPositions,
         // Keys the callers use that have no counterpart above; their wire key is the name itself
-        ACCESS_REQUIRED,
         ARG_EJECT,
         ARG_FLOW_SAMPLES_STARTUP_JUMP,
         ARG_KIT_LIST,
         ARG_SAMPLE_ID,
         AXIS_SWITCH,
+        EnableSafety = AXIS_SWITCH,
         CAL_BAD_YELLOW_LOCATION,
         CAL_CARTRIDGE_LOCATION_FROM_MAGNETS,
         CAL_COMMAND_BYTE,
@@ -752,13 +767,13 @@ namespace BranoTro.MessagingInterfaces
         CalibrateModule,
         ConstantTemperatureElapsedTime,
         CoreNotchPairID,
-        DestinationDistance,
         DetailedResults,
         EXP_SUBTRACT_BACKGROUND,
-        EnableSafety,
         ExternalUse,
         FluxCalculation,
         GotoNext,
+        NextEvent = GotoNext,
+        RESET_NEXT_EVENT_FLAG = GotoNext,
         INITIAL_CARTRIDGE_INDEX,
         INS_DEBUG_MODE,
         INS_TEST_ID,
@@ -769,16 +784,12 @@ namespace BranoTro.MessagingInterfaces
         IsCoreInstalled,
         IsNormalSwipe,
         IsPersistThemAll,
-        IsPostRunFromSystem,
         IsSaveToRecipes,
         MgClampActive,
         MgCoreCmd2DOF,
-        MovementValue,
-        NextEvent,
         OVERRIDE_EXPOSURE,
         ObjectKey,
         PARAMS_GRAB_ATTEMPTS,
-        PARAMS_VALUE,
         PARAM_3D_SCAN_DEFINITIONS,
         PARAM_ALLOW_SLEEP,
         PARAM_CAL_AUTO_PARAM_ENUM,
@@ -801,7 +812,6 @@ namespace BranoTro.MessagingInterfaces
         PARAM_SCAN_PERIOD,
         PARAM_SCAN_STOP_TIME_OFFSET,
         PARAM_START_TIME,
-        PARAM_TEC_STATUS,
         PARAM_TEMP_Dwell,
         PARAM_TEMP_EQ,
         PARAM_TEMP_MPulse,
@@ -809,20 +819,13 @@ namespace BranoTro.MessagingInterfaces
         PARAM_TEMP_ReachCHDwell,
         PARAM_TEMP_ReachMDwell,
         PARAM_TIMEOUT,
-        PARAM_T_SETTING,
         PARAM_XY_STAGE_OFFSET,
-        ParamFrame1,
-        ParamLast,
-        ParamReport,
-        ParamType,
-        ParamValue,
         Param_Float1,
         Payload,
         PixelShift,
         PostRunHeatingIsHeatingOn,
         PostRunHeatingIsStopHeatingImmediate,
         PrimeVolume,
-        RESET_NEXT_EVENT_FLAG,
         Records,
         RunTempVariable,
         SAMPLE_FLOW_STEP,
@@ -832,8 +835,6 @@ namespace BranoTro.MessagingInterfaces
         SaveFocusStackImages,
         SaveScoresImages,
         SelectActive,
-        SetVal,
-        SetVal1,
         SkipStartTemperatureProtocol,
         SolmetoCalUsername,
         Status,
@@ -844,8 +845,8 @@ namespace BranoTro.MessagingInterfaces
         TempOriolesFileName,
         To_database,
         ToleranceTemperature,
-        UID,
         ValidateCustomProtocol,
+        IsPostRunFromSystem = ValidateCustomProtocol,
         VerifyState,
         WellAction,
         YFOffset,
@@ -855,7 +856,6 @@ namespace BranoTro.MessagingInterfaces
         canSerial,
         definition,
         exposureTime,
-        offloadDate,
         strThermal,
 
     }

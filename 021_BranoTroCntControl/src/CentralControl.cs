@@ -384,6 +384,7 @@ namespace BranoTro.CntControl
 
                 command_dictionary.Add((Int32)CommandType.DEV_TRINAMIC_CLAMP_INIT, UpdateTrinamicStatus);
                 command_dictionary.Add((Int32)CommandType.DEV_TRINAMIC_CLAMP_GOTO, UpdateTrinamicStatus);
+                command_dictionary.Add((Int32)CommandType.TrinmaicExecuteCommandStatus, UpdateTrinamicStatus);
                 command_dictionary.Add((Int32)CommandType.DEV_TRINAMIC_CLAMP_OPEN, UpdateTrinamicStatus);
                 command_dictionary.Add((Int32)CommandType.DEV_TRINAMIC_CLAMP_SET_CURRENT, UpdateTrinamicStatus);
                 command_dictionary.Add((Int32)CommandType.DEV_TRINAMIC_CLAMP_READ_SETTINGS, UpdateTrinamicStatus);
@@ -402,7 +403,6 @@ namespace BranoTro.CntControl
                 command_dictionary.Add((Int32)CommandType.DEV_TEC_TEMP_SET_SETTINGS, UpdateTemperatureStatus);
                 command_dictionary.Add((Int32)CommandType.DEV_TEC_TEMP_READ_STATUS, UpdateTemperatureStatus);
                 command_dictionary.Add((Int32)CommandType.DEV_TEC_TEMP_READ_STATUS_RETURN, UpdateTemperatureStatus);
-                command_dictionary.Add((Int32)CommandType.DEV_TEC_TEMP_READ_PARAMS, UpdateTemperatureStatus);
                 command_dictionary.Add((Int32)CommandType.DEV_TEC_TEMP_SET_PARAMS, UpdateTemperatureStatus);
                 command_dictionary.Add((Int32)CommandType.SYS_UPDATE_CORE_TEMP_COMPLETE, UpdateCoreTemperatureStatus);
                 /*Thermal profile */
@@ -1478,9 +1478,9 @@ namespace BranoTro.CntControl
                 else if (cmd.CommandID == (int)CommandType.DEV_TRINAMIC_CLAMP_IS_CLAMPED)
                 {
                     bool isClamped = false;
-                    if (cmd.CommandParams.ContainsKey(ApiConstants.apiKeys[ParamsId.PARAM_STATUS_MESSAGE]))
+                    if (cmd.CommandParams.ContainsKey(ApiConstants.apiKeys[ParamsId.QueryBool]))
                     {
-                        isClamped = cmd.CommandParams[ApiConstants.apiKeys[ParamsId.PARAM_STATUS_MESSAGE]].ToUpper() == "TRUE";
+                        isClamped = cmd.CommandParams[ApiConstants.apiKeys[ParamsId.QueryBool]].ToUpper() == "TRUE";
                     }
                     EventAggregator.GetEvent<IsClampedReturnEvent>().Publish((cmd.CommandStatusCode == StatusCode.OK, isClamped));
                 }
@@ -1636,9 +1636,9 @@ namespace BranoTro.CntControl
                 }
                 else if (cmd.CommandID == (int)CommandType.DEV_TEC_TEMP_SET_SETTINGS)
                 {
-                    if (cmd.CommandParams.ContainsKey(ApiConstants.apiKeys[ParamsId.PARAM_TEMPERATURE]))
+                    if (cmd.CommandParams.ContainsKey(ApiConstants.apiKeys[ParamsId.TemperatureDevice]))
                     {
-                        var payload = cmd.CommandParams[ApiConstants.apiKeys[ParamsId.PARAM_TEMPERATURE]];
+                        var payload = cmd.CommandParams[ApiConstants.apiKeys[ParamsId.TemperatureDevice]];
                         var data = Serialization.FromJson<TemperatureControlDevice>(payload);
                         DateTimeOffset? targetTime = null;
                         if (cmd.CommandParamObjects.ContainsKey(ApiConstants.apiKeys[ParamsId.PARAM_START_TIME]))
