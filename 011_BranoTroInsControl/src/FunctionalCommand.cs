@@ -103,6 +103,7 @@ namespace BranoTro.InsControl
             // integer value and also rejecting duplicates.
             query_dictionary = new Dictionary<int, COMMAND_HANDLER>();
             query_dictionary.Add((int)QueryType.CheckDoorOpen, CheckDoorOpen);
+            query_dictionary.Add((int)CommandType.SystemQuery_DeviceDoor, CheckDeviceDoorOpen);
             query_dictionary.Add((int)QueryType.CheckClampApplied, CheckClampApplied);
             query_dictionary.Add((int)QueryType.CheckCartridgePresent, CheckCartridgePresent);
             query_dictionary.Add((int)QueryType.GetSampleStepDuration, GetSampleStepDuration);
@@ -166,6 +167,7 @@ namespace BranoTro.InsControl
             CommandMessage imgMsg = new CommandMessage((int)CommandType.UPDATE_IMAGING); // ImagingModule.OnUpdate reads the cartridge definition
             imgMsg.CommandParams[ApiConstants.apiKeys[ParamsId.CatridgeDefinition]] = cmdMsg.CommandParams[ApiConstants.apiKeys[ParamsId.CatridgeDefinition]];
             imgMsg.CommandParams[ApiConstants.apiKeys[ParamsId.ExperimentUId]] = cmdMsg.CommandParams[ApiConstants.apiKeys[ParamsId.ExperimentUId]];
+            imgMsg.CommandParams[ApiConstants.apiKeys[ParamsId.PARAM_EXP_TYPE]] = cmdMsg.CommandParams[ApiConstants.apiKeys[ParamsId.PARAM_EXP_TYPE]];
 
             CommandMessage imgResult = _imagingModule.RunActions(imgMsg);
 
@@ -366,6 +368,15 @@ namespace BranoTro.InsControl
         {
             cmdMsg.CommandID = (int)CommandType.CheckHousingInterlock;
             return _housingModule.RunQuery(cmdMsg);
+        }
+
+        // The door steps ask the door itself: true while it is open (the housing interlock above
+        // answers true when it is closed and latched). The caller's message is left as it is.
+        private CommandMessage CheckDeviceDoorOpen(CommandMessage cmdMsg)
+        {
+            CommandMessage response = new CommandMessage(CommandType.DOOR_GET_STATE_RSP, StatusCode.OK);
+            response.SetQueryValueBool(((InstrumentControl)InstrumentControl).DoorControl.DoorLx.DoorState == DoorState.OPEN);
+            return response;
         }
 
         private CommandMessage CheckClampApplied(CommandMessage cmdMsg)

@@ -212,9 +212,9 @@ namespace BranoTro.InsControl
             // An empty range string is passed on when no range is given. How it is treated is up
             // to PreScanSepChannel.
             string scanningRange = string.Empty;
-            if (cmd.CommandParams.ContainsKey(ApiConstants.apiKeys[ParamsId.PARAM_SCANNING_RANGE]))
+            if (cmd.CommandParams.ContainsKey(ApiConstants.apiKeys[ParamsId.PROTOCOL_STEP_ID]))
             {
-                scanningRange = cmd.CommandParams[ApiConstants.apiKeys[ParamsId.PARAM_SCANNING_RANGE]];
+                scanningRange = cmd.CommandParams[ApiConstants.apiKeys[ParamsId.PROTOCOL_STEP_ID]];
             }
             // The abort flag is cleared just before each scan starts, so an abort sent earlier
             // does not stop the new scan. OnAbort only sets the event, and the scan has to watch
@@ -227,9 +227,9 @@ namespace BranoTro.InsControl
         private CommandMessage On3DScanSepChannel(CommandMessage cmd)
         {
             string scanningRange = string.Empty;
-            if (cmd.CommandParams.ContainsKey(ApiConstants.apiKeys[ParamsId.PARAM_SCANNING_RANGE]))
+            if (cmd.CommandParams.ContainsKey(ApiConstants.apiKeys[ParamsId.PROTOCOL_STEP_ID]))
             {
-                scanningRange = cmd.CommandParams[ApiConstants.apiKeys[ParamsId.PARAM_SCANNING_RANGE]];
+                scanningRange = cmd.CommandParams[ApiConstants.apiKeys[ParamsId.PROTOCOL_STEP_ID]];
             }
 
             int numScans = 1;
@@ -264,9 +264,9 @@ namespace BranoTro.InsControl
         private CommandMessage OnResumeScanSepChannel(CommandMessage cmd)
         {
             string scanningRange = string.Empty;
-            if (cmd.CommandParams.ContainsKey(ApiConstants.apiKeys[ParamsId.PARAM_SCANNING_RANGE]))
+            if (cmd.CommandParams.ContainsKey(ApiConstants.apiKeys[ParamsId.PROTOCOL_STEP_ID]))
             {
-                scanningRange = cmd.CommandParams[ApiConstants.apiKeys[ParamsId.PARAM_SCANNING_RANGE]];
+                scanningRange = cmd.CommandParams[ApiConstants.apiKeys[ParamsId.PROTOCOL_STEP_ID]];
             }
             _Abort.Reset();
             bool retval = _imagingLx.ResumeScanSepChannel(scanningRange);
@@ -276,9 +276,9 @@ namespace BranoTro.InsControl
         private CommandMessage OnLevitationScanSepChannel(CommandMessage cmd)
         {
             string scanningRange = string.Empty;
-            if (cmd.CommandParams.ContainsKey(ApiConstants.apiKeys[ParamsId.PARAM_SCANNING_RANGE]))
+            if (cmd.CommandParams.ContainsKey(ApiConstants.apiKeys[ParamsId.PROTOCOL_STEP_ID]))
             {
-                scanningRange = cmd.CommandParams[ApiConstants.apiKeys[ParamsId.PARAM_SCANNING_RANGE]];
+                scanningRange = cmd.CommandParams[ApiConstants.apiKeys[ParamsId.PROTOCOL_STEP_ID]];
             }
 
             CartridgeScanIntervals scanIntervals = null;
@@ -314,9 +314,9 @@ namespace BranoTro.InsControl
             double max_flow_rate = 1.0;
             double scan_stop_time_offset = double.MaxValue;
             bool preScan = true;
-            if (cmd.CommandParams.ContainsKey(ApiConstants.apiKeys[ParamsId.PARAM_SCANNING_RANGE]))
+            if (cmd.CommandParams.ContainsKey(ApiConstants.apiKeys[ParamsId.PROTOCOL_STEP_ID]))
             {
-                scanningRange = cmd.CommandParams[ApiConstants.apiKeys[ParamsId.PARAM_SCANNING_RANGE]];
+                scanningRange = cmd.CommandParams[ApiConstants.apiKeys[ParamsId.PROTOCOL_STEP_ID]];
             }
             // TryParse writes its out argument even on failure, so an unparsable value leaves 0
             // here rather than the 30.0 set above. These four lookups also index CommandParams

@@ -400,14 +400,16 @@ namespace BranoTro.InsControl
 
         /// <summary>
         /// Simulation images come from a stored experiment. Image paths are resolved against that
-        /// experiment's folder. If the file is missing, the previous settings are kept.
+        /// experiment's folder. A relative path names a file under the program folder (the shipped
+        /// SimulationImages). If the file is missing, the previous settings are kept.
         /// </summary>
         private void UpdateSimulationImages()
         {
-            if (File.Exists(_systemConfig.Simulation.SimulationExperimentPath))
+            string path = Path.Combine(BranoTroEnvironment.GetApplicationPath(BranoTroPath.Application), _systemConfig.Simulation.SimulationExperimentPath ?? "");
+            if (File.Exists(path))
             {
-                ExperimentData simulation_experiment = new ExperimentDiskProvider().LoadExperiment(_systemConfig.Simulation.SimulationExperimentPath);
-                _systemConfig.Simulation.SimulatedCameraImagePaths.SimulationImageParentFolder = Path.GetDirectoryName(_systemConfig.Simulation.SimulationExperimentPath);
+                ExperimentData simulation_experiment = new ExperimentDiskProvider().LoadExperiment(path);
+                _systemConfig.Simulation.SimulatedCameraImagePaths.SimulationImageParentFolder = Path.GetDirectoryName(path);
                 _systemConfig.Simulation.SimulatedCameraImagePaths.SimulationImages = simulation_experiment.RawChannelImages.ToList();
             }
         }

@@ -251,6 +251,7 @@ namespace BranoTro.InsControl
                 var controlCmd = new CommandMessage(CommandType.UpdateInstrument); // FunctionalCommand.UpdateInstrument: sample processor and imaging
                 controlCmd.CommandParams.Add(ApiConstants.apiKeys[ParamsId.CatridgeDefinition], experiment.CartridgeDefinition.ToJson());
                 controlCmd.CommandParams.Add(ApiConstants.apiKeys[ParamsId.ExperimentUId], experiment.ExperimentGuid.ToString());
+                controlCmd.CommandParams.Add(ApiConstants.apiKeys[ParamsId.PARAM_EXP_TYPE], experiment.ExperimentType.ToString());
 
                 // Control core to set cartridge definitions
                 FunctionalCommand.RunActions(controlCmd);
