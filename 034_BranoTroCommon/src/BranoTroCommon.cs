@@ -104,8 +104,9 @@ namespace BranoTro.Common
         Global = FullScan2 + 1,
         GreyScale = Global + 1,
         ImageScan = GreyScale + 1,
-        MONTAGE = ImageScan + 1,
-        SingleChannelMontage = MONTAGE + 1,
+        // The scan whose images establish the montage transforms (MontageImageAlignment) is the prescan.
+        MONTAGE = PreChannelScan,
+        SingleChannelMontage = ImageScan + 2,
         SingleZ = SingleChannelMontage + 1,
         SubScan = SingleZ + 1,
         SubScanRecirculated = SubScan + 1,

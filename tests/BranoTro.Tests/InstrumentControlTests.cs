@@ -74,6 +74,7 @@ namespace BranoTro.Tests
 
             string shipped = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Config");
             File.Copy(Path.Combine(shipped, "running.xml"), RunningXml, true);
+            InstallScanLines();
             var config = Serialization.FromJsonFile<SystemConfig>(Path.Combine(shipped, "SystemConfig.json"));
             config.Simulation.SimulatedDelayShort = 0;
             config.Simulation.SimulatedDelayFast = 0;
@@ -102,10 +103,24 @@ namespace BranoTro.Tests
             ReleaseDeviceSingletons();
             File.Delete(RunningXml);
             File.Delete(InstalledCoreFile);
+            File.Delete(InstalledScanLinesFile);
         }
 
         private const string CoreFile = "202.cdf";
         private static string RunningXml => BranoTroEnvironment.GetApplicationFilePath(BranoTroApplicationType.BrineTo, BranoTroPath.AppDataFolder, "running.xml");
+        private const string ScanLinesFile = "simulated_channel_scanLines.json";
+        private static string InstalledScanLinesFile => BranoTroEnvironment.GetApplicationFilePath(BranoTroApplicationType.BrineTo, BranoTroPath.AppDataConfiguration, ScanLinesFile);
+
+        /// <summary>
+        /// The shipped simulated channel scan lines installed where a run's start reads them (and OnSaveScanLine
+        /// writes them): the Configuration data folder of the program this process is set up as.
+        /// </summary>
+        internal static string InstallScanLines()
+        {
+            string installed = BranoTroEnvironment.GetApplicationFilePath(BranoTroPath.AppDataConfiguration, ScanLinesFile);
+            File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Config", ScanLinesFile), installed, true);
+            return installed;
+        }
         private static string InstalledCoreFile => BranoTroEnvironment.GetApplicationFilePath(BranoTroApplicationType.BrineTo, BranoTroPath.ApplicationLocalData, CoreFile);
 
         /// <summary>

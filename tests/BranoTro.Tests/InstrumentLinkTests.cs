@@ -39,6 +39,7 @@ namespace BranoTro.Tests
         private readonly CntConnectorWrapper _centralConnector;
         private readonly CentralSystemData _central;
         private bool _instrumentStopped;
+        private readonly string _centralScanLines;
 
         public InstrumentLinkTests()
         {
@@ -57,6 +58,8 @@ namespace BranoTro.Tests
 
             // The central program (021 CentralControl, 013 connector), in the same process and container.
             BranoTroEnvironment.Initialize(BranoTroApplicationType.CentralWorkstationApplication);
+            // Both programs share this process: from here on the instrument reads its scan lines from this program's folders.
+            _centralScanLines = InstrumentControlTests.InstallScanLines();
             _container.RegisterSingleton<CentralSystemData>();
             _container.RegisterSingleton<CentralControl>();
             _container.RegisterSingleton<BranoTro.CntControl.ExperimentLogController>();
@@ -80,6 +83,7 @@ namespace BranoTro.Tests
         {
             StopInstrument();
             _centralConnector.CloseAll();
+            System.IO.File.Delete(_centralScanLines);
         }
 
         private void StopInstrument()
