@@ -288,18 +288,18 @@ namespace BranoTro.InsControl
             }
 
             ScanType scanType = ScanType.New;
-            if (cmd.CommandParams.ContainsKey(ApiConstants.apiKeys[ParamsId.PARAM_LEVITATION_TIMING_IMAGING]))
+            if (cmd.CommandParams.ContainsKey(ApiConstants.apiKeys[ParamsId.SCAN_TYPE]))
             {
                 // On failure TryParse sets scanType to the enum's zero value, not necessarily
                 // ScanType.New.
-                Enum.TryParse<ScanType>(cmd.CommandParams[ApiConstants.apiKeys[ParamsId.PARAM_LEVITATION_TIMING_IMAGING]], out scanType);
+                Enum.TryParse<ScanType>(cmd.CommandParams[ApiConstants.apiKeys[ParamsId.SCAN_TYPE]], out scanType);
             }
 
             int centrifugation_time = -1;
-            if (cmd.CommandParams.ContainsKey(ApiConstants.apiKeys[ParamsId.PARAM_CENTRIFUGATION_TIME_IMAGING]))
+            if (cmd.CommandParams.ContainsKey(ApiConstants.apiKeys[ParamsId.INITIAL_CARTRIDGE_INDEX]))
             {
                 // An unparsable value leaves 0, not the -1 that marks "not given".
-                int.TryParse(cmd.CommandParams[ApiConstants.apiKeys[ParamsId.PARAM_CENTRIFUGATION_TIME_IMAGING]], out centrifugation_time);
+                int.TryParse(cmd.CommandParams[ApiConstants.apiKeys[ParamsId.INITIAL_CARTRIDGE_INDEX]], out centrifugation_time);
             }
 
             _Abort.Reset();

@@ -70,12 +70,15 @@ namespace BranoTro.Tests
                 var cartridge = new CartridgeConfig();
                 cartridge.SeparationChannels.Add(new CartridgeConfig.SeparationChannelConfig
                 {
-                    Channel = 1, SplitterLength = 0.1, SeparationChannel = new Box3D(new Point3D(0, 0, 0), 4.0, 0.24, 0.1),
-                    ImagingCenterLine = new Line3D(new Point3D(0, 0.12, 0), new Point3D(4.0, 0.12, 0)),
+                    Channel = 1, SplitterLength = 1.0, SeparationChannel = new Box3D(new Point3D(0, 0, 0), 9.5, 0.24, 0.1),
+                    ImagingCenterLine = new Line3D(new Point3D(0, 0.12, 0), new Point3D(9.5, 0.12, 0)),
                 });
                 var run = new ExperimentData { ExperimentName = "Scan run " + Guid.NewGuid().ToString("N").Substring(0, 6) };
                 run.SetCartridgeConfiguration(cartridge, ImagingModeName.Brightfield);
-                run.SetInstrumentProtocol(Protocol(Step("PRESCAN", null, StepOp("prescan", ProtocolOperationType.IOP_Prescan))), default(Temperature));
+                run.SetInstrumentProtocol(Protocol(Step("PRESCAN", "STOP", StepOp("prescan", ProtocolOperationType.IOP_Prescan)),
+                    Step("STOP", "SCAN", StepOp("stop", ProtocolOperationType.IOP_StopLevitationScan)),
+                    Step("SCAN", null, StepOp("scan", ProtocolOperationType.IOP_FullScan))), default(Temperature));
+                run.ProtocolLevitationStepDurationMin = 1;
                 session.ActiveExperiment = run;
                 var start = new CommandMessage(CommandType.RUN_START_COMMAND);
                 start.CommandParams[ApiConstants.apiKeys[ParamsId.experiment]] = run.ToJson();
@@ -85,14 +88,16 @@ namespace BranoTro.Tests
                 Assert.True(published.Wait(Wait), "StepImageScanReturnEvent was not published");
                 _instrument.InstrumentData.SimulatedInstrumentData.CartridgeInserted = true;
 
-                Assert.True(_ended.TryTake(out var how, Wait), "the run did not end");
-                Assert.Equal("completed", how);
-                var image = session.ExperimentImageScanSets.Single().Images.First();
-                Assert.Equal("PRESCAN", image.ChannelInfo.StepID);
-                // The montage of the frames holds their bright bands and, darker, their lane.
-                var pixels = ((byte[])image.ImageData).Select(p => (int)p).ToList();
-                Assert.Contains(pixels, p => p >= 200);
-                Assert.Contains(pixels, p => p > 90 && p < 130);
+                // Then the scan step's scans reach it; the scan goes on until the run is cancelled.
+                Assert.True(SpinWait.SpinUntil(() => session.ExperimentImageScanSets.Any(x => x.StepID == "SCAN"), Wait), "the scan step's images did not reach the central side");
+                foreach (var step in new[] { "PRESCAN", "SCAN" })
+                {
+                    var image = session.ExperimentImageScanSets.First(x => x.StepID == step).Images.First();
+                    // The montage of the frames holds their bright bands and, darker, their lane.
+                    var pixels = ((byte[])image.ImageData).Select(p => (int)p).ToList();
+                    Assert.Contains(pixels, p => p >= 200);
+                    Assert.Contains(pixels, p => p > 90 && p < 130);
+                }
             }
             finally
             {

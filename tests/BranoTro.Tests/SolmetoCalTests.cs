@@ -282,6 +282,9 @@ namespace BranoTro.Tests
                     c.Network.InstrumentPort = instrumentPort;
                     c.Network.CentralPCPort = centralPort;
                     c.Network.CentralPCIpAddresses = new List<string> { Loopback };
+                    // The procedures here are followed on frames without pixels: the shipped simulation frames are
+                    // channel lanes, not the calibration targets these procedures measure.
+                    c.Simulation.SimulationExperimentPath = null;
                 });
                 var control = _container.Resolve<BranoTro.InsControl.InstrumentControl>();
                 _container.Resolve<BranoTro.RmConnector.RmConnectorWrapper>().Initializer(Loopback);
