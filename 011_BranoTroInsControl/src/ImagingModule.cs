@@ -209,8 +209,8 @@ namespace BranoTro.InsControl
 
         private CommandMessage OnPreScanSepChannel(CommandMessage cmd)
         {
-            // An empty range string is passed on when no range is given. How it is treated is up
-            // to PreScanSepChannel.
+            // An empty step id is passed on when the sender gives none. How it is treated is up to
+            // PreScanSepChannel.
             string scanningRange = string.Empty;
             if (cmd.CommandParams.ContainsKey(ApiConstants.apiKeys[ParamsId.PROTOCOL_STEP_ID]))
             {
