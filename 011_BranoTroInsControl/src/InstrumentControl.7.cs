@@ -307,14 +307,14 @@ namespace BranoTro.InsControl
                     if (broadcast)
                     {
                         CommandMessage msg = new CommandMessage(CommandType.Experiment_ResponseProcessedImage, StatusCode.OK);
-                        msg.CommandParams.Add(ApiConstants.apiKeys[ParamsId.PARAM_IMAGE_META_DATA], Serialization.ToJson(n));
+                        msg.CommandParams.Add(ApiConstants.apiKeys[ParamsId.ParamImage], Serialization.ToJson(n));
                         if (n.PixelByteDepth == 1)
-                            msg.CommandParamsByte.Add(ApiConstants.apiKeys[ParamsId.PARAM_IMAGE], (byte[])n.ImageData);
+                            msg.CommandParamsByte.Add(ApiConstants.apiKeys[ParamsId.ParamFrame1], (byte[])n.ImageData);
                         else if (n.PixelByteDepth == 2)
-                            msg.CommandParamsUshort.Add(ApiConstants.apiKeys[ParamsId.PARAM_IMAGE], (ushort[])n.ImageData);
+                            msg.CommandParamsUshort.Add(ApiConstants.apiKeys[ParamsId.ParamFrame1], (ushort[])n.ImageData);
                         // Exactly one message carries "True", for the element equal to the list's
                         // last item. The receiver can use it to detect the end of the batch.
-                        msg.CommandParams.Add(ApiConstants.apiKeys[ParamsId.PARAM_STATUS_MESSAGE], (n == processedImages.Last()).ToString());
+                        msg.CommandParams.Add(ApiConstants.apiKeys[ParamsId.ParamLast], (n == processedImages.Last()).ToString());
 
                         RunCallbackCommand(msg);
                     }
@@ -376,14 +376,14 @@ namespace BranoTro.InsControl
                         t.ChannelInfo.TimeSinceStepStartInMin = (t.CaptureTime - _stepStartTime.Value).TotalMinutes;
 
                     CommandMessage msg = new CommandMessage(CommandType.Experiment_ResponseProcessedImage, StatusCode.OK);
-                    msg.CommandParams.Add(ApiConstants.apiKeys[ParamsId.PARAM_IMAGE_META_DATA], Serialization.ToJson(t));
+                    msg.CommandParams.Add(ApiConstants.apiKeys[ParamsId.ParamImage], Serialization.ToJson(t));
                     if (t.PixelByteDepth == 1)
-                        msg.CommandParamsByte.Add(ApiConstants.apiKeys[ParamsId.PARAM_IMAGE], (byte[])t.ImageData);
+                        msg.CommandParamsByte.Add(ApiConstants.apiKeys[ParamsId.ParamFrame1], (byte[])t.ImageData);
                     else if (t.PixelByteDepth == 2)
-                        msg.CommandParamsUshort.Add(ApiConstants.apiKeys[ParamsId.PARAM_IMAGE], (ushort[])t.ImageData);
+                        msg.CommandParamsUshort.Add(ApiConstants.apiKeys[ParamsId.ParamFrame1], (ushort[])t.ImageData);
                     // Marks the message for the last input image, so the receiver can tell when
                     // the batch is complete.
-                    msg.CommandParams.Add(ApiConstants.apiKeys[ParamsId.PARAM_STATUS_MESSAGE], (n == images.Last()).ToString());
+                    msg.CommandParams.Add(ApiConstants.apiKeys[ParamsId.ParamLast], (n == images.Last()).ToString());
 
                     RunCallbackCommand(msg);
 
