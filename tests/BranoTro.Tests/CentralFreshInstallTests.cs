@@ -7,6 +7,7 @@ using BranoTro.CntControl;
 using BranoTro.Common;
 using BranoTro.Common.DataModel;
 using BranoTro.Common.DataModel.Protocol;
+using BranoTro.Common.Event;
 using BranoTro.Common.OS;
 using BranoTro.CtConnector;
 using BranoTro.DataModel;
@@ -16,6 +17,7 @@ using BranoTro.InsProtocol;
 using BranoTro.RmConnector;
 using BranoTro.ViewModels;
 using Newtonsoft.Json.Linq;
+using Prism.Events;
 using Unity;
 using Xunit;
 
@@ -40,6 +42,7 @@ namespace BranoTro.Tests
         private readonly CentralSystemData _central;
         private readonly string _userConfig;
         private readonly string _installedCartridge;
+        private readonly string _centralScanLines;
 
         public CentralFreshInstallTests()
         {
@@ -56,6 +59,8 @@ namespace BranoTro.Tests
 
             // The central program's registrations (029 App.RegisterTypes), in the same container.
             BranoTroEnvironment.Initialize(BranoTroApplicationType.CentralWorkstationApplication);
+            // Both programs share this process: from here on the instrument reads its scan lines from this program's folders.
+            _centralScanLines = InstrumentControlTests.InstallScanLines();
             _container.RegisterSingleton<CntConnectorWrapper>();
             _container.RegisterSingleton<CentralControl>();
             _container.RegisterSingleton<CentralSystemData>();
@@ -87,6 +92,7 @@ namespace BranoTro.Tests
             _container.Resolve<BranoTro.CntControl.ExperimentLogController>().CloseAll();
             File.Delete(_userConfig);
             File.Delete(_installedCartridge);
+            File.Delete(_centralScanLines);
         }
 
         [Fact]
@@ -129,8 +135,15 @@ namespace BranoTro.Tests
             ed.InstrumentIPAddress = session.IPAddress;
             ed.ExperimentName = "Fresh install run " + Guid.NewGuid().ToString("N").Substring(0, 6);
             ed.SetInstrumentProtocol(protocol, temperature);
+            var imaged = new ManualResetEventSlim(false);
+            _container.Resolve<IEventAggregator>().GetEvent<StepImageScanReturnEvent>().Subscribe(e => { if (e.Item1 == session.InstrumentID) imaged.Set(); });
 
             centralControl.StartExperiment(ed);
+
+            // The prescan images the lanes, and its images reach the central side, until the cartridge is in.
+            Assert.True(imaged.Wait(Wait), "StepImageScanReturnEvent was not published");
+            Assert.Contains(session.ExperimentImageScanSets, x => x.StepID == "PRESCAN");
+            _instrument.InstrumentData.SimulatedInstrumentData.CartridgeInserted = true;
 
             var engine = _container.Resolve<ProtocolEngine>();
             Assert.True(SpinWait.SpinUntil(() => _instrument.InstrumentData.ActiveExperiment?.ExperimentGuid == ed.ExperimentGuid
