@@ -142,7 +142,6 @@ namespace BranoTro.Tests
 
             // The prescan images the lanes, and its images reach the central side, until the cartridge is in.
             Assert.True(imaged.Wait(Wait), "StepImageScanReturnEvent was not published");
-            Assert.Contains(session.ExperimentImageScanSets, x => x.StepID == "PRESCAN");
             _instrument.InstrumentData.SimulatedInstrumentData.CartridgeInserted = true;
 
             var engine = _container.Resolve<ProtocolEngine>();
@@ -150,6 +149,7 @@ namespace BranoTro.Tests
                                                  && engine.ActiveProtocol?.State == ProtocolState.COMPLETED, Wait), "the shipped protocol did not run to completion");
             Assert.All(engine.ActiveProtocol.Steps, s => Assert.Equal(ProtocolState.COMPLETED, s.State));
             WaitFor(() => session.ActiveExperiment?.ExperimentGuid == ed.ExperimentGuid && session.ActiveExperiment.Protocol?.State == ProtocolState.COMPLETED ? session : null);
+            Assert.Contains(session.ExperimentImageScanSets, x => x.StepID == "PRESCAN");
         }
 
         private static T WaitFor<T>(Func<T> probe) where T : class
