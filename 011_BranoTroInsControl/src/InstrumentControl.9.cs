@@ -240,7 +240,7 @@ namespace BranoTro.InsControl
                 commandBarcode = _functionalCommand.RunQuery(new CommandMessage(CommandType.GET_CARTRIDGE_BARCODE_PRESENT));
                 if (commandBarcode.IsStatusCodeOK && commandBarcode.GetQueryValueBool() != true)
                 {
-                    new CommandMessage(CommandType.STOP_FULL_SCAN);
+                    FunctionalCommand.RunActions(new CommandMessage(CommandType.STOP_FULL_SCAN));
                 }
             }
 
