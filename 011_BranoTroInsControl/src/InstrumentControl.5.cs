@@ -119,8 +119,8 @@ namespace BranoTro.InsControl
             this._MagneticCoreControl.OnReturnError += ProtocolEngine.AbortProtocolWithError;
 
             // Step pre-conditions are answered by the same FunctionalCommand queries the IOP handlers use.
-            ProtocolEngine.RegisterConditionHandler(ProtocolStepCondition.DOOR_OPEN, c => IsFunctionalQueryTrue(QueryType.CheckDoorOpen));
-            ProtocolEngine.RegisterConditionHandler(ProtocolStepCondition.DOOR_CLOSE, c => !IsFunctionalQueryTrue(QueryType.CheckDoorOpen));
+            ProtocolEngine.RegisterConditionHandler(ProtocolStepCondition.DOOR_OPEN, c => IsFunctionalQueryTrue((QueryType)CommandType.SystemQuery_DeviceDoor));
+            ProtocolEngine.RegisterConditionHandler(ProtocolStepCondition.DOOR_CLOSE, c => !IsFunctionalQueryTrue((QueryType)CommandType.SystemQuery_DeviceDoor));
             ProtocolEngine.RegisterConditionHandler(ProtocolStepCondition.CLAMP_ON, c => IsFunctionalQueryTrue(QueryType.CheckClampApplied));
             ProtocolEngine.RegisterConditionHandler(ProtocolStepCondition.CLAMP_OFF, c => !IsFunctionalQueryTrue(QueryType.CheckClampApplied));
             ProtocolEngine.RegisterConditionHandler(ProtocolStepCondition.CATRIDGE_IN, c => IsFunctionalQueryTrue(QueryType.CheckCartridgePresent));
