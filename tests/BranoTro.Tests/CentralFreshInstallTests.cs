@@ -48,23 +48,9 @@ namespace BranoTro.Tests
         {
             int hostPort = InstrumentControlTests.FreePort();
             int instrumentPort = InstrumentControlTests.FreePort();
-            _container = InstrumentControlTests.StartInstrumentApp(config =>
-            {
-                config.Network.CentralPCIpAddresses = new List<string> { Loopback };
-                config.Network.CentralPCPort = hostPort;
-                config.Network.InstrumentPort = instrumentPort;
-            });
+            // The instrument, and the central program's registrations (029 App.RegisterTypes) in the same container.
+            _container = InstrumentLinkTests.StartInstrumentAndCentral(hostPort, instrumentPort, out _centralScanLines);
             _instrument = _container.Resolve<InstrumentControl>();
-            InstrumentControlTests.Initialize(_instrument);
-
-            // The central program's registrations (029 App.RegisterTypes), in the same container.
-            BranoTroEnvironment.Initialize(BranoTroApplicationType.CentralWorkstationApplication);
-            // Both programs share this process: from here on the instrument reads its scan lines from this program's folders.
-            _centralScanLines = InstrumentControlTests.InstallScanLines();
-            _container.RegisterSingleton<CntConnectorWrapper>();
-            _container.RegisterSingleton<CentralControl>();
-            _container.RegisterSingleton<CentralSystemData>();
-            _container.RegisterSingleton<BranoTro.CntControl.ExperimentLogController>();
             _central = _container.Resolve<CentralSystemData>();
 
             // The install steps of the README: the shipped cartridge definition into the data folder, and the
@@ -152,19 +138,6 @@ namespace BranoTro.Tests
             Assert.Contains(session.ExperimentImageScanSets, x => x.StepID == "PRESCAN");
         }
 
-        private static T WaitFor<T>(Func<T> probe) where T : class
-        {
-            var end = DateTime.UtcNow + Wait;
-            while (DateTime.UtcNow < end)
-            {
-                var value = probe();
-                if (value != null)
-                {
-                    return value;
-                }
-                Thread.Sleep(50);
-            }
-            throw new TimeoutException("Condition not reached in time.");
-        }
+        private static T WaitFor<T>(Func<T> probe) where T : class => InstrumentLinkTests.WaitFor(probe);
     }
 }

@@ -45,25 +45,8 @@ namespace BranoTro.Tests
         {
             int hostPort = InstrumentControlTests.FreePort();
             int instrumentPort = InstrumentControlTests.FreePort();
-
-            // The instrument program: devices simulated, the central PC looked for at 127.0.0.1.
-            _container = InstrumentControlTests.StartInstrumentApp(config =>
-            {
-                config.Network.CentralPCIpAddresses = new List<string> { Loopback };
-                config.Network.CentralPCPort = hostPort;
-                config.Network.InstrumentPort = instrumentPort;
-            });
+            _container = StartInstrumentAndCentral(hostPort, instrumentPort, out _centralScanLines);
             _instrument = _container.Resolve<InstrumentControl>();
-            InstrumentControlTests.Initialize(_instrument);
-
-            // The central program (021 CentralControl, 013 connector), in the same process and container.
-            BranoTroEnvironment.Initialize(BranoTroApplicationType.CentralWorkstationApplication);
-            // Both programs share this process: from here on the instrument reads its scan lines from this program's folders.
-            _centralScanLines = InstrumentControlTests.InstallScanLines();
-            _container.RegisterSingleton<CentralSystemData>();
-            _container.RegisterSingleton<CentralControl>();
-            _container.RegisterSingleton<BranoTro.CntControl.ExperimentLogController>();
-            _container.RegisterSingleton<CntConnectorWrapper>();
             _central = _container.Resolve<CentralSystemData>();
             var config = _central.CentralPCConfig;
             config.HostIP = Loopback;
@@ -77,6 +60,31 @@ namespace BranoTro.Tests
             // As the instrument's main window does once it is loaded.
             _instrumentConnector = _container.Resolve<RmConnectorWrapper>();
             _instrumentConnector.Initializer(_instrument.LocalIPAddress);
+        }
+
+        /// <summary>
+        /// The instrument program (devices simulated, initialized, the central PC looked for at 127.0.0.1 on
+        /// <paramref name="hostPort"/>), then the central program's registrations (021 CentralControl, 013 connector)
+        /// in the same process and container. Both programs share this process: from then on the instrument reads its
+        /// scan lines from the central program's folders, where they are installed (<paramref name="centralScanLines"/>).
+        /// </summary>
+        internal static IUnityContainer StartInstrumentAndCentral(int hostPort, int instrumentPort, out string centralScanLines)
+        {
+            var container = InstrumentControlTests.StartInstrumentApp(config =>
+            {
+                config.Network.CentralPCIpAddresses = new List<string> { Loopback };
+                config.Network.CentralPCPort = hostPort;
+                config.Network.InstrumentPort = instrumentPort;
+            });
+            InstrumentControlTests.Initialize(container.Resolve<InstrumentControl>());
+
+            BranoTroEnvironment.Initialize(BranoTroApplicationType.CentralWorkstationApplication);
+            centralScanLines = InstrumentControlTests.InstallScanLines();
+            container.RegisterSingleton<CentralSystemData>();
+            container.RegisterSingleton<CentralControl>();
+            container.RegisterSingleton<BranoTro.CntControl.ExperimentLogController>();
+            container.RegisterSingleton<CntConnectorWrapper>();
+            return container;
         }
 
         public void Dispose()
@@ -158,7 +166,7 @@ namespace BranoTro.Tests
             Assert.True(SpinWait.SpinUntil(() => !session.IsConnected, TimeSpan.FromSeconds(30)), "the central side kept the stopped instrument");
         }
 
-        private static T WaitFor<T>(Func<T> probe) where T : class
+        internal static T WaitFor<T>(Func<T> probe) where T : class
         {
             var end = DateTime.UtcNow + Wait;
             while (DateTime.UtcNow < end)
