@@ -103,11 +103,7 @@ namespace BranoTro.Tests
                 {
                     done = SendAndAwait<TecRunProtocolCompletionReturnEvent, (bool completed, CommonModel.ExecutedTemperatureControlProtocol executed)>(() =>
                     {
-                        var msg = ToInstrument(CommandType.RUN_TEMPERATURE_CONTROL_PROTOCOL);
-                        msg.CommandParams.Add(ApiConstants.apiKeys[ParamsId.TemperatureProtocolTypeApiKey], CommonModel.TemperatureProtocolType.INLINE.ToString());
-                        msg.CommandParams.Add(ApiConstants.apiKeys[ParamsId.TemperatureProtocolRunStepWiseApiKey], "True");
-                        msg.CommandParams.Add(ApiConstants.apiKeys[ParamsId.TemperatureProtocolStringApiKey], Serialization.ToJson(protocol));
-                        _bench.Central.SendToInstrument(msg);
+                        SendInlineTemperatureProtocol(Serialization.ToJson(protocol));
                         _bench.Central.SendToInstrument(ToInstrument(CommandType.POLL_TEMP));
                     }, null, TimeSpan.FromSeconds(45));
                     _bench.Central.SendToInstrument(ToInstrument(CommandType.STOP_POLL_TEMP));
@@ -273,11 +269,7 @@ namespace BranoTro.Tests
             {
                 var done = SendAndAwait<TecRunProtocolCompletionReturnEvent, (bool completed, CommonModel.ExecutedTemperatureControlProtocol executed)>(() =>
                 {
-                    var msg = ToInstrument(CommandType.RUN_TEMPERATURE_CONTROL_PROTOCOL);
-                    msg.CommandParams.Add(ApiConstants.apiKeys[ParamsId.TemperatureProtocolTypeApiKey], CommonModel.TemperatureProtocolType.INLINE.ToString());
-                    msg.CommandParams.Add(ApiConstants.apiKeys[ParamsId.TemperatureProtocolRunStepWiseApiKey], "True");
-                    msg.CommandParams.Add(ApiConstants.apiKeys[ParamsId.TemperatureProtocolStringApiKey], Serialization.ToJson(protocol));
-                    _bench.Central.SendToInstrument(msg);
+                    SendInlineTemperatureProtocol(Serialization.ToJson(protocol));
                 }, null, TimeSpan.FromSeconds(45));
                 Assert.True(done.completed, _bench.Session.TemperatureText);
                 Assert.True(SpinWait.SpinUntil(() => { lock (live) return live.Count == steps.Count; }, Wait), _bench.Session.TemperatureText);
@@ -300,11 +292,7 @@ namespace BranoTro.Tests
                 // reply's refusal is what TemperatureViewModel.OnRunProtocolReturn shows ("failed to start").
                 var run = SendAndAwait<TecRunProtocolReturnEvent, (bool, bool?)>(() =>
                 {
-                    var msg = ToInstrument(CommandType.RUN_TEMPERATURE_CONTROL_PROTOCOL);
-                    msg.CommandParams.Add(ApiConstants.apiKeys[ParamsId.TemperatureProtocolTypeApiKey], CommonModel.TemperatureProtocolType.INLINE.ToString());
-                    msg.CommandParams.Add(ApiConstants.apiKeys[ParamsId.TemperatureProtocolRunStepWiseApiKey], "True");
-                    msg.CommandParams.Add(ApiConstants.apiKeys[ParamsId.TemperatureProtocolStringApiKey], "{ \"ThermalSteps\": [");
-                    _bench.Central.SendToInstrument(msg);
+                    SendInlineTemperatureProtocol("{ \"ThermalSteps\": [");
                 });
                 Assert.Equal((false, (bool?)null), run);
             }

@@ -190,6 +190,16 @@ namespace BranoTro.Tests
             return new CommandMessage(type) { TargetIPAddress = _bench.Session.IPAddress };
         }
 
+        /// <summary>The temperature screens' RUN_TEMPERATURE_CONTROL_PROTOCOL: an inline protocol (its JSON) run step-wise.</summary>
+        private void SendInlineTemperatureProtocol(string protocolJson)
+        {
+            var msg = ToInstrument(CommandType.RUN_TEMPERATURE_CONTROL_PROTOCOL);
+            msg.CommandParams.Add(ApiConstants.apiKeys[ParamsId.TemperatureProtocolTypeApiKey], CommonModel.TemperatureProtocolType.INLINE.ToString());
+            msg.CommandParams.Add(ApiConstants.apiKeys[ParamsId.TemperatureProtocolRunStepWiseApiKey], "True");
+            msg.CommandParams.Add(ApiConstants.apiKeys[ParamsId.TemperatureProtocolStringApiKey], protocolJson);
+            _bench.Central.SendToInstrument(msg);
+        }
+
         /// <summary>
         /// Init through CalManager, as each calibration screen's init does; the instrument answers for the type. The
         /// instrument may still be busy with the initialisation its connection started, so the wait is long.
@@ -367,11 +377,7 @@ namespace BranoTro.Tests
                 var protocol = new CommonModel.TemperatureControlProtocol("TCM control", 1, new List<CommonModel.ThermalStep> { step });
                 var done = SendAndAwait<TecRunProtocolCompletionReturnEvent, (bool completed, CommonModel.ExecutedTemperatureControlProtocol executed)>(() =>
                 {
-                    var msg = ToInstrument(CommandType.RUN_TEMPERATURE_CONTROL_PROTOCOL);
-                    msg.CommandParams.Add(ApiConstants.apiKeys[ParamsId.TemperatureProtocolTypeApiKey], CommonModel.TemperatureProtocolType.INLINE.ToString());
-                    msg.CommandParams.Add(ApiConstants.apiKeys[ParamsId.TemperatureProtocolRunStepWiseApiKey], "True");
-                    msg.CommandParams.Add(ApiConstants.apiKeys[ParamsId.TemperatureProtocolStringApiKey], Serialization.ToJson(protocol));
-                    _bench.Central.SendToInstrument(msg);
+                    SendInlineTemperatureProtocol(Serialization.ToJson(protocol));
                 }, null, TimeSpan.FromSeconds(45));
                 Assert.True(done.completed, _bench.Session.TemperatureText);
                 Assert.NotNull(done.executed);
