@@ -818,14 +818,14 @@ namespace BranoTro.CntControl
 					else
 					{
                         LCLog.Warn("Failed to save summary report");
-                        ToastNotifications.ShowErrorToast(dataLog.ExperimentRunLogItem.ExperimentName + ": " + BranoTroStrings.SaveReportFailed);
+                        ToastNotifications.ShowErrorToast(dataLog.ExperimentRunLogItem.ExperimentName + ": " + string.Format(BranoTroStrings.SaveReportFailed, destFolder));
 					}
 				}
 			}
 			catch (Exception e)
 			{
                 LCLog.Warn("Failed to save summary report: " + e.Message);
-                ToastNotifications.ShowErrorToast(dataLog.ExperimentRunLogItem.ExperimentName + ": " + BranoTroStrings.SaveReportFailed + " " + e.Message);
+                ToastNotifications.ShowErrorToast(dataLog.ExperimentRunLogItem.ExperimentName + ": " + string.Format(BranoTroStrings.SaveReportFailed, e.Message));
 			}
 			finally
 			{

@@ -47,6 +47,8 @@ namespace BranoTro.Common
                 AppendToFile = true,
                 RollingStyle = RollingFileAppender.RollingMode.Date,
                 StaticLogFileName = true,
+                // Minimal lock: the instrument sends its running log to the central (SendLogFiles).
+                LockingModel = new FileAppender.MinimalLock(),
                 Layout = CreateLayout(),
             };
             appender.ActivateOptions();
