@@ -1215,7 +1215,7 @@ namespace BranoTro.MessagingInterfaces
         SYS_PAUSE = 1933,
         SYS_RESUME = 1934,
         API_RUN_TRANSFER_VERIFIED = INS_EXPERIMENT_SET_TRANSFERTIME,
-        Experiment_SampleListUpdated = 1936,
+        Experiment_SampleListUpdated = INS_EXPERIMENT_UPDATE_RTN,
         SET_CARTRIDGE_DEFINITION_START_EXPERIMENT = 1937,
         PREPARE_FOR_EXPERIMENT_CORE = 1938,
         /// <summary>

@@ -14,6 +14,7 @@ using BranoTro.DataModel;
 using BranoTro.Experiment;
 using BranoTro.InsControl;
 using BranoTro.InsProtocol;
+using BranoTro.MessagingInterfaces;
 using BranoTro.RmConnector;
 using BranoTro.ViewModels;
 using Newtonsoft.Json.Linq;
@@ -128,6 +129,8 @@ namespace BranoTro.Tests
 
             // The prescan images the lanes, and its images reach the central side, until the cartridge is in.
             Assert.True(imaged.Wait(Wait), "StepImageScanReturnEvent was not published");
+            // Each saved batch of images updates the central's experiment (Experiment_SampleListUpdated is the experiment update).
+            WaitFor(() => session.ActiveExperiment?.RawChannelImages.Count > 0 ? session : null);
             _instrument.InstrumentData.SimulatedInstrumentData.CartridgeInserted = true;
 
             var engine = _container.Resolve<ProtocolEngine>();
@@ -136,6 +139,25 @@ namespace BranoTro.Tests
             Assert.All(engine.ActiveProtocol.Steps, s => Assert.Equal(ProtocolState.COMPLETED, s.State));
             WaitFor(() => session.ActiveExperiment?.ExperimentGuid == ed.ExperimentGuid && session.ActiveExperiment.Protocol?.State == ProtocolState.COMPLETED ? session : null);
             Assert.Contains(session.ExperimentImageScanSets, x => x.StepID == "PRESCAN");
+
+            // A second run, cancelled from the central (as RunViewModel.OnCancelCommand sends it) while it waits for the cartridge.
+            _instrument.InstrumentData.SimulatedInstrumentData.CartridgeInserted = false;
+            var again = _central.SetupExperimentData;
+            again.SetCartridgeConfiguration(cartridge, _central.CentralPCConfig.ImagingConfiguration.BrightFieldImageMode?.Name);
+            again.InstrumentIPAddress = session.IPAddress;
+            again.ExperimentName = ed.ExperimentName + " cancelled";
+            again.SetInstrumentProtocol(protocol, temperature);
+            centralControl.StartExperiment(again);
+            var prescan = WaitFor(() => session.ActiveExperiment?.ExperimentGuid == again.ExperimentGuid && session.ActiveProtocolOperation?.OperationID == "PRESCAN_CARTRIDGE" ? session.ActiveProtocolOperation : null);
+            Assert.True(prescan.CancelCommand.Enabled, "the central offers no Cancel while the run waits for the cartridge");
+            var cancel = new CommandMessage(CommandType.CANCEL_RUN);
+            cancel.CommandParams.Add(ApiConstants.apiKeys[ParamsId.CURRENT_PROTOCOL_GUID], session.ActiveProtocol.GUID.ToString());
+            cancel.TargetIPAddress = session.IPAddress;
+            centralControl.SendToInstrument(cancel);
+            WaitFor(() => session.ActiveExperiment?.Protocol?.State == ProtocolState.CANCELLED ? session : null);
+            Assert.Equal(new[] { ProtocolState.CANCELLED, ProtocolState.PENDING, ProtocolState.PENDING, ProtocolState.PENDING, ProtocolState.PENDING },
+                session.ActiveExperiment.Protocol.Steps.Select(x => x.State).ToArray());
+            Assert.NotEqual(BrineTo.DataModel.InstrumentState.Error, _instrument.InstrumentData.InstrumentState);
         }
 
         private static T WaitFor<T>(Func<T> probe) where T : class => InstrumentLinkTests.WaitFor(probe);

@@ -805,7 +805,7 @@ namespace BranoTro.UI.ViewModels.Runs.Run
 
             // A protocol with no active step falls back to the step of the latest scan set. If
             // there are no scan sets at all, stepID stays null and nothing is added.
-            string stepID = step?.GUID.ToString();
+            string stepID = step?.StepID;
             if (string.IsNullOrWhiteSpace(stepID))
             {
                 stepID = _insData.ExperimentImageScanSets.LastOrDefault()?.StepID;
