@@ -50,8 +50,8 @@ namespace BranoTro.Tests
 
         /// <summary>
         /// The registrations of 003's App.RegisterTypes (Prism adds the event aggregator), with running.xml
-        /// copied where LoadDeviceSimulationFile reads it and the shipped SystemConfig.json given to the
-        /// instrument with the simulated delays shortened.
+        /// copied where LoadDeviceSimulationFile reads it and the shipped SystemConfig.json installed where
+        /// the instrument reads it, with the simulated delays shortened.
         /// </summary>
         internal static IUnityContainer StartInstrumentApp(Action<SystemConfig> configure = null)
         {
@@ -75,14 +75,24 @@ namespace BranoTro.Tests
             string shipped = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Config");
             File.Copy(Path.Combine(shipped, "running.xml"), RunningXml, true);
             InstallScanLines();
-            var config = Serialization.FromJsonFile<SystemConfig>(Path.Combine(shipped, "SystemConfig.json"));
+            InstallSystemConfig(configure);
+            return container;
+        }
+
+        /// <summary>
+        /// The shipped SystemConfig.json installed where the instrument's ReadConfig reads it at INITIALIZE (the
+        /// Configuration data folder), edited in the copy as a user edits it: the simulated delays shortened, then
+        /// <paramref name="configure"/>'s settings.
+        /// </summary>
+        internal static void InstallSystemConfig(Action<SystemConfig> configure = null)
+        {
+            var config = Serialization.FromJsonFile<SystemConfig>(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Config", "SystemConfig.json"));
             config.Simulation.SimulatedDelayShort = 0;
             config.Simulation.SimulatedDelayFast = 0;
             config.Simulation.SimulatedDelayNormal = 0;
             config.Simulation.SimulatedDelayLong = 0;
             configure?.Invoke(config);
-            container.Resolve<InstrumentControl>().SystemConfig = config;
-            return container;
+            Serialization.ToJsonFile(InstalledSystemConfigFile, config);
         }
 
         internal static void StopInstrument(IUnityContainer container)
@@ -104,12 +114,14 @@ namespace BranoTro.Tests
             File.Delete(RunningXml);
             File.Delete(InstalledCoreFile);
             File.Delete(InstalledScanLinesFile);
+            File.Delete(InstalledSystemConfigFile);
         }
 
         private const string CoreFile = "202.cdf";
         private static string RunningXml => BranoTroEnvironment.GetApplicationFilePath(BranoTroApplicationType.BrineTo, BranoTroPath.AppDataFolder, "running.xml");
         private const string ScanLinesFile = "simulated_channel_scanLines.json";
         private static string InstalledScanLinesFile => BranoTroEnvironment.GetApplicationFilePath(BranoTroApplicationType.BrineTo, BranoTroPath.AppDataConfiguration, ScanLinesFile);
+        private static string InstalledSystemConfigFile => BranoTroEnvironment.GetApplicationFilePath(BranoTroApplicationType.BrineTo, BranoTroPath.AppDataConfiguration, "SystemConfig.json");
 
         /// <summary>
         /// The shipped simulated channel scan lines installed where a run's start reads them (and OnSaveScanLine
@@ -222,7 +234,7 @@ namespace BranoTro.Tests
         public void AutofocusScores_ReturnsTheScoresOfTheSimulatedFocusStack()
         {
             // The simulated camera returns the images of the simulation experiment named in the config.
-            _instrument.SystemConfig.Simulation.SimulationExperimentPath = WriteSimulationImages();
+            InstallSystemConfig(c => c.Simulation.SimulationExperimentPath = WriteSimulationImages());
             Initialize(_instrument);
             ConnectRecorder();
             var enable = new CommandMessage(CommandType.SET_WCF_CALLBACK_COMMAND);
@@ -248,7 +260,7 @@ namespace BranoTro.Tests
         public void RmConnectorWrapper_ServesRunActionOnLoopback_IntoInstrumentControl()
         {
             int instrumentPort = FreePort();
-            _instrument.SystemConfig.Network.InstrumentPort = instrumentPort;
+            InstallSystemConfig(c => c.Network.InstrumentPort = instrumentPort);
             Initialize(_instrument);
             var connector = _container.Resolve<RmConnectorWrapper>();
             connector.Initializer("127.0.0.1");

@@ -93,10 +93,16 @@ namespace BranoTro.Tests
                 foreach (var step in new[] { "PRESCAN", "SCAN" })
                 {
                     var image = session.ExperimentImageScanSets.First(x => x.StepID == step).Images.First();
-                    // The montage of the frames holds their bright bands and, darker, their lane.
-                    var pixels = ((byte[])image.ImageData).Select(p => (int)p).ToList();
-                    Assert.Contains(pixels, p => p >= 200);
-                    Assert.Contains(pixels, p => p > 90 && p < 130);
+                    // The montage of the frames is one even lane: row by row, each stretch of it shows the lane as its
+                    // first stretch does (a frame joined off the lane shows background or a cut lane there).
+                    var pixels = (byte[])image.ImageData;
+                    int width = image.ImageWidth, stretches = 12, size = width / stretches;
+                    double[] Rows(int stretch) => Enumerable.Range(0, image.ImageHeight).Select(y => (double)new ArraySegment<byte>(pixels, y * width + stretch * size, size).OrderBy(p => p).ElementAt(size / 2)).ToArray();
+                    var first = Rows(0);
+                    for (int s = 1; s < stretches; s++)
+                    {
+                        Assert.True(Rows(s).Zip(first, (a, b) => Math.Abs(a - b)).Max() <= 12, $"{step}: the montage's lane breaks in stretch {s + 1} of {stretches}");
+                    }
                 }
             }
             finally
