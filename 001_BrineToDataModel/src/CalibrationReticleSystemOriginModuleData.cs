@@ -35,7 +35,7 @@ namespace BrineTo.DataModel
             OriginFiducial = new Fiducial(Fiducial.FiducialImageShape.Rectangular,
                                           new Size2D(1.8, 1.8),
                                           new Point3D(41.0, 13.0, 71.0),
-                                          Fiducial.FiducialIndex.Index0);
+                                          Fiducial.FiducialIndex.Origin);
             DetectedOriginFiducial = null;
             FiducialDetectionLightSource = "Blue";
             FiducialDetectionExposureTime = 200000;

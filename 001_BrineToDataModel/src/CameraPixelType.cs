@@ -1,31 +1,22 @@
 using System.Runtime.Serialization;
 using Newtonsoft.Json;
-using Newtonsoft.Json.Converters;
+using BranoTro.Common.Attributes;
 
 namespace BrineTo.DataModel
 {
     /// <summary>
     /// Serialized as the name string, so renaming a member breaks stored JSON.
     /// </summary>
-    [JsonConverter(typeof(StringEnumConverter))]
+    [JsonConverter(typeof(FormerNamesEnumConverter))]
     public enum CameraPixelType
     {
+        [FormerNames("Mono8Bpp", "Monochrome8", "PixelFormat8", "Mono")]
         [EnumMember(Value = ("Mono8"))]
         Mono8,
+        [FormerNames("Mono12", "Gray16", "UnsignedSixteenBitU16")]
         [EnumMember(Value = ("Mono16"))]
         Mono16,
-        // Names used by 022 (LanleVanCamera, CameraControl), 011 (ImagingLx, DoTestWorkflow) and SolmetoCameraCaptureSettings.
-        Mono8Bpp = Mono8,
-        Monochrome8 = Mono8,
-        PixelFormat8 = Mono8,
-        Mono12 = Mono16,
-        Gray16 = Mono16,
-        UnsignedSixteenBitU16 = Mono16,
+        [FormerNames("Rgb24", "Color", "Color8")]
         Bgra32 = 2,
-        Rgb24 = Bgra32,
-        // Names used by 032 (CameraControlViewModel, ImageModuleViewModel).
-        Mono = Mono8,
-        Color = Bgra32,
-        Color8 = Bgra32,
     }
 }

@@ -82,7 +82,7 @@ namespace BrineTo.DataModel
             Channel = channel;
             PositionID = positionID;
             DisplayColor = null;
-            DisplayMarkerShape = LineChartMarkerShape.Rectangle;
+            DisplayMarkerShape = LineChartMarkerShape.Square;
             DisplayMarkerSize = 5;
         }
 
@@ -96,7 +96,7 @@ namespace BrineTo.DataModel
             Channel = channel;
             PositionID = positionID;
             DisplayColor = null;
-            DisplayMarkerShape = LineChartMarkerShape.Rectangle;
+            DisplayMarkerShape = LineChartMarkerShape.Square;
             DisplayMarkerSize = 5;
         }
 

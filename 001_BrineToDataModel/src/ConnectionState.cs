@@ -7,7 +7,5 @@ namespace BrineTo.DataModel
     {
         Connected,
         Disconnected,
-        NoConnection = Disconnected,
-        CONNECTION_STATE_CONNECTED = Connected,
     }
 }

@@ -270,9 +270,9 @@ namespace BrineTo.DataModel
 
             AlignmentFiducials = new List<Fiducial>
             {
-                new Fiducial(Fiducial.FiducialImageShape.Circle, new Size2D(1.6,1.6), new Point3D(-3.34, 18.6, 39), Fiducial.FiducialIndex.TopLeft),
-                new Fiducial(Fiducial.FiducialImageShape.Circle, new Size2D(1.6,1.6), new Point3D(71.66, 18.6, 39), Fiducial.FiducialIndex.TopRight),
-                new Fiducial(Fiducial.FiducialImageShape.Circle, new Size2D(1.6,1.6), new Point3D(71.66, 18.6, -13), Fiducial.FiducialIndex.LowerRight),
+                new Fiducial(Fiducial.FiducialImageShape.Circle, new Size2D(1.6,1.6), new Point3D(-3.34, 18.6, 39), Fiducial.FiducialIndex.Fiducial1),
+                new Fiducial(Fiducial.FiducialImageShape.Circle, new Size2D(1.6,1.6), new Point3D(71.66, 18.6, 39), Fiducial.FiducialIndex.Fiducial2),
+                new Fiducial(Fiducial.FiducialImageShape.Circle, new Size2D(1.6,1.6), new Point3D(71.66, 18.6, -13), Fiducial.FiducialIndex.Fiducial3),
             };
 
             OpticalPositions = new List<Line3D>

@@ -28,7 +28,7 @@ namespace BrineTo.DataModel
             // "Yellow"), since lookups between the two go by name.
             BrightField = new ImagingModeEx
             {
-                Name = ImagingModeName.BrightField,
+                Name = ImagingModeName.Brightfield,
                 DetectionWavelength = 520,
                 LightWavelength = 530,
                 LightName = "Green",
@@ -46,12 +46,12 @@ namespace BrineTo.DataModel
 
             Fluorescence1 = new ImagingModeEx
             {
-                Name = ImagingModeName.FL1,
+                Name = ImagingModeName.GreenFluorescence,
                 DetectionWavelength = 523,
                 LightWavelength = 470,
                 LightName = "Blue",
                 IsFluorescence = true,
-                StainUsingThisImagingModeMayIntroduceCrosstalkToOtherImagingModes = ImagingMode.GetDefaultStainUsingThisImagingModeMayIntroduceCrosstalkToOtherImagingModes(ImagingModeName.FL1),
+                StainUsingThisImagingModeMayIntroduceCrosstalkToOtherImagingModes = ImagingMode.GetDefaultStainUsingThisImagingModeMayIntroduceCrosstalkToOtherImagingModes(ImagingModeName.GreenFluorescence),
                 DefaultExposureTime = 5000,
                 NominalExposureTime = 500,
                 MaxExposureTime = 10000000,
@@ -64,12 +64,12 @@ namespace BrineTo.DataModel
 
             Fluorescence2 = new ImagingModeEx
             {
-                Name = ImagingModeName.FL2,
+                Name = ImagingModeName.RedFluorescence,
                 DetectionWavelength = 634,
                 LightWavelength = 567,
                 LightName = "Yellow",
                 IsFluorescence = true,
-                StainUsingThisImagingModeMayIntroduceCrosstalkToOtherImagingModes = ImagingMode.GetDefaultStainUsingThisImagingModeMayIntroduceCrosstalkToOtherImagingModes(ImagingModeName.FL2),
+                StainUsingThisImagingModeMayIntroduceCrosstalkToOtherImagingModes = ImagingMode.GetDefaultStainUsingThisImagingModeMayIntroduceCrosstalkToOtherImagingModes(ImagingModeName.RedFluorescence),
                 DefaultExposureTime = 50000,
                 NominalExposureTime = 5000,
                 MaxExposureTime = 10000000,

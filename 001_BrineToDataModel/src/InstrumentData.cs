@@ -18,7 +18,7 @@ namespace BrineTo.DataModel
     {
         private InstrumentState _instrumentState;
         private ConnectionState _serverConnectionState = ConnectionState.Disconnected;
-        private BranoTroApplicationType _connectedApplication = BranoTroApplicationType.NA;
+        private BranoTroApplicationType _connectedApplication = BranoTroApplicationType.None;
 
         private string _localIP;
 

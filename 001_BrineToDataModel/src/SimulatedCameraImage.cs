@@ -34,7 +34,7 @@ namespace BrineTo.DataModel
                 channelInfo.NumberOfScansPerChannel = 1;
             }
 
-            ImagingModeName? imagingModeName = imagingMode?.Name ?? ImagingModeName.BF;
+            ImagingModeName? imagingModeName = imagingMode?.Name ?? ImagingModeName.Brightfield;
             bool isFluorescence = imagingMode?.IsFluorescence ?? false;
 
             if (SimulationImages != null && SimulationImages.Count > 0)

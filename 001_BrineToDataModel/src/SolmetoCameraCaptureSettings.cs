@@ -50,7 +50,7 @@ namespace BrineTo.DataModel
             get
             {
                 int depth = 2;
-                if ( PixelType == CameraPixelType.Mono8Bpp)
+                if ( PixelType == CameraPixelType.Mono8)
                     depth = 1;
                 return depth;
             }

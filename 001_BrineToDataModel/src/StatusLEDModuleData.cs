@@ -28,7 +28,7 @@ namespace BrineTo.DataModel
         {
             StatusLEDTypeAndColors = new List<StatusColor>();
             FourDriversBoard = true;
-            StatusLEDTypeAndColors.Add(new StatusColor(LEDColorType.Run, 122, 5, 140, 0.05, true, -1, -1));
+            StatusLEDTypeAndColors.Add(new StatusColor(LEDColorType.Running, 122, 5, 140, 0.05, true, -1, -1));
             StatusLEDTypeAndColors.Add(new StatusColor(LEDColorType.Warning, 160, 200, 200, 0.05, true, -1, -1));
             StatusLEDTypeAndColors.Add(new StatusColor(LEDColorType.Hold, 190, 100, 6, 0.1, true, -1, -1));
             StatusLEDTypeAndColors.Add(new StatusColor(LEDColorType.Suspended, 190, 100, 6, 0.1, true, -1, -1));

@@ -1,5 +1,5 @@
 using Newtonsoft.Json;
-using Newtonsoft.Json.Converters;
+using BranoTro.Common.Attributes;
 using System.Runtime.Serialization;
 
 namespace BranoTro.ImageProcessing
@@ -26,14 +26,13 @@ namespace BranoTro.ImageProcessing
     /// Serialized as the member name string instead of its number, so renaming a member changes the
     /// JSON it reads and writes.
     /// </summary>
-    [JsonConverter(typeof(StringEnumConverter))]
+    [JsonConverter(typeof(FormerNamesEnumConverter))]
     public enum BackgroundExtractionMethod
     {
         [EnumMember(Value = "RollingBall")]
         RollingBall,
+        [FormerNames("Median", "MedianWithoutYRangeMask")]
         [EnumMember(Value = "MaxAndMedian")]
         MaxAndMedian,
-        Median = MaxAndMedian,
-        MedianWithoutYRangeMask = MaxAndMedian
     }
 }

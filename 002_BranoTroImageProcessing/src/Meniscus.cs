@@ -70,7 +70,7 @@ namespace BranoTro.ImageProcessing
                 int max_template_width = int.MinValue;
                 List<LxImage> levitationleadTemplates = new List<LxImage>();
 
-                ImageTemplate templates = ImageTemplate.GetTemplate(ImageTemplateType.LevitationLead, cartridgeConfig.CartridgeParameterType);
+                ImageTemplate templates = ImageTemplate.GetTemplate(ImageTemplateType.LevitationLeadMensicus, cartridgeConfig.CartridgeParameterType);
 
                 foreach (string file in templates.TemplateImages)
                 {
@@ -235,7 +235,7 @@ namespace BranoTro.ImageProcessing
             if (!sampleflowEarlyLeadMeniscus.IsMeniscusFound)
             {
                 List<LxImage> sampleflowEarlyLeadTemplates = new List<LxImage>();
-                ImageTemplate templates = ImageTemplate.GetTemplate(ImageTemplateType.LevitationLead, cartridgeConfig.CartridgeParameterType);
+                ImageTemplate templates = ImageTemplate.GetTemplate(ImageTemplateType.LevitationLeadMensicus, cartridgeConfig.CartridgeParameterType);
                 foreach (string file in templates.TemplateImages)
                 {
                     sampleflowEarlyLeadTemplates.Add(new LxImage(file));
@@ -292,7 +292,7 @@ namespace BranoTro.ImageProcessing
 
             List<LxImage> sampleflowLeadTemplates = new List<LxImage>();
 
-            ImageTemplate templates = ImageTemplate.GetTemplate(ImageTemplateType.SampleFlowLead, cartridgeConfig.CartridgeParameterType);
+            ImageTemplate templates = ImageTemplate.GetTemplate(ImageTemplateType.SampleFlowLeadMeniscus, cartridgeConfig.CartridgeParameterType);
             foreach (string file in templates.TemplateImages)
             {
                 sampleflowLeadTemplates.Add(new LxImage(file));
@@ -359,7 +359,7 @@ namespace BranoTro.ImageProcessing
 
             List<LxImage> sampleflowTrailTemplates = new List<LxImage>() {};
 
-            ImageTemplate templates = ImageTemplate.GetTemplate(ImageTemplateType.SampleFlowTrail, cartridgeConfig.CartridgeParameterType);
+            ImageTemplate templates = ImageTemplate.GetTemplate(ImageTemplateType.SampleFlowTrailMeniscus, cartridgeConfig.CartridgeParameterType);
             foreach (string file in templates.TemplateImages)
             {
                 sampleflowTrailTemplates.Add(new LxImage(file));
@@ -401,7 +401,7 @@ namespace BranoTro.ImageProcessing
 
             List<LxImage> levitationleadTemplates = new List<LxImage>();
 
-            ImageTemplate templates = ImageTemplate.GetTemplate(ImageTemplateType.LevitationLead, cartridgeConfig.CartridgeParameterType);
+            ImageTemplate templates = ImageTemplate.GetTemplate(ImageTemplateType.LevitationLeadMensicus, cartridgeConfig.CartridgeParameterType);
             foreach (string file in templates.TemplateImages)
             {
                 levitationleadTemplates.Add(new LxImage(file));

@@ -67,13 +67,13 @@ namespace BranoTro.ImageProcessing
                     imagingMode = mode,
                     images = relevantImages
                 });
-                if(((ImagingMode)mode).Name==ImagingModeName.Fluorescent_Green)
+                if(((ImagingMode)mode).Name==ImagingModeName.GreenFluorescence)
                 {
                     hasGreenishImagingMode = true;
                     greenishImagingModeIndex = counter;
 
                 }
-                if (((ImagingMode)mode).Name == ImagingModeName.Fluorescent_Red)
+                if (((ImagingMode)mode).Name == ImagingModeName.RedFluorescence)
                 {
                     hasRedishImagingMode = true;
                     redishImagingModeIndex = counter;

@@ -41,7 +41,7 @@ namespace BrineTo
         {
             try
             {
-                BranoTroEnvironment.Initialize(BranoTroApplicationType.BrineTo);
+                BranoTroEnvironment.Initialize(BranoTroApplicationType.Instrument);
                 BranoTroException.LoadErrorCodeDictionary();
 
                 // Published as a static so code outside Prism injection, such as the main window

@@ -244,7 +244,7 @@ namespace BranoTro.InsProtocol
         public bool ResumeProtocol(InstrumentProtocol instrumentProtocol, List<ProtocolOperation> executionList)
         {
 
-            if (instrumentProtocol.State != ProtocolState.RUNNING && instrumentProtocol.State != ProtocolState.ERROR)
+            if (instrumentProtocol.State != ProtocolState.RUNNING && instrumentProtocol.State != ProtocolState.ERRORED)
             {
                 return false;
             }
@@ -294,7 +294,7 @@ namespace BranoTro.InsProtocol
 
             instrumentProtocol.Resume();
             stepOnResume.Reset();
-            stepOnResume.State = ProtocolState.SKIP_PENDING;
+            stepOnResume.State = ProtocolState.NEXT;
 
             return true;
         }
@@ -467,13 +467,13 @@ namespace BranoTro.InsProtocol
                     catch (BranoTroException e)
                     {
                         protocol.Error = e.SolmetoErrorDisplayMessage;
-                        protocol.State = ProtocolState.ERROR;
+                        protocol.State = ProtocolState.ERRORED;
                         throw;
                     }
                     catch (Exception e)
                     {
                         protocol.Error = "Failed protocol validation: " + e.Message;
-                        protocol.State = ProtocolState.ERROR;
+                        protocol.State = ProtocolState.ERRORED;
                         throw;
                     }
                 }
@@ -498,7 +498,7 @@ namespace BranoTro.InsProtocol
                     _moduleBackgroundExecutionException = null; // an earlier run's background error must not fail this run's first operation
                     try
                     {
-                        if (_activeProtocol.State == ProtocolState.CANCELED)
+                        if (_activeProtocol.State == ProtocolState.CANCELLED)
                         {
                             throw new BranoTroException(SolmetoErrorCodes.BRANOTRO_ERROR,
                                 "Protocol was canceled");
@@ -510,7 +510,7 @@ namespace BranoTro.InsProtocol
                                 "Protocol was aborted");
                         }
 
-                        if (_activeProtocol.State == ProtocolState.ERROR)
+                        if (_activeProtocol.State == ProtocolState.ERRORED)
                         {
                             throw new BranoTroException(SolmetoErrorCodes.BRANOTRO_ERROR,
                                 "Protocol cannot be resumed");
@@ -548,9 +548,9 @@ namespace BranoTro.InsProtocol
                             step = GetActiveOrNextStep();
                         }
 
-                        if (protocol.Steps.Any(x => x.State == ProtocolState.CANCELED))
+                        if (protocol.Steps.Any(x => x.State == ProtocolState.CANCELLED))
                         {
-                            _activeProtocol.State = ProtocolState.CANCELED;
+                            _activeProtocol.State = ProtocolState.CANCELLED;
                             _activeProtocol.CancelledTime = DateTimeOffset.Now;
 
                             ProtocolLogger.Info("Protocol canceled");
@@ -586,7 +586,7 @@ namespace BranoTro.InsProtocol
                         _activeProtocol.ErrorSeverity = branoTroException.SolmetoError.Severity;
                         _activeProtocol.ErrorResolution = branoTroException.SolmetoErrorResolution;
 
-                        _activeProtocol.State = ProtocolState.ERROR;
+                        _activeProtocol.State = ProtocolState.ERRORED;
 
                         ProtocolLogger.Error(branoTroException.SolmetoError, branoTroException);
 
@@ -703,7 +703,7 @@ namespace BranoTro.InsProtocol
                 if (_cancelSource.IsCancellationRequested)
                 {
                     _cancelSource = new CancellationTokenSource();
-                    activeStep.State = ProtocolState.CANCELED;
+                    activeStep.State = ProtocolState.CANCELLED;
                     activeStep.CancelledTime = DateTimeOffset.Now;
 
                     if (activeStep.StepOnCancel != null)
@@ -711,7 +711,7 @@ namespace BranoTro.InsProtocol
                         var onSuccessProtocolStep = _activeProtocol.Steps.FirstOrDefault(x => x.StepID == activeStep.StepOnCancel);
                         if (onSuccessProtocolStep != null)
                         {
-                            onSuccessProtocolStep.State = ProtocolState.SKIP_PENDING;
+                            onSuccessProtocolStep.State = ProtocolState.NEXT;
                         }
                     }
 
@@ -728,7 +728,7 @@ namespace BranoTro.InsProtocol
                         var onSuccessProtocolStep = _activeProtocol.Steps.FirstOrDefault(x => x.StepID == activeStep.StepOnCancel);
                         if (onSuccessProtocolStep != null)
                         {
-                            onSuccessProtocolStep.State = ProtocolState.SKIP_PENDING;
+                            onSuccessProtocolStep.State = ProtocolState.NEXT;
                         }
                     }
 
@@ -744,7 +744,7 @@ namespace BranoTro.InsProtocol
                     var onSuccessProtocolStep = _activeProtocol.Steps.FirstOrDefault(x => x.StepID == activeStep.StepOnSuccess);
                     if (onSuccessProtocolStep != null)
                     {
-                        onSuccessProtocolStep.State = ProtocolState.SKIP_PENDING;
+                        onSuccessProtocolStep.State = ProtocolState.NEXT;
                     }
 
                     var gotoProtocolStep = _activeProtocol.Steps.FirstOrDefault(x => x.StepID == activeStep.StepOnGoto);
@@ -761,7 +761,7 @@ namespace BranoTro.InsProtocol
                     var onGotoProtocolStep = _activeProtocol.Steps.FirstOrDefault(x => x.StepID == activeStep.StepOnGoto);
                     if (onGotoProtocolStep != null)
                     {
-                        onGotoProtocolStep.State = ProtocolState.SKIP_PENDING;
+                        onGotoProtocolStep.State = ProtocolState.NEXT;
                     }
 
                     return true;
@@ -774,13 +774,13 @@ namespace BranoTro.InsProtocol
             catch (BranoTroException e)
             {
                 activeStep.Error = e.SolmetoErrorDisplayMessage;
-                activeStep.State = ProtocolState.ERROR;
+                activeStep.State = ProtocolState.ERRORED;
                 throw;
             }
             catch (Exception e)
             {
                 activeStep.Error = e.Message;
-                activeStep.State = ProtocolState.ERROR;
+                activeStep.State = ProtocolState.ERRORED;
                 throw;
             }
         }
@@ -808,20 +808,20 @@ namespace BranoTro.InsProtocol
             }
             catch (BranoTroException e)
             {
-                operation.State = ProtocolState.ERROR;
+                operation.State = ProtocolState.ERRORED;
                 operation.Error = e.SolmetoErrorDisplayMessage;
                 throw;
             }
             catch (Exception e)
             {
-                operation.State = ProtocolState.ERROR;
+                operation.State = ProtocolState.ERRORED;
                 operation.Error = e.Message;
                 throw;
             }
 
             if (_cancelSource.Token.IsCancellationRequested)
             {
-                operation.State = ProtocolState.CANCELED;
+                operation.State = ProtocolState.CANCELLED;
                 return false;
             }
             if (_abortSource.Token.IsCancellationRequested)
@@ -839,13 +839,13 @@ namespace BranoTro.InsProtocol
                     }
                     catch (BranoTroException e)
                     {
-                        operation.State = ProtocolState.ERROR;
+                        operation.State = ProtocolState.ERRORED;
                         operation.Error = e.SolmetoErrorDisplayMessage;
                         throw;
                     }
                     catch (Exception e)
                     {
-                        operation.State = ProtocolState.ERROR;
+                        operation.State = ProtocolState.ERRORED;
                         operation.Error = e.Message;
                         throw;
                     }
@@ -942,7 +942,7 @@ namespace BranoTro.InsProtocol
                         if (!result || _abortSource.IsCancellationRequested)
                         {
                             _abortSource.Cancel();
-                            operation.AdvanceType = ProtocolAdvance.MANUAL;
+                            operation.AdvanceType = ProtocolAdvance.NEXT;
                             operation.State = ProtocolState.ABORTED;
                             operation.Error = "Operation aborted";
 
@@ -983,7 +983,7 @@ namespace BranoTro.InsProtocol
             }
 
             #region User Advance/Goto Step Command Events
-            if (operation.AdvanceType == ProtocolAdvance.MANUAL && !operation.NextCommand.Value)
+            if (operation.AdvanceType == ProtocolAdvance.NEXT && !operation.NextCommand.Value)
             {
                 bool wasUnset = false;
                 if (!operation.NextCommand.Enabled)

@@ -110,7 +110,7 @@ namespace BranoTro.InsControl
             LightSource.TurnAllOff();
             if (!string.IsNullOrEmpty(lightName))
                 LightSource.TurnOn(lightName);
-            var cameraImage = Camera.OneShot((int)exposure, CameraPixelType.Gray16);
+            var cameraImage = Camera.OneShot((int)exposure, CameraPixelType.Mono16);
             LightSource.TurnAllOff();
             if (cameraImage == null)
                 return null;
@@ -124,7 +124,7 @@ namespace BranoTro.InsControl
         /// <summary>CaptureImage in a one-shot capture stream of its own.</summary>
         private LxImage CaptureOneImage(string lightName, double exposure)
         {
-            Camera.StartOneShotCaptureStream(CameraPixelType.Gray16);
+            Camera.StartOneShotCaptureStream(CameraPixelType.Mono16);
             try
             {
                 return CaptureImage(lightName, exposure);
@@ -148,7 +148,7 @@ namespace BranoTro.InsControl
                     throw new Exception("Autofocus: stage move failed");
             }
             double step = Math.Abs(p.StepSize) > 0 ? Math.Abs(p.StepSize) : 0.01;
-            Camera.StartOneShotCaptureStream(CameraPixelType.Gray16);
+            Camera.StartOneShotCaptureStream(CameraPixelType.Mono16);
             try
             {
                 for (double f = p.MinPosition; f <= p.MaxPosition + step / 2; f += step)

@@ -532,7 +532,7 @@ namespace BranoTro.InsControl
         private CommandMessage OnCalSystemInitialize(CommandMessage cmd)
         {
             // Optics is used when the protocol is absent or not a valid CalibrateType name.
-            CalibrateType type = CalibrateType.Optics;
+            CalibrateType type = CalibrateType.Optical;
             if (cmd.CommandParams.ContainsKey(ApiConstants.apiKeys[ParamsId.CAL_PROTOCOL]))
             {
                 if (Enum.TryParse(cmd.CommandParams[ApiConstants.apiKeys[ParamsId.CAL_PROTOCOL]], out CalibrateType t))
@@ -570,7 +570,7 @@ namespace BranoTro.InsControl
 
         private CommandMessage OnCalSystemHome(CommandMessage cmd)
         {
-            CalibrateType type = CalibrateType.Optics;
+            CalibrateType type = CalibrateType.Optical;
             if (cmd.CommandParams.ContainsKey(ApiConstants.apiKeys[ParamsId.CAL_PROTOCOL]))
             {
                 if (Enum.TryParse(cmd.CommandParams[ApiConstants.apiKeys[ParamsId.CAL_PROTOCOL]], out CalibrateType t))

@@ -255,7 +255,7 @@ namespace BranoTro.InsControl
 
             // Opened before the threads start; the imaging thread closes it on both its normal and
             // its exception path.
-            _solmetoCamera.StartOneShotCaptureStream(BrineTo.DataModel.CameraPixelType.Rgb24);
+            _solmetoCamera.StartOneShotCaptureStream(BrineTo.DataModel.CameraPixelType.Bgra32);
 
             LCLog.Info("ImagingLx Initialize Threads for Imaging and Motion...");
             _threadImage = new Thread(ImagingThreadProc);
@@ -784,7 +784,7 @@ namespace BranoTro.InsControl
                         }
 
                         _lightsourceLx.TurnOn(imgExp.ImagingMode.LightName);
-                        var cimg = _solmetoCamera.OneShot(imgExp.Exposure, channelInfo, imgExp.ImagingMode, BrineTo.DataModel.CameraPixelType.Rgb24);
+                        var cimg = _solmetoCamera.OneShot(imgExp.Exposure, channelInfo, imgExp.ImagingMode, BrineTo.DataModel.CameraPixelType.Bgra32);
                         _lightsourceLx.TurnOff(imgExp.ImagingMode.LightName);
 
                         var img = new BranoTro.Common.LxImage(cimg, false);

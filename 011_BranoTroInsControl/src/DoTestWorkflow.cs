@@ -565,12 +565,12 @@ namespace BranoTro.InsControl
         /// </summary>
         double GetBestExposureTime(string light_name, double initial_exp, double target_intensity, double percentile)
         {
-            _solmetoCamera.StartOneShotCaptureStream(CameraPixelType.Gray16);
+            _solmetoCamera.StartOneShotCaptureStream(CameraPixelType.Mono16);
             _lightsourceLx.TurnOn(light_name);
             var lower_bound = target_intensity / 65535.0 * 0.99;
             var higher_bound = target_intensity / 65535.0 * 1.01;
 
-            var cali_img = _solmetoCamera.OneShotWithAutoExposure((int)initial_exp, percentile, lower_bound, higher_bound, int.MaxValue, CameraPixelType.Gray16);
+            var cali_img = _solmetoCamera.OneShotWithAutoExposure((int)initial_exp, percentile, lower_bound, higher_bound, int.MaxValue, CameraPixelType.Mono16);
 
             _lightsourceLx.TurnOff(light_name);
             _solmetoCamera.EndOneShotCaptureStream();
@@ -585,7 +585,7 @@ namespace BranoTro.InsControl
         LxImage CaptureOneImage(Point3D xyzPos, double focusPos, double exposure, string light_name)
         {
             _lightsourceLx.TurnOn(light_name);
-            var cameraImage = _solmetoCamera.OneShot((int)exposure, CameraPixelType.Gray16);
+            var cameraImage = _solmetoCamera.OneShot((int)exposure, CameraPixelType.Mono16);
             _lightsourceLx.TurnOff(light_name);
 
             if (cameraImage != null)

@@ -102,7 +102,7 @@ namespace BranoTro.InsControl
             success = _statusLED.Initialize();
 
             // Test underway
-            SetDisplayState(LEDColorType.BLINKING_BLUE);
+            SetDisplayState(LEDColorType.Initialization);
 
             // define LCDBacklight
             success &= _LCDBacklight.Initialize();
@@ -171,7 +171,7 @@ namespace BranoTro.InsControl
 
             // Blinking yellow switches the LCD backlight to idle. Every other color keeps the
             // backlight active.
-            if (colorType == LEDColorType.BLINKING_YELLOW)
+            if (colorType == LEDColorType.Idle)
             {
                 _LCDBacklight.Idle();
             }

@@ -445,7 +445,7 @@ namespace BranoTro.InsControl
                 num_images = 1;
             }
 
-            _solmetoCamera.StartOneShotCaptureStream(CameraPixelType.UnsignedSixteenBitU16);
+            _solmetoCamera.StartOneShotCaptureStream(CameraPixelType.Mono16);
             bool ret = false;
             int trys = 1;
             LxImage aveimg = null;
@@ -461,7 +461,7 @@ namespace BranoTro.InsControl
                 _lightsourceLx.TurnOn(img_mode.LightName);
                 image = _solmetoCamera.OneShotWithAutoExposure(
                     img_mode.DefaultExposureTime, 99.0, auto_min_ri, auto_max_ri,
-                    img_mode.MaxExposureTime, CameraPixelType.UnsignedSixteenBitU16);
+                    img_mode.MaxExposureTime, CameraPixelType.Mono16);
                 _lightsourceLx.TurnOff(img_mode.LightName);
                 // A try counts as failed when the camera returns no image or the exposure reached
                 // the mode's maximum. At that point the target brightness was not reached within
@@ -506,7 +506,7 @@ namespace BranoTro.InsControl
                 for (int i = 0; i < num_images - 1; i++)
                 {
                     _lightsourceLx.TurnOn(img_mode.LightName);
-                    image = _solmetoCamera.OneShot((int)exp_ms, CameraPixelType.UnsignedSixteenBitU16);
+                    image = _solmetoCamera.OneShot((int)exp_ms, CameraPixelType.Mono16);
                     _lightsourceLx.TurnOff(img_mode.LightName);
                     imgs.Add(new LxImage(image, false));
                     Thread.Sleep(100);

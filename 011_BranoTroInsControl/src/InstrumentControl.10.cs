@@ -524,7 +524,7 @@ namespace BranoTro.InsControl
                     }
 
                     // The step auto-advances with a warning rather than blocking the run.
-                    args.Operation.AdvanceType = ProtocolAdvance.AUTO_ADVANCE;
+                    args.Operation.AdvanceType = ProtocolAdvance.AUTO;
                     if (double.IsNaN(temperature_deviation))
                     {
                         args.Operation.OperationWarning = BranoTroStrings.CannotReachTemperature;

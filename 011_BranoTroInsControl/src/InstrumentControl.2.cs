@@ -648,11 +648,11 @@ namespace BranoTro.InsControl
 
                 if (File.Exists(lockFilePath))
                 {
-                    SetInstrumentState(InstrumentState.FactoryLocked);
+                    SetInstrumentState(InstrumentState.CheckLocking);
                     // The lock file parks initialization here until something else moves the state
                     // off FactoryLocked; only then is the file deleted and the core calibration
                     // invalidated, so a lock survives a restart that happens while still locked.
-                    while (InstrumentData.InstrumentState == InstrumentState.FactoryLocked)
+                    while (InstrumentData.InstrumentState == InstrumentState.CheckLocking)
                     {
                         Thread.Sleep(100);
                     }

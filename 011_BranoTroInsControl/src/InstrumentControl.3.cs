@@ -71,7 +71,7 @@ namespace BranoTro.InsControl
                 bool isPinged = RunCallbackCommand(ping);
                 if (!isPinged)
                 {
-                    InstrumentData.ServerConnectionState = ConnectionState.NoConnection;
+                    InstrumentData.ServerConnectionState = ConnectionState.Disconnected;
                 }
                 return isPinged;
             }
@@ -350,7 +350,7 @@ namespace BranoTro.InsControl
                     {
                         var connectedApp = (BranoTroApplicationType)Enum.Parse(typeof(BranoTroApplicationType), cmd.CommandParams[ApiConstants.apiKeys[ParamsId.ConnectedAppType]]);
 
-                        if (InstrumentData.ConnectedApplication == BranoTroApplicationType.SolmetoCal &&
+                        if (InstrumentData.ConnectedApplication == BranoTroApplicationType.Calibration &&
                             connectedApp == BranoTroApplicationType.EOSManager)
                         {
                             throw new BranoTroException(SolmetoErrorCodes.ConnectionFailed, "EOS Manager cannot connect to BrineTo after SolmetoCal");
@@ -378,7 +378,7 @@ namespace BranoTro.InsControl
 
                 UpdateInstrumentExperimentState();
 
-                if (InstrumentData.ActiveExperiment != null && InstrumentData.ActiveExperiment.Protocol.State == ProtocolState.Running)
+                if (InstrumentData.ActiveExperiment != null && InstrumentData.ActiveExperiment.Protocol.State == ProtocolState.RUNNING)
                 {
                     SendExperimentUpdate(CommandType.ExperimentUpdate);
                 }

@@ -228,12 +228,12 @@ namespace BranoTro.InsControl
             }
             // A manual post-run clears the unfinished record only when it completed. If the user
             // ended it, the protocol is kept as unfinished.
-            if (this.InstrumentData.InstrumentState == InstrumentState.RUNNING_POSTRUN && data.Item1.Type == TemperatureProtocolType.PostRun)
+            if (this.InstrumentData.InstrumentState == InstrumentState.PostRunHeating && data.Item1.Type == TemperatureProtocolType.PostRun)
             {
                 // Post-Run is completed or user ends it
-                this.SetInstrumentState(InstrumentState.PREPARED, null);
+                this.SetInstrumentState(InstrumentState.Idle, null);
                 this.UpdateInstrumentExperimentState();
-                if (this.InstrumentData.InstrumentState == InstrumentState.RUNNING_INSTRUMENT_RUN)
+                if (this.InstrumentData.InstrumentState == InstrumentState.Running)
                 {
                     this.InstrumentData.UpdateActiveExperimentProperty();
                 }
@@ -248,9 +248,9 @@ namespace BranoTro.InsControl
             }
             // A scheduled post-run clears the record on completion. A post-run cancelled here
             // leaves the record that was stored at start.
-            if (this.InstrumentData.InstrumentState == InstrumentState.RUNNING_RUN_SCHEDULED_TASK && data.Item1.Type == TemperatureProtocolType.PostRun)
+            if (this.InstrumentData.InstrumentState == InstrumentState.RunningScheduledTasks && data.Item1.Type == TemperatureProtocolType.PostRun)
             {
-                this.SetInstrumentState(InstrumentState.PREPARED, null);
+                this.SetInstrumentState(InstrumentState.Idle, null);
                 this.UpdateInstrumentExperimentState();
                 if (data.Item2.IsCompleted)
                 {
@@ -258,7 +258,7 @@ namespace BranoTro.InsControl
                 }
             }
             // Experiment Temperature Protocol Completes (No matter Completed or Canceled)
-            if (data.Item1.Type == TemperatureProtocolType.ExperimentRun & this.InstrumentData?.ActiveExperiment != null)
+            if (data.Item1.Type == TemperatureProtocolType.Control & this.InstrumentData?.ActiveExperiment != null)
             {
                 // The executed protocol is stored only when it belongs to the active experiment.
                 // IsCompleted is forced to true whether it finished or was cancelled.
@@ -314,7 +314,7 @@ namespace BranoTro.InsControl
                 }
             }
             // If Run Protocol completed by the background scheduler
-            if (data.Item1.Type == TemperatureProtocolType.ExperimentRun & this.InstrumentData?.ActiveExperiment != null
+            if (data.Item1.Type == TemperatureProtocolType.Control & this.InstrumentData?.ActiveExperiment != null
                 && data.Item2.IsCompleted)
             {
                 // This handles thermal regulation that ended while the protocol is still on a
@@ -466,13 +466,13 @@ namespace BranoTro.InsControl
                 return;
             }
 
-            if (this.InstrumentData.InstrumentState == InstrumentState.RUNNING_INSTRUMENT_RUN)
+            if (this.InstrumentData.InstrumentState == InstrumentState.Running)
             {
                 ToastNotifications.ShowInfoToast(BranoTroStrings.ScheduledTasksWillRunAfterRunCompletes, keepOpen: true);
                 LCLog.Debug("Waiting for run completes before running scheduled tasks.");
 
                 // Wait until the instrument stops running
-                while (this.InstrumentData.InstrumentState == InstrumentState.RUNNING_INSTRUMENT_RUN)
+                while (this.InstrumentData.InstrumentState == InstrumentState.Running)
                 {
                     Thread.Sleep(1000);
                 }
@@ -482,7 +482,7 @@ namespace BranoTro.InsControl
             }
 
             // Switch to Post Run
-            if (this.InstrumentData.InstrumentState == InstrumentState.RUNNING_POSTRUN)
+            if (this.InstrumentData.InstrumentState == InstrumentState.PostRunHeating)
             {
                 // A running post-run is stopped first, so the scheduled task does not start on top
                 // of it.
@@ -496,7 +496,7 @@ namespace BranoTro.InsControl
             // Total duration is published before the state change, so listeners know the length
             // when the state appears.
             this.EventAggregator.GetEvent<ScheduledTaskStartEvent>().Publish(this._scheduledTasks.GetTotalDuration());
-            this.SetInstrumentState(InstrumentState.RUNNING_RUN_SCHEDULED_TASK, null);
+            this.SetInstrumentState(InstrumentState.RunningScheduledTasks, null);
 
             var task = _scheduledTasks.NextTask();
             while (task != null)
@@ -531,7 +531,7 @@ namespace BranoTro.InsControl
             }
 
             // Reached only after every queued task has been taken from NextTask.
-            this.SetInstrumentState(InstrumentState.PREPARED, null);
+            this.SetInstrumentState(InstrumentState.Idle, null);
         }
 
         #endregion

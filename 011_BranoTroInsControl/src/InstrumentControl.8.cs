@@ -265,7 +265,7 @@ namespace BranoTro.InsControl
             System.Threading.Thread.Sleep(500);
 
             // Set even if the start command failed. The result only affects the return value.
-            SetInstrumentState(InstrumentState.InstrumentHeatingBetweenRuns);
+            SetInstrumentState(InstrumentState.PostRunHeating);
 
             if (!useSystemPostRunProtocol)
             {
@@ -332,7 +332,7 @@ namespace BranoTro.InsControl
 
             System.Threading.Thread.Sleep(500);
 
-            SetInstrumentState(InstrumentState.InstrumentHeatingBetweenRuns);
+            SetInstrumentState(InstrumentState.PostRunHeating);
 
             return statusMsg.IsStatusCodeOK;
         }

@@ -62,12 +62,12 @@ namespace BranoTro.InsControl
                         }
                         else if (!_systemConfig.MgCore.IsCalibrated)
                         {
-                            SetInstrumentState(InstrumentState.CORE_CALIBRATION_REQUIRED);
+                            SetInstrumentState(InstrumentState.RequiresCoreCalibration);
                         }
-                        else if ((InstrumentData.InstrumentState == InstrumentState.CORE_CALIBRATION_REQUIRED) ||
+                        else if ((InstrumentData.InstrumentState == InstrumentState.RequiresCoreCalibration) ||
                             (InstrumentData.InstrumentState == InstrumentState.CONFIG_REQUIRED))
                         {
-                            SetInstrumentState(InstrumentState.READY);
+                            SetInstrumentState(InstrumentState.Idle);
                         }
                         // Safe zones are refreshed from the newly written core config on every
                         // successful non-simulated write.
@@ -111,7 +111,7 @@ namespace BranoTro.InsControl
             bool ret = false;
             try
             {
-                if (InstrumentData.InstrumentState == InstrumentState.UNKNOWN)
+                if (InstrumentData.InstrumentState == InstrumentState.Unknown)
                 {
                     throw new BranoTroException(SolmetoErrorCodes.ExperimentStartInvalidState,
                         BranoTroStrings.ERROR_ExperimentStart_Fail_Instrument_Unknown);
@@ -123,7 +123,7 @@ namespace BranoTro.InsControl
                         BranoTroStrings.ERROR_ExperimentStart_Fail_Instrument_NotInit);
                 }
 
-                if (InstrumentData.InstrumentState == InstrumentState.ERRORED)
+                if (InstrumentData.InstrumentState == InstrumentState.Error)
                 {
                     throw new BranoTroException(SolmetoErrorCodes.ExperimentStartInstrumentErrored,
                         BranoTroStrings.ERROR_ExperimentStart_Fail_Instrument_Errored);
@@ -131,7 +131,7 @@ namespace BranoTro.InsControl
 
                 // Both the engine flag and the state are checked, so a start is refused if either
                 // one says a run is in progress.
-                if (ProtocolEngine.ProtocolRunning || InstrumentData.InstrumentState == InstrumentState.RUNNING)
+                if (ProtocolEngine.ProtocolRunning || InstrumentData.InstrumentState == InstrumentState.Running)
                 {
                     throw new BranoTroException(SolmetoErrorCodes.ExperimentStartInstrumentRunning,
                         BranoTroStrings.ERROR_ExperimentStart_Fail_Instrument_Running);
@@ -423,7 +423,7 @@ namespace BranoTro.InsControl
                     UpdateInstrumentExperimentState();
 
                     // When errored, the stored run path is kept, so the run can still be located.
-                    if (InstrumentData.InstrumentState != InstrumentState.ERRORED) // Don't delete active experiment if we are errored
+                    if (InstrumentData.InstrumentState != InstrumentState.Error) // Don't delete active experiment if we are errored
                     {
                         SysUtils.SetCurrentUserRegistryString("CurrentRunPath", string.Empty);
                     }
@@ -489,27 +489,27 @@ namespace BranoTro.InsControl
                     // to READY, with the error text kept, instead of RUNNING.
                     if (!string.IsNullOrWhiteSpace(InstrumentData.ActiveExperiment.Protocol.Error))
                     {
-                        SetInstrumentState(InstrumentState.READY, InstrumentData.ActiveExperiment.Protocol.Error);
+                        SetInstrumentState(InstrumentState.Idle, InstrumentData.ActiveExperiment.Protocol.Error);
                     }
                     else if (InstrumentData.ActiveExperiment.Protocol.CancelledTime != null)
                     {
-                        SetInstrumentState(InstrumentState.READY);
+                        SetInstrumentState(InstrumentState.Idle);
                     }
                     else if (InstrumentData.ActiveExperiment.Protocol.StartedTime != null &&
                              InstrumentData.ActiveExperiment.Protocol.CompletedTime == null)
                     {
-                        SetInstrumentState(InstrumentState.RUNNING);
+                        SetInstrumentState(InstrumentState.Running);
                     }
                     else
                     {
-                        SetInstrumentState(InstrumentState.READY);
+                        SetInstrumentState(InstrumentState.Idle);
                     }
                 }
                 else
                 {
                     // With no active experiment or no protocol, READY is requested, which
                     // SetInstrumentState may still turn into a calibration state.
-                    SetInstrumentState(InstrumentState.READY);
+                    SetInstrumentState(InstrumentState.Idle);
                 }
             }
         }
@@ -528,7 +528,7 @@ namespace BranoTro.InsControl
                 return;
 
             // if we are errored, we won't allow any state changes, this would need to be reset by the app
-            if (InstrumentData.InstrumentState == InstrumentState.ERRORED )
+            if (InstrumentData.InstrumentState == InstrumentState.Error )
                 return;
 
             // In simulation the calibration checks are skipped, so a requested READY is applied as
@@ -536,17 +536,17 @@ namespace BranoTro.InsControl
             if (!_systemConfig.IsSimulated)
             {
                 // if system isn't calibrated, we will always move to CONFIG_REQUIRED instead of READY
-                if ((state == InstrumentState.READY) && (!_systemConfig.IsSystemCalibrated))
+                if ((state == InstrumentState.Idle) && (!_systemConfig.IsSystemCalibrated))
                 {
                     state = InstrumentState.CONFIG_REQUIRED;
                 }
-                else if (state == InstrumentState.READY)
+                else if (state == InstrumentState.Idle)
                 {
                     // A null MgCore compares as null, not false, so READY stands when no core is
                     // configured.
                     if (_systemConfig.MgCore?.IsCalibrated == false)
                     {
-                        state = InstrumentState.CORE_CALIBRATION_REQUIRED;
+                        state = InstrumentState.RequiresCoreCalibration;
                     }
                 }
             }
@@ -571,7 +571,7 @@ namespace BranoTro.InsControl
             // The ERRORED state and the error fields are written directly rather than through
             // SetInstrumentState, so the change applies even when the instrument is already
             // ERRORED and the calibration downgrades are never applied.
-            InstrumentState state = InstrumentState.ERRORED;
+            InstrumentState state = InstrumentState.Error;
             InstrumentData.ErrorText = lcex.SolmetoErrorDisplayMessage;
             InstrumentData.ErrorDetailedText = lcex.SolmetoErrorMessage;
             InstrumentData.ErrorSeverity = lcex.SolmetoError.Severity;
@@ -632,30 +632,30 @@ namespace BranoTro.InsControl
             {
                 var housingLx = HousingModule?.HousingLx;
                 // States with no case here, for example RUNNING, give NoColor.
-                LEDColorType ledColor = LEDColorType.NoColor;
+                LEDColorType ledColor = LEDColorType.None;
                 switch (state)
                 {
                     case InstrumentState.NOT_INITIALIZED:
-                        ledColor = LEDColorType.Yellow;
+                        ledColor = LEDColorType.Initialization;
                         break;
                     case InstrumentState.CORE_CONTROL_REQUIRED:
                     case InstrumentState.CARTRIDGE_CONTROL_REQUIRED:
                         ledColor = LEDColorType.Amber;
                         break;
-                    case InstrumentState.UNKNOWN:
-                    case InstrumentState.ERRORED:
-                        ledColor = LEDColorType.Red;
+                    case InstrumentState.Unknown:
+                    case InstrumentState.Error:
+                        ledColor = LEDColorType.Error;
                         break;
-                    case InstrumentState.READY:
-                        ledColor = LEDColorType.Green;
+                    case InstrumentState.Idle:
+                        ledColor = LEDColorType.Idle;
                         break;
                     case InstrumentState.HOMING:
-                        ledColor = LEDColorType.Blue;
+                        ledColor = LEDColorType.Initialization;
                         break;
-                    case InstrumentState.INITIALIZING:
-                    case InstrumentState.CORE_CALIBRATION_REQUIRED:
+                    case InstrumentState.Initializing:
+                    case InstrumentState.RequiresCoreCalibration:
                     case InstrumentState.CONFIG_REQUIRED:
-                        ledColor = LEDColorType.Yellow;
+                        ledColor = LEDColorType.Initialization;
                         break;
                 }
 

@@ -367,7 +367,7 @@ namespace BranoTro.InsControl
         /// </summary>
         private CommandMessage OnRunPostHeating(CommandMessage cmd)
         {
-            Temperature temperature = Temperature.INVALID_TEMPERATURE;
+            Temperature temperature = Temperature.Invalid;
             if (cmd.CommandParams.ContainsKey(apiKeys[ParamsId.ARG_TEMPERATURE]))
             {
                 Enum.TryParse(cmd.CommandParams[apiKeys[ParamsId.ARG_TEMPERATURE]], out temperature);

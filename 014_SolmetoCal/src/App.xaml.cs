@@ -39,7 +39,7 @@ namespace SolmetoCal
         {
             try
             {
-                BranoTroEnvironment.Initialize(BranoTroApplicationType.SolmetoCal);
+                BranoTroEnvironment.Initialize(BranoTroApplicationType.Calibration);
                 UnityIoC.AppContainer = containerRegistry.GetContainer();
                 // Registered as a singleton so every later resolve of the connector returns the
                 // one instance initialized below.

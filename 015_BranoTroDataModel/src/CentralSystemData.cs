@@ -140,8 +140,8 @@ namespace BranoTro.DataModel
             lock (ListInsData)
             {
                 return ListInsData.Where(x => x.InstrumentConnectionState == BrineToModel.ConnectionState.Connected)
-                                  .Where(x => (x.InstrumentState == BrineToModel.InstrumentState.Instrument_Idle ||
-                                         x.InstrumentState == BrineToModel.InstrumentState.Experiment_Idle) &&
+                                  .Where(x => (x.InstrumentState == BrineToModel.InstrumentState.Idle ||
+                                         x.InstrumentState == BrineToModel.InstrumentState.Idle) &&
                                          x.InstrumentConfiguration?.MgCore?.InstalledCoreConfig?.CompatibleCartridges != null)
                                   .SelectMany(x => x.InstrumentConfiguration.MgCore.InstalledCoreConfig.CompatibleCartridges).Distinct();
             }
@@ -167,8 +167,8 @@ namespace BranoTro.DataModel
             lock (ListInsData)
             {
                 return ListInsData.Where(x => x.InstrumentConnectionState == BrineToModel.ConnectionState.Connected)
-                                  .Where(x => (x.InstrumentState == BrineToModel.InstrumentState.Instrument_Idle ||
-                                         x.InstrumentState == BrineToModel.InstrumentState.Experiment_Idle) &&
+                                  .Where(x => (x.InstrumentState == BrineToModel.InstrumentState.Idle ||
+                                         x.InstrumentState == BrineToModel.InstrumentState.Idle) &&
                                          x.InstrumentConfiguration?.MgCore?.InstalledCoreConfig?.CompatibleCartridges != null)
                                   .Where(x => x.InstrumentConfiguration.MgCore.InstalledCoreConfig.CompatibleCartridges.Contains(cartridgeType))
                                   .ToList();

@@ -291,7 +291,7 @@ namespace BranoTro.DataModel
             if(!string.IsNullOrWhiteSpace(serverVersion) &&
                 this.InstrumentProductInfo.SoftwareVersion != serverVersion)
             {
-                InstrumentState = InstrumentState.UpgradeRequired;
+                InstrumentState = InstrumentState.Incompatible;
                 return;
             }
             InstrumentState = state;

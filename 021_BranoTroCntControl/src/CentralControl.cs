@@ -959,7 +959,7 @@ namespace BranoTro.CntControl
             try
             {
                 var insData = GetInstrumentByCommandIP(cmd);
-                var temperatureSetting = Temperature.AMBIENT;
+                var temperatureSetting = Temperature.Ambient;
                 if (cmd.CommandParams.ContainsKey(ApiConstants.apiKeys[ParamsId.PARAM_T_SETTING])) {
                     temperatureSetting = (Temperature)Enum.Parse(typeof(Temperature), cmd.CommandParams[ApiConstants.apiKeys[ParamsId.PARAM_T_SETTING]]);
                 }
@@ -2635,7 +2635,7 @@ namespace BranoTro.CntControl
                 UpdateActiveInstrument(Guid.Empty);
                 return;
             }
-            var runningInstrument = SystemData.ConnectedInstrumentList.Where(x => x.InstrumentState == InstrumentState.INSTRUMENT_EXPERIMENT_RUN).FirstOrDefault();
+            var runningInstrument = SystemData.ConnectedInstrumentList.Where(x => x.InstrumentState == InstrumentState.Running).FirstOrDefault();
             if (runningInstrument != null)
             {
                 UpdateActiveInstrument(runningInstrument.InstrumentID);
@@ -2717,7 +2717,7 @@ namespace BranoTro.CntControl
             }
             foreach(var ins in SystemData.ConnectedInstrumentList)
             {
-                if (ins!=null && ins.InstrumentState == InstrumentState.INSTRUMENT_EXPERIMENT_RUN)
+                if (ins!=null && ins.InstrumentState == InstrumentState.Running)
                 {
                     return true;
                 }
@@ -3225,7 +3225,7 @@ namespace BranoTro.CntControl
                 }
 
                 SessionInsData insData = GetInstrumentByCommandIP(cmd);
-                if (insData != null && insData.InstrumentConnectionState != ConnectionState.CONNECTION_STATE_CONNECTED)
+                if (insData != null && insData.InstrumentConnectionState != ConnectionState.Connected)
                 {
                     if (cmd.CommandParams.ContainsKey(ApiConstants.apiKeys[ParamsId.ConfigFile]))
                     {

@@ -100,7 +100,7 @@ namespace BranoTro.CntControl
         {
             // The worker threads run only in the central client; anywhere else the controller
             // stays idle.
-            if (BranoTroEnvironment.ApplicationType != BranoTroApplicationType.CentralClient)
+            if (BranoTroEnvironment.ApplicationType != BranoTroApplicationType.CentralPC)
                 return;
 
             _threadUsb = new Thread(UsbThreadProc);

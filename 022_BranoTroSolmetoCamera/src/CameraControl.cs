@@ -264,8 +264,8 @@ namespace BranoTro.SolmetoCamera
 
             // Start and end bracket the shot so the stream is only left running for the duration
             // of this one frame.
-            _SolmetoCamera.StartOneShotCaptureStream(CameraPixelType.Monochrome8);
-            cameraImage = _SolmetoCamera.OneShot(maxAttempts, CameraPixelType.Monochrome8);
+            _SolmetoCamera.StartOneShotCaptureStream(CameraPixelType.Mono8);
+            cameraImage = _SolmetoCamera.OneShot(maxAttempts, CameraPixelType.Mono8);
             _SolmetoCamera.EndOneShotCaptureStream();
 
             // A null image means no frame; an image is sent even when its capture result is not
@@ -293,7 +293,7 @@ namespace BranoTro.SolmetoCamera
                 (CameraImage cameraImage) =>
                 {
                     OnGrabbedImageReturn(cameraImage);
-                }, CameraPixelType.PixelFormat8);
+                }, CameraPixelType.Mono8);
 
             return new CommandMessage(
                             CommandType.GRAB_IMAGES_DONE,

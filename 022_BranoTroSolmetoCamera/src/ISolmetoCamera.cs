@@ -36,7 +36,7 @@ namespace BranoTro.SolmetoCamera
         /// <summary>
         /// Frames arrive through the callback until StopGrabbing is called.
         /// </summary>
-        bool ContinuousImageShot(Action<CameraImage> cameraImageReturn, CameraPixelType ptype = CameraPixelType.Mono12);
+        bool ContinuousImageShot(Action<CameraImage> cameraImageReturn, CameraPixelType ptype = CameraPixelType.Mono16);
         bool StopGrabbing();
     }
 }

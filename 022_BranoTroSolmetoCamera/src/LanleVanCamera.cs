@@ -183,7 +183,7 @@ namespace BranoTro.SolmetoCamera
             try
             {
                 this._cameraConfiguration.PixelType = ptype;
-                if (this._cameraConfiguration.PixelType == CameraPixelType.Mono12)
+                if (this._cameraConfiguration.PixelType == CameraPixelType.Mono16)
                 {
                     // The enum names do not match the device formats: Mono12 maps to the 8-bit
                     // format and Bgra32 to the 16-bit one. ByteDepth follows the device format,
@@ -383,7 +383,7 @@ namespace BranoTro.SolmetoCamera
             return cameraImage;
         }
 
-        public bool ContinuousImageShot(Action<CameraImage> imageReturn, CameraPixelType ptype = CameraPixelType.Mono12)
+        public bool ContinuousImageShot(Action<CameraImage> imageReturn, CameraPixelType ptype = CameraPixelType.Mono16)
         {
             bool ret = true;
             try
@@ -474,7 +474,7 @@ namespace BranoTro.SolmetoCamera
                     this._cameraAttributes.MaxImageWidth = sensorWidth;
                     this._cameraAttributes.SensorHeight = sensorHeight;
                     this._cameraAttributes.SensorWidth = sensorWidth;
-                    this._cameraAttributes.SupportedPixelTypes.Add(CameraPixelType.Mono12.ToString());
+                    this._cameraAttributes.SupportedPixelTypes.Add(CameraPixelType.Mono16.ToString());
                     this._cameraAttributes.SupportedPixelTypes.Add(CameraPixelType.Bgra32.ToString());
                 }
             }
@@ -598,7 +598,7 @@ namespace BranoTro.SolmetoCamera
                     this._cameraAttributes.MaxImageWidth = this._cameraAttributes.SensorWidth = this._cameraConfiguration.ImageWidth;
                     this._cameraAttributes.MaxImageHeight = this._cameraAttributes.SensorHeight = this._cameraConfiguration.ImageHeight;
                     this._cameraAttributes.SupportedPixelTypes = new List<string>();
-                    this._cameraAttributes.SupportedPixelTypes.Add(CameraPixelType.Mono12.ToString());
+                    this._cameraAttributes.SupportedPixelTypes.Add(CameraPixelType.Mono16.ToString());
                     this._cameraAttributes.SupportedPixelTypes.Add(CameraPixelType.Bgra32.ToString());
                     this._cameraAttributes.SerialNumber = "123";
                     this._cameraAttributes.ModelName = "Simulated";
@@ -693,7 +693,7 @@ namespace BranoTro.SolmetoCamera
             return this.OneShot(init_exposureTime_us, ptype);
         }
 
-        public bool ContinuousImageShot(Action<CameraImage> imageReturn, CameraPixelType ptype = CameraPixelType.Mono12)
+        public bool ContinuousImageShot(Action<CameraImage> imageReturn, CameraPixelType ptype = CameraPixelType.Mono16)
         {
             bool ret = true;
             LCLog.Info(string.Format("ContinuousImageShot start..."));

@@ -317,7 +317,7 @@ namespace BranoTro.Analysis
                 Range exclude_yrange = exclusionBackgroundYRangeParameter?.Value;
     
                 // Step #6: Generate background by subtracting all processed 5th scan images
-                bkgd_img = BranoTro.ImageProcessing.Background.Extract(processed_slim_background_images, BackgroundExtractionMethod.MedianWithoutYRangeMask, exclude_yrange, maximumBackgroundCorrectionFactor.Value);
+                bkgd_img = BranoTro.ImageProcessing.Background.Extract(processed_slim_background_images, BackgroundExtractionMethod.MaxAndMedian, exclude_yrange, maximumBackgroundCorrectionFactor.Value);
 
                 // Do smoothing to remove noise (and remove any jaggedness due to similar structure as droplet across background and fillat)
                 bkgd_img = AnalysisUtils.SmoothBackground(bkgd_img, background_avg_filter_size, background_median_filter_size, debug_display_smooth, background_avg_filter_size, exclude_yrange);

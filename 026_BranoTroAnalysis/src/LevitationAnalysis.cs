@@ -360,7 +360,7 @@ namespace BranoTro.Analysis
                     if (all_darkcopy_imgs.Count == 0)
                         all_darkcopy_imgs = transformed_smple_imgs; // use all available images if no consecutive frame for background extraction could be found
                     Range outRange = excludeBackgroundYRangeInMM?.Value;
-                    channelBg = Background.Extract(all_darkcopy_imgs, BackgroundExtractionMethod.Median, outRange, maxBgCorrectionFactor.Value); // 3rd parameter is to exclude those mask's y coordinates
+                    channelBg = Background.Extract(all_darkcopy_imgs, BackgroundExtractionMethod.MaxAndMedian, outRange, maxBgCorrectionFactor.Value); // 3rd parameter is to exclude those mask's y coordinates
                 
                     channelBg.CaptureMode = transformed_smple_imgs[0].CaptureMode;
 

@@ -198,14 +198,14 @@ namespace BranoTro.DerivedDevices
       {
         // Defaults to MC_Temp_25C and PreRun when the keys are absent; a value that does not parse
         // as an enum name or number lands in the catch and returns Failed.
-        Temperature experimentTemperature = Temperature.MC_Temp_25C;
+        Temperature experimentTemperature = Temperature.Ambient;
         if (cmd.CommandParams.ContainsKey(ApiConstants.apiKeys[ParamsId.MCTemperature]))
         {
           experimentTemperature =
               (Temperature)Enum.Parse(typeof(Temperature), cmd.CommandParams[ApiConstants.apiKeys[ParamsId.MCTemperature]]);
         }
 
-        TemperatureProtocolType protocolType = TemperatureProtocolType.PreRun;
+        TemperatureProtocolType protocolType = TemperatureProtocolType.Conditioning;
         if (cmd.CommandParams.ContainsKey(ApiConstants.apiKeys[ParamsId.MCProtocolType]))
         {
           protocolType =
@@ -239,7 +239,7 @@ namespace BranoTro.DerivedDevices
           // only when the command asks for it.
           success = _magneticCoreLx.RunPostRunProtocol(experimentTemperature, true, false, validateCustomProtocol, ThermalProtocolReturned);
         }
-        else if (protocolType == TemperatureProtocolType.MainRun)
+        else if (protocolType == TemperatureProtocolType.Control)
         {
           success = _magneticCoreLx.RunThermalProtocol(experimentTemperature, ThermalProtocolReturned);
         }

@@ -471,7 +471,7 @@ namespace BranoTro.DerivedDevices
 			// Room temperature has no protocol, so false is returned with nothing changed. A
 			// temperature with no matching protocol instead resets thermal control and also
 			// returns false.
-			if (temperature == Temperature.Room)
+			if (temperature == Temperature.Ambient)
 			{
 				return false;
 			}
@@ -529,7 +529,7 @@ namespace BranoTro.DerivedDevices
 
 		public bool RunConditioningProtocol(Temperature temperature, Action<bool, ExecutedTemperatureControlProtocol> completionAction = null)
 		{
-			if (temperature == Temperature.Room)
+			if (temperature == Temperature.Ambient)
 			{
 				return false;
 			}
@@ -561,7 +561,7 @@ namespace BranoTro.DerivedDevices
 			{
 				return false;
 			}
-			if (temperature == Temperature.Room)
+			if (temperature == Temperature.Ambient)
 			{
 				return false;
 			}

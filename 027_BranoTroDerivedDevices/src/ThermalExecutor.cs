@@ -319,7 +319,7 @@ namespace BranoTro.DerivedDevices
                     _nextStepRemainingHoldDuration = protocol.GetRemainingHoldDuration(protocol.GetNextStep(step));
 
                     // event : step start
-                    executedStep.Events.Add(new ThermalStepEvent(step.Name, ThermalStepEventType.StepStart, startTime, true, 
+                    executedStep.Events.Add(new ThermalStepEvent(step.Name, ThermalStepEventType.StepStarted, startTime, true, 
                         GetThermalStatus(false)));
 
                     // Throws KeyNotFoundException if the step names a device not in the
@@ -464,7 +464,7 @@ namespace BranoTro.DerivedDevices
 
                     // useLastResults reuses the status read within the last second, avoiding a
                     // second hardware query right after the wait events.
-                    executedStep.Events.Add(new ThermalStepEvent(step.Name, ThermalStepEventType.StepComplete, startTime,
+                    executedStep.Events.Add(new ThermalStepEvent(step.Name, ThermalStepEventType.IsStepCompleted, startTime,
                         stepResult, GetThermalStatus(true)));
 
                     // Make a callback that the step is complete
@@ -481,7 +481,7 @@ namespace BranoTro.DerivedDevices
                         executedProtocol.SystemErrored = true;
                         stop_protocol = true;
 
-                        executedStep.Events.Add(new ThermalStepEvent(step.Name, ThermalStepEventType.ErrorSystem, startTime, (int[])null, GetThermalStatus(false)));
+                        executedStep.Events.Add(new ThermalStepEvent(step.Name, ThermalStepEventType.Errored, startTime, (int[])null, GetThermalStatus(false)));
                         _temperatureLx.EnableControl(false);
                         _coreControl.OnReturnError(new 
                             BranoTroException(SolmetoErrorCodes.LC_GENERAL_FAILURE, step.SystemErrorMessage));
@@ -497,7 +497,7 @@ namespace BranoTro.DerivedDevices
                         executedProtocol.SystemErrored = true;
                         stop_protocol = true;
 
-                        executedStep.Events.Add(new ThermalStepEvent(step.Name, ThermalStepEventType.ErrorSystem, startTime, ecode, GetThermalStatus(false)));
+                        executedStep.Events.Add(new ThermalStepEvent(step.Name, ThermalStepEventType.Errored, startTime, ecode, GetThermalStatus(false)));
                         _temperatureLx.EnableControl(false);
                         _coreControl.OnReturnError(new 
                             BranoTroException(SolmetoErrorCodes.LC_GENERAL_FAILURE, $"TEC internal error code: {ecode}."));
@@ -529,7 +529,7 @@ namespace BranoTro.DerivedDevices
             }
 
             // Throws if no step was executed in the run, since LastOrDefault returns null.
-            executedProtocol.ExecutedThermalSteps.LastOrDefault().Events.Add(new ThermalStepEvent(protocol.Name, ThermalStepEventType.ProtocolComplete, executedProtocol.StartTime, result, GetThermalStatus(true)));
+            executedProtocol.ExecutedThermalSteps.LastOrDefault().Events.Add(new ThermalStepEvent(protocol.Name, ThermalStepEventType.IsProtocolCompleted, executedProtocol.StartTime, result, GetThermalStatus(true)));
 
             // Update protocol status
             executedProtocol.EndTime = DateTime.Now;
@@ -593,7 +593,7 @@ namespace BranoTro.DerivedDevices
             {
                 if (IsCancelled())
                 {
-                    executedStep.Events.Add(new ThermalStepEvent(step.Name, ThermalStepEventType.WaitTemperatureCanceled,
+                    executedStep.Events.Add(new ThermalStepEvent(step.Name, ThermalStepEventType.ProtocolCanceled,
                         executedStep.StartTime.Value, (int[])null, GetThermalStatus(false)));
                     break;
                 }
@@ -638,7 +638,7 @@ namespace BranoTro.DerivedDevices
                     if ((DateTime.Now - startWaitTime).TotalSeconds >= step.MaximumWaitForReadyDuration)
                     {
                         // Save the existing data
-                        executedStep.Events.Add(new ThermalStepEvent(step.Name, ThermalStepEventType.WaitTemperatureTimeout, executedStep.StartTime.Value, step.MaximumWaitForReadyDuration, GetThermalStatus(false)));
+                        executedStep.Events.Add(new ThermalStepEvent(step.Name, ThermalStepEventType.ExceedMaxWaitControlTemperationDurationAndStopWaiting, executedStep.StartTime.Value, step.MaximumWaitForReadyDuration, GetThermalStatus(false)));
 
                         break;
                     }
@@ -646,7 +646,7 @@ namespace BranoTro.DerivedDevices
                     if ((DateTime.Now - startingLogTime).TotalMilliseconds > _logInterval)
                     {
                         startingLogTime = DateTime.Now;
-                        executedStep.Events.Add(new ThermalStepEvent(step.Name, ThermalStepEventType.DataLog, executedStep.StartTime.Value, currTemperatures, GetThermalStatus(false)));
+                        executedStep.Events.Add(new ThermalStepEvent(step.Name, ThermalStepEventType.WaitForReachingObjectTemperatureLog, executedStep.StartTime.Value, currTemperatures, GetThermalStatus(false)));
                     }
 
                     // if step heat ready, update duration so it does not stop too early
@@ -698,7 +698,7 @@ namespace BranoTro.DerivedDevices
 
             if (step.StopProtocolIfStepFailed && !meetTemperature && !_continueToPreCollection)
             {
-                executedStep.Events.Add(new ThermalStepEvent(step.Name, ThermalStepEventType.AbortTemperatureWait, executedStep.StartTime.Value, (int[])null, GetThermalStatus(false)));
+                executedStep.Events.Add(new ThermalStepEvent(step.Name, ThermalStepEventType.ProtocolAbortedAsSpecified, executedStep.StartTime.Value, (int[])null, GetThermalStatus(false)));
                 stop_protocol = true;
             }
 
@@ -719,7 +719,7 @@ namespace BranoTro.DerivedDevices
             {
                 if (IsCancelled())
                 {
-                    executedStep.Events.Add(new ThermalStepEvent(step.Name, ThermalStepEventType.WaitTemperatureCanceled, executedStep.StartTime.Value, (int[])null, GetThermalStatus(false)));
+                    executedStep.Events.Add(new ThermalStepEvent(step.Name, ThermalStepEventType.ProtocolCanceled, executedStep.StartTime.Value, (int[])null, GetThermalStatus(false)));
                     break;
                 }
                 if (_continueToPreCollection)
@@ -735,7 +735,7 @@ namespace BranoTro.DerivedDevices
                     fanReady = step.FanReadyRange.Contain(currFanSpeed);
                     if (fanReady)
                     {
-                        executedStep.Events.Add(new ThermalStepEvent(step.Name, ThermalStepEventType.FanReady, executedStep.StartTime.Value, currFanSpeed, GetThermalStatus(false)));
+                        executedStep.Events.Add(new ThermalStepEvent(step.Name, ThermalStepEventType.FanSpeedReached, executedStep.StartTime.Value, currFanSpeed, GetThermalStatus(false)));
                         break;
                     }
                 }
@@ -743,7 +743,7 @@ namespace BranoTro.DerivedDevices
                 if ((DateTime.Now - startWaitTime).TotalSeconds >= step.MaximumWaitForFanReadyDuration)
                 {
                     // Save the existing data
-                    executedStep.Events.Add(new ThermalStepEvent(step.Name, ThermalStepEventType.FanReadyTimeout, executedStep.StartTime.Value, step.MaximumWaitForFanReadyDuration, GetThermalStatus(false)));
+                    executedStep.Events.Add(new ThermalStepEvent(step.Name, ThermalStepEventType.ExceedMaxWaitFanSpeedAndStopWaiting, executedStep.StartTime.Value, step.MaximumWaitForFanReadyDuration, GetThermalStatus(false)));
                     break;
                 }
 
@@ -752,7 +752,7 @@ namespace BranoTro.DerivedDevices
 
             if (step.StopProtocolIfStepFailed && !fanReady && !_continueToPreCollection)
             {
-                executedStep.Events.Add(new ThermalStepEvent(step.Name, ThermalStepEventType.AbortTemperatureWait, executedStep.StartTime.Value, (int[])null, GetThermalStatus(false)));
+                executedStep.Events.Add(new ThermalStepEvent(step.Name, ThermalStepEventType.ProtocolAbortedAsSpecified, executedStep.StartTime.Value, (int[])null, GetThermalStatus(false)));
                 stop_protocol = true;
             }
 
@@ -778,7 +778,7 @@ namespace BranoTro.DerivedDevices
 
                 if (IsCancelled())
                 {
-                    executedStep.Events.Add(new ThermalStepEvent(step.Name, ThermalStepEventType.WaitTemperatureCanceled, executedStep.StartTime.Value, (int[])null, GetThermalStatus(false)));
+                    executedStep.Events.Add(new ThermalStepEvent(step.Name, ThermalStepEventType.ProtocolCanceled, executedStep.StartTime.Value, (int[])null, GetThermalStatus(false)));
                     break;
                 }
 
@@ -790,7 +790,7 @@ namespace BranoTro.DerivedDevices
                     heatSinkReady &= step.HeatSinkReadyRanges[1].Contain(currHeatSinkTemps[1]);
                 if (heatSinkReady)
                 {
-                    executedStep.Events.Add(new ThermalStepEvent(step.Name, ThermalStepEventType.HeatSinkReady, executedStep.StartTime.Value, currHeatSinkTemps, GetThermalStatus(false)));
+                    executedStep.Events.Add(new ThermalStepEvent(step.Name, ThermalStepEventType.HeatSinkTemperatureReached, executedStep.StartTime.Value, currHeatSinkTemps, GetThermalStatus(false)));
                     
                     if (step.FanOnSchedule == FanOnWhen.IfMeetHeatSinkTemperature)
                     {
@@ -808,14 +808,14 @@ namespace BranoTro.DerivedDevices
                     if (!heatSinkReady && elapsedTime >= step.MaximumWaitForHeatSinkReadyDuration)
                     {
                         // Save the existing data
-                        executedStep.Events.Add(new ThermalStepEvent(step.Name, ThermalStepEventType.HeatSinkReadyTimeout, executedStep.StartTime.Value, step.MaximumWaitForHeatSinkReadyDuration, GetThermalStatus(false)));
+                        executedStep.Events.Add(new ThermalStepEvent(step.Name, ThermalStepEventType.ExceedMaxWaitHeatSinkTemperationDurationAndStopWaiting, executedStep.StartTime.Value, step.MaximumWaitForHeatSinkReadyDuration, GetThermalStatus(false)));
                         break;
                     }
 
                     if ((DateTime.Now - startingLogTime).TotalMilliseconds > _logInterval)
                     {
                         startingLogTime = DateTime.Now;
-                        executedStep.Events.Add(new ThermalStepEvent(step.Name, ThermalStepEventType.DataLogHeatSink, executedStep.StartTime.Value, currHeatSinkTemps, GetThermalStatus(false)));
+                        executedStep.Events.Add(new ThermalStepEvent(step.Name, ThermalStepEventType.WaitForReachingHeatsinkTemperatureLog, executedStep.StartTime.Value, currHeatSinkTemps, GetThermalStatus(false)));
                     }
 
                     // if step heat ready, update duration so it does not stop too early
@@ -864,7 +864,7 @@ namespace BranoTro.DerivedDevices
 
             if (step.StopProtocolIfStepFailed && !heatSinkReady && !_continueToPreCollection)
             {
-                executedStep.Events.Add(new ThermalStepEvent(step.Name, ThermalStepEventType.AbortTemperatureWait, executedStep.StartTime.Value, (int[])null, GetThermalStatus(false)));
+                executedStep.Events.Add(new ThermalStepEvent(step.Name, ThermalStepEventType.ProtocolAbortedAsSpecified, executedStep.StartTime.Value, (int[])null, GetThermalStatus(false)));
                 stop_protocol = true;
             }
 
@@ -887,7 +887,7 @@ namespace BranoTro.DerivedDevices
             {
                 if (IsCancelled())
                 {
-                    executedStep.Events.Add(new ThermalStepEvent(step.Name, ThermalStepEventType.WaitTemperatureCanceled, executedStep.StartTime.Value, (int[])null, GetThermalStatus(false)));
+                    executedStep.Events.Add(new ThermalStepEvent(step.Name, ThermalStepEventType.ProtocolCanceled, executedStep.StartTime.Value, (int[])null, GetThermalStatus(false)));
                     break;
                 }
                 if (_continueToPreCollection)
@@ -929,7 +929,7 @@ namespace BranoTro.DerivedDevices
                 {
                     // and record this is as the agreed temperature
                     double[] agreedTemps = new double[] { (currObjectTemps.Average() + currHeatSinkTemps.Average()) / 2.0, tempDeviation };
-                    executedStep.Events.Add(new ThermalStepEvent(step.Name, ThermalStepEventType.ControlTemperatureMatchesHeatSink, executedStep.StartTime.Value, agreedTemps, GetThermalStatus(false)));
+                    executedStep.Events.Add(new ThermalStepEvent(step.Name, ThermalStepEventType.ControlHeatSinkTemperatureAgreed, executedStep.StartTime.Value, agreedTemps, GetThermalStatus(false)));
                     
                     break;
                 }
@@ -940,7 +940,7 @@ namespace BranoTro.DerivedDevices
                     if (!agreed && elapsedTime >= step.MaximumWaitForControlAndHeatSinkTemperatureToAgree)
                     {
                         // Save the existing data
-                        executedStep.Events.Add(new ThermalStepEvent(step.Name, ThermalStepEventType.ControlTemperatureMatchesHeatSinkTimeout, executedStep.StartTime.Value, step.MaximumWaitForControlAndHeatSinkTemperatureToAgree, GetThermalStatus(false)));
+                        executedStep.Events.Add(new ThermalStepEvent(step.Name, ThermalStepEventType.ExceedMaxWaitControlHeatSinkTemperatureToAgreeAndStopWaiting, executedStep.StartTime.Value, step.MaximumWaitForControlAndHeatSinkTemperatureToAgree, GetThermalStatus(false)));
                         break;
                     }
 
@@ -950,7 +950,7 @@ namespace BranoTro.DerivedDevices
 
             if (step.StopProtocolIfStepFailed && !agreed && !_continueToPreCollection)
             {
-                executedStep.Events.Add(new ThermalStepEvent(step.Name, ThermalStepEventType.AbortTemperatureWait, executedStep.StartTime.Value, (int[])null, GetThermalStatus(false)));
+                executedStep.Events.Add(new ThermalStepEvent(step.Name, ThermalStepEventType.ProtocolAbortedAsSpecified, executedStep.StartTime.Value, (int[])null, GetThermalStatus(false)));
                 stop_protocol = true;
             }
 
@@ -987,7 +987,7 @@ namespace BranoTro.DerivedDevices
 
                 if (IsCancelled())
                 {
-                    executedStep.Events.Add(new ThermalStepEvent(step.Name, ThermalStepEventType.WaitTemperatureCanceled, executedStep.StartTime.Value, (int[])null, GetThermalStatus(false)));
+                    executedStep.Events.Add(new ThermalStepEvent(step.Name, ThermalStepEventType.ProtocolCanceled, executedStep.StartTime.Value, (int[])null, GetThermalStatus(false)));
                     break;
                 }
 
@@ -1007,7 +1007,7 @@ namespace BranoTro.DerivedDevices
                 // Stop Hold Step
                 if ((DateTime.Now - startDateTime).TotalSeconds >= step.HoldDurationAfterReady)
                 {
-                    executedStep.Events.Add(new ThermalStepEvent(step.Name, ThermalStepEventType.HoldEnd, executedStep.StartTime.Value, step.HoldDurationAfterReady, GetThermalStatus(false)));
+                    executedStep.Events.Add(new ThermalStepEvent(step.Name, ThermalStepEventType.HoldTimeCompleted, executedStep.StartTime.Value, step.HoldDurationAfterReady, GetThermalStatus(false)));
                     break;
                 }
 
@@ -1037,7 +1037,7 @@ namespace BranoTro.DerivedDevices
                 if ((DateTime.Now - startingLogTime).TotalMilliseconds > _logInterval)
                 {
                     startingLogTime = DateTime.Now;
-                    executedStep.Events.Add(new ThermalStepEvent(step.Name, ThermalStepEventType.DataLogHold, executedStep.StartTime.Value, (int[])null, GetThermalStatus(false)));
+                    executedStep.Events.Add(new ThermalStepEvent(step.Name, ThermalStepEventType.HoldTemperatureLog, executedStep.StartTime.Value, (int[])null, GetThermalStatus(false)));
                 }
             }
         }
@@ -1070,14 +1070,14 @@ namespace BranoTro.DerivedDevices
                 if (IsCancelled())
                 {
                     executedStep.Events.Add(new ThermalStepEvent(step.Name, ThermalStepEventType
-                        .WaitTemperatureCanceled, executedStep.StartTime.Value, (int[])null, GetThermalStatus(false)));
+                        .ProtocolCanceled, executedStep.StartTime.Value, (int[])null, GetThermalStatus(false)));
                     break;
                 }
 
                 // Stop Hold Step
                 if ((DateTime.Now - startDateTime).TotalSeconds >= step.HoldDurationAfterReady)
                 {
-                    executedStep.Events.Add(new ThermalStepEvent(step.Name, ThermalStepEventType.HoldEnd,
+                    executedStep.Events.Add(new ThermalStepEvent(step.Name, ThermalStepEventType.HoldTimeCompleted,
                         executedStep.StartTime.Value, step.HoldDurationAfterReady, GetThermalStatus(false)));
                     break;
                 }
@@ -1101,7 +1101,7 @@ namespace BranoTro.DerivedDevices
                 if ((DateTime.Now - startingLogTime).TotalMilliseconds > _logInterval)
                 {
                     startingLogTime = DateTime.Now;
-                    executedStep.Events.Add(new ThermalStepEvent(step.Name, ThermalStepEventType.DataLogHold, executedStep.StartTime.Value, (int[])null, GetThermalStatus(false)));
+                    executedStep.Events.Add(new ThermalStepEvent(step.Name, ThermalStepEventType.HoldTemperatureLog, executedStep.StartTime.Value, (int[])null, GetThermalStatus(false)));
                 }
             }
         }
@@ -1301,7 +1301,7 @@ namespace BranoTro.DerivedDevices
             // event : control temperature set or adjusted
             if (controlTemperatures != null)
             {
-                ThermalStepEventType type = adjusting ? ThermalStepEventType.ControlTemperatureAdjusted : ThermalStepEventType.ControlTemperatureSet;
+                ThermalStepEventType type = adjusting ? ThermalStepEventType.AdjustControlTemperature : ThermalStepEventType.SetControlTemperature;
                 executedStep.Events.Add(new ThermalStepEvent(step.Name, type, executedStep.StartTime.Value, controlTemperatures, GetThermalStatus(false)));
             }
         }
@@ -1396,7 +1396,7 @@ namespace BranoTro.DerivedDevices
             }
 
             // event : fan set or adjusted
-            ThermalStepEventType type = adjusting ? ThermalStepEventType.FanAdjusted : ThermalStepEventType.FanSet;
+            ThermalStepEventType type = adjusting ? ThermalStepEventType.AdjustFanSpeed : ThermalStepEventType.SetFanSpeed;
             executedStep.Events.Add(new ThermalStepEvent(step.Name, type, executedStep.StartTime.Value, new double[] { speed }, GetThermalStatus(false)));
         }
 

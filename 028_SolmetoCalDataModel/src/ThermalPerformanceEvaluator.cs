@@ -36,11 +36,11 @@ namespace SolmetoCal.DataModel
 
             switch (execStep.ModelStep.PerformanceCriteria.Type)
             {
-                case PerformanceType.TemperatureReached:
+                case PerformanceType.TemperatureReachedWithCurrentDirection:
                     result = EvaluateTemperatureReachedWithCurrentDirection(execStep, out formatedResults, out resultsForReport, out resultsForExport);
                     break;
 
-                case PerformanceType.FanSpeedMeasurement:
+                case PerformanceType.FanSpeed:
                     result = EvaluateFanSpeed(execStep, out formatedResults, out resultsForReport, out resultsForExport);
                     break;
 
@@ -52,11 +52,11 @@ namespace SolmetoCal.DataModel
                     result = EvaluateObjectAndHeatSinkTemperatureAgreement(execStep, out formatedResults, out resultsForReport, out resultsForExport);
                     break;
 
-                case PerformanceType.AmbientTemperatureAccuracy:
+                case PerformanceType.AmbientTemperature:
                     result = EvaluateAmbientTemperature(execStep, out formatedResults, out resultsForReport, out resultsForExport);
                     break;
 
-                case PerformanceType.AmbientHumidityAccuracy:
+                case PerformanceType.AmbientHumidity:
                     result = EvaluateAmbientHumidity(execStep, out formatedResults, out resultsForReport, out resultsForExport);
                     break;
 
@@ -68,7 +68,7 @@ namespace SolmetoCal.DataModel
                     result = EvaluateACOutputTemperatureChange(execStep, out formatedResults, out resultsForReport, out resultsForExport);
                     break;
                 
-                case PerformanceType.Cartridge:
+                case PerformanceType.CartridgeTemperature:
                     result = EvaluateCartridgeTemperature(execStep, cartridgeData, out formatedResults, out resultsForReport, out resultsForExport);
                     break;
 
@@ -107,9 +107,9 @@ namespace SolmetoCal.DataModel
 
             foreach (var item in execSteps)
             {
-                if (item.ModelStep.PerformanceCriteria?.Type == PerformanceType.AmbientTemperatureAccuracy && item.ModelStep.DeviceID == "Main")
+                if (item.ModelStep.PerformanceCriteria?.Type == PerformanceType.AmbientTemperature && item.ModelStep.DeviceID == "Main")
                 {
-                    var lastEvent = item.Events?.LastOrDefault(x => x.EventType == ThermalStepEventType.ObservationInterval);
+                    var lastEvent = item.Events?.LastOrDefault(x => x.EventType == ThermalStepEventType.HoldTimeCompleted);
                     if (lastEvent?.MonitoringData == null)
                         return double.NaN;
 
@@ -150,8 +150,8 @@ namespace SolmetoCal.DataModel
 
             // Start and end are the last StartOfStep and the last ObservationInterval events. If
             // either has no monitoring data the step fails with empty lists rather than throwing.
-            var startData = execStep?.Events?.LastOrDefault(x => x.EventType == ThermalStepEventType.StartOfStep)?.MonitoringData;
-            var endData = execStep?.Events?.LastOrDefault(x => x.EventType == ThermalStepEventType.ObservationInterval)?.MonitoringData;
+            var startData = execStep?.Events?.LastOrDefault(x => x.EventType == ThermalStepEventType.StepStarted)?.MonitoringData;
+            var endData = execStep?.Events?.LastOrDefault(x => x.EventType == ThermalStepEventType.HoldTimeCompleted)?.MonitoringData;
 
             if (startData == null || endData == null)
                 return false;
@@ -244,7 +244,7 @@ namespace SolmetoCal.DataModel
             resultsForReport = new List<string>();
             resultsForExport = new List<Tuple<string, string>>();
 
-            var endData = execStep?.Events?.LastOrDefault(x => x.EventType == ThermalStepEventType.ObservationInterval)?.MonitoringData;
+            var endData = execStep?.Events?.LastOrDefault(x => x.EventType == ThermalStepEventType.HoldTimeCompleted)?.MonitoringData;
             if (endData == null)
                 return false;
 
@@ -287,7 +287,7 @@ namespace SolmetoCal.DataModel
             resultsForReport = new List<string>();
             resultsForExport = new List<Tuple<string, string>>();
 
-            var endData = execStep?.Events?.LastOrDefault(x => x.EventType == ThermalStepEventType.ObservationInterval)?.MonitoringData;
+            var endData = execStep?.Events?.LastOrDefault(x => x.EventType == ThermalStepEventType.HoldTimeCompleted)?.MonitoringData;
             if (endData == null)
                 return false;
 
@@ -358,7 +358,7 @@ namespace SolmetoCal.DataModel
             resultsForReport = new List<string>();
             resultsForExport = new List<Tuple<string, string>>();
 
-            var endData = execStep?.Events?.LastOrDefault(x => x.EventType == ThermalStepEventType.ObservationInterval)?.MonitoringData;
+            var endData = execStep?.Events?.LastOrDefault(x => x.EventType == ThermalStepEventType.HoldTimeCompleted)?.MonitoringData;
             if (endData == null)
                 return false;
 
@@ -423,7 +423,7 @@ namespace SolmetoCal.DataModel
             resultsForReport = new List<string>();
             resultsForExport = new List<Tuple<string, string>>();
 
-            var endData = execStep?.Events?.LastOrDefault(x => x.EventType == ThermalStepEventType.ObservationInterval)?.MonitoringData;
+            var endData = execStep?.Events?.LastOrDefault(x => x.EventType == ThermalStepEventType.HoldTimeCompleted)?.MonitoringData;
             if (endData == null)
                 return false;
 
@@ -489,7 +489,7 @@ namespace SolmetoCal.DataModel
             resultsForReport = new List<string>();
             resultsForExport = new List<Tuple<string, string>>();
 
-            var data = execStep?.Events?.LastOrDefault(x => x.EventType == ThermalStepEventType.ObservationInterval)?.MonitoringData;
+            var data = execStep?.Events?.LastOrDefault(x => x.EventType == ThermalStepEventType.HoldTimeCompleted)?.MonitoringData;
             if (data == null)
                 return false;
 
@@ -518,8 +518,8 @@ namespace SolmetoCal.DataModel
             resultsForReport = new List<string>();
             resultsForExport = new List<Tuple<string, string>>();
 
-            var startData = execStep?.Events?.LastOrDefault(x => x.EventType == ThermalStepEventType.StartOfStep)?.MonitoringData;
-            var endData = execStep?.Events?.LastOrDefault(x => x.EventType == ThermalStepEventType.ObservationInterval)?.MonitoringData;
+            var startData = execStep?.Events?.LastOrDefault(x => x.EventType == ThermalStepEventType.StepStarted)?.MonitoringData;
+            var endData = execStep?.Events?.LastOrDefault(x => x.EventType == ThermalStepEventType.HoldTimeCompleted)?.MonitoringData;
 
             if (startData == null || endData == null)
                 return false;
@@ -578,8 +578,8 @@ namespace SolmetoCal.DataModel
             resultsForReport = new List<string>();
             resultsForExport = new List<Tuple<string, string>>();
 
-            var startData = execStep?.Events?.LastOrDefault(x => x.EventType == ThermalStepEventType.StartOfStep)?.MonitoringData;
-            var endData = execStep?.Events?.LastOrDefault(x => x.EventType == ThermalStepEventType.ObservationInterval)?.MonitoringData;
+            var startData = execStep?.Events?.LastOrDefault(x => x.EventType == ThermalStepEventType.StepStarted)?.MonitoringData;
+            var endData = execStep?.Events?.LastOrDefault(x => x.EventType == ThermalStepEventType.HoldTimeCompleted)?.MonitoringData;
 
             if (startData == null || endData == null)
                 return false;
@@ -672,8 +672,8 @@ namespace SolmetoCal.DataModel
             resultsForExport = new List<Tuple<string, string>>();
 
             // Start data is not used in the calculation, but its absence still fails the step.
-            var startData = execStep?.Events?.LastOrDefault(x => x.EventType == ThermalStepEventType.StartOfStep)?.MonitoringData;
-            var endData = execStep?.Events?.LastOrDefault(x => x.EventType == ThermalStepEventType.ObservationInterval)?.MonitoringData;
+            var startData = execStep?.Events?.LastOrDefault(x => x.EventType == ThermalStepEventType.StepStarted)?.MonitoringData;
+            var endData = execStep?.Events?.LastOrDefault(x => x.EventType == ThermalStepEventType.HoldTimeCompleted)?.MonitoringData;
 
             if (startData == null || endData == null)
                 return false;
@@ -743,8 +743,8 @@ namespace SolmetoCal.DataModel
             formatedResults = "";
             resultsForReport = new List<string>();
             resultsForExport = new List<Tuple<string, string>>();
-            var startData = execStep?.Events?.LastOrDefault(x => x.EventType == ThermalStepEventType.StartOfStep)?.MonitoringData;
-            var endData = execStep?.Events?.LastOrDefault(x => x.EventType == ThermalStepEventType.ObservationInterval)?.MonitoringData;
+            var startData = execStep?.Events?.LastOrDefault(x => x.EventType == ThermalStepEventType.StepStarted)?.MonitoringData;
+            var endData = execStep?.Events?.LastOrDefault(x => x.EventType == ThermalStepEventType.HoldTimeCompleted)?.MonitoringData;
 
             if (startData == null || endData == null)
                 return false;

@@ -36,7 +36,7 @@ namespace BranoTro
             // Preloading the EOS application environment
             try
             {
-                BranoTroEnvironment.Initialize(BranoTroApplicationType.CentralWorkstationApplication);
+                BranoTroEnvironment.Initialize(BranoTroApplicationType.CentralPC);
                 BranoTroException.LoadErrorCodeDictionary();
 
                 // The shared container is set before the singletons below and before the view

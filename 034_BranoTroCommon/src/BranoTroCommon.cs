@@ -27,35 +27,20 @@ namespace BranoTro.Common
     /// Serialized as the EnumMember strings, so renaming a value breaks stored JSON and the numbers
     /// themselves are not saved.
     /// </summary>
-    [JsonConverter(typeof(StringEnumConverter))]
+    [JsonConverter(typeof(FormerNamesEnumConverter))]
     public enum ImagingModeName
     {
         [EnumMember(Value = "None")]
         None = 0,
         [EnumMember(Value = "Brightfield")]
+        [FormerNames("BF")]
         Brightfield = 1,
-        BF = Brightfield,
-        BrightField = Brightfield,
         [EnumMember(Value = "Green fluorescence")]
+        [FormerNames("FL1", "FLBlue", "Fluorescent_Green", "FluoroGreen1", "G", "Green", "GreenFL", "Greenfield")]
         GreenFluorescence = 2,
-        FL1 = GreenFluorescence,
-        FLBlue = GreenFluorescence,
-        Fluorescent_Green = GreenFluorescence,
-        FluoroGreen1 = GreenFluorescence,
-        G = GreenFluorescence,
-        Green = GreenFluorescence,
-        GreenFL = GreenFluorescence,
-        Greenfield = GreenFluorescence,
         [EnumMember(Value = "Red fluorescence")]
+        [FormerNames("FL2", "FLRed", "Fluorescent_Red", "FluoroRed", "R", "Red", "RedFL", "Redfield")]
         RedFluorescence = 3,
-        FL2 = RedFluorescence,
-        FLRed = RedFluorescence,
-        Fluorescent_Red = RedFluorescence,
-        FluoroRed = RedFluorescence,
-        R = RedFluorescence,
-        Red = RedFluorescence,
-        RedFL = RedFluorescence,
-        Redfield = RedFluorescence,
         [EnumMember(Value = "DOD")] DOD = RedFluorescence + 1,
         [EnumMember(Value = "DartClassic")] DartClassic = DOD + 1,
         [EnumMember(Value = "G3_Trajectory")] G3_Trajectory = DartClassic + 1,
@@ -139,7 +124,7 @@ namespace BranoTro.Common
     /// The numeric values hold the temperatures in °C where there is one; JSON stores the
     /// EnumMember string, so those strings must stay stable.
     /// </summary>
-    [JsonConverter(typeof(StringEnumConverter))]
+    [JsonConverter(typeof(FormerNamesEnumConverter))]
     public enum Temperature
     {
         /// <summary>
@@ -183,6 +168,7 @@ namespace BranoTro.Common
         [IsCool(false)]
         [IsWarm(false)]
         [EnumMember(Value = "IdleByTemperature")]
+        [FormerNames("Default")]
         IdleByTemperature = 0,
 
         [Description("Environmental temperature.  Not controlled.")]
@@ -192,6 +178,7 @@ namespace BranoTro.Common
         [IsCool(false)]
         [IsWarm(false)]
         [EnumMember(Value = "Ambient")]
+        [FormerNames("Room", "MC_Temp_25C")]
         Ambient = 25,
 
         [Description("Environment temperature with forced air flow.")]
@@ -280,20 +267,8 @@ namespace BranoTro.Common
         [IsCool(false)]
         [IsWarm(false)]
         [EnumMember(Value = "Invalid")]
-        Invalid = -999,
-
-        // Names other files use for "no temperature chosen" / "no setting" (aliases, same values).
-        None = Invalid,
-        NotSet = Invalid,
-        NoTemperatureDefined = Invalid,
-        INVALID_TEMPERATURE = Invalid, // 011 SampleProcessorModule
-        Default = IdleByTemperature,
-        // 027 MagneticCore's names for the uncontrolled room temperature (aliases, same value).
-        Room = Ambient,
-        MC_Temp_25C = Ambient,
-        AMBIENT = Ambient,
-        // 032 TemperatureViewModel's name for a display name that matches no setting.
-        Unknown = Invalid
+        [FormerNames("None", "NotSet", "NoTemperatureDefined", "INVALID_TEMPERATURE", "Unknown")]
+        Invalid = -999
     }
 
     [JsonConverter(typeof(StringEnumConverter))]

@@ -13,7 +13,7 @@ namespace BranoTro.Common
         { [EnumMember(Value = "Circle")] Circle, [EnumMember(Value = "Cross")] Cross, [EnumMember(Value = "Rectangular")] Rectangular, [EnumMember(Value = "Square")] Square }
         // FiducialIndex for DetectedFiducial: Center=-1; Origin=0; Fiducial1=1; Fiducial2=2; Fiducial3=3
         // FiducialIndex for blueprint holder's fiducials: Origin=0; Fiducial1=1; Fiducial2=2; Fiducial3=3
-        public enum FiducialIndex { Center = -1, Origin = 0, Index0 = Origin, Fiducial1 = 1, TopLeft = Fiducial1, Fiducial2 =2, TopRight = Fiducial2, Fiducial3 = 3, LowerRight = Fiducial3};
+        public enum FiducialIndex { Center = -1, Origin = 0, Fiducial1 = 1, Fiducial2 =2, Fiducial3 = 3};
 
         public FiducialImageShape Shape { get; set; }
         public Size2D ImageSize { get; set; }

@@ -239,8 +239,6 @@ namespace BranoTro.ExceptionHandler
     {
         [EnumMember(Value = "Recoverable")] Recoverable,
         [EnumMember(Value = "Fatal")] Fatal,
-        // the name 003 uses for errors that need a reboot
-        Critical = Fatal,
     }
 
     /// <summary>

@@ -415,7 +415,7 @@ namespace BranoTro.Reports
             List<int> channels = ed.Samples.Select(x => x.Channel).Distinct().ToList();
 
             // GetSelectedModeImages gives (first image, mode 1, mode 2, mode 3) with an empty LxImage for a missing mode; a missing mode is null here.
-            var finalSelectedImageSets = finalImageSet.GetSelectedModeImages(ImagingModeName.BF, ImagingModeName.FLBlue, ImagingModeName.FLRed).Select(x => (BF: x.Item2?.ChannelInfo != null ? x.Item2 : null, FLBlue: x.Item3?.ChannelInfo != null ? x.Item3 : null, FLRed: x.Item4?.ChannelInfo != null ? x.Item4 : null));
+            var finalSelectedImageSets = finalImageSet.GetSelectedModeImages(ImagingModeName.Brightfield, ImagingModeName.GreenFluorescence, ImagingModeName.RedFluorescence).Select(x => (BF: x.Item2?.ChannelInfo != null ? x.Item2 : null, FLBlue: x.Item3?.ChannelInfo != null ? x.Item3 : null, FLRed: x.Item4?.ChannelInfo != null ? x.Item4 : null));
             // Each channel gets an equal share of the region height, after the outer margins and
             // the 15-point gaps between channels are removed. For example, a region 500 high with
             // 3 channels gives (500 - 20 - 30) / 3 = 150 per channel. With no samples,

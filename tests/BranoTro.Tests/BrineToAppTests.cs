@@ -79,7 +79,7 @@ namespace BranoTro.Tests
         /// </summary>
         private ProtocolOperation RunProtocolWaitingForNext(out InstrumentProtocol protocol)
         {
-            var prompt = Op("insert-cartridge", ProtocolAdvance.MANUAL);
+            var prompt = Op("insert-cartridge", ProtocolAdvance.NEXT);
             // Its Next is answered on the instrument, so the main screen shows the button.
             prompt.NextCommand.OnInstrument = true;
             protocol = new InstrumentProtocol
@@ -136,7 +136,7 @@ namespace BranoTro.Tests
         [Fact]
         public void OkCommand_OnALockedInstrument_UnlocksItToInitializing()
         {
-            _instrumentData.InstrumentState = InstrumentState.Locked;
+            _instrumentData.InstrumentState = InstrumentState.CheckLocking;
             Assert.True(_viewModel.ShowNextButton);
             Assert.Equal(BranoTroStrings.UnlockedButtonLabel, _viewModel.NextButtonLabel);
 

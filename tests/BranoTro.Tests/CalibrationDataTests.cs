@@ -249,8 +249,8 @@ namespace BranoTro.Tests
             {
                 Events = new List<ThermalStepEvent>
                 {
-                    new ThermalStepEvent { EventType = ThermalStepEventType.StartOfStep, MonitoringData = start },
-                    new ThermalStepEvent { EventType = ThermalStepEventType.ObservationInterval, MonitoringData = end },
+                    new ThermalStepEvent { EventType = ThermalStepEventType.StepStarted, MonitoringData = start },
+                    new ThermalStepEvent { EventType = ThermalStepEventType.HoldTimeCompleted, MonitoringData = end },
                 }
             };
         }

@@ -37,7 +37,7 @@ namespace BranoTro.Tests
 
         public CentralLinkTests()
         {
-            BranoTroEnvironment.Initialize(BranoTroApplicationType.CentralWorkstationApplication);
+            BranoTroEnvironment.Initialize(BranoTroApplicationType.CentralPC);
             _container = new UnityContainer();
             _container.RegisterSingleton<IEventAggregator, EventAggregator>();
             _container.RegisterSingleton<CentralSystemData>();

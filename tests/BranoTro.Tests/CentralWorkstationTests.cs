@@ -126,7 +126,7 @@ namespace BranoTro.Tests
             // Protocol step: a protocol and an explicit temperature.
             setup.SetInstrumentProtocol(new InstrumentProtocol { Name = "P1" }, Temperature.Ambient);
             Assert.NotNull(setup.Protocol);
-            Assert.NotEqual(Temperature.NoTemperatureDefined, setup.RunTemperature);
+            Assert.NotEqual(Temperature.Invalid, setup.RunTemperature);
             Assert.False(setup.ProtocolLevitationDurationHasError);
 
             // Samples step: every enabled lane needs a name.

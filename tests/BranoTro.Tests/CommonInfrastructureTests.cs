@@ -19,10 +19,10 @@ namespace BranoTro.Tests
             {
                 OperationID = "SCAN",
                 InstrumentOperationID = ProtocolOperationType.IOP_FullScan,
-                AdvanceType = ProtocolAdvance.MANUAL,
-                DisplayColorType = LEDColorType.Run,
+                AdvanceType = ProtocolAdvance.NEXT,
+                DisplayColorType = LEDColorType.Running,
             };
-            var step = new ProtocolStep { Name = "LEVITATION", State = ProtocolState.ERROR };
+            var step = new ProtocolStep { Name = "LEVITATION", State = ProtocolState.ERRORED };
             step.Operations.Add(op);
             var protocol = new InstrumentProtocol { Name = "Run", ObjectType = ProtocolObjectType.CartridgeQC };
             protocol.Steps.Add(step);
@@ -36,7 +36,7 @@ namespace BranoTro.Tests
             Serialization.ToJsonFile(file, MakeProtocol());
 
             string json = File.ReadAllText(file);
-            // Aliases are written as the original member's EnumMember string.
+            // Members are written as their EnumMember strings.
             Assert.Contains("\"ERRORED\"", json);
             Assert.Contains("\"AdvanceType\": \"NEXT\"", json);
             Assert.Contains("\"Running\"", json);
@@ -81,10 +81,10 @@ namespace BranoTro.Tests
             Assert.Equal("SolmetoCal", new DirectoryInfo(Path.GetDirectoryName(calLog)).Parent.Name);
             Assert.True(Directory.Exists(Path.GetDirectoryName(calLog)));
 
-            // The central workstation is one application whichever name the caller uses.
-            string central = BranoTroEnvironment.GetApplicationFilePath(BranoTroApplicationType.CentralWorkstationApplication, BranoTroPath.CentralAccumulation, BranoTroEnvironment.RunLogFilename);
-            Assert.Equal(central, BranoTroEnvironment.GetApplicationFilePath(BranoTroApplicationType.Solmeto, BranoTroPath.Logs, BranoTroEnvironment.RunLogFilename));
-            Assert.Equal(central, BranoTroEnvironment.GetApplicationFilePath(BranoTroApplicationType.CentralClient, BranoTroPath.AppDataLog, BranoTroEnvironment.RunLogFilename));
+            // The central workstation's log folder is one folder whichever name the caller uses.
+            string central = BranoTroEnvironment.GetApplicationFilePath(BranoTroApplicationType.CentralPC, BranoTroPath.CentralAccumulation, BranoTroEnvironment.RunLogFilename);
+            Assert.Equal(central, BranoTroEnvironment.GetApplicationFilePath(BranoTroApplicationType.CentralPC, BranoTroPath.Logs, BranoTroEnvironment.RunLogFilename));
+            Assert.Equal(central, BranoTroEnvironment.GetApplicationFilePath(BranoTroApplicationType.CentralPC, BranoTroPath.AppDataLog, BranoTroEnvironment.RunLogFilename));
             Assert.NotEqual(central, calLog);
 
             // Shipped configuration is found next to the program.

@@ -278,14 +278,14 @@ namespace BranoTro.Tests
             // so the step waited for it before reporting the temperature reached.
             ThermalStepEvent reached = executedStep.Events.Single(x => x.EventType == ThermalStepEventType.ControlTemperatureReached);
             Assert.True(reached.ElaspedTime > 5, $"reached after {reached.ElaspedTime} s");
-            Assert.Equal(ThermalStepEventType.StepComplete, executedStep.Events.Last(x => x.EventType != ThermalStepEventType.ProtocolComplete).EventType);
+            Assert.Equal(ThermalStepEventType.IsStepCompleted, executedStep.Events.Last(x => x.EventType != ThermalStepEventType.IsProtocolCompleted).EventType);
 
             CommandMessage protocolReturned = Callback(CommandType.MCThermalProtocolReturned);
             Assert.Equal(true.ToString(), protocolReturned.CommandParams[Key(ParamsId.Completed)]);
             var executed = Serialization.FromJson<ExecutedTemperatureControlProtocol>(protocolReturned.CommandParams[Key(ParamsId.MagCoreExecutedProtocol)]);
             Assert.True(executed.IsCompleted);
             Assert.True(executed.NoError);
-            Assert.Equal(ThermalStepEventType.ProtocolComplete, executed.ExecutedThermalSteps.Single().Events.Last().EventType);
+            Assert.Equal(ThermalStepEventType.IsProtocolCompleted, executed.ExecutedThermalSteps.Single().Events.Last().EventType);
 
             Assert.Equal(37.0, _devices.Tec.TecTemperature.GetCurrTemperature(main));
 
@@ -370,11 +370,11 @@ namespace BranoTro.Tests
                 Assert.Equal((int)CommandType.STATUS_LED_SET_TYPE_COLOR_RE, reply.CommandID);
                 return reply;
             }
-            Assert.Equal(StatusCode.OK, ByType(LEDColorType.Run).CommandStatusCode);
-            Assert.Equal(LEDColorType.Run, led.LEDColorType);
+            Assert.Equal(StatusCode.OK, ByType(LEDColorType.Running).CommandStatusCode);
+            Assert.Equal(LEDColorType.Running, led.LEDColorType);
             // A type with no configured colour is refused and the shown colour stays.
             Assert.Equal(StatusCode.Fail, ByType(LEDColorType.Initialization).CommandStatusCode);
-            Assert.Equal(LEDColorType.Run, led.LEDColorType);
+            Assert.Equal(LEDColorType.Running, led.LEDColorType);
 
             var rgb = new CommandMessage(CommandType.STATUS_LED_SET_RGB_LIGHT);
             rgb.CommandParams[Key(ParamsId.STATUS_LED_RED_VALUE)] = "255";

@@ -94,6 +94,23 @@ namespace BranoTro.Tests
         }
 
         [Fact]
+        public void RunAtAmbientIsShownAndSavedAsAmbient()
+        {
+            string path = _provider.SaveExperiment(NewExperiment());
+
+            // The run file keeps the members' own names; the run PDF's summary row (037
+            // PDFReportGenerator) shows RunTemperatureName of the loaded run.
+            string json = File.ReadAllText(path);
+            Assert.Contains("\"RunTemperature\": \"Ambient\"", json);
+            Assert.Contains("\"Brightfield\"", json);
+            Assert.Equal("Ambient", _provider.LoadExperiment(path).RunTemperatureName);
+
+            // A file that holds another part's name for the value still reads.
+            File.WriteAllText(path, json.Replace("\"RunTemperature\": \"Ambient\"", "\"RunTemperature\": \"Room\""));
+            Assert.Equal(Temperature.Ambient, _provider.LoadExperiment(path).RunTemperature);
+        }
+
+        [Fact]
         public async Task DeletedExperimentIsNoLongerListed()
         {
             var ed = NewExperiment();

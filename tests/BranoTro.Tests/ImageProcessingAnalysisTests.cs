@@ -221,7 +221,7 @@ namespace BranoTro.Tests
 
                 Assert.Null(typeInError);
                 Assert.True(opened.HasResultFor(AnalysisType.Profile));
-                Assert.True(opened.HasResultFor(AnalysisType.FluorescenceProfile));
+                Assert.True(opened.HasResultFor(AnalysisType.Profile));
                 Assert.False(opened.HasResultFor(AnalysisType.Fractionation));
                 string json = File.ReadAllText(Path.Combine(folder, "ProfileAnalysis", "Profile.json"));
                 Assert.True(json.Contains("\"AnalysisType\": \"Profile\""), json.Substring(0, 400));

@@ -55,7 +55,7 @@ namespace BranoTro.Tests
         /// </summary>
         internal static IUnityContainer StartInstrumentApp(Action<SystemConfig> configure = null)
         {
-            BranoTroEnvironment.Initialize(BranoTroApplicationType.BrineTo);
+            BranoTroEnvironment.Initialize(BranoTroApplicationType.Instrument);
             BranoTroException.LoadErrorCodeDictionary();
             var container = new UnityContainer();
             container.RegisterSingleton<IEventAggregator, EventAggregator>();
@@ -107,9 +107,9 @@ namespace BranoTro.Tests
         }
 
         private const string CoreFile = "202.cdf";
-        private static string RunningXml => BranoTroEnvironment.GetApplicationFilePath(BranoTroApplicationType.BrineTo, BranoTroPath.AppDataFolder, "running.xml");
+        private static string RunningXml => BranoTroEnvironment.GetApplicationFilePath(BranoTroApplicationType.Instrument, BranoTroPath.AppDataFolder, "running.xml");
         private const string ScanLinesFile = "simulated_channel_scanLines.json";
-        private static string InstalledScanLinesFile => BranoTroEnvironment.GetApplicationFilePath(BranoTroApplicationType.BrineTo, BranoTroPath.AppDataConfiguration, ScanLinesFile);
+        private static string InstalledScanLinesFile => BranoTroEnvironment.GetApplicationFilePath(BranoTroApplicationType.Instrument, BranoTroPath.AppDataConfiguration, ScanLinesFile);
 
         /// <summary>
         /// The shipped simulated channel scan lines installed where a run's start reads them (and OnSaveScanLine
@@ -121,7 +121,7 @@ namespace BranoTro.Tests
             File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Config", ScanLinesFile), installed, true);
             return installed;
         }
-        private static string InstalledCoreFile => BranoTroEnvironment.GetApplicationFilePath(BranoTroApplicationType.BrineTo, BranoTroPath.ApplicationLocalData, CoreFile);
+        private static string InstalledCoreFile => BranoTroEnvironment.GetApplicationFilePath(BranoTroApplicationType.Instrument, BranoTroPath.ApplicationLocalData, CoreFile);
 
         /// <summary>
         /// The device processors (FTDI, NI digital I/O, TEC, clamp) allow one instance per process and never
@@ -162,7 +162,7 @@ namespace BranoTro.Tests
             Initialize(_instrument);
 
             var data = _instrument.InstrumentData;
-            Assert.Contains(data.InstrumentState, new[] { InstrumentState.Idle, InstrumentState.READY });
+            Assert.Contains(data.InstrumentState, new[] { InstrumentState.Idle, InstrumentState.Idle });
             Assert.True(_instrument.SystemConfig.IsSimulated);
             Assert.True(_instrument.SystemConfig.XYZStage.IsSimulated && _instrument.SystemConfig.Camera.IsSimulated && _instrument.SystemConfig.Clamp.IsSimulated);
             Assert.NotNull(_instrument.XYZStageControl.XYZStage);
@@ -191,9 +191,9 @@ namespace BranoTro.Tests
             Assert.True(SpinWait.SpinUntil(() => !engine.ProtocolRunning, Wait));
 
             // Next, back and cancel from the central side.
-            var check = Op("check", ProtocolAdvance.MANUAL);
+            var check = Op("check", ProtocolAdvance.NEXT);
             check.BackOperationID = "fill";
-            var load = Step("LOAD", "CHECK", Op("prompt", ProtocolAdvance.MANUAL));
+            var load = Step("LOAD", "CHECK", Op("prompt", ProtocolAdvance.NEXT));
             var checkStep = Step("CHECK", "SCAN", Op("fill"), check);
             checkStep.StepOnCancel = "UNLOAD";
             Send(Start(Protocol(load, checkStep, Step("SCAN", null, Op("scan")), Step("UNLOAD", null, Op("unload")))));
@@ -290,7 +290,7 @@ namespace BranoTro.Tests
             {
                 ImageFilename = "focus.png",
                 ChannelInfo = new ChannelInfo { Channel = 1, ChannelScanType = ScanType.PrescanIdentification, ChannelScanIndex = 1, CartridgeScanIndex = 1 },
-                CaptureMode = new ImagingModeEx { Name = ImagingModeName.BF },
+                CaptureMode = new ImagingModeEx { Name = ImagingModeName.Brightfield },
             });
             string path = Path.Combine(folder, "simulation.exp");
             Serialization.ToJsonFile(path, run);

@@ -19,7 +19,7 @@ namespace BranoTro.Tests
         {
             var session = PairedSession();
             var protocol = InstrumentControlTests.Protocol(
-                InstrumentControlTests.Step("IMAGING", "SCAN", InstrumentControlTests.Op("review", ProtocolAdvance.MANUAL)),
+                InstrumentControlTests.Step("IMAGING", "SCAN", InstrumentControlTests.Op("review", ProtocolAdvance.NEXT)),
                 InstrumentControlTests.Step("SCAN", null, InstrumentControlTests.Op("scan")));
             var ed = Serialization.FromJson<ExperimentData>(InstrumentControlTests.Start(protocol).CommandParams[ApiConstants.apiKeys[ParamsId.experiment]]);
             ed.InstrumentIPAddress = session.IPAddress;

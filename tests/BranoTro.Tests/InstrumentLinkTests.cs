@@ -78,7 +78,7 @@ namespace BranoTro.Tests
             });
             InstrumentControlTests.Initialize(container.Resolve<InstrumentControl>());
 
-            BranoTroEnvironment.Initialize(BranoTroApplicationType.CentralWorkstationApplication);
+            BranoTroEnvironment.Initialize(BranoTroApplicationType.CentralPC);
             centralScanLines = InstrumentControlTests.InstallScanLines();
             container.RegisterSingleton<CentralSystemData>();
             container.RegisterSingleton<CentralControl>();
@@ -128,7 +128,7 @@ namespace BranoTro.Tests
             var session = PairedSession();
             // The instrument's configuration comes back with the pairing.
             Assert.Equal(_instrument.SystemConfig.Network.InstrumentPort, session.InstrumentConfiguration.Network.InstrumentPort);
-            var prompt = InstrumentControlTests.Op("insert", ProtocolAdvance.MANUAL);
+            var prompt = InstrumentControlTests.Op("insert", ProtocolAdvance.NEXT);
             var protocol = InstrumentControlTests.Protocol(InstrumentControlTests.Step("INSERT", "SCAN", prompt), InstrumentControlTests.Step("SCAN", null, InstrumentControlTests.Op("scan")));
             var start = InstrumentControlTests.Start(protocol);
             var ed = Serialization.FromJson<ExperimentData>(start.CommandParams[ApiConstants.apiKeys[ParamsId.experiment]]);

@@ -99,7 +99,7 @@ namespace BranoTro.Tests
         {
             // LicenseController's gate (IsAnalysisEnabled) on the licence it starts from and keeps
             // after a refused key. Only the licensed feature holds the three; None holds none of them.
-            var analyses = new[] { AnalysisType.FractionationBox, AnalysisType.LevitationSlope, AnalysisType.Profile };
+            var analyses = new[] { AnalysisType.Fractionation, AnalysisType.Levitation, AnalysisType.Profile };
             foreach (var analysis in analyses)
             {
                 Assert.False(LicensedAnalyses.IsAnalysisEnabled(new FeatureLicense(), analysis), analysis + " opened without a licence");

@@ -167,7 +167,7 @@ namespace BranoTro.Tests
                 {
                     ImageFilename = "ch1_bf.png",
                     ChannelInfo = new ChannelInfo { Channel = 1, ChannelScanType = ScanType.PrescanIdentification, ChannelScanIndex = 1, CartridgeScanIndex = 1 },
-                    CaptureMode = new ImagingModeEx { Name = ImagingModeName.BF },
+                    CaptureMode = new ImagingModeEx { Name = ImagingModeName.Brightfield },
                 },
             };
 

@@ -105,7 +105,7 @@ namespace BranoTro.Tests
         [Fact]
         public void Next_moves_a_manual_operation_on_to_the_next_step()
         {
-            var prompt = Op("insert-cartridge", ProtocolAdvance.MANUAL);
+            var prompt = Op("insert-cartridge", ProtocolAdvance.NEXT);
             var protocol = Protocol(Step("INSERT", "RUN", prompt), Step("RUN", null, Op("run-1")));
 
             _engine.RunProtocol(protocol);
@@ -123,7 +123,7 @@ namespace BranoTro.Tests
         [Fact]
         public void Goto_takes_the_step_on_goto_instead_of_the_step_on_success()
         {
-            var prompt = Op("ask", ProtocolAdvance.MANUAL);
+            var prompt = Op("ask", ProtocolAdvance.NEXT);
             var ask = Step("ASK", "NORMAL", prompt);
             ask.StepOnGoto = "SHORTCUT";
             var protocol = Protocol(ask, Step("NORMAL", null, Op("normal-1")), Step("SHORTCUT", null, Op("shortcut-1")));
@@ -142,7 +142,7 @@ namespace BranoTro.Tests
         public void Back_runs_the_back_operations_and_repeats_the_step_from_the_back_operation()
         {
             var fill = Op("fill");
-            var check = Op("check", ProtocolAdvance.MANUAL);
+            var check = Op("check", ProtocolAdvance.NEXT);
             check.BackOperationID = "fill";
             check.BackOperations.Add(new ProtocolOperation { OperationID = "drain", Name = "drain", InstrumentOperationID = ProtocolOperationType.IOP_Wait });
             var protocol = Protocol(Step("FILL", "DONE", fill, check), Step("DONE", null, Op("done-1")));
@@ -163,7 +163,7 @@ namespace BranoTro.Tests
         [Fact]
         public void Cancel_ends_the_step_and_runs_its_step_on_cancel()
         {
-            var prompt = Op("levitate", ProtocolAdvance.MANUAL);
+            var prompt = Op("levitate", ProtocolAdvance.NEXT);
             var levitate = Step("LEVITATE", "SCAN", prompt);
             levitate.StepOnCancel = "UNLOAD";
             var protocol = Protocol(levitate, Step("SCAN", null, Op("scan-1")), Step("UNLOAD", null, Op("unload-1")));
@@ -198,7 +198,7 @@ namespace BranoTro.Tests
             var protocol = Protocol(Step("HEAT", null, op));
 
             Assert.Throws<BranoTroException>(() => _engine.RunProtocol(protocol));
-            Assert.Equal(ProtocolState.ERROR, protocol.State);
+            Assert.Equal(ProtocolState.ERRORED, protocol.State);
             Assert.Empty(_ran);
         }
 
@@ -215,14 +215,14 @@ namespace BranoTro.Tests
 
             Assert.Equal("errored", Ended());
             Assert.Equal(new[] { "prep-1" }, _ran.ToArray());
-            Assert.Equal(ProtocolState.ERROR, protocol.State);
-            Assert.Equal(ProtocolState.ERROR, scan.State);
+            Assert.Equal(ProtocolState.ERRORED, protocol.State);
+            Assert.Equal(ProtocolState.ERRORED, scan.State);
         }
 
         [Fact]
         public void A_background_module_error_aborts_the_run_and_does_not_fail_the_next_run()
         {
-            var prompt = Op("image", ProtocolAdvance.MANUAL);
+            var prompt = Op("image", ProtocolAdvance.NEXT);
             var first = Protocol(Step("IMAGE", null, prompt));
             _engine.RunProtocol(first);
             WaitingForNext(prompt);

@@ -21,7 +21,7 @@ namespace BranoTro.Tests
             {
                 // FocusTestViewModel.OnFocusTest: init for OpticalUniformity, then StartOpticalUniformityTest with a sweep
                 // of ±1.0 around the optical-centre fiducial focus (clamped to the focus limits) in FocusStepSize steps.
-                InitCalSystem(CalibrateType.OpticalUniformity);
+                InitCalSystem(CalibrateType.FocusTest);
                 var config = _bench.Session.InstrumentConfiguration;
                 double pointFocus = config.PeriscopeReticleConfig.DetectedOpticalCenterFiducial?.DetectedPosition?.Focus ?? 0;
                 var param = new AutoFocusParameters

@@ -55,7 +55,7 @@ namespace BranoTro.Tests
                 // FidJigViewModel: init through CalManager as IsolateDyedCellHolder, then DoFiducialJigScreening over a
                 // 2 x 1 grid; each fiducial comes back on its own (no detected position is a Fail on the screen), the
                 // image stack follows, and the list answer ends the run.
-                var type = CalibrateType.IsolateDyedCellHolder;
+                var type = CalibrateType.FidJigTest;
                 InitCalSystem(type);
                 var status = new Dictionary<int, string>();
                 bool? stackDone = null;

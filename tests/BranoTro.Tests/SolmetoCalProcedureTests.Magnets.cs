@@ -20,7 +20,7 @@ namespace BranoTro.Tests
                 // CoreCalibrationViewModel.OnAutoMCommand: init through CalManager, then AutoCoreMagnetDetection with
                 // the page's focus-stack flag; the screen waits for the final CalibrationMagnetReturnEvent (a list, or
                 // neither a notch nor a list when the run failed).
-                InitCalSystem(CalibrateType.Core);
+                InitCalSystem(CalibrateType.MagneticCore);
                 var final = SendAndAwait<CalibrationMagnetReturnEvent, (DetectedMagnetNotchPair one, List<DetectedMagnetNotchPair> pairs)>(() =>
                 {
                     var msg = ToInstrument(CommandType.AutoCoreMagnetDetection);
@@ -52,7 +52,7 @@ namespace BranoTro.Tests
                 // CoreCalibrationViewModel.DriveToMagnetNotch: GoToCoreMagnetOffset with the notch pair; the instrument's
                 // magnet check answers and the screen hears it as CalibrationMagnetReturnEvent. The simulated core has
                 // no detected notches, so the answer is a failure without a notch.
-                InitCalSystem(CalibrateType.Core);
+                InitCalSystem(CalibrateType.MagneticCore);
                 var answer = SendAndAwait<CalibrationMagnetReturnEvent, (DetectedMagnetNotchPair one, List<DetectedMagnetNotchPair> pairs)>(() =>
                 {
                     var msg = ToInstrument(CommandType.GoToCoreMagnetOffset);

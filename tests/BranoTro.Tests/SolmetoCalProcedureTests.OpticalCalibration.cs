@@ -19,11 +19,11 @@ namespace BranoTro.Tests
             {
                 // OpticalCalibrationViewModel: init through CalManager, then AutoCalibratePeriscope with the "All"
                 // parameter and the autofocus window; the answer comes back as CalibrationParametersReturnEvent.
-                InitCalSystem(CalibrateType.OpticalCalibration);
+                InitCalSystem(CalibrateType.Optical);
                 var focus = new AutoFocusParameters
                 {
                     FocusMotorType = FocusMotorType.Periscope,
-                    CalibrateType = CalibrateType.OpticalCalibration,
+                    CalibrateType = CalibrateType.Optical,
                     StepSize = 0.5,
                     StartPosition = 0,
                     MinPosition = 0,
@@ -33,13 +33,13 @@ namespace BranoTro.Tests
                 var answer = SendAndAwait<CalibrationParametersReturnEvent, CalAutoParameters>(() =>
                 {
                     var msg = ToInstrument(CommandType.AutoCalibratePeriscope);
-                    msg.CommandParams.Add(ApiConstants.apiKeys[ParamsId.CalibrateType], $"{CalibrateType.OpticalCalibration}");
+                    msg.CommandParams.Add(ApiConstants.apiKeys[ParamsId.CalibrateType], $"{CalibrateType.Optical}");
                     msg.CommandParams.Add(ApiConstants.apiKeys[ParamsId.CalParam], "All");
                     msg.CommandParams.Add(ApiConstants.apiKeys[ParamsId.AutoFocusData], Serialization.ToJson(focus));
                     _bench.Central.SendToInstrument(msg);
                 }, null, System.TimeSpan.FromSeconds(30));
                 // The reply names the page's type and parameter (the alignment page drops replies of other types).
-                Assert.Equal(CalibrateType.OpticalCalibration, answer.CalType);
+                Assert.Equal(CalibrateType.Optical, answer.CalType);
                 Assert.Equal(CalAutoParams.All, answer.CalParam);
                 // The simulated camera shows no reticle: no cross, no markers, so the page stores a failed run.
                 Assert.Null(answer.ParamStr);

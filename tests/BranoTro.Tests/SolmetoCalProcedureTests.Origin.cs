@@ -22,19 +22,19 @@ namespace BranoTro.Tests
                 // OriginCalibrationViewModel: init through CalManager as OpticalCalibration, then its Auto command
                 // (JqSystem_DetectedFiducialSetup) with the same parameters; a found fiducial comes back through
                 // DetectedFiducialReturnEvent, the detection's outcome through DetectedFiducialListReturnEvent.
-                InitCalSystem(CalibrateType.OpticalCalibration);
+                InitCalSystem(CalibrateType.Optical);
                 DetectedFiducial fiducial = null;
                 var fiducialToken = _bench.Events.GetEvent<DetectedFiducialReturnEvent>().Subscribe(r => fiducial = r.fiducialCoord);
                 var done = SendAndAwait<DetectedFiducialListReturnEvent, (bool success, List<DetectedFiducial> fiducials, CalibrateType calType)>(() =>
                 {
                     var msg = ToInstrument(CommandType.JqSystem_DetectedFiducialSetup);
                     msg.CommandParams.Add(ApiConstants.apiKeys[ParamsId.UPDATE_DATA_CONFIG], true.ToString());
-                    msg.CommandParams.Add(ApiConstants.apiKeys[ParamsId.CALIBRATE_TYPE], CalibrateType.OpticalCalibration.ToString());
+                    msg.CommandParams.Add(ApiConstants.apiKeys[ParamsId.CALIBRATE_TYPE], CalibrateType.Optical.ToString());
                     _bench.Central.SendToInstrument(msg);
                 });
                 _bench.Events.GetEvent<DetectedFiducialReturnEvent>().Unsubscribe(fiducialToken);
                 // The answer is for the screen's own type, which it checks before acting.
-                Assert.True(CalibrateType.OpticalCalibration == done.calType, _bench.Session.StatusText);
+                Assert.True(CalibrateType.Optical == done.calType, _bench.Session.StatusText);
 
                 // The screen's two branches: a detected fiducial is judged with its data, a failed detection is
                 // stored without data.

@@ -92,7 +92,7 @@ namespace BranoTro.Tests
                 Action<(bool, TCMData)> onPoll = d => { if (d.Item1 && d.Item2 != null) Interlocked.Increment(ref polled); };
                 Action<(bool, CommonModel.ExecutedThermalStep, List<CommonModel.ExecutedThermalStep>)> onStep = s =>
                 {
-                    if (s.Item2?.ModelStep?.PerformanceCriteria?.Type == CommonModel.PerformanceType.Cartridge)
+                    if (s.Item2?.ModelStep?.PerformanceCriteria?.Type == CommonModel.PerformanceType.CartridgeTemperature)
                         cartridgeData = ChannelSensor.CopyList(cartridge.ChannelSensors);
                 };
                 var runToken = _bench.Events.GetEvent<TecRunProtocolReturnEvent>().Subscribe(onRun);

@@ -23,7 +23,7 @@ namespace BranoTro.Tests
             {
                 // IlluminationBrightnessViewModel: init through CalManager, select the "Green" light (brightfield),
                 // then CalUniformity with the light and the origin-jig flags.
-                InitCalSystem(CalibrateType.IlluminationBrightness);
+                InitCalSystem(CalibrateType.Brightness);
                 var light = _bench.Session.InstrumentConfiguration.LightSource.GetLightByName("Green");
                 var data = SendAndAwait<UniformityMetricsReturnEvent, OpticalUniformityData>(() =>
                 {
@@ -38,7 +38,7 @@ namespace BranoTro.Tests
                 // its test type taken from the selected light.
                 Assert.Null(data);
 
-                var stored = StoreAndReadBack(new BaseBrightnessUniformityTestResults(SolmetoCalTestType.OpticalBrightness, SN,
+                var stored = StoreAndReadBack(new BaseBrightnessUniformityTestResults(SolmetoCalTestType.BrightfieldOpticalBrightnessUniformity, SN,
                     _bench.Session.InstrumentProductInfo.InstrumentName, _bench.Session.InstrumentConfiguration?.MgCore?.InstalledSerialNumber,
                     _bench.Session.InstrumentProductInfo.SoftwareVersion, "tester", ""));
                 Assert.Equal(EvalResult.Fail, stored.Evaluate());
@@ -72,7 +72,7 @@ namespace BranoTro.Tests
                 // answers with a failure and the screen records the run as failed, without metrics.
                 Assert.Null(data);
 
-                var stored = StoreAndReadBack(new BaseOpticalBackgroundUniformityTestResults(SolmetoCalTestType.BKGD_UNIFORM_BF, SN,
+                var stored = StoreAndReadBack(new BaseOpticalBackgroundUniformityTestResults(SolmetoCalTestType.BrightfieldOpticalBackgroundUniformityTest, SN,
                     _bench.Session.InstrumentProductInfo.InstrumentName, _bench.Session.InstrumentConfiguration?.MgCore?.InstalledSerialNumber,
                     _bench.Session.InstrumentProductInfo.SoftwareVersion, "tester", "", data));
                 Assert.Equal(EvalResult.Fail, stored.Evaluate());

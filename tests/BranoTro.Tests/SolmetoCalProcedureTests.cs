@@ -96,7 +96,7 @@ namespace BranoTro.Tests
                 Container = container;
                 UnityIoC.AppContainer = container;
                 container.Resolve<CentralControl>().CalibrationSoftwareMode = true;
-                BranoTroEnvironment.Initialize(BranoTroApplicationType.SolmetoCal);
+                BranoTroEnvironment.Initialize(BranoTroApplicationType.Calibration);
                 var config = container.Resolve<CentralSystemData>().CentralPCConfig;
                 config.HostIP = Loopback;
                 config.HostPort = FreePort();
@@ -253,17 +253,17 @@ namespace BranoTro.Tests
             try
             {
                 // CoreCalibrationViewModel: init through CalManager, then AutoFidDetect for the core.
-                InitCalSystem(CalibrateType.Core);
+                InitCalSystem(CalibrateType.MagneticCore);
                 var found = SendAndAwait<DetectedFiducialListReturnEvent, (bool success, List<DetectedFiducial> fiducials, CalibrateType calType)>(() =>
                 {
                     var msg = ToInstrument(CommandType.AutoFidDetect);
-                    msg.CommandParams.Add(ApiConstants.apiKeys[ParamsId.CalibrateType], CalibrateType.Core.ToString());
+                    msg.CommandParams.Add(ApiConstants.apiKeys[ParamsId.CalibrateType], CalibrateType.MagneticCore.ToString());
                     _bench.Central.SendToInstrument(msg);
                 });
                 // The simulated core yields no fiducial, so the instrument answers with a failure, typed Core
                 // (the screen drops answers of another calibration type).
                 Assert.False(found.success);
-                Assert.Equal(CalibrateType.Core, found.calType);
+                Assert.Equal(CalibrateType.MagneticCore, found.calType);
 
                 // The screen's rule: no list, or a fiducial without a detected position, is a failed detection,
                 // stored without data.

@@ -224,7 +224,7 @@ namespace BranoTro.Tests
             var instrument = (SimulatedInstrumentHost)domain.CreateInstanceAndUnwrap(
                 typeof(SimulatedInstrumentHost).Assembly.FullName, typeof(SimulatedInstrumentHost).FullName);
             var container = AppContainer();
-            BranoTroEnvironment.Initialize(BranoTroApplicationType.SolmetoCal);
+            BranoTroEnvironment.Initialize(BranoTroApplicationType.Calibration);
             var config = container.Resolve<CentralSystemData>().CentralPCConfig;
             config.HostIP = Loopback;
             config.HostPort = FreePort();
@@ -244,7 +244,7 @@ namespace BranoTro.Tests
                 Assert.True(SpinWait.SpinUntil(() => connection.ConnectInstrumentCommand.CanExecute(), Wait), "Connect not offered");
                 connection.ConnectInstrumentCommand.Execute();
                 Assert.True(SpinWait.SpinUntil(() => session.IsConnected, TimeSpan.FromSeconds(30)), "not connected: " + instrument.Describe());
-                Assert.Equal(BranoTroApplicationType.SolmetoCal.ToString(), instrument.ConnectedApplication);
+                Assert.Equal(BranoTroApplicationType.Calibration.ToString(), instrument.ConnectedApplication);
                 Assert.False(connection.ConnectInstrumentCommand.CanExecute());
                 central.UpdateActiveInstrument(session.InstrumentID);
 

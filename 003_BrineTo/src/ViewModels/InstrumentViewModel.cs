@@ -420,7 +420,7 @@ namespace BrineTo.ViewModels
                     ShowInstructionVideo = true;
                     ShowOverlayMessage = true;
                 }
-                else if (InstrumentData.InstrumentState == DataModel.InstrumentState.Connecting)
+                else if (InstrumentData.InstrumentState == DataModel.InstrumentState.Initializing)
                 {
                     MessageText = "";
                     OverlayMessage = "";
@@ -462,7 +462,7 @@ namespace BrineTo.ViewModels
                     ShowInstructionVideo = false;
                     ShowOverlayMessage = false;
                 }
-                else if (InstrumentData.InstrumentState == DataModel.InstrumentState.RunningProtocol)
+                else if (InstrumentData.InstrumentState == DataModel.InstrumentState.Running)
                 {
                     // ActiveExperiment may be null here. UpdateProtocolState then takes its
                     // null-protocol path.
@@ -721,7 +721,7 @@ namespace BrineTo.ViewModels
             if (protocol == null)
             {
                 //NOTE:  Default to idle protocol.
-                if (InstrumentData.InstrumentState == DataModel.InstrumentState.RunningProtocol)
+                if (InstrumentData.InstrumentState == DataModel.InstrumentState.Running)
                 {
                     PercentageComplete = 0;
                     MessageText = BranoTroStrings.ProtocolRunningStateIdle;
@@ -741,7 +741,7 @@ namespace BrineTo.ViewModels
             if (InstrumentData.InstrumentState != DataModel.InstrumentState.Warning &&
                 InstrumentData.InstrumentState != DataModel.InstrumentState.Pending)
             {
-                if (protocol.State==(ProtocolState.NEW))
+                if (protocol.State==(ProtocolState.PENDING))
                 {
                     vmKey = "IDLE";
                     MessageText = BranoTroStrings.ProtocolRunningStateIdle;

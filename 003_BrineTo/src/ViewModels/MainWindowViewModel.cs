@@ -332,7 +332,7 @@ namespace BrineTo.ViewModels
 
         private void ProtocolEngine_ThermalRegulationEnded(object sender, ProtocolEngineEventArgs e)
         {
-            SetPointTemperature = Temperature.None;
+            SetPointTemperature = Temperature.Invalid;
         }
 
         private void ProtocolEngine_UpdateDisplayInformation(object sender, (Temperature, string) data)
@@ -460,13 +460,13 @@ namespace BrineTo.ViewModels
             {
                 if (InstrumentData.InstrumentState == DataModel.InstrumentState.Initializing)
                 {
-                    SetPointTemperature = Temperature.None;
+                    SetPointTemperature = Temperature.Invalid;
                     ExperimentName = BranoTroStrings.STATUS_Initializing;
                     Operator = String.Empty;
                     ShowNextButton = false;
                     ShowNotification = false;
                 }
-                else if (InstrumentData.InstrumentState == DataModel.InstrumentState.PostRunOvenHeating)
+                else if (InstrumentData.InstrumentState == DataModel.InstrumentState.PostRunHeating)
                 {
                     ExperimentName = BranoTroStrings.STATUS_PostRunHeating;
                     Operator = String.Empty;
@@ -480,41 +480,41 @@ namespace BrineTo.ViewModels
                     ShowNextButton = false;
                     ShowNotification = false;
                 }
-                else if (InstrumentData.InstrumentState == DataModel.InstrumentState.Ready)
+                else if (InstrumentData.InstrumentState == DataModel.InstrumentState.Idle)
                 {
-                    SetPointTemperature = Temperature.None;
+                    SetPointTemperature = Temperature.Invalid;
                     ExperimentName = BranoTroStrings.STATUS_Ready;
                     Operator = String.Empty;
                     ShowNextButton = false;
                     ShowInstrumentHeader = true;
                     ShowNotification = true;
                 }
-                else if (InstrumentData.InstrumentState == DataModel.InstrumentState.RequireCoreCalibration)
+                else if (InstrumentData.InstrumentState == DataModel.InstrumentState.RequiresCoreCalibration)
                 {
-                    SetPointTemperature = Temperature.None;
+                    SetPointTemperature = Temperature.Invalid;
                     ExperimentName = BranoTroStrings.STATUS_RequireCoreCalibration;
                     Operator = String.Empty;
                     ShowNextButton = false;
                     ShowInstrumentHeader = true;
                     ShowNotification = false;
                 }
-                else if (InstrumentData.InstrumentState == DataModel.InstrumentState.RequireOpticalCalibration)
+                else if (InstrumentData.InstrumentState == DataModel.InstrumentState.RequiresOpticalCalibration)
                 {
-                    SetPointTemperature = Temperature.None;
+                    SetPointTemperature = Temperature.Invalid;
                     ExperimentName = BranoTroStrings.STATUS_RequireOpticalCalibration;
                     Operator = String.Empty;
                     ShowNextButton = false;
                     ShowInstrumentHeader = true;
                     ShowNotification = false;
                 }
-                else if (InstrumentData.InstrumentState == DataModel.InstrumentState.Errored)
+                else if (InstrumentData.InstrumentState == DataModel.InstrumentState.Error)
                 {
-                    SetPointTemperature = Temperature.None;
+                    SetPointTemperature = Temperature.Invalid;
                     ExperimentName = BranoTroStrings.STATUS_Errored;
                     Operator = String.Empty;
                     // The reboot button appears only for critical errors. It is still enabled, so
                     // OK reboots whenever it is visible.
-                    ShowNextButton = InstrumentData.ErrorSeverity == ErrorSeverities.Critical;
+                    ShowNextButton = InstrumentData.ErrorSeverity == ErrorSeverities.Fatal;
                     NextButtonLabel = BranoTroStrings.RebootButtonLabel;
                     EnableNextButton = true;
                     ShowNotification = false;
@@ -524,11 +524,11 @@ namespace BrineTo.ViewModels
                 }
                 else if (InstrumentData.InstrumentState == DataModel.InstrumentState.Unknown)
                 {
-                    SetPointTemperature = Temperature.None;
+                    SetPointTemperature = Temperature.Invalid;
                     ExperimentName = "Unknown";
                     Operator = String.Empty;
                 }
-                else if (InstrumentData.InstrumentState == DataModel.InstrumentState.Locked)
+                else if (InstrumentData.InstrumentState == DataModel.InstrumentState.CheckLocking)
                 {
                     ExperimentName = String.Empty;
                     Operator = String.Empty;
@@ -538,7 +538,7 @@ namespace BrineTo.ViewModels
                     EnableNextButton = true;
                     NextButtonLabel = BranoTroStrings.UnlockedButtonLabel;
                 }
-                else if (InstrumentData.InstrumentState == DataModel.InstrumentState.Busy)
+                else if (InstrumentData.InstrumentState == DataModel.InstrumentState.Running)
                 {
                     if (InstrumentData.ActiveExperiment != null)
                     {
@@ -552,7 +552,7 @@ namespace BrineTo.ViewModels
             }
             else if (e.PropertyName == "ConnectedApplication")
             {
-                if (InstrumentData.ConnectedApplication == BranoTroApplicationType.Dev)
+                if (InstrumentData.ConnectedApplication == BranoTroApplicationType.DebugCommandConsole)
                 {
                     // A Dev application connection switches to the log view automatically.
                     OnShowLogsViewCommand();
@@ -586,11 +586,11 @@ namespace BrineTo.ViewModels
             {
                 // The order matters: Locked and Errored take priority over an active protocol, and
                 // the test button is only handled when no protocol is active.
-                if (InstrumentData.InstrumentState == DataModel.InstrumentState.Locked)
+                if (InstrumentData.InstrumentState == DataModel.InstrumentState.CheckLocking)
                 {
                     InstrumentData.InstrumentState = DataModel.InstrumentState.Initializing;
                 }
-                else if (InstrumentData.InstrumentState == DataModel.InstrumentState.Errored)
+                else if (InstrumentData.InstrumentState == DataModel.InstrumentState.Error)
                 {
                     // Scheduled tasks are saved and cleared before the reboot so they are not
                     // lost. The restart is delayed by five seconds.

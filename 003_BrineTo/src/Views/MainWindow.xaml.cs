@@ -219,9 +219,9 @@ namespace BrineTo.Views
             InstrumentControl instrumentControl = UnityIoC.AppContainer.Resolve<InstrumentControl>();
             // The state is checked before and after the 5 s wait, so the display idles only if the
             // instrument was Ready both times.
-            if (instrumentControl.InstrumentData.InstrumentState != InstrumentState.Ready) return;
+            if (instrumentControl.InstrumentData.InstrumentState != InstrumentState.Idle) return;
             Thread.Sleep(5000);
-            if (instrumentControl.InstrumentData.InstrumentState == InstrumentState.Ready)
+            if (instrumentControl.InstrumentData.InstrumentState == InstrumentState.Idle)
                 instrumentControl.SetDisplayIdle();
         }
 

@@ -34,7 +34,7 @@ namespace BranoTro.UI.ViewModels
         private string _nextStepButtonLabel;
         private string _barcode;
         private string _protocol;
-        private Temperature _runTemperature = Temperature.NoTemperatureDefined;
+        private Temperature _runTemperature = Temperature.Invalid;
         private string _levitationDuration;
         private string _agentConcentration;
 
@@ -222,7 +222,7 @@ namespace BranoTro.UI.ViewModels
                 // required.
                 return SystemData.SetupExperimentData.Protocol != null &&
                        !SystemData.SetupExperimentData.ProtocolLevitationDurationHasError &&
-                       SystemData.SetupExperimentData.RunTemperature != Common.Temperature.NoTemperatureDefined;
+                       SystemData.SetupExperimentData.RunTemperature != Common.Temperature.Invalid;
             }
             else if (CurrentStep == 3)
             {
@@ -257,7 +257,7 @@ namespace BranoTro.UI.ViewModels
                     Barcode = SystemData.SetupExperimentData.Barcode;
                     // Clears the temperature before the protocol step, so no earlier choice is
                     // shown as selected.
-                    RunTemperature = Temperature.NoTemperatureDefined;
+                    RunTemperature = Temperature.Invalid;
 
                     break;
                 case 1:
@@ -352,7 +352,7 @@ namespace BranoTro.UI.ViewModels
                     RegionManager.RequestNavigate("ExperimentSetupRegion", "ParametersAndInstrumentView");
                     break;
                 case 3:
-                    RunTemperature = Temperature.NoTemperatureDefined;
+                    RunTemperature = Temperature.Invalid;
                     LevitationDuration = null;
                     Protocol = null;
                     RegionManager.RequestNavigate("ExperimentSetupRegion", "ProtocolAndTemperatureView");

@@ -148,9 +148,9 @@ namespace BranoTro.UI.ViewModels
 
         public bool IsModifiable { get => _stainConfig.IsModifiable; }
 
-        public bool IsGreenStain { get => _stainConfig.ImagingModeName == Common.ImagingModeName.G; }
+        public bool IsGreenStain { get => _stainConfig.ImagingModeName == Common.ImagingModeName.GreenFluorescence; }
 
-        public bool IsRedStain { get => _stainConfig.ImagingModeName == Common.ImagingModeName.R; }
+        public bool IsRedStain { get => _stainConfig.ImagingModeName == Common.ImagingModeName.RedFluorescence; }
 
         public void StartEdit()
         {

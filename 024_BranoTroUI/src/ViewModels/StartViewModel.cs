@@ -115,9 +115,9 @@ namespace BranoTro.UI.ViewModels
                 ins.PropertyChanged += InsData_PropertyChanged;
             }
             bool hasConnectedInstrument = connected.Any();
-            bool hasNeedUpdate = connected.Any(x => x.InstrumentState == InstrumentState.NeedSoftwareUpdate);
-            bool hasNeedCore = connected.Any(x => x.InstrumentState == InstrumentState.NeedCoreCalibration);
-            bool hasNeedOptical = connected.Any(x => x.InstrumentState == InstrumentState.NeedOpticalCalibration);
+            bool hasNeedUpdate = connected.Any(x => x.InstrumentState == InstrumentState.Incompatible);
+            bool hasNeedCore = connected.Any(x => x.InstrumentState == InstrumentState.RequiresCoreCalibration);
+            bool hasNeedOptical = connected.Any(x => x.InstrumentState == InstrumentState.RequiresOpticalCalibration);
             // Pairing and configuration look at every known instrument, not only connected ones,
             // so an unpaired offline instrument still asks for management.
             bool hasNeedSync = SystemData.KnownInstrumentList.Any(x => !x.IsPaired);
@@ -126,7 +126,7 @@ namespace BranoTro.UI.ViewModels
 
             // Only Standby or ReadyToProcess count as available; any other state, including Error
             // or the calibration and update states, leaves the instrument unusable for a new run.
-            HasAvailableInstruments = connected.Any(x => x.InstrumentState == InstrumentState.Standby || x.InstrumentState == InstrumentState.ReadyToProcess);
+            HasAvailableInstruments = connected.Any(x => x.InstrumentState == InstrumentState.Idle || x.InstrumentState == InstrumentState.Idle);
             RequireManageInstruments = hasNeedCore || hasNeedOptical || hasNeedUpdate || hasNeedSync || (!hasConnectedInstrument && !hasConfig);
 
             // Message priority runs from nothing configured, then software update, core

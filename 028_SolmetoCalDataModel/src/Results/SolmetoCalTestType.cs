@@ -215,51 +215,6 @@ namespace SolmetoCal.DataModel.Results
         [ReportDisplayOrder(8)]
         [ReportableCoreTest(false)]
         [ReportableInstrumentTest(true)]
-        BlowerFanTest = 29,
-        // Names other files use for the members above (same value and attributes).
-        [Description("Unknown")]
-        [ReportableCoreTest(false)]
-        [ReportableInstrumentTest(false)]
-        NONE = Unknown,
-        [Description("Unknown")]
-        [ReportableCoreTest(false)]
-        [ReportableInstrumentTest(false)]
-        NotSet = Unknown,
-        [Description("Brightfield Optical Brightness Uniformity")]
-        [ChecklistDisplayOrder(1)]
-        [ReportDisplayOrder(1)]
-        [ReportableCoreTest(false)]
-        [ReportableInstrumentTest(true)]
-        OpticalBrightness = BrightfieldOpticalBrightnessUniformity,
-        [Description("Green Fluorescence Optical Brightness Uniformity")]
-        [ChecklistDisplayOrder(1)]
-        [ReportDisplayOrder(1)]
-        [ReportableCoreTest(false)]
-        [ReportableInstrumentTest(true)]
-        OpticalBrightness_Blue = GreenFluorescenceOpticalBrightnessUniformity,
-        [Description("Red Fluorescence Optical Brightness Uniformity")]
-        [ChecklistDisplayOrder(1)]
-        [ReportDisplayOrder(1)]
-        [ReportableCoreTest(false)]
-        [ReportableInstrumentTest(true)]
-        OpticalBrightness_Yellow = RedFluorescenceOpticalBrightnessUniformity,
-        [Description("Brightfield Optical Background Uniformity Test")]
-        [ChecklistDisplayOrder(1)]
-        [ReportDisplayOrder(1)]
-        [ReportableCoreTest(false)]
-        [ReportableInstrumentTest(true)]
-        BKGD_UNIFORM_BF = BrightfieldOpticalBackgroundUniformityTest,
-        [Description("Green Fluorescence Optical Background Uniformity Test")]
-        [ChecklistDisplayOrder(1)]
-        [ReportDisplayOrder(1)]
-        [ReportableCoreTest(false)]
-        [ReportableInstrumentTest(true)]
-        BKGD_UNIFORM_GREEN = GreenFluorescenceOpticalBackgroundUniformityTest,
-        [Description("Red Fluorescence Optical Background Uniformity Test")]
-        [ChecklistDisplayOrder(1)]
-        [ReportDisplayOrder(1)]
-        [ReportableCoreTest(false)]
-        [ReportableInstrumentTest(true)]
-        BKGD_UNIFORM_RED = RedFluorescenceOpticalBackgroundUniformityTest
+        BlowerFanTest = 29
     }
 }

@@ -149,8 +149,8 @@ namespace SolmetoCal.UI.ViewModels
             Datatable.Add(new ParameterModel("SensorHeight", "TextBox", "2160", "Sensor Height(pixels)", true));
             Datatable.Add(new ParameterModel("ImageWidth", "TextBox", "4096", "Image Width(pixels)", false));
             Datatable.Add(new ParameterModel("ImageHeight", "TextBox", "2160", "Image Height(pixels)", false));
-            ParameterModel pmdl = new ParameterModel("PixelType", "ComboBox", CameraPixelType.Color.ToString(), "Pixel Depth(bits)", false);
-            pmdl.SelectionOptions = new string[] { CameraPixelType.Mono.ToString(), CameraPixelType.Color.ToString() };
+            ParameterModel pmdl = new ParameterModel("PixelType", "ComboBox", CameraPixelType.Bgra32.ToString(), "Pixel Depth(bits)", false);
+            pmdl.SelectionOptions = new string[] { CameraPixelType.Mono8.ToString(), CameraPixelType.Bgra32.ToString() };
             Datatable.Add(pmdl);
             Datatable.Add(new ParameterModel("Gain", "TextBox", "1", "Gain", false));
             Datatable.Add(new ParameterModel("ExposureTime", "TextBox", "30", "Exposure(us)", false));

@@ -199,7 +199,7 @@ namespace SolmetoCal.UI.ViewModels
             if (_insData == null)
                 return false;
 
-            return (_insData.InstrumentConnectionState == ConnectionState.NoConnection);
+            return (_insData.InstrumentConnectionState == ConnectionState.Disconnected);
         }
 
         private bool CanRemoveInstrument()

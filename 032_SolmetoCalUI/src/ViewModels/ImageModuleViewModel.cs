@@ -137,10 +137,10 @@ namespace SolmetoCal.UI.ViewModels
             _datatable.Add(new ParameterModel("SensorHeight", "TextBox", "2160", "Sensor Height(pixels)", true, null));
             _datatable.Add(new ParameterModel("ImageWidth", "TextBox", "4096", "Image Width(pixels)", false, null));
             _datatable.Add(new ParameterModel("ImageHeight", "TextBox", "2160", "Image Height(pixels)", false, null));
-            ParameterModel pixelTypes = new ParameterModel("PixelType", "ComboBox", CameraPixelType.Color8.ToString(), "Pixel Depth(bits)", false, null);
+            ParameterModel pixelTypes = new ParameterModel("PixelType", "ComboBox", CameraPixelType.Bgra32.ToString(), "Pixel Depth(bits)", false, null);
             // The options are the enum names as text, so a string property receives the same name
             // that was displayed.
-            pixelTypes.SelectionOptions = new string[] { CameraPixelType.Mono8.ToString(), CameraPixelType.Color8.ToString() };
+            pixelTypes.SelectionOptions = new string[] { CameraPixelType.Mono8.ToString(), CameraPixelType.Bgra32.ToString() };
             _datatable.Add(pixelTypes);
             _datatable.Add(new ParameterModel("Gain", "TextBox", "1", "Gain", false, null));
             _datatable.Add(new ParameterModel("ExposureTime", "TextBox", "30", "Exposure(us)", false, null));

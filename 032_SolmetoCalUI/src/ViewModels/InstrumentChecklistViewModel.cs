@@ -287,7 +287,7 @@ namespace SolmetoCal.UI.ViewModels
             // With no results, lastTest is null: the row reads not passed, the date stays at its
             // default and the version fields are null.
             var lastTest = results.OrderByDescending(x => x.TimeStamp).FirstOrDefault();
-            var isPassed = lastTest?.Evaluate() == EvalResult.Passed;
+            var isPassed = lastTest?.Evaluate() == EvalResult.Pass;
             DateTimeOffset testDateTime = default;
 
             if (lastTest != null)
@@ -302,7 +302,7 @@ namespace SolmetoCal.UI.ViewModels
 
             foreach (var result in results)
             {
-                if (result.Evaluate() == EvalResult.Passed) passCounts++;
+                if (result.Evaluate() == EvalResult.Pass) passCounts++;
             }
 
             var isInstrumentConnected = _insData is not null &&

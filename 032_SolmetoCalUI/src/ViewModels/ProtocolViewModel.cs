@@ -227,7 +227,7 @@ namespace SolmetoCal.UI.ViewModels
 
 			// A protocol that is still running blocks a new transmit and allows cancel; a
 			// completed one re-enables Transmit and leaves Next and Back off.
-			if (this.ActiveProtocol.State != ProtocolState.Completed)
+			if (this.ActiveProtocol.State != ProtocolState.COMPLETED)
 			{
 				EnableTransmit = false;
 				EnableCancel = true;

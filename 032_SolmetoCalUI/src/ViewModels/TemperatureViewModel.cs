@@ -1572,10 +1572,10 @@ namespace SolmetoCal.UI.ViewModels
                     }
                     else if (split[1].Trim() == "Pre-Cool")
                     {
-                        protocolType = TemperatureProtocolType.PreCondition;
+                        protocolType = TemperatureProtocolType.Conditioning;
                     }
                     // The display name is matched back against every Temperature value. A name
-                    // with no match gives Temperature.Unknown.
+                    // with no match gives Temperature.Invalid.
                     temp = TemperatureDisplayNameToTemperature(split[0].Trim());
                 }
                 command.CommandParams.Add(ApiConstants.apiKeys[ParamsId.Temperature], temp.ToString());
@@ -1610,7 +1610,7 @@ namespace SolmetoCal.UI.ViewModels
                     return (Temperature)value;
                 }
             }
-            return Temperature.Unknown;
+            return Temperature.Invalid;
         }
         private TemperatureControlProtocol LoadCustomProtocol()
         {

@@ -1,4 +1,4 @@
-using Newtonsoft.Json.Converters;
+using BranoTro.Common.Attributes;
 using Newtonsoft.Json;
 using System.Runtime.Serialization;
 
@@ -8,7 +8,7 @@ namespace BranoTro.Common.DataModel
     /// Serialized by EnumMember string; the C# member name and its string differ for the levitation
     /// meniscus value.
     /// </summary>
-    [JsonConverter(typeof(StringEnumConverter))]
+    [JsonConverter(typeof(FormerNamesEnumConverter))]
     public enum ImageTemplateType
     {
         [EnumMember(Value = "Invalid")]
@@ -22,15 +22,15 @@ namespace BranoTro.Common.DataModel
         /// <summary>
         /// JSON uses this spelling, not the member name, so stored data is unaffected by the name.
         /// </summary>
+        [FormerNames("LevitationLead")]
         [EnumMember(Value = "LevitationLeadMeniscus")]
         LevitationLeadMensicus,
-        LevitationLead = LevitationLeadMensicus,
+        [FormerNames("SampleFlowLead")]
         [EnumMember(Value = "SampleFlowLeadMeniscus")]
         SampleFlowLeadMeniscus,
-        SampleFlowLead = SampleFlowLeadMeniscus,
+        [FormerNames("SampleFlowTrail")]
         [EnumMember(Value = "SampleFlowTrailMeniscus")]
         SampleFlowTrailMeniscus,
-        SampleFlowTrail = SampleFlowTrailMeniscus,
         [EnumMember(Value = "LevitationTrail")] LevitationTrail = SampleFlowTrailMeniscus + 1,
     }
 }

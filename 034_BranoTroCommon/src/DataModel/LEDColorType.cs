@@ -1,4 +1,4 @@
-using Newtonsoft.Json.Converters;
+using BranoTro.Common.Attributes;
 using Newtonsoft.Json;
 using System.Runtime.Serialization;
 
@@ -7,31 +7,28 @@ namespace BranoTro.Common.DataModel
     /// <summary>
     /// Stored by string, so status colours can be reordered or added without breaking saved JSON.
     /// </summary>
-    [JsonConverter(typeof(StringEnumConverter))]
+    [JsonConverter(typeof(FormerNamesEnumConverter))]
     public enum LEDColorType
     {
+        [FormerNames("NoColor")]
         [EnumMember(Value = "None")]
         None,
-        NoColor = None,
+        [FormerNames("Red")]
         [EnumMember(Value = "Error")]
         Error,
-        Red = Error,
+        [FormerNames("Yellow", "Blue", "BLINKING_BLUE")]
         [EnumMember(Value = "Initialization")]
         Initialization,
-        Yellow = Initialization,
-        Blue = Initialization,
-        BLINKING_BLUE = Initialization,
+        [FormerNames("Green", "BLINKING_YELLOW")]
         [EnumMember(Value = "Idle")]
         Idle,
-        Green = Idle,
-        BLINKING_YELLOW = Idle,
         [EnumMember(Value = "Selection")]
         Selection,
         [EnumMember(Value = "ReachingTemperature")]
         ReachingTemperature,
+        [FormerNames("Run")]
         [EnumMember(Value = "Running")]
         Running,
-        Run = Running,
         [EnumMember(Value = "SoftwareUpdating")]
         SoftwareUpdating,
         [EnumMember(Value = "Off")]

@@ -13,7 +13,7 @@ namespace BranoTro.Common.DataModel
     /// Each shape carries the matching ScottPlot marker code, which is not the enum ordinal; for
     /// example Diamond is ordinal 3 but code 5.
     /// </summary>
-    [JsonConverter(typeof(StringEnumConverter))]
+    [JsonConverter(typeof(FormerNamesEnumConverter))]
     public enum LineChartMarkerShape
     {
         /// <summary>
@@ -26,10 +26,10 @@ namespace BranoTro.Common.DataModel
         [EnumMember(Value = "Circle")]
         [ScottPlotMarkerShape(1)]
         Circle,
+        [FormerNames("Rectangle")]
         [EnumMember(Value = "Square")]
         [ScottPlotMarkerShape(2)]
         Square,
-        Rectangle = Square,
         [EnumMember(Value = "Diamond")]
         [ScottPlotMarkerShape(5)]
         Diamond,

@@ -1,4 +1,4 @@
-using Newtonsoft.Json.Converters;
+using BranoTro.Common.Attributes;
 using Newtonsoft.Json;
 using System.Runtime.Serialization;
 
@@ -8,7 +8,7 @@ namespace BranoTro.Common.DataModel
     /// Performance metrics stored by string name; new entries can go anywhere without changing the
     /// meaning of saved data.
     /// </summary>
-    [JsonConverter(typeof(StringEnumConverter))]
+    [JsonConverter(typeof(FormerNamesEnumConverter))]
     public enum PerformanceType
     {
         /// <summary>
@@ -16,9 +16,9 @@ namespace BranoTro.Common.DataModel
         /// </summary>
         [EnumMember(Value = "None")]
         None,
+        [FormerNames("FanSpeedMeasurement")]
         [EnumMember(Value = "FanSpeed")]
         FanSpeed,
-        FanSpeedMeasurement = FanSpeed,
         [EnumMember(Value = "ObjectAndHeatSinkTemperatureAgreement")]
         ObjectAndHeatSinkTemperatureAgreement,
         [EnumMember(Value = "AllTemperatureAgreement")]
@@ -27,21 +27,20 @@ namespace BranoTro.Common.DataModel
         Humidity,
         [EnumMember(Value = "RampRate")]
         RampRate,
+        [FormerNames("TemperatureReached")]
         [EnumMember(Value = "TemperatureReachedWithCurrentDirection")]
         TemperatureReachedWithCurrentDirection,
-        TemperatureReached = TemperatureReachedWithCurrentDirection,
+        [FormerNames("AmbientTemperatureAccuracy")]
         [EnumMember(Value = "AmbientTemperature")]
         AmbientTemperature,
-        AmbientTemperatureAccuracy = AmbientTemperature,
+        [FormerNames("AmbientHumidityAccuracy")]
         [EnumMember(Value = "AmbientHumidity")]
         AmbientHumidity,
-        AmbientHumidityAccuracy = AmbientHumidity,
         [EnumMember(Value = "ACOutputTemperatureChange")]
         ACOutputTemperatureChange,
+        [FormerNames("Cartridge", "COMMISSIONING")]
         [EnumMember(Value = "CartridgeTemperature")]
         CartridgeTemperature,
-        Cartridge = CartridgeTemperature,
-        COMMISSIONING = CartridgeTemperature,
         [EnumMember(Value = "Power")]
         Power,
         [EnumMember(Value = "PowerToAmbientRatio")]

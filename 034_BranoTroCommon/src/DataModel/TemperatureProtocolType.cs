@@ -10,13 +10,9 @@ namespace BranoTro.Common.DataModel
     {
         Unknown,
         Control,
-        ExperimentRun = Control,
-        MainRun = Control,
         PostRun,
         Testing,
         Conditioning,
-        PreCondition = Conditioning,
-        PreRun = Conditioning,
         Analysis = Conditioning + 1,
         Custom = Analysis + 1,
         INLINE = Custom + 1,

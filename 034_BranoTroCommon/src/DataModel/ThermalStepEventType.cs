@@ -1,4 +1,4 @@
-using Newtonsoft.Json.Converters;
+using BranoTro.Common.Attributes;
 using Newtonsoft.Json;
 using System.Runtime.Serialization;
 
@@ -8,84 +8,82 @@ namespace BranoTro.Common.DataModel
     /// Event kinds saved in thermal step logs; the JSON holds the EnumMember string, so the strings
     /// must stay unchanged to read older logs.
     /// </summary>
-    [JsonConverter(typeof(StringEnumConverter))]
+    [JsonConverter(typeof(FormerNamesEnumConverter))]
     public enum ThermalStepEventType
     {
+        [FormerNames("StartOfStep", "StepStart")]
         [EnumMember(Value = "StepStarted")]
         StepStarted,
-        StartOfStep = StepStarted,
-        StepStart = StepStarted,
+        [FormerNames("ControlTemperatureSet")]
         [EnumMember(Value = "SetControlTemperature")]
         SetControlTemperature,
-        ControlTemperatureSet = SetControlTemperature,
+        [FormerNames("ControlTemperatureAdjusted")]
         [EnumMember(Value = "AdjustControlTemperature")]
         AdjustControlTemperature,
-        ControlTemperatureAdjusted = AdjustControlTemperature,
         [EnumMember(Value = "ControlTemperatureReached")]
         ControlTemperatureReached,
+        [FormerNames("HeatSinkReady")]
         [EnumMember(Value = "HeatSinkTemperatureReached")]
         HeatSinkTemperatureReached,
-        HeatSinkReady = HeatSinkTemperatureReached,
+        [FormerNames("FanSet")]
         [EnumMember(Value = "SetFanSpeed")]
         SetFanSpeed,
-        FanSet = SetFanSpeed,
+        [FormerNames("FanAdjusted")]
         [EnumMember(Value = "AdjustFanSpeed")]
         AdjustFanSpeed,
-        FanAdjusted = AdjustFanSpeed,
         /// <summary>
         /// The ExceedMaxWait values record that waiting ended at its time limit and the step went
         /// on without the condition being met.
         /// </summary>
+        [FormerNames("WaitTemperatureTimeout")]
         [EnumMember(Value = "ExceedMaxWaitControlTemperationDurationAndStopWaiting")]
         ExceedMaxWaitControlTemperationDurationAndStopWaiting,
-        WaitTemperatureTimeout = ExceedMaxWaitControlTemperationDurationAndStopWaiting,
+        [FormerNames("HeatSinkReadyTimeout")]
         [EnumMember(Value = "ExceedMaxWaitHeatSinkTemperationDurationAndStopWaiting")]
         ExceedMaxWaitHeatSinkTemperationDurationAndStopWaiting,
-        HeatSinkReadyTimeout = ExceedMaxWaitHeatSinkTemperationDurationAndStopWaiting,
+        [FormerNames("WaitTemperatureCanceled")]
         [EnumMember(Value = "ProtocolCanceled")]
         ProtocolCanceled,
-        WaitTemperatureCanceled = ProtocolCanceled,
+        [FormerNames("AbortTemperatureWait")]
         [EnumMember(Value = "ProtocolAbortedAsSpecified")]
         ProtocolAbortedAsSpecified,
-        AbortTemperatureWait = ProtocolAbortedAsSpecified,
+        [FormerNames("HoldEnd", "ObservationInterval")]
         [EnumMember(Value = "HoldTimeCompleted")]
         HoldTimeCompleted,
-        HoldEnd = HoldTimeCompleted,
-        ObservationInterval = HoldTimeCompleted,
+        [FormerNames("StepComplete")]
         [EnumMember(Value = "IsStepCompleted")]
         IsStepCompleted,
-        StepComplete = IsStepCompleted,
+        [FormerNames("ProtocolComplete")]
         [EnumMember(Value = "IsProtocolCompleted")]
         IsProtocolCompleted,
-        ProtocolComplete = IsProtocolCompleted,
         [EnumMember(Value = "SetRampRate")]
         SetRampRate,
+        [FormerNames("ControlTemperatureMatchesHeatSink")]
         [EnumMember(Value = "ControlHeatSinkTemperatureAgreed")]
         ControlHeatSinkTemperatureAgreed,
-        ControlTemperatureMatchesHeatSink = ControlHeatSinkTemperatureAgreed,
+        [FormerNames("ControlTemperatureMatchesHeatSinkTimeout")]
         [EnumMember(Value = "ExceedMaxWaitControlHeatSinkTemperatureToAgreeAndStopWaiting")]
         ExceedMaxWaitControlHeatSinkTemperatureToAgreeAndStopWaiting,
-        ControlTemperatureMatchesHeatSinkTimeout = ExceedMaxWaitControlHeatSinkTemperatureToAgreeAndStopWaiting,
+        [FormerNames("FanReady")]
         [EnumMember(Value = "FanSpeedReached")]
         FanSpeedReached,
-        FanReady = FanSpeedReached,
+        [FormerNames("FanReadyTimeout")]
         [EnumMember(Value = "ExceedMaxWaitFanSpeedAndStopWaiting")]
         ExceedMaxWaitFanSpeedAndStopWaiting,
-        FanReadyTimeout = ExceedMaxWaitFanSpeedAndStopWaiting,
         /// <summary>
         /// The Log values are periodic records made while waiting or holding, not changes of state.
         /// </summary>
+        [FormerNames("DataLog")]
         [EnumMember(Value = "WaitForReachingObjectTemperatureLog")]
         WaitForReachingObjectTemperatureLog,
-        DataLog = WaitForReachingObjectTemperatureLog,
+        [FormerNames("DataLogHeatSink")]
         [EnumMember(Value = "WaitForReachingHeatsinkTemperatureLog")]
         WaitForReachingHeatsinkTemperatureLog,
-        DataLogHeatSink = WaitForReachingHeatsinkTemperatureLog,
+        [FormerNames("ErrorSystem")]
         [EnumMember(Value = "Errored")]
         Errored,
-        ErrorSystem = Errored,
+        [FormerNames("DataLogHold")]
         [EnumMember(Value = "HoldTemperatureLog")]
         HoldTemperatureLog,
-        DataLogHold = HoldTemperatureLog,
     }
 }

@@ -21,7 +21,6 @@ namespace BranoTro.Common.Licensing
         /// </summary>
         None = 0x00,
         Feature1 = 0x01,
-        NeuroBatchMode = Feature1,
         Feature2 = 0x02,
         Feature3 = 0x04,
         Feature4 = 0x08,

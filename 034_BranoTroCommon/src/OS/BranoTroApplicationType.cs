@@ -10,27 +10,21 @@ namespace BranoTro.Common.OS
         /// field therefore reads as Instrument.
         /// </summary>
         None = -1,
-        NA = None,
 
         /// <summary>
         /// Production/instrument application
         /// </summary>
         Instrument = 0,
-        BrineTo = Instrument,
 
         /// <summary>
         /// Calibration application, the same as the Production/Insturment applicaiton but in a designated calibration mode
         /// </summary>
         Calibration = 1,
-        SolmetoCal = Calibration,
 
         /// <summary>
         /// Central PC application
         /// </summary>
         CentralPC = 2,
-        CentralWorkstationApplication = CentralPC,
-        CentralClient = CentralPC,
-        Solmeto = CentralPC,
 
         /// <summary>
         /// Scientific analysis application, which replaces the Matlab analysis bundle
@@ -43,6 +37,5 @@ namespace BranoTro.Common.OS
         BootLoader = 4,
         EOSManager = BootLoader + 1,
         DebugCommandConsole = EOSManager + 1,
-        Dev = DebugCommandConsole,
     }
 }

@@ -450,8 +450,8 @@ namespace BranoTro.Experiment.UI.Controls
                         }
 
                         bool bfInstalled = SelectedImageSet != null && SelectedImageSet.Images.Any(x => ((ImagingMode)x.CaptureMode).Name == ImagingModeName.Brightfield);
-                        bool gfInstalled = SelectedImageSet != null && SelectedImageSet.Images.Any(x => ((ImagingMode)x.CaptureMode).Name == ImagingModeName.Greenfield);
-                        bool rfInstalled = SelectedImageSet != null && SelectedImageSet.Images.Any(x => ((ImagingMode)x.CaptureMode).Name == ImagingModeName.Redfield);
+                        bool gfInstalled = SelectedImageSet != null && SelectedImageSet.Images.Any(x => ((ImagingMode)x.CaptureMode).Name == ImagingModeName.GreenFluorescence);
+                        bool rfInstalled = SelectedImageSet != null && SelectedImageSet.Images.Any(x => ((ImagingMode)x.CaptureMode).Name == ImagingModeName.RedFluorescence);
 
                         // Brightfield can be switched off only when a fluorescence layer would
                         // remain to show. Green or red can be switched off only when brightfield
@@ -460,7 +460,7 @@ namespace BranoTro.Experiment.UI.Controls
                         this.AllowToggleBrightfield = bfInstalled && (gfInstalled || rfInstalled);
                         this.AllowToggleGreenfield = bfInstalled && gfInstalled;
                         this.AllowToggleRedfield = bfInstalled && rfInstalled;
-                        this.AllowToggleContrast = (this.AllowToggleGreenfield && this.HasMaxContrastRange(_selectedImageSet, ImagingModeName.Greenfield) || (this.AllowToggleRedfield && this.HasMaxContrastRange(_selectedImageSet, ImagingModeName.Redfield)));
+                        this.AllowToggleContrast = (this.AllowToggleGreenfield && this.HasMaxContrastRange(_selectedImageSet, ImagingModeName.GreenFluorescence) || (this.AllowToggleRedfield && this.HasMaxContrastRange(_selectedImageSet, ImagingModeName.RedFluorescence)));
                     }
                     else
                     {
@@ -774,13 +774,13 @@ namespace BranoTro.Experiment.UI.Controls
             if (SelectedImageSet != null)
             {
                 bool hasBrightfield = SelectedImageSet.Images.Any(x => ((ImagingMode)x.CaptureMode).Name == ImagingModeName.Brightfield);
-                bool hasGreenfield = SelectedImageSet.Images.Any(x => ((ImagingMode)x.CaptureMode).Name == ImagingModeName.Greenfield);
-                bool hasRedfield = SelectedImageSet.Images.Any(x => ((ImagingMode)x.CaptureMode).Name == ImagingModeName.Redfield);
+                bool hasGreenfield = SelectedImageSet.Images.Any(x => ((ImagingMode)x.CaptureMode).Name == ImagingModeName.GreenFluorescence);
+                bool hasRedfield = SelectedImageSet.Images.Any(x => ((ImagingMode)x.CaptureMode).Name == ImagingModeName.RedFluorescence);
 
                 // When brightfield cannot be toggled, it is requested whenever the set has it,
                 // even if ShowBrightfield is false. This keeps the only layer from disappearing. A
                 // mode the set lacks is passed as null.
-                var imageSet = SelectedImageSet.GetSelectedModeImages(SelectedZOffset, ((ShowBrightfield || !AllowToggleBrightfield) && hasBrightfield) ? ImagingModeName.Brightfield : (ImagingModeName?)null, (ShowGreenfield && hasGreenfield) ? ImagingModeName.Greenfield : (ImagingModeName?)null, (ShowRedfield && hasRedfield) ? ImagingModeName.Redfield : (ImagingModeName?)null);
+                var imageSet = SelectedImageSet.GetSelectedModeImages(SelectedZOffset, ((ShowBrightfield || !AllowToggleBrightfield) && hasBrightfield) ? ImagingModeName.Brightfield : (ImagingModeName?)null, (ShowGreenfield && hasGreenfield) ? ImagingModeName.GreenFluorescence : (ImagingModeName?)null, (ShowRedfield && hasRedfield) ? ImagingModeName.RedFluorescence : (ImagingModeName?)null);
 
                 // Fusion runs in parallel, so the bag fills in no fixed order. The list is sorted
                 // by channel afterwards.

@@ -695,18 +695,18 @@ namespace BranoTro.Experiment.UI.Controls
 
                 /* Get if selected imageset has a brightfield,greenfield of redfield image */
                 bool hasBrightField = this.SelectedImageSet.Images.Any(x => x.CaptureMode.Name == ImagingModeName.Brightfield);
-                bool hasGreenField = this.SelectedImageSet.Images.Any(x => x.CaptureMode.Name == ImagingModeName.GreenFL);
+                bool hasGreenField = this.SelectedImageSet.Images.Any(x => x.CaptureMode.Name == ImagingModeName.GreenFluorescence);
                 // Brightfield is requested whenever the set has one and either ShowBrightfield is
                 // set or its toggle is not allowed, so brightfield can only be hidden while
                 // AllowToggleBrightfield is true. Green and red follow their Show flags alone. A
                 // mode with no image in the set is passed as null.
-                bool hasRedField = this.SelectedImageSet.Images.Any(x => x.CaptureMode.Name == ImagingModeName.RedFL);
+                bool hasRedField = this.SelectedImageSet.Images.Any(x => x.CaptureMode.Name == ImagingModeName.RedFluorescence);
 
                 /* Update displayed image using image selection user options */
                 var allImageList = this.SelectedImageSet.GetSelectedModeImages(
                         (this.ShowBrightfield || this.AllowToggleBrightfield == false) && (hasBrightField == true) ? ImagingModeName.Brightfield : (ImagingModeName?)null,
-                        (this.ShowGreenfield) && (hasGreenField == true) ? ImagingModeName.GreenFL : (ImagingModeName?)null,
-                        (this.ShowRedfield) && (hasRedField == true) ? ImagingModeName.RedFL : (ImagingModeName?)null);
+                        (this.ShowGreenfield) && (hasGreenField == true) ? ImagingModeName.GreenFluorescence : (ImagingModeName?)null,
+                        (this.ShowRedfield) && (hasRedField == true) ? ImagingModeName.RedFluorescence : (ImagingModeName?)null);
 
                 // Images are fused concurrently, so the bag fills in no fixed order. The sort
                 // before assignment gives the displayed list a stable order.
@@ -906,18 +906,18 @@ namespace BranoTro.Experiment.UI.Controls
                     // coexists with green or red; green or red need brightfield plus that colour.
                     // With brightfield on channel 1, green on channel 2 and ShowChannels [1,2],
                     // brightfield and green are toggleable and red is not.
-                    AllowToggleBrightfield |= imageSet.Images.Any(x => x.CaptureMode.Name == ImagingModeName.Brightfield && _showChannels.Any(y => y == x.ChannelInfo.Channel)) && (imageSet.Images.Any(x => x.CaptureMode.Name == ImagingModeName.GreenFL && _showChannels.Any(y => y == x.ChannelInfo.Channel)) || imageSet.Images.Any(x => x.CaptureMode.Name == ImagingModeName.RedFL && _showChannels.Any(y => y == x.ChannelInfo.Channel)));
-                    AllowToggleGreenfield |= imageSet.Images.Any(x => x.CaptureMode.Name == ImagingModeName.Brightfield && _showChannels.Any(y => y == x.ChannelInfo.Channel)) && imageSet.Images.Any(x => x.CaptureMode.Name == ImagingModeName.GreenFL && _showChannels.Any(y => y == x.ChannelInfo.Channel));
-                    AllowToggleRedfield |= imageSet.Images.Any(x => x.CaptureMode.Name == ImagingModeName.Brightfield && _showChannels.Any(y => y == x.ChannelInfo.Channel)) && imageSet.Images.Any(x => x.CaptureMode.Name == ImagingModeName.RedFL && _showChannels.Any(y => y == x.ChannelInfo.Channel));
+                    AllowToggleBrightfield |= imageSet.Images.Any(x => x.CaptureMode.Name == ImagingModeName.Brightfield && _showChannels.Any(y => y == x.ChannelInfo.Channel)) && (imageSet.Images.Any(x => x.CaptureMode.Name == ImagingModeName.GreenFluorescence && _showChannels.Any(y => y == x.ChannelInfo.Channel)) || imageSet.Images.Any(x => x.CaptureMode.Name == ImagingModeName.RedFluorescence && _showChannels.Any(y => y == x.ChannelInfo.Channel)));
+                    AllowToggleGreenfield |= imageSet.Images.Any(x => x.CaptureMode.Name == ImagingModeName.Brightfield && _showChannels.Any(y => y == x.ChannelInfo.Channel)) && imageSet.Images.Any(x => x.CaptureMode.Name == ImagingModeName.GreenFluorescence && _showChannels.Any(y => y == x.ChannelInfo.Channel));
+                    AllowToggleRedfield |= imageSet.Images.Any(x => x.CaptureMode.Name == ImagingModeName.Brightfield && _showChannels.Any(y => y == x.ChannelInfo.Channel)) && imageSet.Images.Any(x => x.CaptureMode.Name == ImagingModeName.RedFluorescence && _showChannels.Any(y => y == x.ChannelInfo.Channel));
                 }
             }
             else
             {
                 if (_selectedImageSet != null)
                 {
-                    AllowToggleBrightfield = _selectedImageSet.Images.Any(x => x.CaptureMode.Name == ImagingModeName.Brightfield && _showChannels.Any(y => y == x.ChannelInfo.Channel)) && (_selectedImageSet.Images.Any(x => x.CaptureMode.Name == ImagingModeName.GreenFL && _showChannels.Any(y => y == x.ChannelInfo.Channel)) || _selectedImageSet.Images.Any(x => x.CaptureMode.Name == ImagingModeName.RedFL && _showChannels.Any(y => y == x.ChannelInfo.Channel)));
-                    AllowToggleGreenfield = _selectedImageSet.Images.Any(x => x.CaptureMode.Name == ImagingModeName.Brightfield && _showChannels.Any(y => y == x.ChannelInfo.Channel)) && _selectedImageSet.Images.Any(x => x.CaptureMode.Name == ImagingModeName.GreenFL && _showChannels.Any(y => y == x.ChannelInfo.Channel));
-                    AllowToggleRedfield = _selectedImageSet.Images.Any(x => x.CaptureMode.Name == ImagingModeName.Brightfield && _showChannels.Any(y => y == x.ChannelInfo.Channel)) && _selectedImageSet.Images.Any(x => x.CaptureMode.Name == ImagingModeName.RedFL && _showChannels.Any(y => y == x.ChannelInfo.Channel));
+                    AllowToggleBrightfield = _selectedImageSet.Images.Any(x => x.CaptureMode.Name == ImagingModeName.Brightfield && _showChannels.Any(y => y == x.ChannelInfo.Channel)) && (_selectedImageSet.Images.Any(x => x.CaptureMode.Name == ImagingModeName.GreenFluorescence && _showChannels.Any(y => y == x.ChannelInfo.Channel)) || _selectedImageSet.Images.Any(x => x.CaptureMode.Name == ImagingModeName.RedFluorescence && _showChannels.Any(y => y == x.ChannelInfo.Channel)));
+                    AllowToggleGreenfield = _selectedImageSet.Images.Any(x => x.CaptureMode.Name == ImagingModeName.Brightfield && _showChannels.Any(y => y == x.ChannelInfo.Channel)) && _selectedImageSet.Images.Any(x => x.CaptureMode.Name == ImagingModeName.GreenFluorescence && _showChannels.Any(y => y == x.ChannelInfo.Channel));
+                    AllowToggleRedfield = _selectedImageSet.Images.Any(x => x.CaptureMode.Name == ImagingModeName.Brightfield && _showChannels.Any(y => y == x.ChannelInfo.Channel)) && _selectedImageSet.Images.Any(x => x.CaptureMode.Name == ImagingModeName.RedFluorescence && _showChannels.Any(y => y == x.ChannelInfo.Channel));
                 }
                 else
                 {

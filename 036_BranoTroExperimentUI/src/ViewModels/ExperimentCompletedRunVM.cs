@@ -906,7 +906,7 @@ namespace BranoTro.Experiment.UI.ViewModels
         /// <summary>
         /// Returns the fluorescence profile analysis from the full list of experiment analyses
         /// </summary>
-        public AnalysisResult ProfileAnalysisResult => ExperimentAnalysisResults?.Results.FirstOrDefault(x => x?.AnalysisType == AnalysisType.FluorescenceProfile);
+        public AnalysisResult ProfileAnalysisResult => ExperimentAnalysisResults?.Results.FirstOrDefault(x => x?.AnalysisType == AnalysisType.Profile);
 
         /// <summary>
         /// Update the per-sample analysis results

@@ -72,7 +72,7 @@ namespace IxraNo.Controllers
         {
             try
             {
-                var solmetoRunLog = BranoTroEnvironment.GetApplicationFilePath(BranoTroApplicationType.Solmeto, BranoTroPath.Logs, BranoTroEnvironment.RunLogFilename);
+                var solmetoRunLog = BranoTroEnvironment.GetApplicationFilePath(BranoTroApplicationType.CentralPC, BranoTroPath.Logs, BranoTroEnvironment.RunLogFilename);
                 if (File.Exists(solmetoRunLog))
                 {
                     var solmeto = await LoadExperimentLog(solmetoRunLog);

@@ -19,7 +19,7 @@ namespace IxraNo.Controllers
         public static IReadOnlyDictionary<LicensedFeature, AnalysisType[]> FeatureToAnalysisMatrix { get; } = new Dictionary<LicensedFeature, AnalysisType[]>
         {
             [LicensedFeature.None] = new AnalysisType[] { AnalysisType.OxaBatchMode, AnalysisType.OxaModel },
-            [LicensedFeature.Feature1] = new AnalysisType[] { AnalysisType.FractionationBox, AnalysisType.LevitationSlope, AnalysisType.Profile },
+            [LicensedFeature.Feature1] = new AnalysisType[] { AnalysisType.Fractionation, AnalysisType.Levitation, AnalysisType.Profile },
         };
 
         public static bool IsFeatureLicensed(IFeatureLicense license, LicensedFeature feature)

@@ -409,8 +409,8 @@ namespace IxraNo.Controls
                     {
                         var brightField =
                             SelectedImageSet.Images.Any(x => ((ImagingMode)x.CaptureMode)?.Name == ImagingModeName.Brightfield);
-                        var green = SelectedImageSet.Images.Any(x => ((ImagingMode)x.CaptureMode)?.Name == ImagingModeName.Greenfield);
-                        var red = SelectedImageSet.Images.Any(x => ((ImagingMode)x.CaptureMode)?.Name == ImagingModeName.Redfield);
+                        var green = SelectedImageSet.Images.Any(x => ((ImagingMode)x.CaptureMode)?.Name == ImagingModeName.GreenFluorescence);
+                        var red = SelectedImageSet.Images.Any(x => ((ImagingMode)x.CaptureMode)?.Name == ImagingModeName.RedFluorescence);
 
                         // A mode may be hidden only while another mode is present to remain
                         // visible. With brightfield alone, every toggle is off. With brightfield
@@ -420,8 +420,8 @@ namespace IxraNo.Controls
                         AllowToggleRedfield = (brightField || green) && red;
                         // Shared contrast is offered only for a fluorescence mode that can be
                         // toggled and that has a stored range for at least one channel.
-                        AllowToggleContrast = AllowToggleGreenfield && HasMaxContrastRange(_selectedImageSet, ImagingModeName.Greenfield) ||
-                                              AllowToggleRedfield && HasMaxContrastRange(_selectedImageSet, ImagingModeName.Redfield);
+                        AllowToggleContrast = AllowToggleGreenfield && HasMaxContrastRange(_selectedImageSet, ImagingModeName.GreenFluorescence) ||
+                                              AllowToggleRedfield && HasMaxContrastRange(_selectedImageSet, ImagingModeName.RedFluorescence);
                     }
                     else
                     {
@@ -661,8 +661,8 @@ namespace IxraNo.Controls
             if (SelectedImageSet != null)
             {
                 var haveBrightfield = SelectedImageSet.Images.Any(x => ((ImagingMode)x.CaptureMode)?.Name == ImagingModeName.Brightfield);
-                var haveGreenfield = SelectedImageSet.Images.Any(x => ((ImagingMode)x.CaptureMode)?.Name == ImagingModeName.Greenfield);
-                var haveRedfield = SelectedImageSet.Images.Any(x => ((ImagingMode)x.CaptureMode)?.Name == ImagingModeName.Redfield);
+                var haveGreenfield = SelectedImageSet.Images.Any(x => ((ImagingMode)x.CaptureMode)?.Name == ImagingModeName.GreenFluorescence);
+                var haveRedfield = SelectedImageSet.Images.Any(x => ((ImagingMode)x.CaptureMode)?.Name == ImagingModeName.RedFluorescence);
 
                 // Fusing and bitmap conversion run off the UI thread. After the await the method
                 // resumes on the calling context, so the property setters below run where the
@@ -673,8 +673,8 @@ namespace IxraNo.Controls
                         (ShowBrightfield || !AllowToggleBrightfield) && haveBrightfield
                             ? ImagingModeName.Brightfield
                             : (ImagingModeName?) null,
-                        ShowGreenfield && haveGreenfield ? ImagingModeName.Greenfield : (ImagingModeName?) null,
-                        ShowRedfield && haveRedfield ? ImagingModeName.Redfield : (ImagingModeName?) null);
+                        ShowGreenfield && haveGreenfield ? ImagingModeName.GreenFluorescence : (ImagingModeName?) null,
+                        ShowRedfield && haveRedfield ? ImagingModeName.RedFluorescence : (ImagingModeName?) null);
 
                     Parallel.ForEach(channelImages, (images) =>
                     {

@@ -270,7 +270,7 @@ namespace IxraNo.ViewModels
             #region Imaging Summaries
             // Label is the enum name of the first BrightField capture mode, or null when no raw
             // image used that mode. The next two lines do the same for MLS and GLS.
-            BrightFieldButtonLabel = experimentData.RawChannelImages.Select(x => x.CaptureMode).Where(y => y.Name == ImagingModeName.BrightField).Select(x => x.Name.ToString()).FirstOrDefault();
+            BrightFieldButtonLabel = experimentData.RawChannelImages.Select(x => x.CaptureMode).Where(y => y.Name == ImagingModeName.Brightfield).Select(x => x.Name.ToString()).FirstOrDefault();
             RedFieldButtonLabel = experimentData.RawChannelImages.Select(x => x.CaptureMode).Where(y => y.Name == ImagingModeName.MLS).Select(x => x.Name.ToString()).FirstOrDefault();
             GreenFieldButtonLabel = experimentData.RawChannelImages.Select(x => x.CaptureMode).Where(y => y.Name == ImagingModeName.GLS).Select(x => x.Name.ToString()).FirstOrDefault();
             SplitLineValue = 0.0;

@@ -460,8 +460,8 @@ namespace IxraNo.ViewModels
                 Icon = (StreamGeometry)Application.Current.Resources["RunReviewIcon"]
             });
 
-            if ((ExperimentRunDataVM.CanPerformAnalysis && LicenseController.IsAnalysisEnabled(AnalysisType.FractionationBox))
-                        || (ExperimentRunDataVM.ExperimentAnalysisResults != null && ExperimentRunDataVM.ExperimentAnalysisResults.HasResultFor(AnalysisType.FractionationBox)))
+            if ((ExperimentRunDataVM.CanPerformAnalysis && LicenseController.IsAnalysisEnabled(AnalysisType.Fractionation))
+                        || (ExperimentRunDataVM.ExperimentAnalysisResults != null && ExperimentRunDataVM.ExperimentAnalysisResults.HasResultFor(AnalysisType.Fractionation)))
             {
                 subviews.Add(new ExperimentMenuViewModel()
                 {
@@ -472,8 +472,8 @@ namespace IxraNo.ViewModels
                 });
             }
 
-            if ((ExperimentRunDataVM.CanPerformAnalysis && LicenseController.IsAnalysisEnabled(AnalysisType.LevitationSlope))
-                        || (ExperimentRunDataVM.ExperimentAnalysisResults != null && ExperimentRunDataVM.ExperimentAnalysisResults.HasResultFor(AnalysisType.LevitationSlope)))
+            if ((ExperimentRunDataVM.CanPerformAnalysis && LicenseController.IsAnalysisEnabled(AnalysisType.Levitation))
+                        || (ExperimentRunDataVM.ExperimentAnalysisResults != null && ExperimentRunDataVM.ExperimentAnalysisResults.HasResultFor(AnalysisType.Levitation)))
             {
                 subviews.Add(new ExperimentMenuViewModel()
                 {

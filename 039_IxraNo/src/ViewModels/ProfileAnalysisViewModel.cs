@@ -307,9 +307,9 @@ namespace IxraNo.ViewModels {
                 // mode.
                 var imagingMode = imagingModes[counter++];
 
-                if (imagingMode.IsFluorescence && imagingMode.Name == ImagingModeName.Red && !ShowRedfield)
+                if (imagingMode.IsFluorescence && imagingMode.Name == ImagingModeName.RedFluorescence && !ShowRedfield)
                     continue;
-                if (imagingMode.IsFluorescence && imagingMode.Name == ImagingModeName.Green && !ShowGreenfield)
+                if (imagingMode.IsFluorescence && imagingMode.Name == ImagingModeName.GreenFluorescence && !ShowGreenfield)
                     continue;
                 if (!imagingMode.IsFluorescence && !ShowBrightfield)
                     continue;
@@ -317,9 +317,9 @@ namespace IxraNo.ViewModels {
                 // Red and green fluorescence get a black outline. Brightfield, and any other mode,
                 // is drawn in white with no outline.
                 List<LineSeries> series = new List<LineSeries>();
-                if (imagingMode.IsFluorescence && imagingMode.Name == ImagingModeName.Red)
+                if (imagingMode.IsFluorescence && imagingMode.Name == ImagingModeName.RedFluorescence)
                     series = AddLine(set, 3, OxyColors.Red, OxyColors.Black);
-                else if (imagingMode.IsFluorescence && imagingMode.Name == ImagingModeName.Green)
+                else if (imagingMode.IsFluorescence && imagingMode.Name == ImagingModeName.GreenFluorescence)
                     series = AddLine(set, 3, OxyColors.Green, OxyColors.Black);
                 else
                     series = AddLine(set, 3, OxyColors.White, null);
@@ -413,8 +413,8 @@ namespace IxraNo.ViewModels {
                 // Update chart
                 UpdateChart(SelectedSampleVM);
 
-                RedStainProfileAnalysis = SelectedSampleVM.FluorescenceAnalysisData?.SplitlinesAndMetrics.FirstOrDefault(x => x.ImagingModeName == ImagingModeName.Red);
-                GreenStainProfileAnalysis = SelectedSampleVM.FluorescenceAnalysisData?.SplitlinesAndMetrics.FirstOrDefault(x => x.ImagingModeName == ImagingModeName.Green);
+                RedStainProfileAnalysis = SelectedSampleVM.FluorescenceAnalysisData?.SplitlinesAndMetrics.FirstOrDefault(x => x.ImagingModeName == ImagingModeName.RedFluorescence);
+                GreenStainProfileAnalysis = SelectedSampleVM.FluorescenceAnalysisData?.SplitlinesAndMetrics.FirstOrDefault(x => x.ImagingModeName == ImagingModeName.GreenFluorescence);
 
                 // The green stain analysis is shown by default, and red is used only when the
                 // sample has no green result.
@@ -489,8 +489,8 @@ namespace IxraNo.ViewModels {
         /// prompt, where No cancels.
         /// </summary>
         public void AnalyzeData() {
-            if (!LicenseController.IsAnalysisEnabled(AnalysisType.FluorescencePlotAnalysis)) {
-                BranoTroMessageBoxes.ShowMessageBoxOK(DialogService, string.Format(BranoTroStrings.AnalysisNotLicensed, AnalysisType.FluorescencePlotAnalysis.ToString()), BranoTroStrings.AnalysisPreCheckTitle);
+            if (!LicenseController.IsAnalysisEnabled(AnalysisType.Profile)) {
+                BranoTroMessageBoxes.ShowMessageBoxOK(DialogService, string.Format(BranoTroStrings.AnalysisNotLicensed, AnalysisType.Profile.ToString()), BranoTroStrings.AnalysisPreCheckTitle);
                 return;
             }
             var analysis = new FluorescenceProfileAnalysis();

@@ -597,7 +597,7 @@ namespace BranoTro.UI.ViewModels.Instruments
 		{
 			if (_insData != null && instrumentGuid == _insData.InstrumentID)
 			{
-				TemperatureSet = Temperature.NotSet;
+				TemperatureSet = Temperature.Invalid;
 			}
 		}
 
@@ -723,13 +723,13 @@ namespace BranoTro.UI.ViewModels.Instruments
 			IsConnected = _insData.IsConnected;
 			IsPaired = _insData.IsPaired;
 			MachineName = _insData.InstrumentProductInfo.InstrumentName;
-			IsExperimentActive = _insData.InstrumentState == InstrumentState.Scanning;
+			IsExperimentActive = _insData.InstrumentState == InstrumentState.Running;
 			ShowExperimentRemainingTime = IsExperimentActive && !_insData.NeedUserAttention;
 			ShowExperimentNeedAttention = IsExperimentActive && _insData.NeedUserAttention;
 			// A missing or blank core name or serial number is shown as "N/A".
 			CoreModule = string.IsNullOrWhiteSpace(_insData.InstrumentConfiguration.MgCore?.InstalledCoreConfig?.Name) ? "N/A" : _insData.InstrumentConfiguration.MgCore.InstalledCoreConfig.Name;
 			ModelNumber = string.IsNullOrWhiteSpace(_insData.InstrumentProductInfo.InstrumentSN) ? "N/A" : _insData.InstrumentProductInfo.InstrumentSN;
-			IsIdle = _insData.InstrumentState == InstrumentState.Normal;
+			IsIdle = _insData.InstrumentState == InstrumentState.Idle;
 			IsPostRunHeating = _insData.InstrumentState == InstrumentState.PostRunHeating;
 			IsErrored = _insData.InstrumentState == InstrumentState.Error;
 
@@ -740,14 +740,14 @@ namespace BranoTro.UI.ViewModels.Instruments
 				ExperimentName = _insData.ActiveExperiment.ExperimentName;
 
 				// temperature is set to off after the last run finishes -- override that if the run temperature is what we want to see.
-				if(_insData.InstrumentState == InstrumentState.Scanning && !_insData.ActiveExperiment.TemperatureProtocolEndedDuringRun )
+				if(_insData.InstrumentState == InstrumentState.Running && !_insData.ActiveExperiment.TemperatureProtocolEndedDuringRun )
 				{
 					TemperatureSet = _insData.ActiveExperiment.RunTemperature;
 				}
 				else if(!IsPostRunHeating)
 				{
 					// don't assume temperature off after post run heating - same issue as above -- since this attribute isn't changed during post run heating.
-					TemperatureSet = Temperature.NotSet;
+					TemperatureSet = Temperature.Invalid;
 				}
 
 				// Completion is a fraction and is scaled to a percentage here. For example, 0.42
@@ -764,7 +764,7 @@ namespace BranoTro.UI.ViewModels.Instruments
 			else if (!IsPostRunHeating)
 			{
 				ExperimentName = null;
-				TemperatureSet = Temperature.NotSet;
+				TemperatureSet = Temperature.Invalid;
 				ProtocolProgress = 0;
 			}
 
@@ -788,13 +788,13 @@ namespace BranoTro.UI.ViewModels.Instruments
 			{
 				InstrumentReadyStatus = BranoTroStrings.STATUS_NotConnected;
 			}
-			else if (_insData.InstrumentState == InstrumentState.IncompatibleVersion)
+			else if (_insData.InstrumentState == InstrumentState.Incompatible)
 			{
 				InstrumentReadyStatus = BranoTroStrings.STATUS_IncompatibleVersion;
 				IsSoftwareCompatible = false;
 				IsStandardCard = false;
 			}
-			else if (_insData.InstrumentState == InstrumentState.Uninitialized)
+			else if (_insData.InstrumentState == InstrumentState.Unknown)
 			{
 				InstrumentReadyStatus = BranoTroStrings.STATUS_Pending;
 			}
@@ -806,11 +806,11 @@ namespace BranoTro.UI.ViewModels.Instruments
 			{
 				InstrumentReadyStatus = BranoTroStrings.STATUS_Initializing;
 			}
-			else if (_insData.InstrumentState == InstrumentState.Normal)
+			else if (_insData.InstrumentState == InstrumentState.Idle)
 			{
 				InstrumentReadyStatus = BranoTroStrings.STATUS_Ready;
 			}
-			else if (_insData.InstrumentState == InstrumentState.ScheduledTasks)
+			else if (_insData.InstrumentState == InstrumentState.RunningScheduledTasks)
 			{
 				// ScheduledTasks and PostRunHeating show the temperature stored by
 				// OnUpdatePostRunInformation instead of a run temperature.
@@ -833,18 +833,18 @@ namespace BranoTro.UI.ViewModels.Instruments
 				IsStandardCard = false;
 
 			}
-			else if (_insData.InstrumentState == InstrumentState.Scanning && _insData.ActiveExperiment != null)
+			else if (_insData.InstrumentState == InstrumentState.Running && _insData.ActiveExperiment != null)
 			{
 				var remainingTime = _insData.ActiveExperiment.Protocol.GetEstimatedRemainingTime();
 				RemainingTime = GetReadableTimeSpan(remainingTime);
 				RemainingTimeAbrv = GetReadableTimeSpan(remainingTime, false);
 
 				if (_insData.ActiveExperiment.Protocol.State == ProtocolState.PreProtocol ||
-					_insData.ActiveExperiment.Protocol.State == ProtocolState.Protocol)
+					_insData.ActiveExperiment.Protocol.State == ProtocolState.RUNNING)
 				{
 					InstrumentReadyStatus = BranoTroStrings.STATUS_In_Progress;
 				}
-				else if (_insData.ActiveExperiment.Protocol.State == ProtocolState.Aborted)
+				else if (_insData.ActiveExperiment.Protocol.State == ProtocolState.ABORTED)
 				{
 					InstrumentReadyStatus = BranoTroStrings.STATUS_Errored;
 				}
@@ -893,7 +893,7 @@ namespace BranoTro.UI.ViewModels.Instruments
 			{
 				// Shipping preparation is refused while a run, post-run heating or scheduled tasks
 				// are in progress, and while a log download is pending.
-				if (_insData.InstrumentState == InstrumentState.Scanning || _insData.InstrumentState == InstrumentState.PostRunHeating || _insData.InstrumentState == InstrumentState.ScheduledTasks)
+				if (_insData.InstrumentState == InstrumentState.Running || _insData.InstrumentState == InstrumentState.PostRunHeating || _insData.InstrumentState == InstrumentState.RunningScheduledTasks)
 				{
 					ToastNotifications.ShowInfoToast(BranoTroStrings.NOTIFICATION_Instrument_not_idle, true);
 					return;
@@ -997,7 +997,7 @@ namespace BranoTro.UI.ViewModels.Instruments
 					return;
 				}
 
-				if (_insData.InstrumentState == InstrumentState.ScheduledTasks)
+				if (_insData.InstrumentState == InstrumentState.RunningScheduledTasks)
 				{
 					ToastNotifications.ShowInfoToast(BranoTroStrings.NOTIFICATION_Instrument_not_idle, true);
 					return;
@@ -1066,7 +1066,7 @@ namespace BranoTro.UI.ViewModels.Instruments
 		private async void DownloadLogs()
 		{
 			// Show Lavendar Toast if the Instrument is running Scheduled Tasks/Protocol when the user Command to Download log.
-			if (_insData.InstrumentState == InstrumentState.ScheduledTasks)
+			if (_insData.InstrumentState == InstrumentState.RunningScheduledTasks)
 			{
 				ToastNotifications.ShowInfoToast(BranoTroStrings.NOTIFICATION_NoRunningScheduledTasksBeforeDownloadLogs, true);
 				return;
@@ -1179,7 +1179,7 @@ namespace BranoTro.UI.ViewModels.Instruments
 				// Software update is refused while the instrument is busy with a run, post-run
 				// heating or scheduled tasks, and while the experiment log controller reports a
 				// transfer.
-				if (_insData.InstrumentState == InstrumentState.Scanning || _insData.InstrumentState == InstrumentState.PostRunHeating || _insData.InstrumentState == InstrumentState.ScheduledTasks)
+				if (_insData.InstrumentState == InstrumentState.Running || _insData.InstrumentState == InstrumentState.PostRunHeating || _insData.InstrumentState == InstrumentState.RunningScheduledTasks)
 				{
 					ToastNotifications.ShowInfoToast(BranoTroStrings.NOTIFICATION_Instrument_not_idle, true);
 					return;

@@ -350,7 +350,7 @@ namespace BranoTro.UI.ViewModels.Instruments
                         // Only Ready instruments are updated and tracked. Busy ones are skipped
                         // without notice, and one failure stops the whole run, leaving later
                         // instruments untouched.
-                        if (insData.InstrumentState == InstrumentState.Ready)
+                        if (insData.InstrumentState == InstrumentState.Idle)
                         {
                             // we admit instruments with preliminary firmware for the time beung so they can be updated
                             updateInstrumentIPs.Add(insData.IPAddress);
@@ -391,7 +391,7 @@ namespace BranoTro.UI.ViewModels.Instruments
                             {
                                 if (updateInstrumentIPs.Contains(modData.IPAddress))
                                 {
-                                    if (modData.IsConnected && modData.InstrumentState != InstrumentState.Ready)
+                                    if (modData.IsConnected && modData.InstrumentState != InstrumentState.Idle)
                                     {
                                         numSecondsComplete += secondsPerInstrument;
                                         numUpdatedAndConnected++;

@@ -432,7 +432,7 @@ namespace BranoTro.UI.ViewModels.Runs
                     SetActiveOperationVM("PENDING", null);
                 }
                 // complete, show run summary
-                else if (InsData.ActiveExperiment.Protocol?.State == ProtocolState.COMPLETE)
+                else if (InsData.ActiveExperiment.Protocol?.State == ProtocolState.COMPLETED)
                 {
                     SetActiveOperationVM(InsData.ActiveExperiment.Protocol?.RunSummaryInterfaceID, null);
                     // COMPLETED_SHIPPINGPREP is the only run summary that leaves Done disabled.
@@ -440,7 +440,7 @@ namespace BranoTro.UI.ViewModels.Runs
                     EnableNextButton = (InsData.ActiveExperiment.Protocol?.RunSummaryInterfaceID == "COMPLETED_SHIPPINGPREP") ? false : true;
                 }
                 // error complete, set screen
-                else if (InsData.ActiveExperiment.Protocol?.State == ProtocolState.ERROR)
+                else if (InsData.ActiveExperiment.Protocol?.State == ProtocolState.ERRORED)
                 {
                     SetActiveOperationVM("ERRORED", null);
                     EnableNextButton = true;
@@ -462,7 +462,7 @@ namespace BranoTro.UI.ViewModels.Runs
                     EnableNextButton = true;
                 }
                 // Running, with valid ops
-                else if (InsData.ActiveExperiment.Protocol?.State == ProtocolState.ACTIVE)
+                else if (InsData.ActiveExperiment.Protocol?.State == ProtocolState.RUNNING)
                 {
                     IsComplete = false;
                     ProtocolOperation op = InsData.ActiveProtocolOperation;
@@ -965,7 +965,7 @@ namespace BranoTro.UI.ViewModels.Runs
 
                 // The clear must come before RouteToNext, so the finished instrument no longer
                 // counts as having an active experiment.
-                if (InsData.ActiveProtocol == null || InsData.ActiveProtocol.State == ProtocolState.COMPLETE || InsData.ActiveProtocol.State == ProtocolState.CANCELLED || InsData.ActiveProtocol.State == ProtocolState.ABORTED || InsData.ActiveProtocol.State == ProtocolState.ERROR)
+                if (InsData.ActiveProtocol == null || InsData.ActiveProtocol.State == ProtocolState.COMPLETED || InsData.ActiveProtocol.State == ProtocolState.CANCELLED || InsData.ActiveProtocol.State == ProtocolState.ABORTED || InsData.ActiveProtocol.State == ProtocolState.ERRORED)
                 {
                     CentralControl.ClearExperiment(_insData.InstrumentID);
                     ClearDisplay();

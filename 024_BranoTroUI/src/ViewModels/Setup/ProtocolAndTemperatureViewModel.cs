@@ -128,8 +128,8 @@ namespace BranoTro.UI.ViewModels.Setup
                 }
                 OnPropertyChanged(nameof(SelectedTemperature));
                 // The protocol is stored again with the new temperature; with no selection it is
-                // stored with Temperature.Default, while RunTemperature holds Temperature.Invalid.
-                SystemData.SetupExperimentData.SetInstrumentProtocol(SelectedProtocol, SelectedTemperature != null ? SelectedTemperature.ProtocolTemperature : Temperature.Default);
+                // stored with Temperature.IdleByTemperature, while RunTemperature holds Temperature.Invalid.
+                SystemData.SetupExperimentData.SetInstrumentProtocol(SelectedProtocol, SelectedTemperature != null ? SelectedTemperature.ProtocolTemperature : Temperature.IdleByTemperature);
             }
         }
 
@@ -178,7 +178,7 @@ namespace BranoTro.UI.ViewModels.Setup
                 // A protocol can restrict its compatible run temperatures, so the temperature list
                 // is filtered again for each selection.
                 UpdateTemperatures();
-                SystemData.SetupExperimentData.SetInstrumentProtocol(SelectedProtocol, SelectedTemperature != null ? SelectedTemperature.ProtocolTemperature : Temperature.Default);
+                SystemData.SetupExperimentData.SetInstrumentProtocol(SelectedProtocol, SelectedTemperature != null ? SelectedTemperature.ProtocolTemperature : Temperature.IdleByTemperature);
                 // Complete needs both a stored protocol and a valid duration.
                 State = (SystemData.SetupExperimentData.Protocol != null && !LevitationDurationHasError) ? ViewStepStates.Complete : ViewStepStates.Incomplete;
             }

@@ -256,7 +256,7 @@ namespace SolmetoCal.UI.ViewModels.Calibration
                 LCLog.Debug("OnInitSystem");
                 // The calibration type is fixed before the init call, so the init return handler
                 // can match it.
-                CalibrateType = CalibrateType.BottomReticleOpticalModule;
+                CalibrateType = CalibrateType.Bottom;
                 SessionInsData.CalibrationText += "Init System.\n";
                 jq.OnInitCalSystem(CalibrateType);
             }
@@ -499,7 +499,7 @@ namespace SolmetoCal.UI.ViewModels.Calibration
                 if (!TryGetUsernameFromPopup(out string usernameStr, out string notes,
                     $"Are you sure to store the calibration result?\nValues are within tolerance = {evaluation}",
                     "Store Bottom Center and Focus Calibration",
-                    false, true, evaluation == EvalResult.Inconclusive))
+                    false, true, evaluation == EvalResult.NA))
                     return;
 
                 LCLog.Debug("OnUpdate");
@@ -752,7 +752,7 @@ namespace SolmetoCal.UI.ViewModels.Calibration
                 if (!TryGetUsernameFromPopup(out usernameStr, out notes,
                     $"Save Bottom Center and Focus calibration results?\nValues are within tolerance = {results.Evaluate()}",
                     "Auto Calibration",
-                    false, true, results.Evaluate() == EvalResult.Inconclusive))
+                    false, true, results.Evaluate() == EvalResult.NA))
                     return;
 
                 // Save into the instrument configuration.

@@ -599,7 +599,7 @@ namespace SolmetoCal.UI.ViewModels.Calibration
                 LCLog.Debug("OnInitSystem");
                 SessionInsData.CalibrationText += "Init System.\n";
 
-                CalibrateType = CalibrateType.Core;
+                CalibrateType = CalibrateType.MagneticCore;
                 jq.OnInitCalSystem(CalibrateType);
                 // always turn off the overlay at beginning
                 CurrentOverlay = null;
@@ -613,7 +613,7 @@ namespace SolmetoCal.UI.ViewModels.Calibration
         protected void OnSystemInitReturn(
             (bool bOK, CalibrateType calType, ScanPoint4D devicePosition) data)
         {
-            if (data.calType == CalibrateType.Core)
+            if (data.calType == CalibrateType.MagneticCore)
             {
                 IsSystemInitOK = data.bOK;
                 IsLiveImage = false;

@@ -450,7 +450,7 @@ namespace SolmetoCal.UI.ViewModels.Calibration
                                   $"\nDo you want to save the results?";
                     if (!TryGetUsernameFromPopup(out var username, out var notes, message,
                             "Auto Core Magnet Detection",
-                            false, false, cartridgeTestResult.Evaluate() == EvalResult.FAIL))
+                            false, false, cartridgeTestResult.Evaluate() == EvalResult.Fail))
                     {
                         // If the popup is declined, nothing is saved and the result table is not
                         // refreshed.

@@ -437,7 +437,7 @@ namespace SolmetoCal.UI.ViewModels.Calibration
                 LCLog.Debug("OnInitSystem");
                 // The type is set before init is requested. The return handlers compare incoming
                 // messages against it, so it must match what the instrument will echo back.
-                CalibrateType = CalibrateType.IsolateDyedCellHolder;
+                CalibrateType = CalibrateType.FidJigTest;
 
                 calManager.OnInitCalSystem(CalibrateType);
 
@@ -457,7 +457,7 @@ namespace SolmetoCal.UI.ViewModels.Calibration
             var periConfig = config.PeriscopeReticleConfig;
             var bottomConfig = config.BottomReticleConfig;
 
-            if (data.type == CalibrateType.IsolateDyedCellHolder)
+            if (data.type == CalibrateType.FidJigTest)
             {
                 IsSystemInitOK = data.status;
                 // Copies the init result into the button flag, so a failed init also leaves the

@@ -481,7 +481,7 @@ namespace SolmetoCal.UI.ViewModels.Calibration
         {
             // The init-return event is shared across calibration types. Only OpticalUniformity
             // replies apply to this screen.
-            if (data.Item2 == CalibrateType.OpticalUniformity)
+            if (data.Item2 == CalibrateType.FocusTest)
             {
                 IsSystemInitOK = data.Item1;
 
@@ -549,7 +549,7 @@ namespace SolmetoCal.UI.ViewModels.Calibration
                 }
                 LCLog.Debug("OnInitSystem");
                 SessionInsData.CalibrationText += "Init System.\n";
-                jq.OnInitCalSystem(CalibrateType.OpticalUniformity);
+                jq.OnInitCalSystem(CalibrateType.FocusTest);
             }
             catch (Exception ex)
             {
@@ -568,7 +568,7 @@ namespace SolmetoCal.UI.ViewModels.Calibration
                 }
 
                 SessionInsData.CalibrationText += "Home System.\n";
-                jq.OnHomeAllCalSystem(CalibrateType.OpticalUniformity);
+                jq.OnHomeAllCalSystem(CalibrateType.FocusTest);
 
                 // Homing also sends CloseCover tagged with the Periscope calibrate type, not
                 // OpticalUniformity.

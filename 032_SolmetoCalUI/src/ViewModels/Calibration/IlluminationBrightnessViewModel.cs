@@ -360,7 +360,7 @@ namespace SolmetoCal.UI.ViewModels.Calibration
             // A zero average is also what a default Uniformity holds, so it doubles as the
             // "nothing measured yet" marker.
             bool valid_data = (uniformity.AverageIntensity > 0);
-            IDictionary<string, EvalResult> results = new BaseBrightnessUniformityTestResults(SolmetoCalTestType.OpticalBrightness, SessionInsData?.InstrumentProductInfo?.InstrumentSN, SessionInsData?.InstrumentProductInfo?.InstrumentName, SessionInsData?.InstrumentConfiguration?.MgCore?.InstalledSerialNumber, SessionInsData?.InstrumentProductInfo?.SoftwareVersion, null, null, new OpticalUniformityData(uniformity)).EvaluateAll();
+            IDictionary<string, EvalResult> results = new BaseBrightnessUniformityTestResults(SolmetoCalTestType.BrightfieldOpticalBrightnessUniformity, SessionInsData?.InstrumentProductInfo?.InstrumentSN, SessionInsData?.InstrumentProductInfo?.InstrumentName, SessionInsData?.InstrumentConfiguration?.MgCore?.InstalledSerialNumber, SessionInsData?.InstrumentProductInfo?.SoftwareVersion, null, null, new OpticalUniformityData(uniformity)).EvaluateAll();
             // The result text is looked up by property name. A metric with no tolerance defined
             // gives a missing key, and its cell is left blank instead of throwing.
             datatable.Add(new ParameterModel("Uniformity Brightfield", "TextBox", valid_data ? $"{uniformity.MinMaxRatio * 100:N0} %" : "", "Uniformity", true, results.ContainsKey("MinMaxRatio") && valid_data ? results["MinMaxRatio"].GetEnumDesc() : ""));
@@ -388,7 +388,7 @@ namespace SolmetoCal.UI.ViewModels.Calibration
         {
             List<ParameterModel> datatable = new List<ParameterModel>();
             bool valid_data = (uniformity.AverageIntensity > 0);
-            IDictionary<string, EvalResult> results = new BaseBrightnessUniformityTestResults(SolmetoCalTestType.OpticalBrightness_Blue, SessionInsData?.InstrumentProductInfo?.InstrumentSN, SessionInsData?.InstrumentProductInfo?.InstrumentName, SessionInsData?.InstrumentConfiguration?.MgCore?.InstalledSerialNumber, SessionInsData?.InstrumentProductInfo?.SoftwareVersion, null, null, new OpticalUniformityData(uniformity)).EvaluateAll();
+            IDictionary<string, EvalResult> results = new BaseBrightnessUniformityTestResults(SolmetoCalTestType.GreenFluorescenceOpticalBrightnessUniformity, SessionInsData?.InstrumentProductInfo?.InstrumentSN, SessionInsData?.InstrumentProductInfo?.InstrumentName, SessionInsData?.InstrumentConfiguration?.MgCore?.InstalledSerialNumber, SessionInsData?.InstrumentProductInfo?.SoftwareVersion, null, null, new OpticalUniformityData(uniformity)).EvaluateAll();
             datatable.Add(new ParameterModel("Uniformity Green Fluoro", "TextBox", valid_data ? $"{uniformity.MinMaxRatio * 100:N0} %" : "", "Uniformity", true, results.ContainsKey("MinMaxRatio") && valid_data ? results["MinMaxRatio"].GetEnumDesc() : ""));
             datatable.Add(new ParameterModel("Sensitivity Green Fluoro", "TextBox", valid_data ? uniformity.Sensitivity.ToString("N2") : "", "Sensitivity (Intensity / us)", true, results.ContainsKey("Sensitivity") && valid_data ? results["Sensitivity"].GetEnumDesc() : ""));
             datatable.Add(new ParameterModel("Average Brightness Green Fluoro", "TextBox", valid_data ? uniformity.AverageIntensity.ToString("0") : "", "Average Intensity", true, results.ContainsKey("AverageIntensity") && valid_data ? results["AverageIntensity"].GetEnumDesc() : ""));
@@ -411,7 +411,7 @@ namespace SolmetoCal.UI.ViewModels.Calibration
         {
             List<ParameterModel> datatable = new List<ParameterModel>();
             bool valid_data = (uniformity.AverageIntensity > 0);
-            IDictionary<string, EvalResult> results = new BaseBrightnessUniformityTestResults(SolmetoCalTestType.OpticalBrightness_Yellow, SessionInsData?.InstrumentProductInfo?.InstrumentSN, SessionInsData?.InstrumentProductInfo?.InstrumentName, SessionInsData?.InstrumentConfiguration?.MgCore?.InstalledSerialNumber, SessionInsData?.InstrumentProductInfo?.SoftwareVersion, null, null, new OpticalUniformityData(uniformity)).EvaluateAll();
+            IDictionary<string, EvalResult> results = new BaseBrightnessUniformityTestResults(SolmetoCalTestType.RedFluorescenceOpticalBrightnessUniformity, SessionInsData?.InstrumentProductInfo?.InstrumentSN, SessionInsData?.InstrumentProductInfo?.InstrumentName, SessionInsData?.InstrumentConfiguration?.MgCore?.InstalledSerialNumber, SessionInsData?.InstrumentProductInfo?.SoftwareVersion, null, null, new OpticalUniformityData(uniformity)).EvaluateAll();
             datatable.Add(new ParameterModel("Uniformity Red Fluoro", "TextBox", valid_data ? $"{uniformity.MinMaxRatio * 100:N0} %" : "", "Uniformity", true, results.ContainsKey("MinMaxRatio") && valid_data ? results["MinMaxRatio"].GetEnumDesc() : ""));
             datatable.Add(new ParameterModel("Sensitivity Red Fluoro", "TextBox", valid_data ? uniformity.Sensitivity.ToString("N2") : "", "Sensitivity (Intensity / us)", true, results.ContainsKey("Sensitivity") && valid_data ? results["Sensitivity"].GetEnumDesc() : ""));
             datatable.Add(new ParameterModel("Average Brightness Red Fluoro", "TextBox", valid_data ? uniformity.AverageIntensity.ToString("0") : "", "Average Intensity", true, results.ContainsKey("AverageIntensity") && valid_data ? results["AverageIntensity"].GetEnumDesc() : ""));
@@ -470,7 +470,7 @@ namespace SolmetoCal.UI.ViewModels.Calibration
         /// </summary>
         private void OnSystemInitReturn((bool isSuccess, CalibrateType calType, ScanPoint4D scanPoint) data)
         {
-            if (data.calType == CalibrateType.IlluminationBrightness)
+            if (data.calType == CalibrateType.Brightness)
             {
                 IsSystemInitOK = data.isSuccess;
                 IsLiveImage = false;
@@ -516,7 +516,7 @@ namespace SolmetoCal.UI.ViewModels.Calibration
 
                 LCLog.Debug("OnInitSystem");
                 SessionInsData.CalibrationText += "Init System.\n";
-                jq.OnInitCalSystem(CalibrateType.IlluminationBrightness);
+                jq.OnInitCalSystem(CalibrateType.Brightness);
             }
             catch (Exception ex)
             {
@@ -695,17 +695,17 @@ namespace SolmetoCal.UI.ViewModels.Calibration
                     // carries no light name. Green, or any other name, falls back to
                     // OpticalBrightness.
                     CurrentLight = (SelectedLight)Enum.Parse(typeof(SelectedLight), _selectedLight.Name);
-                    var test = SolmetoCalTestType.OpticalBrightness;
+                    var test = SolmetoCalTestType.BrightfieldOpticalBrightnessUniformity;
                     switch (CurrentLight)
                     {
                         case SelectedLight.Green:
-                            test = SolmetoCalTestType.OpticalBrightness;
+                            test = SolmetoCalTestType.BrightfieldOpticalBrightnessUniformity;
                             break;
                         case SelectedLight.Blue:
-                            test = SolmetoCalTestType.OpticalBrightness_Blue;
+                            test = SolmetoCalTestType.GreenFluorescenceOpticalBrightnessUniformity;
                             break;
                         case SelectedLight.Yellow:
-                            test = SolmetoCalTestType.OpticalBrightness_Yellow;
+                            test = SolmetoCalTestType.RedFluorescenceOpticalBrightnessUniformity;
                             break;
                     }
 
@@ -728,7 +728,7 @@ namespace SolmetoCal.UI.ViewModels.Calibration
                                 SensitivityBrightfield = uniformity.Sensitivity;
                                 UniformityBrightfield = uniformity.MinMaxRatio;
                                 AverageBrightnessBrightfield = uniformity.AverageIntensity;
-                                TestType = SolmetoCalTestType.OpticalBrightness;
+                                TestType = SolmetoCalTestType.BrightfieldOpticalBrightnessUniformity;
                             }
                             break;
                         case "Blue":
@@ -737,7 +737,7 @@ namespace SolmetoCal.UI.ViewModels.Calibration
                                 SensitivityGreenFluoro = uniformity.Sensitivity;
                                 UniformityGreenFluoro = uniformity.MinMaxRatio;
                                 AverageBrightnessGreenFluoro = uniformity.AverageIntensity;
-                                TestType = SolmetoCalTestType.OpticalBrightness_Blue;
+                                TestType = SolmetoCalTestType.GreenFluorescenceOpticalBrightnessUniformity;
 
                                 // After a successful jig-based fluorescence run, later runs skip
                                 // the origin check.
@@ -752,7 +752,7 @@ namespace SolmetoCal.UI.ViewModels.Calibration
                                 SensitivityRedFluoro = uniformity.Sensitivity;
                                 UniformityRedFluoro = uniformity.MinMaxRatio;
                                 AverageBrightnessRedFluoro = uniformity.AverageIntensity;
-                                TestType = SolmetoCalTestType.OpticalBrightness_Yellow;
+                                TestType = SolmetoCalTestType.RedFluorescenceOpticalBrightnessUniformity;
 
                                 if (_usingOriginJig)
                                     _checkInstrumentOrigin = false;
@@ -924,7 +924,7 @@ namespace SolmetoCal.UI.ViewModels.Calibration
             switch (light_name)
             {
                 case "Green":
-                    channel_name = ImagingModeName.BrightField.ToString();
+                    channel_name = ImagingModeName.Brightfield.ToString();
                     break;
                 case "Blue":
                     channel_name = ImagingModeName.GreenFluorescence.ToString();
@@ -933,7 +933,7 @@ namespace SolmetoCal.UI.ViewModels.Calibration
                     channel_name = ImagingModeName.RedFluorescence.ToString();
                     break;
                 default:
-                    channel_name = ImagingModeName.BrightField.ToString();
+                    channel_name = ImagingModeName.Brightfield.ToString();
                     break;
             }
             return channel_name;

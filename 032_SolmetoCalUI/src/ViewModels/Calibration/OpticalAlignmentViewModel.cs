@@ -398,10 +398,10 @@ namespace SolmetoCal.UI.ViewModels.Calibration
           return;
         }
         LCLog.Debug($"OnInitSystem");
-        CalibrateType = CalibrateType.OpticalCenterCalibration;
+        CalibrateType = CalibrateType.Alignment;
         SessionInsData.CalibrationText += "Init System.\n";
 
-        jq.OnInitCalSystem(CalibrateType.OpticalCenterCalibration);
+        jq.OnInitCalSystem(CalibrateType.Alignment);
       }
       catch (Exception ex)
       {
@@ -410,7 +410,7 @@ namespace SolmetoCal.UI.ViewModels.Calibration
     }
     protected void OnSystemInitReturn((bool, CalibrateType, ScanPoint4D) data)
     {
-      if (data.Item2 == CalibrateType.OpticalCenterCalibration)
+      if (data.Item2 == CalibrateType.Alignment)
       {
         IsSystemInitOK = data.Item1;
         // Any init reply for this page stops live imaging and ties the focus slider and the Auto

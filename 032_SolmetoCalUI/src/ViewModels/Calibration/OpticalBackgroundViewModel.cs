@@ -301,7 +301,7 @@ namespace SolmetoCal.UI.ViewModels.Calibration
                     RedButtonLabel = "";
                     // The channel is remembered so a reply without data can still be recorded
                     // against the right test type.
-                    _lastTestType = SolmetoCalTestType.BKGD_UNIFORM_BF;
+                    _lastTestType = SolmetoCalTestType.BrightfieldOpticalBackgroundUniformityTest;
                 }
                 else if ((string)param == "Green")
                 {
@@ -310,12 +310,12 @@ namespace SolmetoCal.UI.ViewModels.Calibration
                     cellSize = _greenFluoroObjectSize;
                     cellRoiY = _greenFluoroObjectROIYSize;
                     cellThreSDScaler = _greenFluoroObjectThreSDScaler;
-                    imagingMode = nameof(ImagingModeName.FluoroGreen1);
+                    imagingMode = nameof(ImagingModeName.GreenFluorescence);
 
                     BFButtonLabel = "";
                     GreenButtonLabel = "Testing ...";
                     RedButtonLabel = "";
-                    _lastTestType = SolmetoCalTestType.BKGD_UNIFORM_GREEN;
+                    _lastTestType = SolmetoCalTestType.GreenFluorescenceOpticalBackgroundUniformityTest;
                 }
                 else if ((string)param == "Red")
                 {
@@ -324,12 +324,12 @@ namespace SolmetoCal.UI.ViewModels.Calibration
                     cellSize = _redFluoroObjectSize;
                     cellRoiY = _redFluoroObjectROIYSize;
                     cellThreSDScaler = _redFluoroObjectThreSDScaler;
-                    imagingMode = nameof(ImagingModeName.FluoroRed);
+                    imagingMode = nameof(ImagingModeName.RedFluorescence);
 
                     BFButtonLabel = "";
                     GreenButtonLabel = "";
                     RedButtonLabel = "Testing ...";
-                    _lastTestType = SolmetoCalTestType.BKGD_UNIFORM_RED;
+                    _lastTestType = SolmetoCalTestType.RedFluorescenceOpticalBackgroundUniformityTest;
                 }
                 else
                 {
@@ -410,7 +410,7 @@ namespace SolmetoCal.UI.ViewModels.Calibration
                     if (!TryGetUsernameFromPopup(out string usernameInner, out string notesInner, 
                         string.Format("Optical background uniformity calculation for {0} is completed. Save result?\nValues are within tolerance = {1}", bkgd_data.ImagingModeName, opticalResults.Evaluate()),
                         null, false, false,
-                        opticalResults.Evaluate() == EvalResult.WithinTolerance))
+                        opticalResults.Evaluate() == EvalResult.Pass))
                     {
                         return;
                     }
@@ -442,18 +442,18 @@ namespace SolmetoCal.UI.ViewModels.Calibration
         {
             if (name == ImagingModeName.Brightfield)
             {
-                return SolmetoCalTestType.BKGD_UNIFORM_BF;
+                return SolmetoCalTestType.BrightfieldOpticalBackgroundUniformityTest;
             }
-            else if (name == ImagingModeName.FluoroGreen1)
+            else if (name == ImagingModeName.GreenFluorescence)
             {
-                return SolmetoCalTestType.BKGD_UNIFORM_GREEN;
+                return SolmetoCalTestType.GreenFluorescenceOpticalBackgroundUniformityTest;
             }
-            else if (name == ImagingModeName.FluoroRed)
+            else if (name == ImagingModeName.RedFluorescence)
             {
-                return SolmetoCalTestType.BKGD_UNIFORM_RED;
+                return SolmetoCalTestType.RedFluorescenceOpticalBackgroundUniformityTest;
             }
 
-            return SolmetoCalTestType.NONE;
+            return SolmetoCalTestType.Unknown;
         }
     }
 }

@@ -312,9 +312,9 @@ namespace SolmetoCal.UI.ViewModels.Calibration
                     return;
                 }
                 LCLog.Debug("OnInitSystem");
-                CalibrateType = CalibrateType.OpticalCalibration;
+                CalibrateType = CalibrateType.Optical;
                 SessionInsData.CalibrationText += $"Init System.\n";
-                jq.OnInitCalSystem(CalibrateType.OpticalCalibration);
+                jq.OnInitCalSystem(CalibrateType.Optical);
             }
             catch (Exception ex)
             {
@@ -472,7 +472,7 @@ namespace SolmetoCal.UI.ViewModels.Calibration
         {
             // The init event is shared between calibration pages, so replies for other calibration
             // types are ignored.
-            if (data.calType == CalibrateType.OpticalCalibration)
+            if (data.calType == CalibrateType.Optical)
             {
                 IsSystemInitOK = data.result;
                 IsLiveImage = false;
@@ -527,7 +527,7 @@ namespace SolmetoCal.UI.ViewModels.Calibration
                                             new PeriscopeCalibrationResultsData(calTime, PixelResolution, config.PeriscopeReticleConfig.DetectedOpticalCenterFiducial != null ? config.PeriscopeReticleConfig.DetectedOpticalCenterFiducial.DetectedImagingOffset : new Point2D(0, 0), ExpValue, FocusValue));
             // The evaluation is shown in the confirmation, and the last argument marks whether it
             // passed. Cancelling here leaves the configuration unchanged.
-            if (!this.TryGetUsernameFromPopup(out string name, out string notes, $"Are you sure to store the results?\nValues are within tolerance = {results.Evaluate()}", "Store Optical Calibration 1", false, true, results.Evaluate() == EvalResult.OK))
+            if (!this.TryGetUsernameFromPopup(out string name, out string notes, $"Are you sure to store the results?\nValues are within tolerance = {results.Evaluate()}", "Store Optical Calibration 1", false, true, results.Evaluate() == EvalResult.Pass))
             {
                 // Cancel pressed from username input
                 return;
@@ -1041,7 +1041,7 @@ namespace SolmetoCal.UI.ViewModels.Calibration
                                             new PeriscopeCalibrationResultsData(calTime, PixelResolution, config.PeriscopeReticleConfig.DetectedOpticalCenterFiducial != null ? config.PeriscopeReticleConfig.DetectedOpticalCenterFiducial.DetectedImagingOffset : new Point2D(0, 0), ExpValue, FocusValue));
                 // When the evaluation fails, evaluateFail is false. This mirrors the manual store
                 // path.
-                if (!this.TryGetUsernameFromPopup(out string name, out string notes, $"Auto Calibration has successfully completed.\nValues are within tolerance = {results.Evaluate()}", evaluateFail: results.Evaluate() == EvalResult.OK))
+                if (!this.TryGetUsernameFromPopup(out string name, out string notes, $"Auto Calibration has successfully completed.\nValues are within tolerance = {results.Evaluate()}", evaluateFail: results.Evaluate() == EvalResult.Pass))
                 {
                     // Cancel pressed from username input
                     return;

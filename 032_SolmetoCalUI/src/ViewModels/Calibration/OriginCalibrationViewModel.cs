@@ -522,7 +522,7 @@ namespace SolmetoCal.UI.ViewModels.Calibration
 
                 LCLog.Debug($"OnInitSystem");
 
-                CalibrateType = CalibrateType.OpticalCalibration;
+                CalibrateType = CalibrateType.Optical;
 
                 SessionInsData.CalibrationText += $"Init System.\n";
                 // The reply comes back through CalSystemInitReturnEvent and is handled in
@@ -1083,7 +1083,7 @@ namespace SolmetoCal.UI.ViewModels.Calibration
         {
             // Replies for other calibration types are ignored, since several calibration screens
             // share this event.
-            if (data.type == CalibrateType.OpticalCalibration)
+            if (data.type == CalibrateType.Optical)
             {
                 IsSystemInitOK = data.init_success;
                 IsLiveImage = false;

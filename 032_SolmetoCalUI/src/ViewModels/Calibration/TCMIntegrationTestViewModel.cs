@@ -885,7 +885,7 @@ namespace SolmetoCal.UI.ViewModels.Calibration
             string stepReason = null;
             // The cartridge readings are captured only at a commissioning step. Later evaluations
             // and the saved performance result use that snapshot.
-            if (stepResult?.ModelStep?.PerformanceCriteria?.Type == PerformanceType.COMMISSIONING)
+            if (stepResult?.ModelStep?.PerformanceCriteria?.Type == PerformanceType.CartridgeTemperature)
             {
                 _cartridgeData = ChannelSensor.CopyList(temperatureCartridge.ChannelSensors);
             }

@@ -181,7 +181,7 @@ namespace SolmetoCal.UI.ViewModels.Reporting
 
             foreach(ReportItemForDisplay reportItem in ReportItems.Where(ri=>ri.IsActive==true))
             {
-                if(reportItem.TestType==SolmetoCalTestType.NotSet)
+                if(reportItem.TestType==SolmetoCalTestType.Unknown)
                 {
                     errors.Add("Please enter a test type.");
                 }

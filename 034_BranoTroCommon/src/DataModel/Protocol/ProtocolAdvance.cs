@@ -1,4 +1,4 @@
-using Newtonsoft.Json.Converters;
+using BranoTro.Common.Attributes;
 using Newtonsoft.Json;
 using System.Runtime.Serialization;
 
@@ -7,14 +7,14 @@ namespace BranoTro.Common.DataModel.Protocol
     /// <summary>
     /// How a protocol moves on to the next step, stored as string.
     /// </summary>
-    [JsonConverter(typeof(StringEnumConverter))]
+    [JsonConverter(typeof(FormerNamesEnumConverter))]
     public enum ProtocolAdvance
     {
+        [FormerNames("AUTO_ADVANCE")]
         [EnumMember(Value = "AUTO")]
         AUTO,
-        AUTO_ADVANCE = AUTO,
+        [FormerNames("MANUAL")]
         [EnumMember(Value = "NEXT")]
         NEXT,
-        MANUAL = NEXT,
     }
 }

@@ -97,11 +97,11 @@ namespace BranoTro.UI.ViewModels.Runs.Run
             {
                 StepTitle = BranoTroStrings.STATUS_NotConnected;
             }
-            else if( InsData.InstrumentState == InstrumentState.RunInProgress )
+            else if( InsData.InstrumentState == InstrumentState.Running )
             {
                 StepTitle = BranoTroStrings.STATUS_In_Progress;
             }
-            else if( InsData.InstrumentState == InstrumentState.Errored )
+            else if( InsData.InstrumentState == InstrumentState.Error )
             {
                 StepTitle = BranoTroStrings.STATUS_Errored;
             }

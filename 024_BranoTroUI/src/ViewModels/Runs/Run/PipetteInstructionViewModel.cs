@@ -86,7 +86,7 @@ namespace BranoTro.UI.ViewModels.Runs.Run
 				// A null value throws on the next line, so callers must always pass an instrument.
 				_insData = value;
 				//in case the protocol state changes, which can occur on cooling timeouts
-				if(value.ActiveExperiment != null && value.ActiveExperiment.Protocol?.State == ProtocolState.ActiveExecution)
+				if(value.ActiveExperiment != null && value.ActiveExperiment.Protocol?.State == ProtocolState.RUNNING)
 				{
 					// Refreshed here as well as on the event, because the protocol state can
 					// change without a ProtocolChangedReturnEvent.
