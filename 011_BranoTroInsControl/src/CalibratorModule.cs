@@ -531,7 +531,7 @@ namespace BranoTro.InsControl
         // -------------- Handlers ------------------------
         private CommandMessage OnCalSystemInitialize(CommandMessage cmd)
         {
-            // Optics is used when the protocol is absent or not a valid CalibrateType name.
+            // Optical is used when the protocol is absent or not a valid CalibrateType name.
             CalibrateType type = CalibrateType.Optical;
             if (cmd.CommandParams.ContainsKey(ApiConstants.apiKeys[ParamsId.CAL_PROTOCOL]))
             {

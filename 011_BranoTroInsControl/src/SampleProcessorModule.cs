@@ -362,7 +362,7 @@ namespace BranoTro.InsControl
         }
 
         /// <summary>
-        /// Temperature is optional and defaults to INVALID_TEMPERATURE when the key is missing. If
+        /// Temperature is optional and defaults to Invalid when the key is missing. If
         /// the key is present but unparseable, Enum.TryParse leaves default(Temperature) instead.
         /// </summary>
         private CommandMessage OnRunPostHeating(CommandMessage cmd)

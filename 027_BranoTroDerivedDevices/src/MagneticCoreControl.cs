@@ -196,7 +196,7 @@ namespace BranoTro.DerivedDevices
       StatusCode result = StatusCode.Failed;
       try
       {
-        // Defaults to MC_Temp_25C and PreRun when the keys are absent; a value that does not parse
+        // Defaults to Ambient and Conditioning when the keys are absent; a value that does not parse
         // as an enum name or number lands in the catch and returns Failed.
         Temperature experimentTemperature = Temperature.Ambient;
         if (cmd.CommandParams.ContainsKey(ApiConstants.apiKeys[ParamsId.MCTemperature]))
@@ -231,7 +231,7 @@ namespace BranoTro.DerivedDevices
         }
 
         bool success;
-        // Protocol type decides first: PostRun, MainRun and Conditioning ignore any supplied
+        // Protocol type decides first: PostRun, Control and Conditioning ignore any supplied
         // custom protocol and the step-return flag, which only matter for the remaining types.
         if (protocolType == TemperatureProtocolType.PostRun)
         {

@@ -320,7 +320,7 @@ namespace SolmetoCal.UI.ViewModels
                     if (prop.PropertyType == typeof(CameraPixelType))
                     {
                         // This parse is case-sensitive and throws on any text that is not a
-                        // CameraPixelType name; the combo box offers only Mono and Color.
+                        // CameraPixelType name; the combo box offers only Mono8 and Bgra32.
                         prop.SetValue(camsetting, Enum.Parse(typeof(CameraPixelType), pmdl.Value));
                     }
                 }

@@ -863,7 +863,7 @@ namespace BranoTro.Experiment.UI.Controls
                 return null;
             }
 
-            // The key is channel and mode name joined by a colon, for example "2:Greenfield". It
+            // The key is channel and mode name joined by a colon, for example "2:GreenFluorescence". It
             // must match the keys of MaxStepChannelRanges.
             string keyName = string.Format("{0}:{1}", image.ChannelInfo?.Channel, ((ImagingMode)image.CaptureMode)?.Name);
 

@@ -794,7 +794,7 @@ namespace IxraNo.Controls
                 return null;
             }
 
-            // The key has the form "channel:mode", for example "2:Greenfield". It must produce the
+            // The key has the form "channel:mode", for example "2:GreenFluorescence". It must produce the
             // same text as the key built in HasMaxContrastRange, or lookups will miss and fall
             // back to individual contrast.
             var key = $"{image.ChannelInfo?.Channel}:{((ImagingMode) image.CaptureMode)?.Name}";

@@ -449,7 +449,7 @@ namespace SolmetoCal.UI.ViewModels.Calibration
         }
 
         /// <summary>
-        /// Only replies for IsolateDyedCellHolder are used; replies for other types are ignored.
+        /// Only replies for FidJigTest are used; replies for other types are ignored.
         /// </summary>
         protected void OnSystemInitReturn((bool status, CalibrateType type, ScanPoint4D homedPosition) data)
         {
