@@ -134,7 +134,7 @@ namespace BrineTo.DataModel
         }
 
         /// <summary>
-        /// Returns the first mode in BrightField, FL1, FL2 order whose LightName matches exactly
+        /// Returns the first mode in Brightfield, GreenFluorescence, RedFluorescence order whose LightName matches exactly
         /// (case-sensitive), or null.
         /// </summary>
         public ImagingModeEx GetImageMode(string lightName)

@@ -41,7 +41,7 @@ namespace BrineTo.DataModel
         public int GrabbingElapsedMilliseconds { get; set; }
 
         /// <summary>
-        /// Bytes per pixel: 1 for Mono8Bpp and 2 for every other pixel type. A 100×100 Mono8Bpp
+        /// Bytes per pixel: 1 for Mono8 and 2 for every other pixel type. A 100×100 Mono8
         /// frame takes 10,000 bytes; in any other format it takes 20,000.
         /// </summary>
         [JsonIgnore]

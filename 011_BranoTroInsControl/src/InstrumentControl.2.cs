@@ -650,7 +650,7 @@ namespace BranoTro.InsControl
                 {
                     SetInstrumentState(InstrumentState.CheckLocking);
                     // The lock file parks initialization here until something else moves the state
-                    // off FactoryLocked; only then is the file deleted and the core calibration
+                    // off CheckLocking; only then is the file deleted and the core calibration
                     // invalidated, so a lock survives a restart that happens while still locked.
                     while (InstrumentData.InstrumentState == InstrumentState.CheckLocking)
                     {

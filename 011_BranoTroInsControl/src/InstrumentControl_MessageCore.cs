@@ -631,7 +631,7 @@ namespace BranoTro.InsControl
             try
             {
                 var housingLx = HousingModule?.HousingLx;
-                // States with no case here, for example RUNNING, give NoColor.
+                // States with no case here, for example RUNNING, give None.
                 LEDColorType ledColor = LEDColorType.None;
                 switch (state)
                 {

@@ -185,7 +185,7 @@ namespace BranoTro.SolmetoCamera
                 this._cameraConfiguration.PixelType = ptype;
                 if (this._cameraConfiguration.PixelType == CameraPixelType.Mono16)
                 {
-                    // The enum names do not match the device formats: Mono12 maps to the 8-bit
+                    // The enum names do not match the device formats: Mono16 maps to the 8-bit
                     // format and Bgra32 to the 16-bit one. ByteDepth follows the device format,
                     // not the enum name.
                     ret = this._lanlevanCamera.SetFeaturePixelType(LanleVan.PixelFormat.Mono8);
@@ -198,7 +198,7 @@ namespace BranoTro.SolmetoCamera
                 }
                 else
                 {
-                    // Only Mono12 and Bgra32 are accepted; any other value fails with a
+                    // Only Mono16 and Bgra32 are accepted; any other value fails with a
                     // configuration error rather than returning false.
                     throw new BranoTroException(SolmetoErrorCodes.LanlevanCameraConfigurationFailure, string.Format("Invalid pixel type {0} for pylon camera.", ptype));
                 }

@@ -148,7 +148,7 @@ namespace SolmetoCal.DataModel
             resultsForReport = new List<string>();
             resultsForExport = new List<Tuple<string, string>>();
 
-            // Start and end are the last StartOfStep and the last ObservationInterval events. If
+            // Start and end are the last StepStarted and the last HoldTimeCompleted events. If
             // either has no monitoring data the step fails with empty lists rather than throwing.
             var startData = execStep?.Events?.LastOrDefault(x => x.EventType == ThermalStepEventType.StepStarted)?.MonitoringData;
             var endData = execStep?.Events?.LastOrDefault(x => x.EventType == ThermalStepEventType.HoldTimeCompleted)?.MonitoringData;

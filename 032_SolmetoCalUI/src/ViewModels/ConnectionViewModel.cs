@@ -190,7 +190,7 @@ namespace SolmetoCal.UI.ViewModels
         #region Buttons Status
 
         /// <summary>
-        /// Connect is enabled while the pinging instrument is not yet connected (NoConnection,
+        /// Connect is enabled while the pinging instrument is not yet connected (Disconnected,
         /// which is the same value as Disconnected); remove is enabled in every state except
         /// Disconnected, and rename only when Disconnected.
         /// </summary>

@@ -774,7 +774,7 @@ namespace BranoTro.UI.ViewModels.Instruments
 			SoftwareVersionAndBuild = "Version: " + versionOut + " / Build: " + buildOut;
 			SoftwareVersion = _insData.InstrumentProductInfo.SoftwareVersion;
 
-			// Compatibility is assumed first. Only the IncompatibleVersion branch below clears it,
+			// Compatibility is assumed first. Only the Incompatible branch below clears it,
 			// so every other state reports the software as compatible.
 			IsSoftwareCompatible = true;
 
