@@ -14,7 +14,6 @@ using BranoTro.DataModel;
 using BranoTro.Experiment;
 using BranoTro.InsControl;
 using BranoTro.InsProtocol;
-using BranoTro.MessagingInterfaces;
 using BranoTro.RmConnector;
 using BranoTro.ViewModels;
 using Newtonsoft.Json.Linq;
@@ -117,11 +116,16 @@ namespace BranoTro.Tests
             var cartridge = WaitFor(() => _central.GetCartridgeConfigurations().FirstOrDefault(c => c.CartridgeType == "012"));
             var protocol = WaitFor(() => _central.GetExperimentProtocols().FirstOrDefault(p => p.CartridgeTypes.Contains(cartridge.CartridgeType)));
             var temperature = session.InstrumentConfiguration.MgCore.GetAvailableTemperatureOptions.First(t => t.IsActive).ProtocolTemperature;
-            var ed = _central.SetupExperimentData;
-            ed.SetCartridgeConfiguration(cartridge, _central.CentralPCConfig.ImagingConfiguration.BrightFieldImageMode?.Name);
-            ed.InstrumentIPAddress = session.IPAddress;
-            ed.ExperimentName = "Fresh install run " + Guid.NewGuid().ToString("N").Substring(0, 6);
-            ed.SetInstrumentProtocol(protocol, temperature);
+            ExperimentData SetUp(string name)
+            {
+                var data = _central.SetupExperimentData;
+                data.SetCartridgeConfiguration(cartridge, _central.CentralPCConfig.ImagingConfiguration.BrightFieldImageMode?.Name);
+                data.InstrumentIPAddress = session.IPAddress;
+                data.ExperimentName = name;
+                data.SetInstrumentProtocol(protocol, temperature);
+                return data;
+            }
+            var ed = SetUp("Fresh install run " + Guid.NewGuid().ToString("N").Substring(0, 6));
             var imaged = new ManualResetEventSlim(false);
             _container.Resolve<IEventAggregator>().GetEvent<StepImageScanReturnEvent>().Subscribe(e => { if (e.Item1 == session.InstrumentID) imaged.Set(); });
 
@@ -142,18 +146,11 @@ namespace BranoTro.Tests
 
             // A second run, cancelled from the central (as RunViewModel.OnCancelCommand sends it) while it waits for the cartridge.
             _instrument.InstrumentData.SimulatedInstrumentData.CartridgeInserted = false;
-            var again = _central.SetupExperimentData;
-            again.SetCartridgeConfiguration(cartridge, _central.CentralPCConfig.ImagingConfiguration.BrightFieldImageMode?.Name);
-            again.InstrumentIPAddress = session.IPAddress;
-            again.ExperimentName = ed.ExperimentName + " cancelled";
-            again.SetInstrumentProtocol(protocol, temperature);
+            var again = SetUp(ed.ExperimentName + " cancelled");
             centralControl.StartExperiment(again);
             var prescan = WaitFor(() => session.ActiveExperiment?.ExperimentGuid == again.ExperimentGuid && session.ActiveProtocolOperation?.OperationID == "PRESCAN_CARTRIDGE" ? session.ActiveProtocolOperation : null);
             Assert.True(prescan.CancelCommand.Enabled, "the central offers no Cancel while the run waits for the cartridge");
-            var cancel = new CommandMessage(CommandType.CANCEL_RUN);
-            cancel.CommandParams.Add(ApiConstants.apiKeys[ParamsId.CURRENT_PROTOCOL_GUID], session.ActiveProtocol.GUID.ToString());
-            cancel.TargetIPAddress = session.IPAddress;
-            centralControl.SendToInstrument(cancel);
+            InstrumentLinkTests.CancelFromCentral(centralControl, session);
             WaitFor(() => session.ActiveExperiment?.Protocol?.State == ProtocolState.CANCELLED ? session : null);
             Assert.Equal(new[] { ProtocolState.CANCELLED, ProtocolState.PENDING, ProtocolState.PENDING, ProtocolState.PENDING, ProtocolState.PENDING },
                 session.ActiveExperiment.Protocol.Steps.Select(x => x.State).ToArray());

@@ -143,11 +143,7 @@ namespace BranoTro.Tests
             WaitFor(() => session.ActiveExperiment?.ExperimentGuid == ed.ExperimentGuid
                           && session.ActiveExperiment.Protocol?.GetActiveProtocolStep()?.StepID == "INSERT" ? session : null);
 
-            // Cancel as the central run view sends it.
-            var cancel = new CommandMessage(CommandType.CANCEL_RUN);
-            cancel.CommandParams.Add(ApiConstants.apiKeys[ParamsId.CURRENT_PROTOCOL_GUID], session.ActiveExperiment.Protocol.GUID.ToString());
-            cancel.TargetIPAddress = session.IPAddress;
-            _container.Resolve<CentralControl>().SendToInstrument(cancel);
+            CancelFromCentral(_container.Resolve<CentralControl>(), session);
 
             Assert.True(SpinWait.SpinUntil(() => !engine.ProtocolRunning, Wait), "the run did not stop");
             Assert.Equal(ProtocolState.CANCELLED, engine.ActiveProtocol.State);
@@ -164,6 +160,15 @@ namespace BranoTro.Tests
             StopInstrument();
 
             Assert.True(SpinWait.SpinUntil(() => !session.IsConnected, TimeSpan.FromSeconds(30)), "the central side kept the stopped instrument");
+        }
+
+        /// <summary>Cancels the session's active run as the central run view (RunViewModel.OnCancelCommand) sends it.</summary>
+        internal static void CancelFromCentral(CentralControl centralControl, SessionInsData session)
+        {
+            var cancel = new CommandMessage(CommandType.CANCEL_RUN);
+            cancel.CommandParams.Add(ApiConstants.apiKeys[ParamsId.CURRENT_PROTOCOL_GUID], session.ActiveProtocol.GUID.ToString());
+            cancel.TargetIPAddress = session.IPAddress;
+            centralControl.SendToInstrument(cancel);
         }
 
         internal static T WaitFor<T>(Func<T> probe) where T : class

@@ -1088,12 +1088,7 @@ namespace SolmetoCal.UI.ViewModels.Calibration
                 jq.OnUnclamp();
             }
             ToastNotifications.ShowErrorToast("Test Protocol failed to start.");
-            TestStatus = "Aborted";
-            ShowCurrentStep = Visibility.Collapsed;
-            _isTecTestProtocolRunning = false;
-            _isPerformanceTestProtocolRunning = false;
-            StopPollTCM();
-            OnStopRecording();
+            EndTestRun();
         }
 
         /// <summary>
@@ -1110,6 +1105,11 @@ namespace SolmetoCal.UI.ViewModels.Calibration
             {
                 ToastNotifications.ShowWarningToast("Error while stopping Test Protocol.");
             }
+            EndTestRun();
+        }
+
+        private void EndTestRun()
+        {
             TestStatus = "Aborted";
             ShowCurrentStep = Visibility.Collapsed;
             _isTecTestProtocolRunning = false;
