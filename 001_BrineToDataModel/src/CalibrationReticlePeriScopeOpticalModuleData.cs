@@ -157,6 +157,7 @@ namespace BrineTo.DataModel
             PixelResolution = 0.0;
             DetectedOpticalCenterFiducial = null;
             MTFResults = null;
+            IsCenterCertified = false;
             IsCertified = false;
         }
 
