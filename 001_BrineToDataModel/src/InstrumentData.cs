@@ -11,8 +11,8 @@ using BranoTro.Experiment;
 namespace BrineTo.DataModel
 {
     /// <summary>
-    /// Bindable instrument state. Only some setters raise notifications, so UI bound to the error
-    /// text, device state or display properties is not refreshed when those change.
+    /// Bindable instrument state. Only some setters raise notifications, so UI bound to the
+    /// device state or display properties is not refreshed when those change.
     /// </summary>
     public class InstrumentData : INotifyPropertyChanged
     {
@@ -95,6 +95,7 @@ namespace BrineTo.DataModel
             set
             {
                 _errorText = value;
+                OnPropertyChanged();
             }
         }
         public string ErrorDetailedText
