@@ -57,10 +57,9 @@ namespace BrineTo.DataModel
         {
             get
             {
-                if (InstalledCoreConfig == null) { return false; }
+                if (InstalledCoreConfig == null || InstalledCoreConfig.ThermalControlUnit == null) { return false; }
 
-                // A config whose ThermalControlUnit is null throws here; only a null config is
-                // handled.
+                // A null config or a config without a ThermalControlUnit has no thermal control.
                 return InstalledCoreConfig.ThermalControlUnit.HasThermalControl;
             }
         }
