@@ -26,7 +26,7 @@ namespace BrineTo.DataModel
 
         public override void InitWithDefault()
         {
-            InstrumentIPAddressRegex = "10.88.[0-254]";
+            InstrumentIPAddressRegex = @"^10\.88\.(25[0-4]|2[0-4][0-9]|1[0-9][0-9]|[1-9]?[0-9])\.";
             CentralPCIpAddresses = new List<string>();
             CentralPCIpAddresses.Add("10.88.255.1");
 
