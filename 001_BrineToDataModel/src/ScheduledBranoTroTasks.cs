@@ -14,8 +14,8 @@ namespace BrineTo.DataModel
 {
     /// <summary>
     /// Queue of instrument tasks, persisted as JSON through the private ScheduledTasks list. Tasks
-    /// run in insertion order; a task with a ScheduledRunTime also starts a background thread that
-    /// waits for that time.
+    /// run in insertion order; a task with a ScheduledRunTime also starts a background thread, if
+    /// none is running, that waits for the first timed task.
     /// </summary>
     public class ScheduledBranoTroTasks
     {
@@ -59,9 +59,9 @@ namespace BrineTo.DataModel
                 LCLog.Debug($"Task notification: {task.Notification} is published.");
             }
 
-            // A new thread starts for every timed task added, and the field keeps only the latest
-            // one. ClearTasks can abort only that latest thread.
-            if (task.ScheduledRunTime != null)
+            // A timed task starts the scheduler thread only when none is running, so the field
+            // always holds the running thread and ClearTasks can abort it.
+            if (task.ScheduledRunTime != null && (_schedulerThread == null || !_schedulerThread.IsAlive))
             {
                 _schedulerThread = new Thread(Scheduler);
                 _schedulerThread.Start();
