@@ -154,8 +154,8 @@ namespace BrineTo.DataModel
                 while (line != null)
                 {
                     str_array = line.Split('\t');
-                    int ch = Convert.ToInt32(str_array[1]);
-                    int index = Convert.ToInt32(str_array[2]);
+                    int ch = Convert.ToInt32(str_array[0]);
+                    int index = Convert.ToInt32(str_array[1]);
 
                     string filename_imaging_mode_name = imaging_mode_name.ToString();
 
@@ -165,7 +165,7 @@ namespace BrineTo.DataModel
                         filename_imaging_mode_name = str_array[3];
                     }
 
-                    if (ch == channel && index == logicalChannelScanIndex && filename_imaging_mode_name.Substring(0, 3).ToLower() == imaging_mode_name.ToString().Substring(0, 3).ToLower())
+                    if (ch == channel && index == logicalChannelScanIndex && filename_imaging_mode_name.Substring(0, Math.Min(3, filename_imaging_mode_name.Length)).ToLower() == imaging_mode_name.ToString().Substring(0, Math.Min(3, imaging_mode_name.ToString().Length)).ToLower())
                     {
                         if (isVersionV1)
                         {
