@@ -230,12 +230,14 @@ namespace BrineTo.DataModel
             XYZStage.InstrumentAxes[1].InstrumentOrigin = bottom_reticle_position.Y;
             XYZStage.InstrumentAxes[2].InstrumentOrigin = bottom_reticle_position.Z;
 
-            // With a null sys_config these become null and clear the existing magnet core
-            // calibration.
-            MgCore.DetectedFiducials = sys_config?.MgCore?.DetectedFiducials;
-            MgCore.DetectedMagnetNotchPairs = sys_config?.MgCore?.DetectedMagnetNotchPairs;
-            MgCore.CalibrationTime = sys_config?.MgCore?.CalibrationTime;
-            MgCore.CalibratedCoreSN = sys_config?.MgCore?.CalibratedCoreSN;
+            // With a null sys_config the existing magnet core calibration is kept.
+            if (sys_config != null)
+            {
+                MgCore.DetectedFiducials = sys_config?.MgCore?.DetectedFiducials;
+                MgCore.DetectedMagnetNotchPairs = sys_config?.MgCore?.DetectedMagnetNotchPairs;
+                MgCore.CalibrationTime = sys_config?.MgCore?.CalibrationTime;
+                MgCore.CalibratedCoreSN = sys_config?.MgCore?.CalibratedCoreSN;
+            }
             return true;
         }
 
@@ -404,12 +406,12 @@ namespace BrineTo.DataModel
                     double focal_left = GetFocusForScanline(r_dmn, core);
                     double x0b = per_b.X - r_dmn.DetectedLowerNotchLeftInX * cele.PixelResolution;
                     // Focus is linearly interpolated in X between the focus of the left notch pair
-                    // at x0a and that of the right pair at x0b. If both ends map to the same notch
-                    // pair, x0b equals x0a and the division yields infinity or NaN, so the clamp
-                    // below does not bound it reliably.
-                    scan_lines[i].A.Focus = focal_MLN + (scan_lines[i].A.XYZ.X - x0a) * (focal_left - focal_MLN) / (x0b - x0a)
+                    // at x0a and that of the right pair at x0b. If x0b equals x0a, as when both
+                    // ends map to the same notch pair, the focus of the left pair is used.
+                    double focus_slope = (x0b == x0a) ? 0.0 : (focal_left - focal_MLN) / (x0b - x0a);
+                    scan_lines[i].A.Focus = focal_MLN + (scan_lines[i].A.XYZ.X - x0a) * focus_slope
                         + cartridgeConfig.SeparationChannels[i].FocusCorrectionOffset;
-                    scan_lines[i].B.Focus = focal_MLN + (scan_lines[i].B.XYZ.X - x0a) * (focal_left - focal_MLN) / (x0b - x0a)
+                    scan_lines[i].B.Focus = focal_MLN + (scan_lines[i].B.XYZ.X - x0a) * focus_slope
                         + cartridgeConfig.SeparationChannels[i].FocusCorrectionOffset;
                     // Clamped into the focus axis travel range; the lower limit is applied first,
                     // so if the limits are reversed the upper limit wins.
