@@ -707,7 +707,7 @@ namespace BranoTro.ImageProcessing
                 }
             }
             // suppose 20% of sections can be successfully fitted
-            if (crstlk_k.Count >= Math.Ceiling(total_section * 0.2))
+            if (crstlk_k.Count > 0 && crstlk_k.Count >= Math.Ceiling(total_section * 0.2))
             {
                 // choose median
                 var median_k = SignalProcessing.Statistics.Median(crstlk_k.ToArray());
