@@ -110,7 +110,7 @@ namespace BranoTro.ImageProcessing
             }
             else
             {
-                // In this branch IsCircleFound stays false, although CenterPosition is set.
+                // In this branch IsCircleFound stays false, although CenterPosition is set when a contour exists.
                 // BoundingBox is left unset.
                 circle.IsCircleFound = false;
 
@@ -138,12 +138,15 @@ namespace BranoTro.ImageProcessing
                     }
                 }
 
-                Moments mmnts = CvInvoke.Moments(contours[maxIndex]);
-                // The centroid of the largest contour is taken from its moments: M10/M00 and
-                // M01/M00.
-                double rX = mmnts.M10 / mmnts.M00;
-                double rY = mmnts.M01 / mmnts.M00;
-                circle.CenterPosition = new Point2D((int)rX, (int)rY);
+                if (contours.Size > 0)
+                {
+                    Moments mmnts = CvInvoke.Moments(contours[maxIndex]);
+                    // The centroid of the largest contour is taken from its moments: M10/M00 and
+                    // M01/M00.
+                    double rX = mmnts.M10 / mmnts.M00;
+                    double rY = mmnts.M01 / mmnts.M00;
+                    circle.CenterPosition = new Point2D((int)rX, (int)rY);
+                }
             }
 
             return circle;
