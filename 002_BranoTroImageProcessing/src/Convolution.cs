@@ -73,9 +73,9 @@ namespace BranoTro.ImageProcessing
                                 pixel_index++;
                             }
                         }
-                        // The cast truncates the fraction, and the sum is not clamped to the byte
+                        // The cast truncates the fraction, and the sum is clamped to the byte
                         // range before the cast.
-                        new_data[img_index] = (byte)p;
+                        new_data[img_index] = (byte)Math.Max(0.0, Math.Min(255.0, p));
                         img_index++;
                     }
                 }
@@ -104,8 +104,8 @@ namespace BranoTro.ImageProcessing
                                 pixel_index++;
                             }
                         }
-                        // The sum is truncated and not clamped to the ushort range.
-                        new_data[img_index] = (ushort)p;
+                        // The sum is truncated and clamped to the ushort range.
+                        new_data[img_index] = (ushort)Math.Max(0.0, Math.Min(65535.0, p));
                         img_index++;
                     }
                 }
