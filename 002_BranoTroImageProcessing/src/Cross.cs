@@ -139,7 +139,7 @@ namespace BranoTro.ImageProcessing
                 {
                     // The walk follows edge pixels, allowing a one-pixel sideways step, until the
                     // mask ends or the border is reached.
-                    if (y >= edgesI.Rows || x <= 0 || x > edgesI.Cols)
+                    if (y >= edgesI.Rows || x <= 0 || x >= edgesI.Cols - 1)
                     {
                         search = false;
                     }
@@ -169,7 +169,7 @@ namespace BranoTro.ImageProcessing
                 //search toward up
                 while (search)
                 {
-                    if (y <= 0 || x <= 0 || x > edgesI.Cols)
+                    if (y <= 0 || x <= 0 || x >= edgesI.Cols - 1)
                     {
                         search = false;
                     }
@@ -199,7 +199,7 @@ namespace BranoTro.ImageProcessing
                 //search toward right
                 while (search)
                 {
-                    if (x >= edgesI.Cols || y <= 0 || y >= edgesI.Rows)
+                    if (x >= edgesI.Cols || y <= 0 || y >= edgesI.Rows - 1)
                     {
                         search = false;
                     }
@@ -230,7 +230,7 @@ namespace BranoTro.ImageProcessing
                 //search toward left
                 while (search)
                 {
-                    if (x <= 0 || y <= 0 || y >= edgesI.Rows)
+                    if (x <= 0 || y <= 0 || y >= edgesI.Rows - 1)
                     {
                         search = false;
                     }
