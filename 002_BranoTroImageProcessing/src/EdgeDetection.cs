@@ -196,8 +196,8 @@ namespace BranoTro.ImageProcessing
                 differences_half_range);
 
             // Turns the 1-based index within the band back into a position relative to the roi, by
-            // adding the band's unclamped start offset.
-            yPos2D.X += (best_focus_median_y_pos - (y_pos_half_range + differences_half_range));
+            // adding the band's start offset, clamped at the roi top.
+            yPos2D.X += Math.Max(0.0, best_focus_median_y_pos - (y_pos_half_range + differences_half_range));
 
             return yPos2D;
 
