@@ -81,12 +81,11 @@ namespace BranoTro.ImageProcessing
 
             for (int i = 0; i < images.Count; i++)
             {
-                // Images that already have a matching transform are skipped, but rotations only
-                // grows for processed images, so rotations[i - 1] and rotations[i] assume no
-                // earlier image was skipped.
+                // Images that already have a matching transform are skipped, and a zero rotation
+                // is recorded for them so that rotations stays indexed by i.
                 ImageTransform emptyTransform = ImageTransform.FindMatchedTransform(images[i], existingTransforms);
 
-                if (emptyTransform != null) { continue; }
+                if (emptyTransform != null) { rotations.Add(0); continue; }
 
                 // i counts processed order and indexes rotations, while indexID picks the image.
                 // Keep these two apart.
