@@ -233,10 +233,10 @@ namespace BranoTro.ImageProcessing
 
             if (image.PixelByteDepth == 1)
             {
-                // Results are written back into the same buffer that is being read. Windows that
-                // overlap rows and columns already processed therefore see smoothed values, not
-                // the original ones.
+                // Results are written into the copy while windows read the input buffer, so every
+                // window sees the original values.
                 byte[] pData = (byte[])result.ImageData;
+                byte[] pSrc = (byte[])image.ImageData;
                 for (int y = yStart; y <= yStop; ++y)
                 {
                     int skipIndex = y * result.ImageWidth + xStart;
@@ -252,7 +252,7 @@ namespace BranoTro.ImageProcessing
                                 int iPosition = x - K + (y + iyK) * result.ImageWidth;
                                 for (int ixK = -K; ixK <= K; ++ixK)
                                 {
-                                    pixelValues[iKernel] = pData[iPosition];
+                                    pixelValues[iKernel] = pSrc[iPosition];
                                     ++iPosition; ++iKernel;
                                 }
                             }
@@ -266,7 +266,7 @@ namespace BranoTro.ImageProcessing
                                 int iPosition = x - K + (y + iyK) * result.ImageWidth;
                                 for (int ixK = -K; ixK <= K; ++ixK)
                                 {
-                                    sumKxPx += kernel[iKernel] * pData[iPosition];
+                                    sumKxPx += kernel[iKernel] * pSrc[iPosition];
                                     ++iPosition; ++iKernel;
                                 }
                             }
@@ -281,6 +281,7 @@ namespace BranoTro.ImageProcessing
             else
             {
                 ushort[] pData = (ushort[])result.ImageData;
+                ushort[] pSrc = (ushort[])image.ImageData;
                 for (int y = yStart; y <= yStop; ++y)
                 {
                     int skipIndex = y * result.ImageWidth + xStart;
@@ -295,7 +296,7 @@ namespace BranoTro.ImageProcessing
                                 int iPosition = x - K + (y + iyK) * result.ImageWidth;
                                 for (int ixK = -K; ixK <= K; ++ixK)
                                 {
-                                    pixelValues[iKernel] = pData[iPosition];
+                                    pixelValues[iKernel] = pSrc[iPosition];
                                     ++iPosition; ++iKernel;
                                 }
                             }
@@ -309,7 +310,7 @@ namespace BranoTro.ImageProcessing
                                 int iPosition = x - K + (y + iyK) * result.ImageWidth;
                                 for (int ixK = -K; ixK <= K; ++ixK)
                                 {
-                                    sumKxPx += kernel[iKernel] * pData[iPosition];
+                                    sumKxPx += kernel[iKernel] * pSrc[iPosition];
                                     ++iPosition; ++iKernel;
                                 }
                             }
@@ -344,7 +345,7 @@ namespace BranoTro.ImageProcessing
             if (kernel_size % 2 == 0)
             { throw new Exception("Kernel Size must be an odd number."); }
 
-            // Filtering happens in place, as in Smooth, so later windows include pixels that were
+            // Filtering happens in place, so later windows include pixels that were
             // already replaced.
             LxImage result = image.Copy(true);
             int K = kernel_size / 2;
