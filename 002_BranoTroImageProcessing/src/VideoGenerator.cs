@@ -24,8 +24,10 @@ namespace BranoTro.ImageProcessing
         {
             // Each bitmap should match the width and height given to the constructor, because
             // frames of another size may not be written.
-            Mat m = bmp.ToMat();
-            _videoWriter.Write(m);
+            using (Mat m = bmp.ToMat())
+            {
+                _videoWriter.Write(m);
+            }
         }
 
         public void Dispose()
