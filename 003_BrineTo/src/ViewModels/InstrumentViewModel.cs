@@ -482,7 +482,7 @@ namespace BrineTo.ViewModels
                         // A new list is assigned on every change so that bindings see a new
                         // reference. A null Samples collection leaves the old names and checkboxes
                         // in place.
-                        SampleNames = new List<string>();
+                        var sampleNames = new List<string>();
 
                         for (int i = 0; i < InstrumentData.ActiveExperiment.Samples.Count; i++)
                         {
@@ -495,16 +495,16 @@ namespace BrineTo.ViewModels
                             if (InstrumentData.ActiveExperiment.Samples[i] == null ||
                                 InstrumentData.ActiveExperiment.Samples[i].Enabled == false)
                             {
-                                SampleNames.Add("Not used");
+                                sampleNames.Add("Not used");
                                 checkForUse = false;
                             }
                             else if (string.IsNullOrEmpty(InstrumentData.ActiveExperiment.Samples[i].Name))
                             {
-                                SampleNames.Add("Untitled");
+                                sampleNames.Add("Untitled");
                             }
                             else
                             {
-                                SampleNames.Add(InstrumentData.ActiveExperiment.Samples[i].Name);
+                                sampleNames.Add(InstrumentData.ActiveExperiment.Samples[i].Name);
                             }
 
                             // Only the first four samples map to channel checkboxes. Samples
@@ -528,6 +528,8 @@ namespace BrineTo.ViewModels
                                     break;
                             }
                         }
+
+                        SampleNames = sampleNames;
                     }
                 }
             }
