@@ -157,9 +157,8 @@ namespace BranoTro.MessagingInterfaces
         }
 
         /// <summary>
-        /// If the JSON does not parse, the exception is swallowed. The message then stays with ID
-        /// 0, a null name, unknown status and null dictionaries, and later calls such as ToString
-        /// throw on those nulls.
+        /// If the JSON does not parse, the constructor throws to the caller, so no half-built
+        /// message is handed out.
         /// </summary>
         public CommandMessage(string jsonString)
         {
@@ -183,7 +182,7 @@ namespace BranoTro.MessagingInterfaces
             }
             catch (Exception)
             {
-                //ignore exception;
+                throw;
             }
 
         }
@@ -213,8 +212,8 @@ namespace BranoTro.MessagingInterfaces
         }
 
         /// <summary>
-        /// Same as the string constructor, after UTF-8 decoding. Bad bytes or bad JSON leave the
-        /// same half-empty object. A null array throws inside the try and is swallowed too.
+        /// Same as the string constructor, after UTF-8 decoding. Bad bytes, bad JSON or a null
+        /// array throw to the caller in the same way.
         /// </summary>
         public CommandMessage(byte[] bValue)
         {
@@ -236,7 +235,7 @@ namespace BranoTro.MessagingInterfaces
             }
             catch (Exception)
             {
-                //ignore exception;
+                throw;
             }
         }
 
