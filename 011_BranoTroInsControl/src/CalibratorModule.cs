@@ -316,14 +316,15 @@ namespace BranoTro.InsControl
         }
 
         /// <summary>
-        /// async void, so exceptions from float.Parse or the ramp itself, other than cancellation,
-        /// are not caught here. Defaults are a 0.5 threshold and a 30000 timeout, in the units the
+        /// async void, so exceptions from float.Parse or the ramp itself are caught here and
+        /// reported as FAIL. Defaults are a 0.5 threshold and a 30000 timeout, in the units the
         /// calibrator expects.
         /// </summary>
         private async void RampingTemp (CommandMessage cmd)
         {
             _cts = new CancellationTokenSource();
-            var token = _cts.Token;
+            var cts = _cts;
+            var token = cts.Token;
 
             float minMainTemp = float.NaN;
             float minACTemp = float.NaN;
@@ -332,45 +333,51 @@ namespace BranoTro.InsControl
             var errorMessage = "";
             bool result = false;
 
-            if (cmd.CommandParams.ContainsKey(ApiConstants.apiKeys[ParamsId.CAL_TEC_MIN_MAIN_TEMP]))
-            {
-                minMainTemp = float.Parse(cmd.CommandParams[ApiConstants.apiKeys[ParamsId.CAL_TEC_MIN_MAIN_TEMP]]);
-            }
-            if (cmd.CommandParams.ContainsKey(ApiConstants.apiKeys[ParamsId.CAL_TEC_MIN_AC_TEMP]))
-            {
-                minACTemp = float.Parse(cmd.CommandParams[ApiConstants.apiKeys[ParamsId.CAL_TEC_MIN_AC_TEMP]]);
-            }
-
-            if (cmd.CommandParams.ContainsKey(ApiConstants.apiKeys[ParamsId.CAL_TEC_TEMP_THRESHOLD]))
-            {
-                threshold = float.Parse(cmd.CommandParams[ApiConstants.apiKeys[ParamsId.CAL_TEC_TEMP_THRESHOLD]]);
-            }
-
-            if (cmd.CommandParams.ContainsKey(ApiConstants.apiKeys[ParamsId.CAL_TEC_TEMP_TIMEOUT]))
-            {
-                timeout = float.Parse(cmd.CommandParams[ApiConstants.apiKeys[ParamsId.CAL_TEC_TEMP_TIMEOUT]]);
-            }
-
-            // The token is passed both to Task.Run and to the ramp. Cancelling before the task
-            // starts or during the ramp surfaces as OperationCanceledException at the await.
-            var task = Task.Run(
-                () =>
-                {
-                    return _calibratorLx.RampingTemp(minMainTemp, minACTemp, threshold, timeout, token, out errorMessage);
-                },
-                token
-             );
-
             try
             {
+                if (cmd.CommandParams.ContainsKey(ApiConstants.apiKeys[ParamsId.CAL_TEC_MIN_MAIN_TEMP]))
+                {
+                    minMainTemp = float.Parse(cmd.CommandParams[ApiConstants.apiKeys[ParamsId.CAL_TEC_MIN_MAIN_TEMP]]);
+                }
+                if (cmd.CommandParams.ContainsKey(ApiConstants.apiKeys[ParamsId.CAL_TEC_MIN_AC_TEMP]))
+                {
+                    minACTemp = float.Parse(cmd.CommandParams[ApiConstants.apiKeys[ParamsId.CAL_TEC_MIN_AC_TEMP]]);
+                }
+
+                if (cmd.CommandParams.ContainsKey(ApiConstants.apiKeys[ParamsId.CAL_TEC_TEMP_THRESHOLD]))
+                {
+                    threshold = float.Parse(cmd.CommandParams[ApiConstants.apiKeys[ParamsId.CAL_TEC_TEMP_THRESHOLD]]);
+                }
+
+                if (cmd.CommandParams.ContainsKey(ApiConstants.apiKeys[ParamsId.CAL_TEC_TEMP_TIMEOUT]))
+                {
+                    timeout = float.Parse(cmd.CommandParams[ApiConstants.apiKeys[ParamsId.CAL_TEC_TEMP_TIMEOUT]]);
+                }
+
+                // The token is passed both to Task.Run and to the ramp. Cancelling before the task
+                // starts or during the ramp surfaces as OperationCanceledException at the await.
+                var task = Task.Run(
+                    () =>
+                    {
+                        return _calibratorLx.RampingTemp(minMainTemp, minACTemp, threshold, timeout, token, out errorMessage);
+                    },
+                    token
+                 );
+
                 result = await task;
             }
             catch (OperationCanceledException)
             {
                 errorMessage = "Temperature Ramping cancelled.";
-                // The source is disposed only on cancellation, and _cts still references it
-                // afterwards.
-                _cts.Dispose();
+                // The source is disposed only on cancellation, and _cts is cleared if it still
+                // references it.
+                Interlocked.CompareExchange(ref _cts, null, cts);
+                cts.Dispose();
+            }
+            catch (Exception ex)
+            {
+                errorMessage = ex.Message;
+                LCLog.Error($"RampingTemp error: " + ex.Message, ex);
             }
 
             LCLog.Debug(errorMessage);
