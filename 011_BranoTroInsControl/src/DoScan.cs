@@ -143,13 +143,6 @@ namespace BranoTro.InsControl
             List<Tuple<string, double>> zPositions = null
         )
         {
-            // Both threads must have exited; a paused scan still has live threads, so resuming is
-            // only reached once they have stopped.
-            if (!IsScanCompleted())
-            {
-                throw new Exception("Can't start another scan unless the previous scan is completed.");
-            }
-
             lock (_scanInfoLock)
             {
                 // A paused scan is resumed by clearing the flag; the scan list, threads and
@@ -159,6 +152,12 @@ namespace BranoTro.InsControl
                     _capturePaused = false;
                     return true;
                 }
+            }
+
+            // Otherwise both threads must have exited before a new scan starts.
+            if (!IsScanCompleted())
+            {
+                throw new Exception("Can't start another scan unless the previous scan is completed.");
             }
 
             if (_threadImage != null && _threadImage.IsAlive)
@@ -268,12 +267,12 @@ namespace BranoTro.InsControl
             _threadImageHandling.Start();
 
             // For a montage, the call blocks until the first step with exposures has been reached,
-            // so the caller sees the stage in place. It polls every 100 ms with no timeout, so it
-            // never returns if no step has exposures.
+            // so the caller sees the stage in place. It polls every 100 ms and also returns once
+            // the imaging thread has exited.
             if (scan_type == BranoTro.Common.ScanType.SingleChannelMontage)
             {
                 bool ready = false;
-                while (!ready)
+                while (!ready && _threadImage.IsAlive)
                 {
                     lock (_scanStepLock)
                     {
@@ -571,9 +570,8 @@ namespace BranoTro.InsControl
                     {
                         double focusPos = nearFocus + (zind * stepParameters.ZStackInterval);
                         focusPos = Math.Min(Math.Max(focusPos, _focusMotor.LowerLimit), _focusMotor.UpperLimit);
-                        // Moves without waiting, so the capture may start before the focus
-                        // settles.
-                        _focusMotor.Move(focusPos, BrineTo.DataModel.FocusStageWaitType.None);
+                        // Waits for the move, so the capture starts after the focus settles.
+                        _focusMotor.Move(focusPos, BrineTo.DataModel.FocusStageWaitType.Wait);
 
                         double relPos = (focusPos - stepParameters.ScanPosition.Focus);
                         var name = "Z" + (zind + 1).ToString("00") + ": " + relPos.ToString("0.000") + "mm";
