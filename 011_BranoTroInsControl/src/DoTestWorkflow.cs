@@ -340,6 +340,8 @@ namespace BranoTro.InsControl
         void ClampThreadProc()
         {
             LCLog.Debug("ClampThreadProc " + _thread.Name + ": Start...");
+            try
+            {
 
             _threadSuccessfulCompleted = true;
             for (int i = 0; i < _threadCycles; i++)
@@ -363,6 +365,12 @@ namespace BranoTro.InsControl
                 }
             }
 
+            }
+            catch (Exception ex)
+            {
+                LCLog.Error("Clamp Thread Exception: " + ex.Message, ex);
+                _threadSuccessfulCompleted = false;
+            }
             LCLog.Debug("ClampThreadProc " + _thread.Name + ": End.");
         }
 
@@ -413,7 +421,7 @@ namespace BranoTro.InsControl
                         // column. This suggests the fiducial image shows X against Z, and the Y
                         // columns come from the magnet notch pairs.
                         var c = Circle.FindCircle(img, ((Fiducial)fiducial).ImageSize.Width, ((Fiducial)fiducial).ImageSize.Width * 0.15, false, false, 0.9, 0.15);
-                        if (c != null)
+                        if (c != null && c.CenterPosition != null)
                         {
                             xPositions.Add(c.CenterPosition.X);
                             zPositions.Add(c.CenterPosition.Y);
@@ -470,11 +478,13 @@ namespace BranoTro.InsControl
         /// First runs a coarse autofocus over the full range in 0.05 steps, then a fine search of
         /// ±0.1 in 0.01 steps around the coarse result, clamped to the motor limits. Each cycle
         /// starts from the opposite end of travel before the fine autofocus, so the logged F values
-        /// show repeatability from both directions. This test never sets the result to failed.
+        /// show repeatability from both directions. The result is set to failed only when an exception ends the test.
         /// </summary>
         void FocusThreadProc()
         {
             LCLog.Debug("FocusThreadProc " + _thread.Name + ": Start...");
+            try
+            {
 
             double exposure = _insControl.SystemConfig.PeriscopeReticleConfig.FiducialDetectionExposureTime;
             string lightName = _insControl.SystemConfig.PeriscopeReticleConfig.FiducialDetectionLightSource;
@@ -529,6 +539,12 @@ namespace BranoTro.InsControl
                 _calibratorModule.SendTestCycleChangeResult(i + 1);
             }
 
+            }
+            catch (Exception ex)
+            {
+                LCLog.Error("Focus Thread Exception: " + ex.Message, ex);
+                _threadSuccessfulCompleted = false;
+            }
             LCLog.Debug("FocusThreadProc " + _thread.Name + ": End.");
         }
 
