@@ -86,8 +86,8 @@ namespace BranoTro.InsControl
 
             try
             {
-                // The log must be loaded before syncing with disk. If either step fails, an empty
-                // log is used so that the space checks below still run.
+                // The log must be loaded before syncing with disk. If loading fails, an empty
+                // log is used so that the space checks below still run; a failed sync keeps the loaded log.
                 LoadExperimentLog();
                 SyncronizeExperimentToDiskLog();
             }
@@ -95,7 +95,8 @@ namespace BranoTro.InsControl
             {
                 lock (_experimentLogLock)
                 {
-                    _experimentLog = new Experiment.DataModel.ExperimentRunLogFile();
+                    if (_experimentLog == null)
+                        _experimentLog = new Experiment.DataModel.ExperimentRunLogFile();
                 }
                 LCLog.Warn("Failed to load experiment log: " + exp.Message);
             }
@@ -136,7 +137,8 @@ namespace BranoTro.InsControl
             {
                 lock (_experimentLogLock)
                 {
-                    _experimentLog = new Experiment.DataModel.ExperimentRunLogFile();
+                    if (_experimentLog == null)
+                        _experimentLog = new Experiment.DataModel.ExperimentRunLogFile();
                 }
                 LCLog.Warn("Failed to load experiment log: " + exp.Message);
             }
