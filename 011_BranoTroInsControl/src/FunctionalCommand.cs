@@ -349,8 +349,8 @@ namespace BranoTro.InsControl
             retVal = result1.CommandStatusCode == StatusCode.Success;
 
             msg = new CommandMessage((int)CommandType.AbortImagingModule);
-            _imagingModule.RunActions(msg);
-            retVal &= result1.CommandStatusCode == StatusCode.Success;
+            var result2 = _imagingModule.RunActions(msg);
+            retVal &= result2.CommandStatusCode == StatusCode.Success;
 
             returnMsg.CommandStatusCode = retVal ? StatusCode.Success : StatusCode.Fail;
 
@@ -479,7 +479,8 @@ namespace BranoTro.InsControl
             // clamp movement
             CommandMessage msg = new CommandMessage((int)CommandType.ApplySeparationModuleClamp);
             var result = _sampleProcessorModule.RunActions(msg);
-            retMsg.CommandStatusCode = result.CommandStatusCode;
+            if (retMsg.CommandStatusCode == StatusCode.Success)
+                retMsg.CommandStatusCode = result.CommandStatusCode;
             return retMsg;
         }
 
