@@ -319,19 +319,22 @@ namespace BranoTro.InsControl
                 scanningRange = cmd.CommandParams[ApiConstants.apiKeys[ParamsId.PROTOCOL_STEP_ID]];
             }
             // TryParse writes its out argument even on failure, so an unparsable value leaves 0
-            // here rather than the 30.0 set above. These four lookups also index CommandParams
-            // without ContainsKey, so a missing key throws KeyNotFoundException instead of keeping
-            // the default.
-            double.TryParse(cmd.CommandParams[ApiConstants.apiKeys[ParamsId.PARAM_MIN_FLOW_RATE]], NumberStyles.Any, CultureInfo.InvariantCulture, out min_flow_rate);
+            // here rather than the 30.0 set above. A missing key keeps the default.
+            if (cmd.CommandParams.ContainsKey(ApiConstants.apiKeys[ParamsId.PARAM_MIN_FLOW_RATE]))
+                double.TryParse(cmd.CommandParams[ApiConstants.apiKeys[ParamsId.PARAM_MIN_FLOW_RATE]], NumberStyles.Any, CultureInfo.InvariantCulture, out min_flow_rate);
             
-            double.TryParse(cmd.CommandParams[ApiConstants.apiKeys[ParamsId.PARAM_MAX_FLOW_RATE]], NumberStyles.Any, CultureInfo.InvariantCulture, out max_flow_rate);
-            double.TryParse(cmd.CommandParams[ApiConstants.apiKeys[ParamsId.PARAM_SCAN_STOP_TIME_OFFSET]], NumberStyles.Any, CultureInfo.InvariantCulture, out scan_stop_time_offset);
-            // A missing or unparsable value turns preScan to false, even though it starts out
+            if (cmd.CommandParams.ContainsKey(ApiConstants.apiKeys[ParamsId.PARAM_MAX_FLOW_RATE]))
+                double.TryParse(cmd.CommandParams[ApiConstants.apiKeys[ParamsId.PARAM_MAX_FLOW_RATE]], NumberStyles.Any, CultureInfo.InvariantCulture, out max_flow_rate);
+            if (cmd.CommandParams.ContainsKey(ApiConstants.apiKeys[ParamsId.PARAM_SCAN_STOP_TIME_OFFSET]))
+                double.TryParse(cmd.CommandParams[ApiConstants.apiKeys[ParamsId.PARAM_SCAN_STOP_TIME_OFFSET]], NumberStyles.Any, CultureInfo.InvariantCulture, out scan_stop_time_offset);
+            // An unparsable value turns preScan to false, even though it starts out
             // true.
-            bool.TryParse(cmd.CommandParams[ApiConstants.apiKeys[ParamsId.PARAM_PRE_SCAN]], out preScan);
-            int cycle_num;
+            if (cmd.CommandParams.ContainsKey(ApiConstants.apiKeys[ParamsId.PARAM_PRE_SCAN]))
+                bool.TryParse(cmd.CommandParams[ApiConstants.apiKeys[ParamsId.PARAM_PRE_SCAN]], out preScan);
+            int cycle_num = 0;
             // cycle_num becomes 0 when the text does not parse as an integer.
-            int.TryParse(cmd.CommandParams[ApiConstants.apiKeys[ParamsId.PARAM_CYCLE_NUMBER]], NumberStyles.Any, CultureInfo.InvariantCulture, out cycle_num);
+            if (cmd.CommandParams.ContainsKey(ApiConstants.apiKeys[ParamsId.PARAM_CYCLE_NUMBER]))
+                int.TryParse(cmd.CommandParams[ApiConstants.apiKeys[ParamsId.PARAM_CYCLE_NUMBER]], NumberStyles.Any, CultureInfo.InvariantCulture, out cycle_num);
             _Abort.Reset();
             bool retval = _imagingLx.SampleFlowScanSepChannel(scanningRange, min_flow_rate, max_flow_rate, preScan, cycle_num, scan_stop_time_offset);
             return new CommandMessage(CommandType.SAMPLE_FLOW_SCAN_SEPARATION_CHANNEL_IMAGING_RESPONSE, retval ? StatusCode.SUCCESS : StatusCode.ERROR);
