@@ -260,11 +260,19 @@ namespace BranoTro.InsControl
             }
             catch (BranoTroException ex)
             {
+                if (InstrumentData.InstrumentState == InstrumentState.Updating)
+                {
+                    SetInstrumentState(InstrumentState.Idle);
+                }
                 SendExceptionCommandReturn(CommandType.UpdateSystem, StatusCode.Failure, ex);
                 LCLog.Error(ex.SolmetoErrorMessage, ex);
             }
             catch (Exception ex)
             {
+                if (InstrumentData.InstrumentState == InstrumentState.Updating)
+                {
+                    SetInstrumentState(InstrumentState.Idle);
+                }
                 SendExceptionCommandReturn(CommandType.UpdateSystem, StatusCode.Failure, ex);
                 LCLog.Error(ex.Message, ex);
             }
