@@ -350,8 +350,8 @@ namespace BranoTro.InsControl
                     update_experiment |= old_value != InstrumentData.ActiveExperiment.IndividualSampleCollection;
                 }
 
-                // The reply is sent with the initial FailedProcessing status, because this method
-                // never sets statusCode to OK.
+                // All parameters were applied, so the reply is sent with the OK status.
+                statusCode = StatusCode.OK;
                 CommandMessage cb_cmd = new CommandMessage(CommandType.ProtocolTransmitParameterReturn, statusCode);
                 RunCallbackCommand(cb_cmd);
 
