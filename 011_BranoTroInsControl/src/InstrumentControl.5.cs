@@ -142,13 +142,17 @@ namespace BranoTro.InsControl
         {
             try
             {
-                if (InstrumentData.ActiveExperiment != null)
+                var experiment = InstrumentData.ActiveExperiment;
+                if (experiment != null)
                 {
                     if (e.Operation != null)
                     {
                         // A null operation is not recorded, so the execution list holds only real
                         // operations, in the order the engine reported them.
-                        InstrumentData.ActiveExperiment.OperationExecutionList.Add(e.Operation);
+                        lock (experiment)
+                        {
+                            experiment.OperationExecutionList.Add(e.Operation);
+                        }
                     }
 
                     // Save the current state to the file
@@ -157,7 +161,10 @@ namespace BranoTro.InsControl
                         // The save runs on a thread-pool task that is not awaited, so this handler
                         // returns before the file is written. An exception thrown inside the task
                         // is not caught by the catch block below.
-                        InstrumentData.ActiveExperiment.SaveExperimentFile(ExperimentProvider);
+                        lock (experiment)
+                        {
+                            experiment.SaveExperimentFile(ExperimentProvider);
+                        }
                     });
                 }
 
@@ -234,8 +241,6 @@ namespace BranoTro.InsControl
                     Common.Logger.ClearExperimentLogging();
                 }
 
-                // The instrument enters the error state last, after the notice and the save.
-                SetInstrumentErrorState(e.BranoTroException);
             }
             catch (System.Exception ex1)
             {
@@ -246,6 +251,11 @@ namespace BranoTro.InsControl
                 }
 
                 LCLog.Error(lcEx.SolmetoErrorMessage, lcEx);
+            }
+            finally
+            {
+                // The instrument enters the error state last, after the notice and the save.
+                SetInstrumentErrorState(e.BranoTroException);
             }
         }
 
