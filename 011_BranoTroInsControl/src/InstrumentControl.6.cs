@@ -219,11 +219,12 @@ namespace BranoTro.InsControl
         /// </summary>
         private void OnTemperatureProtocolCompletion((TemperatureControlProtocol, ExecutedTemperatureControlProtocol) data)
         {
-            // On a system error the flag below is not set. This leaves an early return with no
+            // On a system error the flag is set and the method returns early with no
             // state change.
             if (data.Item2.SystemErrored)
             {
                 // Do not need to change state - Alert has been raised.
+                this._temperatureProtocolCompleted = true;
                 return;
             }
             // A manual post-run clears the unfinished record only when it completed. If the user
@@ -507,11 +508,11 @@ namespace BranoTro.InsControl
                     var postRunCommand = new CommandMessage(CommandType.InstrumentStartPostRun);
 
                     postRunCommand.CommandParams.Add(BranoTro.MessagingInterfaces.ApiConstants.apiKeys[ParamsId.SchedulingPostRun], true.ToString());
+                    // Cleared before the start command is sent. The loop ends only when
+                    // OnTemperatureProtocolCompletion sets the flag.
+                    _temperatureProtocolCompleted = false;
                     this.FunctionalCommand.RunActions(postRunCommand);
                     
-                    // Cleared after the start command is sent. The loop ends only when
-                    // OnTemperatureProtocolCompletion sets the flag. A system error never sets it.
-                    _temperatureProtocolCompleted = false;
                     while (!_temperatureProtocolCompleted)
                     {
                         Thread.Sleep(1000);
