@@ -435,7 +435,7 @@ namespace BranoTro.InsControl
                 // Duration is in seconds; Delay takes milliseconds, for example 90 s becomes 90000
                 // ms. Cancelling any token ends the wait early.
                 var task = System.Threading.Tasks.Task.Delay(args.Operation.DurationSeconds.Value * 1000, args.CancelTokens.AllCT);
-                task.Wait();
+                task.GetAwaiter().GetResult();
             }
             catch (System.Threading.Tasks.TaskCanceledException)
             {
