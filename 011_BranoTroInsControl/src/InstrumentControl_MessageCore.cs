@@ -109,6 +109,7 @@ namespace BranoTro.InsControl
         private bool ExperimentStartCommand(CommandMessage cmd)
         {
             bool ret = false;
+            bool startCalled = false;
             try
             {
                 if (InstrumentData.InstrumentState == InstrumentState.Unknown)
@@ -161,6 +162,7 @@ namespace BranoTro.InsControl
                 var experiment = json.FromJson<ExperimentData>();
 
                 // Start the experiment
+                startCalled = true;
                 StartExperiment(experiment);
 
                 // Send a callback
@@ -173,13 +175,16 @@ namespace BranoTro.InsControl
                 //Send Error callback
                 BranoTroException lcex = ex as BranoTroException ?? new BranoTroException(SolmetoErrorCodes.InvalidData, ex.Message, ex);
 
-                // Any failure resets everything StartExperiment may have set: the active
+                // A failure inside StartExperiment resets everything it may have set: the active
                 // experiment, the experiment logging and the stored run path. This way a partial
                 // start leaves no experiment behind.
-                InstrumentData.ActiveExperiment = null;
                 ret = false;
-                Logger.ClearExperimentLogging();
-                SysUtils.SetCurrentUserRegistryString("CurrentRunPath", string.Empty);
+                if (startCalled)
+                {
+                    InstrumentData.ActiveExperiment = null;
+                    Logger.ClearExperimentLogging();
+                    SysUtils.SetCurrentUserRegistryString("CurrentRunPath", string.Empty);
+                }
 
                 SendExceptionCommandReturn(CommandType.EXPERIMENT_START_RETURN, StatusCode.ERROR, lcex);
                 LCLog.Error(lcex.SolmetoErrorMessage, lcex);
