@@ -443,7 +443,7 @@ namespace BranoTro.InsControl
             // The single sample is sent as a one-element kit list through the same FlowSamples
             // call.
             bool success = _sampleProcessorLx.FlowSamples(new List<int> { sampleId }, flowJump, flowModulation);
-            return new CommandMessage(CommandType.RET_SPP_FLOW_SAMPLES, success ? StatusCode.READY : StatusCode.ERROR);
+            return new CommandMessage((CommandType) (cmd.CommandID + 1), success ? StatusCode.READY : StatusCode.ERROR);
         }
 
         private CommandMessage OnAbort(CommandMessage cmd)
