@@ -159,6 +159,7 @@ namespace BranoTro.InsControl
 				ScanCompleted = this.ScanCompleted,
 				ImgExps = this.ImgExps,
 				WaitType = this.WaitType,
+				SettlingTimeInMs = this.SettlingTimeInMs,
 				BrightFieldOnly = this.BrightFieldOnly,
 				NumberOfZStackImages = this.NumberOfZStackImages,
 				ZStackInterval = this.ZStackInterval,
