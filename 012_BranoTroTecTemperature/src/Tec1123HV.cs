@@ -8,6 +8,7 @@ using MeSoft.MeCom.PhyWrapper;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO.Ports;
 using System.Linq;
 using System.Threading;
@@ -262,9 +263,9 @@ namespace BranoTro.TecTemperature
 
             foreach (var param in device.InitialParameterValues)
             {
-                // DefaultValue is parsed with the current culture; a value that does not parse
+                // DefaultValue is parsed with the invariant culture; a value that does not parse
                 // throws and stops the remaining parameters.
-                SetParameter(device, param, float.Parse(param.DefaultValue));
+                SetParameter(device, param, float.Parse(param.DefaultValue, CultureInfo.InvariantCulture));
             }
             return true;
         }
