@@ -127,7 +127,7 @@ namespace BranoTro.DataModel
                                          && x.InstrumentConfiguration.MgCore != null
                                          && x.InstrumentConfiguration.MgCore.InstalledCoreConfig != null
                                          && x.InstrumentConfiguration.MgCore.InstalledCoreConfig.CompatibleCartridges != null)
-                                  .SelectMany(x => x.InstrumentConfiguration.MgCore.InstalledCoreConfig.CompatibleCartridges).Distinct();
+                                  .SelectMany(x => x.InstrumentConfiguration.MgCore.InstalledCoreConfig.CompatibleCartridges).Distinct().ToList();
             }
         }
 
@@ -143,7 +143,7 @@ namespace BranoTro.DataModel
                                   .Where(x => (x.InstrumentState == BrineToModel.InstrumentState.Idle ||
                                          x.InstrumentState == BrineToModel.InstrumentState.Idle) &&
                                          x.InstrumentConfiguration?.MgCore?.InstalledCoreConfig?.CompatibleCartridges != null)
-                                  .SelectMany(x => x.InstrumentConfiguration.MgCore.InstalledCoreConfig.CompatibleCartridges).Distinct();
+                                  .SelectMany(x => x.InstrumentConfiguration.MgCore.InstalledCoreConfig.CompatibleCartridges).Distinct().ToList();
             }
         }
 
@@ -294,7 +294,7 @@ namespace BranoTro.DataModel
         /// </summary>
         public string GetAttachedUSBDriveLetter(long minSizeBytes = 0)
         {
-            foreach (DriveInfo d in DriveInfo.GetDrives().Where(x => x.DriveType == DriveType.Removable).OrderBy(x => x.Name))
+            foreach (DriveInfo d in DriveInfo.GetDrives().Where(x => x.DriveType == DriveType.Removable && x.IsReady).OrderBy(x => x.Name))
             {
                 if (!d.RootDirectory.Attributes.HasFlag(FileAttributes.ReadOnly) && d.AvailableFreeSpace >= minSizeBytes)
                 {
@@ -324,14 +324,17 @@ namespace BranoTro.DataModel
         {
             try
             {
-                _instrumentConfigurations.Clear();
-                foreach (SessionInsData insData in _listInsData.Where(x => x.InstrumentPaired))
+                lock (_listInsData)
                 {
-                    _instrumentConfigurations.Add(new InstrumentConfiguration
+                    _instrumentConfigurations.Clear();
+                    foreach (SessionInsData insData in _listInsData.Where(x => x.InstrumentPaired))
                     {
-                        IPAddress = insData.IPAddress,
-                        InstrumentName = insData.InstrumentProductInfo.InstrumentName
-                    });
+                        _instrumentConfigurations.Add(new InstrumentConfiguration
+                        {
+                            IPAddress = insData.IPAddress,
+                            InstrumentName = insData.InstrumentProductInfo.InstrumentName
+                        });
+                    }
                 }
                 string json = Serialization.ToJson(_instrumentConfigurations);
                 File.WriteAllText(path, json);
@@ -349,7 +352,7 @@ namespace BranoTro.DataModel
         {
             lock (_catridgeConfigurations)
             {
-                 return _catridgeConfigurations;
+                 return _catridgeConfigurations.ToList();
             }
         }
 
@@ -445,7 +448,7 @@ namespace BranoTro.DataModel
         {
             lock (_experimentProtocols)
             {
-                return _experimentProtocols.OrderBy(x => x.SortIndex);
+                return _experimentProtocols.OrderBy(x => x.SortIndex).ToList();
             }
         }
 
@@ -453,7 +456,7 @@ namespace BranoTro.DataModel
         {
             lock (_configurationProtocols)
             {
-                return _configurationProtocols.OrderBy(x => x.SortIndex);
+                return _configurationProtocols.OrderBy(x => x.SortIndex).ToList();
             }
         }
 
@@ -632,7 +635,7 @@ namespace BranoTro.DataModel
             // two ways to match. In the first, the barcode is still a prefix of CartridgeType,
             // which covers a partly scanned or typed code. In the second, the barcode is longer
             // than CartridgeType and begins with it.
-            foreach (CartridgeConfig cGrad in _catridgeConfigurations)
+            foreach (CartridgeConfig cGrad in GetCartridgeConfigurations())
             {
                 // A barcode longer than the format can never match this definition. Any barcode
                 // that is a prefix of the format passes this check. For example, the pattern "AB#"
