@@ -205,8 +205,8 @@ namespace BranoTro.DataModel
         public void ConnectInstrument(TimerCallback callback, int timeoutSec)
         {
             InstrumentConnectionState = ConnectionState.Connected;
-            // Drops the reference to any earlier timer without disposing it, so an earlier timer
-            // that has not fired can still call its callback.
+            // Disposes any earlier timer, so it cannot call its callback once replaced.
+            _disconnectTimer?.Dispose();
             _disconnectTimer = null;
             if (callback != null)
             {
@@ -241,9 +241,10 @@ namespace BranoTro.DataModel
         /// </summary>
         public void DisconnectInstrument()
         {
-            // Drops the timer reference without stopping it, and clears the active experiment.
+            // Disposes the timer and clears the active experiment.
             // CurrentOrLastProtocolName is kept.
             InstrumentConnectionState = ConnectionState.Disconnected;
+            _disconnectTimer?.Dispose();
             _disconnectTimer = null;
             ActiveExperiment = null;
         }
