@@ -123,7 +123,10 @@ namespace BranoTro.CommEngine
                             byte[] toReturn = new byte[nRespLen];
                             // Only the first nRespLen bytes are current; the rest of _respData may
                             // hold bytes from earlier replies.
-                            System.Array.Copy(_respData, toReturn, nRespLen);
+                            lock (_objLockRead)
+                            {
+                                System.Array.Copy(_respData, toReturn, nRespLen);
+                            }
                             // Bytes above 127 decode as '?' under ASCII.
                             respPayload = System.Text.Encoding.ASCII.GetString(toReturn);
                         }
@@ -172,7 +175,10 @@ namespace BranoTro.CommEngine
                         if (WriteCommandByte(cmdPayload, nCmdLen, ref nRespLen))
                         {
                             respPayload = new byte[nRespLen];
-                            System.Array.Copy(_respData, respPayload, nRespLen);
+                            lock (_objLockRead)
+                            {
+                                System.Array.Copy(_respData, respPayload, nRespLen);
+                            }
                         }
                         
                         return;
@@ -414,10 +420,9 @@ namespace BranoTro.CommEngine
                 }
                 catch (Exception ex)
                 {
-                    // An exception thrown here happens on the port's event thread, not on the
-                    // thread that sent the command.
-                    throw new BranoTroException(SolmetoErrorCodes.SERIALCOM_SENT_WRONG_CMD, 
-                        $"Comport {_comPort} ComPortDataReceived error: {ex.Message}", ex);
+                    // An error here happens on the port's event thread, not on the
+                    // thread that sent the command, so it is logged rather than thrown.
+                    LCLog.Error($"Comport {_comPort} ComPortDataReceived error: {ex.Message}", ex);
                 }
                 finally
                 {
