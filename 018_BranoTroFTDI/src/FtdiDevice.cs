@@ -640,12 +640,21 @@ namespace BranoTro.FTDI {
                     //  To prevent an endless loop
                     ////////////////////////////////////////////////////////
                     numDataReadCalls++;
-                    // After 5000 reads that returned data, the loop ends with status 1.
+                    // After 5000 polls, with or without data, the loop ends with status 1.
                     if (numDataReadCalls == 5000) {
                         fTimeout = true;
                     } else {
                         // Yields the rest of the time slice between reads.
                         Thread.Sleep(0);
+                    }
+                } else if (ftStatus != I2CDevice.FT_STATUS.FT_OK) {
+                    return 0x01;
+                } else {
+                    numDataReadCalls++;
+                    if (numDataReadCalls == 5000) {
+                        fTimeout = true;
+                    } else {
+                        Thread.Sleep(1);
                     }
                 }
             }
