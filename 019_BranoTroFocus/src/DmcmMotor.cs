@@ -300,22 +300,27 @@ namespace BranoTro.Focus
         public bool Close()
         {
             // Close handle to the Focus device.
-            if (_isConnected)
+            if (_Axis1 != null)
             {
-                if (_Axis1 != null)
-                {
-                    _Axis1.Close();
-                }
-                if (_device1 != null)
-                {
-                    _device1.Close();
-                }
-                if (_Ax1 != null)
-                {
-                    _Ax1.Close();
-                }
-                _isConnected = false;
+                _Axis1.Close();
+                _Axis1 = null;
             }
+            if (_device1 != null)
+            {
+                _device1.Close();
+                _device1 = null;
+            }
+            if (_Ax1 != null)
+            {
+                _Ax1.Close();
+                _Ax1 = null;
+            }
+            if (_TempP != null)
+            {
+                _TempP.Close();
+                _TempP = null;
+            }
+            _isConnected = false;
             _isInitialized = false;
             return true;
         }
@@ -779,6 +784,8 @@ namespace BranoTro.Focus
             catch (Exception e)
             {
                 LCLog.Error("DOF Home error: " + e.Message, e);
+                if (result == 0)
+                    result = -1;
             }
 
             LCLog.Debug(string.Format("DOF Home result = {0}", result));
