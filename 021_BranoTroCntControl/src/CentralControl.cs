@@ -732,7 +732,7 @@ namespace BranoTro.CntControl
                 }
                 else if (cmd.CommandID == (int)CommandType.DEV_CAMERA_OPEN)
                 {
-                    resultParam = cmd.CommandStatusCode != StatusCode.OK;
+                    resultParam = cmd.CommandStatusCode == StatusCode.OK;
                 }
                 EventAggregator.GetEvent<CameraInitReturnEvent>().Publish(resultParam);
             }
