@@ -252,11 +252,12 @@ namespace BranoTro.CntControl
 			}
 			catch (Exception x)
 			{
-				// On load or sync failure the log starts empty rather than leaving the thread
-				// without a log; the disk-space loop below still runs.
+				// On load or sync failure a loaded log is kept; only a missing log starts empty.
+				// The disk-space loop below still runs.
 				lock (_experimentLogLock)
 				{
-					_experimentLog = new ExperimentRunLogFile();
+					if (_experimentLog == null)
+						_experimentLog = new ExperimentRunLogFile();
 				}
 
 				string errMsg = string.Format(BranoTroStrings.ErroredWhenLoadOrSyncLog, x.Message);
@@ -491,8 +492,12 @@ namespace BranoTro.CntControl
 		}
 		public IExperimentRunLogQueueItem AddExperimentLogData(string path, ExperimentData data)
 		{
-			IExperimentRunLogQueueItem result = _experimentLog.AddExperimentRunLog(
-				new ExperimentRunLogItem(path, data));
+			IExperimentRunLogQueueItem result;
+			lock (_experimentLogLock)
+			{
+				result = _experimentLog.AddExperimentRunLog(
+					new ExperimentRunLogItem(path, data));
+			}
 			SaveExperimentLog();
 			return result;
 		}
@@ -523,7 +528,10 @@ namespace BranoTro.CntControl
 		public bool DownloadDirectoryAlreadyExisted(IExperimentRunLogQueueItem ed, string downloadDirectory)
 		{
 			if (downloadDirectory == null)
-				return Directory.Exists(Path.Combine(GetUSBExperimentDirectory(), ed.ExperimentRunLogItem.ExperimentFolderName));
+			{
+				string usbDir = GetUSBExperimentDirectory();
+				return usbDir != null && Directory.Exists(Path.Combine(usbDir, ed.ExperimentRunLogItem.ExperimentFolderName));
+			}
 			else
 				return Directory.Exists(Path.Combine(downloadDirectory, ed.ExperimentRunLogItem.ExperimentFolderName));
 		}
@@ -532,7 +540,8 @@ namespace BranoTro.CntControl
 		{
 			if (downloadDirectory == null)
 			{
-				return Directory.Exists(Path.Combine(GetUSBExperimentDirectory(), ed.ExperimentRunLogItem.ExperimentFolderName + " Run Report"));
+				string usbDir = GetUSBExperimentDirectory();
+				return usbDir != null && Directory.Exists(Path.Combine(usbDir, ed.ExperimentRunLogItem.ExperimentFolderName + " Run Report"));
 			}
 			else
 			{
@@ -558,7 +567,7 @@ namespace BranoTro.CntControl
 			// cancelled just by clearing their flag before the USB thread reaches them.
 			if (ed == transferingExperimentDataLog)
 			{
-				_exportCancelTokenSource.Cancel();
+				_exportCancelTokenSource?.Cancel();
 			}
 			else
 			{
@@ -698,9 +707,8 @@ namespace BranoTro.CntControl
 
 		public bool IsCartridgeBarcodeExisted(string barcode)
 		{
-			// Only the first logged run with this barcode is examined; a later completed run with
-			// the same barcode is not considered.
-			IExperimentRunLogItem expprior = _experimentLog.ExperimentRunLogItems.FirstOrDefault(x => x.Barcode == barcode);
+			// Any logged run with this barcode that completed is considered.
+			IExperimentRunLogItem expprior = _experimentLog.ExperimentRunLogItems.FirstOrDefault(x => x.Barcode == barcode && x.CompletedTime.Year > 2000);
 
 			if (expprior != null && expprior.Barcode == barcode)
 			{
