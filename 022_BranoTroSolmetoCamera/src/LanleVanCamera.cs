@@ -363,8 +363,8 @@ namespace BranoTro.SolmetoCamera
                     return cameraImage;
                 }
                 // Exposure is assumed linear in intensity. Example: e=1000, target 0.5, measured
-                // 0.25 gives 2000. A measured intensity of 0 divides by zero and yields infinity.
-                double exp_desired = (int)Math.Round((double)e * max_into / index);
+                // 0.25 gives 2000. A measured intensity of 0 aims straight at maxExposureTime_us.
+                double exp_desired = index > 0 ? (int)Math.Round((double)e * max_into / index) : maxExposureTime_us;
                 // Steps only part of the way once factor is below 1, and never above
                 // maxExposureTime_us.
                 exp = (int)Math.Min(maxExposureTime_us, e + factor * (exp_desired - e));
