@@ -517,9 +517,9 @@ public class PxCamera
 
                         cameraImage.ImageHeight = _imageHeight;
                         cameraImage.ImageWidth = _imageWidth;
-                        // Here the shutter in seconds is scaled by 1000, giving milliseconds,
-                        // unlike the single-frame path.
-                        cameraImage.ExposureTime = GetSimpleFeature(hCamera, Feature.Shutter) * 1000;
+                        // Here the shutter in seconds is scaled by 1e6, giving microseconds,
+                        // like the single-frame path.
+                        cameraImage.ExposureTime = GetSimpleFeature(hCamera, Feature.Shutter) * 1e6f;
                         cameraImage.CaptureTime = DateTimeOffset.Now;
                         cameraImage.Result = ImageCaptureResult.OK;
 
