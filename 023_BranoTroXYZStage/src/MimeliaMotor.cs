@@ -451,22 +451,21 @@ namespace BranoTro.XYZStage
         }
 
         /// <summary>
-        /// The velocity move has no end target, so the call blocks until the axis comes to rest by
-        /// its own means and then reports where it stopped.
+        /// The velocity move has no end target, so the call blocks until the axis comes to rest,
+        /// by itself or through StopOneDevice, and then reports where it stopped.
         /// </summary>
         public double MoveVelocity(Mimelia.Motion.Ascii.Device device, double velocity)
         {
             double ret = -1;
+            Mimelia.Motion.Ascii.Axis axis;
             lock (_objLock)
             {
                 LCLog.Info($"MoveVelocity #{device.DeviceAddress} at {velocity}.");
 
-                var axis = device.GetAxis(1);
+                axis = device.GetAxis(1);
                 if (WaitUntilStopped(axis))
                 {
                     axis.MoveVelocity(velocity, Mimelia.Motion.Units.Velocity_Millimetres_Per_Second);
-                    axis.WaitUntilIdle(true);
-                    ret = GetPosition(device);
                 }
                 else
                 {
@@ -474,6 +473,9 @@ namespace BranoTro.XYZStage
                         $"Cannot Move device #{device.DeviceAddress} at Velocity because it is busy.");
                 }
             }
+            // The wait runs outside the lock so that StopOneDevice can halt the axis meanwhile.
+            axis.WaitUntilIdle(true);
+            ret = GetPosition(device);
             return ret;
         }
 
