@@ -306,7 +306,7 @@ namespace BranoTro.XYZStage
                 // Only NO_WAIT starts the move without blocking; otherwise MoveDevice waits for
                 // idle and then the loop below also waits until the position is within the
                 // threshold.
-                result = MoveDevice(deviceID, devicePos, wait_type == XYZStageWaitType.NO_WAIT);
+                result = MoveDevice(deviceID, devicePos, wait_type != XYZStageWaitType.NO_WAIT);
 
                 if (wait_type != XYZStageWaitType.NO_WAIT)
                 {
@@ -452,14 +452,14 @@ namespace BranoTro.XYZStage
         }
         public bool IsBusy()
         {
-            // Starts true and clears once any device reports idle, so the stage counts as busy
-            // only while every attached device is busy. With no attached devices it reports busy.
-            bool result = true;
+            // Starts false and is set once any device reports not idle, so the stage counts as
+            // busy while any attached device is busy. With no attached devices it reports not busy.
+            bool result = false;
             try
             {
                 foreach (var device in _mimeliaMotor.AttachedDevices)
                 {
-                    result &= !_mimeliaMotor.IsDeviceIdle(device);
+                    result |= !_mimeliaMotor.IsDeviceIdle(device);
                 }
             }
             catch (Exception ex)
