@@ -190,7 +190,8 @@ namespace BranoTro.UI.ViewModels.History
             // through the dispatcher.
             if (!_dispatcher.CheckAccess())
             {
-                _dispatcher.Invoke(new Action(() => UpdateCompressingRun(runProgress)));
+                _dispatcher.Invoke(new Action(() => UpdateCompressingRun(runProgress, errored)));
+                return;
             }
 
             if (runProgress is null)
@@ -232,7 +233,8 @@ namespace BranoTro.UI.ViewModels.History
         {
             if (!_dispatcher.CheckAccess())
             {
-                _dispatcher.Invoke(new Action(() => UpdateProgress()));
+                _dispatcher.Invoke(new Action(() => UpdateProgress(errored)));
+                return;
             }
 
             if (_experimentVMs is null || !_experimentVMs.Any())
