@@ -155,6 +155,7 @@ namespace BranoTro.UI.ViewModels.History
                 OnPropertyChanged(nameof(ExperimentVMs));
                 OnPropertyChanged(nameof(AnyExperiment));
                 OnPropertyChanged(nameof(ShowRunSearchButton));
+                ShowAdvanceSearchCommand.RaiseCanExecuteChanged();
             }
         }
 
