@@ -394,15 +394,16 @@ namespace BranoTro.UI.ViewModels.Instruments
         }
 
         /// <summary>
-        /// Replaces the instrument with the navigation argument. A missing or wrong-typed argument
-        /// leaves _insData null, and the view is then not refreshed.
+        /// Replaces the instrument with the navigation argument. A missing argument keeps the
+        /// current instrument, and the view is then not refreshed.
         /// </summary>
         public override void OnNavigatedTo(NavigationContext navigationContext)
         {
             // navigation argument
-            _insData = (SessionInsData)navigationContext.Parameters["ActiveInstrument"];
-            if (_insData != null)
+            var activeInstrument = (SessionInsData)navigationContext.Parameters["ActiveInstrument"];
+            if (activeInstrument != null)
             {
+                _insData = activeInstrument;
                 UpdateFromViewModel();
             }
         }
