@@ -756,10 +756,10 @@ namespace BranoTro.UI.ViewModels.Instruments
 				StartedByUser = _insData.ActiveExperiment.User;
 				AgentConcentration = _insData.ActiveExperiment.AgentConcentration;
 				Protocol = _insData.ActiveExperiment.Protocol;
-				ProtocolName = _insData.ActiveExperiment.Protocol.Name;
+				ProtocolName = _insData.ActiveExperiment.Protocol?.Name;
 				CartridgeName = _insData.ActiveExperiment.Barcode;
-				CurrentProtocolStep = _insData.ActiveExperiment.Protocol.GetActiveProtocolStep();
-				CurrentProtocolOperation = _insData.ActiveExperiment.Protocol.GetActiveProtocolOperation();
+				CurrentProtocolStep = _insData.ActiveExperiment.Protocol?.GetActiveProtocolStep();
+				CurrentProtocolOperation = _insData.ActiveExperiment.Protocol?.GetActiveProtocolOperation();
 			}
 			else if (!IsPostRunHeating)
 			{
@@ -833,7 +833,7 @@ namespace BranoTro.UI.ViewModels.Instruments
 				IsStandardCard = false;
 
 			}
-			else if (_insData.InstrumentState == InstrumentState.Running && _insData.ActiveExperiment != null)
+			else if (_insData.InstrumentState == InstrumentState.Running && _insData.ActiveExperiment?.Protocol != null)
 			{
 				var remainingTime = _insData.ActiveExperiment.Protocol.GetEstimatedRemainingTime();
 				RemainingTime = GetReadableTimeSpan(remainingTime);
