@@ -427,12 +427,17 @@ namespace BranoTro.UI.ViewModels.Instruments
                     else if ((DateTimeOffset.Now - updateTimeoutTime).TotalSeconds > secondsPerInstrument)
                     {
                         // If instruments aren't updated in x seconds, something probably went wrong
+                        _intervalTimer.Stop();
                         if (ButtonResult.Cancel == BranoTroMessageBoxes.ShowMessageBoxOKCancel(DialogService, BranoTroStrings.UpdateSoftware_CancelReconnectWait, BranoTroStrings.UpdateSoftware_InstrumentsNotConnected, BranoTroStrings.YesButtonLabel, BranoTroStrings.NoButtonLabel))
                         {
                             OnUpdateComplete(BranoTroStrings.UpdateSoftware_ModuleUpdateFailedMessage);
                             _intervalTimer.Stop();
                         }
-                        // else keep going
+                        else
+                        {
+                            // keep going
+                            _intervalTimer.Start();
+                        }
                         updateTimeoutTime = DateTimeOffset.Now;
                     }
                 }, _dispatcher);
