@@ -261,9 +261,10 @@ namespace BranoTro.UI.ViewModels
             if (activeInstrument != null)
             {
                 NavigationParameters para = new NavigationParameters();
-                // Sets the placeholder address on the shared instrument data object before handing
-                // it to the add view, which will see that value.
-                activeInstrument.InstrumentData.IPAddress = "255.x.x.x";
+                // Sets the placeholder address on the shared instrument data object of a slot with
+                // no address defined before handing it to the add view, which will see that value.
+                if (!activeInstrument.IsIPdefined)
+                    activeInstrument.InstrumentData.IPAddress = "255.x.x.x";
                 para.Add("ActiveInstrument", activeInstrument.InstrumentData);
                 RegionManager.RequestNavigate("InstrumentRegion", "AddView", para);
 
