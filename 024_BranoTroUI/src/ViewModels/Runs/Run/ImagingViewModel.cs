@@ -810,7 +810,7 @@ namespace BranoTro.UI.ViewModels.Runs.Run
             {
                 stepID = _insData.ExperimentImageScanSets.LastOrDefault()?.StepID;
             }
-            foreach (IImageSet set in _insData.ExperimentImageScanSets.Where(x => x.StepID == stepID))
+            foreach (IImageSet set in _insData.ExperimentImageScanSets.Where(x => x.StepID == stepID && !ImageSets.Any(y => y.GUID == x.GUID)))
             {
                 ImageSets.Add(set);
             }
