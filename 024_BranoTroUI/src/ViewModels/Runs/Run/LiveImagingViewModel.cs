@@ -378,10 +378,10 @@ namespace BranoTro.UI.ViewModels.Runs.Run
             string stepID = _insData.ActiveExperiment.Protocol?.GetActiveProtocolStep()?.StepID.ToString();
             if (string.IsNullOrWhiteSpace(stepID))
                 stepID = _insData.ExperimentImageScanSets.LastOrDefault()?.StepID;
-            // Appends to the existing collection, so calling this twice without ClearDisplay shows
-            // each set twice.
+            // Appends to the existing collection, skipping sets that are already shown.
             foreach (IImageSet set in _insData.ExperimentImageScanSets.Where(x => x.StepID == stepID))
-                ImageSets.Add(set);
+                if (!ImageSets.Any(x => x.GUID == set.GUID))
+                    ImageSets.Add(set);
         }
 
         private void UpdateStepImageSets(Guid setGUID)
@@ -401,7 +401,7 @@ namespace BranoTro.UI.ViewModels.Runs.Run
             // Only live sets for the currently active step are taken; a scan for an earlier step
             // or an unknown GUID is ignored.
             IImageSet updatedSet = _insData.ExperimentLiveImageScanSets.FirstOrDefault(x => x.GUID == setGUID && x.StepID == _insData.ActiveProtocolStep.StepID);
-            if (updatedSet == null)
+            if (updatedSet == null || ActiveExperimentVM == null)
             {
                 return;
             }
