@@ -93,14 +93,15 @@ namespace BranoTro.UI.ViewModels.Runs.Run
 			if (insData != null && insData.ActiveExperiment != null)
 			{
 				ActiveExperimentVM = new ExperimentActiveRunVM(insData.ActiveExperiment);
-				// This reads _insData, not the navigation parameter, so it throws while InsData is
-				// unassigned.
-				UpdateInstrumentExperimentProperties();
+				// This reads _insData, so the navigation parameter is stored first.
+				InsData = insData;
+				UpdateInstrumentExperimentProperties(insData.ActiveExperiment);
 			}
 			else if (viewmodel != null)
 			{
 				ActiveExperimentVM = viewmodel;
-				UpdateInstrumentExperimentProperties();
+				InsData = insData;
+				UpdateInstrumentExperimentProperties(viewmodel.RunData);
 			}
 			IsViewEnabled = true;
 			base.OnNavigatedTo(navigationContext);
@@ -260,11 +261,11 @@ namespace BranoTro.UI.ViewModels.Runs.Run
 				else { return "-"; }
 			}
 		}
-		private void UpdateInstrumentExperimentProperties()
+		private void UpdateInstrumentExperimentProperties(ExperimentData experimentData)
 		{
-			DisplayExperimentData = _insData.ActiveExperiment;
+			DisplayExperimentData = experimentData;
 			UpdateExperimentDataProperties();
-			FinalImageSet = CreateFinalImageset(_insData, _insData.ActiveExperiment);
+			FinalImageSet = CreateFinalImageset(_insData, experimentData);
 		}
 		private void UpdateExperimentDataProperties()
 		{
