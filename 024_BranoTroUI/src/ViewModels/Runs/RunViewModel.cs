@@ -414,13 +414,14 @@ namespace BranoTro.UI.ViewModels.Runs
                 // the meantime.
                 InsRegionManager.RequestNavigate(InsRegionName, "IdleView", SubNavigationParams);
                 _currentProtocolState = ProtocolState.UNKNOWN;
+                _currentInterfaceId = null;
                 return;
             }
 
             // The protocol state is cached here, before the branches below, so that every path
             // through this method leaves _currentProtocolState in step with the experiment being
             // shown.
-            _currentProtocolState = _insData.ActiveExperiment.Protocol.State;
+            _currentProtocolState = _insData.ActiveExperiment.Protocol?.State ?? ProtocolState.UNKNOWN;
 
             if (InsData.ActiveExperiment.Protocol != null)
             {
@@ -835,6 +836,7 @@ namespace BranoTro.UI.ViewModels.Runs
         {
             ActiveExperimentVM = null;
             ActiveOperationVM = operationInterfaceVMs["IDLE"];
+            _currentInterfaceId = null;
             EnableNextButton = false;
             EnableGotoButton = false;
             EnableCancelButton = false;
