@@ -180,6 +180,8 @@ namespace BranoTro.UI.ViewModels.Setup
 
             if (e.PropertyName == nameof(SystemData.SetupExperimentData.CartridgeDefinition))
             {
+                // Taken before the clear, which may reset the bound selection.
+                InstrumentViewModel previousInstrument = SelectedInstrument;
                 Instruments.Clear();
 
 
@@ -200,15 +202,17 @@ namespace BranoTro.UI.ViewModels.Setup
                 }
                 // select pre-existing instrument
                 bool instrumentStillInList = false;
-                // Reference comparison: the list was just rebuilt with new view models, so the
-                // previous selection is never found here and an automatic choice follows below.
+                // The list was just rebuilt with new view models, so the previous selection is
+                // matched by instrument ID and replaced by its new view model.
                 foreach (InstrumentViewModel ivm in _instrumentVMs)
                 {
                     if (ivm.IsIdle || ivm.IsPostRunHeating)
                     {
-                        if (!ivm.SelectionProhibited && ivm == SelectedInstrument)
+                        if (!ivm.SelectionProhibited && previousInstrument != null &&
+                            Equals(ivm.InstrumentData.InstrumentID, previousInstrument.InstrumentData.InstrumentID))
                         {
                             instrumentStillInList = true;
+                            SelectedInstrument = ivm;
                         }
                     }
                 }
