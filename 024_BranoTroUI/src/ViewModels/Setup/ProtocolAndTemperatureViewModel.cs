@@ -267,9 +267,9 @@ namespace BranoTro.UI.ViewModels.Setup
             SessionInsData instrument = SystemData.ConnectedInstrumentList.ToList().Find(x => x.IPAddress == SystemData.SetupExperimentData.InstrumentIPAddress);
 
 
-            // The instrument is looked up by the setup IP address; if none matches, instrument is
-            // null and this line throws.
-            foreach (TemperatureControlParameters p in instrument.InstrumentConfiguration?.MgCore?.GetAvailableTemperatureOptions)
+            // The instrument is looked up by the setup IP address; if none matches, or it has no
+            // options, the list is left empty.
+            foreach (TemperatureControlParameters p in instrument?.InstrumentConfiguration?.MgCore?.GetAvailableTemperatureOptions ?? Enumerable.Empty<TemperatureControlParameters>())
             {
 
                 if (p.IsActive)
