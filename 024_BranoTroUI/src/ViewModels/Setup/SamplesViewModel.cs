@@ -1104,63 +1104,62 @@ namespace BranoTro.UI.ViewModels.Setup
         /// </summary>
         public void SetAllStainsSame(string src, int index) {
             switch (src) {
-                // The named cases use the other three sample records without a null check, so they
-                // need all four channels to have samples.
+                // The named cases skip any other sample record that is missing.
                 case "1A":
-                    _s2.StainA = index > 0 && IsSample2StainEnabled ?  StainADyes[index] : null;
-                    _s3.StainA = index > 0 && IsSample3StainEnabled ? StainADyes[index] : null;
-                    _s4.StainA = index > 0 && IsSample4StainEnabled ? StainADyes[index] : null;
+                    if (_s2 != null) _s2.StainA = index > 0 && IsSample2StainEnabled ?  StainADyes[index] : null;
+                    if (_s3 != null) _s3.StainA = index > 0 && IsSample3StainEnabled ? StainADyes[index] : null;
+                    if (_s4 != null) _s4.StainA = index > 0 && IsSample4StainEnabled ? StainADyes[index] : null;
                     break;
                 case "2A":
-                    _s1.StainA = index > 0 && IsSample1StainEnabled ? StainADyes[index] : null;
-                    _s3.StainA = index > 0 && IsSample3StainEnabled ? StainADyes[index] : null;
-                    _s4.StainA = index > 0 && IsSample4StainEnabled ? StainADyes[index] : null;
+                    if (_s1 != null) _s1.StainA = index > 0 && IsSample1StainEnabled ? StainADyes[index] : null;
+                    if (_s3 != null) _s3.StainA = index > 0 && IsSample3StainEnabled ? StainADyes[index] : null;
+                    if (_s4 != null) _s4.StainA = index > 0 && IsSample4StainEnabled ? StainADyes[index] : null;
                     break;
                 case "3A":
-                    _s1.StainA = index > 0 && IsSample1StainEnabled ? StainADyes[index] : null;
-                    _s2.StainA = index > 0 && IsSample2StainEnabled ? StainADyes[index] : null;
-                    _s4.StainA = index > 0 && IsSample4StainEnabled ? StainADyes[index] : null;
+                    if (_s1 != null) _s1.StainA = index > 0 && IsSample1StainEnabled ? StainADyes[index] : null;
+                    if (_s2 != null) _s2.StainA = index > 0 && IsSample2StainEnabled ? StainADyes[index] : null;
+                    if (_s4 != null) _s4.StainA = index > 0 && IsSample4StainEnabled ? StainADyes[index] : null;
                     break;
                 case "4A":
-                    _s1.StainA = index > 0 && IsSample1StainEnabled ? StainADyes[index] : null;
-                    _s2.StainA = index > 0 && IsSample2StainEnabled ? StainADyes[index] : null;
-                    _s3.StainA = index > 0 && IsSample3StainEnabled ? StainADyes[index] : null;
+                    if (_s1 != null) _s1.StainA = index > 0 && IsSample1StainEnabled ? StainADyes[index] : null;
+                    if (_s2 != null) _s2.StainA = index > 0 && IsSample2StainEnabled ? StainADyes[index] : null;
+                    if (_s3 != null) _s3.StainA = index > 0 && IsSample3StainEnabled ? StainADyes[index] : null;
                     break;
                 case "1B":
-                    _s2.StainB = index > 0 && IsSample2StainEnabled ? StainBDyes[index] : null;
-                    _s3.StainB = index > 0 && IsSample3StainEnabled ? StainBDyes[index] : null;
-                    _s4.StainB = index > 0 && IsSample4StainEnabled ? StainBDyes[index] : null;
+                    if (_s2 != null) _s2.StainB = index > 0 && IsSample2StainEnabled ? StainBDyes[index] : null;
+                    if (_s3 != null) _s3.StainB = index > 0 && IsSample3StainEnabled ? StainBDyes[index] : null;
+                    if (_s4 != null) _s4.StainB = index > 0 && IsSample4StainEnabled ? StainBDyes[index] : null;
                     break;
                 case "2B":
-                    _s1.StainB = index > 0 && IsSample1StainEnabled ? StainBDyes[index] : null;
-                    _s3.StainB = index > 0 && IsSample3StainEnabled ? StainBDyes[index] : null;
-                    _s4.StainB = index > 0 && IsSample4StainEnabled ? StainBDyes[index] : null;
+                    if (_s1 != null) _s1.StainB = index > 0 && IsSample1StainEnabled ? StainBDyes[index] : null;
+                    if (_s3 != null) _s3.StainB = index > 0 && IsSample3StainEnabled ? StainBDyes[index] : null;
+                    if (_s4 != null) _s4.StainB = index > 0 && IsSample4StainEnabled ? StainBDyes[index] : null;
                     break;
                 case "3B":
-                    _s1.StainB = index > 0 && IsSample1StainEnabled ? StainBDyes[index] : null;
-                    _s2.StainB = index > 0 && IsSample2StainEnabled ? StainBDyes[index] : null;
-                    _s4.StainB = index > 0 && IsSample4StainEnabled ? StainBDyes[index] : null;
+                    if (_s1 != null) _s1.StainB = index > 0 && IsSample1StainEnabled ? StainBDyes[index] : null;
+                    if (_s2 != null) _s2.StainB = index > 0 && IsSample2StainEnabled ? StainBDyes[index] : null;
+                    if (_s4 != null) _s4.StainB = index > 0 && IsSample4StainEnabled ? StainBDyes[index] : null;
                     break;
                 case "4B":
-                    _s1.StainB = index > 0 && IsSample1StainEnabled ? StainBDyes[index] : null;
-                    _s2.StainB = index > 0 && IsSample2StainEnabled ? StainBDyes[index] : null;
-                    _s3.StainB = index > 0 && IsSample3StainEnabled ? StainBDyes[index] : null;
+                    if (_s1 != null) _s1.StainB = index > 0 && IsSample1StainEnabled ? StainBDyes[index] : null;
+                    if (_s2 != null) _s2.StainB = index > 0 && IsSample2StainEnabled ? StainBDyes[index] : null;
+                    if (_s3 != null) _s3.StainB = index > 0 && IsSample3StainEnabled ? StainBDyes[index] : null;
                     break;
                 default:
                     // The fallback uses the same index for both lists. It applies to a slot only
                     // if that list is non-empty and sample 1 exists.
                     if (StainADyes.Count > 0 && _s1 != null) { 
                         _s1.StainA = index > 0 && IsSample1StainEnabled ? StainADyes[index] : null;
-                        _s2.StainA = index > 0 && IsSample2StainEnabled ? StainADyes[index] : null;
-                        _s3.StainA = index > 0 && IsSample3StainEnabled ? StainADyes[index] : null;
-                        _s4.StainA = index > 0 && IsSample4StainEnabled ? StainADyes[index] : null;
+                        if (_s2 != null) _s2.StainA = index > 0 && IsSample2StainEnabled ? StainADyes[index] : null;
+                        if (_s3 != null) _s3.StainA = index > 0 && IsSample3StainEnabled ? StainADyes[index] : null;
+                        if (_s4 != null) _s4.StainA = index > 0 && IsSample4StainEnabled ? StainADyes[index] : null;
                     }
                     if (StainBDyes.Count > 0 && _s1 != null)
                     {
                         _s1.StainB = index > 0 && IsSample1StainEnabled ? StainBDyes[index] : null;
-                        _s2.StainB = index > 0 && IsSample2StainEnabled ? StainBDyes[index] : null;
-                        _s3.StainB = index > 0 && IsSample3StainEnabled ? StainBDyes[index] : null;
-                        _s4.StainB = index > 0 && IsSample4StainEnabled ? StainBDyes[index] : null;
+                        if (_s2 != null) _s2.StainB = index > 0 && IsSample2StainEnabled ? StainBDyes[index] : null;
+                        if (_s3 != null) _s3.StainB = index > 0 && IsSample3StainEnabled ? StainBDyes[index] : null;
+                        if (_s4 != null) _s4.StainB = index > 0 && IsSample4StainEnabled ? StainBDyes[index] : null;
                     }
                     break;
             }
