@@ -323,6 +323,7 @@ namespace BranoTro.UI.ViewModels
                         // Any exception from starting the run is shown as a toast and not
                         // rethrown.
                         ToastNotifications.ShowErrorToast(BranoTroStrings.ERROR_FailedToStartExperiment, false);
+                        return;
                     }
                     break;
             }
