@@ -864,10 +864,12 @@ namespace BranoTro.TecanPump
             }
             catch (BranoTroException)
             {
-                // A device failure keeps the port object open. Initialize's finally block then
-                // skips closing it, because _isConnected is already false.
+                // A device failure closes and releases the port here, because Initialize's
+                // finally block skips closing it once _isConnected is false.
                 _isConnected = false;
                 _isInitialized = false;
+                _command.Close();
+                _command.Dispose();
                 throw;
             }
             catch (Exception ex)
