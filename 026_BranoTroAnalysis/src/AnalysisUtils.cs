@@ -29,8 +29,8 @@ namespace BranoTro.Analysis
             if (excl_background_yrange != null)
             {
                 // Width in rows of each linear ramp between original and smoothed data. If
-                // start_row_to_smooth is below 20, the first ramp starts at a negative index and
-                // the weight loops will index out of range.
+                // start_row_to_smooth is below 20, the first ramp is clipped to start at row 0;
+                // likewise the last ramp is clipped at the bottom of the image.
                 int num_smoothing_rows = 20;
 
                 //only smooth the region between exclusion background, to avoid smooting out the control lines at the top and bottom of the huberts curve
@@ -61,11 +61,11 @@ namespace BranoTro.Analysis
                     bottom_portion_image.ImageWidth, bottom_portion_image.ImageHeight);
 
                 //create an array for the weights
-                var start_smoothing_transition = start_row_to_smooth - num_smoothing_rows;
+                var start_smoothing_transition = Math.Max(0, start_row_to_smooth - num_smoothing_rows);
                 var end_smoothing_transition = start_row_to_smooth;
 
                 var start_smoothing_transition1 = end_row_to_smooth;
-                var end_smoothing_transition1 = end_row_to_smooth + num_smoothing_rows;
+                var end_smoothing_transition1 = Math.Min(bkgd_image.ImageHeight, end_row_to_smooth + num_smoothing_rows);
 
                 // Each weight is the per-row fraction for the merge. It rises 0 to 1 over the 20
                 // rows before start_row_to_smooth and stays 1 up to end_row_to_smooth. It then
