@@ -139,13 +139,13 @@ namespace BranoTro.Analysis
         
         /// <summary>
         /// Works the fractions and peaks out again from the profile. The split-line range comes
-        /// from LevitationAnalysis parameters, but ProfileResult.GetFractions reads
-        /// FractionationAnalysis ones, so the figures shown here can differ from the stored ones
+        /// from FractionationAnalysis parameters, as in ProfileResult.GetFractions, so the
+        /// figures shown here agree with the stored ones
         /// used in Export.
         /// </summary>
         public List<Tuple<string, string>> GetMetrics(Point2D[] rawDensityProfile, double splitline, string dyeName, Tuple<double, double> xtalkCorrection)
         {
-            AnalysisParameterRange separationFactorSplitLineRange = (AnalysisParameterRange)AnalysisParameter.FindParameter(LevitationAnalysis.AnalysisParameters,
+            AnalysisParameterRange separationFactorSplitLineRange = (AnalysisParameterRange)AnalysisParameter.FindParameter(FractionationAnalysis.AnalysisParameters,
                 CartridgeParameterType, "SeparationFactorSplitLineRange");
 
             AnalysisParameterDouble promProminentPeakFactor = (AnalysisParameterDouble)AnalysisParameter.FindParameter(
