@@ -326,18 +326,15 @@ namespace BranoTro.Analysis
                     AnalysisParameterDouble maxBgCorrectionFactor = (AnalysisParameterDouble)AnalysisParameter.FindParameter(analysisParameters, cartridgeParameterType, "MaximumBackgroundCorrectionFactor");
 
                     int number_of_iamges_no_mask = 0;
+                    all_darkcopy_imgs = new List<LxImage>();
 
                     for (int j = 0; j < transformed_smple_imgs.Count; j++) //transformed
                     {
-                        // bubbles is read by position j, not by scan index, so this assumes
-                        // FindBubbles returned one entry per windowed frame, in the same order as
-                        // transformed_smple_imgs. A mode with more windowed frames than bubble
-                        // entries throws here.
-                        if (bubbles[j].IsBubbleFound == false)
+                        // Bubble frames are matched by scan index, as in the profile step below.
+                        if (!bubbles.Exists(x => x.ScanIndex == transformed_smple_imgs[j].ChannelInfo.CartridgeScanIndex && x.IsBubbleFound == true))
                         {
-                            // all_darkcopy_imgs is declared outside the mode loop, so bubble-free
-                            // frames from earlier modes stay in the list and feed this mode's
-                            // background as well.
+                            // all_darkcopy_imgs is restarted for each mode, so only this mode's
+                            // bubble-free frames feed its background.
                             all_darkcopy_imgs.Add(transformed_smple_imgs[j]);
                         }
                         else
@@ -355,8 +352,8 @@ namespace BranoTro.Analysis
                     }
 
                     // When every frame has a bubble, the whole windowed set is used for the median
-                    // so Background.Extract still gets input. This assigns the list itself, so
-                    // later adds also go into transformed_smple_imgs.
+                    // so Background.Extract still gets input. This assigns the list itself rather
+                    // than a copy.
                     if (all_darkcopy_imgs.Count == 0)
                         all_darkcopy_imgs = transformed_smple_imgs; // use all available images if no consecutive frame for background extraction could be found
                     Range outRange = excludeBackgroundYRangeInMM?.Value;
@@ -400,8 +397,8 @@ namespace BranoTro.Analysis
                 {
                     if (transformed_smple_imgs[i].ChannelInfo.CartridgeScanIndex <= limitY)
                     {
-                        // Bubble frames are matched by scan index here, unlike the background step
-                        // above, which matches by list position.
+                        // Bubble frames are matched by scan index here, as in the background step
+                        // above.
                         if (!bubbles.Exists(x => x.ScanIndex == transformed_smple_imgs[i].ChannelInfo.CartridgeScanIndex && x.IsBubbleFound == true))
                         {
                             LxImage tmp = transformed_smple_imgs[i].ImageFromROI((int)roi.Origin.X, (int)roi.Origin.Y, (int)roi.XSize, (int)roi.YSize);
