@@ -434,7 +434,7 @@ namespace BranoTro.Analysis
             List<int> derivative_pos_maxima;
             double[] smthed_bg_profile = AnalysisUtils.SmoothDensityProfileCurve(bkgd_image, total_density_profile,
                 range_param.Value, merge_window_param.Value, peak_factor_param.Value, 0.05, out derivative_pos_maxima);
-            int[] p_bkgd_image_data = density_image.ImageData;
+            int[] p_bkgd_image_data = LxIntImage.LxImageToLxIntImage(bkgd_image).ImageData;
 
             System.Random random_number = new System.Random();
 
