@@ -37,8 +37,8 @@ namespace BranoTro.DerivedDevices
             {
                 try
                 {
-                    // NOT_INITIALIZED holds until the first successful sensor read, even after
-                    // Initialize has set the flag.
+                    // NOT_INITIALIZED holds until the first successful sensor read, which
+                    // Initialize makes before it sets the flag.
                     if (_cartridgeState == CartridgeState.NOT_INITIALIZED)
                     {
                         throw new BranoTroException(SolmetoErrorCodes.CARTRIDGE_INIT_FAILURE,
@@ -121,13 +121,13 @@ namespace BranoTro.DerivedDevices
                 }
                 LCLog.Debug(string.Format("Cartridge Initialize done. Result = {0}", success));
 
-                _isInitialized = success;
-                if (_isInitialized)
+                if (success)
                 {
                     // Reads the sensor once, which moves the state out of NOT_INITIALIZED.
-                    CheckCartridgeState();
+                    success = CheckCartridgeState();
                 }
-                else
+                _isInitialized = success;
+                if (!_isInitialized)
                 {
                     throw new BranoTroException(SolmetoErrorCodes.CARTRIDGE_INIT_FAILURE,
                                 "Cartridge is not initialized", null);
