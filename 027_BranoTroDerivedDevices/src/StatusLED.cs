@@ -193,7 +193,7 @@ namespace BranoTro.DerivedDevices
             else
             {
                 // A fresh token source is needed because the previous one stays cancelled; the
-                // loop reads _cts on every pass.
+                // loop takes its token from _cts when it starts.
                 _cts = new CancellationTokenSource();
                 ThreadPool.QueueUserWorkItem(new WaitCallback((object func) => DoColorWaving(this)));
                 ret = true;
@@ -264,7 +264,7 @@ namespace BranoTro.DerivedDevices
             try
             {
                 // Failures are wrapped as StatusLedDeviceFailure; in a pulse loop the exception
-                // escapes on the thread-pool thread.
+                // is logged and ends the loop.
                 ftdiDevice.SetRegister(LEDAddress, colorChannel, intensity);
                 if (this._fourLEDDrivers)
                 {
@@ -281,6 +281,9 @@ namespace BranoTro.DerivedDevices
         static private void DoColorWaving(object led)
         {
             StatusLED sLed = (StatusLED)led;
+            try
+            {
+            CancellationToken token = sLed._cts.Token;
             // Runs on the thread pool; sColor is null if the type was removed from the config, and
             // Find then fails on the first access.
             StatusColor sColor =    sLed._statusLEDModuleData.StatusLEDTypeAndColors.Find(x => x.DisplayType == sLed.LEDColorType);
@@ -301,7 +304,7 @@ namespace BranoTro.DerivedDevices
             int which = 0;
             int direction = 1;
             // move back and forth through the slopes array with zero wait time between "frames"
-            while (!sLed._cts.Token.IsCancellationRequested)
+            while (!token.IsCancellationRequested)
             {
                 // move to next point based on where we are in the wave
                 if (which < (slopes.Length - 1) && which > 0)
@@ -328,6 +331,11 @@ namespace BranoTro.DerivedDevices
                 // I2C writes take.
                 Thread.Sleep(waveTime);
 
+            }
+            }
+            catch (Exception ex)
+            {
+                sLed.LCLog.Error($"DoColorWaving: pulse loop stopped: {ex.Message}", ex);
             }
 
         }
