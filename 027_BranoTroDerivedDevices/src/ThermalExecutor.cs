@@ -347,10 +347,10 @@ namespace BranoTro.DerivedDevices
                     {
                         executedProtocol.SystemErrored = true;
                         stop_protocol = true;
-                        // On failure the run is marked as stopped, but the step still continues
-                        // through the set-point and waits below with controlTemps as computed;
-                        // stop_protocol is then overwritten by the first wait call.
+                        // On failure the run is marked as stopped and the step is left before
+                        // any set-point is applied.
                         _coreControl.OnReturnError(new BranoTroException(SolmetoErrorCodes.LC_GENERAL_FAILURE, err_msg));
+                        break;
                     }
 
                     // Set Control Temperature Channels
@@ -1115,7 +1115,7 @@ namespace BranoTro.DerivedDevices
             err_msg = "";
 
             // use the static control temperature by default
-            controlTemps = step.ControlTemperatures;
+            controlTemps = (double[])step.ControlTemperatures?.Clone();
             readyRanges = step.ReadyRanges;
 
             if (step.RelativeControlTemperatures != null)
