@@ -78,7 +78,7 @@ namespace SolmetoCal.DataModel.Limits
             // tag prints once with all its ranges under it, e.g. "Heat Range" then "    Fan1: [10,
             // 20]".
             Dictionary<string, List<string>> temp = new Dictionary<string, List<string>>();
-            foreach (NamedRange limit in PerformanceCriteria)
+            foreach (NamedRange limit in PerformanceCriteria ?? new List<NamedRange>())
             {
                 string str = $"    {limit.Name}: [{limit.Start}, {limit.End}]";
                 if (temp.ContainsKey(limit.Category))
