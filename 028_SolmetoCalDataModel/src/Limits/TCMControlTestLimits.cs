@@ -26,7 +26,7 @@ namespace SolmetoCal.DataModel.Limits
 
         /// <summary>
         /// With a null or empty file name, or a file that gives no protocol, PerformanceCriteria
-        /// stays null. FormatLimitForDisplay needs it to be set.
+        /// stays null. FormatLimitForDisplay then returns empty text.
         /// </summary>
         public TCMControlTestLimits(string protocolFilename)
         {
@@ -63,7 +63,7 @@ namespace SolmetoCal.DataModel.Limits
         {
             
             Dictionary<string, List<string>> dictionary = new Dictionary<string, List<string>>();
-            foreach (var item in PerformanceCriteria)
+            foreach (var item in PerformanceCriteria ?? new List<NamedRange>())
             {
                 // The casts to Range select the Start and End members through that type.
                 var tempstr = $"    {item.Name}: [{((Range)item).Start}, {((Range)item).End}]";
