@@ -102,8 +102,7 @@ namespace SolmetoCal.DataModel.Limits
             sb.AppendLine($"Cooling AC Output Temp (℃): [{CoolingACOutputTemp.LowerLimit}, {CoolingACOutputTemp.UpperLimit}]");
             // Only exactly 0 prints Low. Values 1, 2 or -1 all print High.
             sb.AppendLine("Cooling AC Output RH: " + (CoolingACOutputRH == 0 ? "Low" : "High"));
-            // This line shows HoldingACOutputTemp, not CoolingACOutputTemp.
-            sb.AppendLine($"Cooling AC Output Temp (℃): [{HoldingACOutputTemp.LowerLimit}, {HoldingACOutputTemp.UpperLimit}]");
+            sb.AppendLine($"Holding AC Output Temp (℃): [{HoldingACOutputTemp.LowerLimit}, {HoldingACOutputTemp.UpperLimit}]");
             sb.AppendLine("Holding AC Output RH : " + (HoldingACOutputRH == 0 ? "Low" : "High"));
             sb.AppendLine($"Holding TSC Temp (℃): [{HoldingTSCTemp.LowerLimit}, {HoldingTSCTemp.UpperLimit}]");
             sb.AppendLine($"Max Holding TSC Within-lane Variability (℃): {HoldingTSCWithinLaneVarMax}");
