@@ -403,7 +403,10 @@ namespace SolmetoCal.DataModel.Reporting
                     SolmetoCalReportItem solmetoCalReportItem = new SolmetoCalReportItem();
                     ISolmetoCalReportItemContents itemContents = await solmetoCalReportItem.Execute(solmetoCalResult.TestType, solmetoCalResult);
 
-                    test_contents.AddRange(itemContents.Contents);
+                    if (itemContents != null)
+                    {
+                        test_contents.AddRange(itemContents.Contents);
+                    }
                 }
             }
 
@@ -437,7 +440,10 @@ namespace SolmetoCal.DataModel.Reporting
                     SolmetoCalReportItem solmetoCalReportItem = new SolmetoCalReportItem();
                     ISolmetoCalReportItemContents itemContents = await solmetoCalReportItem.Execute(solmetoCalResult.TestType, solmetoCalResult);
 
-                    test_contents.AddRange(itemContents.Contents);
+                    if (itemContents != null)
+                    {
+                        test_contents.AddRange(itemContents.Contents);
+                    }
                 }
             }
 
