@@ -15,9 +15,9 @@ namespace SolmetoCal.DataModel.Reporting
 
         public void AddContents(string result)
         {
-            // This row has ten cells with the result ninth, while the other overload writes eleven
-            // cells with the result in that same ninth slot.
-            Contents.Add(new List<string> { string.Empty, string.Empty, string.Empty, string.Empty, string.Empty, string.Empty, string.Empty, string.Empty, result, string.Empty });
+            // This row has eleven cells with the result tenth, like the other overload, which writes
+            // eleven cells with the result in that same tenth slot.
+            Contents.Add(new List<string> { string.Empty, string.Empty, string.Empty, string.Empty, string.Empty, string.Empty, string.Empty, string.Empty, string.Empty, result, string.Empty });
         }
 
         public void AddContents(SolmetoCalTestType testType, string username, string dateTime, string location, string brineToVersion, string instrumentSNandDeviceVersion, string coreSN, string values, string limit, string result, string notes)
