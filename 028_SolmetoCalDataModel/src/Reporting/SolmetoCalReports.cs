@@ -3,6 +3,7 @@ using SolmetoCal.DataModel.Repositories;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 using Unity;
 
@@ -19,6 +20,7 @@ namespace SolmetoCal.DataModel.Reporting
         private IRepository _repository;
         private List<ISolmetoCalReport> _reports;
         private readonly string _fileName = "SolmetoCalReports.json";
+        private readonly SemaphoreSlim _changeLock = new SemaphoreSlim(1, 1);
 
         #endregion
 
@@ -47,26 +49,42 @@ namespace SolmetoCal.DataModel.Reporting
         /// </summary>
         public async void Add(ISolmetoCalReport solmetoCalResult)
         {
-            if (_reports == null)
+            await _changeLock.WaitAsync();
+            try
             {
-                await Load();
-            }
+                if (_reports == null)
+                {
+                    await Load();
+                }
 
-            _reports.Add(solmetoCalResult);
-            await _repository.Persist(_reports);
+                _reports.Add(solmetoCalResult);
+                await _repository.Persist(_reports);
+            }
+            finally
+            {
+                _changeLock.Release();
+            }
         }
 
         public async void Update(ISolmetoCalReport solmetoCalResult)
         {
-            if (_reports == null)
+            await _changeLock.WaitAsync();
+            try
             {
-                await Load();
-            }
+                if (_reports == null)
+                {
+                    await Load();
+                }
 
-            // Matches ids exactly, while Get and Delete ignore case.
-            int index = _reports.FindIndex(r => r.Id == solmetoCalResult.Id);
-            _reports[index] = solmetoCalResult;
-            await _repository.Persist(_reports);
+                // Matches ids exactly, while Get and Delete ignore case.
+                int index = _reports.FindIndex(r => r.Id == solmetoCalResult.Id);
+                _reports[index] = solmetoCalResult;
+                await _repository.Persist(_reports);
+            }
+            finally
+            {
+                _changeLock.Release();
+            }
         }
 
         public async Task<List<ISolmetoCalReport>> GetAll()
