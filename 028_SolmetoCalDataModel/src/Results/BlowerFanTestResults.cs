@@ -97,8 +97,8 @@ namespace SolmetoCal.DataModel.Results
                 testCompletedStatus = "Completed with Deviation";
             }
             string dataStr = $"Protocol Run Status:   {testCompletedStatus}\n\n";
-            // Returns early because the loop below needs TestData.
-            if (TestData == null)
+            // Returns early because the loop below needs TestData and its executed steps.
+            if (TestData?.ExecutedThermalSteps == null)
             {
                 return dataStr;
             }
@@ -149,7 +149,7 @@ namespace SolmetoCal.DataModel.Results
         {
             UpdateLimits();
             // Null marks nothing to export; an empty list means a completed run with no failures.
-            if (TestData == null || !TestData.IsCompleted)
+            if (TestData?.ExecutedThermalSteps == null || !TestData.IsCompleted)
             {
                 return null;
             }
