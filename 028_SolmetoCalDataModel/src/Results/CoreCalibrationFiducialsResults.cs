@@ -68,7 +68,8 @@ namespace SolmetoCal.DataModel.Results
                 if (CoreCalibrationFiducialsResultsData != null)
                 {
                     // A value equal to the limit passes here but fails in GetTestResult, which
-                    // needs strictly below. The XZ angle is not checked here.
+                    // needs strictly below. The XZ angle is checked against the XZ limit.
+                    r["XZLimit"] = orthLimits.XZLimit.Evaluate(CoreCalibrationFiducialsResultsData.angleXZ) ? EvalResult.Pass : EvalResult.Fail;
                     r["MaxTransformError"] = CoreCalibrationFiducialsResultsData.TransformError > orthLimits.MaxTransformError ? EvalResult.Fail : EvalResult.Pass;
                     r["MaxTilt"] = CoreCalibrationFiducialsResultsData.Tilt > orthLimits.MaxTilt ? EvalResult.Fail : EvalResult.Pass;
                     r["ScanLineDeviation"] = CoreCalibrationFiducialsResultsData.ScanlineDeviation > orthLimits.MaxScanLineDeviation ? EvalResult.Fail : EvalResult.Pass;
