@@ -59,13 +59,14 @@ namespace SolmetoCal.DataModel.Results
 					// Left-right diff
 					List<int> included_xpos = new List<int> { 0, 9 };
 					List<int> included_ypos = new List<int> { 1, 2 };
-					// Columns 0 and 9, rows 1 and 2 are compared. Average throws
-					// InvalidOperationException if either column has no target in those rows.
+					// Columns 0 and 9, rows 1 and 2 are compared. The result is Fail
+					// if either column has no target in those rows.
 					// Example: left 0.40 and right 0.35 give a diff of 0.050.
-					double left_MTF_average = Math.Abs(MTFResults.Where(r => r.Xpos == included_xpos[0] && included_ypos.Any(y => y == r.Ypos)).Average(r => r.ModulationRatio) - MTFResults.Where(r => r.Xpos == included_xpos[1] && included_ypos.Any(y => y == r.Ypos)).Average(r => r.ModulationRatio));
+					bool lr_targets_found = included_xpos.All(x => MTFResults.Any(r => r.Xpos == x && included_ypos.Any(y => y == r.Ypos)));
+					double left_MTF_average = lr_targets_found ? Math.Abs(MTFResults.Where(r => r.Xpos == included_xpos[0] && included_ypos.Any(y => y == r.Ypos)).Average(r => r.ModulationRatio) - MTFResults.Where(r => r.Xpos == included_xpos[1] && included_ypos.Any(y => y == r.Ypos)).Average(r => r.ModulationRatio)) : double.NaN;
 					// Same column pairing as the MTF diff, applied to the focus position of peak
 					// modulation.
-					double left_MTFFocusPosition_average = Math.Abs(MTFResults.Where(r => r.Xpos == included_xpos[0] && included_ypos.Any(y => y == r.Ypos)).Average(r => r.MRPosition) - MTFResults.Where(r => r.Xpos == included_xpos[1] && included_ypos.Any(y => y == r.Ypos)).Average(r => r.MRPosition));
+					double left_MTFFocusPosition_average = lr_targets_found ? Math.Abs(MTFResults.Where(r => r.Xpos == included_xpos[0] && included_ypos.Any(y => y == r.Ypos)).Average(r => r.MRPosition) - MTFResults.Where(r => r.Xpos == included_xpos[1] && included_ypos.Any(y => y == r.Ypos)).Average(r => r.MRPosition)) : double.NaN;
 
 					formatedTestData.Append("Left-right MTF diff: " + left_MTF_average.ToString("F3"));
 					// Each failed limit sets Fail and marks its own line, so both differences are
@@ -81,6 +82,10 @@ namespace SolmetoCal.DataModel.Results
 					{
 						resultValue = EvalResult.Fail;
 						formatedTestData.Append(" - OUT OF TOLERANCE");
+					}
+					if(!lr_targets_found)
+					{
+						resultValue = EvalResult.Fail;
 					}
 
 					// MTF Quality
