@@ -68,10 +68,10 @@ namespace SolmetoCal.DataModel.Results
 				// result.
 				resultDict["ImagingOffsetX"] = currentTestLimits.BFTargetXCenter.Evaluate(this.PeriscopeCalibrationResultsData.DetectedImagingOffset.X) ? EvalResult.Pass : EvalResult.Fail;
 				resultDict["ImagingOffsetY"] = currentTestLimits.BFTargetYCenter.Evaluate(this.PeriscopeCalibrationResultsData.DetectedImagingOffset.Y) ? EvalResult.Pass : EvalResult.Fail;
-				// Passes when DeltaY is at most the tolerance, with no sign correction or absolute
-				// value, unlike GetTestResult. Example: DeltaX 10, SplitWidth 200, XFOV 1000 gives
+				// Passes when the magnitude of DeltaY is below the tolerance, as in
+				// GetTestResult. Example: DeltaX 10, SplitWidth 200, XFOV 1000 gives
 				// a tolerance of 2.
-				resultDict["CameraTilt"] = DeltaY <= (DeltaX * currentTestLimits.SplitWidth / currentTestLimits.XFOV) ? EvalResult.Pass : EvalResult.Fail;
+				resultDict["CameraTilt"] = Math.Abs(DeltaY) < (DeltaX * currentTestLimits.SplitWidth / currentTestLimits.XFOV) ? EvalResult.Pass : EvalResult.Fail;
 			}
 			return resultDict;
 		}
@@ -110,8 +110,7 @@ namespace SolmetoCal.DataModel.Results
 						cameraTiltDeltaValue *= -1;
 					}
 
-					// Strict less-than on the magnitude, so a value equal to the tolerance fails
-					// here but passes in EvaluateAll.
+					// Strict less-than on the magnitude, so a value equal to the tolerance fails.
 					if(Math.Abs(cameraTiltDeltaValue) < camera_tilt_tolerance) // Keep the tolerance check to the default
 					{
 						formatedTestData.AppendLine("Camera Tilt (Delta Y) pixels: " + cameraTiltDeltaValue.ToString("F1"));
