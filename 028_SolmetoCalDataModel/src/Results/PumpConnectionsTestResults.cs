@@ -102,12 +102,14 @@ namespace SolmetoCal.DataModel.Results
 			var refreshInterval = Constants.PressureSensorRefreshInMs / 1000.0;
 			var pressureSensorsData = PressureSensorsData.OrderBy((x) => x.Key).ToList();
 			var runningTotal = 0.0;
-			// The sample count is taken from the lowest-numbered channel only. Every other channel
-			// must have at least that many samples.
+			// The sample count is taken from the lowest-numbered channel only. A channel with fewer
+			// samples is skipped once its samples run out.
 			for (var i = 0; i < pressureSensorsData[0].Value.Count; i++)
 			{
 				foreach (var sensorData in pressureSensorsData)
 				{
+					if (i >= sensorData.Value.Count)
+						continue;
 					var channel = sensorData.Key;
 					var val = sensorData.Value[i];
 					yield return new LineChartData($"Channel {channel}", runningTotal, val);
