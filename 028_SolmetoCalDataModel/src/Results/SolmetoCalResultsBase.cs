@@ -156,9 +156,9 @@ namespace SolmetoCal.DataModel.Results
 			data.Add(new Tuple<string, string>("User Name", Username));
 			data.Add(new Tuple<string, string>("Software Version", SolmetoCalVersion));
 			data.Add(new Tuple<string, string>("Device Version", DevicesVersion.ToString()));
-			// Line breaks are removed so the notes stay in one export cell. A null Notes throws
-			// here.
-			data.Add(new Tuple<string, string>("Notes", Notes.Replace("\n", " ").Replace("\r", "")));
+			// Line breaks are removed so the notes stay in one export cell. A null Notes exports
+			// as an empty string.
+			data.Add(new Tuple<string, string>("Notes", (Notes ?? "").Replace("\n", " ").Replace("\r", "")));
 			var dummyString = "";
 			var evalResult = GetTestResult(ref dummyString);
 			data.Add(new Tuple<string, string>("Pass/Fail", evalResult == EvalResult.Pass ? "Pass" : "Fail"));
