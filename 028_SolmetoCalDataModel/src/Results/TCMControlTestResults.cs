@@ -128,13 +128,13 @@ namespace SolmetoCal.DataModel.Results
 
             string formatDataString = "Protocol Run Status:   " + runStatus + "\n\n";
 
-            if (this.TestData == null)
+            if (this.TestData?.ExecutedThermalSteps == null)
             {
                 return formatDataString;
             }
 
             Dictionary<string, List<string>> dictionary = new Dictionary<string, List<string>>();
-            // ExecutedThermalSteps is not null-checked here, unlike in Evaluate.
+            // ExecutedThermalSteps is null-checked above, as in Evaluate.
             foreach (var executedThermalStep in this.TestData.ExecutedThermalSteps)
             {
                 List<string> resultStrings = null;
@@ -185,7 +185,7 @@ namespace SolmetoCal.DataModel.Results
         public override List<Tuple<string, string>> ExportResults()
         {
             UpdateLimits();
-            if (this.TestData == null || this.TestData.IsCompleted == false)
+            if (this.TestData?.ExecutedThermalSteps == null || this.TestData.IsCompleted == false)
             {
                 return null;
             }
