@@ -179,8 +179,8 @@ namespace SolmetoCal.DataModel.Results
 
 				evals.Add(result);
                 // Results reach the shared list only when every criterion above was built. If an
-                // exception occurs, the partial list is still returned but TestResults is left
-                // unchanged.
+                // exception occurs, the partial list is still returned and only a failing entry
+                // for the state is added to TestResults.
                 lock (this._resultsLock)
                 {
 					TestResults.AddRange(evals);
@@ -190,6 +190,7 @@ namespace SolmetoCal.DataModel.Results
 			catch (Exception ex)
 			{
 				ToastNotifications.ShowErrorToast($"Error evaluating result: {ex.Message}");
+				AddEvaluationError(stateName);
 			}
             return evals;
 		}
@@ -276,6 +277,7 @@ namespace SolmetoCal.DataModel.Results
 			{
                 ToastNotifications.ShowErrorToast($"Error evaluating {stateName} result: {ex.Message}");
                 Console.WriteLine(ex.ToString());
+                AddEvaluationError(stateName);
 			}
             
             return evals;
@@ -388,6 +390,7 @@ namespace SolmetoCal.DataModel.Results
 			catch (Exception ex)
 			{
 				ToastNotifications.ShowErrorToast($"Error evaluating {stateName} result: {ex.Message}");
+				AddEvaluationError(stateName);
 			}
 
             return evals;
@@ -427,6 +430,7 @@ namespace SolmetoCal.DataModel.Results
 			catch (Exception ex)
 			{
 				ToastNotifications.ShowErrorToast($"Error evaluating {stateName} result: {ex.Message}");
+				AddEvaluationError(stateName);
 			}
             return evals;
 		}
@@ -464,9 +468,26 @@ namespace SolmetoCal.DataModel.Results
 			catch (Exception ex)
 			{
 				ToastNotifications.ShowErrorToast($"Error evaluating {stateName} result: {ex.Message}");
+				AddEvaluationError(stateName);
 			}
 			return evals;
 		}
+
+        /// <summary>
+        /// Records a failing entry for a state whose evaluation threw, so the verdict cannot pass.
+        /// </summary>
+        private void AddEvaluationError(string stateName)
+        {
+            lock (this._resultsLock)
+            {
+                TestResults.Add(new CriteriaResult(stateName)
+                {
+                    CriteriaName = "Evaluation Error",
+                    Result = EvalResult.Fail,
+                    Values = new double[] { double.NaN }
+                });
+            }
+        }
 
         /// <inheritdoc/>
         public EvalResult Evaluate()
