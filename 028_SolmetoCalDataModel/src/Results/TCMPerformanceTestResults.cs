@@ -163,13 +163,13 @@ namespace SolmetoCal.DataModel.Results
             string formatDataString = "Protocol Run Status:   " + runStatus + "\n\n";
 
             // Without cartridge data only the status line is returned, even for a completed run.
-            if (this.TestData?.ProtocolTestData == null || this.TestData?.CartridgeTestData == null)
+            if (this.TestData?.ProtocolTestData?.ExecutedThermalSteps == null || this.TestData?.CartridgeTestData == null)
             {
                 return formatDataString;
             }
 
             Dictionary<string, List<string>> dictionary = new Dictionary<string, List<string>>();
-            // ExecutedThermalSteps itself is not null-checked before this loop.
+            // ExecutedThermalSteps is null-checked above, before this loop.
             foreach (var executedThermalStep in this.TestData.ProtocolTestData.ExecutedThermalSteps)
             {
                 List<string> resultStrings = null;
@@ -214,13 +214,13 @@ namespace SolmetoCal.DataModel.Results
         }
 
         /// <summary>
-        /// Returns null when there is no protocol data or the run did not complete. Cartridge data
+        /// Returns null when there are no protocol steps or the run did not complete. Cartridge data
         /// is not required here and is passed through even when null.
         /// </summary>
         public override List<Tuple<string, string>> ExportResults()
         {
             UpdateLimits();
-            if (this.TestData == null || this.TestData?.ProtocolTestData == null || this.TestData.ProtocolTestData.IsCompleted == false)
+            if (this.TestData?.ProtocolTestData?.ExecutedThermalSteps == null || this.TestData.ProtocolTestData.IsCompleted == false)
             {
                 return null;
             }
