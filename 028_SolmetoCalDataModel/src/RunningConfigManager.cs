@@ -120,15 +120,15 @@ namespace SolmetoCal.DataModel
         }
 
         /// <summary>
-        /// Returns true only if the drive root is ready and the folder can be read or created.
-        /// Creating the folder is a side effect of the check.
+        /// Returns true only if the drive root is ready (network share paths skip this check) and
+        /// the folder can be read or created. Creating the folder is a side effect of the check.
         /// </summary>
         private static bool CanAccessPath(string path)
         {
             try
             {
                 // Check if the drive exists
-                if (!DriveInfo.GetDrives().Any(d => 
+                if (!Path.GetPathRoot(path).StartsWith(@"\\") && !DriveInfo.GetDrives().Any(d => 
                         string.Equals(d.Name, Path.GetPathRoot(path), StringComparison.OrdinalIgnoreCase) && d.IsReady))
                 {
                     return false;
