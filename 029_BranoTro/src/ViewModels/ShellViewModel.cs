@@ -120,6 +120,11 @@ namespace BranoTro.ViewModels
             catch (Exception ex)
             {
                 Console.WriteLine(ex.Message);
+                BranoTroMessageBoxes.ShowMessageBoxAccept(_dialogService,
+                    ex.Message,
+                    BranoTroStrings.CentralPCApplicationName,
+                    BranoTroStrings.OKButtonLabel,
+                    NotificationDialogViewModel.NotificationSeverities.Warning);
             }
           
             // Getting data from other module instead
