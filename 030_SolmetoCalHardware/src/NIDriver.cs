@@ -62,6 +62,7 @@ namespace SolmetoCal.Hardware
             // the first time stay in use.
             if (IsInitialized)
             {
+                _physicalChannelName = $"{_DevNum}/ai{_firstInput}:{_lastInput}";
                 return true;
             }
 
