@@ -470,31 +470,31 @@ namespace SolmetoCal.Hardware
 
             var conv = new SteinhartHartConversion("°C");
 
-            // All twelve sensors share one conversion instance, so calibrating through one sensor
-            // affects them all.
+            // Each of the twelve sensors has its own conversion instance, so each is calibrated
+            // separately.
             var channelSensor = new ChannelSensor(0, conv, "°C", 1, 1, Constants.TSCLane1Color, Constants.TSCLaneInputMarkerShape, 8);
             cartridge.ChannelSensors.Add(channelSensor);
-            channelSensor = new ChannelSensor(1, conv, "°C", 1, 2, Constants.TSCLane1Color, Constants.TSCLaneMiddleMarkerShape, 5);
+            channelSensor = new ChannelSensor(1, new SteinhartHartConversion("°C"), "°C", 1, 2, Constants.TSCLane1Color, Constants.TSCLaneMiddleMarkerShape, 5);
             cartridge.ChannelSensors.Add(channelSensor);
-            channelSensor = new ChannelSensor(2, conv, "°C", 1, 3, Constants.TSCLane1Color, Constants.TSCLaneOutputMarkerShape, 8);
+            channelSensor = new ChannelSensor(2, new SteinhartHartConversion("°C"), "°C", 1, 3, Constants.TSCLane1Color, Constants.TSCLaneOutputMarkerShape, 8);
             cartridge.ChannelSensors.Add(channelSensor);
-            channelSensor = new ChannelSensor(3, conv, "°C", 2, 1, Constants.TSCLane2Color, Constants.TSCLaneInputMarkerShape, 8);
+            channelSensor = new ChannelSensor(3, new SteinhartHartConversion("°C"), "°C", 2, 1, Constants.TSCLane2Color, Constants.TSCLaneInputMarkerShape, 8);
             cartridge.ChannelSensors.Add(channelSensor);
-            channelSensor = new ChannelSensor(4, conv, "°C", 2, 2, Constants.TSCLane2Color, Constants.TSCLaneMiddleMarkerShape, 5);
+            channelSensor = new ChannelSensor(4, new SteinhartHartConversion("°C"), "°C", 2, 2, Constants.TSCLane2Color, Constants.TSCLaneMiddleMarkerShape, 5);
             cartridge.ChannelSensors.Add(channelSensor);
-            channelSensor = new ChannelSensor(5, conv, "°C", 2, 3, Constants.TSCLane2Color, Constants.TSCLaneOutputMarkerShape, 8);
+            channelSensor = new ChannelSensor(5, new SteinhartHartConversion("°C"), "°C", 2, 3, Constants.TSCLane2Color, Constants.TSCLaneOutputMarkerShape, 8);
             cartridge.ChannelSensors.Add(channelSensor);
-            channelSensor = new ChannelSensor(6, conv, "°C", 3, 1, Constants.TSCLane3Color, Constants.TSCLaneInputMarkerShape, 8);
+            channelSensor = new ChannelSensor(6, new SteinhartHartConversion("°C"), "°C", 3, 1, Constants.TSCLane3Color, Constants.TSCLaneInputMarkerShape, 8);
             cartridge.ChannelSensors.Add(channelSensor);
-            channelSensor = new ChannelSensor(7, conv, "°C", 3, 2, Constants.TSCLane3Color, Constants.TSCLaneMiddleMarkerShape, 5);
+            channelSensor = new ChannelSensor(7, new SteinhartHartConversion("°C"), "°C", 3, 2, Constants.TSCLane3Color, Constants.TSCLaneMiddleMarkerShape, 5);
             cartridge.ChannelSensors.Add(channelSensor);
-            channelSensor = new ChannelSensor(8, conv, "°C", 3, 3, Constants.TSCLane3Color, Constants.TSCLaneOutputMarkerShape, 8);
+            channelSensor = new ChannelSensor(8, new SteinhartHartConversion("°C"), "°C", 3, 3, Constants.TSCLane3Color, Constants.TSCLaneOutputMarkerShape, 8);
             cartridge.ChannelSensors.Add(channelSensor);
-            channelSensor = new ChannelSensor(9, conv, "°C", 4, 1, Constants.TSCLane4Color, Constants.TSCLaneInputMarkerShape, 8);
+            channelSensor = new ChannelSensor(9, new SteinhartHartConversion("°C"), "°C", 4, 1, Constants.TSCLane4Color, Constants.TSCLaneInputMarkerShape, 8);
             cartridge.ChannelSensors.Add(channelSensor);
-            channelSensor = new ChannelSensor(10, conv, "°C", 4, 2, Constants.TSCLane4Color, Constants.TSCLaneMiddleMarkerShape, 5);
+            channelSensor = new ChannelSensor(10, new SteinhartHartConversion("°C"), "°C", 4, 2, Constants.TSCLane4Color, Constants.TSCLaneMiddleMarkerShape, 5);
             cartridge.ChannelSensors.Add(channelSensor);
-            channelSensor = new ChannelSensor(11, conv, "°C", 4, 3, Constants.TSCLane4Color, Constants.TSCLaneOutputMarkerShape, 8);
+            channelSensor = new ChannelSensor(11, new SteinhartHartConversion("°C"), "°C", 4, 3, Constants.TSCLane4Color, Constants.TSCLaneOutputMarkerShape, 8);
             cartridge.ChannelSensors.Add(channelSensor);
 
             cartridge.LastCalibrated = null;
@@ -515,27 +515,27 @@ namespace SolmetoCal.Hardware
 
             var channelSensor = new ChannelSensor(0, conv, "°C", 1, 1);
             cartridge.ChannelSensors.Add(channelSensor);
-            channelSensor = new ChannelSensor(1, conv, "°C", 1, 2);
+            channelSensor = new ChannelSensor(1, new Poly2Conversion("°C", new List<double>() {1.0, 1.0, 1.0}), "°C", 1, 2);
             cartridge.ChannelSensors.Add(channelSensor);
-            channelSensor = new ChannelSensor(2, conv, "°C", 1, 3);
+            channelSensor = new ChannelSensor(2, new Poly2Conversion("°C", new List<double>() {1.0, 1.0, 1.0}), "°C", 1, 3);
             cartridge.ChannelSensors.Add(channelSensor);
-            channelSensor = new ChannelSensor(3, conv, "°C", 2, 1);
+            channelSensor = new ChannelSensor(3, new Poly2Conversion("°C", new List<double>() {1.0, 1.0, 1.0}), "°C", 2, 1);
             cartridge.ChannelSensors.Add(channelSensor);
-            channelSensor = new ChannelSensor(4, conv, "°C", 2, 2);
+            channelSensor = new ChannelSensor(4, new Poly2Conversion("°C", new List<double>() {1.0, 1.0, 1.0}), "°C", 2, 2);
             cartridge.ChannelSensors.Add(channelSensor);
-            channelSensor = new ChannelSensor(5, conv, "°C", 2, 3);
+            channelSensor = new ChannelSensor(5, new Poly2Conversion("°C", new List<double>() {1.0, 1.0, 1.0}), "°C", 2, 3);
             cartridge.ChannelSensors.Add(channelSensor);
-            channelSensor = new ChannelSensor(6, conv, "°C", 3, 1);
+            channelSensor = new ChannelSensor(6, new Poly2Conversion("°C", new List<double>() {1.0, 1.0, 1.0}), "°C", 3, 1);
             cartridge.ChannelSensors.Add(channelSensor);
-            channelSensor = new ChannelSensor(7, conv, "°C", 3, 2);
+            channelSensor = new ChannelSensor(7, new Poly2Conversion("°C", new List<double>() {1.0, 1.0, 1.0}), "°C", 3, 2);
             cartridge.ChannelSensors.Add(channelSensor);
-            channelSensor = new ChannelSensor(8, conv, "°C", 3, 3);
+            channelSensor = new ChannelSensor(8, new Poly2Conversion("°C", new List<double>() {1.0, 1.0, 1.0}), "°C", 3, 3);
             cartridge.ChannelSensors.Add(channelSensor);
-            channelSensor = new ChannelSensor(9, conv, "°C", 4, 1);
+            channelSensor = new ChannelSensor(9, new Poly2Conversion("°C", new List<double>() {1.0, 1.0, 1.0}), "°C", 4, 1);
             cartridge.ChannelSensors.Add(channelSensor);
-            channelSensor = new ChannelSensor(10, conv, "°C", 4, 2);
+            channelSensor = new ChannelSensor(10, new Poly2Conversion("°C", new List<double>() {1.0, 1.0, 1.0}), "°C", 4, 2);
             cartridge.ChannelSensors.Add(channelSensor);
-            channelSensor = new ChannelSensor(11, conv, "°C", 4, 3);
+            channelSensor = new ChannelSensor(11, new Poly2Conversion("°C", new List<double>() {1.0, 1.0, 1.0}), "°C", 4, 3);
             cartridge.ChannelSensors.Add(channelSensor);
 
             cartridge.LastCalibrated = null;
