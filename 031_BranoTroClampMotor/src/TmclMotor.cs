@@ -172,15 +172,16 @@ namespace BranoTro.ClampMotor
     }
 
     /// <summary>
-    /// Each property call queries the device separately, so one IsBusy check sends four state
-    /// reads. A state change between the reads can make the two answers come from different
-    /// moments.
+    /// Reads both state flags once and reports busy when the state cannot be determined, that is,
+    /// when both flags are set or neither is.
     /// </summary>
     public bool IsBusy
     {
       get
       {
-        return IsClamped == IsUnclamped;
+        bool isUnclamped = false, isClamped = false;
+
+        return !CheckClampState(ref isUnclamped, ref isClamped);
       }
     }
 
