@@ -83,10 +83,12 @@ namespace SolmetoCal.UI.Hardware
         {
             LCLog.Debug("InitialiseDevices");
 
+            bool connected = false;
             try
             {
                 _EIB200 = new MInterface();
                 int status = _EIB200.InitConnection(COMPortNumber);
+                connected = status == 0;
                 if (status == 0)
                 {
                     // list devices on BUS
@@ -128,6 +130,11 @@ namespace SolmetoCal.UI.Hardware
                 // A hardware exception is logged and then rethrown wrapped, so callers see an
                 // exception rather than a false return.
                 throw new Exception($"InitialiseDevices: {e.Message}", e);
+            }
+            finally
+            {
+                if (connected && !_isInitialized)
+                    _EIB200.CloseConnection();
             }
 
             return _isInitialized;
