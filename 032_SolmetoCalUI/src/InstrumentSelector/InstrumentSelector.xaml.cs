@@ -73,7 +73,15 @@ namespace SolmetoCal.UI.InstrumentSelector
             Task.Run(
               async () =>
               {
-                  await LoadDataAsync();
+                  try
+                  {
+                      await LoadDataAsync();
+                  }
+                  catch (Exception ex)
+                  {
+                      log4net.LogManager.GetLogger("UI").Error("InstrumentSelector: loading instruments failed", ex);
+                      BranoTro.Common.UI.ToastNotifications.ShowErrorToast("Instrument list could not be loaded: " + ex.Message);
+                  }
               });
 
             InitializeComponent();
