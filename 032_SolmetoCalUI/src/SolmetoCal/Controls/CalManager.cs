@@ -110,7 +110,13 @@ namespace SolmetoCal.Controls
 
             var cmdMsg = new BranoTro.MessagingInterfaces.CommandMessage(BranoTro.MessagingInterfaces.CommandType.InitCalSys);
             // InitSessionData leaves _sessionInsData null when no entry matches the active ID, and
-            // this line then throws.
+            // the command is then not sent.
+            if (_sessionInsData == null)
+            {
+                LCLog.Error("OnInitCalSystem : no instrument matches the active instrument ID.");
+                ToastNotifications.ShowErrorToast("Init System: no instrument matches the active instrument ID", false);
+                return;
+            }
             cmdMsg.TargetIPAddress = _sessionInsData.IPAddress;
             
             cmdMsg.CommandParams.Add(BranoTro.MessagingInterfaces.ApiConstants.apiKeys[BranoTro.MessagingInterfaces.ParamsId.CalibrateType], string.Format("{0}", cType));
@@ -124,6 +130,11 @@ namespace SolmetoCal.Controls
             string error = "";
 
             InitSessionData();
+            if (_sessionInsData == null)
+            {
+                ToastNotifications.ShowErrorToast("Home System: no instrument matches the active instrument ID", false);
+                return;
+            }
             // Only RobotAll is checked against clamp simulation; every other type is sent without
             // this check.
             switch (cType)
@@ -153,6 +164,11 @@ namespace SolmetoCal.Controls
         public void OnUnclamp()
         {
             InitSessionData();
+            if (_sessionInsData == null)
+            {
+                ToastNotifications.ShowErrorToast("Unclamp: no instrument matches the active instrument ID", false);
+                return;
+            }
             // Clamp and unclamp are refused while the clamp is simulated, with a toast instead of
             // a command.
             if (SessionInsData.IsClampSimulated) {
@@ -169,6 +185,11 @@ namespace SolmetoCal.Controls
         public void OnClamp()
         {
             InitSessionData();
+            if (_sessionInsData == null)
+            {
+                ToastNotifications.ShowErrorToast("Clamp: no instrument matches the active instrument ID", false);
+                return;
+            }
             if (SessionInsData.IsClampSimulated)
             {
                 ToastNotifications.ShowErrorToast("Clamp module must not perform unclamp or clamp run under simulation mode", false);
@@ -184,6 +205,11 @@ namespace SolmetoCal.Controls
         public void OnAutoFocusCalSystem(AutoFocusParameters parameter)
         {
             InitSessionData();
+            if (_sessionInsData == null)
+            {
+                ToastNotifications.ShowErrorToast("Auto Focus: no instrument matches the active instrument ID", false);
+                return;
+            }
 
             var cmdMsg = new BranoTro.MessagingInterfaces.CommandMessage(BranoTro.MessagingInterfaces.CommandType.CalSysAutoFocus);
             cmdMsg.TargetIPAddress = _sessionInsData.IPAddress;
@@ -255,6 +281,7 @@ namespace SolmetoCal.Controls
             var msg1207 = new BranoTro.MessagingInterfaces.CommandMessage(BranoTro.MessagingInterfaces.CommandType.SwitchOffAllLight);
             // Uses the session data as it stands from the last refresh, without refreshing it
             // first.
+            if (SessionInsData == null) return;
             msg1207.TargetIPAddress = SessionInsData.IPAddress;
             _centralController.SendToInstrument(msg1207);
         }
