@@ -75,7 +75,7 @@ namespace SolmetoCal.UI.ViewModels.Calibration
         protected double _focusStep = 0.001;
         protected bool _autoFocus = false;
         protected double _autoFocusStepSize = 0.1;
-        protected bool _isFocusSliderEnabled;
+        protected bool _isFocusSliderEnabled = true;
         protected bool _isResetFocusEnabled = false;
         protected bool _isResetExposureEnabled = false;
         protected bool _xyzTravelRangeCheck = true;
@@ -468,12 +468,15 @@ namespace SolmetoCal.UI.ViewModels.Calibration
 
         public bool IsFocusSliderEnabled
         {
-            // The getter returns the init state, not the backing field. The value written by
-            // IsAutoFocusActive is stored but is never read back through this property.
-            get => _isSystemInitOK;
+            // The getter combines the init state with the backing field written by
+            // IsAutoFocusActive.
+            get => _isSystemInitOK && _isFocusSliderEnabled;
             set
             {
-                SetProperty(ref _isFocusSliderEnabled, value);
+                // Raised even when the field keeps its value, since the init state may have
+                // changed the result.
+                _isFocusSliderEnabled = value;
+                RaisePropertyChanged();
             }
         }
 
@@ -844,9 +847,9 @@ namespace SolmetoCal.UI.ViewModels.Calibration
         {
             try
             {
-                // The position uses the current culture, unlike the focus move, so on a
-                // comma-decimal locale 1.5 is sent as "1,5".
-                string sPos = $"{pos}";
+                // The position uses the invariant culture, like the focus move, so the decimal
+                // separator is always a dot.
+                string sPos = pos.ToString(CultureInfo.InvariantCulture);
                 LCLog.Debug($"OnMoveStageInDeviceCoordinate: {axis} - {pos}");
                 SessionInsData.MimeliaMotorText += $"OnMoveStageInDeviceCoordinate move {axis}\n";
                 CommandMessage cmdMsg = new CommandMessage(CommandType.CmdToInstrument_MoveStageInDeviceCoordinate);
