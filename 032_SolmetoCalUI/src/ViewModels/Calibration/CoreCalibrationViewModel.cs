@@ -886,9 +886,9 @@ namespace SolmetoCal.UI.ViewModels.Calibration
 
         private bool DriveToMagnetNotch(int which)
         {
-            // Returns false silently when no notches are detected; OnDriveMCommand performs its
-            // own checks first.
-            if (SessionInsData.InstrumentConfiguration?.MgCore?.DetectedMagnetNotchPairs == null)
+            // Returns false silently when no notches are detected, except in the magnet offset
+            // only view; OnDriveMCommand performs its own checks first.
+            if (!CalibrateMagnetOffsetOnly && SessionInsData.InstrumentConfiguration?.MgCore?.DetectedMagnetNotchPairs == null)
             {
                 return false;
             }
