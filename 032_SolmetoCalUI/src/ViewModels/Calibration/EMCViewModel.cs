@@ -420,6 +420,7 @@ namespace SolmetoCal.UI.ViewModels.Calibration
         {
             var ret = data.ret;
             EnableStartButton = true;
+            IsTECOK = SessionInsData.InstrumentConfiguration.MgCore.HasThermalControl;
 
             LCLog.Debug($"OnEMCCompletedReturn status: {ret}");
             var message = "";
@@ -501,11 +502,11 @@ namespace SolmetoCal.UI.ViewModels.Calibration
 
         private bool CheckParametersValid(bool isMaintaining)
         {
-			var isValid = MainTemp != double.NaN && ACTemp != double.NaN && MainSpeed != double.NaN &&
-			       ACSpeed != double.NaN && TempThreshold != double.NaN;
+			var isValid = !double.IsNaN(MainTemp) && !double.IsNaN(ACTemp) && !double.IsNaN(MainSpeed) &&
+			       !double.IsNaN(ACSpeed) && !double.IsNaN(TempThreshold);
 			if (isMaintaining)
 			{
-				isValid &= TempTimeout != double.NaN;
+				isValid &= !double.IsNaN(TempTimeout);
 			}
 			else
             {
