@@ -672,9 +672,11 @@ namespace SolmetoCal.UI.ViewModels.Calibration
           Tuple<Cross, List<ResolutionMarker>> resp = BranoTro.Common.Serialization.FromJson<Tuple<Cross, List<ResolutionMarker>>>(data.ParamStr);
           Cross crossInMiddle = resp.Item1;
           List<ResolutionMarker> detectedMarkerList = resp.Item2;
-          // A payload missing either the cross or the marker list is recorded as a failed
-          // detection in the same way as a timeout.
-          if (crossInMiddle == null || detectedMarkerList == null)
+          // A payload missing the cross, the marker list or a marker on either side is recorded
+          // as a failed detection in the same way as a timeout.
+          if (crossInMiddle == null || detectedMarkerList == null
+            || !detectedMarkerList.Any(m => m.DesignDistanceToCenterInMM.X < 0)
+            || !detectedMarkerList.Any(m => m.DesignDistanceToCenterInMM.X > 0))
           {
             {
               if (!TryGetUsernameFromPopup(out username, out notes, "Camera Alignment Detection failed.", null, false, true))
