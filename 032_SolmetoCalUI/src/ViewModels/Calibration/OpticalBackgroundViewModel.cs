@@ -205,9 +205,9 @@ namespace SolmetoCal.UI.ViewModels.Calibration
             Datatable.Add(new ParameterModel(header, "TextBox", data.p95BackgroundIntensity.ToString("0"), header, true, evRes.ContainsKey("p95BackgroundIntensity") ? evRes["p95BackgroundIntensity"].GetEnumDesc() : ""));
 
             string artifactHeader = name_label + " Artifact Object Number";
-            // This row is passed the intensity header as its first argument and the artifact
-            // header as its fourth, while the first row passes the same header in both places.
-            Datatable.Add(new ParameterModel(header, "TextBox", data.NumArtifacts.ToString("0"), artifactHeader, true, evRes.ContainsKey("ArtifactObjectNumber") ? evRes["ArtifactObjectNumber"].GetEnumDesc() : ""));
+            // This row is passed the artifact header as its first and fourth arguments, as the
+            // first row passes its own header in both places.
+            Datatable.Add(new ParameterModel(artifactHeader, "TextBox", data.NumArtifacts.ToString("0"), artifactHeader, true, evRes.ContainsKey("ArtifactObjectNumber") ? evRes["ArtifactObjectNumber"].GetEnumDesc() : ""));
         }        
         private void OnSystemInitReturn((bool, CalibrateType, ScanPoint4D) data)
         {
