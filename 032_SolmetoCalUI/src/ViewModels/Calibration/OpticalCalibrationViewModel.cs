@@ -111,7 +111,11 @@ namespace SolmetoCal.UI.ViewModels.Calibration
         public double PixelUserMeasurementX
         {
             get => _PixelUserMeasurementX;
-            set => SetProperty(ref _PixelUserMeasurementX, value);
+            set
+            {
+                SetProperty(ref _PixelUserMeasurementX, value);
+                CalculateResolution(X1Val, X2Val, PixelUserMeasurementX, out _xResolution);
+            }
         }
 
         private double _xResolution;
@@ -560,9 +564,9 @@ namespace SolmetoCal.UI.ViewModels.Calibration
                     default:
                         throw new Exception("Unkown calibration parameter " + strVal);
                 }
-                // Certification is set after any partial save, then the saved table is rebuilt
-                // from the edited configuration before it is sent.
-                this.SetCertify(config, true);
+                // Certification is set from CanCertify after any partial save, then the saved table
+                // is rebuilt from the edited configuration before it is sent.
+                this.SetCertify(config, CanCertify(config));
                 UpdateSavedDataTable(config);
                 #region Send Command to Instrument
                 LCLog.Debug("Save calibration parameter " + strVal);
@@ -781,8 +785,8 @@ namespace SolmetoCal.UI.ViewModels.Calibration
                 RulerMarkerY2_Percent = double.Parse(fileContents["defaultYSlider2Val"], CultureInfo.InvariantCulture);
                 RulerMarkerY1_Percent = double.Parse(fileContents["defaultYSlider1Val"], CultureInfo.InvariantCulture);
 
-                // Setting the Y length recomputes Y resolution, and therefore PixelResolution. The
-                // X length setter does not recompute anything.
+                // Setting either length recomputes that axis's resolution, and therefore
+                // PixelResolution.
                 PixelUserMeasurementX = double.Parse(fileContents["defaultPixelUserMeasurementXMM"], CultureInfo.InvariantCulture);
                 PixelUserMeasurementY = double.Parse(fileContents["defaultPixelUserMeasurementYMM"], CultureInfo.InvariantCulture);
             }
@@ -1009,6 +1013,12 @@ namespace SolmetoCal.UI.ViewModels.Calibration
                     if (r.DesignDistanceToCenterInMM.X > 0) marker2 = r;
                     if (r.DesignDistanceToCenterInMM.Y < 0) marker3 = r;
                     if (r.DesignDistanceToCenterInMM.Y > 0) marker4 = r;
+                }
+                if (marker1 == null || marker2 == null || marker3 == null || marker4 == null)
+                {
+                    LCLog.Error("Auto calibration reply is missing a resolution marker");
+                    ToastNotifications.ShowErrorToast("Auto Calibration: resolution markers are incomplete");
+                    return;
                 }
 
                 // Each marker is reset to 0 before it gets its new value. Prism's SetProperty
