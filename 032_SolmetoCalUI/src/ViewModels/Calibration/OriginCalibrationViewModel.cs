@@ -1052,7 +1052,7 @@ namespace SolmetoCal.UI.ViewModels.Calibration
 
                     ExpValue = _defaultExpValue;
 
-                    var det_light = config.LightSource.GetLightByName(config?.BottomReticleConfig?.FiducialDetectionLightSource);
+                    var det_light = config.LightSource.GetLightByName(config?.SystemOriginReticleConfig?.FiducialDetectionLightSource);
                     if (det_light != null)
                     {
                         _light = det_light;
