@@ -503,7 +503,11 @@ namespace SolmetoCal.UI.ViewModels.Calibration
                         SessionInsData.CalibrationText += "Init Sensors Failed.\n";
                     }
                     InitSensorsLabel = "Init Sensors";
-                });
+                }).ContinueWith(t =>
+                {
+                    LCLog.Error("OnInitSensors error: " + t.Exception?.GetBaseException().Message, t.Exception);
+                    InitSensorsLabel = "Init Sensors";
+                }, TaskContinuationOptions.OnlyOnFaulted);
             }
             catch (Exception ex)
             {
@@ -544,6 +548,8 @@ namespace SolmetoCal.UI.ViewModels.Calibration
             }
             
             List<double> vals = new List<double>();
+            List<LineChartData> points = new List<LineChartData>();
+            var recording = _sensorRecording;
 
             // Elapsed time grows by one refresh interval per tick, not by wall clock, so the chart
             // time axis assumes ticks arrive on schedule. For example, a 100 ms interval gives 0.1
@@ -575,7 +581,7 @@ namespace SolmetoCal.UI.ViewModels.Calibration
 
                 if (_recordData)
                 {
-                    _sensorRecording.Add(new LineChartData($"Channel {i}", _runningTime, vals[i - 1]));
+                    points.Add(new LineChartData($"Channel {i}", _runningTime, vals[i - 1]));
                 }
             }
 
@@ -583,6 +589,10 @@ namespace SolmetoCal.UI.ViewModels.Calibration
             // queued update keeps its own tick's values.
             global::System.Windows.Application.Current.Dispatcher.BeginInvoke(DispatcherPriority.Render, (global::System.Action)(() =>
             {
+                foreach (var p in points)
+                {
+                    recording.Add(p);
+                }
                 SensorChartData = _sensorRecording;
                 Sensor1Val = vals[0];
                 Sensor2Val = vals[1];
@@ -689,6 +699,7 @@ namespace SolmetoCal.UI.ViewModels.Calibration
                 // included.
                 _testInProgress = true;
                 RaisePropertyChanged(nameof(IsTestButtonOK));
+                RaisePropertyChanged(nameof(IsRecordButtonOK));
 
                 lock (_testPressureValues)
                 {
@@ -754,6 +765,7 @@ namespace SolmetoCal.UI.ViewModels.Calibration
                 ConnectionTestLabel = "Testing...";
                 _testInProgress = true;
                 RaisePropertyChanged(nameof(IsTestButtonOK));
+                RaisePropertyChanged(nameof(IsRecordButtonOK));
 
                 lock (_testPressureValues)
                 {
@@ -802,6 +814,7 @@ namespace SolmetoCal.UI.ViewModels.Calibration
                         _recordData = false;
                         _testInProgress = false;
                         RaisePropertyChanged(nameof(IsTestButtonOK));
+                        RaisePropertyChanged(nameof(IsRecordButtonOK));
 
                         global::System.Windows.Application.Current.Dispatcher.BeginInvoke(DispatcherPriority.Render, (global::System.Action)(() =>
                         {
@@ -871,6 +884,7 @@ namespace SolmetoCal.UI.ViewModels.Calibration
                     _recordData = false;
                     _testInProgress = false;
                     RaisePropertyChanged(nameof(IsTestButtonOK));
+                    RaisePropertyChanged(nameof(IsRecordButtonOK));
 
                     global::System.Windows.Application.Current.Dispatcher.BeginInvoke(DispatcherPriority.Render, (global::System.Action)(() =>
                     {
@@ -926,6 +940,7 @@ namespace SolmetoCal.UI.ViewModels.Calibration
                 _recordData = false;
                 _testInProgress = false;
                 RaisePropertyChanged(nameof(IsTestButtonOK));
+                RaisePropertyChanged(nameof(IsRecordButtonOK));
                 var status = data.status;
                 LCLog.Debug(string.Format("OnTestCompletedReturn status: {0}", status));
                 SessionInsData.CalibrationText += string.Format("OnTestCompletedReturn status: {0}\n", status);
