@@ -7,6 +7,7 @@ using System.Drawing.Imaging;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
+using System.Globalization;
 using System.Reflection;
 using System.Text;
 using System.Threading.Tasks;
@@ -76,6 +77,7 @@ namespace SolmetoCal.UI.ViewModels.Calibration
         private bool _isTecTestProtocolRunning;
         private TemperatureControlProtocol _tcmPerformanceTestProtocol;
         private bool _isPerformanceTestProtocolRunning;
+        private bool _isControlTestRun;
         private List<ChannelSensor> _cartridgeData;
         private bool _stoppingTest;
         #endregion
@@ -683,6 +685,7 @@ namespace SolmetoCal.UI.ViewModels.Calibration
 
             _isTecTestProtocolRunning = true;
             _isPerformanceTestProtocolRunning = false;
+            _isControlTestRun = true;
             _stoppingTest = false;
             _cartridgeData = null;
 
@@ -719,6 +722,7 @@ namespace SolmetoCal.UI.ViewModels.Calibration
 
             _isTecTestProtocolRunning = false;
             _isPerformanceTestProtocolRunning = true;
+            _isControlTestRun = false;
 
             _stoppingTest = false;
 
@@ -832,7 +836,7 @@ namespace SolmetoCal.UI.ViewModels.Calibration
                     }
                     dataLine.Add(kvp.Key);
                     dataLine.AddRange(allData.Values.ToList());
-                    await writer.WriteLineAsync(string.Join(",", dataLine));
+                    await writer.WriteLineAsync(string.Join(",", dataLine.Select(v => v.ToString(CultureInfo.InvariantCulture))));
                     dataLine.Clear();
                 }
             }
@@ -957,7 +961,7 @@ namespace SolmetoCal.UI.ViewModels.Calibration
         {
             // The test type is captured before the running flags are cleared, because the
             // dispatched save code below needs it.
-            bool is_control_test = _isTecTestProtocolRunning;
+            bool is_control_test = _isControlTestRun;
             _isTecTestProtocolRunning = false;
             _isPerformanceTestProtocolRunning = false;
             jq.OnUnclamp();
@@ -1301,6 +1305,10 @@ namespace SolmetoCal.UI.ViewModels.Calibration
                     _dataHeader = null;
                 }
                 _runningTime = 0;
+                lock (_currentDataLockObj)
+                {
+                    _currentData.Clear();
+                }
                 // This relies on the timer created in OnOpenDeviceReturn. Before a successful open
                 // it would be null.
                 _refreshTimer.Start();
