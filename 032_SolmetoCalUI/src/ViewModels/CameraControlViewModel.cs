@@ -444,6 +444,7 @@ namespace SolmetoCal.UI.ViewModels
             }
 
             SessionInsData = SystemData.ListInsData.FirstOrDefault(x => x.InstrumentID == instrumentID);
+            IsCameraInitOK = false;
             if (SessionInsData != null)
             {
                 SessionInsData.PropertyChanged += SessionInsData_PropertyChanged;
