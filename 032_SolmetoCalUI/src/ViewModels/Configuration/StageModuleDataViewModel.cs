@@ -108,11 +108,15 @@ namespace SolmetoCal.UI.ViewModels.Configuration
         {
             SessionInsData = SystemData.ListInsData.FirstOrDefault(x => x.InstrumentID == _centralController.ActiveInstrumentID);
 
-            // When the new instrument has no configuration the previous StageConfiguration stays,
+            // When the new instrument has no configuration StageConfiguration is cleared,
             // and its axes are rebuilt.
             if (SessionInsData != null && SessionInsData.InstrumentConfiguration != null)
             {
                 StageConfiguration = SessionInsData.InstrumentConfiguration.XYZStage;
+            }
+            else
+            {
+                StageConfiguration = null;
             }
 
             CreateAxisViewModels();
