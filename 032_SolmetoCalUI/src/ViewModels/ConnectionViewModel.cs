@@ -222,9 +222,9 @@ namespace SolmetoCal.UI.ViewModels
         private void OnRemoveInstrument()
         {
 
-			// Assumes the product info is present; a null here throws, and this method has no
+			// The product info may be absent, in which case the name shows empty; this method has no
 			// catch.
-			bool bResult = _dialogService.ShowYesNoDialog($"Are you sure you want to remove instrument {_insData.InstrumentProductInfo.InstrumentName}?", "Remove Instrument");
+			bool bResult = _dialogService.ShowYesNoDialog($"Are you sure you want to remove instrument {_insData.InstrumentProductInfo?.InstrumentName}?", "Remove Instrument");
 			if (bResult)
 			{
 				// Remove the instrument
