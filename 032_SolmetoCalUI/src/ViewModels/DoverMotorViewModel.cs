@@ -275,6 +275,7 @@ namespace SolmetoCal.UI.ViewModels
         /// </summary>
         protected void OnSelectedInstrumentChanged(Guid instrumentID)
         {
+            IsOpenOK = false;
             SessionInsData = SystemData.ListInsData.FirstOrDefault(x => x.InstrumentID == _centralController.ActiveInstrumentID);
         }
 
