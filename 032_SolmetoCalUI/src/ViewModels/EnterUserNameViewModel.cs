@@ -180,6 +180,10 @@ namespace SolmetoCal.UI.ViewModels
                 {
                     errorMsg = $"Notes field cannot be the default value ({DataModel.Constants.DefaultNotes}) when a test has failed";
                 }
+                else if (String.IsNullOrEmpty(password))
+                {
+                    errorMsg = invalidCredentialMessage;
+                }
                 else
                 {
                     using (var directoryEntry = new DirectoryEntry(_ldapUri, username, password))
@@ -242,7 +246,8 @@ namespace SolmetoCal.UI.ViewModels
             // skipped.
             if (AuthenticationMode)
             {
-                Task.Run(() => TryLogin(Username, control.Password));
+                var password = control.Password;
+                Task.Run(() => TryLogin(Username, password));
             }
             else
             {
