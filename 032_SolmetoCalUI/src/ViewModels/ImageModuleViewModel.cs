@@ -426,6 +426,7 @@ namespace SolmetoCal.UI.ViewModels
         protected void OnSelectedInstrumentChanged(Guid instrumentID)
         {
             SessionInsData = SystemData.ListInsData.FirstOrDefault(x => x.InstrumentID == instrumentID);
+            IsImageInitOK = false;
         }
 
 
