@@ -267,6 +267,7 @@ namespace SolmetoCal.UI.ViewModels
             // The instrumentID argument is not used. The lookup uses the controller's active ID,
             // and the result can be null if no entry matches.
             SessionInsData = SystemData.ListInsData.FirstOrDefault(x => x.InstrumentID == _centralController.ActiveInstrumentID);
+            IsNIInitOK = false;
         }
 
         protected void OnPortsReadChanged(object obj)
@@ -303,8 +304,8 @@ namespace SolmetoCal.UI.ViewModels
             {
                 bool[] v = Utility.ConvertByteToBoolArray(byte.Parse(message.CommandParams[ApiConstants.apiKeys[ParamsId.NIReadPort1]], CultureInfo.InvariantCulture));
                 // Port 1 has only four lines, and they are taken from elements 4 to 7 of the
-                // converted array. Whether that means the high nibble depends on the bit order of
-                // ConvertByteToBoolArray.
+                // converted array: the driver packs its four line values into the low nibble
+                // (ConvertBoolArrayToByte), which ConvertByteToBoolArray returns at these indexes.
                 bool[] vs = new bool[] { v[4], v[5], v[6], v[7] };
                 foreach (var line in portLines)
                 {
