@@ -198,9 +198,17 @@ namespace SolmetoCal.UI.ViewModels.Reporting
 
                             // Reports are generated one at a time; each PDF is opened before the
                             // next one starts.
-                            await _reportRunner.GenerateHistorical(report, insData, reportPathAndName);
+                            try
+                            {
+                                await _reportRunner.GenerateHistorical(report, insData, reportPathAndName);
 
-                            Process.Start(reportPathAndName);
+                                Process.Start(reportPathAndName);
+                            }
+                            catch (Exception ex)
+                            {
+                                LCLog.Error("Ad hoc report failed: " + reportPathAndName, ex);
+                                ToastNotifications.ShowErrorToast("Reporting Error: " + ex.Message);
+                            }
                         }
                     }
                 }
