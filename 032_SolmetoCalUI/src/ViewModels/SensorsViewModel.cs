@@ -90,6 +90,7 @@ namespace SolmetoCal.UI.ViewModels
         private string _blowerFanLabel;
         private TemperatureControlProtocol _blowerFanProtocol;
         private string _blowerFanTestProgress = "";
+        private bool _blowerFanTesting = false;
         private string _ledLabel;
         private string _brightnessLabel;
         private string _responsivenessLabel;
@@ -1279,6 +1280,7 @@ namespace SolmetoCal.UI.ViewModels
                 // There is no matching re-enable on this path. The buttons come back on only when
                 // OnProtocolCompletionReturn handles the completion event.
                 ToggleButtonEnable();
+                _blowerFanTesting = true;
 
                 // request tec test
                 CommandMessage cm = new CommandMessage(CommandType.TecRunProtocol);
@@ -1310,6 +1312,9 @@ namespace SolmetoCal.UI.ViewModels
             // these UI updates indicate we've seem to no longer be on the UI thread and these otherwise cause issues
             Application.Current.Dispatcher.BeginInvoke((System.Action)(() =>
             {
+                if (_blowerFanProtocol == null)
+                    return;
+
                 ThermalStep nextStep = null;
                 // The executed step is matched to the loaded protocol by step name. With duplicate
                 // names, FindIndex returns the first match. The label shows the step that comes
@@ -1335,9 +1340,11 @@ namespace SolmetoCal.UI.ViewModels
             // these UI updates indicate we've seem to no longer be on the UI thread and these otherwise cause issues
             Application.Current.Dispatcher.BeginInvoke((System.Action)(() =>
             {
-                // This toggles the state that was disabled in OnBlowerFanTestCommand. Any
-                // completion event for the TEC protocol triggers it, whichever screen started the
-                // protocol.
+                // This toggles the state that was disabled in OnBlowerFanTestCommand. Completion
+                // events for protocols not started by OnBlowerFanTestCommand are ignored.
+                if (!_blowerFanTesting)
+                    return;
+                _blowerFanTesting = false;
                 ToggleButtonEnable();
 
                 // display a little toast to indicate completion vs aborted vs error
