@@ -22,8 +22,8 @@ namespace SolmetoCal.UI.ViewModels
 {
     /// <summary>
     /// View model for the stage panel. Every action command is enabled only while IsOpenOK is true,
-    /// and IsOpenOK is set only by the open-device reply event. The open/close command is gated the
-    /// other way, by EnableOpen.
+    /// and IsOpenOK is set by the open-device reply event and cleared when a close is sent. The
+    /// open/close command is gated by EnableOpen.
     /// </summary>
     public class StageMotorsViewModel : BaseViewModel
     {
@@ -41,9 +41,10 @@ namespace SolmetoCal.UI.ViewModels
             set
             {
                 SetProperty(ref _isOpenOK, value);
-                // EnableOpen always mirrors the inverse of IsOpenOK. After a successful open, the
-                // open/close button is disabled until a reply sets IsOpenOK back to false.
-                this.EnableOpen = !_isOpenOK;
+                // The open/close button stays enabled in both states and its label follows IsOpenOK,
+                // so an open device can be closed again.
+                this.EnableOpen = true;
+                this.OpenCloseButtonLabel = _isOpenOK ? "Close" : "Open";
             }
         }
 
@@ -176,15 +177,19 @@ namespace SolmetoCal.UI.ViewModels
                 }
 
                 LCLog.Debug($"OnOpenCloseCommand");
-                // The label is logged as it stands. It is not toggled here; it starts as "Open".
+                // The label is logged as it stands; the IsOpenOK setter toggles it.
                 SessionInsData.MimeliaMotorText += $"{OpenCloseButtonLabel} Device\n";
 
-                CommandMessage msg = new CommandMessage(CommandType.MimeliaMotorsOpenClose);
+                // An open device is closed; the close reply is not routed back to this screen, so
+                // the device counts as closed once the command is sent.
+                bool close = IsOpenOK;
+                CommandMessage msg = new CommandMessage(close ? CommandType.XYZ_STAGE_CLOSE : CommandType.MimeliaMotorsOpenClose);
                 msg.TargetIPAddress = SessionInsData.IPAddress;
 
-                // The result arrives later through XYZStageOpenDeviceReturnEvent, not from this
-                // call.
+                // The open result arrives later through XYZStageOpenDeviceReturnEvent, not from
+                // this call.
                 _centralController.SendToInstrument(msg);
+                if (close) IsOpenOK = false;
             }
             catch (Exception ex)
             {
