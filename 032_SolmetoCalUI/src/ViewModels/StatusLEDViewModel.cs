@@ -11,6 +11,7 @@ using Prism.Regions;
 using Prism.Services.Dialogs;
 using System;
 using System.Linq;
+using System.Globalization;
 using Prism.Events;
 using Unity;
 using BranoTro.DataModel.Event;
@@ -258,7 +259,7 @@ namespace SolmetoCal.UI.ViewModels
                 cmsg.CommandParams.Add(ApiConstants.apiKeys[ParamsId.CALI_LED_GREEN], CustomGreen.ToString());
                 cmsg.CommandParams.Add(ApiConstants.apiKeys[ParamsId.CALI_LED_BLUE], CustomBlue.ToString());
                 //percent converted to fraction
-                cmsg.CommandParams.Add(ApiConstants.apiKeys[ParamsId.CALI_LED_VALUE], (ValuePercent / 100.0).ToString());
+                cmsg.CommandParams.Add(ApiConstants.apiKeys[ParamsId.CALI_LED_VALUE], (ValuePercent / 100.0).ToString(CultureInfo.InvariantCulture));
                 _centralController.SendToInstrument(cmsg);
             }
             catch (Exception ex)
