@@ -801,11 +801,11 @@ namespace SolmetoCal.UI.ViewModels
         private void SaveData(double timestamp)
         {
             List<string> temperatures = new List<string>();
-            _streamWriter.Write(timestamp.ToString() + "," + TemperatureCartridge.LastReadTimeStamp.ToString(Constants.SolmetoCalDateTimeFormat) + ",");
+            _streamWriter.Write(timestamp.ToString(CultureInfo.InvariantCulture) + "," + TemperatureCartridge.LastReadTimeStamp.ToString(Constants.SolmetoCalDateTimeFormat) + ",");
             // Must stay in the same order as the header built in CreateOutputFile.
-            temperatures.AddRange(TemperatureCartridge.OrderedChannelSensors.Select(x => x.ConvertedValue.ToString()).ToList());
+            temperatures.AddRange(TemperatureCartridge.OrderedChannelSensors.Select(x => x.ConvertedValue.ToString(CultureInfo.InvariantCulture)).ToList());
             temperatures.Add("");
-            temperatures.AddRange(TemperatureCartridge.OrderedChannelSensors.Select(x => x.RawValue.ToString()).ToList());
+            temperatures.AddRange(TemperatureCartridge.OrderedChannelSensors.Select(x => x.RawValue.ToString(CultureInfo.InvariantCulture)).ToList());
             _streamWriter.WriteLine(String.Join(",", temperatures));
         }
 
