@@ -10,6 +10,7 @@ using System.ComponentModel;
 using System.IO;
 using System.IO.Ports;
 using System.Linq;
+using System.Globalization;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Threading;
@@ -460,10 +461,6 @@ namespace SolmetoCal.UI.ViewModels
             EventAggregator.GetEvent<BranoTro.DataModel.Event.TecStopProtocolReturnEvent>().Unsubscribe(OnStopProtocolReturn);
             EventAggregator.GetEvent<BranoTro.DataModel.Event.TecRunProtocolCompletionReturnEvent>().Unsubscribe(OnProtocolCompletionReturn);
 
-            _temperatureView.HumChart.Dispose();
-            _temperatureView.PowerChart.Dispose();
-            _temperatureView.TempChart.Dispose();
-
             if (_refreshTimer != null)
             {
                 _refreshTimer.Stop();
@@ -479,6 +476,10 @@ namespace SolmetoCal.UI.ViewModels
             {
                 FinishDataCollection();
             }
+
+            _temperatureView.HumChart.Dispose();
+            _temperatureView.PowerChart.Dispose();
+            _temperatureView.TempChart.Dispose();
             if (SessionInsData != null && IsOpenOK)
             {
                 var command = new CommandMessage(CommandType.UninitTemperatureControl);
@@ -593,16 +594,16 @@ namespace SolmetoCal.UI.ViewModels
                 {
                     deviceDefaultParams["MainDevice"].ForEach(param =>
                     {
-                        // First() throws if the saved file holds a parameter ID that is not among
-                        // the displayed settings.
-                        MainParams.Where(p => p.Param.ParamID == param.ParamID).First().ControlValue = param.DefaultValue;
+                        // A saved parameter ID that is not among the displayed settings is
+                        // skipped.
+                        MainParams.Where(p => p.Param.ParamID == param.ParamID).ToList().ForEach(p => p.ControlValue = param.DefaultValue);
                     });
                 }
                 if (deviceDefaultParams != null && deviceDefaultParams.ContainsKey("AirCondDevice"))
                 {
                     deviceDefaultParams["AirCondDevice"].ForEach(param =>
                     {
-                        AirCondParams.Where(p => p.Param.ParamID == param.ParamID).First().ControlValue = param.DefaultValue;
+                        AirCondParams.Where(p => p.Param.ParamID == param.ParamID).ToList().ForEach(p => p.ControlValue = param.DefaultValue);
                     });
                 }
             }
@@ -1431,45 +1432,46 @@ namespace SolmetoCal.UI.ViewModels
             }
             // file of converted data
             List<string> data = new List<string>();
-            data.Add(_runningTime.ToString());
+            data.Add(_runningTime.ToString(CultureInfo.InvariantCulture));
             if (BrineToTempData != null)
             {
                 data.Add(BrineToTempData.Timestamp.ToString(DataModel.Constants.SolmetoCalDateTimeFormat));
                 List<TemperatureData> TemperatureDatas = new List<TemperatureData>();
                 TemperatureDatas.Add(MainDeviceTempData);
-                TemperatureDatas.Add(AirConDeviceTempData);
+                if (AirCondDevice != null)
+                    TemperatureDatas.Add(AirConDeviceTempData);
                 foreach (var tempData in TemperatureDatas)
                 {
-                    data.Add(tempData != null ? tempData.ObjectTemperature[0].ToString() : Double.NaN.ToString());
-                    data.Add(tempData != null ? tempData.SinkTemperature[0].ToString() : Double.NaN.ToString());
-                    data.Add(tempData != null ? tempData.TargetObjectTemperature[0].ToString() : Double.NaN.ToString());
-                    data.Add(tempData != null ? tempData.OutputCurrent[0].ToString() : Double.NaN.ToString());
-                    data.Add(tempData != null ? tempData.OutputVoltage[0].ToString() : Double.NaN.ToString());
+                    data.Add(tempData != null ? tempData.ObjectTemperature[0].ToString(CultureInfo.InvariantCulture) : Double.NaN.ToString(CultureInfo.InvariantCulture));
+                    data.Add(tempData != null ? tempData.SinkTemperature[0].ToString(CultureInfo.InvariantCulture) : Double.NaN.ToString(CultureInfo.InvariantCulture));
+                    data.Add(tempData != null ? tempData.TargetObjectTemperature[0].ToString(CultureInfo.InvariantCulture) : Double.NaN.ToString(CultureInfo.InvariantCulture));
+                    data.Add(tempData != null ? tempData.OutputCurrent[0].ToString(CultureInfo.InvariantCulture) : Double.NaN.ToString(CultureInfo.InvariantCulture));
+                    data.Add(tempData != null ? tempData.OutputVoltage[0].ToString(CultureInfo.InvariantCulture) : Double.NaN.ToString(CultureInfo.InvariantCulture));
                     data.Add(tempData != null ? _outputStageCommands.Where(x => x.CommandId == tempData?.OutputStageEnableStatus[0]).Select(x => x.CommandName).FirstOrDefault().ToString() : string.Empty);
-                    data.Add(tempData != null ? tempData.FanSpeed.ToString() : Double.NaN.ToString());
-                    if (tempData == MainDeviceTempData)
+                    data.Add(tempData != null ? tempData.FanSpeed.ToString(CultureInfo.InvariantCulture) : Double.NaN.ToString(CultureInfo.InvariantCulture));
+                    if (tempData == MainDeviceTempData && MultiChannelMain)
                     {
-                        data.Add(tempData != null ? tempData.ObjectTemperature[1].ToString() : Double.NaN.ToString());
-                        data.Add(tempData != null ? tempData.SinkTemperature[1].ToString() : Double.NaN.ToString());
-                        data.Add(tempData != null ? tempData.TargetObjectTemperature[1].ToString() : Double.NaN.ToString());
-                        data.Add(tempData != null ? tempData.OutputCurrent[1].ToString() : Double.NaN.ToString());
-                        data.Add(tempData != null ? tempData.OutputVoltage[1].ToString() : Double.NaN.ToString());
+                        data.Add(tempData != null ? tempData.ObjectTemperature[1].ToString(CultureInfo.InvariantCulture) : Double.NaN.ToString(CultureInfo.InvariantCulture));
+                        data.Add(tempData != null ? tempData.SinkTemperature[1].ToString(CultureInfo.InvariantCulture) : Double.NaN.ToString(CultureInfo.InvariantCulture));
+                        data.Add(tempData != null ? tempData.TargetObjectTemperature[1].ToString(CultureInfo.InvariantCulture) : Double.NaN.ToString(CultureInfo.InvariantCulture));
+                        data.Add(tempData != null ? tempData.OutputCurrent[1].ToString(CultureInfo.InvariantCulture) : Double.NaN.ToString(CultureInfo.InvariantCulture));
+                        data.Add(tempData != null ? tempData.OutputVoltage[1].ToString(CultureInfo.InvariantCulture) : Double.NaN.ToString(CultureInfo.InvariantCulture));
                         data.Add(tempData != null ? _outputStageCommands.Where(x => x.CommandId == tempData?.OutputStageEnableStatus[1]).Select(x => x.CommandName).FirstOrDefault().ToString() : string.Empty);
                     }
-                    data.Add(tempData != null ? tempData.ErrorCode.ToString() : Double.NaN.ToString());
+                    data.Add(tempData != null ? tempData.ErrorCode.ToString(CultureInfo.InvariantCulture) : Double.NaN.ToString(CultureInfo.InvariantCulture));
                 }
                 foreach (var sensor in BrineToTempData.AdditionalSensors)
                 {
                     string name = sensor.Key;
                     SensorType type = sensor.Value.Item1;
                     float sensorVal = sensor.Value.Item2;
-                    data.Add(sensorVal.ToString());
+                    data.Add(sensorVal.ToString(CultureInfo.InvariantCulture));
                 }
             }
             if (IsSensorInit)
             {
                 data.Add(_temperatureCartridge.LastReadTimeStamp.ToString(DataModel.Constants.SolmetoCalDateTimeFormat));
-                data.AddRange(temperatureCartridge.OrderedChannelSensors.Select(x => x.ConvertedValue.ToString()));
+                data.AddRange(temperatureCartridge.OrderedChannelSensors.Select(x => x.ConvertedValue.ToString(CultureInfo.InvariantCulture)));
             }
             _convertedDataWriter.WriteLine(String.Join(",", data));
 
@@ -1477,9 +1479,9 @@ namespace SolmetoCal.UI.ViewModels
             if (IsSensorInit)
             {
                 data.Clear();
-                data.Add(_runningTime.ToString());
+                data.Add(_runningTime.ToString(CultureInfo.InvariantCulture));
                 data.Add(_temperatureCartridge.LastReadTimeStamp.ToString(DataModel.Constants.SolmetoCalDateTimeFormat));
-                data.AddRange(temperatureCartridge.OrderedChannelSensors.Select(x => x.RawValue.ToString()));
+                data.AddRange(temperatureCartridge.OrderedChannelSensors.Select(x => x.RawValue.ToString(CultureInfo.InvariantCulture)));
                 _rawDataWriter.WriteLine(String.Join(",", data));
             }
         }
