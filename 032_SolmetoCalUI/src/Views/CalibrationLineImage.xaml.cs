@@ -22,10 +22,10 @@ namespace SolmetoCal.UI.Views
         private double _defaultWidth;      // Store size of actual Image
         private double _defaultHeight;     // Store size of actual Image
         /// <summary>
-        /// A value of 0 means no scale has been applied yet, so there are no earlier overlay
-        /// positions to convert from.
+        /// Starts at the default Scale of 1.0, the scale at which overlay positions set before any
+        /// scale change were placed. A value of 0 means there are no earlier positions to convert from.
         /// </summary>
-        private double _lastScale;     // Store the last scale to scale canvas positions properly
+        private double _lastScale = 1.0;     // Store the last scale to scale canvas positions properly
 
         public event PropertyChangedEventHandler PropertyChanged;
         private void OnPropertyChanged(string propertyName)
@@ -204,7 +204,7 @@ namespace SolmetoCal.UI.Views
         /// </summary>
         private void UpdateCanvasPositions(double new_scale)
         {
-            // On the first call the scale is only recorded. Returning here also prevents dividing
+            // With no previous scale, the scale is only recorded. Returning here also prevents dividing
             // by zero below.
             if (_lastScale == 0)
             {
