@@ -69,6 +69,10 @@ namespace SolmetoCal.UI.Views
 					control._defaultHeight = Math.Ceiling(newBitmap.Height);
 					control.ScaledWidth = control.Scale * control._defaultWidth;
 					control.ScaledHeight = control.Scale * control._defaultHeight;
+					control.UpdateX1Val();
+					control.UpdateX2Val();
+					control.UpdateY1Val();
+					control.UpdateY2Val();
 				}
 			}
 
