@@ -417,10 +417,11 @@ namespace SolmetoCal.UI.Views
         private Double _nativeImageWidth = 0d;
         private Double _nativeImageHeight = 0d;
         /// <summary>
-        /// Zero means no scale has been seen yet. The first UpdateCirclePositions call only records
-        /// the scale, which avoids a divide by zero.
+        /// Starts at the default Scale of 1, the scale at which the XAML places the marker. If it is
+        /// zero, the next UpdateCirclePositions call only records the scale, which avoids a divide
+        /// by zero.
         /// </summary>
-        private Double _lastScale = 0d;
+        private Double _lastScale = 1d;
 
         #region INotifyPropertyChanged Members
 
@@ -441,8 +442,8 @@ namespace SolmetoCal.UI.Views
         /// </summary>
         private void UpdateCirclePositions(Double new_scale)
         {
-            // The first scale seen is treated as the baseline, and the marker is left where the
-            // XAML placed it.
+            // After a zero scale, the next scale is treated as the baseline, and the marker is left
+            // where it is.
             if (_lastScale == 0)
             {
                 _lastScale = new_scale;
