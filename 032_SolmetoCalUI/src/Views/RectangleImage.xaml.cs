@@ -22,10 +22,10 @@ namespace SolmetoCal.UI.Views
         private double _nativeImageWidth;
         private double _nativeImageHeight;
         /// <summary>
-        /// Scale that the rectangle's canvas geometry was last laid out at. Zero means no scale has
-        /// been applied yet, so the first change only records the value.
+        /// Scale that the rectangle's canvas geometry was last laid out at, starting at the default
+        /// of 1.0. Zero means no usable scale, so the next change only records the value.
         /// </summary>
-        private double _lastScale;
+        private double _lastScale = 1.0;
 
         /// <summary>
         /// Native size is read on Loaded because the Image uses Stretch="None", so its
@@ -344,7 +344,7 @@ namespace SolmetoCal.UI.Views
         /// </summary>
         private void UpdateMarkerPositions(double new_scale)
         {
-            // The first call has no previous scale to divide by, so it only stores the value and
+            // A zero previous scale cannot be divided by, so this only stores the value and
             // avoids dividing by zero.
             if (_lastScale == 0)
             {
