@@ -18,7 +18,8 @@ namespace SolmetoCal.UI.Views
 		private double _defaultHeight; 
 
 		/// <summary>
-		/// The default size is taken on Loaded from the laid-out Image. Because the Image is bound
+		/// The default size is taken on Loaded from the bitmap, or from the laid-out Image when no
+		/// source is set. Because the Image is bound
 		/// to ScaledWidth/Height, this is the size it got at the default 800x600 and not
 		/// necessarily the bitmap size until a source change sets it.
 		/// </summary>
@@ -27,8 +28,16 @@ namespace SolmetoCal.UI.Views
 			InitializeComponent();
 			this.Loaded += (s, e)=>
 			{
+				if (this.ImgSrc != null)
+				{
+					this._defaultWidth = Math.Ceiling(this.ImgSrc.Width);
+					this._defaultHeight = Math.Ceiling(this.ImgSrc.Height);
+				}
+				else
+				{
 				 this._defaultWidth = Math.Ceiling(this.ActiveImage.ActualWidth);
 				 this._defaultHeight = Math.Ceiling(this.ActiveImage.ActualHeight);
+				}
 				ScaledWidth = (double)Scale * _defaultWidth;
 				ScaledHeight = (double)Scale * _defaultHeight;
 			};
