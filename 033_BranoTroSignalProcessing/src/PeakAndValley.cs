@@ -119,9 +119,9 @@ namespace BranoTro.SignalProcessing
             }
             int lbound = Math.Max(0, xpeak - polynomial_estimate_range);
             int rbound = Math.Min(y.Length - 1, xpeak + polynomial_estimate_range);
-            // With a range of 2 and a peak at index 10, bounds are 8 and 12 and fit_range is 4, so
-            // indices 8 to 11 are fitted and rbound itself is left out.
-            int fit_range = rbound - lbound;
+            // With a range of 2 and a peak at index 10, bounds are 8 and 12 and fit_range is 5, so
+            // indices 8 to 12 are fitted, rbound included.
+            int fit_range = rbound - lbound + 1;
             double[] xsfit = new double[fit_range];
             double[] ysfit = new double[fit_range];
             for (int i = 0; i < fit_range; i++)
@@ -282,7 +282,7 @@ namespace BranoTro.SignalProcessing
                     Array.Copy(y, i - (polynomial_estimate_half_range - 1), y_range, 0, polynomial_estimate_half_range * 2 - 1);
                     Array.Copy(x, i - (polynomial_estimate_half_range - 1), x_range, 0, polynomial_estimate_half_range * 2 - 1);
                     var slope_i =
-                        BranoTro.Common.CurveFitting.FitQuadraticAndGetFirstDerivativeAtGivenX(x_range, y_range, i, order);
+                        BranoTro.Common.CurveFitting.FitQuadraticAndGetFirstDerivativeAtGivenX(x_range, y_range, x[i], order);
                     slope[i] = slope_i;
                 }
             }
