@@ -57,9 +57,10 @@ namespace BranoTro.SignalProcessing
             double min = nums.Min();
             double max = nums.Max();
             double rw = 0;
-            if ((max - min) > nums.Length && nums.Length > 1000)
+            if ((max - min) > nums.Length && nums.Length > 1000
+                && (max - min) <= nums.Length * Math.Log(nums.Length, 2))
             {
-                // The table size follows max-min, so a wide value range allocates that many bins.
+                // The table size follows max-min; it is used only while that stays within the cost of sorting.
                 double[] histTable = new double[(int)(max - min + 1)];
                 System.Array.Clear(histTable, 0, histTable.Length);
                 for (int i = 0; i < nums.Length; i++)
