@@ -233,7 +233,7 @@ namespace BranoTro.Common
         [Description("Controlled Room Temperature.")]
         [BranoTroDisplayName("CRT")]
         [IconID("TemperatureCRTIcon")]
-        [RequireControl(false)]
+        [RequireControl(true)]
         [IsCool(false)]
         [IsWarm(false)]
         [EnumMember(Value = "20C")]
