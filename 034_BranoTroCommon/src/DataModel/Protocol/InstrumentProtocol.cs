@@ -191,8 +191,12 @@ namespace BranoTro.Common.DataModel.Protocol
                     // fallback to old V2.1 protocol file configuration without Input Parameters OR 3.1 file
                 }
                 Serialization.LogError = true;
+                // A protocol without steps is not returned, as for an unreadable protocol file.
                 if (result.Steps == null)
+                {
                     LCLog.Error("Protocol Step File " + fullFilePath + " does not exist or does not contain correct content.");
+                    return null;
+                }
 
                 // Runs only when a steps file is referenced, so protocols with inline steps never
                 // load the levitation duration here.
@@ -303,9 +307,9 @@ namespace BranoTro.Common.DataModel.Protocol
                         tuple.Add(new Tuple<string, string>("Step Name", step.Name));
                         tuple.Add(new Tuple<string, string>("Operation Name", op.Name));
                         tuple.Add(new Tuple<string, string>("Op Start Time", op.StartedTime.Value.ToString("G")));
-                        // CompletedTime.Value throws if an operation has started but not
-                        // completed.
-                        tuple.Add(new Tuple<string, string>("Op Duration (s)", (op.CompletedTime.Value - op.StartedTime.Value).TotalSeconds.ToString("F0")));
+                        // An operation that has started but not completed has an empty
+                        // duration.
+                        tuple.Add(new Tuple<string, string>("Op Duration (s)", op.CompletedTime.HasValue ? (op.CompletedTime.Value - op.StartedTime.Value).TotalSeconds.ToString("F0") : string.Empty));
 
 
                         rows.Add(tuple);
