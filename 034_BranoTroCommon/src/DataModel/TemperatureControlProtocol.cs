@@ -124,28 +124,28 @@ namespace BranoTro.Common.DataModel
 
             int fromStepIndex = 0;
             if (fromThisStep != null)
-                fromStepIndex = ThermalSteps.FindIndex((x) => x.ID == fromThisStep.ID);
+                fromStepIndex = Math.Max(0, ThermalSteps.FindIndex((x) => x.ID == fromThisStep.ID));
 
             for (int k = fromStepIndex; k < ThermalSteps.Count; k++)
             {
                 ThermalStep thisStep = ThermalSteps[k];
 
-                // A comparison with NaN is always true for !=, so these checks never skip a term;
-                // a NaN limit makes the whole sum NaN.
-                if (thisStep.MaximumWaitForReadyDuration != double.NaN)
+                // Limits that are NaN (unset) are skipped.
+                if (!double.IsNaN(thisStep.MaximumWaitForReadyDuration))
                     remainGetToTempTime += thisStep.MaximumWaitForReadyDuration;
 
-                if (thisStep.MaximumWaitForHeatSinkReadyDuration != double.NaN)
+                if (!double.IsNaN(thisStep.MaximumWaitForHeatSinkReadyDuration))
                     remainGetToTempTime += thisStep.MaximumWaitForHeatSinkReadyDuration;
 
-                if (thisStep.MaximumWaitForControlAndHeatSinkTemperatureToAgree != double.NaN)
+                if (!double.IsNaN(thisStep.MaximumWaitForControlAndHeatSinkTemperatureToAgree))
                     remainGetToTempTime += thisStep.MaximumWaitForControlAndHeatSinkTemperatureToAgree;
 
-                if (thisStep.MaximumWaitForFanReadyDuration != double.NaN)
+                if (!double.IsNaN(thisStep.MaximumWaitForFanReadyDuration))
                     remainGetToTempTime += thisStep.MaximumWaitForFanReadyDuration;
 
                 // Add some margin
-                remainGetToTempTime += thisStep.MaximumWaitForControlAndHeatSinkTemperatureToAgree;
+                if (!double.IsNaN(thisStep.MaximumWaitForControlAndHeatSinkTemperatureToAgree))
+                    remainGetToTempTime += thisStep.MaximumWaitForControlAndHeatSinkTemperatureToAgree;
 
                 // Hold
                 remainGetToTempTime += thisStep.HoldDurationAfterReady;
@@ -188,9 +188,9 @@ namespace BranoTro.Common.DataModel
 
             int fromStepIndex = 0;
             if (fromThisStep != null)
-                fromStepIndex = ThermalSteps.FindIndex((x) => x.ID == fromThisStep.ID);
+                fromStepIndex = Math.Max(0, ThermalSteps.FindIndex((x) => x.ID == fromThisStep.ID));
 
-            // With no step given, or an ID that is not found, fromStepIndex stays at 0 or -1 and
+            // With no step given, or an ID that is not found, fromStepIndex stays at 0 and
             // this loop does nothing.
             for (int k = 0; k < fromStepIndex; k++)
             {
