@@ -45,6 +45,8 @@ namespace BranoTro.Common
             double x = (b2 * c1 - b1 * c2) / det;
             double y = (a1 * c2 - a2 * c1) / det;
 
+            if (b1 == 0) x = this.A.X; else if (b2 == 0) x = line.A.X;
+            if (a1 == 0) y = this.A.Y; else if (a2 == 0) y = line.A.Y;
             Point2D ret = new Point2D(x, y);
             // The bounds comparison is exact, so rounding of a computed intersection that falls
             // right on an endpoint can cause it to be rejected.
@@ -77,16 +79,14 @@ namespace BranoTro.Common
             return inX && inY;
         }
         /// <summary>
-        /// Overlap is decided by testing whether any corner of one box lies inside the other. A
-        /// cross-shaped overlap where no corner is contained is reported as none.
+        /// Overlap is decided by testing whether the X ranges and the Y ranges of the two boxes
+        /// both intersect, edges included.
         /// </summary>
         public bool Overlap(Box2D box)
         {
             if (box == null) return false;
-            return !(!Contain(box.Origin) && !box.Contain(Origin)
-                && !Contain(new Point2D(box.Origin.X+box.XSize, box.Origin.Y)) && !box.Contain(new Point2D(Origin.X+XSize, Origin.Y))
-                && !Contain(new Point2D(box.Origin.X, box.Origin.Y+box.YSize)) && !box.Contain(new Point2D(Origin.X, Origin.Y+YSize))
-                && !Contain(new Point2D(box.Origin.X + box.XSize, box.Origin.Y+box.YSize)) && !box.Contain(new Point2D(Origin.X+XSize, Origin.Y+YSize)));
+            return Origin.X <= box.Origin.X + box.XSize && box.Origin.X <= Origin.X + XSize
+                && Origin.Y <= box.Origin.Y + box.YSize && box.Origin.Y <= Origin.Y + YSize;
         }
         /// <summary>
         /// Mutates Origin in place; because Copy makes a new Point2D, any copies made beforehand
