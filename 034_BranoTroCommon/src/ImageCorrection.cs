@@ -32,10 +32,15 @@ namespace BranoTro.Common
             bool success = false;
             try
             {
+                if (BackgroundCorrection != null)
+                {
+                    string filename = filename_without_ext + "_Background.Dat";
+                    success = BackgroundCorrection.SaveComponentData(filename);
+                }
                 if (FlatFieldCorrection != null)
                 {
                     string filename = filename_without_ext + "_FlatField.Dat";
-                    success = FlatFieldCorrection.SaveComponentData(filename);
+                    success = FlatFieldCorrection.SaveComponentData(filename) && (BackgroundCorrection == null || success);
                 }
             }
             catch { success = false; }
@@ -50,7 +55,7 @@ namespace BranoTro.Common
                 img_c.BackgroundCorrection = BackgroundCorrection.Copy(copy_correction_data);
             if (FlatFieldCorrection != null)
                 img_c.FlatFieldCorrection = FlatFieldCorrection.Copy(copy_correction_data);
-            img_c._componentDataRestored = _componentDataRestored;
+            img_c._componentDataRestored = copy_correction_data && _componentDataRestored;
             return img_c;
         }
 
@@ -304,6 +309,7 @@ namespace BranoTro.Common
             // so it can reload from file later.
             if (copy_correction_data && ComponentImageData != null) Array.Copy(_componentImageData, ret.ComponentImageData, ImageWidth * ImageHeight);
             ret.ImagingModeName = ImagingModeName;
+            ret.ComponentUniformity = ComponentUniformity;
             ret.ImageDataFilename = ImageDataFilename;
             ret.CaptureTime = CaptureTime;
             return ret;
