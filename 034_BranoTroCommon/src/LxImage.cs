@@ -384,7 +384,7 @@ namespace BranoTro.Common
                                 for (int j = dst_le_index; j < dst_le_index + exclusion_gap_size; j++) dst[j] = (byte)exclusion_pixel_val;
 
                                 // Portion after exclusion
-                                Array.Copy(src, src_index + x_exclusion_size, dst, dst_le_index + exclusion_gap_size, copy_width - x_exclusion_size);
+                                Array.Copy(src, src_index + x_exclusion_size, dst, dst_le_index + exclusion_gap_size, copy_width - (left_merge_size + x_exclusion_size));
                             }
                         }
                     }
@@ -444,10 +444,10 @@ namespace BranoTro.Common
                             else
                             {
                                 // Exclusive
-                                for (int j = dst_excl_index; j < dst_rem_index; j++) dst[j] = (ushort)exclusion_pixel_val;
+                                for (int j = dst_le_index; j < dst_le_index + exclusion_gap_size; j++) dst[j] = (ushort)exclusion_pixel_val;
 
                                 // Portion after exclusion
-                                Array.Copy(src, src_index + x_exclusion_size, dst, dst_rem_index, copy_width - x_exclusion_size);
+                                Array.Copy(src, src_index + x_exclusion_size, dst, dst_le_index + exclusion_gap_size, copy_width - (left_merge_size + x_exclusion_size));
                             }
                         }
                     }
@@ -872,12 +872,12 @@ namespace BranoTro.Common
 
                     // The requested display range is re-expressed in this image's own codes,
                     // taking into account the contrast already baked in when it was stored. For
-                    // example, with MaxIntensity 255, a stored Start of 0.1 and a requested Start
-                    // of 0.2, the lower limit becomes 25.
-                    bfMin = -(int)(bfImage.MaxIntensity * (minRatio - bfRange.Start));
-                    // For example, with a stored End of 0.5 and a requested End of 0.4, the upper
+                    // example, with MaxIntensity 255, a stored range of 0.1..1.0 and a requested
+                    // Start of 0.2, the lower limit becomes 28.
+                    bfMin = (int)(bfImage.MaxIntensity * (bfRange.Start - minRatio) / (maxRatio - minRatio));
+                    // For example, with a stored range of 0..0.5 and a requested End of 0.4, the upper
                     // limit is 255*0.4/0.5 = 204.
-                    bfMax = (int)(bfImage.MaxIntensity  * (bfRange.End) / maxRatio);
+                    bfMax = (int)(bfImage.MaxIntensity * (bfRange.End - minRatio) / (maxRatio - minRatio));
 
                 }
                 else if (keepContrast)
@@ -900,8 +900,8 @@ namespace BranoTro.Common
                     double minRatio = greenImage.ContrastFromSource != null ? greenImage.ContrastFromSource.Start : 0.0;
                     double maxRatio = greenImage.ContrastFromSource != null ? greenImage.ContrastFromSource.End   : 1.0;
 
-                    greenMin = -(int)(greenImage.MaxIntensity * (minRatio - greenRange.Start));
-                    greenMax = (int)(greenImage.MaxIntensity * (greenRange.End) / maxRatio);
+                    greenMin = (int)(greenImage.MaxIntensity * (greenRange.Start - minRatio) / (maxRatio - minRatio));
+                    greenMax = (int)(greenImage.MaxIntensity * (greenRange.End - minRatio) / (maxRatio - minRatio));
                 }
                 else if (keepContrast)
                 {
@@ -930,8 +930,8 @@ namespace BranoTro.Common
                     double minRatio = redImage.ContrastFromSource != null ? redImage.ContrastFromSource.Start : 0.0;
                     double maxRatio = redImage.ContrastFromSource != null ? redImage.ContrastFromSource.End   : 1.0;
 
-                    redMin = -(int)(redImage.MaxIntensity * (minRatio - redRange.Start));
-                    redMax = (int)(redImage.MaxIntensity  * (redRange.End) / maxRatio);
+                    redMin = (int)(redImage.MaxIntensity * (redRange.Start - minRatio) / (maxRatio - minRatio));
+                    redMax = (int)(redImage.MaxIntensity * (redRange.End - minRatio) / (maxRatio - minRatio));
                 }
                 else if (keepContrast)
                 {
@@ -1498,10 +1498,10 @@ namespace BranoTro.Common
                 }
             }
 
-            // Both counts are fractions of the whole image's pixel count, even when an ROI limits
-            // which pixels go into the histogram.
-            int minCount = (int)(minPixelPercent * numberOfPixel);
-            int maxCount = (int)((1.0 - maxPixelPercent) * numberOfPixel);
+            // Both counts are fractions of the number of pixels that went into the histogram.
+            int histoPixel = (x2 - x1 + 1) * (y2 - y1 + 1);
+            int minCount = (int)(minPixelPercent * histoPixel);
+            int maxCount = (int)((1.0 - maxPixelPercent) * histoPixel);
 
             int accumulatedCount = 0;
 
