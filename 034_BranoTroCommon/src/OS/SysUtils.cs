@@ -340,6 +340,9 @@ namespace BranoTro.Common.OS
                 
             foreach (var drive in availableDrives)
             {
+                if (!drive.IsReady)
+                    continue;
+
                 // Drives whose root is read-only are skipped, both here and in the count below.
                 if (drive.RootDirectory.Attributes.HasFlag(FileAttributes.ReadOnly))
                     continue;
@@ -361,6 +364,9 @@ namespace BranoTro.Common.OS
             var count = 0;
             foreach (var drive in availableDrives)
             {
+                if (!drive.IsReady)
+                    continue;
+
                 if (drive.RootDirectory.Attributes.HasFlag(FileAttributes.ReadOnly))
                     continue;
 
