@@ -211,18 +211,14 @@ namespace BranoTro.Common.Service
                     {
                         ic = _images[0];
                         _images.RemoveAt(0);
+                        // The counter covers the time an item is out of the queue but not
+                        // finished, which AreAllImageSaved checks.
+                        _numActiveSavingFiles++;
                     }
                 }
 
                 if (ic != null)
                 {
-                    lock (_lockList)     //this lock algorithm is so simple and efficient.
-                    {
-                        // The counter covers the time an item is out of the queue but not
-                        // finished, which AreAllImageSaved checks.
-                        _numActiveSavingFiles++;
-                    }
-
                     ic.SaveOrDeleteImage();
 
                     lock (_lockList)     //this lock algorithm is so simple and efficient.
