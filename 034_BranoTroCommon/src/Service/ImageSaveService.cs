@@ -26,17 +26,17 @@ namespace BranoTro.Common.Service
             lock(_lockList)
             {
                 _images.Add(imgItem);
-            }
 
-            // create and start thread for saving image if it is not there or not alive
-            if (_threadSaveImage == null || !_threadSaveImage.IsAlive)
-            {
-                _threadSaveImage = new Thread(ImageSavingThreadProc);
-                _threadSaveImage.Name = "Save Image";
-                // We should make thread background so we don't need to worry whether to join the thread.
-                _threadSaveImage.IsBackground = true;
+                // create and start thread for saving image if it is not there or not alive
+                if (_threadSaveImage == null || !_threadSaveImage.IsAlive)
+                {
+                    _threadSaveImage = new Thread(ImageSavingThreadProc);
+                    _threadSaveImage.Name = "Save Image";
+                    // We should make thread background so we don't need to worry whether to join the thread.
+                    _threadSaveImage.IsBackground = true;
 
-                _threadSaveImage.Start();
+                    _threadSaveImage.Start();
+                }
             }
         }
 
@@ -52,8 +52,8 @@ namespace BranoTro.Common.Service
 
         private static void ImageSavingThreadProc()
         {
-            // Possiblity of buggy behavior
-            // Consider the situation that while the thread is saving the last image in the list this function AreAllImageSaved returns true, meaning all image were saved
+            // The image being saved stays in the list until it is written,
+            // so AreAllImageSaved does not return true while the last image is still being saved
             // sometimes program ends while this thread is running. Maybe there's no problem since App.Current.Shutdown() can make this thread shutdown forcibly
             while (!AreAllImageSaved())
             {
@@ -64,14 +64,22 @@ namespace BranoTro.Common.Service
                     if (_images.Count > 0)
                     {
                         imageItem = _images[0];
-                        // The item leaves the list before it is saved, so AreAllImageSaved can
-                        // report true while this last image is still being written.
-                        _images.RemoveAt(0);
+                        // The item leaves the list only after it is saved, so AreAllImageSaved
+                        // does not report true while this last image is still being written.
                     }
                 }
                 if (imageItem != null)
                 {
                     imageItem.SaveImage();
+                    lock(_lockList)
+                    {
+                        _images.RemoveAt(0);
+                        if (_images.Count == 0)
+                        {
+                            _threadSaveImage = null;
+                            break;
+                        }
+                    }
                 }
             }
         }
