@@ -375,6 +375,7 @@ namespace BranoTro.Common
             Transform2D trans;
             Point2D src_offset, dest_offset;
             double rotation, scaling;
+            int count;
 
             if (src == null || dest == null)
                 return null;
@@ -403,22 +404,36 @@ namespace BranoTro.Common
 
             rotation = 0;
             scaling = 0;
+            count = 0;
             for (int i = 0; i < src.Length; i++)
             {
                 MathNet.Spatial.Euclidean.Vector2D src_vec, dest_vec;
 
                 src_vec = new MathNet.Spatial.Euclidean.Vector2D(src[i].X - src_offset.X, src[i].Y - src_offset.Y);
                 dest_vec = new MathNet.Spatial.Euclidean.Vector2D(dest[i].X - dest_offset.X, dest[i].Y - dest_offset.Y);
-                // Angle measured from dest to src; each pair's angle is averaged with equal
-                // weight.
-                var ang = dest_vec.AngleTo(src_vec);
+                // A point lying on the source centroid has no direction or length, so it is skipped.
+                if (src_vec.Length == 0)
+                    continue;
+                // Signed counter-clockwise angle from src to dest, taken into -pi..pi; each
+                // pair's angle is averaged with equal weight.
+                var ang = src_vec.SignedAngleTo(dest_vec, false, false).Radians;
+                if (ang > Math.PI)
+                    ang -= 2 * Math.PI;
 
-                rotation += ang.Radians / src.Length;
+                rotation += ang;
 
-                // Mean of per-point length ratios; a point lying on the source centroid has length
-                // zero and makes this divide by zero.
-                scaling += (dest_vec.Length / src_vec.Length) / src.Length;
+                // Mean of per-point length ratios.
+                scaling += dest_vec.Length / src_vec.Length;
+                count++;
             }
+
+            if (count > 0)
+            {
+                rotation /= count;
+                scaling /= count;
+            }
+            else
+                scaling = 1.0;
 
             trans.AddOperation(new Transform2DRotation(rotation));
             trans.AddOperation(new Transform2DScaling(new Point2D(scaling, scaling)));
