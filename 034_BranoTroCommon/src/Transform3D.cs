@@ -475,7 +475,8 @@ namespace BranoTro.Common
             return err;
         }
         /// <summary>
-        /// Fits a transform that maps dest points onto src. The plane of the first three src points
+        /// Fits a transform that maps src points onto dest (the chain is built from dest to src
+        /// and returned inverted). The plane of the first three src points
         /// must have a normal whose two components named below sum to about zero, or null is
         /// returned.
         /// </summary>
@@ -590,9 +591,12 @@ namespace BranoTro.Common
                 alongElasticIndex += unitVectorSource[i].Length / unitVectorDest[i].Length / pointNum;
             }
 
-            // Negated because CalculateRotation is given dest then src, and the step added must
-            // turn dest toward src.
-            double rotation = -CalculateRotation(unitVectorDest, unitVectorSource, cross_prod_source_normalized);
+            // CalculateRotation is given dest then src, so its signed result is the step that
+            // turns dest toward src about the source normal. The step below turns about the
+            // positive axis, so the sign flips when the normal points the other way.
+            double rotation = CalculateRotation(unitVectorDest, unitVectorSource, cross_prod_source_normalized);
+            if ((counterclkwise_rz_x_axis && cross_prod_source_normalized.X < 0) || (counterclkwise_rz_y_axis && cross_prod_source_normalized.Y < 0) || (counterclkwise_rz_z_axis && cross_prod_source_normalized.Z < 0))
+                rotation = -rotation;
             
             if (counterclkwise_rz_x_axis)
                 trans.AddOperation(new Transform3DRotationX(rotation));
@@ -709,11 +713,13 @@ namespace BranoTro.Common
                         pellVectorA_individual = pellVectorA_independent_axis;
                         pellVectorB_individual = pellVectorB_independent_axis;
 
-                        // AngleTo gives an unsigned angle, so the sum carries no turning
-                        // direction.
+                        // AngleTo gives an unsigned angle; the turning direction is taken
+                        // from which side of the axis the cross product lies.
                         angle2 = pellVectorA_individual.AngleTo(pellVectorB_individual);
 
                         angle_individual = angle2.Radians;
+                        if (src_dest_cross_product_normalized.DotProduct(axis_vector) < 0)
+                            angle_individual = -angle_individual;
                         angleA_sum += angle_individual * individual_axis_cosin;
                         axis_weights += individual_axis_cosin;
                     }
