@@ -155,11 +155,10 @@ namespace BranoTro.Common
 
         public static Image ByteArrayToImage(byte[] byteArrayIn)
         {
-            using (var ms = new MemoryStream(byteArrayIn))
-            {
-                Image returnImage = Image.FromStream(ms);
-                return returnImage;
-            }
+            // The stream must stay open for the lifetime of the image, so it is not disposed here.
+            var ms = new MemoryStream(byteArrayIn);
+            Image returnImage = Image.FromStream(ms);
+            return returnImage;
         }
 
         /// <summary>
@@ -352,6 +351,7 @@ namespace BranoTro.Common
                 BitmapImage result = new BitmapImage();
                 result.BeginInit();
                 result.StreamSource = stream;
+                result.CacheOption = BitmapCacheOption.OnLoad;
                 result.EndInit();
                 result.Freeze();
                 
