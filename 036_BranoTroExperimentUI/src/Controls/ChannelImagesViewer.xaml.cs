@@ -239,7 +239,7 @@ namespace BranoTro.Experiment.UI.Controls
             }
             else if (ChannelLaneViewType == ChannelViewType.Auto)
             {
-                ShowChannels = (SelectedImageSet != null) ? SelectedImageSet.Images.Select(x => x.ChannelInfo.Channel).Distinct().ToList() : new List<int>();
+                ShowChannels = (SelectedImageSet?.Images != null) ? SelectedImageSet.Images.Select(x => x.ChannelInfo.Channel).Distinct().ToList() : new List<int>();
             }
             else
             {
@@ -771,7 +771,7 @@ namespace BranoTro.Experiment.UI.Controls
         {
             ConcurrentBag<ExperimentImage> experimentImages = new ConcurrentBag<ExperimentImage>();
 
-            if (SelectedImageSet != null)
+            if (SelectedImageSet?.Images != null)
             {
                 bool hasBrightfield = SelectedImageSet.Images.Any(x => ((ImagingMode)x.CaptureMode).Name == ImagingModeName.Brightfield);
                 bool hasGreenfield = SelectedImageSet.Images.Any(x => ((ImagingMode)x.CaptureMode).Name == ImagingModeName.GreenFluorescence);
@@ -819,8 +819,8 @@ namespace BranoTro.Experiment.UI.Controls
             }
             else
             {
-                // With no set, every layer toggle is disabled and the displayed list becomes
-                // empty.
+                // With no set or no image list, every layer toggle is disabled and the displayed
+                // list becomes empty.
                 AllowToggleBrightfield = false;
                 AllowToggleGreenfield = false;
                 AllowToggleRedfield = false;
