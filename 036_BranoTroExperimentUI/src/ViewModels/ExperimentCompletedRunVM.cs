@@ -1449,7 +1449,7 @@ namespace BranoTro.Experiment.UI.ViewModels
         {
             // Step view models are built once per view model, so reloading fields after a save
             // keeps the existing steps and their image sets.
-            if (_imageRunSteps.Any())
+            if (_runSteps.Any())
             {
                 return;
             }
