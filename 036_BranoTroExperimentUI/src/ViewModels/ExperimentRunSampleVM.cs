@@ -374,6 +374,7 @@ namespace BranoTro.Experiment.UI.ViewModels
             {
                 this._fractionationResult = value;
                 this.OnPropertyChanged();
+                this.OnPropertyChanged(nameof(this.SampleDataDetails));
                 // Shows the result's first presentation entry. A null result, null
                 // PresentationData or an empty list leaves this null.
                 this.FractionationAnalysisData = this._fractionationResult?.PresentationData?.FirstOrDefault();
