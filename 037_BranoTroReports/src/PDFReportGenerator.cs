@@ -376,11 +376,11 @@ namespace BranoTro.Reports
             var regionSize = new SizeF(region.Width - horMargin * 2, region.Height - vertMargin * 2);
             var imageLocation = new PointF(regionLocation.X, regionLocation.Y);
 
-            // Landscape images fill the full width, and their height follows from the aspect
-            // ratio. All other images fill the full height and are centred horizontally. Either
-            // way, a very wide or very tall image can still overflow the other dimension. For
-            // example, an image 2000 wide and 1000 high in a 600-wide region is drawn 300 high.
-            if (image.Width > image.Height)
+            // Images that are wider than the region, relative to its height, fill the full width,
+            // and their height follows from the aspect ratio. All other images fill the full
+            // height and are centred horizontally. Either way, the image stays inside the region.
+            // For example, an image 2000 wide and 1000 high in a 600-wide region is drawn 300 high.
+            if (1.0f * image.Width * regionSize.Height > 1.0f * image.Height * regionSize.Width)
             {
                 var imageHeight = regionSize.Width * (1.0f * image.Height / image.Width);
                 imageLocation = new PointF(regionLocation.X, regionLocation.Y);
