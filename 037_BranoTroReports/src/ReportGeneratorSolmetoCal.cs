@@ -297,14 +297,11 @@ namespace BranoTro.Reports
 
         private async Task HandleTablePageOverflow(List<string> headers, List<double> columnWidths, List<List<string>> contents, string heading = null)
         {
-            var pageCount = _doc.Pages.Count;
-            // The page added for the table that overflowed is dropped before saving, so the saved
-            // file keeps only completed pages.
-            _doc.Pages.RemoveAt(pageCount-1);
+            // The page that failed to be added was never created, so every page in the document,
+            // including any holding drawn rows, is kept in the saved file.
             // Saves the current file under the next numbered name, increments _reportFileCount and
-            // disposes _doc; Initialize below must follow it so a fresh document exists. The
-            // returned task is not awaited.
-            CompleteReport();
+            // disposes _doc; Initialize below must follow it so a fresh document exists.
+            await CompleteReport();
             
             // _rowIndex is the table row index reported by the last BeginRowLayout before
             // overflow; row 0 of the drawn table is the header row, so skipping _rowIndex - 1
@@ -497,14 +494,12 @@ namespace BranoTro.Reports
         }
         
         /// <summary>
-        /// Same file hand-off as for tables: drop the new page, save the current file, start the
-        /// next one and add the image again.
+        /// Same file hand-off as for tables: save the current file, start the next one and add
+        /// the image again.
         /// </summary>
         private async Task HandleImagePageOverflow(string path, string heading = null)
         {
-            var pageCount = _doc.Pages.Count;
-            _doc.Pages.RemoveAt(pageCount-1);
-            CompleteReport();
+            await CompleteReport();
             
             Initialize(_reportVersion, _reportPathAndName, _reportName, _limitVersion, _limitChecksumMatches, _reportFileCount);
             await AddHeader(_reportName, _reportVersion, _limitVersion, _limitChecksumMatches);
