@@ -47,6 +47,8 @@ namespace BranoTro.Theme.Resources.Controls
         {
             InitializeComponent();
             AnimateSpinner();
+            Loaded += (s, e) => { if (_intervalTimer != null && !_intervalTimer.IsEnabled) _intervalTimer.Start(); };
+            Unloaded += (s, e) => { if (_intervalTimer != null) _intervalTimer.Stop(); };
         }
 
         /// <summary>
