@@ -38,6 +38,11 @@ namespace IxraNo.Controllers
         }
         private IExperimentRunLog _experimentLogIxraNo = new ExperimentRunLogFile();
         private IExperimentRunLog _experimentLogSolmeto = new ExperimentRunLogFile();
+        /// <summary>
+        /// Entries this app removed or trimmed from the MRU list, so a save drops them from the
+        /// disk log too.
+        /// </summary>
+        private readonly HashSet<Guid> _removedMRUGuids = new HashSet<Guid>();
         public IReadOnlyList<IExperimentRunLogQueueItem> SolmetoExperimentLogQueueItems
         {
             get
@@ -143,6 +148,7 @@ namespace IxraNo.Controllers
             lock (_experimentLogLock)
             {
                 _experimentLogIxraNo.RemoveExperimentRunLog(item.ExperimentRunLogItem.ExperimentGuid);
+                _removedMRUGuids.Add(item.ExperimentRunLogItem.ExperimentGuid);
             }
             SaveExperimentLog();
             EventAggregator.GetEvent<ExperimentLogChangedEvent>().Publish(true);
@@ -169,9 +175,11 @@ namespace IxraNo.Controllers
                 // to the newest position.
                 _experimentLogIxraNo.RemoveExperimentRunLog(data.ExperimentGuid);
                 _experimentLogIxraNo.AddExperimentRunLog(log);
+                _removedMRUGuids.Remove(data.ExperimentGuid);
                 // Trims the oldest entries until the count is back within the cap.
                 while (_experimentLogIxraNo.ExperimentRunLogItems.Count > maxMRU)
                 {
+                    _removedMRUGuids.Add(_experimentLogIxraNo.ExperimentRunLogItems.First().ExperimentGuid);
                     _experimentLogIxraNo.RemoveLastExperimentRunLog();
                 }
             }
@@ -207,7 +215,8 @@ namespace IxraNo.Controllers
         }
         /// <summary>
         /// Merges into the log already on disk rather than overwriting it, so entries written there
-        /// by others are kept. Save errors are swallowed.
+        /// by others are kept; entries this app removed or trimmed are dropped from it. Save errors
+        /// are swallowed.
         /// </summary>
         private void SaveExperimentLog()
         {
@@ -224,6 +233,10 @@ namespace IxraNo.Controllers
                         {
                             fileLog.RemoveExperimentRunLog(log.ExperimentGuid);
                             fileLog.AddExperimentRunLog(log);
+                        }
+                        foreach (var removed in _removedMRUGuids)
+                        {
+                            fileLog.RemoveExperimentRunLog(removed);
                         }
                         ExperimentProvider.SaveExperimentRunLog(fileLog, runLogPath);
                     }
