@@ -283,7 +283,7 @@ namespace IxraNo.ViewModels
             }
             // Looks up by ImageSetIndex instead of list position, so a gap in the indexes stops
             // stepping at that gap.
-            var set = DisplayImageSets.FirstOrDefault(x => x.ImageSetIndex == nextImageSet);
+            var set = DisplayImageSets?.FirstOrDefault(x => x.ImageSetIndex == nextImageSet);
             if (set != null)
             {
                 SelectedImageSet = set;
@@ -296,7 +296,7 @@ namespace IxraNo.ViewModels
             {
                 nextImageSet = SelectedImageSet.ImageSetIndex - 1;
             }
-            var set = DisplayImageSets.FirstOrDefault(x => x.ImageSetIndex == nextImageSet);
+            var set = DisplayImageSets?.FirstOrDefault(x => x.ImageSetIndex == nextImageSet);
             if (set != null)
             {
                 SelectedImageSet = set;
@@ -307,7 +307,7 @@ namespace IxraNo.ViewModels
         /// </summary>
         private void FirstImageSet()
         {
-            var image = DisplayImageSets.OrderBy(x => x.ImageSetIndex).FirstOrDefault();
+            var image = DisplayImageSets?.OrderBy(x => x.ImageSetIndex).FirstOrDefault();
             if (image != null)
             {
                 SelectedImageSet = image;
@@ -315,7 +315,7 @@ namespace IxraNo.ViewModels
         }
         private void LastImageSet()
         {
-            var image = DisplayImageSets.OrderByDescending(x => x.ImageSetIndex).FirstOrDefault();
+            var image = DisplayImageSets?.OrderByDescending(x => x.ImageSetIndex).FirstOrDefault();
             if (image != null)
             {
                 SelectedImageSet = image;
