@@ -328,7 +328,7 @@ namespace IxraNo.ViewModels
             RunTemperatureAndInstrumentName = $"{RunTemperature} / {InstrumentName}";
             InstrumentNameAndCoreSN = $"{InstrumentName} / {experimentData.CoreSN}";
             // Channel numbers of enabled samples, in sample order.
-            ActiveChannels = experimentData.Samples.Where(x => x.Enabled).Select(x => x.Channel).ToList();
+            ActiveChannels = experimentData.Samples?.Where(x => x != null && x.Enabled).Select(x => x.Channel).ToList() ?? new List<int>();
             StartedTime = experimentData.Protocol.StartedTime;
             CompletedTime = experimentData.Protocol.CompletedTime;
             // No step matching ResumeStepID leaves ResumedStep null, and the Resumed Step row is
