@@ -134,6 +134,24 @@ namespace BranoTro.Tests
         }
 
         [Fact]
+        public void SampleNames_AreCompleteWhenTheInstrumentViewIsToldTheyChanged()
+        {
+            var instrumentView = new InstrumentViewModel(null);
+            string[] shown = null;
+            instrumentView.PropertyChanged += (s, e) =>
+            {
+                if (e.PropertyName == nameof(InstrumentViewModel.SampleNames)) shown = instrumentView.SampleNames.ToArray();
+            };
+            var experiment = new ExperimentData { ExperimentName = "run" };
+            experiment.Samples.Add(new ExperimentSampleData { Enabled = true, Name = "blood" });
+            experiment.Samples.Add(null);
+
+            _instrumentData.ActiveExperiment = experiment;
+
+            Assert.Equal(new[] { "blood", "Not used" }, shown);
+        }
+
+        [Fact]
         public void OkCommand_OnALockedInstrument_UnlocksItToInitializing()
         {
             _instrumentData.InstrumentState = InstrumentState.CheckLocking;

@@ -97,6 +97,32 @@ namespace BranoTro.Tests
         }
 
         [Fact]
+        public void SimulatedImage_IsFoundInAnInfoFileOfTheDocumentedLayout()
+        {
+            string file = Path.Combine(Path.GetTempPath(), "dm-info-" + Guid.NewGuid().ToString("N") + ".txt");
+            File.WriteAllLines(file, new[] { "PreScan\tv1", "Total\t1", "PerChannel\t1", "Channel\tIndex\tMode\tFilename", "1\t1\tBF\t290426_1_0000_BF1.007" });
+            try
+            {
+                var paths = new SimulatedCameraImage { PreScanInfoFilename = file };
+
+                // A manual ready call (no channel info) asks for channel 1, scan 1, bright field.
+                Assert.EndsWith("290426_1_0000_BF1.007", paths.GetSimulatedImageFilename(null, null));
+            }
+            finally
+            {
+                File.Delete(file);
+            }
+        }
+
+        [Fact]
+        public void CoreWithoutThermalUnit_HasNoThermalControl()
+        {
+            var core = new MagneticCoreModuleData { InstalledCoreConfig = new CoreConfig() };
+
+            Assert.False(core.HasThermalControl);
+        }
+
+        [Fact]
         public void CentralSystemData_ReadsLaunchArguments()
         {
             var data = new CentralSystemData();

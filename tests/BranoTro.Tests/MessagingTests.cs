@@ -156,6 +156,18 @@ namespace BranoTro.Tests
             }
         }
 
+        [Fact]
+        public void TruncatedOrEmptyMessage_IsRefusedRatherThanReadHalfBuilt()
+        {
+            // What the connectors' InsertCommand gets when a message arrives cut short: they catch and log it
+            byte[] sent = new CommandMessage(CommandType.SYS_EXPERIMENT_CREATE).GetSerializeBytes();
+            byte[] truncated = new byte[sent.Length / 2];
+            System.Array.Copy(sent, truncated, truncated.Length);
+
+            Assert.ThrowsAny<System.Exception>(() => new CommandMessage(truncated));
+            Assert.ThrowsAny<System.Exception>(() => new CommandMessage(""));
+        }
+
         private static void AssertInRange(CommandType id, CommandType start, CommandType end)
         {
             Assert.InRange((int)id, (int)start, (int)end);
