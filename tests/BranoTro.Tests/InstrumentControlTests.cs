@@ -231,6 +231,53 @@ namespace BranoTro.Tests
         }
 
         [Fact]
+        public void RunningRun_IsKeptWhenAnotherStartIsRefused_AndEndsCancelledOutOfATimedWait()
+        {
+            Initialize(_instrument);
+            var engine = _container.Resolve<ProtocolEngine>();
+            var ended = new BlockingCollection<string>();
+            engine.ProtocolCompleted += (s, e) => ended.Add("completed");
+            engine.ProtocolCancelled += (s, e) => ended.Add("cancelled");
+            engine.ProtocolErrored += (s, e) => ended.Add("errored");
+            var wait = Op("wait");
+            wait.InstrumentOperationID = ProtocolOperationType.IOP_Wait;
+            wait.DurationSeconds = 60;
+            Send(Start(Protocol(Step("LOAD", "WAIT", Op("prompt", ProtocolAdvance.NEXT)), Step("WAIT", null, wait))));
+            var prompt = WaitForManual(engine, "LOAD");
+            var run = _instrument.InstrumentData.ActiveExperiment;
+
+            // A second start while the run waits is refused, and the running run stays active.
+            ConnectRecorder();
+            Send(Start(Protocol(Step("DOOR", null, Op("door")))));
+            Assert.Equal(StatusCode.ERROR, _central.WaitFor(CommandType.EXPERIMENT_START_RETURN).CommandStatusCode);
+            Assert.Same(run, _instrument.InstrumentData.ActiveExperiment);
+
+            // A cancel during the timed wait ends the run as cancelled, not errored.
+            Send(Command(CommandType.PROTOCOL_NEXT_COMMAND, ParamsId.OperationGuid, prompt.GUID.ToString()));
+            Assert.True(SpinWait.SpinUntil(() => engine.ActiveProtocol?.GetActiveProtocolStep()?.StepID == "WAIT", Wait));
+            Thread.Sleep(500);
+            Send(Command(CommandType.PROTOCOL_CANCEL_COMMAND, ParamsId.ProtocolGuid, engine.ActiveProtocol.GUID.ToString()));
+            Assert.True(ended.TryTake(out var how, Wait), "protocol did not end after CANCEL");
+            Assert.Equal("cancelled", how);
+        }
+
+        [Fact]
+        public void Replies_CarryTheOutcomeOfTheirOwnCommand()
+        {
+            Initialize(_instrument);
+            ConnectRecorder();
+
+            // A split line that is applied is answered OK.
+            Send(Command(CommandType.PROTOCOL_TRANSMIT_PARAM, ParamsId.TllinePosition, "0.5"));
+            Assert.Equal(StatusCode.OK, _central.WaitFor(CommandType.ProtocolTransmitParameterReturn).CommandStatusCode);
+
+            // An update with no update file fails and leaves the instrument out of Updating.
+            Send(new CommandMessage(CommandType.UPDATE_DEVICE));
+            Assert.Equal(StatusCode.Failure, _central.WaitFor(CommandType.UpdateSystem).CommandStatusCode);
+            Assert.Equal(InstrumentState.Idle, _instrument.InstrumentData.InstrumentState);
+        }
+
+        [Fact]
         public void AutofocusScores_ReturnsTheScoresOfTheSimulatedFocusStack()
         {
             // The simulated camera returns the images of the simulation experiment named in the config.
