@@ -3,6 +3,7 @@ using BranoTro.Common.DataModel;
 using BranoTro.Common.DataModel.Protocol;
 using BranoTro.Experiment;
 using BranoTro.Experiment.DataModel;
+using BranoTro.Experiment.UI.ViewModels;
 using System;
 using System.IO;
 using System.Linq;
@@ -91,6 +92,21 @@ namespace BranoTro.Tests
             // Image files are missing here, so loading fills the sets without reading pixels.
             await _provider.LoadExperimentImages(item, runData, null);
             Assert.All(runData.ImageScanSets, s => Assert.Equal(2, s.Images.Count));
+        }
+
+        /// <summary>
+        /// The completed-run review (036 ExperimentCompletedRunVM) builds its step list once, so
+        /// saving a run whose steps have no image sets keeps one entry per protocol step.
+        /// </summary>
+        [Fact]
+        public void SavingAReviewedRunWithoutImageSetsKeepsItsStepList()
+        {
+            var vm = new ExperimentCompletedRunVM(new ExperimentRunData(NewExperiment(), _provider));
+            Assert.Single(vm.RunSteps);
+
+            vm.SaveExperimentData();
+
+            Assert.Single(vm.RunSteps);
         }
 
         [Fact]
