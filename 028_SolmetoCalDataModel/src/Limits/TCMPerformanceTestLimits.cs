@@ -75,7 +75,7 @@ namespace SolmetoCal.DataModel.Limits
         {
 
             Dictionary<string, List<string>> dictionary = new Dictionary<string, List<string>>();
-            foreach (var item in PerformanceCriteria)
+            foreach (var item in PerformanceCriteria ?? new List<NamedRange>())
             {
                 var tempstr = $"    {item.Name}: [{((Range)item).Start}, {((Range)item).End}]";
                 if (dictionary.ContainsKey(item.Category))
