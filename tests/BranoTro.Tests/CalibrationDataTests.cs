@@ -159,6 +159,46 @@ namespace BranoTro.Tests
         }
 
         [Fact]
+        public void Results_MissingTargetsOrOutOfRangeAnglesFailInsteadOfCrashingOrPassing()
+        {
+            // No target in the right edge column: the left-right comparison cannot be made.
+            var leftOnly = new OpticalFocusUniformityTestResults("SS1", "Bench", "", "1.0", "tester", "", new List<MTFTargetResult> { Target(0, 1, 0.5), Target(0, 2, 0.5) });
+            Assert.Equal(EvalResult.Fail, leftOnly.Evaluate());
+
+            // A large negative Delta Y is as far out of tolerance as a large positive one.
+            var tilted = new OpticsAlignmentTestResults("OA1", "Bench", "", "1.0", "tester", "", new PeriscopeCalibrationResultsData(null, 0, new Point2D(0, 0), 0, 0), 1, 4000, -500);
+            Assert.Equal(EvalResult.Fail, tilted.EvaluateAll()["CameraTilt"]);
+
+            var skewed = new CoreCalibrationFiducialsResults("CF1", "Bench", "", "1.0", "tester", "", new CoreCalibrationFiducialsResultsData(null, 5, 0, 0, 0));
+            Assert.Equal(EvalResult.Fail, skewed.EvaluateAll()["XZLimit"]);
+        }
+
+        [Fact]
+        public void Results_ThermalRunWithoutExecutedStepsReportsOnlyItsStatus()
+        {
+            var run = Serialization.FromJson<ExecutedTemperatureControlProtocol>("{\"IsCompleted\":true,\"NoError\":true,\"ExecutedThermalSteps\":null}");
+            var control = new TCMControlTestResults("TC1", "Bench", "", "1.0", "tester", "", run);
+            var fan = new BlowerFanTestResults("TC1", "Bench", "", "1.0", "tester", "", run);
+
+            Assert.Equal("Protocol Run Status:   Completed\n\n", control.FormatDataForReport());
+            Assert.Null(control.ExportResults());
+            Assert.Equal("Protocol Run Status:   Completed\n\n", fan.FormatDataForReport());
+            Assert.Null(fan.ExportResults());
+            // Limits read from no protocol display as empty text.
+            Assert.Equal(string.Empty, new TCMControlTestLimits(string.Empty).FormatLimitForDisplay());
+            Assert.Equal(string.Empty, new BlowerFanTestLimits(string.Empty).FormatLimitForDisplay());
+        }
+
+        [Fact]
+        public void Results_ExportWithoutNotesGivesAnEmptyNotesCell()
+        {
+            var noNotes = new OpticalCalibration2Results("EX1", "Bench", "", "1.0", "tester", null,
+                new BottomCalibrationResultsData(DateTimeOffset.Now, new Point2D(1, 2), 10, 3));
+
+            Assert.Equal(string.Empty, noNotes.Export().Single(t => t.Item1 == "Notes").Item2);
+        }
+
+        [Fact]
         public void Limits_Boolean_PassWhenTheCheckSucceeded()
         {
             Assert.Equal(EvalResult.Pass, new LedStatusTestResults("B1", "Bench", "", "1.0", "tester", "", true).Evaluate());
