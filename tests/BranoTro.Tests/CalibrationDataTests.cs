@@ -190,6 +190,15 @@ namespace BranoTro.Tests
         }
 
         [Fact]
+        public void Results_PumpChartSkipsAChannelOnceItsSamplesRunOut()
+        {
+            var sensors = new Dictionary<int, List<double>> { [1] = new List<double> { 1, 2 }, [2] = new List<double> { 3 } };
+            var pump = new PumpConnectionsTestResults("PC1", "Bench", "", "1.0", "tester", "", null, null, sensors, null);
+
+            Assert.Equal(new[] { 1.0, 3.0, 2.0 }, pump.GetLineChartData().Select(d => d.Y));
+        }
+
+        [Fact]
         public void Results_ExportWithoutNotesGivesAnEmptyNotesCell()
         {
             var noNotes = new OpticalCalibration2Results("EX1", "Bench", "", "1.0", "tester", null,
