@@ -183,8 +183,16 @@ namespace SolmetoCal.UI.ViewModels.Reporting
                                 
                                 // Reports are generated one at a time, and each PDF opens in the
                                 // default viewer as soon as it is written.
-                                await _reportRunner.GenerateHistorical(report.GetSolmetoCalReport(), i, reportPathAndName);
-                                Process.Start(reportPathAndName);
+                                try
+                                {
+                                    await _reportRunner.GenerateHistorical(report.GetSolmetoCalReport(), i, reportPathAndName);
+                                    Process.Start(reportPathAndName);
+                                }
+                                catch (Exception ex)
+                                {
+                                    LCLog.Error("Report failed: " + reportPathAndName, ex);
+                                    ToastNotifications.ShowErrorToast("Reporting Error: " + ex.Message);
+                                }
                             }
                         }
 
