@@ -244,7 +244,8 @@ namespace SolmetoCal.UI.ViewModels
             catch (Exception ex)
             {
                 // This runs inside a discarded Task.Run, so the wrapped exception is stored on an
-                // unobserved task and the user gets no error toast.
+                // unobserved task; the toast tells the user.
+                ToastNotifications.ShowErrorToast("Export error: " + ex.Message, keepOpen: false);
                 throw new Exception("Error printing instrument history", ex);
             }
         }
