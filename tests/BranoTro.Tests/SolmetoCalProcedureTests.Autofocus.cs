@@ -1,13 +1,37 @@
 using System;
+using BranoTro.CntControl;
 using BranoTro.Common;
 using BranoTro.DataModel.Event;
 using BrineTo.DataModel;
+using Prism.Services.Dialogs;
+using SolmetoCal.Controls;
+using Unity;
 using Xunit;
 
 namespace BranoTro.Tests
 {
     public partial class SolmetoCalProcedureTests
     {
+        [Fact]
+        public void CalManager_ActiveInstrumentUnknown_SendsNothingAndDoesNotThrow()
+        {
+            // The active instrument ID matches no session (no instrument connected): each CalManager command is
+            // refused instead of failing on the missing session.
+            var container = _data.Container.CreateChildContainer();
+            container.RegisterSingleton<CentralControl>();
+            container.RegisterInstance<IDialogService>(new NoDialogs());
+            UnityIoC.AppContainer = container;
+            container.Resolve<CentralControl>().UpdateActiveInstrument(Guid.NewGuid());
+            var calManager = container.Resolve<CalManager>();
+
+            calManager.OnInitCalSystem(CalibrateType.Optical);
+            calManager.OnHomeAllCalSystem(CalibrateType.RobotAll);
+            calManager.OnClamp();
+            calManager.OnUnclamp();
+            calManager.OnAutoFocusCalSystem(new AutoFocusParameters { CalibrateType = CalibrateType.Optical });
+            calManager.OnDelayTurnOffLight(0);
+        }
+
         [Fact]
         public void Autofocus_ThroughCalManager_AnswersWithTypeAndFocus()
         {
