@@ -143,9 +143,10 @@ namespace BranoTro.Common.DataModel
                     List<Tuple<string, string>> eventRecord = new List<Tuple<string, string>>();
                     eventRecord.Add(new Tuple<string, string>("Section", "Thermal Details"));
                     eventRecord.Add(new Tuple<string, string>("Step Name", executedStep.ModelStep.Name));
-                    // Casts the nullable times, so a step that never started or ended throws here.
+                    // Casts the nullable start time, so a step that never started throws here. A
+                    // step that has started but not ended has an empty duration.
                     eventRecord.Add(new Tuple<string, string>("Step Start Time (s)", ((DateTimeOffset)executedStep.StartTime).ToString("G")));
-                    eventRecord.Add(new Tuple<string, string>("Step Duration (s)", (((DateTimeOffset)executedStep.EndTime - (DateTimeOffset)executedStep.StartTime).TotalSeconds.ToString("F3"))));
+                    eventRecord.Add(new Tuple<string, string>("Step Duration (s)", executedStep.EndTime.HasValue ? (((DateTimeOffset)executedStep.EndTime - (DateTimeOffset)executedStep.StartTime).TotalSeconds.ToString("F3")) : string.Empty));
                     // Elapsed times are measured from the protocol start, not from the step start.
                     eventRecord.Add(new Tuple<string, string>("Step Elapsed Time (s)", ((((DateTimeOffset)executedStep.StartTime) - runStartTime).TotalSeconds).ToString("F3")));
                     eventRecord.Add(new Tuple<string, string>("Event Type", thermalStepEvent.EventType.ToString()));
