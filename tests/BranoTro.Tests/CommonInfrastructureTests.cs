@@ -74,6 +74,36 @@ namespace BranoTro.Tests
         }
 
         [Fact]
+        public void ProtocolWithAMissingStepsFileIsNotLoadedAndAnUnfinishedOperationExportsNoDuration()
+        {
+            string file = TempFile("protocol.pcl");
+            var protocol = MakeProtocol();
+            protocol.StepsProtocolFile = "missing.stp";
+            Serialization.ToJsonFile(file, protocol);
+            Assert.Null(InstrumentProtocol.ReadFromFile(file, Path.GetDirectoryName(file)));
+
+            protocol = MakeProtocol();
+            protocol.Steps[0].Operations[0].StartedTime = DateTimeOffset.Now;
+            var row = Assert.Single(protocol.Export());
+            Assert.Equal("", row.Find(x => x.Item1 == "Op Duration (s)").Item2);
+        }
+
+        [Fact]
+        public void ThermalDurationsSkipUnsetLimitsAndStartAtTheFirstStepForAnUnknownStep()
+        {
+            var protocol = ("{\"ThermalSteps\":[" +
+                "{\"ID\":\"a\",\"HoldDurationAfterReady\":10}," +
+                "{\"ID\":\"b\",\"MaximumWaitForReadyDuration\":60,\"MaximumWaitForFanReadyDuration\":NaN,\"HoldDurationAfterReady\":30,\"ThermalReadyWhenStepComplete\":true}]}")
+                .FromJson<TemperatureControlProtocol>();
+            var unknown = new ThermalStep();
+
+            // Each step adds its hold, 1 s for a fan schedule other than NoChange and 1 s more.
+            Assert.Equal(12.0 + 92.0, protocol.GetMaxRemainingTemperatureReadyDuration());
+            Assert.Equal(12.0 + 92.0, protocol.GetMaxRemainingTemperatureReadyDuration(unknown));
+            Assert.Equal(12.0 + 32.0, protocol.GetRemainingHoldDuration(unknown));
+        }
+
+        [Fact]
         public void ApplicationPathsFollowTheApplicationType()
         {
             string calLog = BranoTroEnvironment.GetApplicationFilePath(BranoTroApplicationType.Calibration, BranoTroPath.Logs, BranoTroEnvironment.RunLogFilename);
