@@ -73,7 +73,7 @@ namespace BranoTro.InsControl
         /// </summary>
         public bool TemperatureEnabled
         {
-            get { return _insControl.SystemConfig.MgCore.InstalledCoreConfig.ThermalControlUnit.HasThermalControl; }
+            get { return _insControl.SystemConfig.MgCore.HasThermalControl; }
         }
 
         /// <summary>
