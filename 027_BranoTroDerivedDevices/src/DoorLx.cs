@@ -120,13 +120,13 @@ namespace BranoTro.DerivedDevices
                 }
 
                 LCLog.Debug(string.Format("Door Initialize done. Result = {0}", success));
-                _isInitialized = success;
-                if (_isInitialized)
+                if (success)
                 {
                     // The first sensor read replaces NOT_INITIALIZED with OPEN or CLOSED.
-                    CheckDoorState();
+                    success = CheckDoorState();
                 }
-                else
+                _isInitialized = success;
+                if (!_isInitialized)
                 {
                     throw new BranoTroException(SolmetoErrorCodes.DOOR_INIT_FAILURE, "Door initialization failed.", null);
                 }
