@@ -1,6 +1,7 @@
 using BranoTro.DAQmx;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using BrineTo.DataModel;
 using log4net;
@@ -133,9 +134,9 @@ namespace BranoTro.TecTemperature
             }
             foreach (ITecParam param in device.InitialParameterValues)
             {
-                // float.Parse uses the current culture and throws on a malformed default, which
+                // float.Parse uses the invariant culture and throws on a malformed default, which
                 // stops the remaining parameters from being set.
-                SetParameter(device, param, float.Parse(param.DefaultValue));
+                SetParameter(device, param, float.Parse(param.DefaultValue, CultureInfo.InvariantCulture));
             }
             return true;
         }
