@@ -143,6 +143,36 @@ namespace BranoTro.Tests
             Assert.False(session.IsConnected);
         }
 
+        [Fact]
+        public void CameraOpenReply_PublishesItsResult()
+        {
+            var results = new BlockingCollection<object>();
+            _container.Resolve<IEventAggregator>().GetEvent<CameraInitReturnEvent>().Subscribe(r => results.Add(r));
+            // The calibration application runs the central side in calibration mode, which handles camera replies.
+            _container.Resolve<CentralControl>().CalibrationSoftwareMode = true;
+            _instrument.Ping(InstrumentState.Idle);
+            WaitFor(() => _container.Resolve<CentralSystemData>().GetInstrumentByIPAddress(Loopback));
+
+            Assert.True(_instrument.Send(new CommandMessage(CommandType.DEV_CAMERA_OPEN, StatusCode.OK)));
+            Assert.True(results.TryTake(out var opened, TimeSpan.FromSeconds(10)));
+            Assert.Equal(true, opened);
+        }
+
+        [Fact]
+        public void DisconnectTimer_DoesNotFireAfterReconnectOrDisconnect()
+        {
+            int fired = 0;
+            var reconnected = new SessionInsData();
+            reconnected.ConnectInstrument(_ => Interlocked.Increment(ref fired), 1);
+            reconnected.ConnectInstrument(_ => Interlocked.Increment(ref fired), 3);
+            var disconnected = new SessionInsData();
+            disconnected.ConnectInstrument(_ => Interlocked.Increment(ref fired), 1);
+            disconnected.DisconnectInstrument();
+
+            Thread.Sleep(1800);
+            Assert.Equal(0, fired);
+        }
+
         private static T WaitFor<T>(Func<T> probe, int timeoutMs = 10000) where T : class
         {
             var end = DateTime.UtcNow.AddMilliseconds(timeoutMs);
