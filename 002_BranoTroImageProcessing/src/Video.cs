@@ -22,8 +22,10 @@ namespace BranoTro.ImageProcessing
             foreach (Bitmap bitmap in bitmaps)
             {
                 // Each bitmap is converted to a Mat and written as a colour frame, in list order.
-                Mat img = bitmap.ToMat();
-                vw.Write(img);
+                using (Mat img = bitmap.ToMat())
+                {
+                    vw.Write(img);
+                }
             }
             vw.Dispose();
             
@@ -148,8 +150,10 @@ namespace BranoTro.ImageProcessing
 
                 // The 16-bit combined data is converted to 8 bits here, because the writer was
                 // opened for colour frames.
-                Mat img = LxImage.LxImageToCvImage(combined_image, DepthType.Cv8U);
-                vw.Write(img);
+                using (Mat img = LxImage.LxImageToCvImage(combined_image, DepthType.Cv8U))
+                {
+                    vw.Write(img);
+                }
             }
             vw.Dispose();
             
