@@ -394,5 +394,80 @@ namespace BranoTro.Tests
             Assert.InRange(top, 65, 85);
             Assert.Equal(100, top + bottom, 3);
         }
+
+        [Fact]
+        public void Smooth_AveragesEachWindowOfTheInputImage()
+        {
+            LxImage image = NewImage(5, 5, (x, y) => x == 2 && y == 2 ? 90 : 0);
+
+            byte[] data = (byte[])Smoothing.Smooth(image, SmoothMethod.Average, 3).ImageData;
+
+            // Every 3 x 3 window around the bright pixel holds it once: 90 / 9 = 10.
+            for (int y = 1; y <= 3; y++)
+                for (int x = 1; x <= 3; x++)
+                    Assert.Equal(10, data[x + y * 5]);
+        }
+
+        [Fact]
+        public void Convolve2D_SaturatesEightBitSumsOutsideTheByteRange()
+        {
+            LxImage image = NewImage(3, 3, (x, y) => x == 1 && y == 1 ? 200 : (x == 0 && y == 0 ? 250 : 0));
+            double[] sharpen = { 0, 0, 0, 0, 2, 0, 0, 0, 0 };
+            double[] edge = { -1, 0, 0, 0, 0, 0, 0, 0, 0 };
+
+            Assert.Equal(255, ((byte[])Convolution.Convolve2D(image, sharpen, 3, 3, 1, 1).ImageData)[0]);
+            Assert.Equal(0, ((byte[])Convolution.Convolve2D(image, edge, 3, 3, 1, 1).ImageData)[0]);
+        }
+
+        [Fact]
+        public void Median_OfManySamplesSpreadBillionsApart()
+        {
+            double[] nums = Enumerable.Range(0, 1001).Select(i => i == 1000 ? 5e9 : (double)i).ToArray();
+
+            Assert.Equal(500, BranoTro.SignalProcessing.Statistics.Median(nums));
+        }
+
+        [Fact]
+        public void FindPeakOrValley_FitsThreeSamplesForARangeOfOne()
+        {
+            double[] y = Enumerable.Range(0, 21).Select(i => 100 - (i - 10.3) * (i - 10.3)).ToArray();
+
+            Assert.Equal(10.3, BranoTro.SignalProcessing.PeakAndValley.FindPeakOrValley(null, y, true, 1).X, 3);
+        }
+
+        [Fact]
+        public void CrossTalk_TooFewTargetImagesToEstimateLeavesTheImages()
+        {
+            ImagingModeEx green = new ImagingModeEx { Name = ImagingModeName.GreenFluorescence, IsFluorescence = true, PixelResolution = new Point2D(PixelMm, PixelMm) };
+            ImagingModeEx red = new ImagingModeEx { Name = ImagingModeName.RedFluorescence, IsFluorescence = true, PixelResolution = new Point2D(PixelMm, PixelMm) };
+            List<LxImage> images = new List<LxImage>();
+            for (int scan = 1; scan <= 2; scan++)
+                foreach (ImagingModeEx mode in new[] { green, red })
+                {
+                    LxImage image = new LxImage(64, 32, 2, false);
+                    ((ushort[])image.ImageData)[5] = 1000;
+                    image.CaptureMode = mode;
+                    image.ChannelInfo = new ChannelInfo { Channel = 1, ChannelScanIndex = scan, NumberOfScansPerChannel = 2, CartridgeScanIndex = 1 };
+                    images.Add(image);
+                }
+
+            // The first and last target images are not used for the estimate, so two give no sections to fit.
+            CrossTalk.EstimateAndRemoveCrossTalk(images, ImagingModeName.GreenFluorescence, 0.01, 0.5, out Tuple<double, double> values);
+
+            Assert.Null(values);
+            Assert.Equal(1000, ((ushort[])images[1].ImageData)[5]);
+        }
+
+        [Fact]
+        public void SmoothBackground_ExclusionRangeCloseToTheImageEnds()
+        {
+            LxImage background = NewImage(40, 100, (x, y) => 100 + (x + y) % 7);
+
+            // 0.1 to 0.9 mm at 0.01 mm per row: rows 10 to 90, each 10 rows from an image end.
+            LxImage smoothed = AnalysisUtils.SmoothBackground(background, 5, 20, false, 5, new Range(0.1, 0.9));
+
+            Assert.Equal(100, smoothed.ImageHeight);
+            Assert.Equal(40, smoothed.ImageWidth);
+        }
     }
 }
