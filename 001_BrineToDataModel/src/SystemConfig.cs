@@ -233,10 +233,10 @@ namespace BrineTo.DataModel
             // With a null sys_config the existing magnet core calibration is kept.
             if (sys_config != null)
             {
-                MgCore.DetectedFiducials = sys_config?.MgCore?.DetectedFiducials;
-                MgCore.DetectedMagnetNotchPairs = sys_config?.MgCore?.DetectedMagnetNotchPairs;
-                MgCore.CalibrationTime = sys_config?.MgCore?.CalibrationTime;
-                MgCore.CalibratedCoreSN = sys_config?.MgCore?.CalibratedCoreSN;
+                MgCore.DetectedFiducials = sys_config.MgCore?.DetectedFiducials;
+                MgCore.DetectedMagnetNotchPairs = sys_config.MgCore?.DetectedMagnetNotchPairs;
+                MgCore.CalibrationTime = sys_config.MgCore?.CalibrationTime;
+                MgCore.CalibratedCoreSN = sys_config.MgCore?.CalibratedCoreSN;
             }
             return true;
         }

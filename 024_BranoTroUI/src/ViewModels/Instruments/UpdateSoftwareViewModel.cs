@@ -431,7 +431,6 @@ namespace BranoTro.UI.ViewModels.Instruments
                         if (ButtonResult.Cancel == BranoTroMessageBoxes.ShowMessageBoxOKCancel(DialogService, BranoTroStrings.UpdateSoftware_CancelReconnectWait, BranoTroStrings.UpdateSoftware_InstrumentsNotConnected, BranoTroStrings.YesButtonLabel, BranoTroStrings.NoButtonLabel))
                         {
                             OnUpdateComplete(BranoTroStrings.UpdateSoftware_ModuleUpdateFailedMessage);
-                            _intervalTimer.Stop();
                         }
                         else
                         {
