@@ -114,6 +114,8 @@ namespace IxraNo.ViewModels
                 ExperimentVM.UpdateSubMenus -= UpdateSubMenus;
             if (ExperimentVM != null)
                 ExperimentVM.RemoveAnalysisSubMenusIfRequired -= RemoveAnalysisSubMenusIfRequired;
+            if (MenuItemVM != null)
+                MenuItemVM.PropertyChanged -= MenuVM_PropertyChanged;
 
             FractionationPlotModel = null;
             SelectedImageSet = null;
@@ -266,9 +268,9 @@ namespace IxraNo.ViewModels
                 // Only the last density profile of the selected sample is plotted. If the sample
                 // has no analysis data the chart is cleared.
                 UpdateChart(SelectedSampleVM.FractionationAnalysisData?.DensityProfiles.LastOrDefault());
-                // Unlike the lines around it, this access has no null check, so a selected sample
-                // without FractionationAnalysisData throws here.
-                FractionationAnalysisEstimates = SelectedSampleVM.FractionationAnalysisData.SplitlinesAndMetrics;
+                // Like the lines around it, a selected sample without FractionationAnalysisData
+                // leaves the estimates empty.
+                FractionationAnalysisEstimates = SelectedSampleVM.FractionationAnalysisData?.SplitlinesAndMetrics;
                 SelectedFractionationalAnalysisEstimate = SelectedSampleVM.FractionationAnalysisData?.SplitlinesAndMetrics.FirstOrDefault(x => x.IsDefault);
             }
             else
@@ -403,13 +405,16 @@ namespace IxraNo.ViewModels
                 }
                 finally
                 {
-                    ProcessRunning = false;
-                    ExperimentVM.AnalysisRunning = false;
-                    ProcessPercentComplete = 0;
-                    // Menus and images are refreshed in every case, so they reflect the new result
-                    // or its removal.
-                    UpdateSubMenus();
-                    UpdateImageSet();
+                    System.Windows.Application.Current.Dispatcher.Invoke(() =>
+                    {
+                        ProcessRunning = false;
+                        ExperimentVM.AnalysisRunning = false;
+                        ProcessPercentComplete = 0;
+                        // Menus and images are refreshed in every case, so they reflect the new result
+                        // or its removal.
+                        UpdateSubMenus();
+                        UpdateImageSet();
+                    });
                 }
             });
         }
@@ -440,9 +445,9 @@ namespace IxraNo.ViewModels
                 // null when the list is empty; both raise PropertyChanged and route through
                 // SelectedSample.
                 MenuItemVM.SelectedSubView = MenuItemVM.SubViews.FirstOrDefault();
-                // This handler is added on every call, and UpdateSubMenus runs on load, after each
-                // analysis and on removal, so one selection change can run SelectedSample more
-                // than once.
+                // UpdateSubMenus runs on load, after each analysis and on removal, so the handler
+                // is removed before it is added to keep a single subscription.
+                MenuItemVM.PropertyChanged -= MenuVM_PropertyChanged;
                 MenuItemVM.PropertyChanged += MenuVM_PropertyChanged;
             }
         }
