@@ -148,9 +148,9 @@ namespace IxraNo.ViewModels
             }
 
             ZOffsetSelection newSelection = null;
-            // This branch tests SelectedImageSet, not SelectedZOffsetCapture, so with no image set
-            // chosen each tick goes back to the first Z offset.
-            if (SelectedImageSet != null)
+            // This branch tests SelectedImageSet and SelectedZOffsetCapture, so with no image set
+            // or no Z offset chosen each tick goes back to the first Z offset.
+            if (SelectedImageSet != null && SelectedZOffsetCapture != null)
             {
                 // The Z offset timer and the timepoint timer share one direction flag, so starting
                 // one in a direction also changes the direction of the other.
@@ -171,14 +171,13 @@ namespace IxraNo.ViewModels
                 newSelection = ZOffsetCaptures.FirstOrDefault();
             }
 
-            // At the end of the range the timer wraps to the first entry only when auto-restart is
-            // on. Otherwise it stops itself, and a backward run that wraps goes to the first
-            // entry, not the last.
+            // At the end of the range the timer wraps only when auto-restart is on, to the first
+            // entry going forward and to the last entry going backward. Otherwise it stops itself.
             if (newSelection == null)
             {
                 if (AutoStepZOffsetAutoRestart == true)
                 {
-                    newSelection = ZOffsetCaptures.FirstOrDefault();
+                    newSelection = _autoStepTimerForward ? ZOffsetCaptures.FirstOrDefault() : ZOffsetCaptures.OrderBy(x => x.ZOffsetIndex).LastOrDefault();
                 }
             }
 
@@ -220,13 +219,14 @@ namespace IxraNo.ViewModels
                 newImageSet = DisplayImageSets.FirstOrDefault();
             }
 
-            // Running off either end either wraps to the first set or stops the timer, and the
-            // shared VideoProcessRunning flag is cleared with it.
+            // Running off either end either wraps (to the first set going forward, to the last set
+            // going backward) or stops the timer, and the shared VideoProcessRunning flag is
+            // cleared with it.
             if (newImageSet == null)
             {
                 if (AutoStepAutoRestart == true)
                 {
-                    newImageSet = DisplayImageSets.FirstOrDefault();
+                    newImageSet = _autoStepTimerForward ? DisplayImageSets.FirstOrDefault() : DisplayImageSets.OrderBy(x => x.ImageSetIndex).LastOrDefault();
                 }
             }
 
@@ -492,9 +492,9 @@ namespace IxraNo.ViewModels
                 _selectedZOffsetCapture = value;
                 SelectedZOffset = _selectedZOffsetCapture?.ZOffsetIndex;
                 // The chosen Z offset is remembered per run step by StepGUID, so going back to a
-                // step brings back its depth. This needs _selectedImageStep to be non-null
-                // whenever a capture is assigned.
-                _selectedStepZOffsetIndex[_selectedImageStep.StepGUID] = _selectedZOffsetCapture?.ZOffsetIndex;
+                // step brings back its depth. Nothing is remembered while no step is selected.
+                if (_selectedImageStep != null)
+                    _selectedStepZOffsetIndex[_selectedImageStep.StepGUID] = _selectedZOffsetCapture?.ZOffsetIndex;
 
                 OnPropertyChanged(nameof(SelectedZOffsetCapture));
             }
@@ -555,7 +555,7 @@ namespace IxraNo.ViewModels
 
             // The remembered depth for the step is used when there is one. If that index no longer
             // exists in this set, the selection becomes null and not the first entry.
-            if (_selectedStepZOffsetIndex.ContainsKey(_selectedImageStep.StepGUID))
+            if (_selectedImageStep != null && _selectedStepZOffsetIndex.ContainsKey(_selectedImageStep.StepGUID))
             {
                 SelectedZOffsetCapture = zOffsets.FirstOrDefault(x => x.ZOffsetIndex == _selectedStepZOffsetIndex[_selectedImageStep.StepGUID]);
             }
@@ -573,7 +573,7 @@ namespace IxraNo.ViewModels
             // The timepoint list is shown when there are several timepoints, or when there is at
             // most one depth, so that at least one list is always visible when the depth list is
             // hidden.
-            ShowImageSetList = DisplayImageSets.Count() > 1 || ZOffsetCaptures.Count() <= 1;
+            ShowImageSetList = (DisplayImageSets?.Count() ?? 0) > 1 || ZOffsetCaptures.Count() <= 1;
         }
 
         /// <summary>
@@ -642,14 +642,14 @@ namespace IxraNo.ViewModels
 
                         MinimumZoomLevel = 0;
 
-                        // This reads _selectedImageSet right after SelectedImageSet is set, so it
-                        // depends on that assignment giving a non-null set.
-                        if (_selectedImageSet.StepID == "ASPIRATE_SAMPLES")
+                        // This reads _selectedImageSet right after SelectedImageSet is set, and
+                        // skips the check when that assignment gives no set.
+                        if (_selectedImageSet?.StepID == "ASPIRATE_SAMPLES")
                         {
                             // When the aspirate step holds more than one channel, the view is a
                             // composite, so zoom level 0 is not allowed and all channels are
                             // shown.
-                            var channelCount = _selectedImageSet.Images.Select(x => x.ChannelInfo.Channel).Distinct().Count();
+                            var channelCount = _selectedImageSet.Images.Where(x => x.ChannelInfo != null).Select(x => x.ChannelInfo.Channel).Distinct().Count();
                             if (channelCount > 1)
                             {
                                 //We have composite image, set minimum zoom level to 1
@@ -878,6 +878,7 @@ namespace IxraNo.ViewModels
             // The set on view before recording is kept so that it can be put back once recording
             // ends, whether it finished, failed or was cancelled.
             var currentSelectedImageSet = SelectedImageSet;
+            bool videoCreationFailed = false;
 
             // The short delay lets the progress display and the cancel button show before the
             // recording work starts.
@@ -939,17 +940,18 @@ namespace IxraNo.ViewModels
             }
             catch (Exception)
             {
+                videoCreationFailed = true;
                 ToastNotifications.ShowErrorToast(BranoTroStrings.ERROR_VideoCreationFailed, false);
             }
             finally
             {
-                // The finally block runs after the catch as well, so a failed recording that was
-                // not cancelled still shows the success toast after the error toast.
+                // The finally block runs after the catch as well, so the success toast is only
+                // shown when the recording was neither cancelled nor failed.
                 if (_cancelMovieCreation.IsCancellationRequested == true)
                 {
                     ToastNotifications.ShowInfoToast(BranoTroStrings.NOTIFICATION_VideoUserCanceled, true);
                 }
-                else
+                else if (!videoCreationFailed)
                 {
                     ToastNotifications.ShowInfoToast(string.Format(BranoTroStrings.SUCCESS_VideoCreation, path), true);
                 }
