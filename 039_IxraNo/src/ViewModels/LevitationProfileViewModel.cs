@@ -170,6 +170,11 @@ namespace IxraNo.ViewModels
                 ExperimentVM.RemoveAnalysisSubMenusIfRequired -= RemoveAnalysisSubMenusIfRequired;
             }
 
+            if (MenuItemVM != null)
+            {
+                MenuItemVM.PropertyChanged -= MenuVM_PropertyChanged;
+            }
+
             TranformedPlotModel = null;
             LevitationImageSet = null;
             VisibleSamples = null;
@@ -733,6 +738,7 @@ namespace IxraNo.ViewModels
 
                 MenuItemVM.SubViews = subViews;
                 MenuItemVM.SelectedSubView = MenuItemVM.SubViews.FirstOrDefault();
+                MenuItemVM.PropertyChanged -= MenuVM_PropertyChanged;
                 MenuItemVM.PropertyChanged += MenuVM_PropertyChanged;
             }
         }
@@ -964,12 +970,15 @@ namespace IxraNo.ViewModels
                 }
                 finally
                 {
-                    ProcessRunning = false;
-                    ExperimentVM.AnalysisRunning = false;
-                    ProcessPercentComplete = 0;
-                    UpdateSubMenus();
-                    var sampleVM = ExperimentRunDataVM.Samples.Where(x => x.LevitationResult != null).FirstOrDefault();
-                    SelectSampleChannel(sampleVM?.Channel);
+                    Application.Current.Dispatcher.Invoke(() =>
+                    {
+                        ProcessRunning = false;
+                        ExperimentVM.AnalysisRunning = false;
+                        ProcessPercentComplete = 0;
+                        UpdateSubMenus();
+                        var sampleVM = ExperimentRunDataVM.Samples.Where(x => x.LevitationResult != null).FirstOrDefault();
+                        SelectSampleChannel(sampleVM?.Channel);
+                    });
                 }
             });
         }
