@@ -121,6 +121,9 @@ namespace IxraNo.ViewModels {
             if (ExperimentVM != null) {
                 ExperimentVM.RemoveAnalysisSubMenusIfRequired -= RemoveAnalysisSubMenusIfRequired;
             }
+            if (MenuItemVM != null) {
+                MenuItemVM.PropertyChanged -= MenuVM_PropertyChanged;
+            }
 
             FlourescencePlotModel = null;
             SelectedImageSet = null;
@@ -512,8 +515,8 @@ namespace IxraNo.ViewModels {
             ProcessPercentComplete = 0;
             ProcessMessage = BranoTroStrings.ProfileAnalysisRunning;
             analysis.ReportProgress += AnalysisProgress;
-            // The analysis runs off the calling thread, so everything that follows, including the
-            // property updates, happens on a worker thread.
+            // The analysis runs off the calling thread, on a worker thread; the updates in finally
+            // go back to the UI thread.
             Task.Run(async () => {
                 try {
                     var results = analysis.AnalyzeRun(ExperimentRunDataVM.ExperimentRunData.ExperimentData);
@@ -539,14 +542,20 @@ namespace IxraNo.ViewModels {
                     ExperimentRunDataVM.SetProfileAnalysisResult(null);
                     ToastNotifications.ShowErrorToast(string.Format(BranoTroStrings.ProfileAnalysisError, ExperimentRunDataVM.ExperimentName, ex.Message));
                 } finally {
-                    ProcessRunning = false;
-                    ExperimentVM.AnalysisRunning = false;
-                    ProcessPercentComplete = 0;
-                    UpdateSubMenus();
-                    // After success or failure, the sub menus, the selection and the images are
-                    // rebuilt from whatever result is now stored.
-                    SelectedSample(ExperimentRunDataVM.Samples.Where(x => x.FluorescenceProfileResult != null).FirstOrDefault()?.Channel);
-                    UpdateImageSet();
+                    System.Windows.Application.Current.Dispatcher.Invoke(() => {
+                        try {
+                            ProcessRunning = false;
+                            ExperimentVM.AnalysisRunning = false;
+                            ProcessPercentComplete = 0;
+                            UpdateSubMenus();
+                            // After success or failure, the sub menus, the selection and the images are
+                            // rebuilt from whatever result is now stored.
+                            SelectedSample(ExperimentRunDataVM.Samples.Where(x => x.FluorescenceProfileResult != null).FirstOrDefault()?.Channel);
+                            UpdateImageSet();
+                        } catch (Exception ex) {
+                            LCLog.Error(ex.Message, ex);
+                        }
+                    });
                 }
             });
         }
@@ -597,6 +606,7 @@ namespace IxraNo.ViewModels {
 
                 MenuItemVM.SubViews = subViews;
                 MenuItemVM.SelectedSubView = MenuItemVM.SubViews.FirstOrDefault();
+                MenuItemVM.PropertyChanged -= MenuVM_PropertyChanged;
                 MenuItemVM.PropertyChanged += MenuVM_PropertyChanged;
             }
         }
