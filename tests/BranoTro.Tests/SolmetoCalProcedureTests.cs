@@ -77,6 +77,8 @@ namespace BranoTro.Tests
             public IEventAggregator Events => Container.Resolve<IEventAggregator>();
             public ISolmetoCalResults Results => Container.Resolve<ISolmetoCalResults>();
             public CentralControl Central => Container.Resolve<CentralControl>();
+            /// <summary>The last message either way and the instrument's own state, for a reply that never came.</summary>
+            public string Describe() => "last " + Session?.StatusText + "instrument: " + _instrument.Describe();
 
             public void Start(CalibrationDataTests.CalibrationData data)
             {
@@ -174,7 +176,7 @@ namespace BranoTro.Tests
             {
                 start();
                 if (!gate.Wait(wait ?? Wait))
-                    Assert.Fail(typeof(TEvent).Name + " never came: " + _bench.Session.CalibrationText + _bench.Session.SensorsText + _bench.Session.ImageStatusText);
+                    Assert.Fail(typeof(TEvent).Name + " never came: " + _bench.Session.CalibrationText + _bench.Session.SensorsText + _bench.Session.ImageStatusText + _bench.Describe());
                 return answer[0];
             }
             finally
