@@ -1,5 +1,5 @@
 // Stand-in for the LanleVan camera API (device SDK): no hardware here; written from this repo's callers.
-// Compiled into 008_LanleVan's LanleVan assembly (008 holds the SDK's enums and structs and itself calls Api.BytesPerPixel).
+// Compiled into the LanleVan project's assembly (which holds the SDK's enums and structs and itself calls Api.BytesPerPixel).
 using System;
 
 namespace LanleVan

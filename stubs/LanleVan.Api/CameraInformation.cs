@@ -1,5 +1,5 @@
 // Stand-in for the LanleVan camera API (device SDK): no hardware here; written from this repo's callers.
-// Compiled into 008_LanleVan's LanleVan assembly, next to the SDK structs 008 already holds.
+// Compiled into the LanleVan project's assembly, next to the SDK structs it already holds.
 using System;
 using System.Runtime.InteropServices;
 

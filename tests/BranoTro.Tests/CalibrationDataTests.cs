@@ -39,7 +39,7 @@ namespace BranoTro.Tests
     public class CalibrationDataTests
     {
         /// <summary>
-        /// The shipped gartatro settings file (014_SolmetoCal/Config) with its history folders pointed at a
+        /// The shipped gartatro settings file (SolmetoCal/Config) with its history folders pointed at a
         /// temp folder, and the app's data services registered as SolmetoCal's App does.
         /// </summary>
         public class CalibrationData : IDisposable
@@ -54,7 +54,7 @@ namespace BranoTro.Tests
                 History = Path.Combine(Root, "History");
                 Directory.CreateDirectory(History);
 
-                var shipped = File.ReadAllText(FindShipped("014_SolmetoCal/Config/gartatro.xml"));
+                var shipped = File.ReadAllText(FindShipped("SolmetoCal/Config/gartatro.xml"));
                 shipped = shipped.Replace(@"C:\SolmetoCal\History", History);
                 var settings = Path.Combine(Root, "gartatro.xml");
                 File.WriteAllText(settings, shipped);

@@ -27,9 +27,9 @@ namespace BranoTro.Tests
         {
             string bin = AppDomain.CurrentDomain.BaseDirectory;
             var dir = new DirectoryInfo(bin);
-            while (!Directory.Exists(Path.Combine(dir.FullName, "032_SolmetoCalUI")))
+            while (!Directory.Exists(Path.Combine(dir.FullName, "SolmetoCal.UI")))
                 dir = dir.Parent;
-            string views = Path.Combine(dir.FullName, "032_SolmetoCalUI", "src", "Views");
+            string views = Path.Combine(dir.FullName, "SolmetoCal.UI", "src", "Views");
             string packages = Environment.GetEnvironmentVariable("NUGET_PACKAGES")
                 ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".nuget", "packages");
             string wpf = Path.Combine(Directory.GetDirectories(Path.Combine(packages, "microsoft.netframework.referenceassemblies.net48"))[0],
