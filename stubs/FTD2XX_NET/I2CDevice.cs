@@ -1,5 +1,5 @@
 // Stand-in for FTDI FTD2XX_NET (device SDK): no hardware here; written from this repo's callers.
-// 018 FtdiDevice uses the wrapper's FTDI class under the name I2CDevice, unqualified in namespace BranoTro.FTDI.
+// BranoTro.FTDI FtdiDevice uses the wrapper's FTDI class under the name I2CDevice, unqualified in namespace BranoTro.FTDI.
 using System;
 
 namespace BranoTro.FTDI

@@ -5,7 +5,7 @@ using System;
 namespace LanleVan
 {
     /// <summary>
-    /// The camera API entry points that 008 and 022 PxCamera call. No camera is attached here:
+    /// The camera API entry points that LanleVan and BranoTro.SolmetoCamera PxCamera call. No camera is attached here:
     /// Initialize reports NoCameraError, and every call that needs a camera handle reports
     /// InvalidHandleError, because no handle is ever issued. IsSuccess and BytesPerPixel need no
     /// camera and work.

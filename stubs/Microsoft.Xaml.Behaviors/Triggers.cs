@@ -1,6 +1,6 @@
 // Stand-in for Microsoft.Xaml.Behaviors.Wpf triggers and actions (Interaction.Triggers,
 // TriggerBase, EventTrigger, TriggerAction, TriggerAction<T>), written from this repo's callers:
-// 014's CloseTriggerAction derives from TriggerAction<Button> and is attached in XAML with
+// SolmetoCal's CloseTriggerAction derives from TriggerAction<Button> and is attached in XAML with
 // <i:Interaction.Triggers><i:EventTrigger EventName="Click"> ... </i:EventTrigger>.
 using System;
 using System.Collections.ObjectModel;

@@ -1,5 +1,5 @@
 // Stand-in for Ookii.Dialogs.Wpf's VistaOpenFileDialog and VistaSaveFileDialog: the file pickers
-// 014 SolmetoCal opens (Title, DefaultExt, Filter, FileName, ShowDialog), shown by the
+// SolmetoCal opens (Title, DefaultExt, Filter, FileName, ShowDialog), shown by the
 // Microsoft.Win32 open and save dialogs.
 using Microsoft.Win32;
 

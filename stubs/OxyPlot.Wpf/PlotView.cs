@@ -1,4 +1,4 @@
-// Stand-in for OxyPlot.Wpf's PlotView: the control that 039 IxraNo's Fractionation, LevitationProfile and
+// Stand-in for OxyPlot.Wpf's PlotView: the control that IxraNo's Fractionation, LevitationProfile and
 // ProfileAnalysis views bind their view models' PlotModels to, through its Model property. The model is
 // only held; no renderer draws it.
 using System.Windows;

@@ -1,5 +1,5 @@
-// Stand-in for ScottPlot 4's Alignment, Orientation and MarkerShape enums (members used by 032 LineChart and
-// the ScottPlotMarkerShape numbers of 034 LineChartMarkerShape).
+// Stand-in for ScottPlot 4's Alignment, Orientation and MarkerShape enums (members used by SolmetoCal.UI LineChart and
+// the ScottPlotMarkerShape numbers of BranoTro.Common LineChartMarkerShape).
 namespace ScottPlot
 {
     public enum Alignment

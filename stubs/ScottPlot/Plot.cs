@@ -1,5 +1,5 @@
 // Stand-in for ScottPlot 4's Plot: title, axis labels, legend, palette, scatter series, tooltip, axis limits,
-// pixel mapping and rendering into a System.Drawing bitmap (the calls 032 LineChart makes).
+// pixel mapping and rendering into a System.Drawing bitmap (the calls SolmetoCal.UI LineChart makes).
 using System;
 using System.Collections.Generic;
 using System.Drawing;

@@ -1,4 +1,4 @@
-// Stand-in for ScottPlot 4's ScottPlot.Plottable types used by 032 LineChart: ScatterPlot and Tooltip.
+// Stand-in for ScottPlot 4's ScottPlot.Plottable types used by SolmetoCal.UI LineChart: ScatterPlot and Tooltip.
 using System;
 using System.Drawing;
 

@@ -1,5 +1,5 @@
 // Stand-in for Spire.Pdf, handing the work to PDFsharp; written from this repo's callers.
-// Spire.Pdf.Graphics as 037 BranoTro.Reports uses it: fonts, brushes, pens, string formats, images and the
+// Spire.Pdf.Graphics as BranoTro.Reports uses it: fonts, brushes, pens, string formats, images and the
 // canvas, whose Draw* calls are recorded and replayed on a PDFsharp XGraphics when the document is saved.
 using System;
 using System.Collections.Generic;

@@ -1,5 +1,5 @@
 // Stand-in for Spire.Pdf, handing the work to PDFsharp; written from this repo's callers.
-// Spire.Pdf.Grid as 037 PDFReportGenerator uses it: a grid of styled cells drawn at a point, rows as high as
+// Spire.Pdf.Grid as BranoTro.Reports PDFReportGenerator uses it: a grid of styled cells drawn at a point, rows as high as
 // their wrapped text plus padding.
 using System.Collections.Generic;
 using System.Drawing;

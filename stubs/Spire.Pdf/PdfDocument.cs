@@ -1,5 +1,5 @@
 // Stand-in for Spire.Pdf, handing the work to PDFsharp; written from this repo's callers.
-// Spire.Pdf document model as 037 BranoTro.Reports uses it: a document with page settings, page templates
+// Spire.Pdf document model as BranoTro.Reports uses it: a document with page settings, page templates
 // (header/footer/side bands) and pages whose canvases record drawing; SaveToFile renders everything with PDFsharp.
 using System;
 using System.Collections.Generic;

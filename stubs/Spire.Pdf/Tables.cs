@@ -1,5 +1,5 @@
 // Stand-in for Spire.Pdf, handing the work to PDFsharp; written from this repo's callers.
-// Spire.Pdf.Tables as 037 ReportGeneratorSolmetoCal uses it: a table over a string[][] data source whose first
+// Spire.Pdf.Tables as BranoTro.Reports ReportGeneratorSolmetoCal uses it: a table over a string[][] data source whose first
 // rows may be the header, drawn into a rectangle; when it does not fit it either fails (AllowCrossPages false)
 // or continues on new pages of the same document, repeating the header.
 using System;

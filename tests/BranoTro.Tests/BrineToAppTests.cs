@@ -26,7 +26,7 @@ namespace BranoTro.Tests
     }
 
     /// <summary>
-    /// The instrument app's main-screen view model (003 MainWindowViewModel) over the singletons
+    /// The instrument app's main-screen view model (BrineTo MainWindowViewModel) over the singletons
     /// App.RegisterTypes registers: the context button (OKCommand) sends the protocol Next command
     /// to a real InstrumentControl, which applies it to the running ProtocolEngine; it unlocks a
     /// locked instrument and acknowledges the test button. The view model is built without a region

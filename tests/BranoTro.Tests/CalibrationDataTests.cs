@@ -31,7 +31,7 @@ namespace BranoTro.Tests
     }
 
     /// <summary>
-    /// SolmetoCal's calibration data (028) and cartridge hardware (030): limits from the shipped settings
+    /// SolmetoCal's calibration data (SolmetoCal.DataModel) and cartridge hardware (SolmetoCal.Hardware): limits from the shipped settings
     /// file, the JSON result and device stores in a temp history folder, reports to PDF, thermal step
     /// evaluation and the temperature cartridge calibration on the simulated NI card.
     /// </summary>

@@ -24,7 +24,7 @@ using Xunit;
 namespace BranoTro.Tests
 {
     /// <summary>
-    /// The central workstation (029) on a fresh install: only the files it ships, found where its output puts them
+    /// The central workstation (BranoTro) on a fresh install: only the files it ships, found where its output puts them
     /// (Config/DefaultConfig.json, Protocols, Protocols/Configuration, Cartridges), with the cartridge definitions
     /// copied to its data folder and, for a run on one machine, the user's Config.json made from DefaultConfig.json
     /// with the host on 127.0.0.1, as the README says. The start path is ShellViewModel's load command itself; the
@@ -48,7 +48,7 @@ namespace BranoTro.Tests
         {
             int hostPort = InstrumentControlTests.FreePort();
             int instrumentPort = InstrumentControlTests.FreePort();
-            // The instrument, and the central program's registrations (029 App.RegisterTypes) in the same container.
+            // The instrument, and the central program's registrations (BranoTro App.RegisterTypes) in the same container.
             _container = InstrumentLinkTests.StartInstrumentAndCentral(hostPort, instrumentPort, out _centralScanLines);
             _instrument = _container.Resolve<InstrumentControl>();
             _central = _container.Resolve<CentralSystemData>();

@@ -272,7 +272,7 @@ namespace BranoTro.Tests
                 var binding = new NetTcpBinding();
                 binding.Security.Mode = SecurityMode.None;
                 binding.MaxReceivedMessageSize = int.MaxValue;
-                binding.TransferMode = TransferMode.Streamed; // as 007/013 bind the link
+                binding.TransferMode = TransferMode.Streamed; // as BranoTro.RmConnector/BranoTro.CtConnector bind the link
                 return binding;
             }
 

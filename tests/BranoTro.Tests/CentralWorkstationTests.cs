@@ -29,10 +29,10 @@ namespace BranoTro.Tests
     }
 
     /// <summary>
-    /// The central workstation's jobs below its screens, as the 024 view models drive them, over
-    /// CentralControl (021) with the instrument link replaced by a connector that records what would be
+    /// The central workstation's jobs below its screens, as the BranoTro.UI view models drive them, over
+    /// CentralControl (BranoTro.CntControl) with the instrument link replaced by a connector that records what would be
     /// sent: starting a set-up run, the run history over runs saved by the disk provider, and pairing
-    /// an instrument. (The 024 view models themselves cannot load under Mono: BaseViewModel's
+    /// an instrument. (The BranoTro.UI view models themselves cannot load under Mono: BaseViewModel's
     /// SaveImageFile names BitmapSource, a PresentationCore type.)
     /// </summary>
     [Collection("CentralWorkstation")]

@@ -11,7 +11,7 @@ using Xunit;
 namespace BranoTro.Tests
 {
     /// <summary>
-    /// 001 SystemConfig with the shipped Config files, and 015 CentralSystemData.
+    /// BrineTo.DataModel SystemConfig with the shipped Config files, and BranoTro.DataModel CentralSystemData.
     /// </summary>
     public class DataModelTests
     {

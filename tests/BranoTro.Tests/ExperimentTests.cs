@@ -95,7 +95,7 @@ namespace BranoTro.Tests
         }
 
         /// <summary>
-        /// The completed-run review (036 ExperimentCompletedRunVM) builds its step list once, so
+        /// The completed-run review (BranoTro.Experiment.UI ExperimentCompletedRunVM) builds its step list once, so
         /// saving a run whose steps have no image sets keeps one entry per protocol step.
         /// </summary>
         [Fact]
@@ -114,7 +114,7 @@ namespace BranoTro.Tests
         {
             string path = _provider.SaveExperiment(NewExperiment());
 
-            // The run file keeps the members' own names; the run PDF's summary row (037
+            // The run file keeps the members' own names; the run PDF's summary row (BranoTro.Reports
             // PDFReportGenerator) shows RunTemperatureName of the loaded run.
             string json = File.ReadAllText(path);
             Assert.Contains("\"RunTemperature\": \"Ambient\"", json);

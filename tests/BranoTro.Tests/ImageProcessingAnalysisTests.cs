@@ -13,7 +13,7 @@ using Xunit;
 namespace BranoTro.Tests
 {
     /// <summary>
-    /// 002 image processing and 026 run analysis on synthetic images made here.
+    /// BranoTro.ImageProcessing image processing and BranoTro.Analysis run analysis on synthetic images made here.
     /// </summary>
     public class ImageProcessingAnalysisTests
     {

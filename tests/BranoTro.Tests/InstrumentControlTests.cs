@@ -24,7 +24,7 @@ using Xunit;
 namespace BranoTro.Tests
 {
     /// <summary>
-    /// InstrumentControl as the instrument program (003 App) sets it up: the same container registrations,
+    /// InstrumentControl as the instrument program (BrineTo App) sets it up: the same container registrations,
     /// running.xml in the application data folder marking every device simulated, the shipped SystemConfig.json,
     /// INITIALIZE run first and later commands queued through InsertCommand. Replies to the central PC are
     /// taken by a recording IRmConnector, or by RmConnectorWrapper's own WCF server on 127.0.0.1.
@@ -49,7 +49,7 @@ namespace BranoTro.Tests
         }
 
         /// <summary>
-        /// The registrations of 003's App.RegisterTypes (Prism adds the event aggregator), with running.xml
+        /// The registrations of BrineTo's App.RegisterTypes (Prism adds the event aggregator), with running.xml
         /// copied where LoadDeviceSimulationFile reads it and the shipped SystemConfig.json installed where
         /// the instrument reads it, with the simulated delays shortened.
         /// </summary>
@@ -405,7 +405,7 @@ namespace BranoTro.Tests
             var binding = new NetTcpBinding();
             binding.Security.Mode = SecurityMode.None;
             binding.MaxReceivedMessageSize = int.MaxValue;
-            binding.TransferMode = TransferMode.Streamed; // as 007/013 bind the link
+            binding.TransferMode = TransferMode.Streamed; // as BranoTro.RmConnector/BranoTro.CtConnector bind the link
             return binding;
         }
 

@@ -24,7 +24,7 @@ namespace BranoTro.Tests
 {
     /// <summary>
     /// The imaging and door steps of a run on the simulated instrument, set up as InstrumentControlTests sets it up
-    /// (003's registrations, running.xml, the shipped SystemConfig.json and its SimulationImages frames).
+    /// (BrineTo's registrations, running.xml, the shipped SystemConfig.json and its SimulationImages frames).
     /// </summary>
     [Collection("UnityIoC.AppContainer")]
     public class InstrumentImagingTests : IDisposable

@@ -35,7 +35,7 @@ namespace BranoTro.Tests
             Action<object> onConfiguration = _ => configured.Set();
             try
             {
-                // As the instrument edit screen (024 EditViewModel) saves a new name.
+                // As the instrument edit screen (BranoTro.UI EditViewModel) saves a new name.
                 session.InstrumentProductInfo.InstrumentName = renamed;
                 central.UpdateInstrumentUserSettings(session.InstrumentID);
 
@@ -69,7 +69,7 @@ namespace BranoTro.Tests
             var toasts = new NotificationsViewModel();
             try
             {
-                // As the instrument tile's log download (024 InstrumentViewModel) sends it.
+                // As the instrument tile's log download (BranoTro.UI InstrumentViewModel) sends it.
                 var request = new CommandMessage(CommandType.DownloadLogFiles);
                 request.CommandParams[ApiConstants.apiKeys[ParamsId.FullPathDownload]] = target;
                 request.TargetIPAddress = session.IPAddress;

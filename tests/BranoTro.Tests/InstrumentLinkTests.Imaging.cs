@@ -29,7 +29,7 @@ namespace BranoTro.Tests
             Assert.True(SpinWait.SpinUntil(() => engine.ActiveProtocol?.GetActiveProtocolStep()?.GetActiveProtocolOperation()?.NextCommand.Enabled == true, Wait));
             var operation = WaitFor(() => session.ActiveProtocolOperation?.OperationID == "review" ? session.ActiveProtocolOperation : null);
 
-            // As 024 ImagingViewModel.SendNextMessage sends the user's "next".
+            // As BranoTro.UI ImagingViewModel.SendNextMessage sends the user's "next".
             var msg = new CommandMessage(CommandType.ResetOperation);
             msg.CommandParams.Add(ApiConstants.apiKeys[ParamsId.OperationGuid], operation.GUID.ToString());
             msg.CommandParamObjects.Add(ApiConstants.apiKeys[ParamsId.SplitLineValues], new List<double> { 12.5 });

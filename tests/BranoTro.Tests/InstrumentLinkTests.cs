@@ -64,7 +64,7 @@ namespace BranoTro.Tests
 
         /// <summary>
         /// The instrument program (devices simulated, initialized, the central PC looked for at 127.0.0.1 on
-        /// <paramref name="hostPort"/>), then the central program's registrations (021 CentralControl, 013 connector)
+        /// <paramref name="hostPort"/>), then the central program's registrations (BranoTro.CntControl CentralControl, BranoTro.CtConnector connector)
         /// in the same process and container. Both programs share this process: from then on the instrument reads its
         /// scan lines from the central program's folders, where they are installed (<paramref name="centralScanLines"/>).
         /// </summary>

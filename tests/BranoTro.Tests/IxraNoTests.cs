@@ -15,7 +15,7 @@ namespace BranoTro.Tests
     /// <summary>
     /// IxraNo's licence path below the WPF layer: the key checks LicenseController.ProcessLicense runs
     /// (TalraLin's ActivationKey and DataEncryption), the licence it keeps when a key is refused
-    /// (034 FeatureLicense), and TalraLin's web API against the always-refusing stand-in server.
+    /// (BranoTro.Common FeatureLicense), and TalraLin's web API against the always-refusing stand-in server.
     /// No valid key is built: every key here is one the checks must refuse.
     /// </summary>
     public class IxraNoTests

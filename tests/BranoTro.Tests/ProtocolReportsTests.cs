@@ -17,7 +17,7 @@ using Xunit;
 namespace BranoTro.Tests
 {
     /// <summary>
-    /// A small protocol run through ProtocolEngine the way 011's ConfigureProtocolEngine sets it up
+    /// A small protocol run through ProtocolEngine the way BranoTro.InsControl's ConfigureProtocolEngine sets it up
     /// (protocol logger, one handler per operation type, user-attention handlers), and NEXT/GOTO/BACK/CANCEL
     /// applied as .4's protocol commands apply them.
     /// </summary>

@@ -245,7 +245,7 @@ namespace BranoTro.Tests
         }
 
         /// <summary>
-        /// Runs 014's shipped TCMControlTest.json (installed next to the binaries), holds cut to 3 s and changed by <paramref name="change"/>, on the
+        /// Runs SolmetoCal's shipped TCMControlTest.json (installed next to the binaries), holds cut to 3 s and changed by <paramref name="change"/>, on the
         /// simulated instrument as the TCM screen does (inline, step-wise), judging each finished step as the screen
         /// does. Returns the executed protocol and each step's (name, passed, text).
         /// </summary>

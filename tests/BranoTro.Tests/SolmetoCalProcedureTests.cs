@@ -28,11 +28,11 @@ namespace BranoTro.Tests
 {
     /// <summary>
     /// SolmetoCal's commissioning procedures from the command that starts them to the judged, stored result, one per
-    /// family, against the simulated instrument (011) on loopback. The procedure view models (032 ViewModels/Calibration,
+    /// family, against the simulated instrument (BranoTro.InsControl) on loopback. The procedure view models (SolmetoCal.UI ViewModels/Calibration,
     /// SensorsViewModel, ...) all derive from BaseCalibrationViewModel, whose live image field is a PresentationCore
     /// BitmapImage, so Mono cannot load them: each test drives the next level down as those view models do: CalManager
     /// and CentralControl's calibration branch send the start command, the branch's return event carries the
-    /// instrument's answer, and the procedure's 028 result is judged against 028's limits and stored in the results
+    /// instrument's answer, and the procedure's SolmetoCal.DataModel result is judged against SolmetoCal.DataModel's limits and stored in the results
     /// repository, then read back.
     /// </summary>
     [Collection("CalibrationData")]

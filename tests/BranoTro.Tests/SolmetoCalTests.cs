@@ -29,9 +29,9 @@ using Xunit;
 namespace BranoTro.Tests
 {
     /// <summary>
-    /// SolmetoCal's screens below their views (032): an instrument's checklist built from its stored results, the
+    /// SolmetoCal's screens below their views (SolmetoCal.UI): an instrument's checklist built from its stored results, the
     /// checklist's routes to the test screens, the devices records edited and signed, a custom report template built
-    /// and run to PDF, and the connection and light source screens driving the simulated instrument (011) over the
+    /// and run to PDF, and the connection and light source screens driving the simulated instrument (BranoTro.InsControl) over the
     /// loopback link. Shares the calibration data fixture (settings file and history folder in a temp folder), whose
     /// collection runs alone because of the process-wide statics.
     /// </summary>
@@ -214,7 +214,7 @@ namespace BranoTro.Tests
         [Fact]
         public void ConnectionAndLightSourceScreens_DriveTheSimulatedInstrument_OverLoopback()
         {
-            // The simulated instrument (011, every device simulated) runs in its own application domain, since both
+            // The simulated instrument (BranoTro.InsControl, every device simulated) runs in its own application domain, since both
             // programs keep their container and environment in process-wide statics.
             var domain = AppDomain.CreateDomain("SimulatedInstrument", null, new AppDomainSetup
             {
@@ -267,7 +267,7 @@ namespace BranoTro.Tests
         }
 
         /// <summary>
-        /// The instrument program's start-up as 003's App does it (InstrumentControlTests.StartInstrumentApp), looking
+        /// The instrument program's start-up as BrineTo's App does it (InstrumentControlTests.StartInstrumentApp), looking
         /// for the calibration PC on 127.0.0.1 at the given port. The instrument serves its own end on the address it
         /// picks for itself (the first local IPv4 address that is not a central PC address), as it does on the bench.
         /// </summary>

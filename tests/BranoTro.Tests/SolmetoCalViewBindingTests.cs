@@ -10,7 +10,7 @@ using Xunit;
 namespace BranoTro.Tests
 {
     /// <summary>
-    /// SolmetoCal's calibration and commissioning screens (032 Views) are bound to the view models that Prism's
+    /// SolmetoCal's calibration and commissioning screens (SolmetoCal.UI Views) are bound to the view models that Prism's
     /// ViewModelLocator wires to them by name (X.Views.NameView -> X.ViewModels.NameViewModel). WPF does not run here,
     /// so the XAML is read from the source tree as XML and each binding is checked against the view model type. The view
     /// models name WPF types (BitmapImage) that Mono cannot load, so they are read in the reflection-only context, with
