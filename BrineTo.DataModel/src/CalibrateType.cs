@@ -21,7 +21,7 @@ namespace BrineTo.DataModel
         PressureSensors,
         AutofocusScores,
         FidJigTest,
-        // Names used by 032 (SolmetoCal calibration view models and CalManager).
+        // Names used by the SolmetoCal calibration view models and CalManager.
         CoreMagnetCartridge = FidJigTest + 1,
         OpticalBackground,
         Periscope,

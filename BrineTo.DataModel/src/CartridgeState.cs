@@ -10,14 +10,14 @@ namespace BrineTo.DataModel
         Error,
         In,
         Out,
-        // Names used by 027 (CartridgeLx, CartridgeControl), 011 (SampleProcessorLx) and 021 (CentralControl).
+        // Names used by CartridgeLx, CartridgeControl, SampleProcessorLx and CentralControl.
         NOT_INITIALIZED = Uninitialized,
         UNDEFINED = Uninitialized,
         ERROR = Error,
         INSTALLED = In,
         Inserted = In,
         REMOVED = Out,
-        // Names used by 032 (SensorsViewModel).
+        // Names used by SensorsViewModel.
         Invalid = Uninitialized,
     }
 }

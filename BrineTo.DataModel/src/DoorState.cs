@@ -10,14 +10,14 @@ namespace BrineTo.DataModel
         Error,
         Open,
         Close,
-        // Names used by 027 (DoorLx, DoorControl), 011 (HousingLx) and 021 (CentralControl).
+        // Names used by DoorLx, DoorControl, HousingLx and CentralControl.
         NOT_INITIALIZED = Uninitialized,
         UNDEFINED = Uninitialized,
         ERROR = Error,
         OPEN = Open,
         CLOSED = Close,
         CLOSED_AND_LATCHED = Close,
-        // Names used by 032 (SensorsViewModel).
+        // Names used by SensorsViewModel.
         Invalid = Uninitialized,
         Closed = Close,
     }

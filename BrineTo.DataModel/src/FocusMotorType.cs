@@ -8,7 +8,7 @@ namespace BrineTo.DataModel
         Focus = 0,
         StageY,
         RightFocus = Focus,
-        // Names used by 032 (SolmetoCal calibration view models).
+        // Names used by the SolmetoCal calibration view models.
         AutoFocus = Focus,
         ObjectiveFocusMotor = Focus,
         Coarse = Focus,

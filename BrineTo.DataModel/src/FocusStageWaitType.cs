@@ -9,7 +9,7 @@ namespace BrineTo.DataModel
         WaitUntilIdle,
         WaitUntilCloseForRoughFocus,
         WaitUntilCloseForFineFocus,
-        // Names used by 019 (DmcmMotor, FocusControl, IFocus) and 011 (DoScan, DoTestWorkflow).
+        // Names used by DmcmMotor, FocusControl, IFocus, DoScan and DoTestWorkflow.
         Fine = WaitUntilIdle,
         UNTIL_COMPLETED = WaitUntilIdle,
         Wait = WaitUntilIdle,

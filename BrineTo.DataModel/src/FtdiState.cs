@@ -8,7 +8,7 @@ namespace BrineTo.DataModel
         Uninitialized = 0,
         Initialized,
         Error,
-        // Names used by 018 (FtdiDevice, SimulateFtdi).
+        // Names used by FtdiDevice and SimulateFtdi.
         Closed = Uninitialized,
         Disconnect = Uninitialized,
         Open = Initialized,

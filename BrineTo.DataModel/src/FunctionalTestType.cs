@@ -13,7 +13,7 @@ namespace BrineTo.DataModel
         Clamp = ClampLimitSwitches,
         Pressure = PressureLoss,
         Stages = XYZStage,
-        // Names used by 032 (TestViewModel, PressureSensorsViewModel).
+        // Names used by TestViewModel and PressureSensorsViewModel.
         ClampLimitSwitch = ClampLimitSwitches,
         FocusReliability = Focus,
         XYZStagesReliability = XYZStage,

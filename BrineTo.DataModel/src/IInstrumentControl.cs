@@ -39,7 +39,7 @@ namespace BrineTo.DataModel
     }
 
     /// <summary>
-    /// The call form SaveSystemConfig(attachDateTime:, backupReason, blocking:) used by 027 MagneticCoreLx.
+    /// The call form SaveSystemConfig(attachDateTime:, backupReason, blocking:) used by MagneticCoreLx.
     /// The save always runs to completion before returning, and the config is not sent to the client.
     /// </summary>
     public static class InstrumentControlExtensions

@@ -47,7 +47,7 @@ namespace BrineTo.DataModel
         None = 0,
         ShutdownSystem,
         PostRun,
-        // Name used by 011 (InstrumentControl.6).
+        // Name used by InstrumentControl.
         Shutdown = ShutdownSystem,
     }
 }

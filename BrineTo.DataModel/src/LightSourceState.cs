@@ -9,7 +9,7 @@ namespace BrineTo.DataModel
         Idle,
         Error,
         Busy,
-        // Names used by 027 (LightSourceLx).
+        // Names used by LightSourceLx.
         NotInitialized = Uninitialized,
         ReadyToLight = Idle,
         Lighting = Busy,

@@ -11,7 +11,7 @@ namespace BrineTo.DataModel
         Busy,
         Clamped,
         Unclamped,
-        // Names used by 027 (MagneticCoreLx).
+        // Names used by MagneticCoreLx.
         Unintialized = Uninitialized,
         Initialized = Idle,
         Standby = Idle,

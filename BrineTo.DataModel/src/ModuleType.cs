@@ -34,7 +34,7 @@ namespace BrineTo.DataModel
         Calibrator = Calibration,
         Thermal = Temperature,
         BranotroInstrument = ModulesAll,
-        // Names used by 032 (ConnectionViewModel).
+        // Names used by ConnectionViewModel.
         All = ModulesAll,
         CC = 0x100000,
     }

@@ -9,7 +9,7 @@ namespace BrineTo.DataModel
         Idle,
         Error,
         Busy,
-        // Names used by 025 (XMPPump, SimulatedPump).
+        // Names used by XMPPump and SimulatedPump.
         NotConfigured = Uninitialized,
         Ready = Idle,
     }

@@ -7,7 +7,7 @@ namespace BrineTo.DataModel
     {
         XYZStageMove = 0,
         Unclamp,
-        // Names used by 011 (InstrumentControl, DoEMCWorkflow, DoScan, CalibratorModule), 023 (MimeliaXYZStage) and 031 (TmclMotor).
+        // Names used by InstrumentControl, DoEMCWorkflow, DoScan, CalibratorModule, MimeliaXYZStage and TmclMotor.
         XYZCoordinate = XYZStageMove,
         INSTRUMENT_ORIGIN = XYZStageMove,
         ClampOperation = Unclamp,

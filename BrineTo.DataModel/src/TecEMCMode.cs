@@ -11,7 +11,7 @@ namespace BrineTo.DataModel
         ThermalCycle = 3,
         BeforeReachSetPoint = 4,
         AfterReachSetPoint = 5,
-        // Names used by 032 (EMCViewModel).
+        // Names used by EMCViewModel.
         RampInit = Ramping,
         MaintainInit = Maintaining,
     }

@@ -33,7 +33,7 @@ namespace BrineTo.DataModel
         MinFanSpeed = 6220,
         MaxFanSpeed = 6221,
         RampRate = 3003,
-        // Names used by 012 (SimulatedTecTemperature).
+        // Names used by SimulatedTecTemperature.
         PID_DEVICE_SERIAL_NUMBER = SerialNumber,
         STATUS_MESSAGE = DriverStatus,
         ERROR_MESSAGE = ErrorNumber,

@@ -9,7 +9,7 @@ namespace BrineTo.DataModel
         WaitUntilClose,
         WaitUntilCloseForNonImaging,
         WaitUntilSame,
-        // Names used by 023 (MimeliaXYZStage, XYZStageControl, SimulatedXYZStage) and 011.
+        // Names used by MimeliaXYZStage, XYZStageControl, SimulatedXYZStage and BranoTro.InsControl.
         NO_CHECK = WaitUntilIdle,
         IMAGING = WaitUntilClose,
         PositionCheck = WaitUntilClose,
