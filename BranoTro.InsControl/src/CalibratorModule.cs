@@ -548,7 +548,7 @@ namespace BranoTro.InsControl
                 }
             }
 
-            // CalManager (032) sends the type under the central's CalibrateType key.
+            // CalManager sends the type under the central's CalibrateType key.
             if (cmd.CommandParams.TryGetValue(ApiConstants.apiKeys[ParamsId.CalibrateType], out var centralType) && Enum.TryParse(centralType, out CalibrateType ct))
                 type = ct;
 
@@ -711,7 +711,7 @@ namespace BranoTro.InsControl
         {
             CalibrateType type = default(CalibrateType);
 
-            // The optical calibration view models (032) send the type under the central's CalibrateType key.
+            // The optical calibration view models send the type under the central's CalibrateType key.
             if (cmd.CommandParams.TryGetValue(ApiConstants.apiKeys[ParamsId.CAL_PROTOCOL], out var protocol) || cmd.CommandParams.TryGetValue(ApiConstants.apiKeys[ParamsId.CalibrateType], out protocol))
             {
                 type = (CalibrateType)Enum.Parse(typeof(CalibrateType), protocol);
@@ -962,7 +962,7 @@ namespace BranoTro.InsControl
             {
                 calType = cmd.CommandParams[ApiConstants.apiKeys[ParamsId.CAL_PROTOCOL]];
             }
-            // CoreCalibrationViewModel (032) sends the type under the central's CalibrateType key.
+            // CoreCalibrationViewModel sends the type under the central's CalibrateType key.
             if (calType == null && cmd.CommandParams.ContainsKey(ApiConstants.apiKeys[ParamsId.CalibrateType]))
                 calType = cmd.CommandParams[ApiConstants.apiKeys[ParamsId.CalibrateType]];
             if (cmd.CommandParams.ContainsKey(ApiConstants.apiKeys[ParamsId.CAL_CORE_LOCATION_ON_DECK]))
@@ -1007,7 +1007,7 @@ namespace BranoTro.InsControl
             calType = cmd.CommandParams[ApiConstants.apiKeys[ParamsId.CalibrateModule]];
 
             // Every jig parameter is required. A missing key or a malformed number throws, and the
-            // base exception handler takes over. Keys and meanings as FidJigViewModel (032) sends them.
+            // base exception handler takes over. Keys and meanings as FidJigViewModel sends them.
             int columns = int.Parse( cmd.CommandParams[ApiConstants.apiKeys[ParamsId.ColumnCount]] );
             int rows = int.Parse( cmd.CommandParams[ApiConstants.apiKeys[ParamsId.RowCount]] );
             string fromPosition = cmd.CommandParams[ApiConstants.apiKeys[ParamsId.INS_AXIS_POSITION]];
@@ -1055,7 +1055,7 @@ namespace BranoTro.InsControl
             {
                 calType = cmd.CommandParams[ApiConstants.apiKeys[ParamsId.CAL_PROTOCOL]];
             }
-            // CoreCalibrationViewModel (032) sends the type under the central's CalibrateType key.
+            // CoreCalibrationViewModel sends the type under the central's CalibrateType key.
             if (calType == null && cmd.CommandParams.ContainsKey(ApiConstants.apiKeys[ParamsId.CalibrateType]))
                 calType = cmd.CommandParams[ApiConstants.apiKeys[ParamsId.CalibrateType]];
             if (cmd.CommandParams.ContainsKey(ApiConstants.apiKeys[ParamsId.INS_AXIS_POSITION]))
@@ -1143,7 +1143,7 @@ namespace BranoTro.InsControl
             }
             else if (cmd.CommandParams.ContainsKey(ApiConstants.apiKeys[ParamsId.STEP_ID])) fromPosition = cmd.CommandParams[ApiConstants.apiKeys[ParamsId.STEP_ID]]; // protocol steps send their step id
             bool overrideExposure = false;
-            // CoreCalibrationViewModel (032) sends the save-images flag under SaveFocusStackImages.
+            // CoreCalibrationViewModel sends the save-images flag under SaveFocusStackImages.
             if (cmd.CommandParams.ContainsKey(ApiConstants.apiKeys[ParamsId.SaveFocusStackImages]))
             {
                 overrideExposure = bool.Parse(cmd.CommandParams[ApiConstants.apiKeys[ParamsId.SaveFocusStackImages]]);
@@ -1221,7 +1221,7 @@ namespace BranoTro.InsControl
 
         private CommandMessage OnCalMagentCheck(CommandMessage cmd)
         {
-            // CoreCalibrationViewModel (032) sends the notch pair, the align (view) flag and the
+            // CoreCalibrationViewModel sends the notch pair, the align (view) flag and the
             // magnet-offset-view flag under its own keys.
             var detected = int.Parse(cmd.CommandParams[ApiConstants.apiKeys[ParamsId.CoreNotchPairID]]);
 
@@ -1268,7 +1268,7 @@ namespace BranoTro.InsControl
             LxImage image = null;
             string errorMessage = null;
             bool overrideExposure = false;
-            // CoreMagnetCartridgeTestViewModel (032) sends its save-focus-stack flag under ExternalUse.
+            // CoreMagnetCartridgeTestViewModel sends its save-focus-stack flag under ExternalUse.
             if (cmd.CommandParams.ContainsKey(ApiConstants.apiKeys[ParamsId.ExternalUse]))
             {
                 overrideExposure = bool.Parse(cmd.CommandParams[ApiConstants.apiKeys[ParamsId.ExternalUse]]);
