@@ -243,7 +243,7 @@ namespace BranoTro.RmConnector
 
             NetTcpBinding bindingServer = new NetTcpBinding();
             bindingServer.Security.Mode = SecurityMode.None;
-            // Streamed on both ends of the link (013 too): under Mono a buffered (session) channel's open can stall
+            // Streamed on both ends of the link (BranoTro.CtConnector too): under Mono a buffered (session) channel's open can stall
             // for good, the listener leaving a new connection's preamble unanswered.
             bindingServer.TransferMode = TransferMode.Streamed;
             bindingServer.MaxReceivedMessageSize = int.MaxValue;
