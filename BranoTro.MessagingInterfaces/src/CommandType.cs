@@ -187,7 +187,7 @@ namespace BranoTro.MessagingInterfaces
         TestBoundaryCallback = 68,
         SAMPLE_PROCESSING_COMPLETED = 69,
         NOTIFICATION_TEMPERATURE_ESIMATE_CHANGE_TIME = 70,
-        SetModuleCapabilities = INS_SET_WCF_CALLBACK, // 032 ConnectionViewModel: switches the instrument modules' WCF callbacks
+        SetModuleCapabilities = INS_SET_WCF_CALLBACK, // ConnectionViewModel: switches the instrument modules' WCF callbacks
 
         //NI CMD
         INS_NI_INIT_DIO = 100,
