@@ -420,7 +420,7 @@ namespace BranoTro.InsControl
                         // The circle's image X goes into the X column and its image Y into the Z
                         // column. This suggests the fiducial image shows X against Z, and the Y
                         // columns come from the magnet notch pairs.
-                        var c = Circle.FindCircle(img, ((Fiducial)fiducial).ImageSize.Width, ((Fiducial)fiducial).ImageSize.Width * 0.15, false, false, 0.9, 0.15);
+                        var c = Circle.FindCircle(img, fiducial.ImageSize.Width, fiducial.ImageSize.Width * 0.15, false, false, 0.9, 0.15);
                         if (c != null && c.CenterPosition != null)
                         {
                             xPositions.Add(c.CenterPosition.X);

@@ -186,9 +186,8 @@ namespace BranoTro.InsControl
             IExperimentRunLogItem itm = _experimentLog.ExperimentRunLogItems.FirstOrDefault(x => x.ExperimentGuid == data.ExperimentGuid);
             if (itm != null)
             {
-                // Assumes the protocol is a ProtocolBase with CompletedTime already set; otherwise
-                // the cast or .Value throws.
-                itm.CompletedTime = ((ProtocolBase)data.Protocol).CompletedTime.Value;
+                // Assumes the protocol has CompletedTime already set; otherwise .Value throws.
+                itm.CompletedTime = data.Protocol.CompletedTime.Value;
                 SaveExperimentLog();
             }
         }

@@ -190,7 +190,7 @@ namespace BranoTro.InsControl
                     LxImage firstImg = images.FirstOrDefault();
                     int lastSavedScanIndex = InstrumentData.ActiveExperiment.GetLastSavedCartridgeScanIndex(firstImg.ChannelInfo.StepID, firstImg.ChannelInfo.CartridgeScanIndex);
                     foreach (var img in InstrumentData.ActiveExperiment.DeleteSavedRawImages(firstImg.ChannelInfo.StepID, firstImg.ChannelInfo.Channel, lastSavedScanIndex))
-                        ImageSaveDeleteService.AddImageItem(img, path, ((CameraImage)img).ImageFilename, true, false, null);
+                        ImageSaveDeleteService.AddImageItem(img, path, img.ImageFilename, true, false, null);
                 }
             }
 
@@ -468,7 +468,7 @@ namespace BranoTro.InsControl
                         // Each removed image is taken out of the experiment first and then queued
                         // under its stored file name, with the same arguments used when deleting
                         // earlier raw scans.
-                        ImageSaveDeleteService.AddImageItem(n, path, ((CameraImage)n).ImageFilename, true, false, null);
+                        ImageSaveDeleteService.AddImageItem(n, path, n.ImageFilename, true, false, null);
                     }
                     LCLog.Debug(string.Format("last {0} processed image scan(s) in channel {1} at step {2} are removed to make the number of scan(s) equal to {3}."
                         , scanIndex - minScanIndex, sd.Channel, stepID, minScanIndex));

@@ -610,7 +610,7 @@ namespace BranoTro.InsControl
         private uint GetWCFCallbackStatus() 
         {
             // Starts with no bits set, so a result of 0 means no module has its callback enabled.
-            ModuleType moduleList = (ModuleType)0;
+            ModuleType moduleList = ModuleType.None;
 
             if (this.SampleProcessorModule.EnableWCFCallback) 
             {

@@ -135,7 +135,7 @@ namespace BranoTro.InsControl
                         // Stores the truncated hold time even when it is zero or negative, so the
                         // experiment records the value the device returned and not only the cases
                         // that are kept as a step.
-                        InstrumentData.ActiveExperiment.ExtendedLevitationDesignDuration = (double) timeSec;
+                        InstrumentData.ActiveExperiment.ExtendedLevitationDesignDuration = timeSec;
                     }
                 }
                 return true;

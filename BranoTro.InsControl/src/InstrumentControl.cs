@@ -817,7 +817,7 @@ namespace BranoTro.InsControl
 
             COMMAND_HANDLER theCommand = null;
 
-            int theCmdID_I = (int)theCmd.CommandID;
+            int theCmdID_I = theCmd.CommandID;
 
             try
             {
