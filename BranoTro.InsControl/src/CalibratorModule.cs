@@ -423,9 +423,9 @@ namespace BranoTro.InsControl
         private CommandMessage OnCalTest(CommandMessage cmd)
         {
             var result = false;
-            int napViewAbortError = 1;
+            int cycles = 1;
 
-            int group = 0, sequence = 0, action = 0, stage = 0, resolution = 0;
+            int volume = 0, testTime = 0, speed = 0, rampDownTime = 0, settleTime = 0;
 
             try
             {
@@ -435,24 +435,24 @@ namespace BranoTro.InsControl
                 {
                     if (cmd.CommandParams.ContainsKey(ApiConstants.apiKeys[ParamsId.Volume]))
                     {
-                        // Group, sequence, action, stage and resolution are parsed with the
+                        // Volume, test time, speed, ramp-down time and settle time are parsed with the
                         // invariant culture. If one is missing the indexer throws, and if one is
                         // malformed the test is not started.
                         if (
-                            int.TryParse(cmd.CommandParams[ApiConstants.apiKeys[ParamsId.Volume]], System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out group)
-                            && int.TryParse(cmd.CommandParams[ApiConstants.apiKeys[ParamsId.TestTime]], System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out sequence)
-                            && int.TryParse(cmd.CommandParams[ApiConstants.apiKeys[ParamsId.Speed]], System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out action)
-                            && int.TryParse(cmd.CommandParams[ApiConstants.apiKeys[ParamsId.RampDownTimeLimit]], System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out stage)
-                            && int.TryParse(cmd.CommandParams[ApiConstants.apiKeys[ParamsId.SettlingTime]], System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out resolution)
+                            int.TryParse(cmd.CommandParams[ApiConstants.apiKeys[ParamsId.Volume]], System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out volume)
+                            && int.TryParse(cmd.CommandParams[ApiConstants.apiKeys[ParamsId.TestTime]], System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out testTime)
+                            && int.TryParse(cmd.CommandParams[ApiConstants.apiKeys[ParamsId.Speed]], System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out speed)
+                            && int.TryParse(cmd.CommandParams[ApiConstants.apiKeys[ParamsId.RampDownTimeLimit]], System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out rampDownTime)
+                            && int.TryParse(cmd.CommandParams[ApiConstants.apiKeys[ParamsId.SettlingTime]], System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out settleTime)
                         )
                         {
-                            result = _calibratorLx.StartTest(testType, group, sequence, action, stage, resolution);
+                            result = _calibratorLx.StartTest(testType, volume, testTime, speed, rampDownTime, settleTime);
                         }
                     }
                     else if (cmd.CommandParams.ContainsKey(ApiConstants.apiKeys[ParamsId.CAL_TEST_CARTRIDGE]))
                     {
-                        napViewAbortError = int.Parse(cmd.CommandParams[ApiConstants.apiKeys[ParamsId.CAL_TEST_CARTRIDGE]]);
-                        result = _calibratorLx.StartTest(testType, napViewAbortError);
+                        cycles = int.Parse(cmd.CommandParams[ApiConstants.apiKeys[ParamsId.CAL_TEST_CARTRIDGE]]);
+                        result = _calibratorLx.StartTest(testType, cycles);
                     }
 
                     if (result)
@@ -474,7 +474,7 @@ namespace BranoTro.InsControl
             {
                 // The cartridge value is echoed on success. In the group form this is the default
                 // of 1.
-                commandMessage.CommandParams.Add(ApiConstants.apiKeys[ParamsId.CAL_TEST_CARTRIDGE], napViewAbortError.ToString());
+                commandMessage.CommandParams.Add(ApiConstants.apiKeys[ParamsId.CAL_TEST_CARTRIDGE], cycles.ToString());
             }
             return commandMessage;
         }

@@ -170,8 +170,8 @@ namespace BranoTro.InsControl
 
             var initLevitationMsg = new CommandMessage(CommandType.EXPLORE_LEVITATE_INITIALIZE);
 
-            var levitationMrospinResult = FunctionalCommand.RunActions(initLevitationMsg);
-            return levitationMrospinResult.IsStatusCodeOK;
+            var initLevitationResult = FunctionalCommand.RunActions(initLevitationMsg);
+            return initLevitationResult.IsStatusCodeOK;
         }
 
         public bool IOP_AdvanceSample(ProtocolEngineHandlerArgs args)

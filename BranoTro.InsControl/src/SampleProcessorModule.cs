@@ -286,13 +286,13 @@ namespace BranoTro.InsControl
         {
             bool reached;
             double temp;
-            bool unosWait, unusedBool;
+            bool unusedReached, unusedBool;
             double unusedDouble;
 
             // The return value here is whether the wait has completed, not the first out flag. The
             // measured temperature goes back as an invariant-culture string, so 37.5 is always
             // sent as "37.5", never "37,5".
-            reached = _sampleProcessorLx.IsProtocolTemperatureWaitCompleted(out unosWait, out temp, out unusedBool, out unusedDouble);
+            reached = _sampleProcessorLx.IsProtocolTemperatureWaitCompleted(out unusedReached, out temp, out unusedBool, out unusedDouble);
             CommandMessage resMsg = new CommandMessage(CommandType.RET_SPP_IS_TEMPERATURE_WAIT_COMPLETED, StatusCode.READY);
             resMsg.CommandParams.Add(apiKeys[ParamsId.PARAM_TEMPERATURE], temp.ToString(CultureInfo.InvariantCulture));
             resMsg.SetQueryValueBool(reached);
