@@ -211,25 +211,25 @@ namespace BranoTro.InsControl
         {
             // An empty step id is passed on when the sender gives none. How it is treated is up to
             // PreScanSepChannel.
-            string scanningRange = string.Empty;
+            string stepID = string.Empty;
             if (cmd.CommandParams.ContainsKey(ApiConstants.apiKeys[ParamsId.PROTOCOL_STEP_ID]))
             {
-                scanningRange = cmd.CommandParams[ApiConstants.apiKeys[ParamsId.PROTOCOL_STEP_ID]];
+                stepID = cmd.CommandParams[ApiConstants.apiKeys[ParamsId.PROTOCOL_STEP_ID]];
             }
             // The abort flag is cleared just before each scan starts, so an abort sent earlier
             // does not stop the new scan. OnAbort only sets the event, and the scan has to watch
             // AbortEvent to react to it.
             _Abort.Reset();
-            bool retval = _imagingLx.PreScanSepChannel(scanningRange);
+            bool retval = _imagingLx.PreScanSepChannel(stepID);
             return new CommandMessage(CommandType.PRESCAN_SEPARATION_CHANNEL_IMAGING_RESPONSE, retval ? StatusCode.SUCCESS : StatusCode.ERROR);
         }
 
         private CommandMessage On3DScanSepChannel(CommandMessage cmd)
         {
-            string scanningRange = string.Empty;
+            string stepID = string.Empty;
             if (cmd.CommandParams.ContainsKey(ApiConstants.apiKeys[ParamsId.PROTOCOL_STEP_ID]))
             {
-                scanningRange = cmd.CommandParams[ApiConstants.apiKeys[ParamsId.PROTOCOL_STEP_ID]];
+                stepID = cmd.CommandParams[ApiConstants.apiKeys[ParamsId.PROTOCOL_STEP_ID]];
             }
 
             int numScans = 1;
@@ -256,29 +256,29 @@ namespace BranoTro.InsControl
                 cellValues = Serialization.FromJson<List<Tuple<string, double>>>(cmd.CommandParams[ApiConstants.apiKeys[ParamsId.PARAM_3D_SCAN_DEFINITIONS]]);
             }
             _Abort.Reset();
-            bool retval = _imagingLx.ScanSepChannelIn3D(scanningRange, numScans, scanPeriod, cellValues);
+            bool retval = _imagingLx.ScanSepChannelIn3D(stepID, numScans, scanPeriod, cellValues);
             // The reply reuses the prescan response type rather than a 3D-scan one.
             return new CommandMessage(CommandType.PRESCAN_SEPARATION_CHANNEL_IMAGING_RESPONSE, retval ? StatusCode.SUCCESS : StatusCode.ERROR);
         }
 
         private CommandMessage OnResumeScanSepChannel(CommandMessage cmd)
         {
-            string scanningRange = string.Empty;
+            string stepID = string.Empty;
             if (cmd.CommandParams.ContainsKey(ApiConstants.apiKeys[ParamsId.PROTOCOL_STEP_ID]))
             {
-                scanningRange = cmd.CommandParams[ApiConstants.apiKeys[ParamsId.PROTOCOL_STEP_ID]];
+                stepID = cmd.CommandParams[ApiConstants.apiKeys[ParamsId.PROTOCOL_STEP_ID]];
             }
             _Abort.Reset();
-            bool retval = _imagingLx.ResumeScanSepChannel(scanningRange);
+            bool retval = _imagingLx.ResumeScanSepChannel(stepID);
             return new CommandMessage(CommandType.RESUME_SCAN_SEPARATION_CHANNEL_IMAGING_RESPONSE, retval ? StatusCode.SUCCESS : StatusCode.ERROR);
         }
 
         private CommandMessage OnLevitationScanSepChannel(CommandMessage cmd)
         {
-            string scanningRange = string.Empty;
+            string stepID = string.Empty;
             if (cmd.CommandParams.ContainsKey(ApiConstants.apiKeys[ParamsId.PROTOCOL_STEP_ID]))
             {
-                scanningRange = cmd.CommandParams[ApiConstants.apiKeys[ParamsId.PROTOCOL_STEP_ID]];
+                stepID = cmd.CommandParams[ApiConstants.apiKeys[ParamsId.PROTOCOL_STEP_ID]];
             }
 
             CartridgeScanIntervals scanIntervals = null;
@@ -295,28 +295,28 @@ namespace BranoTro.InsControl
                 Enum.TryParse<ScanType>(cmd.CommandParams[ApiConstants.apiKeys[ParamsId.SCAN_TYPE]], out scanType);
             }
 
-            int centrifugation_time = -1;
+            int initialCartridgeIndex = -1;
             if (cmd.CommandParams.ContainsKey(ApiConstants.apiKeys[ParamsId.INITIAL_CARTRIDGE_INDEX]))
             {
                 // An unparsable value leaves 0, not the -1 that marks "not given".
-                int.TryParse(cmd.CommandParams[ApiConstants.apiKeys[ParamsId.INITIAL_CARTRIDGE_INDEX]], out centrifugation_time);
+                int.TryParse(cmd.CommandParams[ApiConstants.apiKeys[ParamsId.INITIAL_CARTRIDGE_INDEX]], out initialCartridgeIndex);
             }
 
             _Abort.Reset();
-            bool retval = _imagingLx.LevitationScanSepChannel(scanningRange, scanType, scanIntervals, centrifugation_time);
+            bool retval = _imagingLx.LevitationScanSepChannel(stepID, scanType, scanIntervals, initialCartridgeIndex);
             return new CommandMessage(CommandType.LEVITATION_SCAN_SEPARATION_CHANNEL_IMAGING_RESPONSE, retval ? StatusCode.SUCCESS : StatusCode.ERROR);
         }
 
         private CommandMessage OnSampleFlowScanSepChannel(CommandMessage cmd)
         {
-            string scanningRange = string.Empty;
+            string stepID = string.Empty;
             double min_flow_rate = 30.0;
             double max_flow_rate = 1.0;
             double scan_stop_time_offset = double.MaxValue;
             bool preScan = true;
             if (cmd.CommandParams.ContainsKey(ApiConstants.apiKeys[ParamsId.PROTOCOL_STEP_ID]))
             {
-                scanningRange = cmd.CommandParams[ApiConstants.apiKeys[ParamsId.PROTOCOL_STEP_ID]];
+                stepID = cmd.CommandParams[ApiConstants.apiKeys[ParamsId.PROTOCOL_STEP_ID]];
             }
             // TryParse writes its out argument even on failure, so an unparsable value leaves 0
             // here rather than the 30.0 set above. A missing key keeps the default.
@@ -336,7 +336,7 @@ namespace BranoTro.InsControl
             if (cmd.CommandParams.ContainsKey(ApiConstants.apiKeys[ParamsId.PARAM_CYCLE_NUMBER]))
                 int.TryParse(cmd.CommandParams[ApiConstants.apiKeys[ParamsId.PARAM_CYCLE_NUMBER]], NumberStyles.Any, CultureInfo.InvariantCulture, out cycle_num);
             _Abort.Reset();
-            bool retval = _imagingLx.SampleFlowScanSepChannel(scanningRange, min_flow_rate, max_flow_rate, preScan, cycle_num, scan_stop_time_offset);
+            bool retval = _imagingLx.SampleFlowScanSepChannel(stepID, min_flow_rate, max_flow_rate, preScan, cycle_num, scan_stop_time_offset);
             return new CommandMessage(CommandType.SAMPLE_FLOW_SCAN_SEPARATION_CHANNEL_IMAGING_RESPONSE, retval ? StatusCode.SUCCESS : StatusCode.ERROR);
         }
 
