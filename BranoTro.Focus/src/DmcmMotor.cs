@@ -25,8 +25,8 @@ namespace BranoTro.Focus
         private bool _isInitialized = false;
         private bool _isConnected = false;
         private const int command_response_tmout_ms = 2000;
-        private PMDPeripheral _TempP;
-        private PMDPeripheral _Ax1;
+        private PMDPeripheral _serialPeripheral;
+        private PMDPeripheral _multiDropPeripheral;
         private PMDDevice _device1;
         private PMDAxis _Axis1;
         /// <summary>
@@ -310,15 +310,15 @@ namespace BranoTro.Focus
                 _device1.Close();
                 _device1 = null;
             }
-            if (_Ax1 != null)
+            if (_multiDropPeripheral != null)
             {
-                _Ax1.Close();
-                _Ax1 = null;
+                _multiDropPeripheral.Close();
+                _multiDropPeripheral = null;
             }
-            if (_TempP != null)
+            if (_serialPeripheral != null)
             {
-                _TempP.Close();
-                _TempP = null;
+                _serialPeripheral.Close();
+                _serialPeripheral = null;
             }
             _isConnected = false;
             _isInitialized = false;
@@ -378,21 +378,21 @@ namespace BranoTro.Focus
             uint PortNum = (uint)COMvalue;
             // The controller numbers ports from zero, so COM3 opens index 2. With COMvalue 0, the
             // unsigned subtraction wraps to 4294967295.
-            _TempP = new PMDPeripheralCOM(PortNum - 1, 57600, PMDSerialParity.None, PMDSerialStopBits.One);
-            if (_TempP.LastError != PMDResult.NoError)
+            _serialPeripheral = new PMDPeripheralCOM(PortNum - 1, 57600, PMDSerialParity.None, PMDSerialStopBits.One);
+            if (_serialPeripheral.LastError != PMDResult.NoError)
             {
                 return false;
             }
 
             // Every layer reports failure through LastError rather than by throwing. Each one is
             // checked before the next layer is built on it.
-            _Ax1 = new PMDPeripheralMultiDrop(ref _TempP, 0x00);
-            if (_Ax1.LastError != PMDResult.NoError)
+            _multiDropPeripheral = new PMDPeripheralMultiDrop(ref _serialPeripheral, 0x00);
+            if (_multiDropPeripheral.LastError != PMDResult.NoError)
             {
                 return false;
             }
 
-            _device1 = new PMDDevice(_Ax1, PMDDeviceType.CANopenMotor);
+            _device1 = new PMDDevice(_multiDropPeripheral, PMDDeviceType.CANopenMotor);
             if (_device1.LastError != PMDResult.NoError)
             {
                 return false;
