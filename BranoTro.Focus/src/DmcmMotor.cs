@@ -968,7 +968,7 @@ namespace BranoTro.Focus
 
             // Clears only the awaited bits. For example, a mask of 0x0001 gives 0xFFFE, so other
             // pending events stay set.
-            ushort clearMask = (ushort)(~(ushort)(eventmask));
+            ushort clearMask = (ushort)(~(eventmask));
             phAxis.ResetEventStatus(clearMask);
 
             LCLog.Debug(string.Format("WaitForEvent end with result={0} for eventmask={1:X}.", retVal, eventmask));
