@@ -49,7 +49,7 @@ namespace BranoTro.CtConnector
       _stopper = new System.Threading.AutoResetEvent(false);
 
       _centralController = UnityIoC.AppContainer.Resolve<CentralControl>();
-      _centralController.SetupConnector((ICntConnector)this);
+      _centralController.SetupConnector(this);
     }
     public void CloseAll(bool stopThread = true)
     {
