@@ -83,7 +83,7 @@ namespace BranoTro.CtConnector
 
         NetTcpBinding netTcp = new NetTcpBinding();
         netTcp.Security.Mode = SecurityMode.None;
-        // Streamed on both ends of the link (007 too): under Mono a buffered (session) channel's open can stall
+        // Streamed on both ends of the link (BranoTro.RmConnector too): under Mono a buffered (session) channel's open can stall
         // for good, the listener leaving a new connection's preamble unanswered.
         netTcp.TransferMode = TransferMode.Streamed;
         netTcp.MaxReceivedMessageSize = 2147483647;
