@@ -65,13 +65,13 @@ namespace BranoTro.ClampMotor
             {
                 SimulateClampMotor smclampdev = new SimulateClampMotor(this);
                 _clamp = smclampdev;
-                _clampDevice = (IClampDevice)smclampdev;
+                _clampDevice = smclampdev;
             }
             else
             {
                 TmclMotor tmclmotor = new TmclMotor(this);
                 _clamp = tmclmotor;
-                _clampDevice = (IClampDevice)tmclmotor;
+                _clampDevice = tmclmotor;
             }
 
             // Passes the clamp section of the configuration to the device. This also copies the

@@ -1071,7 +1071,7 @@ namespace BranoTro.ClampMotor
           cmd[3] = (byte)Motor;
 
           //write value
-          Val = ((int)Value);
+          Val = Value;
           // The arithmetic shift keeps the sign bits, and the byte cast keeps only the top byte.
           // Negative speeds therefore travel as two's complement.
           cmd[4] = (byte)(Val >> 24);
