@@ -25,15 +25,15 @@ namespace BranoTro.XYZStage
             // serves both interfaces, so XYZStage and StageDevice always refer to the same stage.
             if(InstrumentControl.SystemConfig.XYZStage.IsSimulated == true)
             {
-                SimulatedXYZStage simX = new SimulatedXYZStage(this);
-                _motorManager = simX;
-                _stageDevice = simX;
+                SimulatedXYZStage simulatedStage = new SimulatedXYZStage(this);
+                _motorManager = simulatedStage;
+                _stageDevice = simulatedStage;
             }
             else
             {
-                MimeliaXYZStage zXYZ = new MimeliaXYZStage(this);
-                _motorManager = zXYZ;
-                _stageDevice = zXYZ;
+                MimeliaXYZStage mimeliaStage = new MimeliaXYZStage(this);
+                _motorManager = mimeliaStage;
+                _stageDevice = mimeliaStage;
             }
             
             // Module config must be applied before any command can run, so this happens before the
