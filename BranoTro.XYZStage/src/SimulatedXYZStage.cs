@@ -55,15 +55,15 @@ namespace BranoTro.XYZStage
         /// </summary>
         public Point3D InstrumentOrigin {
             get { 
-                return new Point3D(_xyzData.InstrumentAxes[0].InstrumentOrigin, 
-                                _xyzData.InstrumentAxes[1].InstrumentOrigin,
-                            _xyzData.InstrumentAxes[2].InstrumentOrigin);
+                return new Point3D(_xyzData.InstrumentAxes[(int)InstrumentAxis.X].InstrumentOrigin, 
+                                _xyzData.InstrumentAxes[(int)InstrumentAxis.Y].InstrumentOrigin,
+                            _xyzData.InstrumentAxes[(int)InstrumentAxis.Z].InstrumentOrigin);
             }
             set {
                 // only assgin to moduleData. no need to assign to deviceAxes
-                _xyzData.InstrumentAxes[0].InstrumentOrigin = value.X;
-                _xyzData.InstrumentAxes[1].InstrumentOrigin = value.Y;
-                _xyzData.InstrumentAxes[2].InstrumentOrigin = value.Z;
+                _xyzData.InstrumentAxes[(int)InstrumentAxis.X].InstrumentOrigin = value.X;
+                _xyzData.InstrumentAxes[(int)InstrumentAxis.Y].InstrumentOrigin = value.Y;
+                _xyzData.InstrumentAxes[(int)InstrumentAxis.Z].InstrumentOrigin = value.Z;
             }
         }
         public void SetModuleData(XYZStageModuleData moduleData)
@@ -263,9 +263,9 @@ namespace BranoTro.XYZStage
 
             // Converts each axis on its own with that axis's settings, in X, Y, Z order to match
             // indices 0 to 2.
-            ins_pos.X = _xyzData.InstrumentAxes[0].DevicePositionToAxisPosition(device_pos.X);
-            ins_pos.Y = _xyzData.InstrumentAxes[1].DevicePositionToAxisPosition(device_pos.Y);
-            ins_pos.Z = _xyzData.InstrumentAxes[2].DevicePositionToAxisPosition(device_pos.Z);
+            ins_pos.X = _xyzData.InstrumentAxes[(int)InstrumentAxis.X].DevicePositionToAxisPosition(device_pos.X);
+            ins_pos.Y = _xyzData.InstrumentAxes[(int)InstrumentAxis.Y].DevicePositionToAxisPosition(device_pos.Y);
+            ins_pos.Z = _xyzData.InstrumentAxes[(int)InstrumentAxis.Z].DevicePositionToAxisPosition(device_pos.Z);
             return ins_pos;
         }
         public Point3D DevicePositionFromInstrumentPosition(Point3D ins_pos)
@@ -274,9 +274,9 @@ namespace BranoTro.XYZStage
 
             // This is the inverse of InstrumentPositionFromDevicePosition and uses the same
             // per-axis index order.
-            device_pos.X = _xyzData.InstrumentAxes[0].AxisPositionToDevicePosition(ins_pos.X);
-            device_pos.Y = _xyzData.InstrumentAxes[1].AxisPositionToDevicePosition(ins_pos.Y);
-            device_pos.Z = _xyzData.InstrumentAxes[2].AxisPositionToDevicePosition(ins_pos.Z);
+            device_pos.X = _xyzData.InstrumentAxes[(int)InstrumentAxis.X].AxisPositionToDevicePosition(ins_pos.X);
+            device_pos.Y = _xyzData.InstrumentAxes[(int)InstrumentAxis.Y].AxisPositionToDevicePosition(ins_pos.Y);
+            device_pos.Z = _xyzData.InstrumentAxes[(int)InstrumentAxis.Z].AxisPositionToDevicePosition(ins_pos.Z);
             return device_pos;
         }
 
