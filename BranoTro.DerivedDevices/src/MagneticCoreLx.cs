@@ -236,7 +236,7 @@ namespace BranoTro.DerivedDevices
 				return true;
 			}
 			bool flag = true;
-			LCLog.Debug((object)"MgCore Initialize...");
+			LCLog.Debug("MgCore Initialize...");
 			if (!_nI6001Driver.IsInitialized)
 			{
 				flag = _nI6001Driver.Initialize();
@@ -310,7 +310,7 @@ namespace BranoTro.DerivedDevices
 				}
 				_thermalPowerControl = null;
 				// In simulation no power output is created, so SetupPower receives null.
-				if (!((ModuleData)_insControl.SystemConfig.Thermal).IsSimulated)
+				if (!_insControl.SystemConfig.Thermal.IsSimulated)
 				{
 					flag &= _nI6001Driver.CreateDigitalOutputDevice(_insControl.SystemConfig.MgCore.ThermalPowerPort, _insControl.SystemConfig.MgCore.ThermalPowerLine, out _thermalPowerControl);
 				}
@@ -335,7 +335,7 @@ namespace BranoTro.DerivedDevices
 				throw new BranoTroException(SolmetoErrorCodes.MagneticCore_CannotBeInitialized, "Magnet Core cannot be initialized.");
 			}
 			_state = MagneticCoreState.Initialized;
-			LCLog.Debug((object)"MgCore Initialize done.");
+			LCLog.Debug("MgCore Initialize done.");
 			return flag;
 		}
 
@@ -407,7 +407,7 @@ namespace BranoTro.DerivedDevices
 				{
 					_temperatureLx.SetInitialParameters(_temperatureControlDevices["AirCond"]);
 				}
-				LCLog.Debug((object)"Thermal control is resetted.");
+				LCLog.Debug("Thermal control is resetted.");
 			}
 		}
 
@@ -642,7 +642,7 @@ namespace BranoTro.DerivedDevices
 			// while waiting.
 			if (reached || (now - lastTimeLogged).TotalSeconds > 10.0)
 			{
-				LCLog.Info((object)$"Temperature reading={_thermalExecutor.CurrTemperature()}.");
+				LCLog.Info($"Temperature reading={_thermalExecutor.CurrTemperature()}.");
 				lastTimeLogged = DateTimeOffset.Now;
 			}
 			return result;
@@ -754,7 +754,7 @@ namespace BranoTro.DerivedDevices
 			// "007-0042".
 			core_type = data.ToString("000");
 			core_barcode = core_type + "-" + data2.ToString("0000");
-			LCLog.Debug((object)("CoreType=" + core_type + " and CoreBarcode=" + core_barcode));
+			LCLog.Debug("CoreType=" + core_type + " and CoreBarcode=" + core_barcode);
 			// Only type words 1 to 999 count as a readable core. The strings are still set on
 			// failure, so the debug log shows what was read.
 			return data > 0 && data < 1000;
@@ -831,7 +831,7 @@ namespace BranoTro.DerivedDevices
 				{
 					_lastAmbientTemperature = averageFromClean;
 					_lastAmbientTemperatureReadTime = DateTimeOffset.Now;
-					LCDataLog.Debug((object)("Reading Ambient Temperature: " + averageFromClean.ToString("F2")));
+					LCDataLog.Debug("Reading Ambient Temperature: " + averageFromClean.ToString("F2"));
 					CommandMessage commandMessage = new CommandMessage(CommandType.LogTemperature, StatusCode.OK);
 					// The temperature is formatted with the invariant culture, so the callback
 					// always gets a '.' decimal separator, whatever the OS locale is.
