@@ -235,17 +235,17 @@ namespace BranoTro.DerivedDevices
 			{
 				return true;
 			}
-			bool flag = true;
+			bool succeeded = true;
 			LCLog.Debug("MgCore Initialize...");
 			if (!_nI6001Driver.IsInitialized)
 			{
-				flag = _nI6001Driver.Initialize();
+				succeeded = _nI6001Driver.Initialize();
 			}
 			if (!_clampMotor.IsInitialized)
 			{
-				flag &= _clampMotor.Initialize();
+				succeeded &= _clampMotor.Initialize();
 			}
-			if (!flag)
+			if (!succeeded)
 			{
 				throw new BranoTroException(SolmetoErrorCodes.MagneticCore_CannotBeInitialized, "Magnet Core cannot be initialized", null);
 			}
@@ -267,12 +267,12 @@ namespace BranoTro.DerivedDevices
 			{
 				// The definition file is named after the three-digit core type, for example
 				// "007.cdf", in the application local-data folder.
-				string text = Path.Combine(BranoTroEnvironment.GetApplicationPath(BranoTroPath.ApplicationLocalData), _coreData.InstalledCoreType + ".cdf");
-				if (!File.Exists(text))
+				string coreDefinitionFile = Path.Combine(BranoTroEnvironment.GetApplicationPath(BranoTroPath.ApplicationLocalData), _coreData.InstalledCoreType + ".cdf");
+				if (!File.Exists(coreDefinitionFile))
 				{
 					throw new BranoTroException(SolmetoErrorCodes.MagneticCore_CannotBeInitialized, "Magnet Core cannot be initialized because core definition file does not exist.");
 				}
-				_coreData.InstalledCoreConfig = CoreConfig.Open(text);
+				_coreData.InstalledCoreConfig = CoreConfig.Open(coreDefinitionFile);
 				_insControl.UpdateSafeZonesInDeviceCoordinates(_coreData.InstalledCoreConfig.SafeZones);
 			}
 			catch (BranoTroException)
@@ -300,7 +300,7 @@ namespace BranoTro.DerivedDevices
 			// Thermal setup runs only for cores that have thermal control. Without it,
 			// _thermalExecutor and _temperatureControlDevices stay null, and the thermal entry
 			// points that dereference them without a check cannot be used.
-			if (flag && thermalControlUnit.HasThermalControl)
+			if (succeeded && thermalControlUnit.HasThermalControl)
 			{
 				_temperatureControlDevices = new Dictionary<string, TemperatureControlDevice>();
 				_temperatureControlDevices.Add("Main", thermalControlUnit.MainControlDevice);
@@ -312,10 +312,10 @@ namespace BranoTro.DerivedDevices
 				// In simulation no power output is created, so SetupPower receives null.
 				if (!_insControl.SystemConfig.Thermal.IsSimulated)
 				{
-					flag &= _nI6001Driver.CreateDigitalOutputDevice(_insControl.SystemConfig.MgCore.ThermalPowerPort, _insControl.SystemConfig.MgCore.ThermalPowerLine, out _thermalPowerControl);
+					succeeded &= _nI6001Driver.CreateDigitalOutputDevice(_insControl.SystemConfig.MgCore.ThermalPowerPort, _insControl.SystemConfig.MgCore.ThermalPowerLine, out _thermalPowerControl);
 				}
 				_temperatureLx.SetupPower(_thermalPowerControl);
-				flag &= _temperatureLx.Initialize(_temperatureControlDevices.Values.ToList());
+				succeeded &= _temperatureLx.Initialize(_temperatureControlDevices.Values.ToList());
 				ResetThermalControls();
 				_thermalExecutor = new ThermalExecutor(_magneticCoreControl, this, _temperatureLx, _temperatureControlDevices, TECParamsDefinition.GetParams(out tecCalibOn));
 				// Taking one reading right away means GetAmbientTemperature has a value before the
@@ -329,14 +329,14 @@ namespace BranoTro.DerivedDevices
 			}
 			// Thermal setup failures only clear the flag. They surface here as a general
 			// initialization error after the timer has already started.
-			_isInitialized = flag;
+			_isInitialized = succeeded;
 			if (!_isInitialized)
 			{
 				throw new BranoTroException(SolmetoErrorCodes.MagneticCore_CannotBeInitialized, "Magnet Core cannot be initialized.");
 			}
 			_state = MagneticCoreState.Initialized;
 			LCLog.Debug("MgCore Initialize done.");
-			return flag;
+			return succeeded;
 		}
 
 		public bool Close()
@@ -380,15 +380,15 @@ namespace BranoTro.DerivedDevices
 			{
 				return true;
 			}
-			bool flag = true;
+			bool succeeded = true;
 			// The magnet-offset test core type is never homed by the clamp motor, but its state
 			// still becomes Standby.
 			if (IsClampEnabled() && _coreData?.InstalledCoreConfig?.IsMagnetOffsetTestCoreType() == false)
 			{
-				flag = _clampMotor.Home();
+				succeeded = _clampMotor.Home();
 			}
-			_state = ((!flag) ? MagneticCoreState.Error : MagneticCoreState.Standby);
-			return flag;
+			_state = ((!succeeded) ? MagneticCoreState.Error : MagneticCoreState.Standby);
+			return succeeded;
 		}
 
 		public void ResetThermalControls()
@@ -425,14 +425,14 @@ namespace BranoTro.DerivedDevices
 			// the core reported as Busy.
 			MagneticCoreState state = _state;
 			_state = MagneticCoreState.Busy;
-			bool num = _clampMotor.Clamp(wait_until_finish);
-			if (num)
+			bool succeeded = _clampMotor.Clamp(wait_until_finish);
+			if (succeeded)
 			{
 				_state = MagneticCoreState.Clamped;
-				return num;
+				return succeeded;
 			}
 			_state = state;
-			return num;
+			return succeeded;
 		}
 
 		public bool Unclamp(bool wait_until_finish = true)
@@ -447,14 +447,14 @@ namespace BranoTro.DerivedDevices
 			}
 			MagneticCoreState state = _state;
 			_state = MagneticCoreState.Busy;
-			bool num = _clampMotor.Unclamp(wait_until_finish);
-			if (num)
+			bool succeeded = _clampMotor.Unclamp(wait_until_finish);
+			if (succeeded)
 			{
 				_state = MagneticCoreState.Standby;
-				return num;
+				return succeeded;
 			}
 			_state = state;
-			return num;
+			return succeeded;
 		}
 
 		public bool IsBusy()
