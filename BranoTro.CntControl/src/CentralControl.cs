@@ -1990,13 +1990,13 @@ namespace BranoTro.CntControl
                     }
                     else if (cmd.CommandID == (int)CommandType.ALCT_REPLY_TEMP_CONTROL_EMC_STEP)
                     {
-                        bool isEq = cmd.CommandParams[ApiConstants.apiKeys[ParamsId.EMC_CHECK_IMAGE_PATTERN]].ToUpper() == "TRUE";
-                        bool isPD = cmd.CommandParams[ApiConstants.apiKeys[ParamsId.EMC_CHECK_CLAMP_CYCLED]].ToUpper() == "TRUE";
-                        bool isPM = cmd.CommandParams[ApiConstants.apiKeys[ParamsId.EMC_CHECK_SLED_MOVED]].ToUpper() == "TRUE";
-                        bool isD = cmd.CommandParams[ApiConstants.apiKeys[ParamsId.EMC_CHECK_SENSOR_IMAGE_CHECK]].ToUpper() == "TRUE";
-                        bool isRTCHD = cmd.CommandParams[ApiConstants.apiKeys[ParamsId.EMC_CHECK_PUMP_RESET]].ToUpper() == "TRUE";
-                        bool isRTMD = cmd.CommandParams[ApiConstants.apiKeys[ParamsId.EMC_CHECK_TEC_RESET]].ToUpper() == "TRUE";
-                        EventAggregator.GetEvent<EMCCompletedEvent>().Publish((cmd.CommandStatusCode == StatusCode.OK, isEq, isPD, isPM, isD, isRTCHD, isRTMD));
+                        bool imageOK = cmd.CommandParams[ApiConstants.apiKeys[ParamsId.EMC_CHECK_IMAGE_PATTERN]].ToUpper() == "TRUE";
+                        bool clampOK = cmd.CommandParams[ApiConstants.apiKeys[ParamsId.EMC_CHECK_CLAMP_CYCLED]].ToUpper() == "TRUE";
+                        bool statusLEDsOK = cmd.CommandParams[ApiConstants.apiKeys[ParamsId.EMC_CHECK_SLED_MOVED]].ToUpper() == "TRUE";
+                        bool sensorsOK = cmd.CommandParams[ApiConstants.apiKeys[ParamsId.EMC_CHECK_SENSOR_IMAGE_CHECK]].ToUpper() == "TRUE";
+                        bool pumpsOK = cmd.CommandParams[ApiConstants.apiKeys[ParamsId.EMC_CHECK_PUMP_RESET]].ToUpper() == "TRUE";
+                        bool tecOK = cmd.CommandParams[ApiConstants.apiKeys[ParamsId.EMC_CHECK_TEC_RESET]].ToUpper() == "TRUE";
+                        EventAggregator.GetEvent<EMCCompletedEvent>().Publish((cmd.CommandStatusCode == StatusCode.OK, imageOK, clampOK, statusLEDsOK, sensorsOK, pumpsOK, tecOK));
                         insData.CalibrationText += string.Format("EMC Completed return: {0}\n", cmd.CommandStatusCode);
 
                         if (!StopEMC && cmd.CommandStatusCode == StatusCode.OK)
@@ -3139,11 +3139,11 @@ namespace BranoTro.CntControl
 
                 /* copy file via network */
                 string md5 = null;
-                using (var md5EogCalc = MD5.Create())
+                using (var md5Hasher = MD5.Create())
                 {
                     using (var streamUpgrade = File.OpenRead(updateFile))
                     {
-                        md5 = BitConverter.ToString(md5EogCalc.ComputeHash(streamUpgrade)).Replace("-", "").ToLowerInvariant();
+                        md5 = BitConverter.ToString(md5Hasher.ComputeHash(streamUpgrade)).Replace("-", "").ToLowerInvariant();
                     }
                 }
                 bool isSucceeded = false;
