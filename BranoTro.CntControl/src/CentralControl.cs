@@ -1221,7 +1221,7 @@ namespace BranoTro.CntControl
             bool isSucceed = true;
             try
             {
-                EventAggregator.GetEvent<CameraImageCaptureReturnEvent>().Publish((object)cmd.CommandStatusCode);
+                EventAggregator.GetEvent<CameraImageCaptureReturnEvent>().Publish(cmd.CommandStatusCode);
             }
             catch (Exception ex)
             {
