@@ -635,24 +635,24 @@ namespace BranoTro.DataModel
             // two ways to match. In the first, the barcode is still a prefix of CartridgeType,
             // which covers a partly scanned or typed code. In the second, the barcode is longer
             // than CartridgeType and begins with it.
-            foreach (CartridgeConfig cGrad in GetCartridgeConfigurations())
+            foreach (CartridgeConfig cartridgeConfig in GetCartridgeConfigurations())
             {
                 // A barcode longer than the format can never match this definition. Any barcode
                 // that is a prefix of the format passes this check. For example, the pattern "AB#"
                 // is a prefix of "AB######".
-                if (barcode.Length <= cGrad.BarcodeFormat.Length &&
-                    cGrad.BarcodeFormat.StartsWith(formatString))
+                if (barcode.Length <= cartridgeConfig.BarcodeFormat.Length &&
+                    cartridgeConfig.BarcodeFormat.StartsWith(formatString))
                 {
                     // This branch handles partial input. For example, with CartridgeType "AB12",
                     // the barcode "AB1" returns true with exact_match false and no config. Only a
                     // barcode exactly equal to CartridgeType also returns the config.
-                    if(barcode.Length <= cGrad.CartridgeType.Length
-                        && cGrad.CartridgeType.StartsWith(barcode))
+                    if(barcode.Length <= cartridgeConfig.CartridgeType.Length
+                        && cartridgeConfig.CartridgeType.StartsWith(barcode))
                     {
-                        exact_match = barcode.Length == cGrad.BarcodeFormat.Length;
-                        if (barcode.Length == cGrad.CartridgeType.Length)
+                        exact_match = barcode.Length == cartridgeConfig.BarcodeFormat.Length;
+                        if (barcode.Length == cartridgeConfig.CartridgeType.Length)
                         {
-                            matched_config = cGrad;
+                            matched_config = cartridgeConfig;
                         }
                         return true;
                     }
@@ -660,10 +660,10 @@ namespace BranoTro.DataModel
                     // This branch handles a full code that carries a suffix after the type. For
                     // example, with CartridgeType "AB12" and BarcodeFormat "AB######", the barcode
                     // "AB125678" returns true with exact_match true and this config.
-                    if(barcode.Length > cGrad.CartridgeType.Length && barcode.StartsWith(cGrad.CartridgeType))
+                    if(barcode.Length > cartridgeConfig.CartridgeType.Length && barcode.StartsWith(cartridgeConfig.CartridgeType))
                     {
-                        exact_match = barcode.Length == cGrad.BarcodeFormat.Length; 
-                        matched_config = cGrad;
+                        exact_match = barcode.Length == cartridgeConfig.BarcodeFormat.Length; 
+                        matched_config = cartridgeConfig;
                         return true;
                     }
                 }
