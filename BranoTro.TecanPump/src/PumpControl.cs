@@ -201,12 +201,12 @@ namespace BranoTro.TecanPump
         {
             bool success = false;
             StatusCode code = StatusCode.ERROR;
-            // Sentinels: ivalid, iValue2 and dVolume start at -1 and sValPos starts empty. The
+            // Sentinels: iReadBack, iValue2 and dVolume start at -1 and sValPos starts empty. The
             // logging and reply code below uses them to tell which branch ran.
             int idPump = 0;
             int iValue;
             int iResult = 0;
-            int ivalid = -1;
+            int iReadBack = -1;
             int iValue2 = -1;
             double dVolume = -1.0;
             string sValPos = "";
@@ -243,7 +243,7 @@ namespace BranoTro.TecanPump
                         // The setter's result is overwritten by the read-back, so success reflects
                         // only whether the value could be read again.
                         success = _pump.SetBacklash(idPump, iValue2);
-                        success = _pump.GetBacklash(idPump, out ivalid);
+                        success = _pump.GetBacklash(idPump, out iReadBack);
                         iResult = (int)ParamsId.PUMP_BACKLASH;
                     }
                     else
@@ -257,7 +257,7 @@ namespace BranoTro.TecanPump
                         NumberStyles.Any, CultureInfo.InvariantCulture, out iValue2))
                     {
                         success = _pump.SetPosition(idPump, iValue2);
-                        success = _pump.GetPosition(idPump, out ivalid);
+                        success = _pump.GetPosition(idPump, out iReadBack);
                         iResult = (int)ParamsId.PUMP_POSITION;
                     }
                     else
@@ -271,7 +271,7 @@ namespace BranoTro.TecanPump
                         NumberStyles.Any, CultureInfo.InvariantCulture, out iValue2))
                     {
                         success = _pump.SetTopSpeed(idPump, iValue2);
-                        success = _pump.GetTopSpeed(idPump, out ivalid);
+                        success = _pump.GetTopSpeed(idPump, out iReadBack);
                         iResult = (int)ParamsId.PUMP_TOP_SPEED;
                     }
                     else
@@ -389,9 +389,9 @@ namespace BranoTro.TecanPump
             msgResult.CommandParams.Add(ApiConstants.apiKeys[ParamsId.PUMP_ID], cmd.CommandParams[ApiConstants.apiKeys[ParamsId.PUMP_ID]] ?? "");
             // A read-back value is returned only by the backlash, position and top-speed branches.
             // Query returns its text instead.
-            if (ivalid >= 0)
+            if (iReadBack >= 0)
             {
-                msgResult.CommandParams.Add(ApiConstants.apiKeys[(ParamsId)iResult], ivalid.ToString(CultureInfo.InvariantCulture));
+                msgResult.CommandParams.Add(ApiConstants.apiKeys[(ParamsId)iResult], iReadBack.ToString(CultureInfo.InvariantCulture));
             }
             else if (sValPos != string.Empty)
             {
