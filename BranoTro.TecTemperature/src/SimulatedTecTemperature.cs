@@ -237,7 +237,7 @@ namespace BranoTro.TecTemperature
                 tecData.SinkTemperature[channel - 1] = ReadFloatValue(device.Address, (ushort)TecParamID.PID_SINK_TEMPERATURE, channel);
 
                 // target temperature
-                tecData.TargetObjectTemperature[channel - 1] = ReadFloatValue(device.Address, 1010, channel);
+                tecData.TargetObjectTemperature[channel - 1] = ReadFloatValue(device.Address, (ushort)TecParamID.TargetObjectTemperature, channel);
 
                 // control loop on or off
                 tecData.OutputStageEnableStatus[channel - 1] = ReadIntValue(device.Address, (ushort)TecParamID.PID_COOLER, channel);
@@ -307,7 +307,7 @@ namespace BranoTro.TecTemperature
                 return (int)thisDevice.CurrObjectTemperature;
             }
 
-            if (parameterId == 1010 || parameterId == 3000)
+            if (parameterId == (ushort)TecParamID.TargetObjectTemperature || parameterId == (ushort)TecParamID.NominalTemperatureTargetObjectTemp)
             {
                 return (int)thisDevice.CurrSetTemperature;
             }
@@ -336,7 +336,7 @@ namespace BranoTro.TecTemperature
 
             // Writes to 3000 change the target that reads of 1010 (and of 3000 itself) return, as
             // the controller reports the nominal target it was given.
-            if (parameterId == 3000)
+            if (parameterId == (ushort)TecParamID.NominalTemperatureTargetObjectTemp)
             {
                 thisDevice.CurrSetTemperature = (float)value;
                 return;
@@ -378,7 +378,7 @@ namespace BranoTro.TecTemperature
                 return (float)thisDevice.CurrObjectTemperature;
             }
 
-            if (parameterId == 1010 || parameterId == 3000)
+            if (parameterId == (ushort)TecParamID.TargetObjectTemperature || parameterId == (ushort)TecParamID.NominalTemperatureTargetObjectTemp)
             {
                 return (float)thisDevice.CurrSetTemperature;
             } 
@@ -406,7 +406,7 @@ namespace BranoTro.TecTemperature
             if (thisDevice == null)
                 return;
 
-            if (parameterId == 3000)
+            if (parameterId == (ushort)TecParamID.NominalTemperatureTargetObjectTemp)
             {
                 thisDevice.CurrSetTemperature = (float)value;
                 return;
@@ -442,7 +442,7 @@ namespace BranoTro.TecTemperature
                 return thisDevice.CurrObjectTemperature;
             }
 
-            if (parameterId == 1010 || parameterId == 3000)
+            if (parameterId == (ushort)TecParamID.TargetObjectTemperature || parameterId == (ushort)TecParamID.NominalTemperatureTargetObjectTemp)
             {
                 return thisDevice.CurrSetTemperature;
             }
@@ -470,7 +470,7 @@ namespace BranoTro.TecTemperature
             if (thisDevice == null)
                 return;
 
-            if (parameterId == 3000)
+            if (parameterId == (ushort)TecParamID.NominalTemperatureTargetObjectTemp)
             {
                 thisDevice.CurrSetTemperature = (float)value;
                 return;

@@ -171,16 +171,16 @@ namespace BranoTro.TecTemperature
                     // of each distinct module address; a second entry is made only when the second
                     // device sits at a different address, so two devices sharing one module yield
                     // one entry.
-                    inf.SoftwareVersion = ReadIntValue(md.Address, 103, md.Channels[0]).ToString();
-                    inf.HardwareID = ReadIntValue(md.Address, 101, md.Channels[0]).ToString();
-                    inf.SN = ReadIntValue(md.Address, 102, md.Channels[0]).ToString();
+                    inf.SoftwareVersion = ReadIntValue(md.Address, (ushort)TecParamID.FirmwareVersion, md.Channels[0]).ToString();
+                    inf.HardwareID = ReadIntValue(md.Address, (ushort)TecParamID.HardwareVersion, md.Channels[0]).ToString();
+                    inf.SN = ReadIntValue(md.Address, (ushort)TecParamID.SerialNumber, md.Channels[0]).ToString();
                     _deviceInfors.Add(inf);
                     if (mc != null && mc.Address != md.Address)
                     { 
                         inf = new DeviceInfo("Temperature Control", $"TEC {mc.Address}");
-                        inf.SoftwareVersion = ReadIntValue(mc.Address, 103, mc.Channels[0]).ToString();
-                        inf.HardwareID = ReadIntValue(mc.Address, 101, mc.Channels[0]).ToString();
-                        inf.SN = ReadIntValue(mc.Address, 102, mc.Channels[0]).ToString();
+                        inf.SoftwareVersion = ReadIntValue(mc.Address, (ushort)TecParamID.FirmwareVersion, mc.Channels[0]).ToString();
+                        inf.HardwareID = ReadIntValue(mc.Address, (ushort)TecParamID.HardwareVersion, mc.Channels[0]).ToString();
+                        inf.SN = ReadIntValue(mc.Address, (ushort)TecParamID.SerialNumber, mc.Channels[0]).ToString();
                         _deviceInfors.Add(inf);
                     }
                 }
@@ -332,9 +332,9 @@ namespace BranoTro.TecTemperature
             // The array is sized by channel count but only the first two channels are read; with
             // one channel the average is that channel's temperature. Zero channels throws.
             var objTemps = new double[device.Channels.Count];
-            objTemps[0] = ReadFloatValue(device.Address, 1000, device.Channels[0]);
+            objTemps[0] = ReadFloatValue(device.Address, (ushort)TecParamID.CurrentObjectTemperature, device.Channels[0]);
             if (objTemps.Length == 2)
-                objTemps[1] = ReadFloatValue(device.Address, 1000, device.Channels[1]);
+                objTemps[1] = ReadFloatValue(device.Address, (ushort)TecParamID.CurrentObjectTemperature, device.Channels[1]);
             return objTemps.Average();
         }
         public TemperatureData GetCurrentStatus(TemperatureControlDevice device)
@@ -344,24 +344,24 @@ namespace BranoTro.TecTemperature
             var result = new TemperatureData();
             // Module-wide values (error, status, serial, stability, fan) are read from instance 1
             // only.
-            result.ErrorCode = ReadIntValue(device.Address, 105, 1);
+            result.ErrorCode = ReadIntValue(device.Address, (ushort)TecParamID.ErrorNumber, 1);
             result.ErrorMessage = ErrorMessageByErrorCode(result.ErrorCode);
-            result.DeviceStatus = ReadIntValue(device.Address, 104, 1);
+            result.DeviceStatus = ReadIntValue(device.Address, (ushort)TecParamID.DriverStatus, 1);
             result.DeviceStatusString = GetStatusString(result.DeviceStatus);
-            result.SerialNumber = ReadIntValue(device.Address, 102, 1);
-            result.TemperatureIsStable = ReadIntValue(device.Address, 1200, 1);
-            result.FanStatus = ReadIntValue(device.Address, 6200, 1);
-            result.FanSpeed = ReadFloatValue(device.Address, 1102, 1);
+            result.SerialNumber = ReadIntValue(device.Address, (ushort)TecParamID.SerialNumber, 1);
+            result.TemperatureIsStable = ReadIntValue(device.Address, (ushort)TecParamID.TemperatureIsStable, 1);
+            result.FanStatus = ReadIntValue(device.Address, (ushort)TecParamID.FanControlEnableStatus, 1);
+            result.FanSpeed = ReadFloatValue(device.Address, (ushort)TecParamID.ActualFanSpeed, 1);
 
             foreach (var instance in device.Channels)
             {
                 // Channel numbers are 1-based, so channel 1 fills index 0 and channel 2 index 1.
-                result.ObjectTemperature[instance - 1] = ReadFloatValue(device.Address, 1000, instance);
-                result.SinkTemperature[instance - 1] = ReadFloatValue(device.Address, 1001, instance);
-                result.TargetObjectTemperature[instance - 1] = ReadFloatValue(device.Address, 1010, instance);
-                result.OutputStageEnableStatus[instance - 1] = ReadIntValue(device.Address, 2010, instance);
-                result.OutputCurrent[instance - 1] = ReadFloatValue(device.Address, 1020, instance);
-                result.OutputVoltage[instance - 1] = ReadFloatValue(device.Address, 1021, instance);
+                result.ObjectTemperature[instance - 1] = ReadFloatValue(device.Address, (ushort)TecParamID.CurrentObjectTemperature, instance);
+                result.SinkTemperature[instance - 1] = ReadFloatValue(device.Address, (ushort)TecParamID.CurrentSinkTemperature, instance);
+                result.TargetObjectTemperature[instance - 1] = ReadFloatValue(device.Address, (ushort)TecParamID.TargetObjectTemperature, instance);
+                result.OutputStageEnableStatus[instance - 1] = ReadIntValue(device.Address, (ushort)TecParamID.OutputStageEnableStatus, instance);
+                result.OutputCurrent[instance - 1] = ReadFloatValue(device.Address, (ushort)TecParamID.ActualOutputCurrent, instance);
+                result.OutputVoltage[instance - 1] = ReadFloatValue(device.Address, (ushort)TecParamID.ActualOutputVoltage, instance);
             }
             return result;
         }
@@ -372,8 +372,8 @@ namespace BranoTro.TecTemperature
 
             // Parameter 2010 is the output-stage enable; if either channel drives its stage the
             // readings are not ambient, so null is returned.
-            bool is_out_enable = ReadIntValue(device.Address, 2010, 1) != 0;
-            if (!is_out_enable && device.Channels.Count == 2) is_out_enable = ReadIntValue(device.Address, 2010, 2) != 0;
+            bool is_out_enable = ReadIntValue(device.Address, (ushort)TecParamID.OutputStageEnableStatus, 1) != 0;
+            if (!is_out_enable && device.Channels.Count == 2) is_out_enable = ReadIntValue(device.Address, (ushort)TecParamID.OutputStageEnableStatus, 2) != 0;
             if (is_out_enable) return null; //BUSY
 
             var vals = new List<double>();
@@ -381,8 +381,8 @@ namespace BranoTro.TecTemperature
             {
                 // Values are added per channel as object then sink temperature, e.g. two channels
                 // give [obj1, sink1, obj2, sink2].
-                vals.Add(ReadFloatValue(device.Address, 1000, instance));
-                vals.Add(ReadFloatValue(device.Address, 1001, instance));
+                vals.Add(ReadFloatValue(device.Address, (ushort)TecParamID.CurrentObjectTemperature, instance));
+                vals.Add(ReadFloatValue(device.Address, (ushort)TecParamID.CurrentSinkTemperature, instance));
             }
             return vals;
         }
@@ -613,7 +613,7 @@ namespace BranoTro.TecTemperature
                     {
                         // A module reporting status 3 (Error) is reset so that a faulted unit does
                         // not stay faulted after start-up; any other status is left alone.
-                        if (ReadIntValue(device.Address, 104, 1) == 3)
+                        if (ReadIntValue(device.Address, (ushort)TecParamID.DriverStatus, 1) == 3)
                         {
                             ResetDevice(device.Address);
                         }
@@ -749,10 +749,10 @@ namespace BranoTro.TecTemperature
         {
             if (!IsInitialized)
                 return false;
-            WriteIntValue(device.Address, 2010, instance, enable ? 1 : 0);
+            WriteIntValue(device.Address, (ushort)TecParamID.OutputStageEnableStatus, instance, enable ? 1 : 0);
             // The fan parameter is module-wide, so it is switched together with channel 1 only.
             if (instance == 1)
-                WriteIntValue(device.Address, 6200, instance, enable ? 1 : 0);
+                WriteIntValue(device.Address, (ushort)TecParamID.FanControlEnableStatus, instance, enable ? 1 : 0);
             return true;
         }
 
