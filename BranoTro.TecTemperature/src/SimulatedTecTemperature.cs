@@ -210,21 +210,21 @@ namespace BranoTro.TecTemperature
             TemperatureData tecData = new TemperatureData();
 
             // get error status
-            tecData.ErrorCode = (int)ReadIntValue(device.Address, (ushort)TecParamID.ERROR_MESSAGE, 1);
+            tecData.ErrorCode = ReadIntValue(device.Address, (ushort)TecParamID.ERROR_MESSAGE, 1);
             tecData.ErrorMessage = "";
 
             // device status
-            tecData.DeviceStatus = (int)ReadIntValue(device.Address, (ushort)TecParamID.STATUS_MESSAGE, 1);
+            tecData.DeviceStatus = ReadIntValue(device.Address, (ushort)TecParamID.STATUS_MESSAGE, 1);
             tecData.DeviceStatusString = GetStatusString(tecData.DeviceStatus);
 
             // device serial number
-            tecData.SerialNumber = (int)ReadIntValue(device.Address, (ushort)TecParamID.PID_DEVICE_SERIAL_NUMBER, 1);
+            tecData.SerialNumber = ReadIntValue(device.Address, (ushort)TecParamID.PID_DEVICE_SERIAL_NUMBER, 1);
 
             // temperature status
-            tecData.TemperatureIsStable = (int)ReadIntValue(device.Address, (ushort)TecParamID.TEMPERATURE_STABLE, 1);
+            tecData.TemperatureIsStable = ReadIntValue(device.Address, (ushort)TecParamID.TEMPERATURE_STABLE, 1);
 
             // fan status
-            tecData.FanStatus = (int)ReadIntValue(device.Address, (ushort)TecParamID.FAN_MODE, 1);
+            tecData.FanStatus = ReadIntValue(device.Address, (ushort)TecParamID.FAN_MODE, 1);
             tecData.FanSpeed = ReadFloatValue(device.Address, (ushort)TecParamID.PID_FAN_SPEED, 1);
 
             // per channel status
@@ -408,13 +408,13 @@ namespace BranoTro.TecTemperature
 
             if (parameterId == (ushort)TecParamID.NominalTemperatureTargetObjectTemp)
             {
-                thisDevice.CurrSetTemperature = (float)value;
+                thisDevice.CurrSetTemperature = value;
                 return;
             }
 
             if (parameterId == (ushort)TecParamID.PID_FAN_SPEED_SET1 || parameterId == (ushort)TecParamID.PID_FAN_SPEED_SET2)
             {
-                thisDevice.CurrSetFanSpeed = (float)value;
+                thisDevice.CurrSetFanSpeed = value;
                 return;
             }
 
@@ -424,7 +424,7 @@ namespace BranoTro.TecTemperature
                 return;
             }
 
-            thisDevice.paramList[parameterId] = (float)value;
+            thisDevice.paramList[parameterId] = value;
         }
         public double ReadDoubleValue(byte address, ushort parameterId, byte parameterInst)
         {
