@@ -206,20 +206,20 @@ namespace BranoTro.TecTemperature
                 }
             }
 
-            var css = new CommandMessage(CommandType.TEC_READ_PARAM_RESP, (success == true ? StatusCode.OK : StatusCode.ERROR));
+            var response = new CommandMessage(CommandType.TEC_READ_PARAM_RESP, (success == true ? StatusCode.OK : StatusCode.ERROR));
             // The device key is copied back only on success, which is reached only when the device
             // key was present.
             if (success)
             {
-                css.CommandParams.Add(ApiConstants.apiKeys[ParamsId.TEMPERATUREDEVICE], cmd.CommandParams[ApiConstants.apiKeys[ParamsId.TEMPERATUREDEVICE]]);
+                response.CommandParams.Add(ApiConstants.apiKeys[ParamsId.TEMPERATUREDEVICE], cmd.CommandParams[ApiConstants.apiKeys[ParamsId.TEMPERATUREDEVICE]]);
                 if (parameterVals != null)
-                    css.CommandParamObjects.Add(ApiConstants.apiKeys[ParamsId.PARAMVAL], parameterVals);
+                    response.CommandParamObjects.Add(ApiConstants.apiKeys[ParamsId.PARAMVAL], parameterVals);
                 if (parameterVals2 != null)
-                    css.CommandParamObjects.Add(ApiConstants.apiKeys[ParamsId.PARAMLISTVAL], parameterVals2);
+                    response.CommandParamObjects.Add(ApiConstants.apiKeys[ParamsId.PARAMLISTVAL], parameterVals2);
                 // The timestamp marks when the values were read, in local time with offset.
-                css.CommandParamObjects.Add(ApiConstants.apiKeys[ParamsId.TIME], DateTimeOffset.Now);
+                response.CommandParamObjects.Add(ApiConstants.apiKeys[ParamsId.TIME], DateTimeOffset.Now);
             }
-            return css;
+            return response;
         }
 
         #endregion parameter commands
