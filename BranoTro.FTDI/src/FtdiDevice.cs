@@ -143,8 +143,8 @@ namespace BranoTro.FTDI {
         /// return 1 and cannot be told apart.
         /// </summary>
         public byte I2C_SendDeviceAddrAndCheckACK(byte address, bool read) {
-            byte SlSlDirHiVals;
-            byte SlSlDataHiVals;
+            byte pinDirections;
+            byte pinValues;
             uint NumBytesToSend = 0;
 
             // Takes a 7-bit address and puts the R/W flag in bit 0, so 0x50 becomes 0xA0 for a
@@ -156,23 +156,23 @@ namespace BranoTro.FTDI {
 
             // The OR with (0x00 & 0xf8) sets the upper five pins of the low byte to 0 in every pin
             // command in this file.
-            SlSlDirHiVals = (byte)((I2CDirSdAinScLin << 0) | (0x00 & 0xf8));
-            SlSlDataHiVals = (byte)((I2CDataSdAhiScLhi << 0) | (0x00 & 0xf8));
+            pinDirections = (byte)((I2CDirSdAinScLin << 0) | (0x00 & 0xf8));
+            pinValues = (byte)((I2CDataSdAhiScLhi << 0) | (0x00 & 0xf8));
             s_mpsseBuffer[NumBytesToSend++] = 0x80; /* Command to set directions of lower 8 pins and force value on bits set as output */
-            s_mpsseBuffer[NumBytesToSend++] = SlSlDirHiVals; /* SDA=input, SCL=input */
-            s_mpsseBuffer[NumBytesToSend++] = SlSlDataHiVals;  /* SDA=High, SCL=High */
+            s_mpsseBuffer[NumBytesToSend++] = pinDirections; /* SDA=input, SCL=input */
+            s_mpsseBuffer[NumBytesToSend++] = pinValues;  /* SDA=High, SCL=High */
 
             s_mpsseBuffer[NumBytesToSend++] = MsbFallingEdgeClockByteOut; /* Command to clock data out MSB on -ve clock edge */
             s_mpsseBuffer[NumBytesToSend++] = 0x00; /* Data length of 0x0000 means 1 byte data to clock out */
             s_mpsseBuffer[NumBytesToSend++] = 0x00;
             s_mpsseBuffer[NumBytesToSend++] = address;
 
-            SlSlDirHiVals = (byte)((I2CDirSdAinScLin << 0) | (0x00 & 0xf8));
-            SlSlDataHiVals = (byte)((I2CDataSdAloScLhi << 0) | (0x00 & 0xf8));
+            pinDirections = (byte)((I2CDirSdAinScLin << 0) | (0x00 & 0xf8));
+            pinValues = (byte)((I2CDataSdAloScLhi << 0) | (0x00 & 0xf8));
 
             s_mpsseBuffer[NumBytesToSend++] = 0x80; /* Command to set directions of lower 8 pins and force value on bits set as output */
-            s_mpsseBuffer[NumBytesToSend++] = SlSlDirHiVals; /* SDA=input, SCL=input */
-            s_mpsseBuffer[NumBytesToSend++] = SlSlDataHiVals; /* SDA=low, SCL=high */
+            s_mpsseBuffer[NumBytesToSend++] = pinDirections; /* SDA=input, SCL=input */
+            s_mpsseBuffer[NumBytesToSend++] = pinValues; /* SDA=low, SCL=high */
             // The ninth clock reads back the acknowledge bit. The batch yields exactly one byte,
             // which Receive_Data(1) waits for.
             s_mpsseBuffer[NumBytesToSend++] = MsbRisingEdgeClockBitIn; /* Command to clock in bits on -ve clock MSB first */
@@ -200,28 +200,28 @@ namespace BranoTro.FTDI {
         /// only after a start and an acknowledged address.
         /// </summary>
         public byte SetByte(byte dataByteToSend) {
-            byte SlSlDirHiVals;
-            byte SlSlDataHiVals;
+            byte pinDirections;
+            byte pinValues;
             uint NumBytesToSend = 0;
 
-            SlSlDirHiVals = (byte)((I2CDirSdAinScLin << 0) | (0x00 & 0xf8));
-            SlSlDataHiVals = (byte)((I2CDataSdAhiScLhi << 0) | (0x00 & 0xf8));
+            pinDirections = (byte)((I2CDirSdAinScLin << 0) | (0x00 & 0xf8));
+            pinValues = (byte)((I2CDataSdAhiScLhi << 0) | (0x00 & 0xf8));
 
             s_mpsseBuffer[NumBytesToSend++] = 0x80; /* Command to set directions of lower 8 pins and force value on bits set as output */
-            s_mpsseBuffer[NumBytesToSend++] = SlSlDirHiVals; /* SDA=input, SCL=input */
-            s_mpsseBuffer[NumBytesToSend++] = SlSlDataHiVals; /* SDA=High, SCL=High */
+            s_mpsseBuffer[NumBytesToSend++] = pinDirections; /* SDA=input, SCL=input */
+            s_mpsseBuffer[NumBytesToSend++] = pinValues; /* SDA=High, SCL=High */
 
             s_mpsseBuffer[NumBytesToSend++] = MsbFallingEdgeClockByteOut; /* Command to clock data out MSB on -ve clock edge */
             s_mpsseBuffer[NumBytesToSend++] = 0x00; /* Data length of 0x0000 means 1 byte data to clock out */
             s_mpsseBuffer[NumBytesToSend++] = 0x00;
             s_mpsseBuffer[NumBytesToSend++] = dataByteToSend;
 
-            SlSlDirHiVals = (byte)((I2CDirSdAinScLin << 0) | (0x00 & 0xf8));
-            SlSlDataHiVals = (byte)((I2CDataSdAloScLhi << 0) | (0x00 & 0xf8));
+            pinDirections = (byte)((I2CDirSdAinScLin << 0) | (0x00 & 0xf8));
+            pinValues = (byte)((I2CDataSdAloScLhi << 0) | (0x00 & 0xf8));
 
             s_mpsseBuffer[NumBytesToSend++] = 0x80; /* Command to set directions of lower 8 pins and force value on bits set as output */
-            s_mpsseBuffer[NumBytesToSend++] = SlSlDirHiVals; /* SDA=input, SCL=input */
-            s_mpsseBuffer[NumBytesToSend++] = SlSlDataHiVals; /* SDA=low, SCL=high */
+            s_mpsseBuffer[NumBytesToSend++] = pinDirections; /* SDA=input, SCL=input */
+            s_mpsseBuffer[NumBytesToSend++] = pinValues; /* SDA=low, SCL=high */
             s_mpsseBuffer[NumBytesToSend++] = MsbRisingEdgeClockBitIn; /* Command to clock in bits on -ve clock MSB first */
             s_mpsseBuffer[NumBytesToSend++] = 0x00; /* Length of 1 bit to clock in */
             s_mpsseBuffer[NumBytesToSend++] = 0x87;
@@ -246,26 +246,26 @@ namespace BranoTro.FTDI {
         /// value is only a 0 or 1 status.
         /// </summary>
         public byte GetByte(bool ack) {
-            byte SlSlDirHiVals;
-            byte SlSlDataHiVals;
+            byte pinDirections;
+            byte pinValues;
             uint NumBytesToSend = 0;
 
-            SlSlDirHiVals = (byte)((I2CDirSdAinScLin << 0) | (0x00 & 0xf8));
-            SlSlDataHiVals = (byte)((I2CDataSdAloScLhi << 0) | (0x00 & 0xf8));
+            pinDirections = (byte)((I2CDirSdAinScLin << 0) | (0x00 & 0xf8));
+            pinValues = (byte)((I2CDataSdAloScLhi << 0) | (0x00 & 0xf8));
 
             s_mpsseBuffer[NumBytesToSend++] = 0x80; /* Command to set directions of lower 8 pins and force value on bits set as output */
-            s_mpsseBuffer[NumBytesToSend++] = SlSlDirHiVals; /* SDA=input, SCL=Input */
-            s_mpsseBuffer[NumBytesToSend++] = SlSlDataHiVals; /* SDA=low, SCL=High */
+            s_mpsseBuffer[NumBytesToSend++] = pinDirections; /* SDA=input, SCL=Input */
+            s_mpsseBuffer[NumBytesToSend++] = pinValues; /* SDA=low, SCL=High */
             s_mpsseBuffer[NumBytesToSend++] = MsbUpEdgeClockByteIn; /* Command to clock data byte in MSB on -ve clock edge */
             s_mpsseBuffer[NumBytesToSend++] = 0x00; /* Data length of 0x0000 means 1 byte data to clock in */
             s_mpsseBuffer[NumBytesToSend++] = 0x00;
 
-            SlSlDirHiVals = (byte)((I2CDirSdAinScLin << 0) | (0x00 & 0xf8));
-            SlSlDataHiVals = (byte)((I2CDataSdAhiScLhi << 0) | (0x00 & 0xf8));
+            pinDirections = (byte)((I2CDirSdAinScLin << 0) | (0x00 & 0xf8));
+            pinValues = (byte)((I2CDataSdAhiScLhi << 0) | (0x00 & 0xf8));
 
             s_mpsseBuffer[NumBytesToSend++] = 0x80; /* Command to set directions of lower 8 pins and force value on bits set as output */
-            s_mpsseBuffer[NumBytesToSend++] = SlSlDirHiVals; /* SDA=input, SCL=input */
-            s_mpsseBuffer[NumBytesToSend++] = SlSlDataHiVals; /* SDA=high, SCL=high */
+            s_mpsseBuffer[NumBytesToSend++] = pinDirections; /* SDA=input, SCL=input */
+            s_mpsseBuffer[NumBytesToSend++] = pinValues; /* SDA=high, SCL=high */
             s_mpsseBuffer[NumBytesToSend++] = MsbFallingEdgeClockBitOut; /* Command to clock out bits MSB first on clock falling edge */
             s_mpsseBuffer[NumBytesToSend++] = 0x00;
             // A single bit is clocked out from the MSB, so 0x00 drives SDA low for ACK and 0xFF
@@ -274,12 +274,12 @@ namespace BranoTro.FTDI {
                 s_mpsseBuffer[NumBytesToSend++] = 0x00; /* ACK bit */
             else
                 s_mpsseBuffer[NumBytesToSend++] = 0xFF; /* NACK bit */
-            SlSlDirHiVals = (byte)((I2CDirSdAinScLin << 0) | (0x00 & 0xf8));
-            SlSlDataHiVals = (byte)((I2CDataSdAloScLhi << 0) | (0x00 & 0xf8));
+            pinDirections = (byte)((I2CDirSdAinScLin << 0) | (0x00 & 0xf8));
+            pinValues = (byte)((I2CDataSdAloScLhi << 0) | (0x00 & 0xf8));
 
             s_mpsseBuffer[NumBytesToSend++] = 0x80; /* Command to set directions of lower 8 pins and force value on bits set as output */
-            s_mpsseBuffer[NumBytesToSend++] = SlSlDirHiVals; /* SDA=input, SCL=input */
-            s_mpsseBuffer[NumBytesToSend++] = SlSlDataHiVals; /* SDA=low, SCL=high */
+            s_mpsseBuffer[NumBytesToSend++] = pinDirections; /* SDA=input, SCL=input */
+            s_mpsseBuffer[NumBytesToSend++] = pinValues; /* SDA=low, SCL=high */
             s_mpsseBuffer[NumBytesToSend++] = 0x87;
             if (Send_Data(NumBytesToSend) != 0) {
                 return (0x01);
@@ -321,45 +321,45 @@ namespace BranoTro.FTDI {
         /// Fewer repeats shorten the time between edges.
         /// </summary>
         public byte SetI2CStartCondition() {
-            byte SlSlDirHiVals;
-            byte SlSlDataHiVals;
+            byte pinDirections;
+            byte pinValues;
             byte I;
             uint NumBytesToSend = 0;
 
-            SlSlDirHiVals = (byte)((I2CDirSdAinScLin << 0) | (0x00 & 0xf8));
-            SlSlDataHiVals = (byte)((I2CDataSdAloScLlo << 0) | (0x00 & 0xf8));
+            pinDirections = (byte)((I2CDirSdAinScLin << 0) | (0x00 & 0xf8));
+            pinValues = (byte)((I2CDataSdAloScLlo << 0) | (0x00 & 0xf8));
 
             for (I = 0; I < 6; I++) {
                 s_mpsseBuffer[NumBytesToSend++] = 0x80; /* Command to set directions of lower 8 pins and force value on bits set as output */
-                s_mpsseBuffer[NumBytesToSend++] = SlSlDirHiVals; /* SDA=in, SCL=in */
-                s_mpsseBuffer[NumBytesToSend++] = SlSlDataHiVals; /* SDA=low, SCL=low*/
+                s_mpsseBuffer[NumBytesToSend++] = pinDirections; /* SDA=in, SCL=in */
+                s_mpsseBuffer[NumBytesToSend++] = pinValues; /* SDA=low, SCL=low*/
             }
 
-            SlSlDirHiVals = (byte)((I2CDirSdAinScLin << 0) | (0x00 & 0xf8));
-            SlSlDataHiVals = (byte)((I2CDataSdAhiScLlo << 0) | (0x00 & 0xf8));
+            pinDirections = (byte)((I2CDirSdAinScLin << 0) | (0x00 & 0xf8));
+            pinValues = (byte)((I2CDataSdAhiScLlo << 0) | (0x00 & 0xf8));
 
             for (I = 0; I < 6; I++) {
                 s_mpsseBuffer[NumBytesToSend++] = 0x80; /* Command to set directions of lower 8 pins and force value on bits set as output */
-                s_mpsseBuffer[NumBytesToSend++] = SlSlDirHiVals; /* SDA=in, SCL=in */
-                s_mpsseBuffer[NumBytesToSend++] = SlSlDataHiVals; /* SDA=high, SCL=low*/
+                s_mpsseBuffer[NumBytesToSend++] = pinDirections; /* SDA=in, SCL=in */
+                s_mpsseBuffer[NumBytesToSend++] = pinValues; /* SDA=high, SCL=low*/
             }
 
-            SlSlDirHiVals = (byte)((I2CDirSdAinScLin << 0) | (0x00 & 0xf8));
-            SlSlDataHiVals = (byte)((I2CDataSdAhiScLhi << 0) | (0x00 & 0xf8));
+            pinDirections = (byte)((I2CDirSdAinScLin << 0) | (0x00 & 0xf8));
+            pinValues = (byte)((I2CDataSdAhiScLhi << 0) | (0x00 & 0xf8));
 
             for (I = 0; I < 6; I++) {
                 s_mpsseBuffer[NumBytesToSend++] = 0x80; /* Command to set directions of lower 8 pins and force value on bits set as output */
-                s_mpsseBuffer[NumBytesToSend++] = SlSlDirHiVals; /* SDA=in, SCL=in */
-                s_mpsseBuffer[NumBytesToSend++] = SlSlDataHiVals; /* SDA=high, SCL=high*/
+                s_mpsseBuffer[NumBytesToSend++] = pinDirections; /* SDA=in, SCL=in */
+                s_mpsseBuffer[NumBytesToSend++] = pinValues; /* SDA=high, SCL=high*/
             }
 
-            SlSlDirHiVals = (byte)((I2CDirSdAinScLin << 0) | (0x00 & 0xf8));
+            pinDirections = (byte)((I2CDirSdAinScLin << 0) | (0x00 & 0xf8));
             // SDA falling while SCL is high is the start edge. It relies on the SDA-high, SCL-high
             // state written just before.
-            SlSlDataHiVals = (byte)((I2CDataSdAloScLhi << 0) | (0x00 & 0xf8));
+            pinValues = (byte)((I2CDataSdAloScLhi << 0) | (0x00 & 0xf8));
             s_mpsseBuffer[NumBytesToSend++] = 0x80; /* Command to set directions of lower 8 pins and force value on bits set as output */
-            s_mpsseBuffer[NumBytesToSend++] = SlSlDirHiVals; /* SDA=in, SCL=in */
-            s_mpsseBuffer[NumBytesToSend++] = SlSlDataHiVals; /* SDA=low, SCL=high */
+            s_mpsseBuffer[NumBytesToSend++] = pinDirections; /* SDA=in, SCL=in */
+            s_mpsseBuffer[NumBytesToSend++] = pinValues; /* SDA=low, SCL=high */
 
             if (Send_Data(NumBytesToSend) != 0) {
                 return (0x01);
@@ -371,36 +371,36 @@ namespace BranoTro.FTDI {
         /// written low. Returns only a 0 or 1 status.
         /// </summary>
         public byte SetI2CStopCondition() {
-            byte SlSlDirHiVals;
-            byte SlSlDataHiVals;
+            byte pinDirections;
+            byte pinValues;
             byte I;
             uint NumBytesToSend = 0;
 
-            SlSlDirHiVals = (byte)((I2CDirSdAinScLin << 0) | (0x00 & 0xf8));
-            SlSlDataHiVals = (byte)((I2CDataSdAhiScLhi << 0) | (0x00 & 0xf8));
+            pinDirections = (byte)((I2CDirSdAinScLin << 0) | (0x00 & 0xf8));
+            pinValues = (byte)((I2CDataSdAhiScLhi << 0) | (0x00 & 0xf8));
 
             for (I = 0; I < 6; I++) {
                 s_mpsseBuffer[NumBytesToSend++] = 0x80; /* Command to set directions of lower 8 pins and force value on bits set as output */
-                s_mpsseBuffer[NumBytesToSend++] = SlSlDirHiVals; /* SDA=in, SCL=in */
-                s_mpsseBuffer[NumBytesToSend++] = SlSlDataHiVals; /* SDA=high, SCL=high*/
+                s_mpsseBuffer[NumBytesToSend++] = pinDirections; /* SDA=in, SCL=in */
+                s_mpsseBuffer[NumBytesToSend++] = pinValues; /* SDA=high, SCL=high*/
             }
 
-            SlSlDirHiVals = (byte)((I2CDirSdAinScLin << 0) | (0x00 & 0xf8));
-            SlSlDataHiVals = (byte)((I2CDataSdAhiScLlo << 0) | (0x00 & 0xf8));
+            pinDirections = (byte)((I2CDirSdAinScLin << 0) | (0x00 & 0xf8));
+            pinValues = (byte)((I2CDataSdAhiScLlo << 0) | (0x00 & 0xf8));
 
             for (I = 0; I < 6; I++) {
                 s_mpsseBuffer[NumBytesToSend++] = 0x80; /* Command to set directions of lower 8 pins and force value on bits set as output */
-                s_mpsseBuffer[NumBytesToSend++] = SlSlDirHiVals; /* SDA=in, SCL=in */
-                s_mpsseBuffer[NumBytesToSend++] = SlSlDataHiVals; /* SDA=high, SCL=low*/
+                s_mpsseBuffer[NumBytesToSend++] = pinDirections; /* SDA=in, SCL=in */
+                s_mpsseBuffer[NumBytesToSend++] = pinValues; /* SDA=high, SCL=low*/
             }
 
-            SlSlDirHiVals = (byte)((I2CDirSdAinScLin << 0) | (0x00 & 0xf8));
-            SlSlDataHiVals = (byte)((I2CDataSdAloScLlo << 0) | (0x00 & 0xf8));
+            pinDirections = (byte)((I2CDirSdAinScLin << 0) | (0x00 & 0xf8));
+            pinValues = (byte)((I2CDataSdAloScLlo << 0) | (0x00 & 0xf8));
 
             for (I = 0; I < 6; I++) {
                 s_mpsseBuffer[NumBytesToSend++] = 0x80; /* Command to set directions of lower 8 pins and force value on bits set as output */
-                s_mpsseBuffer[NumBytesToSend++] = SlSlDirHiVals; /* SDA=in, SCL=in */
-                s_mpsseBuffer[NumBytesToSend++] = SlSlDataHiVals; /* SDA=low, SCL=low*/
+                s_mpsseBuffer[NumBytesToSend++] = pinDirections; /* SDA=in, SCL=in */
+                s_mpsseBuffer[NumBytesToSend++] = pinValues; /* SDA=low, SCL=low*/
             }
 
             if (Send_Data(NumBytesToSend) != 0) {
@@ -538,8 +538,8 @@ namespace BranoTro.FTDI {
             ////////////////////////////////////////////////////////////////
             // Configure the MPSSE for I2C communications
             ////////////////////////////////////////////////////////////////
-            byte SlSlDirHiVals;
-            byte SlSlDataHiVals;
+            byte pinDirections;
+            byte pinValues;
 
             numBytesToSend = 0;
             s_mpsseBuffer[numBytesToSend++] = (byte)0x8A; /* Ensure disable clock divide by 5 for 60Mhz master clock */
@@ -550,12 +550,12 @@ namespace BranoTro.FTDI {
             s_mpsseBuffer[numBytesToSend++] = (byte)((ClockDivisor >> 8) & 0xff); /* Set 0xValueH of clock divisor */
             s_mpsseBuffer[numBytesToSend++] = (byte)0x85; /* Ensure loopback off */
 
-            SlSlDirHiVals = (byte)((I2CDirSdAinScLin << 0) | (0x00 & 0xf8));
+            pinDirections = (byte)((I2CDirSdAinScLin << 0) | (0x00 & 0xf8));
             // Leaves both lines written low at the end of configuration.
-            SlSlDataHiVals = (byte)((I2CDataSdAloScLlo << 0) | (0x00 & 0xf8));
+            pinValues = (byte)((I2CDataSdAloScLlo << 0) | (0x00 & 0xf8));
             s_mpsseBuffer[numBytesToSend++] = 0x80; /* Command to set directions of lower 8 pins and force value on bits set as output */
-            s_mpsseBuffer[numBytesToSend++] = SlSlDirHiVals; /* SDA=in, SCL=in */
-            s_mpsseBuffer[numBytesToSend++] = SlSlDataHiVals; /* SDA=low, SCL=low*/
+            s_mpsseBuffer[numBytesToSend++] = pinDirections; /* SDA=in, SCL=in */
+            s_mpsseBuffer[numBytesToSend++] = pinValues; /* SDA=low, SCL=low*/
 
             if (Send_Data(numBytesToSend) != 0) {
                 LCLog.Warn("MPSSE Configuration error.");
