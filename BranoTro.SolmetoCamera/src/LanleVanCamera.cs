@@ -283,7 +283,7 @@ namespace BranoTro.SolmetoCamera
                 // "unchanged".
                 if (exposureTime_us > 0)
                 {
-                    this._lanlevanCamera.SetFeatureExposureTime((int)exposureTime_us);
+                    this._lanlevanCamera.SetFeatureExposureTime(exposureTime_us);
                 }
                 // A single frame cannot be taken while continuous grabbing runs, so the callback
                 // stream is stopped first and is not restarted afterwards.
@@ -364,7 +364,7 @@ namespace BranoTro.SolmetoCamera
                 }
                 // Exposure is assumed linear in intensity. Example: e=1000, target 0.5, measured
                 // 0.25 gives 2000. A measured intensity of 0 aims straight at maxExposureTime_us.
-                double exp_desired = index > 0 ? (int)Math.Round((double)e * max_into / index) : maxExposureTime_us;
+                double exp_desired = index > 0 ? (int)Math.Round(e * max_into / index) : maxExposureTime_us;
                 // Steps only part of the way once factor is below 1, and never above
                 // maxExposureTime_us.
                 exp = (int)Math.Min(maxExposureTime_us, e + factor * (exp_desired - e));
