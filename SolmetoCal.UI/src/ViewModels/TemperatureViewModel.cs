@@ -1513,17 +1513,17 @@ namespace SolmetoCal.UI.ViewModels
         // renders chart to an image and saves it in a file in the given folder
         private void SaveChartImage(string path)
         {
-            List<LineChart> les = new List<LineChart> { _temperatureView.TempChart, _temperatureView.HumChart, _temperatureView.PowerChart };
-            foreach (var le in les)
+            List<LineChart> charts = new List<LineChart> { _temperatureView.TempChart, _temperatureView.HumChart, _temperatureView.PowerChart };
+            foreach (var chart in charts)
             {
                 // Each image is named after the chart control's Name, so a later recording into
                 // the same folder overwrites it.
-                var imageName = System.IO.Path.Combine(path, le.Name + ".png");
+                var imageName = System.IO.Path.Combine(path, chart.Name + ".png");
                 // Every chart image uses the same fixed size, whatever size the chart has on
                 // screen.
                 var (bmpWidth, bmpHeight) = DataModel.Constants.DefaultChartImageSizeWh;
                 using Bitmap bmp = new Bitmap(bmpWidth, bmpHeight);
-                le.Render(bmp);
+                chart.Render(bmp);
                 bmp.Save(imageName, ImageFormat.Png);
             }
         }

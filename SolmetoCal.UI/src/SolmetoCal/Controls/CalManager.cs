@@ -278,12 +278,12 @@ namespace SolmetoCal.Controls
         private void TurnOffLight()
         {
             LCLog.Debug("TurnOffLight");
-            var msg1207 = new BranoTro.MessagingInterfaces.CommandMessage(BranoTro.MessagingInterfaces.CommandType.SwitchOffAllLight);
+            var cmdMsg = new BranoTro.MessagingInterfaces.CommandMessage(BranoTro.MessagingInterfaces.CommandType.SwitchOffAllLight);
             // Uses the session data as it stands from the last refresh, without refreshing it
             // first.
             if (SessionInsData == null) return;
-            msg1207.TargetIPAddress = SessionInsData.IPAddress;
-            _centralController.SendToInstrument(msg1207);
+            cmdMsg.TargetIPAddress = SessionInsData.IPAddress;
+            _centralController.SendToInstrument(cmdMsg);
         }
     }
 }

@@ -81,7 +81,7 @@ namespace SolmetoCal.UI.ViewModels.Calibration
         protected bool _xyzTravelRangeCheck = true;
         protected bool _isAutoFocusActive;
 
-        protected CalManager jq = UnityIoC.AppContainer.Resolve<CalManager>();
+        protected CalManager _calibrationManager = UnityIoC.AppContainer.Resolve<CalManager>();
         protected log4net.ILog LCLog = log4net.LogManager.GetLogger("UI");
 
         readonly IDialogService _dialogService;
@@ -546,7 +546,7 @@ namespace SolmetoCal.UI.ViewModels.Calibration
                 // construction. If there is still none, the next line throws and the catch below
                 // only logs it.
                 if (SessionInsData == null) InitSessionInsData();
-                jq.OnHomeAllCalSystem(calibrateType);
+                _calibrationManager.OnHomeAllCalSystem(calibrateType);
 #pragma warning disable CS0618 // Type or member is obsolete
                 SessionInsData.CalibrationText += "Home System.\n";
 #pragma warning restore CS0618 // Type or member is obsolete
@@ -620,7 +620,7 @@ namespace SolmetoCal.UI.ViewModels.Calibration
                     LiveImageName = "Live image";
                     ThreadPool.QueueUserWorkItem((func) =>
                     {
-                        jq.OnDelayTurnOffLight(1000);
+                        _calibrationManager.OnDelayTurnOffLight(1000);
                     });
                 }
                 // The flag flips before the command is sent, so it reflects the requested state
@@ -810,7 +810,7 @@ namespace SolmetoCal.UI.ViewModels.Calibration
                 CommandMessage cmdMsg = new CommandMessage(CommandType.CmdToInstrument_SetCameraData);
                 // The exposure is truncated to an int. For example, 30.7 is sent as 30.
                 _captureSettings.ExposureTime = (int)(ExpValue);
-                _captureSettings.GrabbingElapsedMilliseconds = jq.GrabbingElapsedMilliseconds;
+                _captureSettings.GrabbingElapsedMilliseconds = _calibrationManager.GrabbingElapsedMilliseconds;
                 cmdMsg.CommandParams.Add(ApiConstants.apiKeys[ParamsId.CameraData], Serialization.ToJson(_captureSettings));
                 cmdMsg.TargetIPAddress = SessionInsData.IPAddress;
                 _centralController.SendToInstrument(cmdMsg);
@@ -956,7 +956,7 @@ namespace SolmetoCal.UI.ViewModels.Calibration
 #pragma warning disable CS0618 // Type or member is obsolete
                 SessionInsData.CalibrationText += $"Auto Focus.\n";
 #pragma warning restore CS0618 // Type or member is obsolete
-                jq.OnAutoFocusCalSystem(parameter);
+                _calibrationManager.OnAutoFocusCalSystem(parameter);
             }
             catch (Exception ex)
             {

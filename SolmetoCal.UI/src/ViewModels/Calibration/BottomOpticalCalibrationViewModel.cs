@@ -258,7 +258,7 @@ namespace SolmetoCal.UI.ViewModels.Calibration
                 // can match it.
                 CalibrateType = CalibrateType.Bottom;
                 SessionInsData.CalibrationText += "Init System.\n";
-                jq.OnInitCalSystem(CalibrateType);
+                _calibrationManager.OnInitCalSystem(CalibrateType);
             }
             catch (Exception ex)
             {
@@ -314,7 +314,7 @@ namespace SolmetoCal.UI.ViewModels.Calibration
         /// </summary>
         private void UpdateParameters()
         {
-            var dict = jq.LoadPageParameters("BottomOpticalCalibration");
+            var dict = _calibrationManager.LoadPageParameters("BottomOpticalCalibration");
             // With no page parameters, the exposure, focus limits and defaults keep their previous
             // values. A missing key or a non-invariant number makes double.Parse throw.
             if (dict.Count() > 0)

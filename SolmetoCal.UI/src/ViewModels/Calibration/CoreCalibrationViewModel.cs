@@ -492,7 +492,7 @@ namespace SolmetoCal.UI.ViewModels.Calibration
             // Read the preference settings
             try
             {
-                var pageParams = jq.LoadPageParameters("CoreCalibration");
+                var pageParams = _calibrationManager.LoadPageParameters("CoreCalibration");
                 if (pageParams.Any())
                 {
                     // Required keys throw when they are missing, and the catch logs the error,
@@ -600,7 +600,7 @@ namespace SolmetoCal.UI.ViewModels.Calibration
                 SessionInsData.CalibrationText += "Init System.\n";
 
                 CalibrateType = CalibrateType.MagneticCore;
-                jq.OnInitCalSystem(CalibrateType);
+                _calibrationManager.OnInitCalSystem(CalibrateType);
                 // always turn off the overlay at beginning
                 CurrentOverlay = null;
             }
@@ -658,12 +658,12 @@ namespace SolmetoCal.UI.ViewModels.Calibration
                 // for that type.
                 if (IsClamped)
                 {
-                    jq.OnUnclamp();
+                    _calibrationManager.OnUnclamp();
                     ClampActionLabel = "Unclamping";
                 }
                 else
                 {
-                    jq.OnClamp();
+                    _calibrationManager.OnClamp();
                     ClampActionLabel = "Clamping";
                 }
             }

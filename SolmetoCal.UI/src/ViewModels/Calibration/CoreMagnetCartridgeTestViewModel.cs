@@ -206,7 +206,7 @@ namespace SolmetoCal.UI.ViewModels.Calibration
                 // CalibrateType is set before the request so that OnSystemInitReturn and OnHomeAll
                 // use this test's type.
                 CalibrateType = CalibrateType.CoreMagnetCartridge;
-                jq.OnInitCalSystem(CalibrateType.CoreMagnetCartridge);
+                _calibrationManager.OnInitCalSystem(CalibrateType.CoreMagnetCartridge);
             }
             catch (Exception ex)
             {
@@ -331,7 +331,7 @@ namespace SolmetoCal.UI.ViewModels.Calibration
         {
             try
             {
-                var parameters = jq.LoadPageParameters("CoreMagnetCartridgeTest");
+                var parameters = _calibrationManager.LoadPageParameters("CoreMagnetCartridgeTest");
                 // _saveFocusStackImages is reset only when parameters exist. An empty parameter
                 // set leaves the previous value in place.
                 if (parameters.Any())
@@ -389,12 +389,12 @@ namespace SolmetoCal.UI.ViewModels.Calibration
                 // clamped. The label shows the pending action.
                 if (IsClamped)
                 {
-                    jq.OnUnclamp();
+                    _calibrationManager.OnUnclamp();
                     ClampActionLabel = "Unclamping";
                 }
                 else
                 {
-                    jq.OnClamp();
+                    _calibrationManager.OnClamp();
                     ClampActionLabel = "Clamping";
                 }
             }

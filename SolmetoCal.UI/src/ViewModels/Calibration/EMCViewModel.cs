@@ -290,12 +290,12 @@ namespace SolmetoCal.UI.ViewModels.Calibration
                 // choice uses the last state the instrument confirmed.
                 if (IsClamped)
                 {
-                    jq.OnUnclamp();
+                    _calibrationManager.OnUnclamp();
                     ClampActionLabel = "Unclamping";
                 }
                 else
                 {
-                    jq.OnClamp();
+                    _calibrationManager.OnClamp();
                     ClampActionLabel = "Clamping";
                 }
             }

@@ -260,7 +260,7 @@ namespace SolmetoCal.UI.ViewModels.Calibration
                     LightName = "Green"
                 };
 
-                jq.OnAutoFocusCalSystem(param);
+                _calibrationManager.OnAutoFocusCalSystem(param);
             }
             catch (Exception ex)
             {
@@ -549,7 +549,7 @@ namespace SolmetoCal.UI.ViewModels.Calibration
                 }
                 LCLog.Debug("OnInitSystem");
                 SessionInsData.CalibrationText += "Init System.\n";
-                jq.OnInitCalSystem(CalibrateType.FocusTest);
+                _calibrationManager.OnInitCalSystem(CalibrateType.FocusTest);
             }
             catch (Exception ex)
             {
@@ -568,7 +568,7 @@ namespace SolmetoCal.UI.ViewModels.Calibration
                 }
 
                 SessionInsData.CalibrationText += "Home System.\n";
-                jq.OnHomeAllCalSystem(CalibrateType.FocusTest);
+                _calibrationManager.OnHomeAllCalSystem(CalibrateType.FocusTest);
 
                 // Homing also sends CloseCover tagged with the Periscope calibrate type, not
                 // OpticalUniformity.
@@ -613,7 +613,7 @@ namespace SolmetoCal.UI.ViewModels.Calibration
                     // is not blocked while streaming stops.
                     ThreadPool.QueueUserWorkItem((func) =>
                     {
-                        jq.OnDelayTurnOffLight(1000);
+                        _calibrationManager.OnDelayTurnOffLight(1000);
                     });
                 }
                 // The flag flips after the command is chosen, so each call alternates start and
@@ -632,7 +632,7 @@ namespace SolmetoCal.UI.ViewModels.Calibration
 
         private void UpdateParameters()
         {
-            var pars = jq.LoadPageParameters("FocusTest");
+            var pars = _calibrationManager.LoadPageParameters("FocusTest");
             // If the page has no stored parameters, the current exposure, focus limits and step
             // size are kept, and the step size stays at its default of 0.2.
             if (pars.Count() > 0)

@@ -516,7 +516,7 @@ namespace SolmetoCal.UI.ViewModels.Calibration
 
                 LCLog.Debug("OnInitSystem");
                 SessionInsData.CalibrationText += "Init System.\n";
-                jq.OnInitCalSystem(CalibrateType.Brightness);
+                _calibrationManager.OnInitCalSystem(CalibrateType.Brightness);
             }
             catch (Exception ex)
             {
@@ -532,7 +532,7 @@ namespace SolmetoCal.UI.ViewModels.Calibration
         /// </summary>
         private void UpdateParameters()
         {
-            var dictP = jq.LoadPageParameters("IlluminationBrightnessGeneral");
+            var dictP = _calibrationManager.LoadPageParameters("IlluminationBrightnessGeneral");
             if (dictP.Count() > 0)
             {
                 MinExpValue = double.Parse(dictP["exposureMin"], System.Globalization.CultureInfo.InvariantCulture);

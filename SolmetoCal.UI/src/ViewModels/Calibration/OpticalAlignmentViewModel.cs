@@ -401,7 +401,7 @@ namespace SolmetoCal.UI.ViewModels.Calibration
         CalibrateType = CalibrateType.Alignment;
         SessionInsData.CalibrationText += "Init System.\n";
 
-        jq.OnInitCalSystem(CalibrateType.Alignment);
+        _calibrationManager.OnInitCalSystem(CalibrateType.Alignment);
       }
       catch (Exception ex)
       {
@@ -443,7 +443,7 @@ namespace SolmetoCal.UI.ViewModels.Calibration
     }
     private void UpdateParameters()
     {
-      Dictionary<string, string> param = jq.LoadPageParameters("OpticalAlignment");
+      Dictionary<string, string> param = _calibrationManager.LoadPageParameters("OpticalAlignment");
       // An empty parameter set leaves the field defaults in place, for example SplitWidth 0.020
       // and XFOV 7.065. A set that lacks any of these keys throws on lookup.
       if (param.Count() > 0)

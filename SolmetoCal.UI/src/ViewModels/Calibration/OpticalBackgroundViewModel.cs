@@ -162,7 +162,7 @@ namespace SolmetoCal.UI.ViewModels.Calibration
                 LCLog.Debug("OnInitSystem");
                 SessionInsData.CalibrationText += "Init System.\n";
 
-                jq.OnInitCalSystem(CalibrateType.OpticalBackground);
+                _calibrationManager.OnInitCalSystem(CalibrateType.OpticalBackground);
             }
             catch (Exception ex)
             {
@@ -240,7 +240,7 @@ namespace SolmetoCal.UI.ViewModels.Calibration
         private void UpdateParameters()
         {
             //read parameters for testing ...
-            var dictionaryTestParams = jq.LoadPageParameters("BrightfieldBackground");
+            var dictionaryTestParams = _calibrationManager.LoadPageParameters("BrightfieldBackground");
             // Brightfield uses the instrument's configured brightfield exposure. Green and red
             // take their exposure from the "TestExposure" page parameter.
             _brightfieldTestExpVal = _sessionInsData.InstrumentConfiguration.Imaging.BrightField.ExposureTime;
@@ -252,14 +252,14 @@ namespace SolmetoCal.UI.ViewModels.Calibration
             _brightfieldObjectROIYSize = double.Parse(dictionaryTestParams["ArtifactObjectROIYSize"], CultureInfo.InvariantCulture);
             _brightfieldObjectThreSDScaler = double.Parse(dictionaryTestParams["ArtifactObjectThreSDScaler"], CultureInfo.InvariantCulture);
 
-            dictionaryTestParams = jq.LoadPageParameters("GreenFluoroBackground");
+            dictionaryTestParams = _calibrationManager.LoadPageParameters("GreenFluoroBackground");
             _greenFluoroTestExpVal = double.Parse(dictionaryTestParams["TestExposure"], CultureInfo.InvariantCulture);
             _greenFluoroSubtraction = bool.Parse(dictionaryTestParams["IlluminationPatternSubtraction"]);
             _greenFluoroObjectSize = double.Parse(dictionaryTestParams["MinArtifactObjectArea"], CultureInfo.InvariantCulture);
             _greenFluoroObjectROIYSize = double.Parse(dictionaryTestParams["ArtifactObjectROIYSize"], CultureInfo.InvariantCulture);
             _greenFluoroObjectThreSDScaler = double.Parse(dictionaryTestParams["ArtifactObjectThreSDScaler"], CultureInfo.InvariantCulture);
 
-            dictionaryTestParams = jq.LoadPageParameters("RedFluoroBackground");
+            dictionaryTestParams = _calibrationManager.LoadPageParameters("RedFluoroBackground");
             _redFluoroTestExpVal = double.Parse(dictionaryTestParams["TestExposure"], CultureInfo.InvariantCulture);
             _redFluoroSubtraction = bool.Parse(dictionaryTestParams["IlluminationPatternSubtraction"]);
             _redFluoroObjectSize = double.Parse(dictionaryTestParams["MinArtifactObjectArea"], CultureInfo.InvariantCulture);

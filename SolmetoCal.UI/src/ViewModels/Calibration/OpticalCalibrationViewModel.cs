@@ -318,7 +318,7 @@ namespace SolmetoCal.UI.ViewModels.Calibration
                 LCLog.Debug("OnInitSystem");
                 CalibrateType = CalibrateType.Optical;
                 SessionInsData.CalibrationText += $"Init System.\n";
-                jq.OnInitCalSystem(CalibrateType.Optical);
+                _calibrationManager.OnInitCalSystem(CalibrateType.Optical);
             }
             catch (Exception ex)
             {
@@ -759,7 +759,7 @@ namespace SolmetoCal.UI.ViewModels.Calibration
         {
             // Values come from the page parameter file and are parsed with the invariant culture.
             // A missing key throws. An empty file leaves every value unchanged.
-            Dictionary<string, string> fileContents = jq.LoadPageParameters("OpticalCalibration");
+            Dictionary<string, string> fileContents = _calibrationManager.LoadPageParameters("OpticalCalibration");
             if (fileContents.Count() > 0)
             {
                 MinExpValue = double.Parse(fileContents["exposureMin"], CultureInfo.InvariantCulture);
@@ -913,10 +913,10 @@ namespace SolmetoCal.UI.ViewModels.Calibration
             double yPixelOffset = scopeConf.DetectedOpticalCenterFiducial.DetectedImagingOffset.Y;
 
             // The default value of 3 pixels is only used in case the data contains no PR value
-            double Ppp = 3;
+            double halfLineWidthPixels = 3;
             if (scopeConf.PixelResolution > 0)
             {
-                Ppp = scopeConf.OpticalCenterFiducialLineThinkness / scopeConf.PixelResolution / 2;
+                halfLineWidthPixels = scopeConf.OpticalCenterFiducialLineThinkness / scopeConf.PixelResolution / 2;
             }
 
             RulerMarkerX1_Percent = 0;
@@ -924,12 +924,12 @@ namespace SolmetoCal.UI.ViewModels.Calibration
             RulerMarkerY1_Percent = 0;
             RulerMarkerY2_Percent = 0;
 
-            // The markers are placed Ppp pixels either side of the stored centre offset on each
+            // The markers are placed half the line width either side of the stored centre offset on each
             // axis, so they bracket the fiducial line.
-            RulerMarkerX2_Percent = (xPixelOffset + Ppp) / ActiveImage.Width;
-            RulerMarkerX1_Percent = (xPixelOffset - Ppp) / ActiveImage.Width;
-            RulerMarkerY1_Percent = 1 - (yPixelOffset - Ppp) / ActiveImage.Height;
-            RulerMarkerY2_Percent = 1 - (yPixelOffset + Ppp) / ActiveImage.Height;
+            RulerMarkerX2_Percent = (xPixelOffset + halfLineWidthPixels) / ActiveImage.Width;
+            RulerMarkerX1_Percent = (xPixelOffset - halfLineWidthPixels) / ActiveImage.Width;
+            RulerMarkerY1_Percent = 1 - (yPixelOffset - halfLineWidthPixels) / ActiveImage.Height;
+            RulerMarkerY2_Percent = 1 - (yPixelOffset + halfLineWidthPixels) / ActiveImage.Height;
 
         }
 

@@ -527,7 +527,7 @@ namespace SolmetoCal.UI.ViewModels.Calibration
                 SessionInsData.CalibrationText += $"Init System.\n";
                 // The reply comes back through CalSystemInitReturnEvent and is handled in
                 // OnSystemInitReturn.
-                jq.OnInitCalSystem(CalibrateType);
+                _calibrationManager.OnInitCalSystem(CalibrateType);
             }
             catch (Exception ex)
             {
@@ -1033,7 +1033,7 @@ namespace SolmetoCal.UI.ViewModels.Calibration
             {
                 // When no page parameters are returned, the current limits, exposure and defaults
                 // all remain as they are.
-                Dictionary<string, string> paramDict = jq.LoadPageParameters("OriginCalibration");
+                Dictionary<string, string> paramDict = _calibrationManager.LoadPageParameters("OriginCalibration");
 
                 if (paramDict.Count() > 0)
                 {

@@ -285,12 +285,12 @@ namespace SolmetoCal.UI.ViewModels.Calibration
 
                 if (IsClamped)
                 {
-                    jq.OnUnclamp();
+                    _calibrationManager.OnUnclamp();
                     ClampActionLabel = "Unclamping";
                 }
                 else
                 {
-                    jq.OnClamp();
+                    _calibrationManager.OnClamp();
                     ClampActionLabel = "Clamping";
                 }
 
@@ -387,7 +387,7 @@ namespace SolmetoCal.UI.ViewModels.Calibration
         {
             try
             {
-                var dic = jq.LoadPageParameters("PressureSensors");
+                var dic = _calibrationManager.LoadPageParameters("PressureSensors");
                 // With an empty parameter set, the defaults stay: real hardware, COM port 0,
                 // ramp-down limit 0, and an empty outlet mapping. A missing required key throws
                 // and is only logged, leaving later fields unset.

@@ -735,7 +735,7 @@ namespace SolmetoCal.UI.ViewModels.Calibration
 
             // The cartridge is clamped before the protocol starts. OnProtocolCompletionReturn
             // unclamps it.
-            jq.OnClamp();
+            _calibrationManager.OnClamp();
 
             CommandMessage cmdPayload = new CommandMessage(CommandType.RUN_TEMPERATURE_CONTROL_PROTOCOL);
             cmdPayload.CommandParams.Add(ApiConstants.apiKeys[ParamsId.TemperatureProtocolTypeApiKey], TemperatureProtocolType.INLINE.ToString()); //i.e. a new protocol in json format
@@ -964,7 +964,7 @@ namespace SolmetoCal.UI.ViewModels.Calibration
             bool is_control_test = _isControlTestRun;
             _isTecTestProtocolRunning = false;
             _isPerformanceTestProtocolRunning = false;
-            jq.OnUnclamp();
+            _calibrationManager.OnUnclamp();
             Application.Current.Dispatcher.BeginInvoke(
             (Action)delegate
             {
@@ -1089,7 +1089,7 @@ namespace SolmetoCal.UI.ViewModels.Calibration
             }
             if (_isPerformanceTestProtocolRunning)
             {
-                jq.OnUnclamp();
+                _calibrationManager.OnUnclamp();
             }
             ToastNotifications.ShowErrorToast("Test Protocol failed to start.");
             EndTestRun();
