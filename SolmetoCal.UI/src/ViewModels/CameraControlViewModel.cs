@@ -168,7 +168,7 @@ namespace SolmetoCal.UI.ViewModels
                 camsetting.ImageWidth = 4096;
                 camsetting.ImageHeight = 2160;
             }
-            ActiveImage = ((CameraImage)new LxImage(camsetting.ImageWidth, camsetting.ImageHeight, 1, false)).ToBitmap().Bitmap2BitmapImage();
+            ActiveImage = new LxImage(camsetting.ImageWidth, camsetting.ImageHeight, 1, false).ToBitmap().Bitmap2BitmapImage();
             // Leaving no source image means toggling auto-contrast only resets the range until a
             // real frame arrives.
             ActiveLxImage = null;
@@ -479,11 +479,11 @@ namespace SolmetoCal.UI.ViewModels
                     // The 0.01 and 0.99 arguments are the same values the AutoContrast setter
                     // uses, so a refresh and a toggle give the same rendering. The range
                     // AutoContrast writes back becomes the displayed range.
-                    ActiveImage = ((CameraImage)ActiveLxImage.AutoContrast(out nRange, 0.01, 0.99, null)).ToBitmap().Bitmap2BitmapImage();
+                    ActiveImage = ActiveLxImage.AutoContrast(out nRange, 0.01, 0.99, null).ToBitmap().Bitmap2BitmapImage();
                 }
                 else
                 {
-                    ActiveImage = ((CameraImage)ActiveLxImage).ToBitmap().Bitmap2BitmapImage();
+                    ActiveImage = ActiveLxImage.ToBitmap().Bitmap2BitmapImage();
                 }                
                 // Without auto-contrast the displayed range stays at 0 to 1. When there is no
                 // current image, neither the image nor the range changes.
@@ -532,11 +532,11 @@ namespace SolmetoCal.UI.ViewModels
                     {
                         if (value)
                         {
-                            ActiveImage = ((CameraImage)ActiveLxImage.AutoContrast(out nRange, 0.01, 0.99, null)).ToBitmap().Bitmap2BitmapImage();
+                            ActiveImage = ActiveLxImage.AutoContrast(out nRange, 0.01, 0.99, null).ToBitmap().Bitmap2BitmapImage();
                         }
                         else
                         {
-                            ActiveImage = ((CameraImage)ActiveLxImage).ToBitmap().Bitmap2BitmapImage();
+                            ActiveImage = ActiveLxImage.ToBitmap().Bitmap2BitmapImage();
                         }
                     }
                 }

@@ -347,7 +347,7 @@ public class InstrumentHistoryViewModel : BaseViewModel
 		catch (Exception ex)
 		{
 			ToastNotifications.ShowErrorToast("Result loading error: " + ex.Message, keepOpen: false);
-			_log.Error((object)"Error loading instrument history", (Exception)ex);
+			_log.Error("Error loading instrument history", ex);
 			throw;
 		}
 	}
@@ -377,7 +377,7 @@ public class InstrumentHistoryViewModel : BaseViewModel
 		}
 		catch (Exception ex)
 		{
-			_log.Error((object)"Error reading solmetoCalResults", ex);
+			_log.Error("Error reading solmetoCalResults", ex);
 			throw;
 		}
 	}

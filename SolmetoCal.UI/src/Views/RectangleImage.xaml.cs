@@ -85,7 +85,7 @@ namespace SolmetoCal.UI.Views
             rectangleImage.ImgSrc = newValue;
         }
 
-        public static readonly DependencyProperty ScaleProperty = DependencyProperty.Register("Scale", typeof(double), typeof(RectangleImage), new FrameworkPropertyMetadata((double)1.0, FrameworkPropertyMetadataOptions.AffectsRender, ScaleChanged));
+        public static readonly DependencyProperty ScaleProperty = DependencyProperty.Register("Scale", typeof(double), typeof(RectangleImage), new FrameworkPropertyMetadata(1.0, FrameworkPropertyMetadataOptions.AffectsRender, ScaleChanged));
         /// <summary>
         /// Zoom factor between native image pixels and on-screen canvas units. The render transform
         /// scales the image while the rectangle lives on an unscaled canvas, so its geometry is
@@ -119,7 +119,7 @@ namespace SolmetoCal.UI.Views
             rectangleImage.ScaledHeight = (double)rectangleImage.Scale * rectangleImage._nativeImageHeight;
         }
 
-        public static readonly DependencyProperty ScaledWidthProperty = DependencyProperty.Register("ScaledWidth", typeof(double), typeof(RectangleImage), new FrameworkPropertyMetadata((double)800.0, FrameworkPropertyMetadataOptions.AffectsRender, ScaledWidthChanged));
+        public static readonly DependencyProperty ScaledWidthProperty = DependencyProperty.Register("ScaledWidth", typeof(double), typeof(RectangleImage), new FrameworkPropertyMetadata(800.0, FrameworkPropertyMetadataOptions.AffectsRender, ScaledWidthChanged));
         /// <summary>
         /// Width of the control's layout area, that is Scale times the native width; it is bound to
         /// the outer Grid.
@@ -139,7 +139,7 @@ namespace SolmetoCal.UI.Views
             (d as RectangleImage).ScaledWidth = (double)e.NewValue;
         }
 
-        public static readonly DependencyProperty ScaledHeightProperty = DependencyProperty.Register("ScaledHeight", typeof(double), typeof(RectangleImage), new FrameworkPropertyMetadata((double)600.0, FrameworkPropertyMetadataOptions.AffectsRender, ScaledHeightChanged));
+        public static readonly DependencyProperty ScaledHeightProperty = DependencyProperty.Register("ScaledHeight", typeof(double), typeof(RectangleImage), new FrameworkPropertyMetadata(600.0, FrameworkPropertyMetadataOptions.AffectsRender, ScaledHeightChanged));
         public double ScaledHeight
         {
             get { return (double)(GetValue(ScaledHeightProperty)); }
@@ -159,7 +159,7 @@ namespace SolmetoCal.UI.Views
         /// <summary>
         /// Centre of the rectangle in canvas units, i.e. already multiplied by Scale.
         /// </summary>
-        public static readonly DependencyProperty CenterXProperty = DependencyProperty.Register("CenterX", typeof(double), typeof(RectangleImage), new FrameworkPropertyMetadata((double)0.0, FrameworkPropertyMetadataOptions.AffectsRender, CenterXChanged));
+        public static readonly DependencyProperty CenterXProperty = DependencyProperty.Register("CenterX", typeof(double), typeof(RectangleImage), new FrameworkPropertyMetadata(0.0, FrameworkPropertyMetadataOptions.AffectsRender, CenterXChanged));
         public double CenterX
         {
             get { return (double)GetValue(CenterXProperty); }
@@ -178,7 +178,7 @@ namespace SolmetoCal.UI.Views
             rectangleImage.ActualCenterX = (double)e.NewValue / rectangleImage.Scale;
         }
 
-        public static readonly DependencyProperty ActualCenterXProperty = DependencyProperty.Register("ActualCenterX", typeof(double), typeof(RectangleImage), new FrameworkPropertyMetadata((double)0.0, FrameworkPropertyMetadataOptions.AffectsRender, ActualCenterXChanged));
+        public static readonly DependencyProperty ActualCenterXProperty = DependencyProperty.Register("ActualCenterX", typeof(double), typeof(RectangleImage), new FrameworkPropertyMetadata(0.0, FrameworkPropertyMetadataOptions.AffectsRender, ActualCenterXChanged));
         /// <summary>
         /// Rectangle centre in native image pixels. It is only refreshed when CenterX changes, so a
         /// zoom alone leaves it as last computed.
@@ -198,7 +198,7 @@ namespace SolmetoCal.UI.Views
         }
 
 
-        public static readonly DependencyProperty CenterYProperty = DependencyProperty.Register("CenterY", typeof(double), typeof(RectangleImage), new FrameworkPropertyMetadata((double)0.0, FrameworkPropertyMetadataOptions.AffectsRender, CenterYChanged));
+        public static readonly DependencyProperty CenterYProperty = DependencyProperty.Register("CenterY", typeof(double), typeof(RectangleImage), new FrameworkPropertyMetadata(0.0, FrameworkPropertyMetadataOptions.AffectsRender, CenterYChanged));
         public double CenterY
         {
             get { return (double)GetValue(CenterYProperty); }
@@ -218,7 +218,7 @@ namespace SolmetoCal.UI.Views
 
 
 
-        public static readonly DependencyProperty ActualCenterYProperty = DependencyProperty.Register("ActualCenterY", typeof(double), typeof(RectangleImage), new FrameworkPropertyMetadata((double)0.0, FrameworkPropertyMetadataOptions.AffectsRender, ActualCenterYChanged));
+        public static readonly DependencyProperty ActualCenterYProperty = DependencyProperty.Register("ActualCenterY", typeof(double), typeof(RectangleImage), new FrameworkPropertyMetadata(0.0, FrameworkPropertyMetadataOptions.AffectsRender, ActualCenterYChanged));
         public double ActualCenterY
         {
             get { return (double)GetValue(ActualCenterYProperty); }
@@ -235,7 +235,7 @@ namespace SolmetoCal.UI.Views
 
 
 
-        public static readonly DependencyProperty RectangleDrawingActualXProperty = DependencyProperty.Register("RectangleDrawingActualX", typeof(double), typeof(RectangleImage), new FrameworkPropertyMetadata((double)0.0, FrameworkPropertyMetadataOptions.AffectsRender, RectangleDrawingActualXChanged));
+        public static readonly DependencyProperty RectangleDrawingActualXProperty = DependencyProperty.Register("RectangleDrawingActualX", typeof(double), typeof(RectangleImage), new FrameworkPropertyMetadata(0.0, FrameworkPropertyMetadataOptions.AffectsRender, RectangleDrawingActualXChanged));
         /// <summary>
         /// Rectangle left edge in native pixels. The getter reads the canvas position live rather
         /// than the stored dependency value, so it reflects drags and rescales.
@@ -256,7 +256,7 @@ namespace SolmetoCal.UI.Views
         }
 
 
-        public static readonly DependencyProperty RectangleDrawingActualYProperty = DependencyProperty.Register("RectangleDrawingActualY", typeof(double), typeof(RectangleImage), new FrameworkPropertyMetadata((double)0.0, FrameworkPropertyMetadataOptions.AffectsRender, RectangleDrawingActualYChanged));
+        public static readonly DependencyProperty RectangleDrawingActualYProperty = DependencyProperty.Register("RectangleDrawingActualY", typeof(double), typeof(RectangleImage), new FrameworkPropertyMetadata(0.0, FrameworkPropertyMetadataOptions.AffectsRender, RectangleDrawingActualYChanged));
         public double RectangleDrawingActualY
         {
             get { return Canvas.GetTop(DesignerItem) / Scale; }
@@ -271,7 +271,7 @@ namespace SolmetoCal.UI.Views
         }
 
 
-        public static readonly DependencyProperty RectangleDrawingActualWidthProperty = DependencyProperty.Register("RectangleDrawingActualWidth", typeof(double), typeof(RectangleImage), new FrameworkPropertyMetadata((double)0.0, FrameworkPropertyMetadataOptions.AffectsRender, RectangleDrawingActualWidthChanged));
+        public static readonly DependencyProperty RectangleDrawingActualWidthProperty = DependencyProperty.Register("RectangleDrawingActualWidth", typeof(double), typeof(RectangleImage), new FrameworkPropertyMetadata(0.0, FrameworkPropertyMetadataOptions.AffectsRender, RectangleDrawingActualWidthChanged));
         /// <summary>
         /// Rectangle width in native pixels, read from and written to DesignerItem.Width divided or
         /// multiplied by Scale.
@@ -292,7 +292,7 @@ namespace SolmetoCal.UI.Views
 
 
 
-        public static readonly DependencyProperty RectangleDrawingActualHeightProperty = DependencyProperty.Register("RectangleDrawingActualHeight", typeof(double), typeof(RectangleImage), new FrameworkPropertyMetadata((double)0.0, FrameworkPropertyMetadataOptions.AffectsRender, RectangleDrawingActualHeightChanged));
+        public static readonly DependencyProperty RectangleDrawingActualHeightProperty = DependencyProperty.Register("RectangleDrawingActualHeight", typeof(double), typeof(RectangleImage), new FrameworkPropertyMetadata(0.0, FrameworkPropertyMetadataOptions.AffectsRender, RectangleDrawingActualHeightChanged));
         public double RectangleDrawingActualHeight
         {
             get { return DesignerItem.Height / Scale; }

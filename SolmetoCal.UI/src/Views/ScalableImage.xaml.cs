@@ -96,7 +96,7 @@ namespace SolmetoCal.UI.Views
 			scalableImage.ImgSrc = newValue;
 		}
 
-		public static readonly DependencyProperty ScaleProperty = DependencyProperty.Register("Scale", typeof(double), typeof(ScalableImage), new FrameworkPropertyMetadata((double)1.0, FrameworkPropertyMetadataOptions.AffectsRender, ScaleChanged));
+		public static readonly DependencyProperty ScaleProperty = DependencyProperty.Register("Scale", typeof(double), typeof(ScalableImage), new FrameworkPropertyMetadata(1.0, FrameworkPropertyMetadataOptions.AffectsRender, ScaleChanged));
 		/// <summary>
 		/// Zoom factor. The Image is stretched uniformly into ScaledWidth by ScaledHeight instead
 		/// of using a render transform.
@@ -123,7 +123,7 @@ namespace SolmetoCal.UI.Views
 			scalableImage.ScaledHeight = (double)scalableImage.Scale * scalableImage._defaultHeight;
 		}
 
-		public static readonly DependencyProperty ScaledWidthProperty = DependencyProperty.Register("ScaledWidth", typeof(double), typeof(ScalableImage), new FrameworkPropertyMetadata((double)800.0, FrameworkPropertyMetadataOptions.AffectsRender, ScaledWidthChanged));
+		public static readonly DependencyProperty ScaledWidthProperty = DependencyProperty.Register("ScaledWidth", typeof(double), typeof(ScalableImage), new FrameworkPropertyMetadata(800.0, FrameworkPropertyMetadataOptions.AffectsRender, ScaledWidthChanged));
 		public double ScaledWidth
 		{
 			get { return (double)(GetValue(ScaledWidthProperty)); }
@@ -139,7 +139,7 @@ namespace SolmetoCal.UI.Views
 			(d as ScalableImage).ScaledWidth = (double)e.NewValue;
 		}
 
-		public static readonly DependencyProperty ScaledHeightProperty = DependencyProperty.Register("ScaledHeight", typeof(double), typeof(ScalableImage), new FrameworkPropertyMetadata((double)600.0, FrameworkPropertyMetadataOptions.AffectsRender, ScaledHeightChanged));
+		public static readonly DependencyProperty ScaledHeightProperty = DependencyProperty.Register("ScaledHeight", typeof(double), typeof(ScalableImage), new FrameworkPropertyMetadata(600.0, FrameworkPropertyMetadataOptions.AffectsRender, ScaledHeightChanged));
 		public double ScaledHeight
 		{
 			get { return (double)(GetValue(ScaledHeightProperty)); }

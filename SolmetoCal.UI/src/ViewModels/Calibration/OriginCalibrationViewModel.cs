@@ -1137,7 +1137,7 @@ namespace SolmetoCal.UI.ViewModels.Calibration
 
             var det_scan  = data.fiducial;
 
-            LCLog.Debug($"DetectedFiducial {((Fiducial)det_scan).Index}");
+            LCLog.Debug($"DetectedFiducial {det_scan.Index}");
 
             Application.Current.Dispatcher.BeginInvoke(DispatcherPriority.Render, new Action(() =>
             {
