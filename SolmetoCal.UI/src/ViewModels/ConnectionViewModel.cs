@@ -224,8 +224,7 @@ namespace SolmetoCal.UI.ViewModels
 
 			// The product info may be absent, in which case the name shows empty; this method has no
 			// catch.
-			bool bResult = _dialogService.ShowYesNoDialog($"Are you sure you want to remove instrument {_insData.InstrumentProductInfo?.InstrumentName}?", "Remove Instrument");
-			if (bResult)
+			if (_dialogService.ShowYesNoDialog($"Are you sure you want to remove instrument {_insData.InstrumentProductInfo?.InstrumentName}?", "Remove Instrument"))
 			{
 				// Remove the instrument
 				EventAggregator.GetEvent<RemoveInstrumentEvent>().Publish(_insData.InstrumentID);

@@ -688,8 +688,7 @@ namespace SolmetoCal.UI.ViewModels.Calibration
 
                 if (ou_data == null)
                 {
-                    bool go = TryGetUsernameFromPopup(out var username, out var notes, "Optical uniformity calculation failed.", "Calculate Uniformity");
-                    if (!go) return;
+                    if (!TryGetUsernameFromPopup(out var username, out var notes, "Optical uniformity calculation failed.", "Calculate Uniformity")) return;
 
                     // The test type is derived from the selected light because the failed payload
                     // carries no light name. Green, or any other name, falls back to
