@@ -64,13 +64,13 @@ namespace SolmetoCal
 
                 // CentralControl must be resolved after its registration above; the flag is set
                 // before any view resolves it, so all consumers see calibration mode.
-                CentralControl central = UnityIoC.AppContainer.Resolve<CentralControl>() as CentralControl;
+                CentralControl central = UnityIoC.AppContainer.Resolve<CentralControl>();
                 central.CalibrationSoftwareMode = true;
 
-                _connectorWrapper = UnityIoC.AppContainer.Resolve<CntConnectorWrapper>() as CntConnectorWrapper;
+                _connectorWrapper = UnityIoC.AppContainer.Resolve<CntConnectorWrapper>();
                 // The host address and port are the central PC settings (CentralPCConfig, defaults
                 // 10.88.255.1:9000), read from Config/Config.json when that file exists.
-                CentralSystemData systemData = UnityIoC.AppContainer.Resolve<CentralSystemData>() as CentralSystemData;
+                CentralSystemData systemData = UnityIoC.AppContainer.Resolve<CentralSystemData>();
                 string centralConfigPath = BranoTroEnvironment.GetApplicationFilePath(BranoTroPath.Config, "Config.json");
                 if (System.IO.File.Exists(centralConfigPath))
                 {

@@ -271,43 +271,43 @@ namespace SolmetoCal.ViewModels
                 if (_item.DataContext != null && !string.IsNullOrEmpty(_item.DataContext.ToString()))
                 {
                     string _cmd = _item.DataContext.ToString();
-                    if (_cmd.ToString() == "OpenImage")
+                    if (_cmd == "OpenImage")
                     {
                         OpenImage();
                     }
-                    else if (_cmd.ToString() == "OpenCorrectionImage")
+                    else if (_cmd == "OpenCorrectionImage")
                     {
                         OpenCorrectionImage();
                     }
-                    else if (_cmd.ToString() == "SaveImageAs")
+                    else if (_cmd == "SaveImageAs")
                     {
                         SaveImageAs();
                     }
-                    else if (_cmd.ToString() == "ExportTestResult")
+                    else if (_cmd == "ExportTestResult")
                     {
                         ExportTestResult();
                     }
-                    else if (_cmd.ToString() == "ExportSystemConfig")
+                    else if (_cmd == "ExportSystemConfig")
                     {
                         ExportSystemConfig();
                     }
-                    else if (_cmd.ToString() == "ExportRunExp")
+                    else if (_cmd == "ExportRunExp")
                     {
                         ExportRunExp();
                     }
-                    else if (_cmd.ToString() == "HomeInstrument")
+                    else if (_cmd == "HomeInstrument")
                     {
                         HomeInstrument();
                     }
-                    else if (_cmd.ToString() == "DownloadLogFiles")
+                    else if (_cmd == "DownloadLogFiles")
                     {
                         DownloadLogFiles();
                     }
-                    else if (_cmd.ToString() == "DownloadDataFiles")
+                    else if (_cmd == "DownloadDataFiles")
                     {
                         DownloadDataFiles();
                     }
-                    else if (_cmd.ToString() == "UploadDataFiles")
+                    else if (_cmd == "UploadDataFiles")
                     {
                         UploadDataFiles();
                     }
@@ -449,7 +449,7 @@ namespace SolmetoCal.ViewModels
             {
                 try
                 {
-                    var lxImage = LxImage.CreateImageFromCorrectionData(openBrowserDialog.FileName, (int)currentInstrument.InstrumentConfiguration.Camera.GetImageWidth(), (int)currentInstrument.InstrumentConfiguration.Camera.GetImageHeight());
+                    var lxImage = LxImage.CreateImageFromCorrectionData(openBrowserDialog.FileName, currentInstrument.InstrumentConfiguration.Camera.GetImageWidth(), currentInstrument.InstrumentConfiguration.Camera.GetImageHeight());
                     if (lxImage == null)
                     {
                         // A null result is turned into an exception, so it reaches the same error

@@ -26,7 +26,7 @@ namespace SolmetoCal.Views {
 
         private void AppWindow_Closing(object sender, System.ComponentModel.CancelEventArgs e)
         {
-            IViewsCollection views = (UnityIoC.AppContainer.Resolve<IRegionManager>() as IRegionManager).Regions[DataModel.Constants.Regions.TabRegion].Views;
+            IViewsCollection views = UnityIoC.AppContainer.Resolve<IRegionManager>().Regions[DataModel.Constants.Regions.TabRegion].Views;
             var vi = views.GetEnumerator();
             if (vi != null)
             {
@@ -46,7 +46,7 @@ namespace SolmetoCal.Views {
                     c++;
                 }
 
-                var centralControl = (UnityIoC.AppContainer.Resolve<CentralControl>() as CentralControl);
+                var centralControl = UnityIoC.AppContainer.Resolve<CentralControl>();
                 // check if any instrument has any file transfer running; currently this only works with TCP, not when using MQTT
 
                 if (centralControl.AnyInstrumentFileTransferRunning)
@@ -80,7 +80,7 @@ namespace SolmetoCal.Views {
                 }
             }
 
-            CntConnectorWrapper _connectorWrapper = UnityIoC.AppContainer.Resolve<CntConnectorWrapper>() as CntConnectorWrapper;
+            CntConnectorWrapper _connectorWrapper = UnityIoC.AppContainer.Resolve<CntConnectorWrapper>();
             if(_connectorWrapper != null)
                 _connectorWrapper.CloseAll();
 
