@@ -472,29 +472,29 @@ namespace SolmetoCal.Hardware
 
             // Each of the twelve sensors has its own conversion instance, so each is calibrated
             // separately.
-            var channelSensor = new ChannelSensor(0, conv, "°C", 1, 1, Constants.TSCLane1Color, Constants.TSCLaneInputMarkerShape, 8);
+            var channelSensor = new ChannelSensor(0, conv, "°C", 1, 1, Constants.TSCLane1Color, Constants.TSCLaneInputMarkerShape, Constants.TSCLaneInputMarkerSize);
             cartridge.ChannelSensors.Add(channelSensor);
-            channelSensor = new ChannelSensor(1, new SteinhartHartConversion("°C"), "°C", 1, 2, Constants.TSCLane1Color, Constants.TSCLaneMiddleMarkerShape, 5);
+            channelSensor = new ChannelSensor(1, new SteinhartHartConversion("°C"), "°C", 1, 2, Constants.TSCLane1Color, Constants.TSCLaneMiddleMarkerShape, Constants.TSCLaneMiddleMarkerSize);
             cartridge.ChannelSensors.Add(channelSensor);
-            channelSensor = new ChannelSensor(2, new SteinhartHartConversion("°C"), "°C", 1, 3, Constants.TSCLane1Color, Constants.TSCLaneOutputMarkerShape, 8);
+            channelSensor = new ChannelSensor(2, new SteinhartHartConversion("°C"), "°C", 1, 3, Constants.TSCLane1Color, Constants.TSCLaneOutputMarkerShape, Constants.TSCLaneOutputMarkerSize);
             cartridge.ChannelSensors.Add(channelSensor);
-            channelSensor = new ChannelSensor(3, new SteinhartHartConversion("°C"), "°C", 2, 1, Constants.TSCLane2Color, Constants.TSCLaneInputMarkerShape, 8);
+            channelSensor = new ChannelSensor(3, new SteinhartHartConversion("°C"), "°C", 2, 1, Constants.TSCLane2Color, Constants.TSCLaneInputMarkerShape, Constants.TSCLaneInputMarkerSize);
             cartridge.ChannelSensors.Add(channelSensor);
-            channelSensor = new ChannelSensor(4, new SteinhartHartConversion("°C"), "°C", 2, 2, Constants.TSCLane2Color, Constants.TSCLaneMiddleMarkerShape, 5);
+            channelSensor = new ChannelSensor(4, new SteinhartHartConversion("°C"), "°C", 2, 2, Constants.TSCLane2Color, Constants.TSCLaneMiddleMarkerShape, Constants.TSCLaneMiddleMarkerSize);
             cartridge.ChannelSensors.Add(channelSensor);
-            channelSensor = new ChannelSensor(5, new SteinhartHartConversion("°C"), "°C", 2, 3, Constants.TSCLane2Color, Constants.TSCLaneOutputMarkerShape, 8);
+            channelSensor = new ChannelSensor(5, new SteinhartHartConversion("°C"), "°C", 2, 3, Constants.TSCLane2Color, Constants.TSCLaneOutputMarkerShape, Constants.TSCLaneOutputMarkerSize);
             cartridge.ChannelSensors.Add(channelSensor);
-            channelSensor = new ChannelSensor(6, new SteinhartHartConversion("°C"), "°C", 3, 1, Constants.TSCLane3Color, Constants.TSCLaneInputMarkerShape, 8);
+            channelSensor = new ChannelSensor(6, new SteinhartHartConversion("°C"), "°C", 3, 1, Constants.TSCLane3Color, Constants.TSCLaneInputMarkerShape, Constants.TSCLaneInputMarkerSize);
             cartridge.ChannelSensors.Add(channelSensor);
-            channelSensor = new ChannelSensor(7, new SteinhartHartConversion("°C"), "°C", 3, 2, Constants.TSCLane3Color, Constants.TSCLaneMiddleMarkerShape, 5);
+            channelSensor = new ChannelSensor(7, new SteinhartHartConversion("°C"), "°C", 3, 2, Constants.TSCLane3Color, Constants.TSCLaneMiddleMarkerShape, Constants.TSCLaneMiddleMarkerSize);
             cartridge.ChannelSensors.Add(channelSensor);
-            channelSensor = new ChannelSensor(8, new SteinhartHartConversion("°C"), "°C", 3, 3, Constants.TSCLane3Color, Constants.TSCLaneOutputMarkerShape, 8);
+            channelSensor = new ChannelSensor(8, new SteinhartHartConversion("°C"), "°C", 3, 3, Constants.TSCLane3Color, Constants.TSCLaneOutputMarkerShape, Constants.TSCLaneOutputMarkerSize);
             cartridge.ChannelSensors.Add(channelSensor);
-            channelSensor = new ChannelSensor(9, new SteinhartHartConversion("°C"), "°C", 4, 1, Constants.TSCLane4Color, Constants.TSCLaneInputMarkerShape, 8);
+            channelSensor = new ChannelSensor(9, new SteinhartHartConversion("°C"), "°C", 4, 1, Constants.TSCLane4Color, Constants.TSCLaneInputMarkerShape, Constants.TSCLaneInputMarkerSize);
             cartridge.ChannelSensors.Add(channelSensor);
-            channelSensor = new ChannelSensor(10, new SteinhartHartConversion("°C"), "°C", 4, 2, Constants.TSCLane4Color, Constants.TSCLaneMiddleMarkerShape, 5);
+            channelSensor = new ChannelSensor(10, new SteinhartHartConversion("°C"), "°C", 4, 2, Constants.TSCLane4Color, Constants.TSCLaneMiddleMarkerShape, Constants.TSCLaneMiddleMarkerSize);
             cartridge.ChannelSensors.Add(channelSensor);
-            channelSensor = new ChannelSensor(11, new SteinhartHartConversion("°C"), "°C", 4, 3, Constants.TSCLane4Color, Constants.TSCLaneOutputMarkerShape, 8);
+            channelSensor = new ChannelSensor(11, new SteinhartHartConversion("°C"), "°C", 4, 3, Constants.TSCLane4Color, Constants.TSCLaneOutputMarkerShape, Constants.TSCLaneOutputMarkerSize);
             cartridge.ChannelSensors.Add(channelSensor);
 
             cartridge.LastCalibrated = null;
