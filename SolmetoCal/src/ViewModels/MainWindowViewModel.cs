@@ -207,12 +207,12 @@ namespace SolmetoCal.ViewModels
         void InitData()
         {
             // Full path of page_loaded.xml in the application's config folder.
-            string _logfile = BranoTroEnvironment.GetApplicationFilePath(BranoTroPath.Config, "page_loaded.xml");
+            string _menuConfigFile = BranoTroEnvironment.GetApplicationFilePath(BranoTroPath.Config, "page_loaded.xml");
 
             // Load from file.
             menus menus;
             XmlSerializer xmlSerializer = new XmlSerializer(typeof(menus));
-            using (Stream reader = new FileStream(_logfile, FileMode.Open, FileAccess.Read))
+            using (Stream reader = new FileStream(_menuConfigFile, FileMode.Open, FileAccess.Read))
             {
                 menus = (menus)xmlSerializer.Deserialize(reader);
             }
