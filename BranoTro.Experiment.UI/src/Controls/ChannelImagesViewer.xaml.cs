@@ -449,9 +449,9 @@ namespace BranoTro.Experiment.UI.Controls
                             return;
                         }
 
-                        bool bfInstalled = SelectedImageSet != null && SelectedImageSet.Images.Any(x => ((ImagingMode)x.CaptureMode).Name == ImagingModeName.Brightfield);
-                        bool gfInstalled = SelectedImageSet != null && SelectedImageSet.Images.Any(x => ((ImagingMode)x.CaptureMode).Name == ImagingModeName.GreenFluorescence);
-                        bool rfInstalled = SelectedImageSet != null && SelectedImageSet.Images.Any(x => ((ImagingMode)x.CaptureMode).Name == ImagingModeName.RedFluorescence);
+                        bool bfInstalled = SelectedImageSet != null && SelectedImageSet.Images.Any(x => x.CaptureMode.Name == ImagingModeName.Brightfield);
+                        bool gfInstalled = SelectedImageSet != null && SelectedImageSet.Images.Any(x => x.CaptureMode.Name == ImagingModeName.GreenFluorescence);
+                        bool rfInstalled = SelectedImageSet != null && SelectedImageSet.Images.Any(x => x.CaptureMode.Name == ImagingModeName.RedFluorescence);
 
                         // Brightfield can be switched off only when a fluorescence layer would
                         // remain to show. Green or red can be switched off only when brightfield
@@ -773,9 +773,9 @@ namespace BranoTro.Experiment.UI.Controls
 
             if (SelectedImageSet?.Images != null)
             {
-                bool hasBrightfield = SelectedImageSet.Images.Any(x => ((ImagingMode)x.CaptureMode).Name == ImagingModeName.Brightfield);
-                bool hasGreenfield = SelectedImageSet.Images.Any(x => ((ImagingMode)x.CaptureMode).Name == ImagingModeName.GreenFluorescence);
-                bool hasRedfield = SelectedImageSet.Images.Any(x => ((ImagingMode)x.CaptureMode).Name == ImagingModeName.RedFluorescence);
+                bool hasBrightfield = SelectedImageSet.Images.Any(x => x.CaptureMode.Name == ImagingModeName.Brightfield);
+                bool hasGreenfield = SelectedImageSet.Images.Any(x => x.CaptureMode.Name == ImagingModeName.GreenFluorescence);
+                bool hasRedfield = SelectedImageSet.Images.Any(x => x.CaptureMode.Name == ImagingModeName.RedFluorescence);
 
                 // When brightfield cannot be toggled, it is requested whenever the set has it,
                 // even if ShowBrightfield is false. This keeps the only layer from disappearing. A
@@ -848,7 +848,7 @@ namespace BranoTro.Experiment.UI.Controls
                 return null;
             }
 
-            if (((ImagingMode)image.CaptureMode)?.IsFluorescence == false)
+            if (image.CaptureMode?.IsFluorescence == false)
             {
                 return null;
             }
@@ -865,7 +865,7 @@ namespace BranoTro.Experiment.UI.Controls
 
             // The key is channel and mode name joined by a colon, for example "2:GreenFluorescence". It
             // must match the keys of MaxStepChannelRanges.
-            string keyName = string.Format("{0}:{1}", image.ChannelInfo?.Channel, ((ImagingMode)image.CaptureMode)?.Name);
+            string keyName = string.Format("{0}:{1}", image.ChannelInfo?.Channel, image.CaptureMode?.Name);
 
             if (imageSet.MaxStepChannelRanges.ContainsKey(keyName))
             {
