@@ -96,8 +96,7 @@ namespace BranoTro.Experiment.UI.ViewModels
             // runData and its ExperimentData must not be null. The field is set before
             // UpdateRunDataFields because ProcessRunSteps reads _runData.
             _runData = runData;
-            ExperimentData experimentData = _runData.ExperimentData;
-            UpdateRunDataFields(experimentData);
+            UpdateRunDataFields(_runData.ExperimentData);
         }
 
         /// <summary>
