@@ -1533,9 +1533,9 @@ namespace BranoTro.Experiment.UI.ViewModels
                 }
             }
             // Dispose step VMs
-            foreach (var samplevm in _runSteps)
+            foreach (var runStepVM in _runSteps)
             {
-                samplevm.Dispose();
+                runStepVM.Dispose();
             }
             _runSteps.Clear();
             // Dispose sample VMs

@@ -56,7 +56,7 @@ namespace BranoTro.Experiment.UI.ViewModels
         /// raises PropertyChanged and SplitLineValueHasErrorChanged, even when the value stays the
         /// same.
         /// </summary>
-        private bool __splitLineValueHasError;
+        private bool _splitLineValueHasError;
 
         /// <summary>
         /// The fractionation analysis data
@@ -167,10 +167,10 @@ namespace BranoTro.Experiment.UI.ViewModels
         /// <value><c>true</c> if [split line value has error]; otherwise, <c>false</c>.</value>
         public bool SplitLineValueHasError
         {
-            get => this.__splitLineValueHasError;
+            get => this._splitLineValueHasError;
             set
             {
-                this.__splitLineValueHasError = value;
+                this._splitLineValueHasError = value;
                 this.OnPropertyChanged();
                 this.SplitLineValueHasErrorChanged?.Invoke(this, value);
             }
