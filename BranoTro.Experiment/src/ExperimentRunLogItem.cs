@@ -1,4 +1,3 @@
-using BranoTro.Common.DataModel.Protocol;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
@@ -51,8 +50,8 @@ namespace BranoTro.Experiment
             Operator = data.User;
             Temperature = data.RunTemperatureName;
             CreatedTime = data.CreatedTime;
-            StartedTime = ((ProtocolBase)data.Protocol)?.StartedTime ?? data.CreatedTime;
-            CompletedTime = ((ProtocolBase)data.Protocol)?.CompletedTime ?? default(DateTimeOffset);
+            StartedTime = data.Protocol?.StartedTime ?? data.CreatedTime;
+            CompletedTime = data.Protocol?.CompletedTime ?? default(DateTimeOffset);
             IsCompressed = data.IsCompressed;
             SamplesUsed = data.Samples.Where(x => x != null && x.Enabled).Select(x => x.Channel).ToList();
         }
