@@ -344,13 +344,13 @@ namespace BranoTro.Experiment
                     ProtocolStep protocolStep = runData.ExperimentData.Protocol.Steps.FirstOrDefault(x => x.StepID == step);
 
                     Dictionary<string, Common.Range> maxStepChannelRanges = new Dictionary<string, Common.Range>();
-                    List<int> allDevices = images.OrderBy(x => x.ChannelInfo.Channel).Select(x => x.ChannelInfo.Channel).Distinct().ToList();
+                    List<int> allChannels = images.OrderBy(x => x.ChannelInfo.Channel).Select(x => x.ChannelInfo.Channel).Distinct().ToList();
 
-                    var allExposures = images.OrderBy(x => x.ChannelInfo.Channel).Select(x => x.CaptureMode.Name).Distinct().ToList();
+                    var allCaptureModes = images.OrderBy(x => x.ChannelInfo.Channel).Select(x => x.CaptureMode.Name).Distinct().ToList();
 
-                    foreach (var channel in allDevices)
+                    foreach (var channel in allChannels)
                     {
-                        foreach (ImagingModeName captureMode in allExposures)
+                        foreach (ImagingModeName captureMode in allCaptureModes)
                         {
                             var allChannelIntensityRanges = images.Where(x => x.ChannelInfo.Channel == channel && x.CaptureMode.Name == captureMode).Select(x => x.ContrastFromSource).ToList();
 
