@@ -465,12 +465,11 @@ namespace BranoTro.Theme.Resources.Controls {
         private void ScrollToChannel(Border sender, MouseEventArgs e, int channel) {
             // Returns without scrolling when the map is not inside a ScrollViewer named
             // ImagesScrollViewer.
-            var findScrollViewer= GetParentScrollViewer(sender, "ImagesScrollViewer");
-            if (findScrollViewer == null) {
+            var parentScrollViewer= GetParentScrollViewer(sender, "ImagesScrollViewer");
+            if (parentScrollViewer == null) {
                 return;
             }
 
-            ScrollViewer parentScrollViewer = findScrollViewer;
             // The position is taken relative to MinimapGrid, so map coordinates scale straight to
             // content. For example, x = 80 of 160 scrolls to 0.5 * 1920 = 960.
             var o = e.GetPosition(MinimapGrid);
@@ -513,12 +512,11 @@ namespace BranoTro.Theme.Resources.Controls {
 
         private void MinimapGrid_MouseMove(object sender, MouseEventArgs e) {
             if (_mouseCaptured) {
-                var findScrollViewer = GetParentScrollViewer(sender as Grid, "ImagesScrollViewer");
-                if (findScrollViewer == null) {
+                var parentScrollViewer = GetParentScrollViewer(sender as Grid, "ImagesScrollViewer");
+                if (parentScrollViewer == null) {
                     return;
                 }
 
-                ScrollViewer parentScrollViewer = findScrollViewer;
                 var o = e.GetPosition(MinimapGrid);
             
                 // Dragging only pans horizontally; channel selection and vertical scrolling happen
