@@ -225,10 +225,10 @@ namespace BranoTro.Theme.Resources.Controls {
             if (ScrollHorizontalOffset >= 0 && cw > 0) {
                 var p = ScrollHorizontalOffset / cw;
                 var dx = p * mmw;
-                var mmmh = p * MiniMapMarkerWidth;
+                var mmmw = p * MiniMapMarkerWidth;
                 // Same scheme horizontally, using the marker width. Offset 960 of 1920 gives p =
                 // 0.5, so 80 - 14.25 = 65.75 with the default 28.5 marker width.
-                MiniMapHorizontalOffset = dx - mmmh;
+                MiniMapHorizontalOffset = dx - mmmw;
             }
         }
 
