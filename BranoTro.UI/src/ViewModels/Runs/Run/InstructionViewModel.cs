@@ -59,7 +59,7 @@ namespace BranoTro.UI.ViewModels.Runs.Run
             // duration the percentage is not capped, for example 90 s into a 60 s step gives 150.
             if (_stepDuration.TotalMilliseconds > 0)
             {
-                StepPercentComplete = (double)(stepElapsedTime.TotalMilliseconds / _stepDuration.TotalMilliseconds) * 100.0;
+                StepPercentComplete = (stepElapsedTime.TotalMilliseconds / _stepDuration.TotalMilliseconds) * 100.0;
             }
             else
             {
@@ -317,7 +317,7 @@ namespace BranoTro.UI.ViewModels.Runs.Run
                 return;
             }
 
-            ((BranoTro.Common.DataModel.Protocol.ProtocolStep)InsData.ActiveExperiment.Protocol.GetActiveProtocolStep()).DurationSeconds = (int)data.Duration;
+            InsData.ActiveExperiment.Protocol.GetActiveProtocolStep().DurationSeconds = (int)data.Duration;
             _stepDuration = new TimeSpan(0, 0, (int)data.Duration);
         }
 
