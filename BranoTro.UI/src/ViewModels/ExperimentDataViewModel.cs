@@ -189,9 +189,8 @@ namespace BranoTro.UI.ViewModels
             browserDlg.Description = BranoTroStrings.SelectDownloadFolderTitle;
             var result = browserDlg.ShowDialog();
             string directory = "";
-            bool? dialogResult = result;
             // Closing or cancelling the folder picker ends the export with nothing queued.
-            if (dialogResult == true)
+            if (result == true)
             {
                 directory = browserDlg.SelectedPath;
             }
