@@ -54,7 +54,7 @@ namespace BranoTro.UI.ViewModels.History
         private bool _showRunSearch;
         private bool _searchPerformed;
 
-        private int _pageCount = 20;
+        private int _pageSize = 20;
         private int _maxPages;
         private int _currentPage = 1;
         private int _currentPageItemNumber = 1;
@@ -237,7 +237,7 @@ namespace BranoTro.UI.ViewModels.History
                 {
                     // The upper bound is capped at the total so the last page reads "241 - 256"
                     // and not "241 - 260".
-                    return string.Format("{0} - {1}", CurrentPageItemNumber, Math.Min(TotalItemNumber, CurrentPageItemNumber + _pageCount - 1));
+                    return string.Format("{0} - {1}", CurrentPageItemNumber, Math.Min(TotalItemNumber, CurrentPageItemNumber + _pageSize - 1));
                 }
                 else
                 {
@@ -456,7 +456,7 @@ namespace BranoTro.UI.ViewModels.History
         {
             // PageIndex is zero based: page index 2 with 20 per page gives first item 41, shown as
             // "41 - 60".
-            CurrentPageItemNumber = _pageCount * PagedExperimentVMs.PageIndex + 1;
+            CurrentPageItemNumber = _pageSize * PagedExperimentVMs.PageIndex + 1;
             TotalItemNumber = PagedExperimentVMs.ItemCount;
             // CurrentPage is set last because its setter raises the pagination strings, which read
             // CurrentPageItemNumber and TotalItemNumber set just above.
@@ -527,7 +527,7 @@ namespace BranoTro.UI.ViewModels.History
             // Ceiling of count over page size: 256 runs at 20 per page gives 12.8, so 13 pages;
             // zero runs gives 0 pages, which disables both the next and previous commands. The
             // query is deferred, so each Count() here re-runs the filters.
-            MaxPages = (int)Math.Ceiling((float)vms.Count() / _pageCount);
+            MaxPages = (int)Math.Ceiling((float)vms.Count() / _pageSize);
             TotalItemNumber = vms.Count();
 
             FilteredExperimentVMs = [.. vms];
@@ -539,8 +539,8 @@ namespace BranoTro.UI.ViewModels.History
             // A new paged view is built over the fresh list instead of refreshing the old one,
             // because the old view wraps the previous list instance. PageSize must be set here or
             // paging falls back to the view's default size while MaxPages still assumes
-            // _pageCount.
-            PagedExperimentVMs = new PagedCollectionView(FilteredExperimentVMs) { PageSize = _pageCount };
+            // _pageSize.
+            PagedExperimentVMs = new PagedCollectionView(FilteredExperimentVMs) { PageSize = _pageSize };
             PagedExperimentVMs.PageChanged += PagedExperimentVMs_PageChanged;
             PagedExperimentVMs.Refresh();
 

@@ -303,10 +303,10 @@ namespace BranoTro.UI.ViewModels.Setup
         {
             string text = "";
 
-            // Despite the variable name, this counts the options whose ambient is out of range;
-            // those are the ones named in the message.
-            int numWithinRange = Temperatures.Where(x => x.AmbientWithinRange == false).ToList().Count;
-            if (numWithinRange > 1)
+            // Counts the options whose ambient is out of range; those are the ones named in the
+            // message.
+            int numOutOfRange = Temperatures.Where(x => x.AmbientWithinRange == false).ToList().Count;
+            if (numOutOfRange > 1)
             {
                 string names = "";
                 int count = 0;
@@ -321,7 +321,7 @@ namespace BranoTro.UI.ViewModels.Setup
                         {
                             names = para.Name;
                         }
-                        else if (count != numWithinRange)
+                        else if (count != numOutOfRange)
                         {
                             names = names + ", " + para.Name;
                         }
@@ -334,7 +334,7 @@ namespace BranoTro.UI.ViewModels.Setup
 
                 text = string.Format(BranoTroStrings.TemperatureOptionsAreNotAvailableReason, names);
             }
-            else if (numWithinRange == 1)
+            else if (numOutOfRange == 1)
             {
                 TemperatureControlParameters param = Temperatures.FirstOrDefault(x => x.AmbientWithinRange == false);
                 text = string.Format(BranoTroStrings.TemperatureOptionIsNotAvailableReason, param.Name);

@@ -310,31 +310,31 @@ namespace BranoTro.UI.ViewModels.Runs.Run
                 ClearDisplay();
                 return;
             }
-            ProtocolStep protocolStepVM = InsData.ActiveProtocolStep;
-            ProtocolOperation protocolOperationVM = InsData.ActiveProtocolOperation;
+            ProtocolStep protocolStep = InsData.ActiveProtocolStep;
+            ProtocolOperation protocolOperation = InsData.ActiveProtocolOperation;
 
             // Operations with no interface leave the previous title, instruction and timer on
             // screen rather than clearing them.
-            if (protocolOperationVM?.InterfaceID == ProtocolOperation.NoOperationInterfaceID)
+            if (protocolOperation?.InterfaceID == ProtocolOperation.NoOperationInterfaceID)
                 return;
-            StepTitle = protocolOperationVM?.Name;
-            StepInstruction = protocolOperationVM?.Description;
+            StepTitle = protocolOperation?.Name;
+            StepInstruction = protocolOperation?.Description;
             // Without a StartedTime the previous step's start time is kept, so elapsed time counts
             // from that earlier value.
-            if (protocolStepVM.StartedTime != null)
-                _stepStartTime = (DateTimeOffset)protocolStepVM.StartedTime;
-            if(!string.IsNullOrWhiteSpace(protocolStepVM.ChannelDisplay))
-                ShowChannels = protocolStepVM.ChannelDisplay;
+            if (protocolStep.StartedTime != null)
+                _stepStartTime = (DateTimeOffset)protocolStep.StartedTime;
+            if(!string.IsNullOrWhiteSpace(protocolStep.ChannelDisplay))
+                ShowChannels = protocolStep.ChannelDisplay;
             // The split-line and elapsed-time overlays only apply to multi-sample experiments,
             // whatever the step asks for.
-            ShowSplitLineOnImage = _runExperimentVM != null && _runExperimentVM.ExperimentType == ExperimentType.MultiSample && protocolStepVM?.ShowSplitLine == true;
-            ShowElapsedTimeOnImage = _runExperimentVM != null && _runExperimentVM.ExperimentType == ExperimentType.MultiSample && protocolStepVM?.ShowElapsedTime == true;
-            if (protocolStepVM.DurationSeconds != null)
+            ShowSplitLineOnImage = _runExperimentVM != null && _runExperimentVM.ExperimentType == ExperimentType.MultiSample && protocolStep?.ShowSplitLine == true;
+            ShowElapsedTimeOnImage = _runExperimentVM != null && _runExperimentVM.ExperimentType == ExperimentType.MultiSample && protocolStep?.ShowElapsedTime == true;
+            if (protocolStep.DurationSeconds != null)
             {
                 // The cast to int truncates any fractional seconds and throws if the value exceeds
                 // int range.
-                _stepDuration = new TimeSpan(0, 0, (int)protocolStepVM.DurationSeconds);
-                _showTimerOverrun = protocolStepVM.AllowDurationOverrun == true;
+                _stepDuration = new TimeSpan(0, 0, (int)protocolStep.DurationSeconds);
+                _showTimerOverrun = protocolStep.AllowDurationOverrun == true;
                 // The countdown is reset only when the timer is not already running, so a repeated
                 // protocol-changed event for the same step keeps the displayed progress. The timer
                 // is never disabled in this class once started.
