@@ -149,7 +149,7 @@ namespace BranoTro.UI.ViewModels.Instruments
                 {
                     ExperimentGuid = Guid.NewGuid(),
                     User = Operator,
-                    RunTemperature = (Temperature)25,
+                    RunTemperature = Temperature.Ambient,
                     InstrumentIPAddress = _insData.IPAddress,
                 };
                 // First throws when no cartridge configuration matches the protocol's cartridge
@@ -159,7 +159,7 @@ namespace BranoTro.UI.ViewModels.Instruments
                 data.CoreSN = _insData.InstrumentConfiguration?.MgCore?.InstalledSerialNumber;
 
 
-                data.SetInstrumentProtocol(protocol, (Temperature)25);
+                data.SetInstrumentProtocol(protocol, Temperature.Ambient);
                 // These names must match protocol names exactly; anything else reaches the throw
                 // and shows the start failure toast.
                 if (protocol_name == "Shipping Preparation")
