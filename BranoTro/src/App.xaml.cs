@@ -53,7 +53,7 @@ namespace BranoTro
 
                 // Pass the Computer Name and Login Name To the CentralSystemData
                 CentralSystemData centralDataModel =
-                    (CentralSystemData)UnityIoC.AppContainer.Resolve(typeof(CentralSystemData)) as CentralSystemData;
+                    (CentralSystemData)UnityIoC.AppContainer.Resolve(typeof(CentralSystemData));
 
                 if (centralDataModel != null)
                 {

@@ -37,7 +37,7 @@ namespace BranoTro.ViewModels
 
         public ShellViewModel(IDialogService dialogService)
         {
-            _centralSystemData = (CentralSystemData)UnityIoC.AppContainer.Resolve(typeof(CentralSystemData)) as CentralSystemData;
+            _centralSystemData = (CentralSystemData)UnityIoC.AppContainer.Resolve(typeof(CentralSystemData));
             _dialogService = dialogService;
             LoadApplicationCommand = new DelegateCommand(OnLoadApplicationCommand);
             AppClosingCommand = new DelegateCommand<CancelEventArgs>(OnAppClosingCommand);
@@ -91,7 +91,7 @@ namespace BranoTro.ViewModels
                 }
                 _centralSystemData.LoadDefaultConfiguration(userConfigPath);
 
-                CntConnectorWrapper connector = (CntConnectorWrapper)UnityIoC.AppContainer.Resolve(typeof(CntConnectorWrapper)) as CntConnectorWrapper;
+                CntConnectorWrapper connector = (CntConnectorWrapper)UnityIoC.AppContainer.Resolve(typeof(CntConnectorWrapper));
 
                 // Connector is initialized once the configuration holding its host IP and port is loaded
                 connector.Initializer(_centralSystemData.CentralPCConfig.HostIP, _centralSystemData.CentralPCConfig.HostPort);
@@ -131,10 +131,10 @@ namespace BranoTro.ViewModels
 
             CentralControl centralControl;
 
-            centralControl = (CentralControl)UnityIoC.AppContainer.Resolve(typeof(CentralControl)) as CentralControl;
+            centralControl = (CentralControl)UnityIoC.AppContainer.Resolve(typeof(CentralControl));
         
             centralControl.ReadInstrumentConfigurationFile();
-            ExperimentLogController experimentLogController = (ExperimentLogController)UnityIoC.AppContainer.Resolve(typeof(ExperimentLogController)) as ExperimentLogController;
+            ExperimentLogController experimentLogController = (ExperimentLogController)UnityIoC.AppContainer.Resolve(typeof(ExperimentLogController));
             experimentLogController.Initialize();
 
             // The title takes the server version after the instrument configuration has been read.
@@ -154,9 +154,9 @@ namespace BranoTro.ViewModels
             try
             {
 
-                CentralControl centralSystem = (CentralControl)UnityIoC.AppContainer.Resolve(typeof(CentralControl)) as CentralControl;
+                CentralControl centralSystem = (CentralControl)UnityIoC.AppContainer.Resolve(typeof(CentralControl));
 
-                ExperimentLogController expLogController = (ExperimentLogController)UnityIoC.AppContainer.Resolve(typeof(ExperimentLogController)) as ExperimentLogController;
+                ExperimentLogController expLogController = (ExperimentLogController)UnityIoC.AppContainer.Resolve(typeof(ExperimentLogController));
 
                 // check for running experiment
                 if (centralSystem.AnyInstrumentRunningExperiment())
@@ -196,7 +196,7 @@ namespace BranoTro.ViewModels
                 }
 
                 // Closing HOST connections
-                CntConnectorWrapper connector = (CntConnectorWrapper)UnityIoC.AppContainer.Resolve(typeof(CntConnectorWrapper)) as CntConnectorWrapper;
+                CntConnectorWrapper connector = (CntConnectorWrapper)UnityIoC.AppContainer.Resolve(typeof(CntConnectorWrapper));
 
                 // Host connections close before the log system and before the process exits.
                 connector.CloseAll(true);
