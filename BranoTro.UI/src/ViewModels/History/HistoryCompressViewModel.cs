@@ -143,10 +143,10 @@ namespace BranoTro.UI.ViewModels.History
         {
             if (navigationContext.Parameters != null)
             {
-                var compareRunsObject = navigationContext.Parameters["CompressExperiments"];
-                if (compareRunsObject != null)
+                var compressExperimentsObject = navigationContext.Parameters["CompressExperiments"];
+                if (compressExperimentsObject != null)
                 {
-                    _experimentVMs = compareRunsObject as List<ExperimentDataViewModel>;
+                    _experimentVMs = compressExperimentsObject as List<ExperimentDataViewModel>;
                 }
             }
 
@@ -160,11 +160,11 @@ namespace BranoTro.UI.ViewModels.History
 
             // Only runs that are not yet compressed and have a transferred time go to the
             // controller. The others still count in the overall totals.
-            List<ExperimentDataViewModel> uncompressedRoot =
+            List<ExperimentDataViewModel> uncompressedRuns =
                 _experimentVMs.Where(x => !x.IsCompressed && x.ExperimentLog?.TransferredTime != null).ToList();
 
             _compressionTask = ExperimentLogControl
-                .CompressExperiments(uncompressedRoot.Select(x => x.ExperimentLogQueue),
+                .CompressExperiments(uncompressedRuns.Select(x => x.ExperimentLogQueue),
                     show_notice: true,
                     _cancellationTokenSource.Token,
                     startedRun => UpdateCompressingRun(startedRun),

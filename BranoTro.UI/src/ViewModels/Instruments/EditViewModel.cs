@@ -293,13 +293,13 @@ namespace BranoTro.UI.ViewModels.Instruments
             string err_msg = "";
             // exit_check selects the "name reset to" wording instead of "will reset to", because
             // the reset happens now.
-            bool is_changed = CheckNameError(MachineName, out err_msg, true);
+            bool has_bad_chars = CheckNameError(MachineName, out err_msg, true);
             if (!string.IsNullOrEmpty(err_msg))
             {
                 ToastNotifications.ShowInfoToast(err_msg);
             }
 
-            if (is_changed)
+            if (has_bad_chars)
             {
                 return;
             }
@@ -352,7 +352,7 @@ namespace BranoTro.UI.ViewModels.Instruments
         /// </summary>
         private bool CheckNameError(string name, out string err_msg, bool exit_check = false)
         {
-            bool is_changed = false;
+            bool has_bad_chars = false;
             err_msg = "";
             if (string.IsNullOrEmpty(name))
             {
@@ -387,10 +387,10 @@ namespace BranoTro.UI.ViewModels.Instruments
                 {
                     err_msg = string.Format(BranoTroStrings.InstrumentNameCharacterError, invalid_chars_str);
                 }
-                is_changed = is_invlaid;
+                has_bad_chars = is_invlaid;
             }
 
-            return is_changed;
+            return has_bad_chars;
         }
 
         /// <summary>
