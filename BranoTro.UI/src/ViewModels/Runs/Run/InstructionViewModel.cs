@@ -345,11 +345,11 @@ namespace BranoTro.UI.ViewModels.Runs.Run
 
         /// <summary>
         /// Rebuilds every display property from the active operation and step. With no operation,
-        /// the step key stays IDLE and falls through to the default branch.
+        /// the interface ID stays IDLE and falls through to the default branch.
         /// </summary>
         private void UpdateProtocolState()
         {
-            var step = "IDLE";
+            var interfaceID = "IDLE";
             if (InsData == null || InsData.ActiveExperiment == null)
             {
                 ClearDisplay();
@@ -361,7 +361,7 @@ namespace BranoTro.UI.ViewModels.Runs.Run
             if (operation?.InterfaceID == Common.DataModel.Protocol.ProtocolOperation.NoOperationInterfaceID) return;
             if (operation != null)
             {
-                step = operation.InterfaceID;
+                interfaceID = operation.InterfaceID;
                 StepTitle = operation?.Name;
                 StepInstruction = operation?.Description;
             }
@@ -423,7 +423,7 @@ namespace BranoTro.UI.ViewModels.Runs.Run
             IsCooling = false;
 
             // Step defaults
-            switch (step)
+            switch (interfaceID)
             {
                 case "RESUME_EXPERIMENT":
                     // Show confirmation message
@@ -525,7 +525,7 @@ namespace BranoTro.UI.ViewModels.Runs.Run
                     InstructionVideoSrc = new Uri("Resources/Videos/InstrumentBlur.mp4", UriKind.Relative);
                     // The operation's own warning, when present, takes the place of the standard
                     // progress message. Only these branches read operation, and operation is
-                    // non-null here because step only leaves IDLE when an operation exists.
+                    // non-null here because interfaceID only leaves IDLE when an operation exists.
                     if (!string.IsNullOrWhiteSpace(operation.OperationWarning))
                     {
                         InstructionVideoMessage = operation.OperationWarning;
