@@ -437,7 +437,7 @@ namespace BranoTro.Analysis
                 if (img != null)
                 {
                     // Contrast limits depend on the imaging mode, so Name must have a value here.
-                    var lxModeLUT = LxImage.GetAutoContrastMinMax((ImagingModeName)img.CaptureMode.Name);
+                    var lxModeLUT = LxImage.GetAutoContrastMinMax(img.CaptureMode.Name);
                     img = img.AutoContrast(out Common.Range _, lxModeLUT.Start, lxModeLUT.End, YRange);
 
                     ss_images.Add(img);

@@ -251,7 +251,7 @@ namespace BranoTro.Analysis
                 // True only when the split line is a whole number, such as 12.0, and false for
                 // 12.5.
                 result.IsDefault = splitlineValue == (int)Math.Round(splitlineValue);
-                result.ImagingModeName = (ImagingModeName)imagingModes[n].Name;
+                result.ImagingModeName = imagingModes[n].Name;
                 result.Metrics = GetMetrics(densityProfile, splitlineValue, dyeName, xtalkCorrection);
                 final_results.Add(result);
             }

@@ -618,7 +618,7 @@ namespace BranoTro.Analysis
                         roi_origin_x = (int)(sampleflowLeadMeniscus.MeniscusLocation.Origin.X + sampleflowLeadMeniscus.MeniscusLocation.XSize + shifted_pixels);
                         if (roi_origin_x < img.ImageWidth)
                         {
-                            roi_width = (int)(img.ImageWidth - roi_origin_x);
+                            roi_width = img.ImageWidth - roi_origin_x;
                         }
                         else
                         {
@@ -629,7 +629,7 @@ namespace BranoTro.Analysis
                     {
                         LxImage prev_img = images.Find(x => x.ChannelInfo.CartridgeScanIndex == scan_idx - 1);
                         roi_origin_x = img.ImageWidth - (int)(flow_distance_per_sec_mm * (img.CaptureTime.DateTime - prev_img.CaptureTime.DateTime).TotalSeconds / img.CaptureMode.PixelResolution.X);
-                        roi_width = (int)(img.ImageWidth - roi_origin_x);
+                        roi_width = img.ImageWidth - roi_origin_x;
                     }
 
                     roi = new Box2D(new Point2D(roi_origin_x, 0), roi_width, img.ImageHeight);

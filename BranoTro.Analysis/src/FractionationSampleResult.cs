@@ -306,7 +306,7 @@ namespace BranoTro.Analysis
                 {
                     SplitlineValue = splitline,
                     IsDefault = (splitline == (int)(Math.Round(SplitlineValue))),
-                    ImagingModeName = (ImagingModeName)((ImagingMode)imagingMode).Name,
+                    ImagingModeName = imagingMode.Name,
                     Metrics = GetResultsBySplitline(splitline)
                 };
                 list.Add(result);

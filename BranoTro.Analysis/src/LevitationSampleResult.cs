@@ -286,7 +286,7 @@ namespace BranoTro.Analysis
                     // Only the explorer value equal to the rounded sample split line is marked as
                     // the default.
                     spl_metrs.IsDefault = splitline == (int)Math.Round(splitlineValue);
-                    spl_metrs.ImagingModeName = (ImagingModeName)mode.Name;
+                    spl_metrs.ImagingModeName = mode.Name;
                     // densityProfiles is indexed in the same order as imagingModes, so the profile
                     // list must be built with one entry per mode in that order.
                     spl_metrs.Metrics = GetMetrics(densityProfiles[i], splitline);
