@@ -494,8 +494,8 @@ namespace BranoTro.ImageProcessing
         private static SineFitResult FitSinusoid(double[] y, double[] t, Double frequency)
         {
             // Should estimate the phase, vertical offset, amplitude, and lambda of the sinusoidal wave.
-            MathNet.Numerics.LinearAlgebra.Double.DenseVector yMat = (MathNet.Numerics.LinearAlgebra.Double.DenseVector)DenseVector.OfArray(y);
-            MathNet.Numerics.LinearAlgebra.Double.DenseMatrix xMat = (MathNet.Numerics.LinearAlgebra.Double.DenseMatrix)DenseMatrix.Create(t.Length, 3, delegate (int r, int c)
+            MathNet.Numerics.LinearAlgebra.Double.DenseVector yMat = DenseVector.OfArray(y);
+            MathNet.Numerics.LinearAlgebra.Double.DenseMatrix xMat = DenseMatrix.Create(t.Length, 3, delegate (int r, int c)
             {
                 double _t = 2 * Math.PI * frequency * t[r];
                 switch (c)

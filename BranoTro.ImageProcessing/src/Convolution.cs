@@ -145,8 +145,8 @@ namespace BranoTro.ImageProcessing
 
             // For each pixel in the output image.
             convolved_image.ImageData = new int[convolved_image.ImageHeight * convolved_image.ImageWidth];
-            int[] old_data = (int[])image.ImageData;
-            int[] new_data = (int[])convolved_image.ImageData;
+            int[] old_data = image.ImageData;
+            int[] new_data = convolved_image.ImageData;
 
             for (int i = start_y; i <= end_y; i += y_stride)
             {

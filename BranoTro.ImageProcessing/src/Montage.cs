@@ -40,7 +40,7 @@ namespace BranoTro.ImageProcessing
                     {
                         // The contrast window is looked up per imaging mode, so all modes are
                         // stretched with their own fixed limits.
-                        Range auto_contrast_range = LxImage.GetAutoContrastMinMax((ImagingModeName)montaged_image.CaptureMode.Name);
+                        Range auto_contrast_range = LxImage.GetAutoContrastMinMax(montaged_image.CaptureMode.Name);
                         montaged_image = montaged_image.AutoContrast(out auto_contrast_range, auto_contrast_range.Start, auto_contrast_range.End);
                     }
 
@@ -122,7 +122,7 @@ namespace BranoTro.ImageProcessing
                     {
                         if (performAutoContrastAndConvertTo8Bit)
                         {
-                            Range auto_contrast_range = LxImage.GetAutoContrastMinMax((ImagingModeName)montaged_image.CaptureMode.Name);
+                            Range auto_contrast_range = LxImage.GetAutoContrastMinMax(montaged_image.CaptureMode.Name);
                             montaged_image = montaged_image.AutoContrast(out auto_contrast_range, auto_contrast_range.Start, auto_contrast_range.End);
                         }
                     }
@@ -188,7 +188,7 @@ namespace BranoTro.ImageProcessing
                 {
                     if (performAutoContrastAndConvertTo8Bit)
                     {
-                        Range auto_contrast_range = LxImage.GetAutoContrastMinMax((ImagingModeName)extracted_channel_image.CaptureMode.Name);
+                        Range auto_contrast_range = LxImage.GetAutoContrastMinMax(extracted_channel_image.CaptureMode.Name);
                         extracted_channel_image = extracted_channel_image.AutoContrast(out auto_contrast_range, auto_contrast_range.Start, auto_contrast_range.End);
                     }
 

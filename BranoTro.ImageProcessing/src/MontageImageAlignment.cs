@@ -64,7 +64,7 @@ namespace BranoTro.ImageProcessing
             int mergeAreaRightWidth = parameters.HalfOverlapInPixels - delta / 2;
             // For example, with a 2000-pixel image and a 200-pixel overlap, the middle-image merge
             // width is 2000 - 200 + 60 = 1860.
-            int lastuHeight = (int)images[0].ImageWidth - parameters.OverlapInPixels + delta;
+            int lastuHeight = images[0].ImageWidth - parameters.OverlapInPixels + delta;
 
             // With no exclude range both ends are -1, which gives a degenerate range at -1.
             int AlignStart = excludeRangeX == null ? -1 : (int)(excludeRangeX.Start / parameters.Pixel_Resolution.X);
@@ -156,7 +156,7 @@ namespace BranoTro.ImageProcessing
                         // range, less a 10-pixel shrink.
                         if (currentImageRange.End >= images[indexID].ImageWidth)
                         {
-                            currentImageRange.End = (int)images[indexID].ImageWidth - 1;
+                            currentImageRange.End = images[indexID].ImageWidth - 1;
                         }
                         else if (currentImageRange.Start < 0)
                         {
@@ -168,7 +168,7 @@ namespace BranoTro.ImageProcessing
                             // on the right of the excluded span, so a patch of that width at
                             // either edge stays clear of it.
                             int xpatchSize = (int)Math.Min(currentImageRange.Start - rotationPatch_alignment_XShrink, images[indexID].ImageWidth - (currentImageRange.End + rotationPatch_alignment_XShrink));
-                            verticalShiftPatch_estimate_XSize = (int)images[indexID].ImageWidth - xpatchSize;
+                            verticalShiftPatch_estimate_XSize = images[indexID].ImageWidth - xpatchSize;
                             shiftAreaLeftBox = new Box2D(new Point2D(0, alignmentStartY), xpatchSize, alignmentHeight);
                         }
                     }

@@ -35,8 +35,8 @@ namespace BranoTro.ImageProcessing
             int halfKernalSize = kernel_size / 2;
             int left = halfKernalSize;
             int top = halfKernalSize;
-            int right = (int)image_out.ImageWidth - halfKernalSize - 1;
-            int bottom = (int)image_out.ImageHeight - halfKernalSize - 1;
+            int right = image_out.ImageWidth - halfKernalSize - 1;
+            int bottom = image_out.ImageHeight - halfKernalSize - 1;
 
             int[] window = new int[kernel_size * kernel_size];
 
@@ -47,7 +47,7 @@ namespace BranoTro.ImageProcessing
 
                 for (int r = top; r <= bottom; r++)
                 {
-                    int retImageIndex = r * (int)image_ret.ImageWidth + left;
+                    int retImageIndex = r * image_ret.ImageWidth + left;
 
                     for (int c = left; c <= right; c++)
                     {
@@ -56,7 +56,7 @@ namespace BranoTro.ImageProcessing
                         // c) the window covers rows r-1..r+1 and columns c-1..c+1.
                         for (int x = -halfKernalSize; x <= halfKernalSize; x++)
                         {
-                            int inImageIndex = c - halfKernalSize + (r + x) * (int)image_out.ImageWidth;
+                            int inImageIndex = c - halfKernalSize + (r + x) * image_out.ImageWidth;
 
                             for (int y = -halfKernalSize; y <= halfKernalSize; y++)
                             {
@@ -79,14 +79,14 @@ namespace BranoTro.ImageProcessing
 
                 for (int r = top; r <= bottom; r++)
                 {
-                    int retImageIndex = r * (int)image_out.ImageWidth + left;
+                    int retImageIndex = r * image_out.ImageWidth + left;
 
                     for (int c = left; c <= right; c++)
                     {
                         int wi = 0;
                         for (int x = -halfKernalSize; x <= halfKernalSize; x++)
                         {
-                            int inImageIndex = c - halfKernalSize + (r + x) * (int)image_out.ImageWidth;
+                            int inImageIndex = c - halfKernalSize + (r + x) * image_out.ImageWidth;
 
                             for (int y = -halfKernalSize; y <= halfKernalSize; y++)
                             {

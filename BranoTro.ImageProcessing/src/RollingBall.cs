@@ -602,7 +602,7 @@ namespace BranoTro.ImageProcessing
             x = 2 * smallballradius;
             // Integer division rounds down, so small balls may get no trim: radius 3 gives 12% of
             // 6, which is 0.
-            xtrim = (int)(arcTrimPer * x) / 100;      // only use a patch of the rolling ball.
+            xtrim = (arcTrimPer * x) / 100;      // only use a patch of the rolling ball.
             Patchwidth = x - xtrim - xtrim;
             x2 = smallballradius - xtrim;
             int size = (Patchwidth + 1) * (Patchwidth + 1);

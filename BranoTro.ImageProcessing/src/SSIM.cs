@@ -96,9 +96,9 @@ namespace BranoTro.ImageProcessing
             // get raw data.
             byte[] array1 = (byte[])imageArray1.ImageData;
             byte[] array2 = (byte[])imageArray2.ImageData;
-            int[] AxB = (int[])imageAxB.ImageData;
-            int[] ASQ = (int[])imageASQ.ImageData;
-            int[] BSQ = (int[])imageBSQ.ImageData;
+            int[] AxB = imageAxB.ImageData;
+            int[] ASQ = imageASQ.ImageData;
+            int[] BSQ = imageBSQ.ImageData;
 
             for (int i = 0; i < len; i++)
             {

@@ -63,24 +63,24 @@ namespace BranoTro.ImageProcessing
             {
                 // Images are grouped by mode name, so two mode objects with the same name share
                 // one group.
-                List<LxImage> relevantImages = images.FindAll(i => ((ImagingMode)i.CaptureMode).Name == ((ImagingMode)mode).Name);
+                List<LxImage> relevantImages = images.FindAll(i => i.CaptureMode.Name == mode.Name);
                 videoParameters.Add(new VideoParameters()
                 {
                     imagingMode = mode,
                     images = relevantImages
                 });
-                if(((ImagingMode)mode).Name==ImagingModeName.GreenFluorescence)
+                if(mode.Name==ImagingModeName.GreenFluorescence)
                 {
                     hasGreenishImagingMode = true;
                     greenishImagingModeIndex = counter;
 
                 }
-                if (((ImagingMode)mode).Name == ImagingModeName.RedFluorescence)
+                if (mode.Name == ImagingModeName.RedFluorescence)
                 {
                     hasRedishImagingMode = true;
                     redishImagingModeIndex = counter;
                 }
-                if (((ImagingMode)mode).Name == ImagingModeName.Brightfield)
+                if (mode.Name == ImagingModeName.Brightfield)
                 {
                     brightfieldImagingModeIndex = counter;
                 }
@@ -172,7 +172,7 @@ namespace BranoTro.ImageProcessing
                 bool flag = false;
                 foreach(ImagingModeEx mode in mode_list)
                 {
-                    if(((ImagingMode)mode).Name == ((ImagingMode)image.CaptureMode).Name)
+                    if(mode.Name == image.CaptureMode.Name)
                     {
                         flag = true;
                     }
