@@ -198,7 +198,7 @@ namespace BranoTro.Common.DataModel
                 {
                     // This file holds only the list of scan lines, not a full ScanLineConfig, so
                     // it is wrapped with null identity fields.
-                    scanLine4 = (List<ScanLine4D>)Serialization.FromJsonFile<List<ScanLine4D>>(filename);
+                    scanLine4 = Serialization.FromJsonFile<List<ScanLine4D>>(filename);
                 }
                 if (scanLine4 != null)
                     rst = new ScanLineConfig(null, null, null, null, scanLine4);

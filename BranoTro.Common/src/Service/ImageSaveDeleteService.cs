@@ -53,8 +53,8 @@ namespace BranoTro.Common.Service
                 {
                     montageImageTransform.LeftMergeSize = 0;
                     montageImageTransform.RightMergeSize = 0;
-                    montageImageTransform.RemoveLeftSideROI((int)this.Image.ImageWidth);
-                    montageImageTransform.RemoveRightSideROI((int)this.Image.ImageWidth);
+                    montageImageTransform.RemoveLeftSideROI(this.Image.ImageWidth);
+                    montageImageTransform.RemoveRightSideROI(this.Image.ImageWidth);
                     var tempImg = montageImageTransform.TransformImage(Image, 1);
                     tempImg.ChannelInfo = this.Image.ChannelInfo;
                     this.Image.IsChannelImageOnly = true;
