@@ -30,9 +30,8 @@ namespace BranoTro.ExceptionHandler
         { 
             try
             {
-                string jsonSolmetoErrorDictionary = json;
                 JsonSerializerSettings setting = new JsonSerializerSettings { TypeNameHandling = TypeNameHandling.Auto };
-                foreach (SolmetoError solmetoError in JsonConvert.DeserializeObject<SolmetoError[]>(jsonSolmetoErrorDictionary, setting))
+                foreach (SolmetoError solmetoError in JsonConvert.DeserializeObject<SolmetoError[]>(json, setting))
                 {
                     // For duplicate codes the last entry wins. The dictionary is never cleared, so
                     // a second load merges over earlier entries.
