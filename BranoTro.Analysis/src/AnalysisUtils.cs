@@ -512,9 +512,7 @@ namespace BranoTro.Analysis
 
             foreach (var peak in peaks)
             {
-                bool isPeak = PeakAndValley.IsPeakProminent(peak, densityArray, prominant_peak_height_thresh);
-               
-                if (isPeak)
+                if (PeakAndValley.IsPeakProminent(peak, densityArray, prominant_peak_height_thresh))
                 {
                     boundary_densityPeaks.Add(peak);
                 }
