@@ -264,8 +264,7 @@ namespace BranoTro.ImageProcessing
         public static void DrawSplitter(Splitter splitter, LxImage image)
         {
             var imageMat = LxImage.LxImageToCvImage(image);
-            Mat mat = imageMat;
-            Emgu.CV.CvInvoke.Line(mat, new Point { X = (int)splitter.SplitterPosition.X, Y = (int)splitter.SplitterPosition.Y }, new Point { X = imageMat.Cols, Y = (int)splitter.SplitterPosition.Y }, new MCvScalar(65535), 4, LineType.FourConnected);
+            Emgu.CV.CvInvoke.Line(imageMat, new Point { X = (int)splitter.SplitterPosition.X, Y = (int)splitter.SplitterPosition.Y }, new Point { X = imageMat.Cols, Y = (int)splitter.SplitterPosition.Y }, new MCvScalar(65535), 4, LineType.FourConnected);
             Emgu.CV.CvInvoke.Resize(imageMat, imageMat, new Size(imageMat.Cols / 3, imageMat.Rows / 3));
             if (splitter.SplitterPosition.X == 0)
             {
@@ -403,9 +402,7 @@ namespace BranoTro.ImageProcessing
                 x1.Add(test1 * c);
                 x2.Add(nonzerocnt_sorted[i].Y * b);
             }
-            var test = Sum(x1, x2, a);
-
-            return test;
+            return Sum(x1, x2, a);
         }
 
         private static bool MatchSplitterTemplate(LxImage lximage, Point2D splitterLocation, string cartridgeParameterType, Point2D imagePixelResolution, double minMatchingScore = 0.85)
