@@ -64,7 +64,7 @@ namespace BranoTro.ImageProcessing
                             int splitHeight = imageMat.Rows;
                             // Windows overlap by three quarters of the splitter length. With the
                             // same numbers, the step is 1.7 / 4 / 0.0017 = 250 pixels.
-                            int trackbarValueIncreament = (int)((splitterLength / 4) / pixel_resolution.X);  //Calculating a quarter of the expected splitter length as the step between scan windows
+                            int scanWindowStep = (int)((splitterLength / 4) / pixel_resolution.X);  //Calculating a quarter of the expected splitter length as the step between scan windows
                             Mat splitImage = null;
                             Mat destinationImage1 = new Mat();
                             VectorOfVectorOfPoint contours1 = new VectorOfVectorOfPoint();
@@ -89,8 +89,8 @@ namespace BranoTro.ImageProcessing
                                 threshold2 = CvInvoke.Threshold(destinationImage, outputImage, 0, 255, ThresholdType.Triangle);
                                 // The binarisation level is the mean of the Otsu and Triangle
                                 // thresholds. For example, Otsu 120 and Triangle 60 give 90.
-                                var otsu = (threshold1 + threshold2) / 2;
-                                CvInvoke.Threshold(destinationImage, outputImage, otsu, 255, ThresholdType.Binary);
+                                var meanThreshold = (threshold1 + threshold2) / 2;
+                                CvInvoke.Threshold(destinationImage, outputImage, meanThreshold, 255, ThresholdType.Binary);
                                 LCLog.Debug($"Splitter Detection Threshold at Lane: {image?.ChannelInfo.Channel}; Triangle Threshold: {threshold2}; Otsu Threshold: {threshold1}");
 
                                 Mat kernel = CvInvoke.GetStructuringElement(ElementShape.Rectangle, new Size(3, 3), new Point(-1, -1));
@@ -111,18 +111,18 @@ namespace BranoTro.ImageProcessing
                                         // by row. The polynomial is then fitted as X against Y.
                                         Point[] nonZeroCount = contours1[j].ToArray().Where(point => (point.X != 0)).OrderBy(point => point.Y).ToArray();
                                         double maxLimit = splitterLength / pixel_resolution.X;
-                                        double Xaximax = nonZeroCount.Max(point => point.X);
+                                        double Xaxismax = nonZeroCount.Max(point => point.X);
                                         Point[] nonZeroCount_sorted = nonZeroCount;
                                         // When the contour reaches further right than one splitter
                                         // length, only points within the last splitter length of
                                         // its rightmost X are kept. For example, with max X 1400
                                         // and a limit of 1000, only points with X > 400 remain.
-                                        if ((Xaximax - maxLimit) > 0)
+                                        if ((Xaxismax - maxLimit) > 0)
                                         {
                                             int removeCount = 0;
                                             for (int i1 = 0; i1 < nonZeroCount.Length; i1++)
                                             {
-                                                if (nonZeroCount[i1].X > (Xaximax - maxLimit))
+                                                if (nonZeroCount[i1].X > (Xaxismax - maxLimit))
                                                 {
                                                     removeCount++;
                                                 }
@@ -133,7 +133,7 @@ namespace BranoTro.ImageProcessing
                                             int k = 0;
                                             for (; j1 < nonZeroCount.Length; j1++)
                                             {
-                                                if (nonZeroCount[j1].X > (Xaximax - maxLimit))
+                                                if (nonZeroCount[j1].X > (Xaxismax - maxLimit))
                                                 {
                                                     nonZeroCount_sorted[k++] = nonZeroCount[j1];
                                                 }
@@ -164,7 +164,7 @@ namespace BranoTro.ImageProcessing
                                         }
                                     }
                                 }
-                                currentPositionToSplit += trackbarValueIncreament;
+                                currentPositionToSplit += scanWindowStep;
                             }
                         }
 
@@ -398,8 +398,8 @@ namespace BranoTro.ImageProcessing
             List<double> x2 = new List<double>();
             for (int i = 0; i < nonzerocnt_sorted.Length; i++)
             {
-                var test1 = Math.Pow(nonzerocnt_sorted[i].Y, 2);
-                x1.Add(test1 * c);
+                var ySquared = Math.Pow(nonzerocnt_sorted[i].Y, 2);
+                x1.Add(ySquared * c);
                 x2.Add(nonzerocnt_sorted[i].Y * b);
             }
             return Sum(x1, x2, a);
