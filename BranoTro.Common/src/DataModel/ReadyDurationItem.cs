@@ -16,9 +16,9 @@ namespace BranoTro.Common.DataModel
         [JsonProperty]
         public string ProtocolKey { get; private set; } = null;
         [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-        private DateTimeOffset? ax;
+        private DateTimeOffset? _timeStamp;
         [JsonProperty]
-        public DateTimeOffset? TimeStamp { get => ax; private set => ax = value; }
+        public DateTimeOffset? TimeStamp { get => _timeStamp; private set => _timeStamp = value; }
         [JsonProperty]
         public double AmbientTemperature { get; private set; } = Double.NaN;
         [JsonProperty]
