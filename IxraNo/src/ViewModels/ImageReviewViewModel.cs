@@ -21,7 +21,7 @@ using System.Windows.Media.Imaging;
 using BranoTro.Common.UI;
 using System.Timers;
 using static IxraNo.ViewModels.ExperimentMenuViewModel;
-using ICartridgeDefinition = BranoTro.Common.DataModel.CartridgeConfig;
+using CartridgeConfig = BranoTro.Common.DataModel.CartridgeConfig;
 
 namespace IxraNo.ViewModels
 {
@@ -990,7 +990,7 @@ namespace IxraNo.ViewModels
             // by cartridge parameter type. For any other run type both outputs stay null.
             if (_experimentRunDataVM.ExperimentType == BranoTro.Experiment.ExperimentType.RISA20)
             {
-                ICartridgeDefinition cartridgeDefinition = _experimentRunDataVM.ExperimentRunData?.ExperimentData?.CartridgeDefinition;
+                CartridgeConfig cartridgeDefinition = _experimentRunDataVM.ExperimentRunData?.ExperimentData?.CartridgeDefinition;
                 string cartridgeType = cartridgeDefinition?.CartridgeParameterType;
 
                 // first: list of allowed steps
@@ -1009,7 +1009,7 @@ namespace IxraNo.ViewModels
 
             if (_experimentRunDataVM.ExperimentType == BranoTro.Experiment.ExperimentType.RISA20)
             {
-                ICartridgeDefinition cartridgeDefinition = _experimentRunDataVM.ExperimentRunData?.ExperimentData?.CartridgeDefinition;
+                CartridgeConfig cartridgeDefinition = _experimentRunDataVM.ExperimentRunData?.ExperimentData?.CartridgeDefinition;
                 string cartridgeType = cartridgeDefinition?.CartridgeParameterType;
 
                 // first: extended submenu step
