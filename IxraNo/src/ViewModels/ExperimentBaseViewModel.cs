@@ -291,12 +291,12 @@ namespace IxraNo.ViewModels
         }        
         private void PrevImageSet()
         {
-            int nextImageSet = 0;
+            int previousImageSet = 0;
             if (SelectedImageSet != null)
             {
-                nextImageSet = SelectedImageSet.ImageSetIndex - 1;
+                previousImageSet = SelectedImageSet.ImageSetIndex - 1;
             }
-            var set = DisplayImageSets?.FirstOrDefault(x => x.ImageSetIndex == nextImageSet);
+            var set = DisplayImageSets?.FirstOrDefault(x => x.ImageSetIndex == previousImageSet);
             if (set != null)
             {
                 SelectedImageSet = set;
