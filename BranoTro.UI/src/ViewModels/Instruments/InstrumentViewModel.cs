@@ -1110,7 +1110,7 @@ namespace BranoTro.UI.ViewModels.Instruments
 				{
 					LCLog.Info("OnTransmitDownloadLogsCommand");
 				
-					// The request code (38): DownloadLog is the instrument's reply code (39) in 006 and 011.
+					// The request code (38): DownloadLog is the instrument's reply code (39) in BranoTro.MessagingInterfaces and BranoTro.InsControl.
 					var msg = new CommandMessage(CommandType.DownloadLogFiles);
 					// The file name is the instrument name, "_Logs_" and the current time, then
 					// made path-safe. This gives each request its own file in the chosen folder.
