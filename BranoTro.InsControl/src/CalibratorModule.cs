@@ -472,7 +472,7 @@ namespace BranoTro.InsControl
             var commandMessage = new CommandMessage(CommandType.INS_CAL_TEST_START_RESPONDED) { CommandStatusCode = result ? StatusCode.SUCCESS : StatusCode.FAIL };
             if (result)
             {
-                // The cartridge value is echoed on success. In the group form this is the default
+                // The cycles value is echoed on success. In the volume form this is the default
                 // of 1.
                 commandMessage.CommandParams.Add(ApiConstants.apiKeys[ParamsId.CAL_TEST_CARTRIDGE], cycles.ToString());
             }
