@@ -832,22 +832,22 @@ namespace BranoTro.InsControl
             {
                 light = Serialization.FromJson<Light>(cmd.CommandParams[ApiConstants.apiKeys[ParamsId.CAL_LIGHT]]);
             }
-            bool saveAndDisplayImage = false;
+            bool usingOriginJig = false;
             if (cmd.CommandParams.ContainsKey(ApiConstants.apiKeys[ParamsId.UsingOriginJig]))
             {
-                saveAndDisplayImage = bool.Parse(cmd.CommandParams[ApiConstants.apiKeys[ParamsId.UsingOriginJig]]);
+                usingOriginJig = bool.Parse(cmd.CommandParams[ApiConstants.apiKeys[ParamsId.UsingOriginJig]]);
             }
-            bool calibrateBackground = false;
+            bool checkOrigin = false;
             if (cmd.CommandParams.ContainsKey(ApiConstants.apiKeys[ParamsId.CheckInstrumentOrigin]))
             {
-                calibrateBackground = bool.Parse(cmd.CommandParams[ApiConstants.apiKeys[ParamsId.CheckInstrumentOrigin]]);
+                checkOrigin = bool.Parse(cmd.CommandParams[ApiConstants.apiKeys[ParamsId.CheckInstrumentOrigin]]);
             }
 
             OpticalUniformityData opticalValues = null;
             LxImage img = null;
 
             result = _calibratorLx.CalculateUniformity(
-                        light, saveAndDisplayImage, calibrateBackground, out opticalValues, out img);
+                        light, usingOriginJig, checkOrigin, out opticalValues, out img);
 
             var resultMessage = new CommandMessage(CommandType.INS_CAL_CALCULATE_UNIFORMITY_RESPONDED, result ? StatusCode.SUCCESS : StatusCode.FAIL);
 
@@ -897,14 +897,14 @@ namespace BranoTro.InsControl
         private CommandMessage OnCalCalculateBackgroundUniformity(CommandMessage cmd)
         {
             bool result = false;
-            // Defaults: DOD mode, exposure 0, images saved and shown, spatial std-dev 0, filter
-            // threshold 5 and golden exposure 2.5, each overridden only when its key is present.
+            // Defaults: DOD mode, exposure 0, background subtracted, minimum artifact area 0,
+            // std-dev scaler 5 and ROI height 2.5 mm, each overridden only when its key is present.
             var imageMode = ImagingModeName.DOD;
             var exposure = 0.0;
-            var saveAndDisplayImage = true;
-            var spatialStandardDev = 0.0;
-            var thresholdStandardDev = 5.0;
-            var goldenExposure = 2.5;
+            var subtractBackground = true;
+            var minArtifactArea = 0.0;
+            var sdScaler = 5.0;
+            var roiYSizeInMm = 2.5;
 
             if (cmd.CommandParams.ContainsKey(ApiConstants.apiKeys[ParamsId.IMAGING_MODE]))
             {
@@ -916,26 +916,26 @@ namespace BranoTro.InsControl
             }
             if (cmd.CommandParams.ContainsKey(ApiConstants.apiKeys[ParamsId.EXP_SUBTRACT_BACKGROUND]))
             {
-                saveAndDisplayImage = bool.Parse(cmd.CommandParams[ApiConstants.apiKeys[ParamsId.EXP_SUBTRACT_BACKGROUND]]);
+                subtractBackground = bool.Parse(cmd.CommandParams[ApiConstants.apiKeys[ParamsId.EXP_SUBTRACT_BACKGROUND]]);
             }
             if (cmd.CommandParams.ContainsKey(ApiConstants.apiKeys[ParamsId.CELL_SIZE]))
             {
-                spatialStandardDev = double.Parse(cmd.CommandParams[ApiConstants.apiKeys[ParamsId.CELL_SIZE]], System.Globalization.CultureInfo.InvariantCulture);
+                minArtifactArea = double.Parse(cmd.CommandParams[ApiConstants.apiKeys[ParamsId.CELL_SIZE]], System.Globalization.CultureInfo.InvariantCulture);
             }
             if (cmd.CommandParams.ContainsKey(ApiConstants.apiKeys[ParamsId.CELL_ROI_WIDTH]))
             {
-                goldenExposure = double.Parse(cmd.CommandParams[ApiConstants.apiKeys[ParamsId.CELL_ROI_WIDTH]], System.Globalization.CultureInfo.InvariantCulture);
+                roiYSizeInMm = double.Parse(cmd.CommandParams[ApiConstants.apiKeys[ParamsId.CELL_ROI_WIDTH]], System.Globalization.CultureInfo.InvariantCulture);
             }
             if (cmd.CommandParams.ContainsKey(ApiConstants.apiKeys[ParamsId.CELL_THRE_SCALE]))
             {
-                thresholdStandardDev = double.Parse(cmd.CommandParams[ApiConstants.apiKeys[ParamsId.CELL_THRE_SCALE]], System.Globalization.CultureInfo.InvariantCulture);
+                sdScaler = double.Parse(cmd.CommandParams[ApiConstants.apiKeys[ParamsId.CELL_THRE_SCALE]], System.Globalization.CultureInfo.InvariantCulture);
             }
 
             BackgroundUniformityData backgroundData = null;
             LxImage img = null;
 
             result = _calibratorLx.CalculateBackgroundUniformity(
-                        imageMode, exposure, saveAndDisplayImage, spatialStandardDev, thresholdStandardDev, goldenExposure, out backgroundData, out img);
+                        imageMode, exposure, subtractBackground, minArtifactArea, sdScaler, roiYSizeInMm, out backgroundData, out img);
 
             var resultMessage = new CommandMessage(CommandType.INS_CAL_CALCULATE_BACKGROUND_CALIBRATION_RESPONDED, result ? StatusCode.SUCCESS : StatusCode.FAIL);
 
@@ -955,7 +955,7 @@ namespace BranoTro.InsControl
             DetectedFiducial detectedFiducial = null;
             LxImage image = null;
 
-            var displayDetectedFiducial = false;
+            var moveXYZ = false;
 
             string calType = null;
             if (cmd.CommandParams.ContainsKey(ApiConstants.apiKeys[ParamsId.CAL_PROTOCOL]))
@@ -967,7 +967,7 @@ namespace BranoTro.InsControl
                 calType = cmd.CommandParams[ApiConstants.apiKeys[ParamsId.CalibrateType]];
             if (cmd.CommandParams.ContainsKey(ApiConstants.apiKeys[ParamsId.CAL_CORE_LOCATION_ON_DECK]))
             {
-                displayDetectedFiducial = bool.Parse(cmd.CommandParams[ApiConstants.apiKeys[ParamsId.CAL_CORE_LOCATION_ON_DECK]]);
+                moveXYZ = bool.Parse(cmd.CommandParams[ApiConstants.apiKeys[ParamsId.CAL_CORE_LOCATION_ON_DECK]]);
             }
 
             // Caught here, as the neighbouring handlers do, so a failed detection is still
@@ -975,7 +975,7 @@ namespace BranoTro.InsControl
             try
             {
                 result = _calibratorLx.OnAutoFiducialDetection(
-                    displayDetectedFiducial,
+                    moveXYZ,
                     out detectedFiducial, out image);
             }
             catch (Exception ex)
@@ -1142,11 +1142,11 @@ namespace BranoTro.InsControl
                 fromPosition = cmd.CommandParams[ApiConstants.apiKeys[ParamsId.INS_AXIS_POSITION]];
             }
             else if (cmd.CommandParams.ContainsKey(ApiConstants.apiKeys[ParamsId.STEP_ID])) fromPosition = cmd.CommandParams[ApiConstants.apiKeys[ParamsId.STEP_ID]]; // protocol steps send their step id
-            bool overrideExposure = false;
+            bool saveImages = false;
             // CoreCalibrationViewModel sends the save-images flag under SaveFocusStackImages.
             if (cmd.CommandParams.ContainsKey(ApiConstants.apiKeys[ParamsId.SaveFocusStackImages]))
             {
-                overrideExposure = bool.Parse(cmd.CommandParams[ApiConstants.apiKeys[ParamsId.SaveFocusStackImages]]);
+                saveImages = bool.Parse(cmd.CommandParams[ApiConstants.apiKeys[ParamsId.SaveFocusStackImages]]);
             }
 
             var fromCalibrationProtocol = fromPosition != null;
@@ -1158,7 +1158,7 @@ namespace BranoTro.InsControl
             // calibration-protocol path. If that detection failed or never ran, this argument is
             // null.
             result = _calibratorLx.OnAutoMagnetDetection(
-                fromPosition, fromCalibrationProtocol, overrideExposure,
+                fromPosition, fromCalibrationProtocol, saveImages,
                 fromCalibrationProtocol ? _detectedCoreFiducialsForCoreCalibrationProtocol : null,
                 out detectedMagnetNotches, out image,
                 (detecteMagnetNotch, dfImage) =>
@@ -1223,30 +1223,30 @@ namespace BranoTro.InsControl
         {
             // CoreCalibrationViewModel sends the notch pair, the align (view) flag and the
             // magnet-offset-view flag under its own keys.
-            var detected = int.Parse(cmd.CommandParams[ApiConstants.apiKeys[ParamsId.CoreNotchPairID]]);
+            var magnetIndex = int.Parse(cmd.CommandParams[ApiConstants.apiKeys[ParamsId.CoreNotchPairID]]);
 
-            bool depthWiseImage = false;
-            bool displayDetectedMagnets = false;
+            bool isViewPosition = false;
+            bool viewBottom = false;
             if (cmd.CommandParams.ContainsKey(ApiConstants.apiKeys[ParamsId.SelectActive]))
             {
-                depthWiseImage = bool.Parse(cmd.CommandParams[ApiConstants.apiKeys[ParamsId.SelectActive]]);
+                isViewPosition = bool.Parse(cmd.CommandParams[ApiConstants.apiKeys[ParamsId.SelectActive]]);
             }
             if (cmd.CommandParams.ContainsKey(ApiConstants.apiKeys[ParamsId.IsMagnetOffsetViewOnly]))
             {
-                displayDetectedMagnets = bool.Parse(cmd.CommandParams[ApiConstants.apiKeys[ParamsId.IsMagnetOffsetViewOnly]]);
+                viewBottom = bool.Parse(cmd.CommandParams[ApiConstants.apiKeys[ParamsId.IsMagnetOffsetViewOnly]]);
             }
 
             var result = true;
-            if (depthWiseImage)
+            if (isViewPosition)
             {
                 // CAL_GET_DEPTH_WISE_PEAKS means "get all the depths in a sample, and save depth-wise peak images"
-                result = _calibratorLx.OnMagnetView(detected, displayDetectedMagnets);
+                result = _calibratorLx.OnMagnetView(magnetIndex, viewBottom);
             }
             else
             {
-                // Without depth-wise peaks a single check image is returned. A null image means
+                // Without the view flag a single check image is returned. A null image means
                 // failure, and sending it back is then a no-op.
-                var img = _calibratorLx.OnMagnetCheck(detected);
+                var img = _calibratorLx.OnMagnetCheck(magnetIndex);
                 SendBackImage(img);
                 result = img != null;
             }
@@ -1255,9 +1255,9 @@ namespace BranoTro.InsControl
             if (result)
             {
                 // The central reads them under its own keys (CentralControl.UpdateMagnetPosition).
-                resultMessage.CommandParams.Add(ApiConstants.apiKeys[ParamsId.PARAM_CYCLE_OR_LENGTH], detected.ToString());
-                resultMessage.CommandParams.Add(ApiConstants.apiKeys[ParamsId.PARAM_IS_VIEW_POSITION], depthWiseImage.ToString());
-                resultMessage.CommandParams.Add(ApiConstants.apiKeys[ParamsId.PARAM_WARNING_TOAST], displayDetectedMagnets.ToString());
+                resultMessage.CommandParams.Add(ApiConstants.apiKeys[ParamsId.PARAM_CYCLE_OR_LENGTH], magnetIndex.ToString());
+                resultMessage.CommandParams.Add(ApiConstants.apiKeys[ParamsId.PARAM_IS_VIEW_POSITION], isViewPosition.ToString());
+                resultMessage.CommandParams.Add(ApiConstants.apiKeys[ParamsId.PARAM_WARNING_TOAST], viewBottom.ToString());
             }
             return resultMessage;
         }
@@ -1267,14 +1267,14 @@ namespace BranoTro.InsControl
             List<CoreMagnetCartridgePositions> detectedMagnetCartridgePositions = null;
             LxImage image = null;
             string errorMessage = null;
-            bool overrideExposure = false;
+            bool saveImages = false;
             // CoreMagnetCartridgeTestViewModel sends its save-focus-stack flag under ExternalUse.
             if (cmd.CommandParams.ContainsKey(ApiConstants.apiKeys[ParamsId.ExternalUse]))
             {
-                overrideExposure = bool.Parse(cmd.CommandParams[ApiConstants.apiKeys[ParamsId.ExternalUse]]);
+                saveImages = bool.Parse(cmd.CommandParams[ApiConstants.apiKeys[ParamsId.ExternalUse]]);
             }
 
-            var result = _calibratorLx.OnAutoMagnetCartridgeDetection(overrideExposure, out detectedMagnetCartridgePositions, out image, out errorMessage,
+            var result = _calibratorLx.OnAutoMagnetCartridgeDetection(saveImages, out detectedMagnetCartridgePositions, out image, out errorMessage,
                 (detecteMagnetCartridge, dfImage) =>
                 {
                     SendBackImage(dfImage);
