@@ -379,21 +379,21 @@ namespace BranoTro.InsControl
             if (!_lightsourceLx.TurnOn(LightName))
                 LCLog.Error($"Failed to turn on {LightName} LED");
 
-            var i = _solmetoCamera.OneShot(exposure);
+            var image = _solmetoCamera.OneShot(exposure);
 
             // The lights are switched off again whether or not OneShot returned an image.
             if (!_lightsourceLx.TurnAllOff())
                 LCLog.Error($"Failed to turn off {LightName} LED");
 
             //Check OneShot result
-            if (i != null)
+            if (image != null)
             {
                 // The file goes in the log folder with a millisecond timestamp, for example
                 // GreenYYYY_MM_ddTHH_mm_ss_fff.png. The timestamp keeps the three captures from
                 // overwriting each other.
-                i.ImageFilename = Path.Combine(BranoTroEnvironment.GetApplicationPath(BranoTroPath.LOG_PATH), Prefix + LightName+ DateTime.Now.ToString("yyyy_MM_dd'T'HH_mm_ss_fff") +".png");
-                i.SaveImageData();
-                LCLog.Debug($"Image File {i.ImageFilename}");
+                image.ImageFilename = Path.Combine(BranoTroEnvironment.GetApplicationPath(BranoTroPath.LOG_PATH), Prefix + LightName+ DateTime.Now.ToString("yyyy_MM_dd'T'HH_mm_ss_fff") +".png");
+                image.SaveImageData();
+                LCLog.Debug($"Image File {image.ImageFilename}");
                 result = true;
             }
             else
@@ -509,7 +509,7 @@ namespace BranoTro.InsControl
 
             // The backlight is set once, before the LED sequence. Its result alone decides the
             // status-light result, because SetRGBValue return values are not checked.
-            bool StatusLCD = _lcdBacklight.SetBrightness(90);
+            bool lcdBrightnessSet = _lcdBacklight.SetBrightness(90);
             try
             {
                 // The loop runs once, so the LED sequence lasts about 1.5 s (three 500 ms steps)
@@ -530,7 +530,7 @@ namespace BranoTro.InsControl
                 //reset to all off
                 _statusLED.SetRGBValue(0, 0, 0);
 
-                if (!StatusLCD)
+                if (!lcdBrightnessSet)
                 {
                     LCLog.Debug("Failed to set LCD backlight brightness");
                 }
@@ -645,10 +645,10 @@ namespace BranoTro.InsControl
             LCLog.Debug($"SensorThreadProc {_threadSensor.Name}: Start...");
             try
             {
-                CartridgeState state1 = _cartridgeLx.CartridgeState;
-                DoorState state2 = _doorLx.DoorState;
-                LCLog.Debug($"Cartridge State - {state1.ToString()}");
-                LCLog.Debug($"Door State - {state2.ToString()}");
+                CartridgeState cartridgeState = _cartridgeLx.CartridgeState;
+                DoorState doorState = _doorLx.DoorState;
+                LCLog.Debug($"Cartridge State - {cartridgeState.ToString()}");
+                LCLog.Debug($"Door State - {doorState.ToString()}");
 
                 // The door and cartridge states are compared five times, one second apart, so the
                 // check takes about 5 s. The first change in either state ends the thread with a
@@ -657,23 +657,23 @@ namespace BranoTro.InsControl
                 {
 
                     Thread.Sleep(1000);
-                    var curState1 = _cartridgeLx.CartridgeState;
-                    if (curState1 != state1)
+                    var currCartridgeState = _cartridgeLx.CartridgeState;
+                    if (currCartridgeState != cartridgeState)
                     {
-                        LCLog.Error($"Cartridge state unexpectedly changed - {state1.ToString()} -> {_cartridgeLx.CartridgeState.ToString()}");
-                        state1 = _cartridgeLx.CartridgeState;
+                        LCLog.Error($"Cartridge state unexpectedly changed - {cartridgeState.ToString()} -> {_cartridgeLx.CartridgeState.ToString()}");
+                        cartridgeState = _cartridgeLx.CartridgeState;
                         return;
                     }
-                    LCLog.Debug($"Cartridge State - {state1.ToString()}");
+                    LCLog.Debug($"Cartridge State - {cartridgeState.ToString()}");
 
-                    var curState2 = _doorLx.DoorState;
-                    if (curState2 != state2)
+                    var currDoorState = _doorLx.DoorState;
+                    if (currDoorState != doorState)
                     {
-                        LCLog.Error($"Door state unexpectedly changed - {state2.ToString()} -> {_doorLx.DoorState.ToString()}");
-                        state2 = _doorLx.DoorState;
+                        LCLog.Error($"Door state unexpectedly changed - {doorState.ToString()} -> {_doorLx.DoorState.ToString()}");
+                        doorState = _doorLx.DoorState;
                         return;
                     }
-                    LCLog.Debug($"Door State - {state2.ToString()}");
+                    LCLog.Debug($"Door State - {doorState.ToString()}");
                 }
 
                 // This is reached only when neither state changed in any of the five checks.

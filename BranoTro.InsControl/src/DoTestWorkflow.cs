@@ -214,13 +214,13 @@ namespace BranoTro.InsControl
                 }
                 else
                 {
-                    // The name says milliseconds, but the sum is added to the hold time in seconds
-                    // and then multiplied by 1000. Worked example: volume 500, speed 250 µL/min,
+                    // The sum is in seconds: it is added to the hold time in seconds and then
+                    // multiplied by 1000. Worked example: volume 500, speed 250 µL/min,
                     // settle 5 gives 500/250*60 + 5 = 125. With a 60 s hold the total wait is (60
                     // + 125) * 1000 ms = 185 s. A speed of 0 makes the quotient infinite or NaN,
                     // so the wait never ends or is skipped.
-                    double holdWaitMilliseconds = (_pumpVolume / _pumpSpeed) * 60 + _pumpSettlingTime;
-                    while ((DateTime.Now - start).TotalMilliseconds < (_pumpHoldTimeSecs + holdWaitMilliseconds) * 1000)
+                    double holdWaitSeconds = (_pumpVolume / _pumpSpeed) * 60 + _pumpSettlingTime;
+                    while ((DateTime.Now - start).TotalMilliseconds < (_pumpHoldTimeSecs + holdWaitSeconds) * 1000)
                     {
                         Thread.Sleep(100);
                     }
@@ -401,7 +401,7 @@ namespace BranoTro.InsControl
 
             // The CSV header is built from the counts in the first cycle. Later rows assume the
             // same number of fiducials and notch pairs.
-            bool _first = true;
+            bool first = true;
 
             for (int i = 0; i < _threadCycles; i++)
             {
@@ -437,18 +437,18 @@ namespace BranoTro.InsControl
 
                     foreach (DetectedMagnetNotchPair pair in _insControl.SystemConfig.MgCore.DetectedMagnetNotchPairs)
                     {
-                        var x = this._calibratorLx.GetBottomMagnetImageYInPlace(pair);
-                        yPositions.Add(x);
+                        var y = this._calibratorLx.GetBottomMagnetImageYInPlace(pair);
+                        yPositions.Add(y);
                     }
 
-                    if (_first)
+                    if (first)
                     {
                         string header = "Cycle,Time (s)";
                         for (int j = 0; j < xPositions.Count; j++) header += String.Format(",X{0}", j + 1);
                         for (int j = 0; j < yPositions.Count; j++) header += String.Format(",Y{0}", j + 1);
                         for (int j = 0; j < zPositions.Count; j++) header += String.Format(",Z{0}", j + 1);
                         header += "\n";
-                        _first = false;
+                        first = false;
 
                         File.AppendAllText(resultFile, header);
                     }
@@ -504,15 +504,15 @@ namespace BranoTro.InsControl
                 WaitType = FocusStageWaitType.MovementAndSettlingTime
             };
 
-            _calibratorLx.OnAutoFocus(initialParameters, out double verticalPosition, out LxImage verticalImage);
+            _calibratorLx.OnAutoFocus(initialParameters, out double focusPos, out LxImage focusedImage);
 
             var finalParameters = new AutoFocusParameters()
             {
                 LightName = lightName,
                 ExposureTime = exposure,
                 FocusMotorType = FocusMotorType.RightFocus,
-                MinPosition = Math.Max(_focusMotor.LowerLimit, verticalPosition - 0.1),
-                MaxPosition = Math.Min(_focusMotor.UpperLimit, verticalPosition + 0.1),
+                MinPosition = Math.Max(_focusMotor.LowerLimit, focusPos - 0.1),
+                MaxPosition = Math.Min(_focusMotor.UpperLimit, focusPos + 0.1),
                 StepSize = 0.01,
                 WaitType = FocusStageWaitType.MovementAndSettlingTime
             };
@@ -533,8 +533,8 @@ namespace BranoTro.InsControl
                 if (i % 2 == 0) _focusMotor.Move(_focusMotor.LowerLimit, FocusStageWaitType.NormalSettleTime);
                 else _focusMotor.Move(_focusMotor.UpperLimit, FocusStageWaitType.NormalSettleTime);
 
-                _calibratorLx.OnAutoFocus(finalParameters, out verticalPosition, out verticalImage);
-                File.AppendAllText(resultFile, string.Format("{0},{1},{2}\n", i + 1, (DateTimeOffset.Now - start).TotalSeconds.ToString("0"), verticalPosition.ToString("N3")));
+                _calibratorLx.OnAutoFocus(finalParameters, out focusPos, out focusedImage);
+                File.AppendAllText(resultFile, string.Format("{0},{1},{2}\n", i + 1, (DateTimeOffset.Now - start).TotalSeconds.ToString("0"), focusPos.ToString("N3")));
 
                 _calibratorModule.SendTestCycleChangeResult(i + 1);
             }

@@ -236,8 +236,8 @@ namespace BranoTro.InsControl
 
             // initialize imaging module
             msg = new CommandMessage((int)CommandType.ImagingModuleInit);
-            CommandMessage bubleRes = _imagingModule.RunActions(msg);
-            retVal &= (bubleRes.CommandStatusCode == StatusCode.Success);
+            CommandMessage imagingRes = _imagingModule.RunActions(msg);
+            retVal &= (imagingRes.CommandStatusCode == StatusCode.Success);
 
             retMsg.CommandStatusCode = retVal ? StatusCode.Success : StatusCode.Fail;
             return retMsg;
@@ -625,10 +625,10 @@ namespace BranoTro.InsControl
 
             // The default is true when the key is absent. A present value that bool.TryParse
             // rejects (anything but "true"/"false", any case) turns it into false.
-            bool flx = true; // flux calc default value
+            bool fluxCalculation = true; // flux calc default value
             if (cmdMsg.CommandParams.ContainsKey(ApiConstants.apiKeys[ParamsId.FluxCalculation]))
             {
-                bool.TryParse(cmdMsg.CommandParams[ApiConstants.apiKeys[ParamsId.FluxCalculation]], out flx);
+                bool.TryParse(cmdMsg.CommandParams[ApiConstants.apiKeys[ParamsId.FluxCalculation]], out fluxCalculation);
             }
 
             // Wait until any running image scan is complete.
@@ -648,7 +648,7 @@ namespace BranoTro.InsControl
             imgMsg.CommandParams.Add(ApiConstants.apiKeys[ParamsId.FlowTime], flowTime.ToString(CultureInfo.InvariantCulture));
             imgMsg.CommandParams.Add(ApiConstants.apiKeys[ParamsId.ImageTime], imageTime.ToString(CultureInfo.InvariantCulture));
             imgMsg.CommandParams.Add(ApiConstants.apiKeys[ParamsId.PixelShift], pixelShift.ToString(CultureInfo.InvariantCulture));
-            imgMsg.CommandParams.Add(ApiConstants.apiKeys[ParamsId.FluxCalculation], flx.ToString());
+            imgMsg.CommandParams.Add(ApiConstants.apiKeys[ParamsId.FluxCalculation], fluxCalculation.ToString());
             imgMsg.CommandParams.Add(ApiConstants.apiKeys[ParamsId.PrimeVolume], primeVolume.ToString(CultureInfo.InvariantCulture));
             CommandMessage imgResult = _imagingModule.RunActions(imgMsg);
             retMsg.CommandStatusCode = imgResult.CommandStatusCode;
@@ -711,10 +711,10 @@ namespace BranoTro.InsControl
                 double.TryParse(cmdMsg.CommandParams[ApiConstants.apiKeys[ParamsId.PixelShift]], NumberStyles.Any, CultureInfo.InvariantCulture, out pixelShift);
             }
 
-            bool flx = true;
+            bool fluxCalculation = true;
             if (cmdMsg.CommandParams.ContainsKey(ApiConstants.apiKeys[ParamsId.FluxCalculation]))
             {
-                bool.TryParse(cmdMsg.CommandParams[ApiConstants.apiKeys[ParamsId.FluxCalculation]], out flx);
+                bool.TryParse(cmdMsg.CommandParams[ApiConstants.apiKeys[ParamsId.FluxCalculation]], out fluxCalculation);
             }
 
             // Wait until any running image scan is complete.
@@ -729,7 +729,7 @@ namespace BranoTro.InsControl
             imgMsg.CommandParams.Add(ApiConstants.apiKeys[ParamsId.FlowTime], flowTime.ToString(CultureInfo.InvariantCulture));
             imgMsg.CommandParams.Add(ApiConstants.apiKeys[ParamsId.ImageTime], imageTime.ToString(CultureInfo.InvariantCulture));
             imgMsg.CommandParams.Add(ApiConstants.apiKeys[ParamsId.PixelShift], pixelShift.ToString(CultureInfo.InvariantCulture));
-            imgMsg.CommandParams.Add(ApiConstants.apiKeys[ParamsId.FluxCalculation], flx.ToString());
+            imgMsg.CommandParams.Add(ApiConstants.apiKeys[ParamsId.FluxCalculation], fluxCalculation.ToString());
             imgMsg.CommandParams.Add(ApiConstants.apiKeys[ParamsId.PrimeVolume], primeVolume.ToString(CultureInfo.InvariantCulture));
             CommandMessage imgResult = _imagingModule.RunActions(imgMsg);
             retMsg.CommandStatusCode = imgResult.CommandStatusCode;
