@@ -293,9 +293,8 @@ namespace BranoTro.InsControl
         {
             // Completion means both threads have exited, not that every image set has been
             // returned.
-            var captureCompleted = (_threadImageHandling == null || !_threadImageHandling.IsAlive) &&
+            return (_threadImageHandling == null || !_threadImageHandling.IsAlive) &&
                 (_threadImage == null || !_threadImage.IsAlive);
-            return captureCompleted;
         }
 
         public bool ResetAndPauseScan()
