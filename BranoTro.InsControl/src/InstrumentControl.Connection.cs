@@ -255,8 +255,8 @@ namespace BranoTro.InsControl
                     SetInstrumentState(InstrumentState.Idle);
                 }
 
-                CommandMessage stopExpsReturn = new CommandMessage(CommandType.UpdateSystem, statusCode);
-                RunCallbackCommand(stopExpsReturn);
+                CommandMessage updateReturn = new CommandMessage(CommandType.UpdateSystem, statusCode);
+                RunCallbackCommand(updateReturn);
             }
             catch (BranoTroException ex)
             {
@@ -465,15 +465,15 @@ namespace BranoTro.InsControl
                 downloadRet.CommandID = (int)CommandType.DownloadLog;
                 downloadRet.CommandStatusCode = StatusCode.Success;
 
-                List<string> logDates = Directory.GetFiles(BranoTroEnvironment.GetApplicationPath(BranoTroPath.InstrumentLogFileDir), "*.*", SearchOption.AllDirectories)
+                List<string> logFiles = Directory.GetFiles(BranoTroEnvironment.GetApplicationPath(BranoTroPath.InstrumentLogFileDir), "*.*", SearchOption.AllDirectories)
                     .ToList();
                 
-                downloadRet.CommandParams.Add(ApiConstants.apiKeys[ParamsId.LogListing], Serialization.ToJson(logDates));
+                downloadRet.CommandParams.Add(ApiConstants.apiKeys[ParamsId.LogListing], Serialization.ToJson(logFiles));
                 
                 //Calculate total size to be sent
                 long totalFileSize = 0;
 
-                foreach (var log in logDates)
+                foreach (var log in logFiles)
                 {
                     FileInfo file = new FileInfo(log);
                     totalFileSize += file.Length;  

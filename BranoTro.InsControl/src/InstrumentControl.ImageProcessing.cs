@@ -269,7 +269,7 @@ namespace BranoTro.InsControl
             try
             {
                 CartridgeConfig cf = InstrumentData.ActiveExperiment.CartridgeDefinition;
-                int smartMergeIndex = 2;
+                int subsample = 2;
 
                 if (montageImage)
                 {
@@ -279,7 +279,7 @@ namespace BranoTro.InsControl
                         images, cf.SeparationChannels[0].SeparationChannel.XSize
                         , cf.SeparationChannels[0].SeparationChannel.YSize
                         , cf.SeparationChannels[0].SplitterLength
-                        , cf.CartridgeParameterType, InstrumentData.ActiveExperiment.ImageTransforms.ToList(), smartMergeIndex, out transforms, true);
+                        , cf.CartridgeParameterType, InstrumentData.ActiveExperiment.ImageTransforms.ToList(), subsample, out transforms, true);
 
                     // Channel and magnet positions are written onto the raw input images, using
                     // the transforms the montage produced.
@@ -288,12 +288,12 @@ namespace BranoTro.InsControl
                 else
                 {
                     ImageTransform transform = null;
-                    Point2D cartroff = null;
+                    Point2D channelOffset = null;
 
                     processedImages = Montage.ExtractChannelFixedPositionImagesForEachImagingMode(
                         images, cf.SeparationChannels[0].SeparationChannel.YSize,
                         cf.SeparationChannels[0].SplitterLength
-                        , cf.CartridgeParameterType, InstrumentData.ActiveExperiment.ImageTransforms.ToList(), smartMergeIndex, true, ref cartroff, ref transform, true);
+                        , cf.CartridgeParameterType, InstrumentData.ActiveExperiment.ImageTransforms.ToList(), subsample, true, ref channelOffset, ref transform, true);
                     // The fixed-position path yields a single transform, which is applied the same
                     // way.
                     SystemConfig.SetImageChannelAndMagnetPositions(images, transform, cf);
@@ -325,9 +325,9 @@ namespace BranoTro.InsControl
                 if (processedImages != null && processedImages.Count > 0 && processedImages[0].ChannelInfo.LastCartridgeScan && broadcast)
                 {
                     // The next scan time comes from the first raw image that has one set.
-                    LxImage lastRun = images.FirstOrDefault(x => x.ChannelInfo.NextScanTime != null);
+                    LxImage lastScanImage = images.FirstOrDefault(x => x.ChannelInfo.NextScanTime != null);
                     //note media may change after experiment start
-                    double nextInMin = GetNextScanTimeInMin(lastRun);
+                    double nextInMin = GetNextScanTimeInMin(lastScanImage);
                     // A value of zero means checking is disabled or the next scan is less than 0.1
                     // minute away, so no message is sent.
                     if (nextInMin > 0)

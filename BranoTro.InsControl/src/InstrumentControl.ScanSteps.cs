@@ -181,14 +181,14 @@ namespace BranoTro.InsControl
             LCProtocolLog.Info("Advance samples ...");
             SetLEDDisplayState(args.Operation);
 
-            var forwardCassetteMsg = new CommandMessage(CommandType.EXPLORE_LEVITATE_ADVANCE_INDV_SAMPLES);
+            var advanceSamplesMsg = new CommandMessage(CommandType.EXPLORE_LEVITATE_ADVANCE_INDV_SAMPLES);
             var channels = InstrumentData.ActiveExperiment.GetChannelsOfEnabledChannels();
             var channelListParam = Serialization.ToJson(channels);
-            forwardCassetteMsg.CommandParams.Add(ApiConstants.apiKeys[ParamsId.SAMPLE_CHANNELS], channelListParam);
+            advanceSamplesMsg.CommandParams.Add(ApiConstants.apiKeys[ParamsId.SAMPLE_CHANNELS], channelListParam);
 
-            var cassetteForwardResult = FunctionalCommand.RunActions(forwardCassetteMsg);
+            var advanceSamplesResult = FunctionalCommand.RunActions(advanceSamplesMsg);
 
-            return cassetteForwardResult.IsStatusCodeOK;
+            return advanceSamplesResult.IsStatusCodeOK;
         }
 
         public bool IOP_Prescan(ProtocolEngineHandlerArgs args)
@@ -247,7 +247,7 @@ namespace BranoTro.InsControl
             var magCoreData = _MagneticCoreControl?.InstrumentControl?.SystemConfig?.MgCore;
             // The splitter position database is updated even when the step was cancelled. Its
             // result together with the prescan result decides whether the protocol continues.
-            var poolIsUpdated = SplitterPositionDatabase.UpdateSplitterPositionDatabase(
+            var databaseIsUpdated = SplitterPositionDatabase.UpdateSplitterPositionDatabase(
                 InstrumentData.ActiveExperiment.CartridgeDefinition.CartridgeParameterType, 
                 InstrumentData.ActiveExperiment.ImageTransforms.ToList(),
                 magCoreData.InstalledSerialNumber, 
@@ -266,7 +266,7 @@ namespace BranoTro.InsControl
             }
             _imagingModule.OnReturnImageList -= ProcessImageListReturn;
 
-            var isToContinue = commandPrescanResult.IsStatusCodeOK && poolIsUpdated ;
+            var isToContinue = commandPrescanResult.IsStatusCodeOK && databaseIsUpdated ;
             // The 2 second pause happens only on success, before the next step is allowed to
             // start.
             if (isToContinue) Thread.Sleep(2000);
@@ -292,9 +292,9 @@ namespace BranoTro.InsControl
             if (_imagingModule.OnReturnImageList == null)
                 _imagingModule.OnReturnImageList += ProcessImageListReturn;
 
-            var commandPostscan = new CommandMessage(CommandType.RESUME_FOCUS_SCAN);
-            commandPostscan.CommandParams.Add(ApiConstants.apiKeys[ParamsId.PROTOCOL_STEP_ID], args.Step.StepID);
-            var commandPostscanResult = FunctionalCommand.RunActions(commandPostscan);
+            var commandResumeScan = new CommandMessage(CommandType.RESUME_FOCUS_SCAN);
+            commandResumeScan.CommandParams.Add(ApiConstants.apiKeys[ParamsId.PROTOCOL_STEP_ID], args.Step.StepID);
+            var commandResumeScanResult = FunctionalCommand.RunActions(commandResumeScan);
 
             var commandBarcode = _functionalCommand.RunQuery(new CommandMessage(CommandType.GET_CARTRIDGE_BARCODE_PRESENT));
             // The resume scan waits the same way as the prescan, polling every 500 ms until the
@@ -309,7 +309,7 @@ namespace BranoTro.InsControl
 
             _imagingModule.OnReturnImageList -= ProcessImageListReturn;
 
-            var isSuceeded = commandPostscanResult.IsStatusCodeOK;
+            var isSuceeded = commandResumeScanResult.IsStatusCodeOK;
             if(isSuceeded) Thread.Sleep(2000);
 
             return isSuceeded;
@@ -390,13 +390,13 @@ namespace BranoTro.InsControl
             commandMsg.CommandParams.Add(ApiConstants.apiKeys[ParamsId.PROTOCOL_STEP_ID], args.Step.StepID);
             commandMsg.CommandParams.Add(ApiConstants.apiKeys[ParamsId.INITIAL_CARTRIDGE_INDEX], cartridgeScanIndex.ToString());
 
-            var startFocusResultMsg = FunctionalCommand.RunActions(commandMsg);
+            var fullScanResult = FunctionalCommand.RunActions(commandMsg);
 
             // The full scan keeps running until a cancel token fires. The result reflects only
             // whether the scan started.
             args.CancelTokens.WaitAny();
 
-            return startFocusResultMsg.IsStatusCodeOK;
+            return fullScanResult.IsStatusCodeOK;
         }
 
         public bool IOP_3DScan(ProtocolEngineHandlerArgs args)
@@ -412,14 +412,14 @@ namespace BranoTro.InsControl
                 if (!args.Operation.IsNoOpForThisRun)
                 {
                     int estimatedTime = 0;
-                    foreach (var exp in InstrumentData.ActiveExperiment.Samples)
+                    foreach (var sample in InstrumentData.ActiveExperiment.Samples)
                     {
-                        var channelPostionCount = exp.GetImagingModeNames().Count;
+                        var imagingModeCount = sample.GetImagingModeNames().Count;
 
                         // The z-stack estimate is 80 seconds for the first imaging mode plus 30
                         // seconds for each further mode. A sample with 3 modes adds 80 + 2*30 =
                         // 140 seconds. A sample with no modes adds 50.
-                        estimatedTime += 80 + ((channelPostionCount - 1) * 30);
+                        estimatedTime += 80 + ((imagingModeCount - 1) * 30);
                     }
                     args.Operation.DurationSeconds = estimatedTime;
                 }
@@ -498,8 +498,8 @@ namespace BranoTro.InsControl
             SetLEDDisplayState(args.Operation);
 
             var time1 = DateTimeOffset.Now;
-            var stopFocusMsg = new CommandMessage(CommandType.STOP_FULL_SCAN);
-            var stopFocusMsgResult = FunctionalCommand.RunActions(stopFocusMsg);
+            var stopScanMsg = new CommandMessage(CommandType.STOP_FULL_SCAN);
+            var stopScanMsgResult = FunctionalCommand.RunActions(stopScanMsg);
 
             // The handler is detached here as well, because the full scan leaves it attached while
             // it waits for cancellation.
@@ -510,7 +510,7 @@ namespace BranoTro.InsControl
             var sleepMS = 2000 - (int)((DateTimeOffset.Now - time1)).TotalMilliseconds;
             if (sleepMS > 0) Thread.Sleep(sleepMS);
 
-            return stopFocusMsgResult.IsStatusCodeOK;
+            return stopScanMsgResult.IsStatusCodeOK;
         }
 
         public bool IOP_CompleteImageAnalysis(ProtocolEngineHandlerArgs args)

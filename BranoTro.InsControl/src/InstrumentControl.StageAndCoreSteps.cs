@@ -423,18 +423,18 @@ namespace BranoTro.InsControl
 				    var timeChange = msgRtn1.GetQueryValueDouble();
                     if (timeChange != null)
                     {
-                        double theTemp = (double)msgRtn1.GetQueryValueDouble();
-                        int theTime = (int)theTemp;
+                        double estimatedChangeTime = (double)msgRtn1.GetQueryValueDouble();
+                        int theTime = (int)estimatedChangeTime;
                         // The step only counts as active when its isCool and isWarm flags both
                         // match the experiment's run temperature.
-                        bool tempReached = (isCool == InstrumentData.ActiveExperiment.RunTemperature.GetIsCool()) &&
+                        bool stepIsActive = (isCool == InstrumentData.ActiveExperiment.RunTemperature.GetIsCool()) &&
                             (isWarm == InstrumentData.ActiveExperiment.RunTemperature.GetIsWarm());
                         // A positive estimate is used only when the temperature needs control.
                         // Otherwise the step has no duration and is skipped.
                         if (theTime > 0 && InstrumentData.ActiveExperiment.RunTemperature.GetRequireControl())
                         {
                             args.Step.DurationSeconds = theTime;
-                            args.Operation.IsNoOpForThisRun = !tempReached;
+                            args.Operation.IsNoOpForThisRun = !stepIsActive;
                         }
                         else
                         {

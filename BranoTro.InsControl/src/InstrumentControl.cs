@@ -799,8 +799,8 @@ namespace BranoTro.InsControl
             if (_scheduledTasks.HaveTasks())
             {
                 // save it
-                string logFile = BranoTroEnvironment.GetApplicationFilePath(BranoTroPath.AppDataLocal, "ScheduledTasks.json");
-                Serialization.ToJsonFile(logFile, _scheduledTasks);
+                string scheduledTasksFilePath = BranoTroEnvironment.GetApplicationFilePath(BranoTroPath.AppDataLocal, "ScheduledTasks.json");
+                Serialization.ToJsonFile(scheduledTasksFilePath, _scheduledTasks);
 
                 // clear it
                 _scheduledTasks.ClearTasks();
