@@ -184,19 +184,19 @@ namespace BranoTro.InsControl
 
         private CommandMessage OnMoveToPosition(CommandMessage cmd)
         {
-            // The default moves to zero, with an offset of a default Point3D, whenever the
-            // parameters are left out.
-            bool move_to_zero = true;
+            // The defaults, used whenever the parameters are left out, are a default Point3D
+            // given in device coordinates.
+            bool isDeviceCoordinate = true;
             if (cmd.CommandParams.ContainsKey(ApiConstants.apiKeys[ParamsId.PARAM_MOVE_TO_ZERO]))
             {
-                move_to_zero = bool.Parse(cmd.CommandParams[ApiConstants.apiKeys[ParamsId.PARAM_MOVE_TO_ZERO]]);
+                isDeviceCoordinate = bool.Parse(cmd.CommandParams[ApiConstants.apiKeys[ParamsId.PARAM_MOVE_TO_ZERO]]);
             }
-            Point3D stageOffset = new Point3D();
+            Point3D position = new Point3D();
             if (cmd.CommandParams.ContainsKey(ApiConstants.apiKeys[ParamsId.PARAM_XY_STAGE_OFFSET]))
             {
-                stageOffset = Serialization.FromJson<Point3D>(cmd.CommandParams[ApiConstants.apiKeys[ParamsId.PARAM_XY_STAGE_OFFSET]]);
+                position = Serialization.FromJson<Point3D>(cmd.CommandParams[ApiConstants.apiKeys[ParamsId.PARAM_XY_STAGE_OFFSET]]);
             }
-            bool retval = _imagingLx.MoveToPosition(move_to_zero, stageOffset);
+            bool retval = _imagingLx.MoveToPosition(isDeviceCoordinate, position);
             // The reply carries the ready-position response type, so callers waiting for this move
             // see that ID.
             return new CommandMessage(CommandType.MOVE_TO_READY_POSITION_IMAGING_RESPONSE, retval ? StatusCode.SUCCESS : StatusCode.ERROR);
@@ -232,31 +232,31 @@ namespace BranoTro.InsControl
                 stepID = cmd.CommandParams[ApiConstants.apiKeys[ParamsId.PROTOCOL_STEP_ID]];
             }
 
-            int numScans = 1;
+            int numImages = 1;
             if (cmd.CommandParams.ContainsKey(ApiConstants.apiKeys[ParamsId.PARAM_NUM_SCANNING_REPEATS]))
             {
                 // int.Parse throws on bad input, unlike the TryParse used in the flow-scan
                 // handler. A missing value means a single scan.
-                numScans = int.Parse(cmd.CommandParams[ApiConstants.apiKeys[ParamsId.PARAM_NUM_SCANNING_REPEATS]]);
+                numImages = int.Parse(cmd.CommandParams[ApiConstants.apiKeys[ParamsId.PARAM_NUM_SCANNING_REPEATS]]);
             }
 
-            double scanPeriod = 0;
+            double zInterval = 0;
             if (cmd.CommandParams.ContainsKey(ApiConstants.apiKeys[ParamsId.PARAM_SCAN_PERIOD]))
             {
                 // InvariantCulture keeps '.' as the decimal separator whatever the machine locale
-                // is. Zero means no period was given.
-                scanPeriod = double.Parse(cmd.CommandParams[ApiConstants.apiKeys[ParamsId.PARAM_SCAN_PERIOD]], CultureInfo.InvariantCulture);
+                // is. Zero means no interval was given.
+                zInterval = double.Parse(cmd.CommandParams[ApiConstants.apiKeys[ParamsId.PARAM_SCAN_PERIOD]], CultureInfo.InvariantCulture);
             }
 
-            List<Tuple<string, double>> cellValues = null;
+            List<Tuple<string, double>> zPositions = null;
             if (cmd.CommandParams.ContainsKey(ApiConstants.apiKeys[ParamsId.PARAM_3D_SCAN_DEFINITIONS]))
             {
                 // Each pair is a name and a value, read from JSON. When none are given, null is
                 // passed to the scan.
-                cellValues = Serialization.FromJson<List<Tuple<string, double>>>(cmd.CommandParams[ApiConstants.apiKeys[ParamsId.PARAM_3D_SCAN_DEFINITIONS]]);
+                zPositions = Serialization.FromJson<List<Tuple<string, double>>>(cmd.CommandParams[ApiConstants.apiKeys[ParamsId.PARAM_3D_SCAN_DEFINITIONS]]);
             }
             _Abort.Reset();
-            bool retval = _imagingLx.ScanSepChannelIn3D(stepID, numScans, scanPeriod, cellValues);
+            bool retval = _imagingLx.ScanSepChannelIn3D(stepID, numImages, zInterval, zPositions);
             // The reply reuses the prescan response type rather than a 3D-scan one.
             return new CommandMessage(CommandType.PRESCAN_SEPARATION_CHANNEL_IMAGING_RESPONSE, retval ? StatusCode.SUCCESS : StatusCode.ERROR);
         }
@@ -310,10 +310,10 @@ namespace BranoTro.InsControl
         private CommandMessage OnSampleFlowScanSepChannel(CommandMessage cmd)
         {
             string stepID = string.Empty;
-            double min_flow_rate = 30.0;
-            double max_flow_rate = 1.0;
-            double scan_stop_time_offset = double.MaxValue;
-            bool preScan = true;
+            double scanDuration = 30.0;
+            double scanInterval = 1.0;
+            double maxExpFactor = double.MaxValue;
+            bool brightfieldOnly = true;
             if (cmd.CommandParams.ContainsKey(ApiConstants.apiKeys[ParamsId.PROTOCOL_STEP_ID]))
             {
                 stepID = cmd.CommandParams[ApiConstants.apiKeys[ParamsId.PROTOCOL_STEP_ID]];
@@ -321,22 +321,22 @@ namespace BranoTro.InsControl
             // TryParse writes its out argument even on failure, so an unparsable value leaves 0
             // here rather than the 30.0 set above. A missing key keeps the default.
             if (cmd.CommandParams.ContainsKey(ApiConstants.apiKeys[ParamsId.PARAM_MIN_FLOW_RATE]))
-                double.TryParse(cmd.CommandParams[ApiConstants.apiKeys[ParamsId.PARAM_MIN_FLOW_RATE]], NumberStyles.Any, CultureInfo.InvariantCulture, out min_flow_rate);
+                double.TryParse(cmd.CommandParams[ApiConstants.apiKeys[ParamsId.PARAM_MIN_FLOW_RATE]], NumberStyles.Any, CultureInfo.InvariantCulture, out scanDuration);
             
             if (cmd.CommandParams.ContainsKey(ApiConstants.apiKeys[ParamsId.PARAM_MAX_FLOW_RATE]))
-                double.TryParse(cmd.CommandParams[ApiConstants.apiKeys[ParamsId.PARAM_MAX_FLOW_RATE]], NumberStyles.Any, CultureInfo.InvariantCulture, out max_flow_rate);
+                double.TryParse(cmd.CommandParams[ApiConstants.apiKeys[ParamsId.PARAM_MAX_FLOW_RATE]], NumberStyles.Any, CultureInfo.InvariantCulture, out scanInterval);
             if (cmd.CommandParams.ContainsKey(ApiConstants.apiKeys[ParamsId.PARAM_SCAN_STOP_TIME_OFFSET]))
-                double.TryParse(cmd.CommandParams[ApiConstants.apiKeys[ParamsId.PARAM_SCAN_STOP_TIME_OFFSET]], NumberStyles.Any, CultureInfo.InvariantCulture, out scan_stop_time_offset);
-            // An unparsable value turns preScan to false, even though it starts out
+                double.TryParse(cmd.CommandParams[ApiConstants.apiKeys[ParamsId.PARAM_SCAN_STOP_TIME_OFFSET]], NumberStyles.Any, CultureInfo.InvariantCulture, out maxExpFactor);
+            // An unparsable value turns brightfieldOnly to false, even though it starts out
             // true.
             if (cmd.CommandParams.ContainsKey(ApiConstants.apiKeys[ParamsId.PARAM_PRE_SCAN]))
-                bool.TryParse(cmd.CommandParams[ApiConstants.apiKeys[ParamsId.PARAM_PRE_SCAN]], out preScan);
-            int cycle_num = 0;
-            // cycle_num becomes 0 when the text does not parse as an integer.
+                bool.TryParse(cmd.CommandParams[ApiConstants.apiKeys[ParamsId.PARAM_PRE_SCAN]], out brightfieldOnly);
+            int channel = 0;
+            // channel becomes 0 when the text does not parse as an integer.
             if (cmd.CommandParams.ContainsKey(ApiConstants.apiKeys[ParamsId.PARAM_CYCLE_NUMBER]))
-                int.TryParse(cmd.CommandParams[ApiConstants.apiKeys[ParamsId.PARAM_CYCLE_NUMBER]], NumberStyles.Any, CultureInfo.InvariantCulture, out cycle_num);
+                int.TryParse(cmd.CommandParams[ApiConstants.apiKeys[ParamsId.PARAM_CYCLE_NUMBER]], NumberStyles.Any, CultureInfo.InvariantCulture, out channel);
             _Abort.Reset();
-            bool retval = _imagingLx.SampleFlowScanSepChannel(stepID, min_flow_rate, max_flow_rate, preScan, cycle_num, scan_stop_time_offset);
+            bool retval = _imagingLx.SampleFlowScanSepChannel(stepID, scanDuration, scanInterval, brightfieldOnly, channel, maxExpFactor);
             return new CommandMessage(CommandType.SAMPLE_FLOW_SCAN_SEPARATION_CHANNEL_IMAGING_RESPONSE, retval ? StatusCode.SUCCESS : StatusCode.ERROR);
         }
 

@@ -38,10 +38,10 @@ namespace BranoTro.InsControl
                         // Truncates the device's seconds. Any value below 1 turns the step into a
                         // no-op, and if the query fails or returns no value the earlier no-op
                         // state is kept.
-                        int moveSec = (int)statusMsg.GetQueryValueDouble().Value;
-                        if (moveSec > 0)
+                        int timeSec = (int)statusMsg.GetQueryValueDouble().Value;
+                        if (timeSec > 0)
                         {
-                            args.Step.DurationSeconds = moveSec;
+                            args.Step.DurationSeconds = timeSec;
                             args.Operation.IsNoOpForThisRun = false;
                         }
                         else
@@ -622,17 +622,17 @@ namespace BranoTro.InsControl
             // FirstOrDefault returns the first enabled sample in list order, so its channel and
             // split value are the ones sent for the whole flow. With no enabled sample, no
             // channel, split value or lane list is added to the command.
-            var lastEnabledSample = InstrumentData.ActiveExperiment.Samples.FirstOrDefault(x => x.Enabled);
-            if (lastEnabledSample != null)
+            var firstEnabledSample = InstrumentData.ActiveExperiment.Samples.FirstOrDefault(x => x.Enabled);
+            if (firstEnabledSample != null)
             {
-                flowMsg.CommandParams.Add(ApiConstants.apiKeys[ParamsId.ChannelNum], lastEnabledSample.Channel.ToString(CultureInfo.InvariantCulture));
-                flowMsg.CommandParams.Add(ApiConstants.apiKeys[ParamsId.SplitValue], lastEnabledSample.SplitValue.ToString(CultureInfo.InvariantCulture));
+                flowMsg.CommandParams.Add(ApiConstants.apiKeys[ParamsId.ChannelNum], firstEnabledSample.Channel.ToString(CultureInfo.InvariantCulture));
+                flowMsg.CommandParams.Add(ApiConstants.apiKeys[ParamsId.SplitValue], firstEnabledSample.SplitValue.ToString(CultureInfo.InvariantCulture));
 
                 List<int> chanells = InstrumentData.ActiveExperiment.GetChannelsOfEnabledChannels();
                 string chanellsJson = Serialization.ToJson(chanells);
                 flowMsg.CommandParams.Add(ApiConstants.apiKeys[ParamsId.ChannelsToLoad], chanellsJson);
 
-                LCProtocolLog.Info(string.Format("Separating lanes: {0} with split line value of {1}", Utility.ListToString(chanells),lastEnabledSample.SplitValue));
+                LCProtocolLog.Info(string.Format("Separating lanes: {0} with split line value of {1}", Utility.ListToString(chanells),firstEnabledSample.SplitValue));
             }
             else
             {

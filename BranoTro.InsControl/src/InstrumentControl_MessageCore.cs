@@ -21,14 +21,14 @@ namespace BranoTro.InsControl
         /// <param name="cmd"></param>
         private bool WriteSystemConfig(CommandMessage cmd)
         {
-            string path = string.Empty;
+            string configJson = string.Empty;
             bool ret = false;
             StatusCode returnStatus = StatusCode.ERROR;
             try
             {
                 if (cmd.CommandParams.ContainsKey(ApiConstants.apiKeys[ParamsId.ConfigFile]))
                 {
-                    path = cmd.CommandParams[ApiConstants.apiKeys[ParamsId.ConfigFile]];
+                    configJson = cmd.CommandParams[ApiConstants.apiKeys[ParamsId.ConfigFile]];
                 }
 
                 bool IsSimulated = false;
@@ -43,9 +43,9 @@ namespace BranoTro.InsControl
                     canSerial = cmd.CommandParams[ApiConstants.apiKeys[ParamsId.canSerial]];
                 }
 
-                if (path != string.Empty)
+                if (configJson != string.Empty)
                 {
-                    ret = UpdateAndWriteConfig(path, IsSimulated, canSerial, true);
+                    ret = UpdateAndWriteConfig(configJson, IsSimulated, canSerial, true);
                 }
 
                 if (ret)
@@ -77,7 +77,7 @@ namespace BranoTro.InsControl
                 }
 
                 // The reply carries the current configuration and product info even when the write
-                // failed or no path was given, with the ERROR status in that case.
+                // failed or no configuration was given, with the ERROR status in that case.
                 var returnMessage = new CommandMessage(CommandType.WRITE_INSTRUMENT_CONFIG_FILE_RETURN, returnStatus);
                 returnMessage.CommandParams.Add(ApiConstants.apiKeys[ParamsId.ConfigFile], Serialization.ToJson(_systemConfig));
                 returnMessage.CommandParams.Add(ApiConstants.apiKeys[ParamsId.InstrumentProductInfo], Serialization.ToJson<ProductInfo>(ProductInfo.GetInstrumentProductInfo()));
@@ -724,14 +724,14 @@ namespace BranoTro.InsControl
             RunCallbackCommand(message);
         }
 
-        private void SendExperimentCompleted(CommandType returnMessage)
+        private void SendExperimentCompleted(CommandType commandType)
         {
             // The state is updated before the null check, so it is refreshed even when no
             // experiment remains to report.
             UpdateInstrumentExperimentState();
             if (InstrumentData.ActiveExperiment == null)
                 return;
-            CommandMessage message = new CommandMessage(returnMessage, StatusCode.OK);
+            CommandMessage message = new CommandMessage(commandType, StatusCode.OK);
             message.CommandParams.Add(ApiConstants.apiKeys[ParamsId.InstrumentState], ((int)InstrumentData.InstrumentState).ToString());
             message.CommandParams.Add(ApiConstants.apiKeys[ParamsId.experiment], InstrumentData.ActiveExperiment.ToJson());
             RunCallbackCommand(message);

@@ -152,16 +152,16 @@ namespace BranoTro.InsControl
         }
 
         /// <summary>
-        /// Both parameters are optional and are passed on as null when absent. A kit list present
+        /// Both parameters are optional and are passed on as null when absent. A channel list present
         /// but not valid JSON depends on Serialization.FromJson, while the modulation object must
         /// already be a SampleLoadModulation, or the cast throws InvalidCastException.
         /// </summary>
         private CommandMessage OnLoadSamples(CommandMessage cmd)
         {
-            List<int> kitList = null;
+            List<int> channels = null;
             if (cmd.CommandParams.ContainsKey(apiKeys[ParamsId.ARG_KIT_LIST]))
             {
-                kitList = Serialization.FromJson<List<int>>(cmd.CommandParams[apiKeys[ParamsId.ARG_KIT_LIST]]);
+                channels = Serialization.FromJson<List<int>>(cmd.CommandParams[apiKeys[ParamsId.ARG_KIT_LIST]]);
             }
             SampleLoadModulation loadModulation = null;
             if (cmd.CommandParamObjects.ContainsKey(apiKeys[ParamsId.ARG_LOAD_SAMPLES_MODULATION]))
@@ -169,7 +169,7 @@ namespace BranoTro.InsControl
                 loadModulation = (SampleLoadModulation)cmd.CommandParamObjects[apiKeys[ParamsId.ARG_LOAD_SAMPLES_MODULATION]];
             }
 
-            bool success = _sampleProcessorLx.LoadSamples(kitList, loadModulation);
+            bool success = _sampleProcessorLx.LoadSamples(channels, loadModulation);
             return new CommandMessage(CommandType.RET_SPP_LOAD_SAMPLES, success ? StatusCode.READY : StatusCode.ERROR);
         }
 
@@ -184,12 +184,12 @@ namespace BranoTro.InsControl
             // An unrecognised step name is not rejected, and sampleStep takes the enum's default
             // value.
             Enum.TryParse(cmd.CommandParams[apiKeys[ParamsId.ARG_SAMPLE_STEP]], out SampleStep sampleStep);
-            // -1 is passed on when no sample id is given. A value present but unparseable becomes
+            // -1 is passed on when no channel count is given. A value present but unparseable becomes
             // 0, because TryParse writes 0 on failure.
-            int sampleId = -1;
+            int numberOfChannels = -1;
             if (cmd.CommandParams.ContainsKey(apiKeys[ParamsId.PARAM_SAMPLE_ID]))
             {
-                int.TryParse(cmd.CommandParams[apiKeys[ParamsId.PARAM_SAMPLE_ID]], NumberStyles.Any, CultureInfo.InvariantCulture, out sampleId);
+                int.TryParse(cmd.CommandParams[apiKeys[ParamsId.PARAM_SAMPLE_ID]], NumberStyles.Any, CultureInfo.InvariantCulture, out numberOfChannels);
             }
 
             SampleLoadModulation loadModulation = null;
@@ -204,7 +204,7 @@ namespace BranoTro.InsControl
                 flowModulation = (SampleFlowModulation)cmd.CommandParamObjects[apiKeys[ParamsId.ARG_FLOW_SAMPLES_MODULATION]];
             }
 
-            double sampleStepDuration = _sampleProcessorLx.GetSampleStepDuration(sampleStep, loadModulation, flowModulation, sampleId);
+            double sampleStepDuration = _sampleProcessorLx.GetSampleStepDuration(sampleStep, loadModulation, flowModulation, numberOfChannels);
             CommandMessage resMsg = new CommandMessage(CommandType.RET_SPP_SAMPLE_STEP_DURATION, StatusCode.READY);
             resMsg.SetQueryValueDouble(sampleStepDuration);
             return resMsg;
@@ -217,13 +217,13 @@ namespace BranoTro.InsControl
                 throw new ArgumentNullException("Sample Step type not provided");
             }
             Enum.TryParse(cmd.CommandParams[apiKeys[ParamsId.ARG_SAMPLE_STEP]], out SampleStep sampleStep);
-            int sampleId = -1;
+            int numberOfChannels = -1;
             if (cmd.CommandParams.ContainsKey(apiKeys[ParamsId.PARAM_SAMPLE_ID]))
             {
-                int.TryParse(cmd.CommandParams[apiKeys[ParamsId.PARAM_SAMPLE_ID]], NumberStyles.Any, CultureInfo.InvariantCulture, out sampleId);
+                int.TryParse(cmd.CommandParams[apiKeys[ParamsId.PARAM_SAMPLE_ID]], NumberStyles.Any, CultureInfo.InvariantCulture, out numberOfChannels);
             }
 
-            string resString = _sampleProcessorLx.GetSampleStepDescription(sampleStep, sampleId);
+            string resString = _sampleProcessorLx.GetSampleStepDescription(sampleStep, numberOfChannels);
             CommandMessage resMsg = new CommandMessage(CommandType.RET_SPP_SAMPLE_STEP_DESCRIPTION, StatusCode.READY);
             resMsg.SetQueryValueString(resString);
             return resMsg;
@@ -372,12 +372,12 @@ namespace BranoTro.InsControl
             {
                 Enum.TryParse(cmd.CommandParams[apiKeys[ParamsId.ARG_TEMPERATURE]], out temperature);
             }
-            // Eject and elevate are required: a missing key throws KeyNotFoundException, and any
+            // Both flags are required: a missing key throws KeyNotFoundException, and any
             // text other than "true" or "false" (case-insensitive) throws FormatException.
-            bool eject = bool.Parse(cmd.CommandParams[apiKeys[ParamsId.ARG_EJECT]]);
-            bool elevate = bool.Parse(cmd.CommandParams[apiKeys[ParamsId.PARAM_ELEVATE_TEMPERATURE]]);
+            bool resumeOnly = bool.Parse(cmd.CommandParams[apiKeys[ParamsId.ARG_EJECT]]);
+            bool useSystemPostRun = bool.Parse(cmd.CommandParams[apiKeys[ParamsId.PARAM_ELEVATE_TEMPERATURE]]);
 
-            bool success = _sampleProcessorLx.RunPostRunProtocol(temperature, eject, elevate);
+            bool success = _sampleProcessorLx.RunPostRunProtocol(temperature, resumeOnly, useSystemPostRun);
             return new CommandMessage(CommandType.RET_SPP_RUN_POST_HEATING, success ? StatusCode.READY : StatusCode.ERROR);
         }
 
@@ -389,31 +389,31 @@ namespace BranoTro.InsControl
 
         private CommandMessage OnAdvanceSamples(CommandMessage cmd)
         {
-            List<int> kitList = null;
+            List<int> channels = null;
             if (cmd.CommandParams.ContainsKey(apiKeys[ParamsId.ARG_KIT_LIST]))
             {
-                kitList = Serialization.FromJson<List<int>>(cmd.CommandParams[apiKeys[ParamsId.ARG_KIT_LIST]]);
+                channels = Serialization.FromJson<List<int>>(cmd.CommandParams[apiKeys[ParamsId.ARG_KIT_LIST]]);
             }
 
-            bool success = _sampleProcessorLx.AdvanceSamples(kitList);
+            bool success = _sampleProcessorLx.AdvanceSamples(channels);
             return new CommandMessage(CommandType.RET_SPP_ADVANCE_SAMPLES, success ? StatusCode.READY : StatusCode.ERROR);
         }
 
         private CommandMessage OnFlowSamples(CommandMessage cmd)
         {
-            // The startup jump stays 0 when the key is absent or the text does not parse, and it
+            // The split line stays 0 when the key is absent or the text does not parse, and it
             // accepts any number style in invariant culture.
-            double flowJump = 0;
+            double splitLine = 0;
             if (cmd.CommandParams.ContainsKey(apiKeys[ParamsId.ARG_FLOW_SAMPLES_STARTUP_JUMP]))
             {
-                double.TryParse(cmd.CommandParams[apiKeys[ParamsId.ARG_FLOW_SAMPLES_STARTUP_JUMP]], NumberStyles.Any, CultureInfo.InvariantCulture, out flowJump);
+                double.TryParse(cmd.CommandParams[apiKeys[ParamsId.ARG_FLOW_SAMPLES_STARTUP_JUMP]], NumberStyles.Any, CultureInfo.InvariantCulture, out splitLine);
             }
 
-            List<int> kitList = null;
+            List<int> channels = null;
 
             if (cmd.CommandParams.ContainsKey(apiKeys[ParamsId.ARG_KIT_LIST]))
             {
-                kitList = Serialization.FromJson<List<int>>(cmd.CommandParams[apiKeys[ParamsId.ARG_KIT_LIST]]);
+                channels = Serialization.FromJson<List<int>>(cmd.CommandParams[apiKeys[ParamsId.ARG_KIT_LIST]]);
             }
 
             SampleFlowModulation flowModulation = null;
@@ -421,7 +421,7 @@ namespace BranoTro.InsControl
             {
                 flowModulation = (SampleFlowModulation)cmd.CommandParamObjects[apiKeys[ParamsId.ARG_FLOW_SAMPLES_MODULATION]];
             }
-            bool success = _sampleProcessorLx.FlowSamples(kitList, flowJump, flowModulation);
+            bool success = _sampleProcessorLx.FlowSamples(channels, splitLine, flowModulation);
             return new CommandMessage(CommandType.RET_SPP_FLOW_SAMPLES, success ? StatusCode.READY : StatusCode.ERROR);
         }
 
@@ -430,9 +430,9 @@ namespace BranoTro.InsControl
             // Both keys are required here, unlike in OnFlowSamples, and the indexer throws if
             // either is missing. A present but unparseable value becomes 0 through TryParse.
             int sampleId;
-            double flowJump = 0;
+            double splitLine = 0;
             int.TryParse(cmd.CommandParams[apiKeys[ParamsId.ARG_SAMPLE_ID]], NumberStyles.Any, CultureInfo.InvariantCulture, out sampleId);
-            double.TryParse(cmd.CommandParams[apiKeys[ParamsId.ARG_FLOW_SAMPLES_STARTUP_JUMP]], NumberStyles.Any, CultureInfo.InvariantCulture, out flowJump);
+            double.TryParse(cmd.CommandParams[apiKeys[ParamsId.ARG_FLOW_SAMPLES_STARTUP_JUMP]], NumberStyles.Any, CultureInfo.InvariantCulture, out splitLine);
 
             SampleFlowModulation flowModulation = null;
             if (cmd.CommandParamObjects.ContainsKey(apiKeys[ParamsId.ARG_FLOW_SAMPLES_MODULATION]))
@@ -440,9 +440,9 @@ namespace BranoTro.InsControl
                 flowModulation = (SampleFlowModulation)cmd.CommandParamObjects[apiKeys[ParamsId.ARG_FLOW_SAMPLES_MODULATION]];
             }
 
-            // The single sample is sent as a one-element kit list through the same FlowSamples
+            // The single sample is sent as a one-element channel list through the same FlowSamples
             // call.
-            bool success = _sampleProcessorLx.FlowSamples(new List<int> { sampleId }, flowJump, flowModulation);
+            bool success = _sampleProcessorLx.FlowSamples(new List<int> { sampleId }, splitLine, flowModulation);
             return new CommandMessage((CommandType) (cmd.CommandID + 1), success ? StatusCode.READY : StatusCode.ERROR);
         }
 
