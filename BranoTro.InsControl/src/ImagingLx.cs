@@ -194,8 +194,7 @@ namespace BranoTro.InsControl
                 pos = _xyzStage.InstrumentPositionFromDevicePosition(pos);
             }
 
-            bool ret = _xyzStage.Move(pos, XYZStageWaitType.Synchronous);
-            return ret;
+            return _xyzStage.Move(pos, XYZStageWaitType.Synchronous);
         }
 
         /// <summary>
