@@ -170,15 +170,15 @@ namespace BranoTro.InsControl
             if (itm != null)
                 return itm;
 
-            IExperimentRunLogItem _newItm = new ExperimentRunLogItem(path, data);
+            IExperimentRunLogItem newItm = new ExperimentRunLogItem(path, data);
 
             lock (_experimentLogLock)
             {
-                _experimentLog.AddExperimentRunLog(_newItm);
+                _experimentLog.AddExperimentRunLog(newItm);
             }
             SaveExperimentLog();
 
-            return _newItm;
+            return newItm;
         }
 
         public void UpdateExperimentLogDataCompletionTime(ExperimentData data)
