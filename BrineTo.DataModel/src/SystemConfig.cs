@@ -401,17 +401,17 @@ namespace BrineTo.DataModel
                     scan_lines[i].A.XYZ.Y = (actual_Ya + actual_Yb) / 2;
                     scan_lines[i].B.XYZ.Y = (actual_Ya + actual_Yb) / 2;
 
-                    double focal_MLN = GetFocusForScanline(l_dmn, core);
+                    double focus_a = GetFocusForScanline(l_dmn, core);
                     double x0a = per_a.X - l_dmn.DetectedLowerNotchLeftInX * cele.PixelResolution;
-                    double focal_left = GetFocusForScanline(r_dmn, core);
+                    double focus_b = GetFocusForScanline(r_dmn, core);
                     double x0b = per_b.X - r_dmn.DetectedLowerNotchLeftInX * cele.PixelResolution;
                     // Focus is linearly interpolated in X between the focus of the left notch pair
                     // at x0a and that of the right pair at x0b. If x0b equals x0a, as when both
                     // ends map to the same notch pair, the focus of the left pair is used.
-                    double focus_slope = (x0b == x0a) ? 0.0 : (focal_left - focal_MLN) / (x0b - x0a);
-                    scan_lines[i].A.Focus = focal_MLN + (scan_lines[i].A.XYZ.X - x0a) * focus_slope
+                    double focus_slope = (x0b == x0a) ? 0.0 : (focus_b - focus_a) / (x0b - x0a);
+                    scan_lines[i].A.Focus = focus_a + (scan_lines[i].A.XYZ.X - x0a) * focus_slope
                         + cartridgeConfig.SeparationChannels[i].FocusCorrectionOffset;
-                    scan_lines[i].B.Focus = focal_MLN + (scan_lines[i].B.XYZ.X - x0a) * focus_slope
+                    scan_lines[i].B.Focus = focus_a + (scan_lines[i].B.XYZ.X - x0a) * focus_slope
                         + cartridgeConfig.SeparationChannels[i].FocusCorrectionOffset;
                     // Clamped into the focus axis travel range; the lower limit is applied first,
                     // so if the limits are reversed the upper limit wins.
@@ -503,8 +503,8 @@ namespace BrineTo.DataModel
             {
                 // The image center is taken in ROI space and mapped back to find the channel
                 // center row in the original image.
-                var rot = new Point2D(image.ImageWidth / 2, image_transform.ROI.YSize / 2);
-                var p = image_transform.InverseTransformPoint(rot);
+                var roi_center = new Point2D(image.ImageWidth / 2, image_transform.ROI.YSize / 2);
+                var p = image_transform.InverseTransformPoint(roi_center);
                 SetImageChannelAndMagnetPositions(image, p.Y, cartridge_config);
             }
         }
@@ -523,8 +523,8 @@ namespace BrineTo.DataModel
                 // FindMatchedTransform picks the transform for each image from the list by its
                 // match with that image.
                 var transform = ImageTransform.FindMatchedTransform(image, image_transforms);
-                var rot = new Point2D(image.ImageWidth / 2, transform.ROI.YSize / 2);
-                var p = transform.InverseTransformPoint(rot);
+                var roi_center = new Point2D(image.ImageWidth / 2, transform.ROI.YSize / 2);
+                var p = transform.InverseTransformPoint(roi_center);
                 SetImageChannelAndMagnetPositions(image, p.Y, cartridge_config);
             }
         }
@@ -548,16 +548,16 @@ namespace BrineTo.DataModel
             var x = XYZStage.AxisPositionToDevicePosition(InstrumentAxis.X, image.ChannelInfo.CapturePosition.XYZ.X);
             // Notch pairs are stored two per channel, indexed 2*(channel-1) and 2*(channel-1)+1.
             // Channel 2 uses entries 2 and 3.
-            var notches = MgCore.DetectedMagnetNotchPairs[(channel_index - 1) * 2];
-            var notchm = MgCore.DetectedMagnetNotchPairs[(channel_index - 1) * 2 + 1];
-            var notch_bot_in_y_f0 = (notches.DetectedLowerNotchImagingPosition.Y - notches.DetectedLowerNotchBottomImagingPositionOffset
-                + (notches.DetectedLowerNotchBottomInY - image.ImageHeight / 2) * image.CaptureMode.PixelResolution.Y);
-            var notch_bot_in_y_f4 = (notchm.DetectedLowerNotchImagingPosition.Y - notchm.DetectedLowerNotchBottomImagingPositionOffset
-                + (notchm.DetectedLowerNotchBottomInY - image.ImageHeight / 2) * image.CaptureMode.PixelResolution.Y);
+            var first_notch = MgCore.DetectedMagnetNotchPairs[(channel_index - 1) * 2];
+            var second_notch = MgCore.DetectedMagnetNotchPairs[(channel_index - 1) * 2 + 1];
+            var notch_bot_in_y_first = (first_notch.DetectedLowerNotchImagingPosition.Y - first_notch.DetectedLowerNotchBottomImagingPositionOffset
+                + (first_notch.DetectedLowerNotchBottomInY - image.ImageHeight / 2) * image.CaptureMode.PixelResolution.Y);
+            var notch_bot_in_y_second = (second_notch.DetectedLowerNotchImagingPosition.Y - second_notch.DetectedLowerNotchBottomImagingPositionOffset
+                + (second_notch.DetectedLowerNotchBottomInY - image.ImageHeight / 2) * image.CaptureMode.PixelResolution.Y);
             // The notch bottom Y is linearly interpolated in X between the two notch pairs of the
             // channel, evaluated at the capture X.
-            var notch_bot_in_y = notch_bot_in_y_f0 + (notch_bot_in_y_f4 - notch_bot_in_y_f0) * (x - notches.DetectedLowerNotchImagingPosition.X)
-                                        / (notchm.DetectedLowerNotchImagingPosition.X - notches.DetectedLowerNotchImagingPosition.X);
+            var notch_bot_in_y = notch_bot_in_y_first + (notch_bot_in_y_second - notch_bot_in_y_first) * (x - first_notch.DetectedLowerNotchImagingPosition.X)
+                                        / (second_notch.DetectedLowerNotchImagingPosition.X - first_notch.DetectedLowerNotchImagingPosition.X);
 
             var y = XYZStage.AxisPositionToDevicePosition(InstrumentAxis.Y, image.ChannelInfo.CapturePosition.XYZ.Y);
             // Moves the capture Y from the image center to the channel center row so that it is
@@ -567,8 +567,8 @@ namespace BrineTo.DataModel
             // magnet use rounding.
             image.ChannelInfo.BottomMagnetPosition = (int)(channel_center_y + (notch_bot_in_y - y) / image.CaptureMode.PixelResolution.Y);
 
-            var ndist_top_bot = notches.DetectedUpperTopAndLowerBottomSpacing + (notchm.DetectedUpperTopAndLowerBottomSpacing - notches.DetectedUpperTopAndLowerBottomSpacing) * (x - notches.DetectedLowerNotchImagingPosition.X)
-                                        / (notchm.DetectedLowerNotchImagingPosition.X - notches.DetectedLowerNotchImagingPosition.X);
+            var ndist_top_bot = first_notch.DetectedUpperTopAndLowerBottomSpacing + (second_notch.DetectedUpperTopAndLowerBottomSpacing - first_notch.DetectedUpperTopAndLowerBottomSpacing) * (x - first_notch.DetectedLowerNotchImagingPosition.X)
+                                        / (second_notch.DetectedLowerNotchImagingPosition.X - first_notch.DetectedLowerNotchImagingPosition.X);
             image.ChannelInfo.TopMagnetPosition = image.ChannelInfo.BottomMagnetPosition - (int)Math.Round(ndist_top_bot / image.CaptureMode.PixelResolution.Y);
         }
 
