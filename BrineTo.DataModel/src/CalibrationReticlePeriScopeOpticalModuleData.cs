@@ -185,8 +185,8 @@ namespace BrineTo.DataModel
             {
                 // Circular targets are excluded; Average throws if no horizontal or vertical
                 // result exists.
-                double culminativeMRPosition = this.MTFResults.Where(r => r.MTFOrientation == MTFOrientation.Horizontal || r.MTFOrientation == MTFOrientation.Vertical).Average(r => r.MRPosition);
-                double culminativeFocusScorePosition = this.MTFResults.Where(r => r.MTFOrientation == MTFOrientation.Horizontal || r.MTFOrientation == MTFOrientation.Vertical).Average(r => r.FocusScorePosition);
+                double meanMRPosition = this.MTFResults.Where(r => r.MTFOrientation == MTFOrientation.Horizontal || r.MTFOrientation == MTFOrientation.Vertical).Average(r => r.MRPosition);
+                double meanFocusScorePosition = this.MTFResults.Where(r => r.MTFOrientation == MTFOrientation.Horizontal || r.MTFOrientation == MTFOrientation.Vertical).Average(r => r.FocusScorePosition);
                 foreach (MTFTargetResult r in this.MTFResults)
                 {
                     if(r.MTFOrientation == MTFOrientation.Horizontal || r.MTFOrientation == MTFOrientation.Vertical)
@@ -197,8 +197,8 @@ namespace BrineTo.DataModel
                             retItems.Add(new Tuple<string, string>($"Target {r.Xpos + 1}-{r.Ypos + 1} MR", r.ModulationRatio.ToString("F3")));
                             // Positions are reported relative to the mean, e.g. 1.25 against a
                             // mean of 1.20 prints 0.050.
-                            retItems.Add(new Tuple<string, string>($"Target {r.Xpos + 1}-{r.Ypos + 1} Best MR Relative Pos", (r.MRPosition - culminativeMRPosition).ToString("F3")));
-                            retItems.Add(new Tuple<string, string>($"Target {r.Xpos + 1}-{r.Ypos + 1} Best Relative Focus Score Pos", (r.FocusScorePosition - culminativeFocusScorePosition).ToString("F3")));
+                            retItems.Add(new Tuple<string, string>($"Target {r.Xpos + 1}-{r.Ypos + 1} Best MR Relative Pos", (r.MRPosition - meanMRPosition).ToString("F3")));
+                            retItems.Add(new Tuple<string, string>($"Target {r.Xpos + 1}-{r.Ypos + 1} Best Relative Focus Score Pos", (r.FocusScorePosition - meanFocusScorePosition).ToString("F3")));
                     }
                 }
             }

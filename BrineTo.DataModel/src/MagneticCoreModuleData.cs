@@ -176,11 +176,11 @@ namespace BrineTo.DataModel
                     // offset's unit, e.g. 100 px times 0.00172 is 0.172, before the imaging
                     // position offset is subtracted.
                     double pixelResolution = (double)param;
-                    double diffInX = (magneticNotchPair.DetectedLowerNotchBottomInY - magneticNotchPair.DetectedLowerNotchTopInY) * pixelResolution - magneticNotchPair.DetectedLowerNotchBottomImagingPositionOffset;
+                    double diffInY = (magneticNotchPair.DetectedLowerNotchBottomInY - magneticNotchPair.DetectedLowerNotchTopInY) * pixelResolution - magneticNotchPair.DetectedLowerNotchBottomImagingPositionOffset;
                     // Focus gap between the upper notch top and the lower notch bottom.
                     double diffInF = magneticNotchPair.DetectedUpperNotchTopInF - magneticNotchPair.DetectedLowerNotchBottomInF;
                     saveItems.Add(new Tuple<string, string>(string.Format("M{0} Gap", magneticNotchPair.PairID), magneticNotchPair.DetectedUpperTopAndLowerBottomSpacing.ToString("F3")));
-                    saveItems.Add(new Tuple<string, string>(string.Format("M{0} Offset", magneticNotchPair.PairID), diffInX.ToString("F3")));
+                    saveItems.Add(new Tuple<string, string>(string.Format("M{0} Offset", magneticNotchPair.PairID), diffInY.ToString("F3")));
                     saveItems.Add(new Tuple<string, string>(string.Format("M{0} Z-Diff", magneticNotchPair.PairID), diffInF.ToString("F3")));
                     saveItems.Add(new Tuple<string, string>(string.Format("M{0} Lower Focus", magneticNotchPair.PairID), magneticNotchPair.DetectedLowerNotchBottomInF.ToString("F3")));
                     saveItems.Add(new Tuple<string, string>(string.Format("M{0} Upper Focus", magneticNotchPair.PairID), magneticNotchPair.DetectedUpperNotchTopInF.ToString("F3")));
