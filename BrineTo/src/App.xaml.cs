@@ -83,10 +83,10 @@ namespace BrineTo
         {
             // Only one level of inner exception is shown; deeper causes are not included in the
             // message.
-            Exception exe1 = e.Exception;
-            Exception exe2 = exe1.InnerException;
-            MessageBox.Show(exe1.Message + "\n\n" + exe1.StackTrace
-                + "\n\nInner Exception:\n" + exe2?.Message + "\n\n" + exe2?.StackTrace, "Application Halted!", MessageBoxButton.OK);
+            Exception exception = e.Exception;
+            Exception innerException = exception.InnerException;
+            MessageBox.Show(exception.Message + "\n\n" + exception.StackTrace
+                + "\n\nInner Exception:\n" + innerException?.Message + "\n\n" + innerException?.StackTrace, "Application Halted!", MessageBoxButton.OK);
             // Prevent default unhandled exception processing
             e.Handled = true;
             // Marking the exception handled suppresses the default crash dialog, but the

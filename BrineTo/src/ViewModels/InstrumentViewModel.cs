@@ -74,7 +74,7 @@ namespace BrineTo.ViewModels
         bool _showInstructionVideo;
         Uri _instructionVideoSrc;
         string _messageText;
-        double _percentRemaining;
+        double _percentageComplete;
         Timer _progressTimer;
         DateTimeOffset _stepStartTime = new DateTimeOffset();
         TimeSpan _stepDuration = new TimeSpan();
@@ -1032,11 +1032,11 @@ namespace BrineTo.ViewModels
         {
             get
             {
-                return _percentRemaining;
+                return _percentageComplete;
             }
             set
             {
-                SetProperty(ref _percentRemaining, value);
+                SetProperty(ref _percentageComplete, value);
                 OnPropertyChanged("PercentageComplete");
             }
         }

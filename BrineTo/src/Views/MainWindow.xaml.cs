@@ -51,7 +51,7 @@ namespace BrineTo.Views
         /// Only one idle timer thread exists at a time; each new touch replaces it.
         /// </summary>
         private Thread _turnBackToIdle;
-        private Thread _killEPService;
+        private Thread _killEndProgramThread;
         /// <summary>
         /// Set by the search thread and polled by the waiting thread, so it is the only signal that
         /// the End Program dialog was closed.
@@ -253,19 +253,19 @@ namespace BrineTo.Views
         {
             // A search thread left over from an earlier shutdown attempt is aborted first so two
             // threads never race on the flag.
-            if (_killEPService != null)
+            if (_killEndProgramThread != null)
             {
-                if(_killEPService.IsAlive == true)
+                if(_killEndProgramThread.IsAlive == true)
                 {
                     LCLog.Warn("Previous Kill-End-Program-Dialog thread is still alive.  Abort it now.");
-                    _killEPService.Abort();
+                    _killEndProgramThread.Abort();
                     Thread.Sleep(100);
                 }
 
             }
-            _killEPService = new Thread(new ThreadStart(KillEndProgramWindows));
+            _killEndProgramThread = new Thread(new ThreadStart(KillEndProgramWindows));
             _epClosed = false;
-            _killEPService.Start();
+            _killEndProgramThread.Start();
 
             DateTimeOffset dto = DateTimeOffset.Now;
             // Waits up to 20 s, checking every 100 ms; warnings are shown only if the dialog was
@@ -274,7 +274,7 @@ namespace BrineTo.Views
             {
                 if ((DateTimeOffset.Now - dto).TotalSeconds > 20)
                 {
-                    _killEPService.Abort();
+                    _killEndProgramThread.Abort();
                     LCLog.Warn("Can't close End Program dialog.  Thread aborted");
 
                     break;
