@@ -22,7 +22,7 @@ namespace BranoTro.InsProtocol
         private CancellationTokenSource _cancelSource = new CancellationTokenSource();
         private CancellationTokenSource _abortSource = new CancellationTokenSource();
         private CancellationTokenSource _resetSource = new CancellationTokenSource();
-        private CancellationTokenSource _stepDuration = new CancellationTokenSource();
+        private CancellationTokenSource _stepDurationSource = new CancellationTokenSource();
         private ManualResetEvent nextOperationEvent = new ManualResetEvent(false);
 
         private Dictionary<ProtocolOperationType, ProtocolFunctionHandler> _instrumentOperations = new Dictionary<ProtocolOperationType, ProtocolFunctionHandler>();
@@ -95,20 +95,20 @@ namespace BranoTro.InsProtocol
             _instrumentOperations[operation] = handler;
         }
         
-        public void RegisterConditionHandler(ProtocolStepCondition operation, ProtocolStepConditionHandler handler)
+        public void RegisterConditionHandler(ProtocolStepCondition condition, ProtocolStepConditionHandler handler)
         {
-            if (_instrumentConditions.ContainsKey(operation))
+            if (_instrumentConditions.ContainsKey(condition))
             {
                 throw new BranoTroException(SolmetoErrorCodes.BRANOTRO_ERROR,
-                    $"{operation} handler already subscribed");
+                    $"{condition} handler already subscribed");
             }
             if (handler == null)
             {
                 throw new BranoTroException(SolmetoErrorCodes.BRANOTRO_ERROR,
-                    $"{operation} handler is null");
+                    $"{condition} handler is null");
             }
 
-            _instrumentConditions[operation] = handler;
+            _instrumentConditions[condition] = handler;
         }
 
         public void ApplyParameter(string name, string value)
@@ -613,9 +613,9 @@ namespace BranoTro.InsProtocol
             ThermalRegulationEnded?.Invoke(this, new ProtocolEngineEventArgs(_activeProtocol, null, null));
         }
 
-        public void UpdateDisplayInfo(Temperature tmp, string title)
+        public void UpdateDisplayInfo(Temperature temperature, string title)
         {
-            UpdateDisplayInformation?.Invoke(this, (tmp, title));
+            UpdateDisplayInformation?.Invoke(this, (temperature, title));
         }
 
         private bool RunStep(ProtocolStep activeStep)
@@ -676,7 +676,7 @@ namespace BranoTro.InsProtocol
                 gotoStepEvent = false;
                 
 
-                _stepDuration = new CancellationTokenSource();
+                _stepDurationSource = new CancellationTokenSource();
                 if (activeStep.DurationSeconds != null && activeStep.DurationSeconds.HasValue)
                 {
                     if (activeStep.ResumeType == ProtocolStepResumeType.CONTINUE)
@@ -684,19 +684,19 @@ namespace BranoTro.InsProtocol
                         if (activeStep.StartedTime.HasValue)
                         {
                             var timeDuration = DateTimeOffset.Now - activeStep.StartedTime.Value;
-                            _stepDuration.CancelAfter(Math.Max(activeStep.DurationSeconds.Value - (int)timeDuration.TotalSeconds, 1) * 1000);
+                            _stepDurationSource.CancelAfter(Math.Max(activeStep.DurationSeconds.Value - (int)timeDuration.TotalSeconds, 1) * 1000);
                         }
                         else
                         {
-                            _stepDuration.CancelAfter(activeStep.DurationSeconds.Value * 1000);
+                            _stepDurationSource.CancelAfter(activeStep.DurationSeconds.Value * 1000);
                         }
                     }
                     else
                     {
-                        _stepDuration.CancelAfter(activeStep.DurationSeconds.Value * 1000);                        
+                        _stepDurationSource.CancelAfter(activeStep.DurationSeconds.Value * 1000);                        
                     }
                 }
-                while (RunNextOperation(activeStep, _stepDuration.Token))
+                while (RunNextOperation(activeStep, _stepDurationSource.Token))
                 {
                 };
 
@@ -708,10 +708,10 @@ namespace BranoTro.InsProtocol
 
                     if (activeStep.StepOnCancel != null)
                     {
-                        var onSuccessProtocolStep = _activeProtocol.Steps.FirstOrDefault(x => x.StepID == activeStep.StepOnCancel);
-                        if (onSuccessProtocolStep != null)
+                        var onCancelProtocolStep = _activeProtocol.Steps.FirstOrDefault(x => x.StepID == activeStep.StepOnCancel);
+                        if (onCancelProtocolStep != null)
                         {
-                            onSuccessProtocolStep.State = ProtocolState.NEXT;
+                            onCancelProtocolStep.State = ProtocolState.NEXT;
                         }
                     }
 
@@ -725,10 +725,10 @@ namespace BranoTro.InsProtocol
 
                     if (activeStep.StepOnCancel != null)
                     {
-                        var onSuccessProtocolStep = _activeProtocol.Steps.FirstOrDefault(x => x.StepID == activeStep.StepOnCancel);
-                        if (onSuccessProtocolStep != null)
+                        var onCancelProtocolStep = _activeProtocol.Steps.FirstOrDefault(x => x.StepID == activeStep.StepOnCancel);
+                        if (onCancelProtocolStep != null)
                         {
-                            onSuccessProtocolStep.State = ProtocolState.NEXT;
+                            onCancelProtocolStep.State = ProtocolState.NEXT;
                         }
                     }
 
