@@ -276,13 +276,13 @@ namespace BranoTro.RmConnector
 
         void RunActionsLog(int command_id, string msg, bool is_debug, bool force_log = false)
         {
-            bool onlyTurnOff = force_log
+            bool shouldLog = force_log
                                || command_id != (int)CommandType.PING
                                && command_id != (int)CommandType.PING_RETURN
                                && command_id != (int)CommandType.PingInstrument;
 
-            bool debug_log = is_debug && onlyTurnOff;
-            bool warn_log = !is_debug && onlyTurnOff;
+            bool debug_log = is_debug && shouldLog;
+            bool warn_log = !is_debug && shouldLog;
 
             if (debug_log)
             {
