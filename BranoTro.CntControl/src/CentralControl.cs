@@ -1425,10 +1425,10 @@ namespace BranoTro.CntControl
                 }
                 else if (cmd.CommandID == (int)CommandType.DEV_TECAN_PUMP_ASPIRATE_RETURN)
                 {
-                    if (int.TryParse(cmd.CommandParams[ApiConstants.apiKeys[ParamsId.PUMP_ID]], NumberStyles.Any, CultureInfo.InvariantCulture, out int desiredVol)
-                        && int.TryParse(cmd.CommandParams[ApiConstants.apiKeys[ParamsId.PUMP_OUTLET]], NumberStyles.Any, CultureInfo.InvariantCulture, out int timeout))
+                    if (int.TryParse(cmd.CommandParams[ApiConstants.apiKeys[ParamsId.PUMP_ID]], NumberStyles.Any, CultureInfo.InvariantCulture, out int pumpId)
+                        && int.TryParse(cmd.CommandParams[ApiConstants.apiKeys[ParamsId.PUMP_OUTLET]], NumberStyles.Any, CultureInfo.InvariantCulture, out int pumpOutlet))
                     {
-                        EventAggregator.GetEvent<TecanAspirateOutletReturnEvent>().Publish((cmd.CommandStatusCode == StatusCode.OK, desiredVol, timeout));
+                        EventAggregator.GetEvent<TecanAspirateOutletReturnEvent>().Publish((cmd.CommandStatusCode == StatusCode.OK, pumpId, pumpOutlet));
                     }
                 }
                 else if (cmd.CommandID == (int)CommandType.DEV_TECAN_PUMP_START)
@@ -1618,12 +1618,12 @@ namespace BranoTro.CntControl
                 var insData = GetInstrumentByCommandIP(cmd);
                 if (cmd.CommandID == (int)CommandType.DEV_TEC_TEMP_RUN_TEMP_PROFILE || cmd.CommandID == (int)CommandType.StartMagneticCoreTempControlReturn)
                 {
-                    bool? coldStart = null;
+                    bool? completed = null;
                     if (cmd.CommandParams.ContainsKey(ApiConstants.apiKeys[ParamsId.Completed]))
                     {
-                        coldStart = bool.Parse(cmd.CommandParams[ApiConstants.apiKeys[ParamsId.Completed]]);
+                        completed = bool.Parse(cmd.CommandParams[ApiConstants.apiKeys[ParamsId.Completed]]);
                     }
-                    EventAggregator.GetEvent<TecRunProtocolReturnEvent>().Publish((cmd.CommandStatusCode == StatusCode.OK, coldStart));
+                    EventAggregator.GetEvent<TecRunProtocolReturnEvent>().Publish((cmd.CommandStatusCode == StatusCode.OK, completed));
                 }
                 else if (cmd.CommandID == (int)CommandType.DEV_TEC_TEMP_STOP)
                 {
@@ -2205,7 +2205,7 @@ namespace BranoTro.CntControl
         {
             bool isSucceed = true;
             Dictionary<double,double> scores = new Dictionary<double, double>();
-            Dictionary<double,double> expanded_img_scores = new Dictionary<double, double>();
+            Dictionary<double,double> normalizedScores = new Dictionary<double, double>();
             try
             {
                 var insData = GetInstrumentByCommandIP(cmd);
@@ -2219,10 +2219,10 @@ namespace BranoTro.CntControl
                         }
                         if (cmd.CommandParams.ContainsKey(ApiConstants.apiKeys[ParamsId.CAL_NORMALIZED_FOCUS_SCORES]))
                         {
-                            expanded_img_scores = Serialization.FromJson<Dictionary<double, double>>(cmd.CommandParams[ApiConstants.apiKeys[ParamsId.CAL_NORMALIZED_FOCUS_SCORES]]);
+                            normalizedScores = Serialization.FromJson<Dictionary<double, double>>(cmd.CommandParams[ApiConstants.apiKeys[ParamsId.CAL_NORMALIZED_FOCUS_SCORES]]);
                         }
                     }
-                    EventAggregator.GetEvent<AutoFocusScoresReturnEvent>().Publish((cmd.CommandStatusCode == StatusCode.OK, scores, expanded_img_scores));
+                    EventAggregator.GetEvent<AutoFocusScoresReturnEvent>().Publish((cmd.CommandStatusCode == StatusCode.OK, scores, normalizedScores));
                     insData.ImageStatusText += string.Format("UpdateAutofocusScores return: {0}\n", cmd.CommandStatusCode);
                 }
                 else
@@ -2427,27 +2427,27 @@ namespace BranoTro.CntControl
                             calType = calTypeRsp;
                         }
                     }
-                    CalAutoParams NoMagneticToneToWaitTO = default(CalAutoParams);
+                    CalAutoParams calParam = default(CalAutoParams);
                     if (cmd.CommandParams.ContainsKey(ApiConstants.apiKeys[ParamsId.PARAM_CAL_AUTO_PARAM_ENUM]))
                     {
-                        NoMagneticToneToWaitTO = (CalAutoParams)Enum.Parse(typeof(CalAutoParams), cmd.CommandParams[ApiConstants.apiKeys[ParamsId.PARAM_CAL_AUTO_PARAM_ENUM]]);
+                        calParam = (CalAutoParams)Enum.Parse(typeof(CalAutoParams), cmd.CommandParams[ApiConstants.apiKeys[ParamsId.PARAM_CAL_AUTO_PARAM_ENUM]]);
                     }
                     double parameterValue = 0.0;
                     if (cmd.CommandParams.ContainsKey(ApiConstants.apiKeys[ParamsId.PARAM_CAL_AUTO_PARAM_VALUE]))
                     {
                         parameterValue = double.Parse(cmd.CommandParams[ApiConstants.apiKeys[ParamsId.PARAM_CAL_AUTO_PARAM_VALUE]], CultureInfo.InvariantCulture);
                     }
-                    double slotIndex = 0.0;
+                    double focusPos = 0.0;
                     if (cmd.CommandParams.ContainsKey(ApiConstants.apiKeys[ParamsId.PARAM_POSITION]))
                     {
-                        slotIndex = double.Parse(cmd.CommandParams[ApiConstants.apiKeys[ParamsId.PARAM_POSITION]], CultureInfo.InvariantCulture);
+                        focusPos = double.Parse(cmd.CommandParams[ApiConstants.apiKeys[ParamsId.PARAM_POSITION]], CultureInfo.InvariantCulture);
                     }
                     string resultMsg = null;
                     if (cmd.CommandParams.ContainsKey(ApiConstants.apiKeys[ParamsId.PARAM_CAM_ATTRIBUTE]))
                     {
                         resultMsg = cmd.CommandParams[ApiConstants.apiKeys[ParamsId.PARAM_CAM_ATTRIBUTE]];
                     }
-                    CalAutoParameters foundParameter = new CalAutoParameters(calType, NoMagneticToneToWaitTO, parameterValue, slotIndex, resultMsg);
+                    CalAutoParameters foundParameter = new CalAutoParameters(calType, calParam, parameterValue, focusPos, resultMsg);
                     EventAggregator.GetEvent<CalibrationParametersReturnEvent>().Publish(foundParameter);
                     insData.ImageStatusText += string.Format("On Auto Calibration Parameter : {0}\n", cmd.CommandStatusCode);
                     isSucceed = cmd.CommandStatusCode == StatusCode.OK;
@@ -2511,11 +2511,11 @@ namespace BranoTro.CntControl
                 var insData = GetInstrumentByCommandIP(cmd);
                 if (insData != null)
                 {
-                    int stepID = -1;
+                    int notchPairID = -1;
                     isSucceed = cmd.CommandStatusCode == StatusCode.OK;
                     if (isSucceed && cmd.CommandParams.ContainsKey(ApiConstants.apiKeys[ParamsId.PARAM_CYCLE_OR_LENGTH]))
                     {
-                        stepID = int.Parse(cmd.CommandParams[ApiConstants.apiKeys[ParamsId.PARAM_CYCLE_OR_LENGTH]]);
+                        notchPairID = int.Parse(cmd.CommandParams[ApiConstants.apiKeys[ParamsId.PARAM_CYCLE_OR_LENGTH]]);
                     }
                     bool isViewMagnetPosition = false;
                     if (cmd.CommandParams.ContainsKey(ApiConstants.apiKeys[ParamsId.PARAM_IS_VIEW_POSITION]))
@@ -2529,9 +2529,9 @@ namespace BranoTro.CntControl
                     }
                     DetectedMagnetNotchPair targetMagnetNotch = null;
 
-                    if (stepID > 0 && insData.InstrumentConfiguration.MgCore.DetectedMagnetNotchPairs != null)
+                    if (notchPairID > 0 && insData.InstrumentConfiguration.MgCore.DetectedMagnetNotchPairs != null)
                     {
-                        targetMagnetNotch = insData.InstrumentConfiguration.MgCore.DetectedMagnetNotchPairs[stepID - 1];
+                        targetMagnetNotch = insData.InstrumentConfiguration.MgCore.DetectedMagnetNotchPairs[notchPairID - 1];
 
                     }
                     if (isViewMagnetPosition)
@@ -2782,9 +2782,9 @@ namespace BranoTro.CntControl
                     {
                         Task.Run(() =>
                         {
-                            CommandMessage cmdLog = new CommandMessage(CommandType.INS_GET_SETTINGS);
-                            cmdLog.TargetIPAddress = thisIns.IPAddress;
-                            SendToInstrument(cmdLog);
+                            CommandMessage getSettingsCmd = new CommandMessage(CommandType.INS_GET_SETTINGS);
+                            getSettingsCmd.TargetIPAddress = thisIns.IPAddress;
+                            SendToInstrument(getSettingsCmd);
 
                         });
                     }

@@ -311,8 +311,8 @@ namespace BranoTro.CntControl
 			{
 				try
 				{
-					string accdir = BranoTroEnvironment.GetApplicationFilePath(BranoTroPath.CentralAccumulation, BranoTroEnvironment.RunLogFilename);
-					_experimentLog = ExperimentProvider.LoadExperimentRunLog(accdir);
+					string runLogPath = BranoTroEnvironment.GetApplicationFilePath(BranoTroPath.CentralAccumulation, BranoTroEnvironment.RunLogFilename);
+					_experimentLog = ExperimentProvider.LoadExperimentRunLog(runLogPath);
 				}
 				catch (Exception x)
 				{
@@ -328,8 +328,8 @@ namespace BranoTro.CntControl
 			{
 				lock (_experimentLogLock)
 				{
-					string accdir = BranoTroEnvironment.GetApplicationFilePath(BranoTroPath.CentralAccumulation, BranoTroEnvironment.RunLogFilename);
-					ExperimentProvider.SaveExperimentRunLog(_experimentLog, accdir);
+					string runLogPath = BranoTroEnvironment.GetApplicationFilePath(BranoTroPath.CentralAccumulation, BranoTroEnvironment.RunLogFilename);
+					ExperimentProvider.SaveExperimentRunLog(_experimentLog, runLogPath);
 				}
 
 				// Listeners are notified only after a successful save; any save failure is
@@ -344,19 +344,19 @@ namespace BranoTro.CntControl
 		private void UpdateAvailableDriveSpace()
 		{
 
-			DriveInfo rightDrive = new DriveInfo(BranoTroEnvironment.UserDataDrive);
-			if (rightDrive != null)
+			DriveInfo userDataDrive = new DriveInfo(BranoTroEnvironment.UserDataDrive);
+			if (userDataDrive != null)
 			{
 				// Percent of usable space: free space above the reserved minimum over total size
 				// above it. E.g. 60 GB free, 10 GB reserved, 210 GB total gives 50 * 100 / 200 =
 				// 25 percent. Negative values occur when free space is below the reserve and are
 				// clamped to zero below.
-				_remainingCapacityPercent = (rightDrive.AvailableFreeSpace - ExperimentRunLogItem.MinDiskspaceRequired) * 100.0
-				/ (rightDrive.TotalSize - ExperimentRunLogItem.MinDiskspaceRequired);
+				_remainingCapacityPercent = (userDataDrive.AvailableFreeSpace - ExperimentRunLogItem.MinDiskspaceRequired) * 100.0
+				/ (userDataDrive.TotalSize - ExperimentRunLogItem.MinDiskspaceRequired);
 				// Runs that still fit in the space above the reserve, at the average compressed
 				// run size. E.g. 50 GB spare at 5 GB per run gives 10. The divisor is never zero
 				// unless the minimum size estimate itself is zero.
-				_remainingExperimentCount = (int)((rightDrive.AvailableFreeSpace - ExperimentRunLogItem.MinDiskspaceRequired) / (GetAverageExperimentSize()));
+				_remainingExperimentCount = (int)((userDataDrive.AvailableFreeSpace - ExperimentRunLogItem.MinDiskspaceRequired) / (GetAverageExperimentSize()));
 
 				if (_remainingCapacityPercent < 0)
 				{
@@ -367,7 +367,7 @@ namespace BranoTro.CntControl
 					_remainingExperimentCount = 0;
 				}
 
-				LCLog.Info($"Remaining experiments : {_remainingExperimentCount} Disk space remaining GB: {rightDrive.AvailableFreeSpace / (1024 * 1024 * 1024)}");
+				LCLog.Info($"Remaining experiments : {_remainingExperimentCount} Disk space remaining GB: {userDataDrive.AvailableFreeSpace / (1024 * 1024 * 1024)}");
 			}
 		}
 
@@ -436,18 +436,18 @@ namespace BranoTro.CntControl
 			bool update = false;
 			// Only runs that were transferred and have a folder path are checked. The deleted mark
 			// follows the folder: set when it is missing, cleared when it reappears.
-			foreach (IExperimentRunLogItem deleted in _experimentLog.ExperimentRunLogItems.Where(x => !string.IsNullOrWhiteSpace(x.ExperimentFullFolderPath) && x.TransferredTime.HasValue))
+			foreach (IExperimentRunLogItem runLogItem in _experimentLog.ExperimentRunLogItems.Where(x => !string.IsNullOrWhiteSpace(x.ExperimentFullFolderPath) && x.TransferredTime.HasValue))
 			{
-				if (deleted.ExperimentDataDelete == null && !Directory.Exists(deleted.ExperimentFullFolderPath))
+				if (runLogItem.ExperimentDataDelete == null && !Directory.Exists(runLogItem.ExperimentFullFolderPath))
 				{
 					// mark it deleted
-					deleted.ExperimentDataDelete = DateTimeOffset.Now;
+					runLogItem.ExperimentDataDelete = DateTimeOffset.Now;
 					update = true;
 				}
 
-				if (deleted.ExperimentDataDelete != null && Directory.Exists(deleted.ExperimentFullFolderPath))
+				if (runLogItem.ExperimentDataDelete != null && Directory.Exists(runLogItem.ExperimentFullFolderPath))
 				{
-					deleted.ExperimentDataDelete = null;
+					runLogItem.ExperimentDataDelete = null;
 					update = true;
 				}
 			}
@@ -923,11 +923,11 @@ namespace BranoTro.CntControl
 					}
 
 					// send API call to instrument to confirm successful transfer
-					CommandMessage toTipMsg = new CommandMessage(CommandType.API_RUN_TRANSFER_VERIFIED);
-					toTipMsg.TargetIPAddress = experimentData.ExperimentRunLogItem.InstrumentIP;
-					toTipMsg.CommandParams[ApiConstants.apiKeys[ParamsId.UID]] = experimentData.ExperimentRunLogItem.ExperimentGuid.ToString();
-					toTipMsg.CommandParamObjects[ApiConstants.apiKeys[ParamsId.TIME]] = experimentData.ExperimentRunLogItem.TransferredTime;
-					CentralControl.SendToInstrument(toTipMsg);
+					CommandMessage transferVerifiedMsg = new CommandMessage(CommandType.API_RUN_TRANSFER_VERIFIED);
+					transferVerifiedMsg.TargetIPAddress = experimentData.ExperimentRunLogItem.InstrumentIP;
+					transferVerifiedMsg.CommandParams[ApiConstants.apiKeys[ParamsId.UID]] = experimentData.ExperimentRunLogItem.ExperimentGuid.ToString();
+					transferVerifiedMsg.CommandParamObjects[ApiConstants.apiKeys[ParamsId.TIME]] = experimentData.ExperimentRunLogItem.TransferredTime;
+					CentralControl.SendToInstrument(transferVerifiedMsg);
 				}
 				else
 				{
