@@ -1885,9 +1885,8 @@ namespace BranoTro.CntControl
                     {
                         if (Enum.TryParse<FunctionalTestType>(cmd.CommandParams[ApiConstants.apiKeys[ParamsId.PARAM_FUNC_TEST_TYPE]], out FunctionalTestType testType))
                         {
-                            FunctionalTestType resultParam = testType;
                             isSucceed = cmd.CommandStatusCode == StatusCode.OK;
-                            EventAggregator.GetEvent<TestCompletedReturnEvent>().Publish((isSucceed, resultParam));
+                            EventAggregator.GetEvent<TestCompletedReturnEvent>().Publish((isSucceed, testType));
                             insData.ImageStatusText += string.Format("Test Completed return: {0}\n", cmd.CommandStatusCode);
                         }
                         else
