@@ -287,8 +287,8 @@ namespace BranoTro.DerivedDevices
             // Runs on the thread pool; sColor is null if the type was removed from the config, and
             // Find then fails on the first access.
             StatusColor sColor =    sLed._statusLEDModuleData.StatusLEDTypeAndColors.Find(x => x.DisplayType == sLed.LEDColorType);
-            double minInc = sColor.MinDisplayValue;
-            double maxInc = sColor.MaxDisplayValue;
+            double minDisplayValue = sColor.MinDisplayValue;
+            double maxDisplayValue = sColor.MaxDisplayValue;
             int steps = 30;
             int waveTime = 0;
             // exponentially spaced points between the minimum and the maximum display value
@@ -298,7 +298,7 @@ namespace BranoTro.DerivedDevices
                 // Log-spaced values give equal brightness ratios per step, e.g. min 0.1 and max
                 // 1.0 give 0.1, about 0.108, ..., 1.0 over 30 points. Min must be above zero or
                 // Math.Log gives -Infinity.
-                double t = Math.Log(minInc) + (Math.Log(maxInc) - Math.Log(minInc)) * ix / (steps - 1);
+                double t = Math.Log(minDisplayValue) + (Math.Log(maxDisplayValue) - Math.Log(minDisplayValue)) * ix / (steps - 1);
                 slopes[ix] = Math.Exp(t);
             }
             int which = 0;

@@ -1312,12 +1312,12 @@ namespace BranoTro.DerivedDevices
         /// </summary>
         private void DisableTemperatureControl(ThermalStep step, TemperatureControlDevice device, ExecutedThermalStep executedStep)
         {
-            double[] offsetTemps = new double[step.ControlChannels.Length];
-            offsetTemps[0] = Double.NaN;
-            if (offsetTemps.Length == 2)
-                offsetTemps[1] = Double.NaN;
+            double[] nanTemps = new double[step.ControlChannels.Length];
+            nanTemps[0] = Double.NaN;
+            if (nanTemps.Length == 2)
+                nanTemps[1] = Double.NaN;
 
-            SetControlTemperature(step, device, offsetTemps, executedStep, true);
+            SetControlTemperature(step, device, nanTemps, executedStep, true);
         }
 
         private void ReadObjectTemperature(ThermalStep step, TemperatureControlDevice device, ref double[] objectTemps)
@@ -1548,10 +1548,10 @@ namespace BranoTro.DerivedDevices
                 try
                 {
                     // Read History Item From File
-                    string tmpCoefFilename = BranoTroEnvironment.GetApplicationFilePath(BranoTroPath
+                    string readyDurationFilename = BranoTroEnvironment.GetApplicationFilePath(BranoTroPath
                         .ApplicationData, "ProtocolToReadyDuration.json");
 
-                    List<ReadyDurationItem> readyDurations = ReadyDurationItem.ReadHistory(tmpCoefFilename);
+                    List<ReadyDurationItem> readyDurations = ReadyDurationItem.ReadHistory(readyDurationFilename);
 
                     // Add the current Protocol Item
                     double duration = (DateTimeOffset.Now - exe_protocol.StartTime).TotalSeconds;
@@ -1560,7 +1560,7 @@ namespace BranoTro.DerivedDevices
                         duration, _coreLx.SN, DateTimeOffset.Now));
 
                     // Save the updated Items
-                    Serialization.ToJsonFile(tmpCoefFilename, readyDurations);
+                    Serialization.ToJsonFile(readyDurationFilename, readyDurations);
                 }
                 catch (Exception e)
                 {
