@@ -486,12 +486,12 @@ namespace BranoTro.XYZStage
         /// </summary>
         bool WaitUntilStopped(Mimelia.Motion.Ascii.Axis axis)
         {
-            int idle_count = 0;
+            int busy_count = 0;
             while (axis.IsBusy())
             {
                 Thread.Sleep(100);
-                idle_count++;
-                if (idle_count > 300)
+                busy_count++;
+                if (busy_count > 300)
                     return false;
             }
             return true;

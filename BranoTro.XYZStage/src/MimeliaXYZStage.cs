@@ -369,11 +369,11 @@ namespace BranoTro.XYZStage
                     Mimelia.Motion.Ascii.Device device;
                     device = Array.Find(_mimeliaMotor.AttachedDevices, element => element.DeviceAddress == axisMoveData.DeviceID);
 
-                    double devicePos = GetAxisPosition(pos, axisMoveData.InstrumentAxis);
+                    double axisPos = GetAxisPosition(pos, axisMoveData.InstrumentAxis);
                     // Each device is started without waiting so that axes in the same group move
                     // together; arrival is checked by the group wait instead.
-                    result &= MoveDevice(axisMoveData.DeviceID, _xyzData.AxisPositionToDevicePosition(axisMoveData.InstrumentAxis, devicePos), false);
-                    currentTargetPos = SetAxisPosition(currentTargetPos, devicePos, axisMoveData.InstrumentAxis);
+                    result &= MoveDevice(axisMoveData.DeviceID, _xyzData.AxisPositionToDevicePosition(axisMoveData.InstrumentAxis, axisPos), false);
+                    currentTargetPos = SetAxisPosition(currentTargetPos, axisPos, axisMoveData.InstrumentAxis);
 
                     prevMoveSeqValue = axisMoveData.MoveSequence;
                 }

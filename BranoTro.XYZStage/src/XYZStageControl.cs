@@ -579,10 +579,10 @@ namespace BranoTro.XYZStage
 
             // The origin safety check defaults to true. It is turned off only when the caller
             // sends the XYZ_ORIGIN_SAFETYCHECK_STATUS key set to "False".
-            Boolean axisCheck = true;
+            Boolean safetyCheckEnabled = true;
             if (cmd.CommandParams.ContainsKey(ApiConstants.apiKeys[ParamsId.XYZ_ORIGIN_SAFETYCHECK_STATUS]))
             {
-                axisCheck = Boolean.Parse(cmd.CommandParams[ApiConstants.apiKeys[ParamsId.XYZ_ORIGIN_SAFETYCHECK_STATUS]]);
+                safetyCheckEnabled = Boolean.Parse(cmd.CommandParams[ApiConstants.apiKeys[ParamsId.XYZ_ORIGIN_SAFETYCHECK_STATUS]]);
             }
 
             Boolean moveStatus = false;
@@ -596,7 +596,7 @@ namespace BranoTro.XYZStage
                 // back once the move is done. The check is re-enabled only if the move returns
                 // normally. If parsing, conversion or the move throws, nothing here catches it, so
                 // the exception leaves this handler.
-                Boolean checkStatus = _motorManager.EnablePositionSafetyCheck(axisCheck);
+                Boolean checkStatus = _motorManager.EnablePositionSafetyCheck(safetyCheckEnabled);
                 if (isDeviceFormat == true)
                 {
                     pos = InstrumentControl.SystemConfig.XYZStage.DevicePositionToAxisPosition(pos);
