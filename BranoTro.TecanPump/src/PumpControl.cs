@@ -201,7 +201,7 @@ namespace BranoTro.TecanPump
         {
             bool success = false;
             StatusCode code = StatusCode.ERROR;
-            // Sentinels: iReadBack, iValue2 and dVolume start at -1 and sValPos starts empty. The
+            // Sentinels: iReadBack, iValue2 and dVolume start at -1 and sQueryReply starts empty. The
             // logging and reply code below uses them to tell which branch ran.
             int idPump = 0;
             int iValue;
@@ -209,7 +209,7 @@ namespace BranoTro.TecanPump
             int iReadBack = -1;
             int iValue2 = -1;
             double dVolume = -1.0;
-            string sValPos = "";
+            string sQueryReply = "";
             CommandMessage msgResult;
 
             try
@@ -284,7 +284,7 @@ namespace BranoTro.TecanPump
                     if (Int32.TryParse(cmd.CommandParams[ApiConstants.apiKeys[ParamsId.PUMP_QUERY]],
                         NumberStyles.Any, CultureInfo.InvariantCulture, out iValue2))
                     {
-                        success = _pump.Query(idPump, iValue2, out sValPos);
+                        success = _pump.Query(idPump, iValue2, out sQueryReply);
                         iResult = (int)ParamsId.PUMP_QUERY;
                     }
                     else
@@ -362,9 +362,9 @@ namespace BranoTro.TecanPump
                 {
                     LCLog.Debug(string.Format(" SetPumpData at {0} for {1} with {2}, return {3}", idPump, (ParamsId)iResult, iValue2, success));
                 }
-                else if (sValPos != string.Empty)
+                else if (sQueryReply != string.Empty)
                 {
-                    LCLog.Debug(string.Format(" SetPumpData at {0} for {1} with {2}, return {3} at {4}", idPump, (ParamsId)iResult, iValue2, success, sValPos));
+                    LCLog.Debug(string.Format(" SetPumpData at {0} for {1} with {2}, return {3} at {4}", idPump, (ParamsId)iResult, iValue2, success, sQueryReply));
                 }
                 else
                 {
@@ -393,9 +393,9 @@ namespace BranoTro.TecanPump
             {
                 msgResult.CommandParams.Add(ApiConstants.apiKeys[(ParamsId)iResult], iReadBack.ToString(CultureInfo.InvariantCulture));
             }
-            else if (sValPos != string.Empty)
+            else if (sQueryReply != string.Empty)
             {
-                msgResult.CommandParams.Add(ApiConstants.apiKeys[(ParamsId)iResult], sValPos);
+                msgResult.CommandParams.Add(ApiConstants.apiKeys[(ParamsId)iResult], sQueryReply);
             }
 
             return msgResult;
@@ -422,18 +422,18 @@ namespace BranoTro.TecanPump
 
             try
             {
-                int iPumpId;
+                int iVolume;
                 int iSpeed;
                 int iOutlet;
                 // All four keys must be present and parse as integers, or the steps are skipped
-                // and the reply is ERROR. The value of Volume goes into iPumpId,
+                // and the reply is ERROR. The value of Volume goes into iVolume,
                 // which is then passed to Aspirate as the volume.
                 if (Int32.TryParse(cmd.CommandParams[ApiConstants.apiKeys[ParamsId.PUMP_ID]],
                         NumberStyles.Any, CultureInfo.InvariantCulture, out idPump) &&
                     Int32.TryParse(cmd.CommandParams[ApiConstants.apiKeys[ParamsId.PUMP_OUTLET]],
                         NumberStyles.Any, CultureInfo.InvariantCulture, out iOutlet) &&
                     Int32.TryParse(cmd.CommandParams[ApiConstants.apiKeys[ParamsId.Volume]],
-                        NumberStyles.Any, CultureInfo.InvariantCulture, out iPumpId) &&
+                        NumberStyles.Any, CultureInfo.InvariantCulture, out iVolume) &&
                     Int32.TryParse(cmd.CommandParams[ApiConstants.apiKeys[ParamsId.PUMP_TOP_SPEED_ULPERMIN]],
                         NumberStyles.Any, CultureInfo.InvariantCulture, out iSpeed)
                     )
@@ -444,7 +444,7 @@ namespace BranoTro.TecanPump
                     bDone = _pump.Home();
                     bDone &= _pump.SetValvePositionBypass(0);
                     bDone &= _pump.SetTopSpeedULPerMin(idPump, iSpeed);
-                    bDone &= _pump.Aspirate(idPump, iOutlet, iPumpId);
+                    bDone &= _pump.Aspirate(idPump, iOutlet, iVolume);
                     
                     // Waits up to 30000 ms (30 s) for all pumps to report ready. A timeout makes
                     // the result ERROR.

@@ -101,7 +101,7 @@ namespace BranoTro.TecanPump
                 
                 // If scanning is enabled, a failure on the configured port is held back while
                 // other free ports are tried, and is thrown only if none of them works.
-                bool previousScan = _insControl.ScanComPort();
+                bool comPortScanEnabled = _insControl.ScanComPort();
                 Exception _portInitializationException = null;
                 try
                 {
@@ -115,7 +115,7 @@ namespace BranoTro.TecanPump
                 }
                 catch (Exception ex)
                 {
-                    if (previousScan)
+                    if (comPortScanEnabled)
                     {
                         _portInitializationException = ex;
                     }
@@ -136,7 +136,7 @@ namespace BranoTro.TecanPump
                     }
                 }
 
-                if (!_isInitialized && previousScan) //if initialization not pass and scan port enabled
+                if (!_isInitialized && comPortScanEnabled) //if initialization not pass and scan port enabled
                 {
                     //customized comport
                     var customPorts = _insControl.SerialPortsUsage.Where(x => x.Value == "");
@@ -255,16 +255,16 @@ namespace BranoTro.TecanPump
             // The wait covers one full stroke at home speed plus a 10 s margin. For example, a
             // 1000 ul tube at 500 ul/min gives 60000*1000/500 + 10000 = 130000 ms. A zero
             // HomeSpeedULMin divides by zero, producing an out-of-range cast.
-            int wtm_ = (int)(60000 * _pumpParameter.TubeSizeUL / _pumpParameter.HomeSpeedULMin) + 10000;
-            WaitUntilReady(1, wtm_);
-            WaitUntilReady(2, wtm_);
+            int waitTimeMs = (int)(60000 * _pumpParameter.TubeSizeUL / _pumpParameter.HomeSpeedULMin) + 10000;
+            WaitUntilReady(1, waitTimeMs);
+            WaitUntilReady(2, waitTimeMs);
 
             // After reaching zero, both pumps are moved out to the configured home volume; the
             // position readback that follows is only used for logging.
             res &= SetPositionUL(1, _pumpParameter.HomePositionUL);
             res &= SetPositionUL(2, _pumpParameter.HomePositionUL);
-            WaitUntilReady(1, wtm_);
-            WaitUntilReady(2, wtm_);
+            WaitUntilReady(1, waitTimeMs);
+            WaitUntilReady(2, waitTimeMs);
 
             double pos1, pos2;
             res &= GetPositionUL(1, out pos1);
