@@ -127,8 +127,8 @@ namespace BranoTro.ClampMotor
         {
             bool ret = false;
             StatusCode stCode = StatusCode.Failure;
-            int commandId;
-            int returnVal = 0;
+            int parsedValue;
+            int commandId = 0;
             int returnIntVal = -1;
             // -1 marks an absent value. Rotate and move commands then receive -1 when no value
             // parameter was sent.
@@ -141,9 +141,9 @@ namespace BranoTro.ClampMotor
             {
                 if (cmd.CommandParams.ContainsKey(ApiConstants.apiKeys[ParamsId.ClampModuleCommandIdParameter]))
                 {
-                    if (int.TryParse(cmd.CommandParams[ApiConstants.apiKeys[ParamsId.ClampModuleCommandIdParameter]], NumberStyles.Any, CultureInfo.InvariantCulture, out commandId))
+                    if (int.TryParse(cmd.CommandParams[ApiConstants.apiKeys[ParamsId.ClampModuleCommandIdParameter]], NumberStyles.Any, CultureInfo.InvariantCulture, out parsedValue))
                     {
-                        returnVal = commandId;
+                        commandId = parsedValue;
                     }
                     else
                     {
@@ -166,9 +166,9 @@ namespace BranoTro.ClampMotor
 
                 if (cmd.CommandParams.ContainsKey(ApiConstants.apiKeys[ParamsId.ClampModuleValue]))
                 {
-                    if (int.TryParse(cmd.CommandParams[ApiConstants.apiKeys[ParamsId.ClampModuleValue]], NumberStyles.Any, CultureInfo.InvariantCulture, out commandId))
+                    if (int.TryParse(cmd.CommandParams[ApiConstants.apiKeys[ParamsId.ClampModuleValue]], NumberStyles.Any, CultureInfo.InvariantCulture, out parsedValue))
                     {
-                        setVal = commandId;
+                        setVal = parsedValue;
                     }
                     else
                     {
@@ -177,7 +177,7 @@ namespace BranoTro.ClampMotor
                 }
 
                 // An id that matches no case leaves ret false, so the reply is Failure.
-                switch (returnVal)
+                switch (commandId)
                 {
                     case (int)ParamsId.ClampModuleRotateRightCommand:
                         ret = _clampDevice.RotateRight(setVal);
@@ -343,7 +343,7 @@ namespace BranoTro.ClampMotor
             {
                 // The reply key is the parameter name whose ParamsId number equals the command id,
                 // so each command id must also be a valid ParamsId.
-                outputCmd.CommandParams.Add(ApiConstants.apiKeys[(ParamsId)returnVal], returnIntVal.ToString(CultureInfo.InvariantCulture));
+                outputCmd.CommandParams.Add(ApiConstants.apiKeys[(ParamsId)commandId], returnIntVal.ToString(CultureInfo.InvariantCulture));
             }
 
             return outputCmd;

@@ -213,10 +213,10 @@ namespace BranoTro.ClampMotor
       // may fail immediately with exception, so retry on the other ports.
       try
       {
-        // Whether the scan succeeded decides how errors on the configured port are handled. If the
-        // scan failed, the error is rethrown at once. If it succeeded, the error is kept and the
+        // Whether port scanning is enabled decides how errors on the configured port are handled. If
+        // it is disabled, the error is rethrown at once. If enabled, the error is kept and the
         // other ports are tried.
-        bool scanSuccessful = _insControl.ScanComPort();
+        bool comPortScanEnabled = _insControl.ScanComPort();
 
         Exception scanException = null;
         try
@@ -234,7 +234,7 @@ namespace BranoTro.ClampMotor
         }
         catch (Exception err)
         {
-          if (!scanSuccessful)
+          if (!comPortScanEnabled)
           {
             throw;
           }
@@ -256,7 +256,7 @@ namespace BranoTro.ClampMotor
           }
         }
 
-        if (!_isInitialized && scanSuccessful)
+        if (!_isInitialized && comPortScanEnabled)
         {
           // try other available ports.
           var availablePorts = _insControl.SerialPortsUsage.Where(x => x.Value == "");
@@ -315,7 +315,7 @@ namespace BranoTro.ClampMotor
         }
         else
         {
-          // The scan succeeded but no port answered. The error from the configured port is
+          // Scanning is enabled but no port answered. The error from the configured port is
           // reported instead of a generic failure.
           if (scanException != null)
           {
@@ -1197,9 +1197,9 @@ namespace BranoTro.ClampMotor
         MotorResponse response = null;
 
         // Have time out 30s for homing/clamping/unclamping to finish:
-        var finishTime = Stopwatch.StartNew();
+        var waitStopwatch = Stopwatch.StartNew();
 
-        startTime = finishTime.ElapsedMilliseconds;
+        startTime = waitStopwatch.ElapsedMilliseconds;
 
         if (GetAxisParameterCmd((char)parameter, ref response))
         {
@@ -1210,11 +1210,11 @@ namespace BranoTro.ClampMotor
         // passes before the loop exits.
         while (value == 0)
         {
-          finishTime.Stop();
+          waitStopwatch.Stop();
 
-          long currentTime = finishTime.ElapsedMilliseconds;
+          long currentTime = waitStopwatch.ElapsedMilliseconds;
 
-          finishTime.Start();
+          waitStopwatch.Start();
 
           GetAxisParameterCmd((char)parameter, ref response);
 
@@ -1238,7 +1238,7 @@ namespace BranoTro.ClampMotor
         {
           LCLog.Error(string.Format("Event {0} can not finish withing {1} seconds", parameter, waitTimeout / 1000));
         }
-        finishTime.Stop();
+        waitStopwatch.Stop();
       }
       catch (Exception err)
       {
