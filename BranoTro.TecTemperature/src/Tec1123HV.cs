@@ -79,7 +79,7 @@ namespace BranoTro.TecTemperature
             LCLog.Debug("TEC Initializing ...");
             try
             {
-                bool hasCOMPortScanned = _insControl.ScanComPort();
+                bool comPortScanEnabled = _insControl.ScanComPort();
                 Exception init_exception = null;
                 try
                 {
@@ -90,11 +90,11 @@ namespace BranoTro.TecTemperature
                 }
                 catch (Exception ex)
                 {
-                    // When the port scan succeeded, an exception on the configured port is held
+                    // When port scanning is enabled, an exception on the configured port is held
                     // back so the other free ports can still be tried; it is rethrown only if no
                     // port works. Without a scan there are no alternatives, so it propagates at
                     // once.
-                    if (hasCOMPortScanned)
+                    if (comPortScanEnabled)
                     {
                         init_exception = ex;
                     }
@@ -114,7 +114,7 @@ namespace BranoTro.TecTemperature
                 }
 
                 //still not found, search other com port
-                if (!_isInitialized & hasCOMPortScanned)
+                if (!_isInitialized & comPortScanEnabled)
                 {
                     // Only ports with an empty usage value are tried, i.e. ports no other device
                     // has claimed; the configured port was already tried above and is skipped.
