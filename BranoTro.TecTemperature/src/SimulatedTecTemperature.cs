@@ -375,17 +375,17 @@ namespace BranoTro.TecTemperature
 
             if (parameterId == (ushort)TecParamID.PID_ACTUAL_TEMPERATURE)
             {
-                return (float)thisDevice.CurrObjectTemperature;
+                return thisDevice.CurrObjectTemperature;
             }
 
             if (parameterId == (ushort)TecParamID.TargetObjectTemperature || parameterId == (ushort)TecParamID.NominalTemperatureTargetObjectTemp)
             {
-                return (float)thisDevice.CurrSetTemperature;
+                return thisDevice.CurrSetTemperature;
             } 
 
             if (parameterId == (ushort)TecParamID.PID_SINK_TEMPERATURE)
             {
-                return (float)thisDevice.CurrHeatSinkTemperature;
+                return thisDevice.CurrHeatSinkTemperature;
             }
 
             if (parameterId == (ushort)TecParamID.PID_COOLER)
@@ -395,7 +395,7 @@ namespace BranoTro.TecTemperature
 
             if (thisDevice.paramList.ContainsKey(parameterId))
             {
-                return (float)thisDevice.paramList[parameterId];
+                return thisDevice.paramList[parameterId];
             }
 
             return 25;
