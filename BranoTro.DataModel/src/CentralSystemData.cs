@@ -510,8 +510,8 @@ namespace BranoTro.DataModel
             SessionInsData insSession = new SessionInsData { IPAddress = IPAddress, InstrumentPaired = false };
             lock (_listInsData)
             {
-                var isConfigurated = _instrumentConfigurations.FirstOrDefault(x => x.IPAddress == IPAddress);
-                if (isConfigurated != null)
+                var knownConfiguration = _instrumentConfigurations.FirstOrDefault(x => x.IPAddress == IPAddress);
+                if (knownConfiguration != null)
                 {
                     insSession.InstrumentPaired = true;
                 }
@@ -768,31 +768,31 @@ namespace BranoTro.DataModel
         /// </summary>
         public ImagingMode FindImagingMode(int excitationWaveLength, int emissionWavelength)
         {
-            int isAImageMode = Int32.MaxValue;
+            int stainADistance = Int32.MaxValue;
             if(StainAImageMode != null)
             {
-                isAImageMode = Math.Abs(StainAImageMode.LightWavelength - excitationWaveLength) + Math.Abs(StainAImageMode.DetectionWavelength - emissionWavelength);
+                stainADistance = Math.Abs(StainAImageMode.LightWavelength - excitationWaveLength) + Math.Abs(StainAImageMode.DetectionWavelength - emissionWavelength);
             }
 
-            int isBImageMode = Int32.MaxValue;
+            int stainBDistance = Int32.MaxValue;
             if(StainBImageMode != null)
             {
-                isBImageMode = Math.Abs(StainBImageMode.LightWavelength - excitationWaveLength) + Math.Abs(StainBImageMode.DetectionWavelength - emissionWavelength);
+                stainBDistance = Math.Abs(StainBImageMode.LightWavelength - excitationWaveLength) + Math.Abs(StainBImageMode.DetectionWavelength - emissionWavelength);
             }
 
-            int isBFImageMode = Int32.MaxValue;
+            int brightFieldDistance = Int32.MaxValue;
             if(BrightFieldImageMode != null)
             {
-                isBFImageMode = Math.Abs(BrightFieldImageMode.LightWavelength - excitationWaveLength) + Math.Abs(BrightFieldImageMode.DetectionWavelength - emissionWavelength);
+                brightFieldDistance = Math.Abs(BrightFieldImageMode.LightWavelength - excitationWaveLength) + Math.Abs(BrightFieldImageMode.DetectionWavelength - emissionWavelength);
             }
 
             // Strict comparisons mean any tie involving A or B falls through to
             // BrightFieldImageMode. If all three modes are null, the result is null.
-            if (isAImageMode < isBImageMode && isAImageMode < isBFImageMode)
+            if (stainADistance < stainBDistance && stainADistance < brightFieldDistance)
             {
                 return StainAImageMode;
             }
-            else  if (isBImageMode < isAImageMode && isBImageMode < isBFImageMode)
+            else  if (stainBDistance < stainADistance && stainBDistance < brightFieldDistance)
             {
                 return StainBImageMode;
             }

@@ -51,7 +51,7 @@ namespace BranoTro.DataModel
         private InstrumentState _instrumentState;
 
         DateTimeOffset? _nextImageScanTime;
-        private List<IImageSet> _experimentFlowImageScanSets = new List<IImageSet>();
+        private List<IImageSet> _experimentLiveImageScanSets = new List<IImageSet>();
 
         private List<IImageSet> _experimentImageScanSets = new List<IImageSet>();
         bool _needUserAttention;
@@ -307,15 +307,15 @@ namespace BranoTro.DataModel
             // assigned null.
             get
             {
-                if (_experimentFlowImageScanSets == null)
+                if (_experimentLiveImageScanSets == null)
                 {
-                    _experimentFlowImageScanSets = new List<IImageSet>();
+                    _experimentLiveImageScanSets = new List<IImageSet>();
                 }
-                return _experimentFlowImageScanSets;
+                return _experimentLiveImageScanSets;
             }
             set
             {
-                _experimentFlowImageScanSets = value;
+                _experimentLiveImageScanSets = value;
                 OnPropertyChanged();
             }
         }

@@ -154,8 +154,8 @@ namespace BranoTro.DataModel.Event
     /// </summary> 
     public class AutoFocusReturnEvent : PubSubEvent<(bool success,
         CalibrateType calType,
-        float fthMirrorPosition,
-        LxImage allSlices)>
+        float focusPosition,
+        LxImage fullImage)>
     {
     }
 
@@ -163,8 +163,8 @@ namespace BranoTro.DataModel.Event
     /// Two curves keyed by double; the payload gives no units.
     /// </summary>
     public class AutoFocusScoresReturnEvent : PubSubEvent<(bool success,
-        System.Collections.Generic.Dictionary<double, double> shmDoubleHump,
-        System.Collections.Generic.Dictionary<double, double> shmPeaks)>
+        System.Collections.Generic.Dictionary<double, double> focusScores,
+        System.Collections.Generic.Dictionary<double, double> normalizedFocusScores)>
     {
     }
 
@@ -468,9 +468,9 @@ namespace BranoTro.DataModel.Event
     {
     }
     /// <summary>
-    /// Volumes are ints; the unit is left to the publisher.
+    /// Carries the pump id and outlet parsed from the aspirate reply.
     /// </summary>
-    public class TecanAspirateOutletReturnEvent : PubSubEvent<(bool success, int diluteVolume, int volume)>
+    public class TecanAspirateOutletReturnEvent : PubSubEvent<(bool success, int pumpId, int pumpOutlet)>
     {
 
     }
