@@ -340,45 +340,45 @@ namespace BranoTro.SolmetoCamera
             CameraImage cameraImage = null;
             int exp = init_exposureTime_us;
             // Target is the middle of the range; for example 0.4 and 0.6 give 0.5.
-            double max_into = (min_relative_intensity_at_percentile + max_relative_intensity_at_percentile) / 2.0;
+            double target_relative_intensity = (min_relative_intensity_at_percentile + max_relative_intensity_at_percentile) / 2.0;
             double factor = 1.0;
-            int maxLoopCount = 0;
+            int loopCount = 0;
             while (true)
             {
                 cameraImage = this.OneShot(exp, ptype);
                 double e = (int)cameraImage.ExposureTime;
                 // Normalises the histogram index to 0..1 using full scale of the pixel depth: 255
                 // for 1 byte, 65535 otherwise.
-                double index = (double)cameraImage.GetHistorgram().GetIndexAtPercentile(percentile) / (cameraImage.PixelByteDepth == 1? 255.0: 65535.0);
-                LCLog.Debug(string.Format("Auto Exposure: exposure={0}  relative intensity={1}  required range=[{2}, {3}]", e, index, min_relative_intensity_at_percentile, max_relative_intensity_at_percentile));
-                if (index >= min_relative_intensity_at_percentile && index <= max_relative_intensity_at_percentile)
+                double relative_intensity = (double)cameraImage.GetHistorgram().GetIndexAtPercentile(percentile) / (cameraImage.PixelByteDepth == 1? 255.0: 65535.0);
+                LCLog.Debug(string.Format("Auto Exposure: exposure={0}  relative intensity={1}  required range=[{2}, {3}]", e, relative_intensity, min_relative_intensity_at_percentile, max_relative_intensity_at_percentile));
+                if (relative_intensity >= min_relative_intensity_at_percentile && relative_intensity <= max_relative_intensity_at_percentile)
                 {
                     break;
                 }
                 // Image too dark and exposure already at the limit: no further gain is possible,
                 // so the image is returned as is.
-                if (index < min_relative_intensity_at_percentile && exp >= maxExposureTime_us)
+                if (relative_intensity < min_relative_intensity_at_percentile && exp >= maxExposureTime_us)
                 {
                     cameraImage.ExposureTime = Math.Max(maxExposureTime_us, cameraImage.ExposureTime);
                     return cameraImage;
                 }
                 // Exposure is assumed linear in intensity. Example: e=1000, target 0.5, measured
                 // 0.25 gives 2000. A measured intensity of 0 aims straight at maxExposureTime_us.
-                double exp_desired = index > 0 ? (int)Math.Round(e * max_into / index) : maxExposureTime_us;
+                double exp_desired = relative_intensity > 0 ? (int)Math.Round(e * target_relative_intensity / relative_intensity) : maxExposureTime_us;
                 // Steps only part of the way once factor is below 1, and never above
                 // maxExposureTime_us.
                 exp = (int)Math.Min(maxExposureTime_us, e + factor * (exp_desired - e));
                 // After six attempts the step is damped to 70% to stop oscillation around the
                 // range; after twelve the loop gives up.
-                if (maxLoopCount > 5)
+                if (loopCount > 5)
                 {
                     factor = 0.7;
                 }
-                if (maxLoopCount > 10)
+                if (loopCount > 10)
                 {
                     break;
                 }
-                maxLoopCount++;
+                loopCount++;
             }
             return cameraImage;
         }
