@@ -572,7 +572,7 @@ namespace BranoTro.Focus
             double StageAcceleration = 100;
             // Each of the two motion phases has its own 10 s limit.
             int motionTimeoutInMilliseconds = 10000;
-            long end;
+            long waitStart;
             int WaitEventMask = 0;
             int HomedEventMask = 0;
             try
@@ -657,7 +657,7 @@ namespace BranoTro.Focus
                     // the motor.
                     ushort stopped = 0;
                     Stopwatch watch = Stopwatch.StartNew();
-                    end = watch.ElapsedMilliseconds;
+                    waitStart = watch.ElapsedMilliseconds;
 
                     while (stopped == 0)
                     {
@@ -686,7 +686,7 @@ namespace BranoTro.Focus
                                 throw new Exception(String.Format("Error while moving the stage: EventStatus={0:X}", eStatus));
                             }
                         }
-                        if ((elapsed - end) > motionTimeoutInMilliseconds)
+                        if ((elapsed - waitStart) > motionTimeoutInMilliseconds)
                         {
                             phAxis.ProfileMode = PMDProfileMode.PointToPoint;
                             phAxis.Position = 0;
@@ -723,7 +723,7 @@ namespace BranoTro.Focus
 
                 ushort stopped2 = 0;
                 Stopwatch watch2 = Stopwatch.StartNew();
-                end = watch2.ElapsedMilliseconds;
+                waitStart = watch2.ElapsedMilliseconds;
 
                 while (stopped2 == 0)
                 {
@@ -749,7 +749,7 @@ namespace BranoTro.Focus
                             throw new Exception(String.Format("Error while moving the stage. EventStatus= {0:X}", eStatus));
                         }
                     }
-                    if ((elapsed - end) > motionTimeoutInMilliseconds)
+                    if ((elapsed - waitStart) > motionTimeoutInMilliseconds)
                     {
                         phAxis.ProfileMode = PMDProfileMode.PointToPoint;
                         phAxis.Position = 0;

@@ -86,7 +86,7 @@ namespace BranoTro.Focus
 			float speed = 0f;
 			float move_distance = 0f;
 			float tempValue;
-			MovementType velocity_profile = MovementType.Absolute;
+			MovementType movement_type = MovementType.Absolute;
 			bool valid = false;
 
 			// A missing or unparsable speed leaves speed at zero, which means the motor's current
@@ -116,7 +116,7 @@ namespace BranoTro.Focus
 			// rather than falling back to absolute.
 			if (cmd.CommandParams.ContainsKey(ApiConstants.apiKeys[ParamsId.MovementType]))
 			{
-				velocity_profile = (MovementType)Enum.Parse(typeof(MovementType),
+				movement_type = (MovementType)Enum.Parse(typeof(MovementType),
 					cmd.CommandParams[ApiConstants.apiKeys[ParamsId.MovementType]]);
 			}
 
@@ -127,7 +127,7 @@ namespace BranoTro.Focus
 
 				// Absolute moves go to the given position; any other movement type treats the
 				// value as an offset from the current position.
-				if (velocity_profile == MovementType.Absolute)
+				if (movement_type == MovementType.Absolute)
 				{
 					// Each move blocks until the motor reports completion, so the reply reflects
 					// the finished move.
@@ -140,7 +140,7 @@ namespace BranoTro.Focus
 			}
 			else if (valid)
 			{
-				if (velocity_profile == MovementType.Absolute)
+				if (movement_type == MovementType.Absolute)
 				{
 					wasSuccessful = _focusMotor.Move(move_distance, FocusStageWaitType.UNTIL_COMPLETED);
 				}
