@@ -759,14 +759,14 @@ namespace LanleVan
         {
             // The six bytes are summed as an int, so the total cannot overflow; at most it is 6 *
             // 255 = 1530.
-            int macAddressFromCamera = 0;
+            int macAddressByteSum = 0;
 
             // All bytes are unsigned, so the sum is zero only when every byte is zero. An all-zero
             // MAC is therefore the only case treated as not networked.
             for (int n = 0; n < 6; n++)
-                macAddressFromCamera += m_cameraMacAddress[n];
+                macAddressByteSum += m_cameraMacAddress[n];
          
-            return macAddressFromCamera != 0;
+            return macAddressByteSum != 0;
         }
 
         /// <summary>
