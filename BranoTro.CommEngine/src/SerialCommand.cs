@@ -382,7 +382,7 @@ namespace BranoTro.CommEngine
             {
                 int accumulatedLen = 0;
                 int numOfBytes;
-                byte[] reqBuf = new byte[COMMAND_MAX_LENGTH + 10];
+                byte[] readBuf = new byte[COMMAND_MAX_LENGTH + 10];
 
                 try
                 {
@@ -392,17 +392,17 @@ namespace BranoTro.CommEngine
                     // Keep looping while there is stuff to read in the buffer
                     do
                     {
-                        Array.Clear(reqBuf, 0, reqBuf.Length);
+                        Array.Clear(readBuf, 0, readBuf.Length);
                         numOfBytes = _comPort.BytesToRead;
                         bytesToRead = (numOfBytes < COMMAND_MAX_LENGTH) ? numOfBytes : COMMAND_MAX_LENGTH;
-                        nReadBytesCurrent = _comPort.Read(reqBuf, 0, bytesToRead);
+                        nReadBytesCurrent = _comPort.Read(readBuf, 0, bytesToRead);
 
                         // Fill up response buffer, keeping within its capacity
                         int room = this._respData.Length - accumulatedLen;
                         int bytesToCopy = (nReadBytesCurrent < room) ? nReadBytesCurrent : room;
                         for (int i = 0; i < bytesToCopy; i++)
                         {
-                            this._respData[accumulatedLen + i] = reqBuf[i];
+                            this._respData[accumulatedLen + i] = readBuf[i];
                         }
 
                         // Keep track of bytes read in this loop.
