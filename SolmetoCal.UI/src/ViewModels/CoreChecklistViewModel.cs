@@ -290,8 +290,8 @@ namespace SolmetoCal.UI.ViewModels {
             var testCount = results.Count;
             var passCount = 0;
 
-            foreach (var add in results) {
-                if (add.Evaluate() == EvalResult.Pass) {
+            foreach (var result in results) {
+                if (result.Evaluate() == EvalResult.Pass) {
                     passCount += 1;
                 }
             }

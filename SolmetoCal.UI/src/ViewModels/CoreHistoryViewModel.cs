@@ -283,7 +283,7 @@ namespace SolmetoCal.UI.ViewModels
                 var results = (await _solmetoCalResultsService.GetCoreResults(serialNumber)).OrderByDescending(r => r.TimeStamp);
 
                 // Convert into a list of core history models.
-                var cores = new List<CoreHistoryModel>();
+                var historyModels = new List<CoreHistoryModel>();
                 foreach (var result in results)
                 {
                     // Only test types marked reportable for cores become rows; the others are
@@ -296,7 +296,7 @@ namespace SolmetoCal.UI.ViewModels
                         var evalStatus = result.Evaluate();
                         var chartDialog = ChartDialogHelper.GetChartDialogName(result);
 
-                        cores.Add(new CoreHistoryModel(result.Id,
+                        historyModels.Add(new CoreHistoryModel(result.Id,
                                                        result.TestType.GetEnumDesc(),
                                                        result.Username,
                                                        result.TimeStamp,
@@ -309,7 +309,7 @@ namespace SolmetoCal.UI.ViewModels
                     }
                 }
 
-                return cores;
+                return historyModels;
             }
             catch (Exception ex)
             {

@@ -12,13 +12,13 @@ namespace SolmetoCal.UI.ViewModels
         /// </summary>
         public override DataTemplate SelectTemplate(object item, DependencyObject container)
         {
-            var readWriteableContainer = container as FrameworkElement;
-            if (readWriteableContainer != null && item !=null)
+            var element = container as FrameworkElement;
+            if (element != null && item !=null)
             {
                 var parameter = item as ParameterModel;
-                if (readWriteableContainer.FindResource(parameter.DisplayAs + "Template") != null)
+                if (element.FindResource(parameter.DisplayAs + "Template") != null)
                 {
-                    return (DataTemplate)readWriteableContainer.FindResource(parameter.DisplayAs + "Template");
+                    return (DataTemplate)element.FindResource(parameter.DisplayAs + "Template");
                 }
                 else
                 {

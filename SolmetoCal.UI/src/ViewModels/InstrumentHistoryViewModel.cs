@@ -357,9 +357,9 @@ public class InstrumentHistoryViewModel : BaseViewModel
 		try
 		{
 			// Sorted newest first, and that order carries through filtering into the grid.
-			IOrderedEnumerable<ISolmetoCalResult> obj = (await _solmetoCalResultsService.GetResults(serialNumber)).OrderByDescending((ISolmetoCalResult r) => r.TimeStamp);
-			List<InstrumentHistoryModel> instruments = new List<InstrumentHistoryModel>();
-			foreach (ISolmetoCalResult result in obj)
+			IOrderedEnumerable<ISolmetoCalResult> results = (await _solmetoCalResultsService.GetResults(serialNumber)).OrderByDescending((ISolmetoCalResult r) => r.TimeStamp);
+			List<InstrumentHistoryModel> historyModels = new List<InstrumentHistoryModel>();
+			foreach (ISolmetoCalResult result in results)
 			{
 				// Only test types marked as instrument-reportable appear; others are skipped
 				// before their limits are fetched.
@@ -370,10 +370,10 @@ public class InstrumentHistoryViewModel : BaseViewModel
 					string chartDialog = ChartDialogHelper.GetChartDialogName(result);
 					// Limits may be null when the service returns none for the test type, and the
 					// search filter treats that as an empty string.
-					instruments.Add(new InstrumentHistoryModel(result.Id, result.TestType.GetEnumDesc(), result.Username, result.TimeStamp, result.FormatDataForReport(), limits?.FormatLimitForDisplay(), evaluation, result.DevicesVersion, chartDialog, result.Notes));
+					historyModels.Add(new InstrumentHistoryModel(result.Id, result.TestType.GetEnumDesc(), result.Username, result.TimeStamp, result.FormatDataForReport(), limits?.FormatLimitForDisplay(), evaluation, result.DevicesVersion, chartDialog, result.Notes));
 				}
 			}
-			return instruments;
+			return historyModels;
 		}
 		catch (Exception ex)
 		{

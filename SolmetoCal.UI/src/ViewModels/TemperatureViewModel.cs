@@ -995,8 +995,8 @@ namespace SolmetoCal.UI.ViewModels
                 default:
                     return;
             }
-            var mySetTempParam = tecParams.First(p => p.ParamID == 3000);  
-            WriteParam(device, mySetTempParam, targetTemperature.ToString(), i);
+            var targetTempParam = tecParams.First(p => p.ParamID == 3000);  
+            WriteParam(device, targetTempParam, targetTemperature.ToString(), i);
         }
         private bool CanSetOutputStage(double? b) { return IsOpenOK; }
         private void OnOutputStage(object instance)

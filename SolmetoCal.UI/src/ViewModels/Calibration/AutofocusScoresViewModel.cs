@@ -333,7 +333,7 @@ namespace SolmetoCal.UI.ViewModels.Calibration
         /// Handles the result of the calibration system initialization.
         /// </summary>
         /// <param name="data"></param>
-        protected void OnSystemInitReturn((bool status, CalibrateType calibrateType,ScanPoint4D focusAdaptation) data)
+        protected void OnSystemInitReturn((bool status, CalibrateType calibrateType,ScanPoint4D devicePosition) data)
         {
             if (data.calibrateType == CalibrateType.AutofocusScores)
             {

@@ -438,12 +438,12 @@ namespace SolmetoCal.UI.ViewModels.Calibration
                 int i = 1;
                 foreach (var magnet in config.MgCore.DetectedMagnetNotchPairs)
                 {
-                    var pres = config.PeriscopeReticleConfig;
+                    var periConfig = config.PeriscopeReticleConfig;
                     // This is the lower notch height converted to mm by the periscope pixel
                     // resolution, less the bottom imaging offset. For example, a span of 120 px at
                     // 0.01 mm/px with an offset of 0.2 gives 1.000.
-                    var offstringMu = ((magnet.DetectedLowerNotchBottomInY - magnet.DetectedLowerNotchTopInY) * pres.PixelResolution - magnet.DetectedLowerNotchBottomImagingPositionOffset).ToString("0.000");
-                    var desc = "Gap: " + magnet.DetectedUpperTopAndLowerBottomSpacing.ToString("0.00") + "  Offset: " + offstringMu + "  UF: " + magnet.DetectedUpperNotchTopInF.ToString("0.000") + "  LF: " + magnet.DetectedLowerNotchBottomInF.ToString("0.000");
+                    var offsetString = ((magnet.DetectedLowerNotchBottomInY - magnet.DetectedLowerNotchTopInY) * periConfig.PixelResolution - magnet.DetectedLowerNotchBottomImagingPositionOffset).ToString("0.000");
+                    var desc = "Gap: " + magnet.DetectedUpperTopAndLowerBottomSpacing.ToString("0.00") + "  Offset: " + offsetString + "  UF: " + magnet.DetectedUpperNotchTopInF.ToString("0.000") + "  LF: " + magnet.DetectedLowerNotchBottomInF.ToString("0.000");
                     var desc2 = "Notch #" + i;
 
                     // The evaluation key is "Notch" plus the 1-based list position rather than
@@ -530,18 +530,18 @@ namespace SolmetoCal.UI.ViewModels.Calibration
         /// <param name="config"></param>
         private void GetDetectedNotchPairs(SystemConfig config)
         {
-            foreach (var fid in config.MgCore.DetectedMagnetNotchPairs)
+            foreach (var notchPair in config.MgCore.DetectedMagnetNotchPairs)
             {
-                int index = fid.PairID;
+                int index = notchPair.PairID;
                 if (!DetectedNotchPairs.Contains(index))
                     DetectedNotchPairs.Add(index);
             }
         }
         private void GetNotchPairs(SystemConfig config)
         {
-            foreach (var fid in config.MgCore.InstalledCoreConfig.MagnetNotchPairs)
+            foreach (var notchPair in config.MgCore.InstalledCoreConfig.MagnetNotchPairs)
             {
-                int index = fid.PairID;
+                int index = notchPair.PairID;
                 if (!DetectedNotchPairs.Contains(index))
                     DetectedNotchPairs.Add(index);
             }
@@ -726,17 +726,17 @@ namespace SolmetoCal.UI.ViewModels.Calibration
                 {
                     XYZStageModuleData x = config.XYZStage;
                     FocusModuleData f = config.Focus;
-                    CalibrationReticleBottomOpticalModuleData bRes = config.BottomReticleConfig;
+                    CalibrationReticleBottomOpticalModuleData bottomConfig = config.BottomReticleConfig;
                     // for Core only test or Magnet offset test stage core design test point
                     Point3D m = mg.InstalledCoreConfig.CorePositionToInstrumentPosition(designFid.Position);
                     p = x.AxisPositionToDevicePosition(m);
                     // Without detection, the design position is shifted in Y by the optical center
                     // to focus distance, and the image offset comes from the bottom reticle's
                     // optical center fiducial.
-                    p.Y -= bRes.GetCalibratedOpticalCenterToFocusDistance(f.IsPositiveIncrementCloserToObject, 0);
+                    p.Y -= bottomConfig.GetCalibratedOpticalCenterToFocusDistance(f.IsPositiveIncrementCloserToObject, 0);
 
                     focus = 0;
-                    imageOffset = bRes.DetectedOpticalCenterFiducial.DetectedImagingOffset;
+                    imageOffset = bottomConfig.DetectedOpticalCenterFiducial.DetectedImagingOffset;
                 }
 
                 FocusValue = focus;
@@ -939,7 +939,7 @@ namespace SolmetoCal.UI.ViewModels.Calibration
             MagnetUpperLimit = optimalPosY - MagnetOptimalPos;
         }
 
-        private void MagnetOffsetNarker(SystemConfig config, DetectedMagnetNotchPair dmnp, bool displayDesignHeight)
+        private void MagnetOffsetMarker(SystemConfig config, DetectedMagnetNotchPair dmnp, bool displayDesignHeight)
         {
             var pixelResolution = config.Imaging.BrightField.PixelResolution.X;
             if (dmnp != null)
@@ -1009,7 +1009,7 @@ namespace SolmetoCal.UI.ViewModels.Calibration
                     // position the marker at the center bottom
                     // switch to MagnetOffsetOverlay
                     CurrentOverlay = "RectangleOverlay";
-                    MagnetOffsetNarker(config, obj.dmnp, true);
+                    MagnetOffsetMarker(config, obj.dmnp, true);
                 }
                 else
                 {
@@ -1094,8 +1094,8 @@ namespace SolmetoCal.UI.ViewModels.Calibration
                 return;
             }
 
-            var pres = config.PeriscopeReticleConfig;
-            var brres = config.BottomReticleConfig;
+            var periConfig = config.PeriscopeReticleConfig;
+            var bottomConfig = config.BottomReticleConfig;
             var _systemOriginReticleConfig = config.SystemOriginReticleConfig;
 
             bool positiveIncrementCloserToObject = config.Focus.IsPositiveIncrementCloserToObject;
@@ -1111,7 +1111,7 @@ namespace SolmetoCal.UI.ViewModels.Calibration
             {
                 DetectedFiducial fid = config.MgCore.DetectedFiducials[i];
                 designPosInInstrumentCoordinate[i] = core.CorePositionToInstrumentPosition(fid.Position);
-                Point3D p3s = brres.CalculateFiducialPhysicalLocation(fid, pres.PixelResolution, positiveIncrementCloserToObject);
+                Point3D p3s = bottomConfig.CalculateFiducialPhysicalLocation(fid, periConfig.PixelResolution, positiveIncrementCloserToObject);
                 detectedPosInDeviceCoordinate[i] = _xyzStage.DevicePositionToAxisPosition(p3s);
                 // Copy() gives this array its own point instances, so overwriting Y below leaves
                 // detectedPosInDeviceCoordinate unchanged for the report.
@@ -1217,8 +1217,8 @@ namespace SolmetoCal.UI.ViewModels.Calibration
             // even when the user later answers No.
             OnMoveStageInDeviceCoordinate(InstrumentAxis.Y, 0);
 
-            var pres = config.PeriscopeReticleConfig;
-            var bres = config.BottomReticleConfig;
+            var periConfig = config.PeriscopeReticleConfig;
+            var bottomConfig = config.BottomReticleConfig;
             var _systemOriginReticleConfig = config.SystemOriginReticleConfig;
 
             var _xyzStage = config.XYZStage;
@@ -1241,31 +1241,31 @@ namespace SolmetoCal.UI.ViewModels.Calibration
             // indexed directly, so at least three must be detected.
             if (TestPosition == -1)
             {
-                testPoint = bres.CalculateFiducialPhysicalLocation(config.MgCore.DetectedFiducials[0], pres.PixelResolution, positiveIncrementCloserToObject);
+                testPoint = bottomConfig.CalculateFiducialPhysicalLocation(config.MgCore.DetectedFiducials[0], periConfig.PixelResolution, positiveIncrementCloserToObject);
                 testPoint.X += 8.2;
                 testPoint.Z += 13;
                 // The focus target is 12.53 less the calibrated optical center to focus distance.
                 // Its sign is flipped when a positive focus increment moves away from the object,
                 // so the same physical distance works for both motor directions.
-                focus = 12.53 - pres.GetCalibratedOpticalCenterToFocusDistance(positiveIncrementCloserToObject, 0);
+                focus = 12.53 - periConfig.GetCalibratedOpticalCenterToFocusDistance(positiveIncrementCloserToObject, 0);
                 if (!positiveIncrementCloserToObject) focus = -focus;
                 desc = "core focus #1";
             }
             else if (TestPosition == -2)
             {
-                testPoint = bres.CalculateFiducialPhysicalLocation(config.MgCore.DetectedFiducials[1], pres.PixelResolution, positiveIncrementCloserToObject);
+                testPoint = bottomConfig.CalculateFiducialPhysicalLocation(config.MgCore.DetectedFiducials[1], periConfig.PixelResolution, positiveIncrementCloserToObject);
                 testPoint.X -= 8.2;
                 testPoint.Z += 13;
-                focus = 12.53 - pres.GetCalibratedOpticalCenterToFocusDistance(positiveIncrementCloserToObject, 0);
+                focus = 12.53 - periConfig.GetCalibratedOpticalCenterToFocusDistance(positiveIncrementCloserToObject, 0);
                 if (!positiveIncrementCloserToObject) focus = -focus;
                 desc = "core focus #2";
             }
             else if (TestPosition == -3)
             {
-                testPoint = bres.CalculateFiducialPhysicalLocation(config.MgCore.DetectedFiducials[2], pres.PixelResolution, positiveIncrementCloserToObject);
+                testPoint = bottomConfig.CalculateFiducialPhysicalLocation(config.MgCore.DetectedFiducials[2], periConfig.PixelResolution, positiveIncrementCloserToObject);
                 testPoint.X -= 8.2;
                 testPoint.Z -= 13;
-                focus = 12.53 - pres.GetCalibratedOpticalCenterToFocusDistance(positiveIncrementCloserToObject, 0);
+                focus = 12.53 - periConfig.GetCalibratedOpticalCenterToFocusDistance(positiveIncrementCloserToObject, 0);
                 if (!positiveIncrementCloserToObject) focus = -focus;
                 desc = "core focus #3";
             }
@@ -1285,11 +1285,11 @@ namespace SolmetoCal.UI.ViewModels.Calibration
 
             UpdateXYZInDeviceCoordinate(testPoint, false);
             FocusValue = focus;
-            ExpValue = pres.FiducialDetectionExposureTime;
+            ExpValue = periConfig.FiducialDetectionExposureTime;
             if (!IsLiveImage)
             {
                 var light = new Light();
-                light.Name = pres.FiducialDetectionLightSource;
+                light.Name = periConfig.FiducialDetectionLightSource;
                 OnLiveImage(light);
             }
         }
@@ -1520,7 +1520,7 @@ namespace SolmetoCal.UI.ViewModels.Calibration
                     ActualCenterX = data.one.DetectedLowerNotchLeftInX + 500.0;
                     ActualCenterY = (data.one.DetectedLowerNotchBottomInY + data.one.DetectedLowerNotchTopInY) / 2.0;
                     MarkerDrawingActualWidth = 1000d;
-                    // Same height formula as MagnetOffsetNarker: an inclusive pixel span less the
+                    // Same height formula as MagnetOffsetMarker: an inclusive pixel span less the
                     // bottom offset converted from mm to pixels.
                     MarkerDrawingActualHeight = data.one.DetectedLowerNotchBottomInY - data.one.DetectedLowerNotchTopInY + 1 - data.one.DetectedLowerNotchBottomImagingPositionOffset / pixelResolution;
                     MarkerDrawingActualX = data.one.DetectedLowerNotchLeftInX;
@@ -1609,21 +1609,21 @@ namespace SolmetoCal.UI.ViewModels.Calibration
                 BarcodeState = null;
                 return;
             }
-            bool bc = false;
+            bool exactMatch = false;
             // IsCartridgeBarcodeMatch may set _cartridgeConfig; the branches below clear it again
-            // unless the type is supported and bc holds.
-            bool bres = SystemData.IsCartridgeBarcodeMatch(Barcode, out bc, out _cartridgeConfig);
+            // unless the type is supported and exactMatch holds.
+            bool barcodeMatched = SystemData.IsCartridgeBarcodeMatch(Barcode, out exactMatch, out _cartridgeConfig);
 
             // A type supported by the connected instrument with a barcode match shows the
             // cartridge name. An unsupported type shows "Unknown" but keeps the config, so Calc
             // and Go still run.
-            if (_cartridgeConfig != null && SystemData.ConnectedCatridgeSupport().Contains(_cartridgeConfig.CartridgeType) && bc == true)
+            if (_cartridgeConfig != null && SystemData.ConnectedCatridgeSupport().Contains(_cartridgeConfig.CartridgeType) && exactMatch == true)
                 BarcodeState = _cartridgeConfig.Name;
             else if (_cartridgeConfig != null && !SystemData.ConnectedCatridgeSupport().Contains(_cartridgeConfig.CartridgeType))
             {
                 BarcodeState = "Unknown";   // should colored as warning
             }
-            else if (bres == false)
+            else if (barcodeMatched == false)
             {
                 BarcodeState = "Unknown"; // should colored as warning
                 _cartridgeConfig = null;

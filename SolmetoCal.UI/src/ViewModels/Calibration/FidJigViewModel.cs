@@ -451,7 +451,7 @@ namespace SolmetoCal.UI.ViewModels.Calibration
         /// <summary>
         /// Only replies for FidJigTest are used; replies for other types are ignored.
         /// </summary>
-        protected void OnSystemInitReturn((bool status, CalibrateType type, ScanPoint4D homedPosition) data)
+        protected void OnSystemInitReturn((bool status, CalibrateType type, ScanPoint4D devicePosition) data)
         {
             var config = SessionInsData.InstrumentConfiguration;
             var periConfig = config.PeriscopeReticleConfig;

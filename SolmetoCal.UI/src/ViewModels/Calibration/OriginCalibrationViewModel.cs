@@ -607,10 +607,10 @@ namespace SolmetoCal.UI.ViewModels.Calibration
                 LCLog.Debug($"OnLoadParameters");
                 SessionInsData.CalibrationText += $"Load calibration parameters.\n";
 
-                var illumMathParam = SessionInsData.InstrumentConfiguration.PeriscopeReticleConfig;
+                var periscopeConfig = SessionInsData.InstrumentConfiguration.PeriscopeReticleConfig;
 
-                if (illumMathParam == null ||
-                    illumMathParam.PixelResolution == 0)
+                if (periscopeConfig == null ||
+                    periscopeConfig.PixelResolution == 0)
                 {
                     ToastNotifications.ShowErrorToast("Optical Calibration: Pixel Resolution is not defined.", false);
                     return;
@@ -632,9 +632,9 @@ namespace SolmetoCal.UI.ViewModels.Calibration
         /// </summary>
         private void RestoreCalibrationDataFromConfig()
         {
-            var otherData = SessionInsData.InstrumentConfiguration;
+            var config = SessionInsData.InstrumentConfiguration;
 
-            var imageParam = otherData.PeriscopeReticleConfig;
+            var imageParam = config.PeriscopeReticleConfig;
 
             if (imageParam == null ||
                 imageParam.PixelResolution == 0)
@@ -649,11 +649,11 @@ namespace SolmetoCal.UI.ViewModels.Calibration
                 return;
             }
 
-            var origByCalScan = otherData.SystemOriginReticleConfig.DetectedOriginFiducial;
+            var detectedOrigin = config.SystemOriginReticleConfig.DetectedOriginFiducial;
 
             bool use_default = false;
 
-            if (origByCalScan == null)
+            if (detectedOrigin == null)
             {
                 if (!_dialogService.ShowYesNoDialog("Instrument Origin Calibration Data not available.  Do you want to use the default position?", "Load Instrument Origin Data"))
                 {
@@ -667,7 +667,7 @@ namespace SolmetoCal.UI.ViewModels.Calibration
 
             if (use_default)
             {
-                var fiducialData = otherData.SystemOriginReticleConfig.OriginFiducial;
+                var fiducialData = config.SystemOriginReticleConfig.OriginFiducial;
 
                 origin = fiducialData.Position;
 
@@ -689,23 +689,23 @@ namespace SolmetoCal.UI.ViewModels.Calibration
             }
             else
             {
-                FocusValue = origByCalScan.DetectedPosition.Focus;
+                FocusValue = detectedOrigin.DetectedPosition.Focus;
                 // A stored exposure of zero or less is ignored, and the current exposure is kept.
-                if (origByCalScan.DetectedExposureTime > 0)
+                if (detectedOrigin.DetectedExposureTime > 0)
                 {
-                    ExpValue = origByCalScan.DetectedExposureTime;
+                    ExpValue = detectedOrigin.DetectedExposureTime;
                 }
                 
-                origin = origByCalScan.DetectedPosition.XYZ;
+                origin = detectedOrigin.DetectedPosition.XYZ;
 
-                ActualCenterX = origByCalScan.DetectedImagingOffset.X;
-                ActualCenterY = origByCalScan.DetectedImagingOffset.Y;
+                ActualCenterX = detectedOrigin.DetectedImagingOffset.X;
+                ActualCenterY = detectedOrigin.DetectedImagingOffset.Y;
 
-                OriginDrawingActualWidth = origByCalScan.ImageSize.Width / imageParam.PixelResolution;
-                OriginDrawingActualHeight = origByCalScan.ImageSize.Height / imageParam.PixelResolution;
+                OriginDrawingActualWidth = detectedOrigin.ImageSize.Width / imageParam.PixelResolution;
+                OriginDrawingActualHeight = detectedOrigin.ImageSize.Height / imageParam.PixelResolution;
 
-                OriginDrawingActualX = origByCalScan.DetectedImagingOffset.X - OriginDrawingActualWidth / 2;
-                OriginDrawingActualY = origByCalScan.DetectedImagingOffset.Y - OriginDrawingActualHeight / 2;
+                OriginDrawingActualX = detectedOrigin.DetectedImagingOffset.X - OriginDrawingActualWidth / 2;
+                OriginDrawingActualY = detectedOrigin.DetectedImagingOffset.Y - OriginDrawingActualHeight / 2;
             }
 
             // Every field above is updated before this prompt, so declining leaves the overlay and
@@ -789,7 +789,7 @@ namespace SolmetoCal.UI.ViewModels.Calibration
                 return;
             }
 
-            var origin_data = new InstrumentOriginCalibrationResults(
+            var evalResults = new InstrumentOriginCalibrationResults(
                     SessionInsData?.InstrumentProductInfo?.InstrumentSN,
                     SessionInsData?.InstrumentProductInfo?.InstrumentName,
                     SessionInsData?.InstrumentConfiguration?.MgCore?.InstalledSerialNumber,
@@ -802,20 +802,20 @@ namespace SolmetoCal.UI.ViewModels.Calibration
 
             // An empty evaluation means no pass/fail criteria exist, so no rows are shown. The
             // indexers below need every key to be present.
-            if (origin_data.Count < 1)
+            if (evalResults.Count < 1)
             {
                 ToastNotifications.ShowErrorToast("Error in retrieving instrument origin pass-fail criteria", false);
                 return;
             }
 
-            CurrentDatatable.Add(new ParameterModel("ori_f", "TextBox", FocusValue.ToString("N3"), "Focus", true, origin_data["Focus"].ToString()) );
-            CurrentDatatable.Add(new ParameterModel("ori_x", "TextBox", StageX.ToString("N3"), "Stage X", true, origin_data["StageX"].ToString()));
-            CurrentDatatable.Add(new ParameterModel("ori_y", "TextBox", StageY.ToString("N3"), "Stage Y", true, origin_data["StageY"].ToString()));
-            CurrentDatatable.Add(new ParameterModel("ori_z", "TextBox", StageZ.ToString("N3"), "Stage Z", true, origin_data["StageZ"].ToString()));
+            CurrentDatatable.Add(new ParameterModel("ori_f", "TextBox", FocusValue.ToString("N3"), "Focus", true, evalResults["Focus"].ToString()) );
+            CurrentDatatable.Add(new ParameterModel("ori_x", "TextBox", StageX.ToString("N3"), "Stage X", true, evalResults["StageX"].ToString()));
+            CurrentDatatable.Add(new ParameterModel("ori_y", "TextBox", StageY.ToString("N3"), "Stage Y", true, evalResults["StageY"].ToString()));
+            CurrentDatatable.Add(new ParameterModel("ori_z", "TextBox", StageZ.ToString("N3"), "Stage Z", true, evalResults["StageZ"].ToString()));
             // The "#" format shows the center as a whole pixel count, and a value of zero renders
             // as an empty string.
-            CurrentDatatable.Add(new ParameterModel("ori_ox", "TextBox", ActualCenterX.ToString("#"), "Target Center X", true, origin_data["TargetCenterX"].ToString()));
-            CurrentDatatable.Add(new ParameterModel("ori_oy", "TextBox", ActualCenterY.ToString("#"), "Target Center Y", true, origin_data["TargetCenterY"].ToString()));
+            CurrentDatatable.Add(new ParameterModel("ori_ox", "TextBox", ActualCenterX.ToString("#"), "Target Center X", true, evalResults["TargetCenterX"].ToString()));
+            CurrentDatatable.Add(new ParameterModel("ori_oy", "TextBox", ActualCenterY.ToString("#"), "Target Center Y", true, evalResults["TargetCenterY"].ToString()));
         }
         
         protected override void UpdateSavedDataTable(SystemConfig config)
@@ -834,7 +834,7 @@ namespace SolmetoCal.UI.ViewModels.Calibration
                 return;
             }
 
-            var origin_data = new InstrumentOriginCalibrationResults(
+            var evalResults = new InstrumentOriginCalibrationResults(
                     SessionInsData?.InstrumentProductInfo?.InstrumentSN,
                     SessionInsData?.InstrumentProductInfo?.InstrumentName,
                     SessionInsData?.InstrumentConfiguration?.MgCore?.InstalledSerialNumber,
@@ -844,19 +844,19 @@ namespace SolmetoCal.UI.ViewModels.Calibration
                         origin?.DetectedPosition.XYZ ?? new Point3D(0, 0, 0), config.SystemOriginReticleConfig.OriginFiducial.Position)
                 ).EvaluateAll();
 
-            if (origin_data.Count < 1)
+            if (evalResults.Count < 1)
             {
                 ToastNotifications.ShowErrorToast("Error in retrieving instrument origin pass-fail criteria", false);
                 return;
             }
 
             // Unlike the current table, missing criteria keys show "n/a" here instead of throwing.
-            SavedDatatable.Add(new ParameterModel("ori_f", "TextBox", origin?.DetectedPosition.Focus.ToString("N3") ?? "", "Focus", true, origin_data.ContainsKey("Focus") ?  origin_data["Focus"].ToString() : "n/a") ); 
-            SavedDatatable.Add(new ParameterModel("ori_x", "TextBox", origin?.DetectedPosition.XYZ.X.ToString("N3") ?? "", "Stage X", true, origin_data.ContainsKey("StageX") ? origin_data["StageX"].ToString() : "n/a") ); 
-            SavedDatatable.Add(new ParameterModel("ori_y", "TextBox", origin?.DetectedPosition.XYZ.Y.ToString("N3") ?? "", "Stage Y", true, origin_data.ContainsKey("StageY") ? origin_data["StageY"].ToString() : "n/a")); 
-            SavedDatatable.Add(new ParameterModel("ori_z", "TextBox", origin?.DetectedPosition.XYZ.Z.ToString("N3") ?? "", "Stage Z", true, origin_data.ContainsKey("StageZ") ? origin_data["StageZ"].ToString() : "n/a")); 
-            SavedDatatable.Add(new ParameterModel("ori_ox", "TextBox", origin?.DetectedImagingOffset.X.ToString("#") ?? "", "Target Center X", true, origin_data.ContainsKey("TargetCenterX") ? origin_data["TargetCenterX"].ToString() : "n/a")); 
-            SavedDatatable.Add(new ParameterModel("ori_oy", "TextBox", origin?.DetectedImagingOffset.Y.ToString("#") ?? "", "Target Center Y", true, origin_data.ContainsKey("TargetCenterY") ? origin_data["TargetCenterY"].ToString() : "n/a")); 
+            SavedDatatable.Add(new ParameterModel("ori_f", "TextBox", origin?.DetectedPosition.Focus.ToString("N3") ?? "", "Focus", true, evalResults.ContainsKey("Focus") ?  evalResults["Focus"].ToString() : "n/a") ); 
+            SavedDatatable.Add(new ParameterModel("ori_x", "TextBox", origin?.DetectedPosition.XYZ.X.ToString("N3") ?? "", "Stage X", true, evalResults.ContainsKey("StageX") ? evalResults["StageX"].ToString() : "n/a") ); 
+            SavedDatatable.Add(new ParameterModel("ori_y", "TextBox", origin?.DetectedPosition.XYZ.Y.ToString("N3") ?? "", "Stage Y", true, evalResults.ContainsKey("StageY") ? evalResults["StageY"].ToString() : "n/a")); 
+            SavedDatatable.Add(new ParameterModel("ori_z", "TextBox", origin?.DetectedPosition.XYZ.Z.ToString("N3") ?? "", "Stage Z", true, evalResults.ContainsKey("StageZ") ? evalResults["StageZ"].ToString() : "n/a")); 
+            SavedDatatable.Add(new ParameterModel("ori_ox", "TextBox", origin?.DetectedImagingOffset.X.ToString("#") ?? "", "Target Center X", true, evalResults.ContainsKey("TargetCenterX") ? evalResults["TargetCenterX"].ToString() : "n/a")); 
+            SavedDatatable.Add(new ParameterModel("ori_oy", "TextBox", origin?.DetectedImagingOffset.Y.ToString("#") ?? "", "Target Center Y", true, evalResults.ContainsKey("TargetCenterY") ? evalResults["TargetCenterY"].ToString() : "n/a")); 
             SavedDatatable.Add(new ParameterModel("Certification", "TextBox", config.SystemOriginReticleConfig.IsCertified ? "Yes" : "No", "Certification"));
             // The calibration time row is added only when a time has been stored.
             if (config.SystemOriginReticleConfig.CalibrationTime != null)
@@ -1135,9 +1135,9 @@ namespace SolmetoCal.UI.ViewModels.Calibration
                 return;
             }
 
-            var det_scan  = data.fiducial;
+            var detectedFiducial  = data.fiducial;
 
-            LCLog.Debug($"DetectedFiducial {det_scan.Index}");
+            LCLog.Debug($"DetectedFiducial {detectedFiducial.Index}");
 
             Application.Current.Dispatcher.BeginInvoke(DispatcherPriority.Render, new Action(() =>
             {
@@ -1149,7 +1149,7 @@ namespace SolmetoCal.UI.ViewModels.Calibration
                 string username, notes;
                 // No detected position means detection failed. With operator confirmation, a
                 // results record carrying only the username and notes goes into history.
-                if (det_scan.DetectedPosition == null)
+                if (detectedFiducial.DetectedPosition == null)
                 {
                     if (!TryGetUsernameFromPopup(out username, out notes, "Fiducial can't be detected"))
                     {
@@ -1164,13 +1164,13 @@ namespace SolmetoCal.UI.ViewModels.Calibration
                     return;
                 }
 
-                var center = det_scan.DetectedImagingOffset;
+                var center = detectedFiducial.DetectedImagingOffset;
 
-                ExpValue = det_scan.DetectedExposureTime;
-                FocusValue = det_scan.DetectedPosition.Focus;
+                ExpValue = detectedFiducial.DetectedExposureTime;
+                FocusValue = detectedFiducial.DetectedPosition.Focus;
                 // The stage is driven to the detected XYZ before the center and overlay values are
                 // assigned.
-                UpdateXYZInDeviceCoordinate(det_scan.DetectedPosition.XYZ);
+                UpdateXYZInDeviceCoordinate(detectedFiducial.DetectedPosition.XYZ);
 
                 ActualCenterX = center.X;
                 ActualCenterY = center.Y;
@@ -1181,8 +1181,8 @@ namespace SolmetoCal.UI.ViewModels.Calibration
                 // resolution used elsewhere.
                 var pixelResolution = config.Imaging.BrightField.PixelResolution.X;
 
-                OriginDrawingActualWidth = det_scan.ImageSize.Width / pixelResolution;
-                OriginDrawingActualHeight = det_scan.ImageSize.Height / pixelResolution;
+                OriginDrawingActualWidth = detectedFiducial.ImageSize.Width / pixelResolution;
+                OriginDrawingActualHeight = detectedFiducial.ImageSize.Height / pixelResolution;
 
                 OriginDrawingActualX = center.X - OriginDrawingActualWidth / 2;
                 OriginDrawingActualY = center.Y - OriginDrawingActualHeight / 2;
@@ -1197,10 +1197,10 @@ namespace SolmetoCal.UI.ViewModels.Calibration
                     string.Empty, string.Empty,
                     new InstrumentOriginCalibrationResultsData(
                         calTime,
-                        det_scan.DetectedImagingOffset,
-                        det_scan.DetectedExposureTime,
-                        det_scan.DetectedPosition.Focus,
-                        det_scan.DetectedPosition.XYZ,
+                        detectedFiducial.DetectedImagingOffset,
+                        detectedFiducial.DetectedExposureTime,
+                        detectedFiducial.DetectedPosition.Focus,
+                        detectedFiducial.DetectedPosition.XYZ,
                         config.SystemOriginReticleConfig.OriginFiducial.Position)
                     );
 

@@ -618,8 +618,8 @@ namespace SolmetoCal.UI.ViewModels.Calibration
                 {
                     // The transition steps come from the instrument's incubation temperature whose
                     // ProtocolTemperature matches the configured TestProtocolTemperature.
-                    Temperature ptc = (Temperature)Enum.Parse(typeof(Temperature), parameters["TestProtocolTemperature"]);
-                    transitionProtocol = SessionInsData?.InstrumentConfiguration?.MgCore?.InstalledCoreConfig?.ThermalControlUnit?.IncubationTemperatures?.FirstOrDefault(x => x.ProtocolTemperature == ptc)?.ControlProtocol;
+                    Temperature testProtocolTemperature = (Temperature)Enum.Parse(typeof(Temperature), parameters["TestProtocolTemperature"]);
+                    transitionProtocol = SessionInsData?.InstrumentConfiguration?.MgCore?.InstalledCoreConfig?.ThermalControlUnit?.IncubationTemperatures?.FirstOrDefault(x => x.ProtocolTemperature == testProtocolTemperature)?.ControlProtocol;
                     // All three parts are required. If any one is missing,
                     // _tcmPerformanceTestProtocol stays null and the error below is shown.
                     if (beforeProtocol != null && afterProtocol != null && transitionProtocol != null)
