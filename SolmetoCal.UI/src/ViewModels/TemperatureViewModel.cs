@@ -995,7 +995,7 @@ namespace SolmetoCal.UI.ViewModels
                 default:
                     return;
             }
-            var targetTempParam = tecParams.First(p => p.ParamID == 3000);  
+            var targetTempParam = tecParams.First(p => p.ParamID == (ushort)TecParamID.NominalTemperatureTargetObjectTemp);  
             WriteParam(device, targetTempParam, targetTemperature.ToString(), i);
         }
         private bool CanSetOutputStage(double? b) { return IsOpenOK; }
@@ -1004,7 +1004,7 @@ namespace SolmetoCal.UI.ViewModels
             int i = Convert.ToInt32(instance);
             BrineTo.DataModel.TemperatureControlDevice device;
             TemperatureData deviceTemp;
-            var param = tecParams.First(p => p.ParamID == 2010);  // output stage
+            var param = tecParams.First(p => p.ParamID == (ushort)TecParamID.OutputStageEnableStatus);  // output stage
             switch (i)
             {
                 case 1:
@@ -1030,7 +1030,7 @@ namespace SolmetoCal.UI.ViewModels
         {
             BrineTo.DataModel.TemperatureControlDevice device;
             TemperatureData deviceTemp;
-            var param = tecParams.First(p => p.ParamID == 6200);    // change fan control to auto
+            var param = tecParams.First(p => p.ParamID == (ushort)TecParamID.FanControlEnableStatus);    // change fan control to auto
             switch ((string)deviceName)
             {
                 case "Main":
