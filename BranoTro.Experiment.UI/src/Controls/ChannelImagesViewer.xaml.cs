@@ -788,28 +788,28 @@ namespace BranoTro.Experiment.UI.Controls
                 {
                     try
                     {
-                        ExperimentImage celllevelExperimentImage = new ExperimentImage();
-                        celllevelExperimentImage.Image = images.ImageMax;
+                        ExperimentImage experimentImage = new ExperimentImage();
+                        experimentImage.Image = images.ImageMax;
                         // Sample data is matched by channel number and stays null when no sample
                         // has that channel.
-                        celllevelExperimentImage.SampleData = this._samples?.FirstOrDefault(x => x.Channel == images.ImageMax?.ChannelInfo.Channel);
+                        experimentImage.SampleData = this._samples?.FirstOrDefault(x => x.Channel == images.ImageMax?.ChannelInfo.Channel);
 
                         // In individual-contrast mode every layer gets a null range. In shared
                         // mode a layer still gets null when GetMaxContrastRange finds no stored
                         // range.
-                        Range nirContrast = this.UseIndividualContrast ? null : this.GetMaxContrastRange(images.bfImage, this.SelectedImageSet);
+                        Range bfContrast = this.UseIndividualContrast ? null : this.GetMaxContrastRange(images.bfImage, this.SelectedImageSet);
                         Range gfpContrast = this.UseIndividualContrast ? null : this.GetMaxContrastRange(images.gfImage, this.SelectedImageSet);
                         Range redContrast = this.UseIndividualContrast ? null : this.GetMaxContrastRange(images.rfImage, this.SelectedImageSet);
 
-                        var bitmap = LxImage.GetFusedImageBitmap(images.bfImage, nirContrast, images.gfImage, gfpContrast, images.rfImage, redContrast);
+                        var bitmap = LxImage.GetFusedImageBitmap(images.bfImage, bfContrast, images.gfImage, gfpContrast, images.rfImage, redContrast);
                         // An image whose fused bitmap is null or has zero width is still added,
                         // with no BitmapImage. ImageDataChannels leaves such channels out.
                         if (bitmap != null && bitmap.Width > 0)
                         {
-                            celllevelExperimentImage.BitmapImage = Utility.Bitmap2BitmapImage(bitmap);
+                            experimentImage.BitmapImage = Utility.Bitmap2BitmapImage(bitmap);
                         }
 
-                        experimentImages.Add(celllevelExperimentImage);
+                        experimentImages.Add(experimentImage);
                     }
                     catch(Exception ex)
                     {

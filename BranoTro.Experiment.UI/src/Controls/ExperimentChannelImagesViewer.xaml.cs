@@ -681,13 +681,13 @@ namespace BranoTro.Experiment.UI.Controls
         private void UpdateSelectedImageList()
         {
             ConcurrentBag<ExperimentImage> experimentImages = new ConcurrentBag<ExperimentImage>();
-            List<int> hiddenDisplayChannelImages = new List<int>();
+            List<int> hiddenImageDataChannels = new List<int>();
 
             double imageRatio = 1.0;
 
             if (this.SelectedImageSet != null)
             {
-                hiddenDisplayChannelImages.Clear();
+                hiddenImageDataChannels.Clear();
                 // This runs before ShowChannels is recomputed at the end of this method, so it
                 // sees the channel list from the last computation. In Auto mode, after a new set
                 // is selected, that list still comes from the previous set.
@@ -726,12 +726,12 @@ namespace BranoTro.Experiment.UI.Controls
                             // Tuple items 1 to 3 go into the fusion and item 4 is the image the
                             // entry records. A null or zero-width result still adds the entry, but
                             // with no bitmap.
-                            var bitmapArg = LxImage.GetFusedImageBitmap(images.Item1, null, images.Item2, null, images.Item3, null);
+                            var bitmap = LxImage.GetFusedImageBitmap(images.Item1, null, images.Item2, null, images.Item3, null);
 
-                            if (bitmapArg != null && bitmapArg.Width > 0)
+                            if (bitmap != null && bitmap.Width > 0)
                             {
-                                imageRatio = Math.Min(imageRatio, (double)bitmapArg.Height / (double)bitmapArg.Width);
-                                ei.BitmapImage = Utility.Bitmap2BitmapImage(bitmapArg);
+                                imageRatio = Math.Min(imageRatio, (double)bitmap.Height / (double)bitmap.Width);
+                                ei.BitmapImage = Utility.Bitmap2BitmapImage(bitmap);
                             }
                             else
                             {
@@ -741,9 +741,9 @@ namespace BranoTro.Experiment.UI.Controls
                                     // List<int> is not thread-safe and these bodies run in
                                     // parallel. The same channel can be added more than once if
                                     // several of its images yield no bitmap.
-                                    lock (hiddenDisplayChannelImages)
+                                    lock (hiddenImageDataChannels)
                                     {
-                                        hiddenDisplayChannelImages.Add(ei.SampleData.Channel);
+                                        hiddenImageDataChannels.Add(ei.SampleData.Channel);
                                     }
                                 }
                             }
@@ -778,7 +778,7 @@ namespace BranoTro.Experiment.UI.Controls
             // ascending channel.
             DisplayChannelImages = (from x in experimentImages orderby x.Image?.ChannelInfo.Channel select x).ToList();
 
-            HiddenImageDataChannels = hiddenDisplayChannelImages;
+            HiddenImageDataChannels = hiddenImageDataChannels;
             UpdateShowChannels();
         }
 

@@ -1457,11 +1457,11 @@ namespace BranoTro.Experiment.UI.ViewModels
                 var runStepVM = new ExperimentRunStepVM(protocolstep);
                 // Image sets belong to a step by matching StepID. The query is deferred and is
                 // enumerated again by each consumer.
-                var stepSetsWorkflow = _runData.ImageScanSets.Where(x => x.StepID == protocolstep.StepID);
+                var stepImageSets = _runData.ImageScanSets.Where(x => x.StepID == protocolstep.StepID);
                 _runSteps.Add(runStepVM);
-                if (stepSetsWorkflow.Any())
+                if (stepImageSets.Any())
                 {
-                    runStepVM.SetStepImageSets(stepSetsWorkflow);
+                    runStepVM.SetStepImageSets(stepImageSets);
                     // The same view model instance is held in both _runSteps and _imageRunSteps.
                     _imageRunSteps.Add(runStepVM);
                 }
