@@ -334,14 +334,14 @@ namespace BranoTro.Experiment
             {
 
                 // Images without channel info or step ID are left out of every set.
-                foreach (var step in channelImages.Select(x => x.ChannelInfo?.StepID).Where(x => x != null).Distinct())
+                foreach (var stepID in channelImages.Select(x => x.ChannelInfo?.StepID).Where(x => x != null).Distinct())
                 {
-                    var images = channelImages.Where(x => x.ChannelInfo?.StepID == step);
+                    var images = channelImages.Where(x => x.ChannelInfo?.StepID == stepID);
 
                     if (!images.Any())
                         continue;
 
-                    ProtocolStep protocolStep = runData.ExperimentData.Protocol.Steps.FirstOrDefault(x => x.StepID == step);
+                    ProtocolStep protocolStep = runData.ExperimentData.Protocol.Steps.FirstOrDefault(x => x.StepID == stepID);
 
                     Dictionary<string, Common.Range> maxStepChannelRanges = new Dictionary<string, Common.Range>();
                     List<int> allChannels = images.OrderBy(x => x.ChannelInfo.Channel).Select(x => x.ChannelInfo.Channel).Distinct().ToList();
@@ -376,7 +376,7 @@ namespace BranoTro.Experiment
                         var imagesInScanSet = images.Where(x => x.ChannelInfo.CartridgeScanIndex == scanIndex);
                         ExperimentImageSet imageSet = new ExperimentImageSet();
                         imageSet.MaxStepChannelRanges = maxStepChannelRanges;
-                        imageSet.StepID = step;
+                        imageSet.StepID = stepID;
                         imageSet.ImageSetIndex = scanIndex;
                         imageSet.TimeFromStepStart = imagesInScanSet.OrderBy(x => x.CaptureTime).Select(x => x.ChannelInfo.TimeSinceStepStartInMinLabel).FirstOrDefault();
                         // The comparison is on the step ID, not a step name, and is false when the
