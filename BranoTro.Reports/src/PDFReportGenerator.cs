@@ -415,7 +415,7 @@ namespace BranoTro.Reports
             List<int> channels = ed.Samples.Select(x => x.Channel).Distinct().ToList();
 
             // GetSelectedModeImages gives (first image, mode 1, mode 2, mode 3) with an empty LxImage for a missing mode; a missing mode is null here.
-            var finalSelectedImageSets = finalImageSet.GetSelectedModeImages(ImagingModeName.Brightfield, ImagingModeName.GreenFluorescence, ImagingModeName.RedFluorescence).Select(x => (BF: x.Item2?.ChannelInfo != null ? x.Item2 : null, FLBlue: x.Item3?.ChannelInfo != null ? x.Item3 : null, FLRed: x.Item4?.ChannelInfo != null ? x.Item4 : null));
+            var finalSelectedImageSets = finalImageSet.GetSelectedModeImages(ImagingModeName.Brightfield, ImagingModeName.GreenFluorescence, ImagingModeName.RedFluorescence).Select(x => (BF: x.Item2?.ChannelInfo != null ? x.Item2 : null, FLGreen: x.Item3?.ChannelInfo != null ? x.Item3 : null, FLRed: x.Item4?.ChannelInfo != null ? x.Item4 : null));
             // Each channel gets an equal share of the region height, after the outer margins and
             // the 15-point gaps between channels are removed. For example, a region 500 high with
             // 3 channels gives (500 - 20 - 30) / 3 = 150 per channel. With no samples,
@@ -448,20 +448,20 @@ namespace BranoTro.Reports
                     {
                         // Only the first image set that has any mode on this channel is drawn,
                         // because of the break below. Later sets for the same channel are ignored.
-                        if (imageSet.BF?.ChannelInfo.Channel != channel && imageSet.FLBlue?.ChannelInfo.Channel != channel && imageSet.FLRed?.ChannelInfo.Channel != channel)
+                        if (imageSet.BF?.ChannelInfo.Channel != channel && imageSet.FLGreen?.ChannelInfo.Channel != channel && imageSet.FLRed?.ChannelInfo.Channel != channel)
                         {
                             continue;
                         }
                         // Labels come from the first mode that is present, checked in the order
-                        // BF, then FLBlue, then FLRed. The fused bitmap combines every mode that
+                        // BF, then FLGreen, then FLRed. The fused bitmap combines every mode that
                         // is present.
-                        var image = imageSet.BF != null ? imageSet.BF : imageSet.FLBlue != null ? imageSet.FLBlue : imageSet.FLRed;
+                        var image = imageSet.BF != null ? imageSet.BF : imageSet.FLGreen != null ? imageSet.FLGreen : imageSet.FLRed;
 
                         topLeftLabel = image.ChannelInfo.ChannelLabel;
                         topRightLabel = image.ChannelInfo.TimeSinceStepStartInMinLabel;
                         brushLabel = PdfBrushes.White;
 
-                        Bitmap bmp = LxImage.GetFusedImageBitmap(imageSet.BF, null, imageSet.FLBlue, null, imageSet.FLRed, null);
+                        Bitmap bmp = LxImage.GetFusedImageBitmap(imageSet.BF, null, imageSet.FLGreen, null, imageSet.FLRed, null);
                         if (bmp != null)
                         {
                             string fileName = string.Format("{0}_{1}_L{2}_S{3}", image.ChannelInfo.SampleName, finalImageSet.StepID, channel, image.ChannelInfo.CartridgeScanIndex);

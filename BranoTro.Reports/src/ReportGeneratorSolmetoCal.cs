@@ -81,11 +81,11 @@ namespace BranoTro.Reports
             );
             
             // Draw left logo
-            var pelImage = PdfImage.FromImage(ReportResources.logo);
-            var scale = 16f;
+            var logoImage = PdfImage.FromImage(ReportResources.logo);
+            var logoHeight = 16f;
             // Logo width keeps the bitmap's aspect ratio at a fixed height of 16 points.
-            var x = scale * ((float)pelImage.Width / (float)pelImage.Height);
-            element.Graphics.DrawImage(pelImage, bounds.Left, (bounds.Height - scale)/2f + 10, x, scale);
+            var logoWidth = logoHeight * ((float)logoImage.Width / (float)logoImage.Height);
+            element.Graphics.DrawImage(logoImage, bounds.Left, (bounds.Height - logoHeight)/2f + 10, logoWidth, logoHeight);
             
             // Draw border
             var border = new PdfPen(PdfBrushes.Gray, 1f);
@@ -132,10 +132,10 @@ namespace BranoTro.Reports
             );
 
             // Draw right logo
-            var pelImage = PdfImage.FromImage(ReportResources.logo);
-            var scale = 10f;
-            var x = scale * ((float)pelImage.Width / (float)pelImage.Height);
-            element.Graphics.DrawImage(pelImage, bounds.Right - x, bounds.Top + (bounds.Height - scale)/2f, x, scale);
+            var logoImage = PdfImage.FromImage(ReportResources.logo);
+            var logoHeight = 10f;
+            var logoWidth = logoHeight * ((float)logoImage.Width / (float)logoImage.Height);
+            element.Graphics.DrawImage(logoImage, bounds.Right - logoWidth, bounds.Top + (bounds.Height - logoHeight)/2f, logoWidth, logoHeight);
             
             // Draw border
             var border = new PdfPen(PdfBrushes.Gray, 1f);
@@ -340,26 +340,26 @@ namespace BranoTro.Reports
             // saved it and before AddPageNumbers, whose page text is drawn on the files as then
             // saved.
             doc.LoadFromFile(_reportPathAndName);
-            PdfTrueTypeFont testFont = new PdfTrueTypeFont(new Font("Roboto", 8f, FontStyle.Regular),true); 
-            PdfBrush testBrush = PdfBrushes.Black;
+            PdfTrueTypeFont font = new PdfTrueTypeFont(new Font("Roboto", 8f, FontStyle.Regular),true); 
+            PdfBrush brush = PdfBrushes.Black;
             PdfPageBase page = doc.Pages[0];
             
             var pathWithoutExtension = Path.GetFileNameWithoutExtension(_reportPathAndName);
             var dir = Path.GetDirectoryName(_reportPathAndName);
             var extension = Path.GetExtension(_reportPathAndName);
 
-            page.Canvas.DrawString("Documents included in the report:", testFont, testBrush, _margins.Left+50, _margins.Top+50);
-            page.Canvas.DrawString(_reportPathAndName, testFont, testBrush, _margins.Left+50, _margins.Top+60);
+            page.Canvas.DrawString("Documents included in the report:", font, brush, _margins.Left+50, _margins.Top+50);
+            page.Canvas.DrawString(_reportPathAndName, font, brush, _margins.Left+50, _margins.Top+60);
             // Starts at 1 because the unnumbered first file is already listed above; each further
             // name goes 10 points lower.
             for (var i = 1; i < _reportFileCount; i++)
             {
                 var numberedName = _reportFileCount == 0 ? pathWithoutExtension : $"{pathWithoutExtension}_{i}"; 
                 var path = Path.Combine(dir, numberedName + extension);
-                var size = testFont.MeasureString(path);
+                var size = font.MeasureString(path);
                 
 
-                page.Canvas.DrawString(path, testFont, testBrush, _margins.Left+50, _margins.Top+60+10*i);
+                page.Canvas.DrawString(path, font, brush, _margins.Left+50, _margins.Top+60+10*i);
             }
             doc.SaveToFile(_reportPathAndName);
         }
@@ -376,10 +376,10 @@ namespace BranoTro.Reports
 
             // The last file written has suffix _reportFileCount - 1, or no suffix when only one
             // file exists.
-            var filenameNumbered2 = _reportFileCount <= 1 ? pathWithoutExtension : $"{pathWithoutExtension}_{_reportFileCount-1}"; 
-            var path2 = Path.Combine(dir, filenameNumbered2 + extension);
+            var lastFilenameNumbered = _reportFileCount <= 1 ? pathWithoutExtension : $"{pathWithoutExtension}_{_reportFileCount-1}"; 
+            var lastPath = Path.Combine(dir, lastFilenameNumbered + extension);
             
-            doc.LoadFromFile(path2);
+            doc.LoadFromFile(lastPath);
             // Assumes every file except the last holds exactly ten pages. Example: three files
             // with the last holding 4 pages gives 4 + 2*10 = 24 pages.
             int pageTotalCount = doc.Pages.Count + ((_reportFileCount-1)*10);
@@ -480,10 +480,9 @@ namespace BranoTro.Reports
                 // and its width follows from the aspect ratio, so a very wide image can extend
                 // past the page edges.
                 var height = pageSize.Height - _margins.Bottom - y - size.Height - 5;
-                var scale = height;
-                var widths = ((float)image.Width / (float)image.Height) * scale;
-                var offsetw = width - widths/2f;
-                page.Canvas.DrawImage(image, offsetw, y + size.Height, widths, scale);
+                var imageWidth = ((float)image.Width / (float)image.Height) * height;
+                var offsetw = width - imageWidth/2f;
+                page.Canvas.DrawImage(image, offsetw, y + size.Height, imageWidth, height);
             }
             catch (Exception e)
             {
