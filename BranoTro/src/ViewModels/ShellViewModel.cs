@@ -154,12 +154,12 @@ namespace BranoTro.ViewModels
             try
             {
 
-                CentralControl centralSystem = (CentralControl)UnityIoC.AppContainer.Resolve(typeof(CentralControl));
+                CentralControl centralControl = (CentralControl)UnityIoC.AppContainer.Resolve(typeof(CentralControl));
 
                 ExperimentLogController expLogController = (ExperimentLogController)UnityIoC.AppContainer.Resolve(typeof(ExperimentLogController));
 
                 // check for running experiment
-                if (centralSystem.AnyInstrumentRunningExperiment())
+                if (centralControl.AnyInstrumentRunningExperiment())
                 {
 
                     BranoTroMessageBoxes.ShowMessageBoxAccept(_dialogService,
@@ -184,7 +184,7 @@ namespace BranoTro.ViewModels
                 }
 
                 // Check for transfers in progress
-                if (expLogController.ExperimentLogBusy || centralSystem.AnyInstrumentFileTransferRunning == true)
+                if (expLogController.ExperimentLogBusy || centralControl.AnyInstrumentFileTransferRunning == true)
                 {
                     BranoTroMessageBoxes.ShowMessageBoxAccept(_dialogService,
                          BranoTroStrings.EOSCannotBeClosedTransfers,
