@@ -28,8 +28,8 @@ namespace BranoTro.UI.ViewModels.History
         private int _compressCompletePercent;
         private int _compressExperimentPercent;
 
-        private string _experimentCompressing;
-        private string _overallCompressing;
+        private string _compressExperimentMessage;
+        private string _compressOverallMessage;
 
         /// <summary>
         /// One source per page instance. Once cancelled it stays cancelled, so Cancel can be
@@ -83,20 +83,20 @@ namespace BranoTro.UI.ViewModels.History
 
         public string CompressOverallMessage
         {
-            get => _overallCompressing;
+            get => _compressOverallMessage;
             set
             {
-                _overallCompressing = value;
+                _compressOverallMessage = value;
                 OnPropertyChanged(nameof(CompressOverallMessage));
             }
         }
 
         public string CompressExperimentMessage
         {
-            get => _experimentCompressing;
+            get => _compressExperimentMessage;
             set
             {
-                _experimentCompressing = value;
+                _compressExperimentMessage = value;
                 OnPropertyChanged(nameof(CompressExperimentMessage));
             }
         }

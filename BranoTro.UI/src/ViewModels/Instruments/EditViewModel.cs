@@ -23,7 +23,7 @@ namespace BranoTro.UI.ViewModels.Instruments
         private Temperature _defaultTemperature;
         private bool _isConnected;
         private bool _supportsThermalRegulation;
-        private bool _isConfigured;
+        private bool _isIPDefined;
 
         public SessionInsData InstrumentData { get { return _insData; } }
 
@@ -181,10 +181,10 @@ namespace BranoTro.UI.ViewModels.Instruments
 
         public bool IsIPDefined
         {
-            get { return _isConfigured; }
+            get { return _isIPDefined; }
             set
             {
-                _isConfigured = value;
+                _isIPDefined = value;
                 OnPropertyChanged("IsIPDefined");
             }
         }

@@ -424,14 +424,14 @@ namespace BranoTro.UI.ViewModels.Runs.Run
             }
             // The new or updated set becomes selected when nothing is selected or it already is,
             // so a user who picked an older set is not pulled away by further scans of other sets.
-            bool activeSet = (SelectedImageSet == updatedSet) || (SelectedImageSet == null);
+            bool autoSwitch = (SelectedImageSet == updatedSet) || (SelectedImageSet == null);
             if (updatedSet.ImageSetComplete && ImageSets.Count() > 1)
             {
                 // When a set completes, selection also follows if the user was on the set just
                 // before the last one in the list, so the view advances to the newest set.
-                activeSet |= ImageSets.Take(ImageSets.Count() - 1).LastOrDefault() == SelectedImageSet;
+                autoSwitch |= ImageSets.Take(ImageSets.Count() - 1).LastOrDefault() == SelectedImageSet;
             }
-            if (activeSet)
+            if (autoSwitch)
                 SelectedImageSet = updatedSet;
         }
 

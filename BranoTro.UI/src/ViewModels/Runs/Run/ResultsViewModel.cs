@@ -285,10 +285,10 @@ namespace BranoTro.UI.ViewModels.Runs.Run
 			if (experimentData == null || insData == null) { return null; }
 			LCLog.Info("Creating final image for reporting step : " + experimentData.ExperimentName + " " + experimentData.Protocol?.ReportImageStepID);
 
-			ExperimentImageSet finalImage = new ExperimentImageSet();
-			for (int sampleCh = 0; sampleCh < experimentData.Samples.Count(); sampleCh++)
+			ExperimentImageSet finalImageSet = new ExperimentImageSet();
+			for (int sampleIndex = 0; sampleIndex < experimentData.Samples.Count(); sampleIndex++)
 			{
-				var sample = experimentData.Samples[sampleCh];
+				var sample = experimentData.Samples[sampleIndex];
 				if (sample != null && sample.Enabled)
 				{
 					LCLog.Debug($"Getting final image for sample channel : {sample.Channel}");
@@ -302,7 +302,7 @@ namespace BranoTro.UI.ViewModels.Runs.Run
 					if (stepSampleImageSet != null)
 					{
 						var images = stepSampleImageSet.Images.Where(x => x.ChannelInfo.Channel == sample.Channel);
-						finalImage.AddImages(images.ToArray());
+						finalImageSet.AddImages(images.ToArray());
 					}
 					else
 					{
@@ -310,7 +310,7 @@ namespace BranoTro.UI.ViewModels.Runs.Run
 					}
 				}
 			}
-            foreach (var img in finalImage.Images)
+            foreach (var img in finalImageSet.Images)
             {
 				LCLog.Info($"Channel {img.ChannelInfo.Channel} " +
 					$"Cartridge Scan Index {img.ChannelInfo.CartridgeScanIndex} " +
@@ -318,7 +318,7 @@ namespace BranoTro.UI.ViewModels.Runs.Run
 					$"Color {img.CaptureMode.Name} " + 
 					$"LxData? {img.ImageData != null}");
             }
-			return finalImage;
+			return finalImageSet;
 		}
 
 		/// <summary>

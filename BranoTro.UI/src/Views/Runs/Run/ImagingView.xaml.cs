@@ -115,15 +115,15 @@ namespace BranoTro.UI.Views.Runs.Run
         private void TextBox_Error(object sender, ValidationErrorEventArgs e)
         {
             // The sender must be a TextBox, or this throws; rows that are not samples are skipped.
-            var splitLine = (sender as System.Windows.Controls.TextBox).DataContext as ExperimentRunSampleVM;
-            if(splitLine != null && e.Error != null)
+            var sampleVM = (sender as System.Windows.Controls.TextBox).DataContext as ExperimentRunSampleVM;
+            if(sampleVM != null && e.Error != null)
             {
                 var be = e.Error.BindingInError as BindingExpression;
                 if (be != null)
                 {
                     // Reads the state off the binding instead of the event action, so the flag
                     // holds whether the error was added or removed.
-                    splitLine.SplitLineValueHasError = be.HasValidationError;
+                    sampleVM.SplitLineValueHasError = be.HasValidationError;
                 }
             }
         }
