@@ -1085,9 +1085,7 @@ namespace BranoTro.UI.ViewModels.Instruments
 				dialog.Description = BranoTroStrings.SelectDownloadFolderTitle;
 				if(dialog.ShowDialog() == true )
 				{
-					string folderData = "";
-					folderData = dialog.SelectedPath;
-					await SendDownloadLogsMessage(folderData);
+					await SendDownloadLogsMessage(dialog.SelectedPath);
 				}
 			}
 			catch (Exception e)
