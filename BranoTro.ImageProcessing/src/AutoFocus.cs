@@ -664,12 +664,12 @@ namespace BranoTro.ImageProcessing
                 // ceil(1920/128) = 15. Sections step across the image with no overlap.
                 int section_width = Math.Min(width / 16,256); //each section width
                 int step = section_width;
-                int left_right_margins = 0;
+                int section_left = 0;
                 int sections = (int)Math.Ceiling((width - section_width) / (float)step);
                 total_section += sections;
                 for (int roi_index = 1; roi_index <= sections; )
                 {
-                    var middle_section = new Box2D(new Point2D(left_right_margins, 0), Math.Min(section_width, width - left_right_margins), height);
+                    var middle_section = new Box2D(new Point2D(section_left, 0), Math.Min(section_width, width - section_left), height);
                     double[] profile = target[i].GetVerticalProfile(middle_section, false);
                     var maxIndex = Array.IndexOf(profile, profile.Max());
                     // Only the rows inside the half-maximum band of the brightest row profile are
@@ -678,7 +678,7 @@ namespace BranoTro.ImageProcessing
 
                     var start = (int)fwhm.Start;
                     var end = (int)fwhm.End;
-                    var middle_fhwm_section = new Box2D(new Point2D(left_right_margins, start), Math.Min(section_width, width - left_right_margins), end - start);
+                    var middle_fhwm_section = new Box2D(new Point2D(section_left, start), Math.Min(section_width, width - section_left), end - start);
                     // Equally Space Points Across FWHM
                     var t_section= target[i].ConvertToArrayAndSubsampleWithAverage(middle_fhwm_section, points, points);
                     var c_section= crosstalk[i].ConvertToArrayAndSubsampleWithAverage(middle_fhwm_section, points, points);
@@ -689,7 +689,7 @@ namespace BranoTro.ImageProcessing
                     // The index and offset advance before the filters below, so a rejected section
                     // still moves the loop forward.
                     roi_index++;
-                    left_right_margins += step;
+                    section_left += step;
                     // Sections whose channels are weakly correlated are dropped, since a leak
                     // should track the target channel.
                     if (r < min_r)

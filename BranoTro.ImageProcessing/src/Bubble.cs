@@ -65,12 +65,12 @@ namespace BranoTro.ImageProcessing
             Bubble b = new Bubble();
             b.IsBubbleFound = false;
             b.ScanIndex = image.ChannelInfo.CartridgeScanIndex;
-            double cannyThresholdLinking = 0,
-                   cannyThreshold = 1.5,
-                   smoothingFilterSize = 1,
-                   smoothingSigmaTexture = 90,
-                   smoothingSigmaNormal = 7;
-            int boxFilterSize = 27;
+            double gaborPsi = 0,
+                   gaborGamma = 1.5,
+                   gaborSigma = 1,
+                   gaborTheta = 90,
+                   gaborLambda = 7;
+            int gaborKernelSize = 27;
 
             Mat hierarchy = new Mat();
             Mat thresImg = new Mat();
@@ -92,7 +92,7 @@ namespace BranoTro.ImageProcessing
             CvInvoke.Normalize(cvImage, cvImage, 0, 255, NormType.MinMax);
             CvInvoke.ConvertScaleAbs(cvImage, cvImage, 1, 0);
 
-            CvInvoke.Threshold(Smoothing.Texture(cvImage, boxFilterSize, smoothingFilterSize, smoothingSigmaTexture, smoothingSigmaNormal, cannyThreshold, cannyThresholdLinking), thresImg, lower_threshold, higher_threshold, thresholdType);
+            CvInvoke.Threshold(Smoothing.Texture(cvImage, gaborKernelSize, gaborSigma, gaborTheta, gaborLambda, gaborGamma, gaborPsi), thresImg, lower_threshold, higher_threshold, thresholdType);
 
             Mat kernel = CvInvoke.GetStructuringElement(Emgu.CV.CvEnum.ElementShape.Rectangle, new Size(5, 5), new Point(-1, -1));
             // Out-of-image pixels are replicated for the border, so edges are not treated as

@@ -45,7 +45,7 @@ namespace BranoTro.ImageProcessing
                         var image = images[i];
                         var pixel_resolution = image.CaptureMode != null ? image.CaptureMode.PixelResolution : new Point2D(0.0017, 0.0017);
 
-                        bool flag = false;
+                        bool isFound = false;
                         Point2D splitterLocation = null;
                         double threshold1 = 0;
                         double threshold2 = 0;
@@ -69,10 +69,10 @@ namespace BranoTro.ImageProcessing
                             Mat destinationImage1 = new Mat();
                             VectorOfVectorOfPoint contours1 = new VectorOfVectorOfPoint();
 
-                            while (!flag)
+                            while (!isFound)
                             {
                                 // The search covers only the left third of the image. If no window
-                                // start within that range yields a match, flag stays false and the
+                                // start within that range yields a match, isFound stays false and the
                                 // fallback positions are used.
                                 if (currentPositionToSplit > imageMat.Cols / 3)
                                 {
@@ -109,56 +109,56 @@ namespace BranoTro.ImageProcessing
                                     {
                                         // Edge points at X = 0 are dropped and the rest are sorted
                                         // by row. The polynomial is then fitted as X against Y.
-                                        Point[] nonZeroCount = contours1[j].ToArray().Where(point => (point.X != 0)).OrderBy(point => point.Y).ToArray();
+                                        Point[] nonZeroPoints = contours1[j].ToArray().Where(point => (point.X != 0)).OrderBy(point => point.Y).ToArray();
                                         double maxLimit = splitterLength / pixel_resolution.X;
-                                        double Xaxismax = nonZeroCount.Max(point => point.X);
-                                        Point[] nonZeroCount_sorted = nonZeroCount;
+                                        double Xaxismax = nonZeroPoints.Max(point => point.X);
+                                        Point[] nonZeroPoints_sorted = nonZeroPoints;
                                         // When the contour reaches further right than one splitter
                                         // length, only points within the last splitter length of
                                         // its rightmost X are kept. For example, with max X 1400
                                         // and a limit of 1000, only points with X > 400 remain.
                                         if ((Xaxismax - maxLimit) > 0)
                                         {
-                                            int removeCount = 0;
-                                            for (int i1 = 0; i1 < nonZeroCount.Length; i1++)
+                                            int keepCount = 0;
+                                            for (int i1 = 0; i1 < nonZeroPoints.Length; i1++)
                                             {
-                                                if (nonZeroCount[i1].X > (Xaxismax - maxLimit))
+                                                if (nonZeroPoints[i1].X > (Xaxismax - maxLimit))
                                                 {
-                                                    removeCount++;
+                                                    keepCount++;
                                                 }
                                             }
-                                            nonZeroCount_sorted = new Point[removeCount];
+                                            nonZeroPoints_sorted = new Point[keepCount];
 
                                             int j1 = 0;
                                             int k = 0;
-                                            for (; j1 < nonZeroCount.Length; j1++)
+                                            for (; j1 < nonZeroPoints.Length; j1++)
                                             {
-                                                if (nonZeroCount[j1].X > (Xaxismax - maxLimit))
+                                                if (nonZeroPoints[j1].X > (Xaxismax - maxLimit))
                                                 {
-                                                    nonZeroCount_sorted[k++] = nonZeroCount[j1];
+                                                    nonZeroPoints_sorted[k++] = nonZeroPoints[j1];
                                                 }
                                             }
-                                            if (nonZeroCount_sorted.Length == 0)
+                                            if (nonZeroPoints_sorted.Length == 0)
                                             {
                                                 // This leaves only the contour loop, so the next
                                                 // window is still tried.
                                                 break;
                                             }
                                         }
-                                        List<double> curvefitContourX = FitPolynomial(nonZeroCount_sorted);
+                                        List<double> curvefitContourX = FitPolynomial(nonZeroPoints_sorted);
                                         // The tip is the row where the fitted X is largest.
                                         // Because the fitted list and the point array share
                                         // indices, the Y value is read from the same position.
                                         int index = curvefitContourX.IndexOf(curvefitContourX.Max());
 
-                                        splitterLocation = new Point2D((int)(curvefitContourX[index] + currentPositionToSplit), nonZeroCount_sorted[index].Y);
+                                        splitterLocation = new Point2D((int)(curvefitContourX[index] + currentPositionToSplit), nonZeroPoints_sorted[index].Y);
                                         // A candidate is accepted only if a band of y_size fits in
                                         // the image around it and it matches a stored template
                                         // above 0.85.
-                                        flag = IsChannelinFrame(image, splitterLocation, y_size) && MatchSplitterTemplate(image, splitterLocation, cartridgeParameterType, pixel_resolution, 0.85);
-                                        if (flag)
+                                        isFound = IsChannelinFrame(image, splitterLocation, y_size) && MatchSplitterTemplate(image, splitterLocation, cartridgeParameterType, pixel_resolution, 0.85);
+                                        if (isFound)
                                         {
-                                            LCLog.Debug($"Splitter Found for Lane: {image?.ChannelInfo.Channel}; Detected Position: ({(int)curvefitContourX[index] + currentPositionToSplit}, {nonZeroCount_sorted[index].Y});" +
+                                            LCLog.Debug($"Splitter Found for Lane: {image?.ChannelInfo.Channel}; Detected Position: ({(int)curvefitContourX[index] + currentPositionToSplit}, {nonZeroPoints_sorted[index].Y});" +
                                                 $" X Position Between: ({currentPositionToSplit}, {currentPositionToSplit + maxsplitLength})");
                                             break;
                                         }
@@ -168,7 +168,7 @@ namespace BranoTro.ImageProcessing
                             }
                         }
 
-                        if (flag)
+                        if (isFound)
                         {
                             splitter.SplitterImageIndex = i;
                             splitter.SplitterPosition = splitterLocation;
@@ -294,11 +294,11 @@ namespace BranoTro.ImageProcessing
         /// Gaussian elimination with partial pivoting and returns {a, b, c}. Sx[k] holds the sum of
         /// Y^k.
         /// </summary>
-        private static double[] CurveFitting(Point[] nonzerocnt_sorted)
+        private static double[] CurveFitting(Point[] nonzeropoints_sorted)
         {
 
 
-            int n = nonzerocnt_sorted.Length; // Number of points
+            int n = nonzeropoints_sorted.Length; // Number of points
 
             double[] Sx = new double[5];
             // Calculate Sx
@@ -307,7 +307,7 @@ namespace BranoTro.ImageProcessing
                 Sx[i] = 0;
                 for (int j = 0; j < n; j++)
                 {
-                    Sx[i] += Math.Pow(nonzerocnt_sorted[j].Y, i);
+                    Sx[i] += Math.Pow(nonzeropoints_sorted[j].Y, i);
                 }
             }
 
@@ -318,7 +318,7 @@ namespace BranoTro.ImageProcessing
                 Sxy[i] = 0;
                 for (int j = 0; j < n; j++)
                 {
-                    Sxy[i] += Math.Pow(nonzerocnt_sorted[j].Y, i) * nonzerocnt_sorted[j].X;
+                    Sxy[i] += Math.Pow(nonzeropoints_sorted[j].Y, i) * nonzeropoints_sorted[j].X;
                 }
             }
 
@@ -388,19 +388,19 @@ namespace BranoTro.ImageProcessing
         /// <summary>
         /// The result has one fitted X per input point and keeps the input order.
         /// </summary>
-        private static List<double> FitPolynomial(Point[] nonzerocnt_sorted)
+        private static List<double> FitPolynomial(Point[] nonzeropoints_sorted)
         {
-            var XValues = CurveFitting(nonzerocnt_sorted);
+            var XValues = CurveFitting(nonzeropoints_sorted);
             var c = XValues[2];
             var b = XValues[1];
             var a = XValues[0];
             List<double> x1 = new List<double>();
             List<double> x2 = new List<double>();
-            for (int i = 0; i < nonzerocnt_sorted.Length; i++)
+            for (int i = 0; i < nonzeropoints_sorted.Length; i++)
             {
-                var ySquared = Math.Pow(nonzerocnt_sorted[i].Y, 2);
+                var ySquared = Math.Pow(nonzeropoints_sorted[i].Y, 2);
                 x1.Add(ySquared * c);
-                x2.Add(nonzerocnt_sorted[i].Y * b);
+                x2.Add(nonzeropoints_sorted[i].Y * b);
             }
             return Sum(x1, x2, a);
         }

@@ -33,11 +33,10 @@ namespace BranoTro.ImageProcessing
 
             // By comparing vertical profiles of two images, get vertical shift between two images by cross correlation.
             double shift = 0;
-            double min_dy = 0;
+            double best_r = 0;
             // A shift of 0 is returned both when nothing correlated and when the best r falls
-            // below min_r. Despite its name, min_dy holds that best r. With estimateMaxPosition
-            // false, the shift is an integer.
-            if (!BestCrossCorrelation(vp1, vp2, max_shift, false, out shift, out min_dy) || (min_dy < min_r))
+            // below min_r. With estimateMaxPosition false, the shift is an integer.
+            if (!BestCrossCorrelation(vp1, vp2, max_shift, false, out shift, out best_r) || (best_r < min_r))
             {
                 shift = 0;
             }
@@ -158,42 +157,41 @@ namespace BranoTro.ImageProcessing
         /// <returns>The displacement between the two images.</returns>
         public static bool BestCrossCorrelation(double[] profile1, double[] profile2, int range, bool estimateMaxPosition, out double p2_shift, out double r)
         {
-            // Despite the "min" names, these track the largest r. They start at MinValue so any
-            // computed r wins.
-            double min_r = Double.MinValue;
-            int index_of_min_r = 0;
+            // These track the largest r. max_r starts at MinValue so any computed r wins.
+            double max_r = Double.MinValue;
+            int index_of_max_r = 0;
             // The array is indexed by shift + range. Shifts that fail keep MinValue here, because
             // CrossCorrelation sets r to MinValue before returning false.
             double[] r_values = new double[range * 2 + 1];
 
             for (int i = -range; i <= range; i++)
             {
-                double tmp_min_dist;
-                if (CrossCorrelation(profile1, profile2, i, out tmp_min_dist) && (tmp_min_dist > min_r))
+                double tmp_r;
+                if (CrossCorrelation(profile1, profile2, i, out tmp_r) && (tmp_r > max_r))
                 {
                     // The strict > keeps the most negative shift when r values tie. A NaN r never
                     // compares greater, so it is never chosen.
-                    index_of_min_r = i;
-                    min_r = tmp_min_dist;
+                    index_of_max_r = i;
+                    max_r = tmp_r;
                 }
 
-                r_values[i + range] = tmp_min_dist;
+                r_values[i + range] = tmp_r;
             }
 
-            p2_shift = index_of_min_r;
+            p2_shift = index_of_max_r;
             if(estimateMaxPosition)
             {
                 // Refinement needs four samples on each side inside the search window; otherwise
                 // the integer shift stands.
-                if (index_of_min_r - 4 >= -range && index_of_min_r + 4 <= range)
+                if (index_of_max_r - 4 >= -range && index_of_max_r + 4 <= range)
                 {
                     double[] x = new double[9];
                     double[] y = new double[9];
 
                     for (int i = 0; i < 9; i++)
                     {
-                        y[i] = r_values[index_of_min_r + range - 4 + i];
-                        x[i] = (index_of_min_r - 4 + i);
+                        y[i] = r_values[index_of_max_r + range - 4 + i];
+                        x[i] = (index_of_max_r - 4 + i);
                     }
 
                     double[] poly_coef = CurveFitting.FitPolynomialWithGivenDegree(x, y, 2);
@@ -204,9 +202,9 @@ namespace BranoTro.ImageProcessing
                 }
             }
             
-            r = min_r;
+            r = max_r;
             // False only when no shift produced an r. p2_shift is then 0 and r is MinValue.
-            return (min_r != Double.MinValue);
+            return (max_r != Double.MinValue);
         }
 
         /// <summary>
@@ -311,22 +309,21 @@ namespace BranoTro.ImageProcessing
             double bottom1 = 0;
             double bottom2 = 0;
 
-            // cols counts ROI rows (YSize) and rows counts ROI columns (XSize).
-            int cols = (int)roi1.YSize;
-            int rows = (int)roi1.XSize;
+            int rows = (int)roi1.YSize;
+            int cols = (int)roi1.XSize;
             int col_start1 = (int)roi1.Origin.X;
             int row_start1 = (int)roi1.Origin.Y;
             int col_start2 = (int)roi2.Origin.X;
             int row_start2 = (int)roi2.Origin.Y;
 
-            for (int i = 0; i < cols; ++i)
+            for (int i = 0; i < rows; ++i)
             {
                 // Indices are row-major with each image's own width, so both ROIs have to lie
                 // inside their images.
                 int index1 = (i + row_start1) * image1.ImageWidth + col_start1;
                 int index2 = (i + row_start2) * image2.ImageWidth + col_start2;
 
-                for (int j = 0; j < rows; ++j)
+                for (int j = 0; j < cols; ++j)
                 {
                     // image1's depth decides the element type for both images, so both must share
                     // a pixel type.

@@ -135,15 +135,15 @@ namespace BranoTro.ImageProcessing
             }
 
             // On ties, IndexOf picks the first image with the maximum score.
-            int minGradxImgvalID = arrFocusScore.ToList().IndexOf(arrFocusScore.Max());
+            int bestFocusImgIndex = arrFocusScore.ToList().IndexOf(arrFocusScore.Max());
 
             // A peak at either end of the stack has no neighbours on one side to fit a curve
             // through. In that case the sampled focus and score are returned unchanged.
-            if (minGradxImgvalID == 0 || minGradxImgvalID == images.Count - 1)
+            if (bestFocusImgIndex == 0 || bestFocusImgIndex == images.Count - 1)
             {
                 maxXandYPos = new Point2D();
-                maxXandYPos.X = zAxis[minGradxImgvalID];
-                maxXandYPos.Y = arrFocusScore[minGradxImgvalID];
+                maxXandYPos.X = zAxis[bestFocusImgIndex];
+                maxXandYPos.Y = arrFocusScore[bestFocusImgIndex];
             }
             else
             {
@@ -153,7 +153,7 @@ namespace BranoTro.ImageProcessing
                      arrFocusScore, true, polynomial_estimate_half_range);
             }
 
-            return new HorizontalEdgePosAndFocusResult((int)arrMedianYpos[minGradxImgvalID], minGradxImgvalID,
+            return new HorizontalEdgePosAndFocusResult((int)arrMedianYpos[bestFocusImgIndex], bestFocusImgIndex,
                 maxXandYPos.X, maxXandYPos.Y);
 
         }
@@ -260,16 +260,16 @@ namespace BranoTro.ImageProcessing
                 arrFocusScore[k] += xTotal;
             }
 
-            int minGradxImgvalID = arrFocusScore.ToList().IndexOf(arrFocusScore.Max());
+            int bestFocusImgIndex = arrFocusScore.ToList().IndexOf(arrFocusScore.Max());
 
-            Point2D yPos2D = GetYPosUsingSlope(images[minGradxImgvalID], roi, best_focus_median_y_pos,
+            Point2D yPos2D = GetYPosUsingSlope(images[bestFocusImgIndex], roi, best_focus_median_y_pos,
                 is_slope_positive, min_percentile, max_percentile,
                 polynomial_estimate_half_range, y_pos_half_range, differences_half_range);
 
             // Score here is the edge slope value returned by the slope search, not the focus
             // score.
-            return new HorizontalEdgePosAndFocusResult((int)yPos2D.X, minGradxImgvalID,
-                zAxis[minGradxImgvalID], yPos2D.Y);
+            return new HorizontalEdgePosAndFocusResult((int)yPos2D.X, bestFocusImgIndex,
+                zAxis[bestFocusImgIndex], yPos2D.Y);
 
         }
     }

@@ -585,12 +585,12 @@ namespace BranoTro.ImageProcessing
         {
             LxImage meniscusMask = new LxImage();
 
-            double omegaC = 0;
-            double powerlawCoef = 1.5;
-            double thetaCorrfactor = 1;
-            double marginSize = 7;
-            double direction = 90;
-            int avgBuffersize = 27;
+            double gaborPsi = 0;
+            double gaborGamma = 1.5;
+            double gaborSigma = 1;
+            double gaborLambda = 7;
+            double gaborTheta = 90;
+            int gaborKernelSize = 27;
 
             double maxArea = 0;
             int maxContourIdx = 0;
@@ -614,7 +614,7 @@ namespace BranoTro.ImageProcessing
                 CvInvoke.Normalize(image, image, 0, 255, Emgu.CV.CvEnum.NormType.MinMax);
                 CvInvoke.ConvertScaleAbs(image, image, 1, 0);
 
-                Mat imgTextureDir = Smoothing.Texture(image, avgBuffersize, thetaCorrfactor, direction, marginSize, powerlawCoef, omegaC);
+                Mat imgTextureDir = Smoothing.Texture(image, gaborKernelSize, gaborSigma, gaborTheta, gaborLambda, gaborGamma, gaborPsi);
                 DebugDisplayImage(imgTextureDir, null, "Texture Image");
 
                 Mat bin_img = new Mat();

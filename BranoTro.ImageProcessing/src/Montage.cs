@@ -432,12 +432,12 @@ namespace BranoTro.ImageProcessing
                 transformed_images.Add(transformed_image);
 
                 // Determine the average intensity of left and right ROIs
-                Box2D roiRight = new Box2D(new Point2D(0, top), transform.LeftMergeSize, height);
-                Box2D roiLeft = new Box2D(new Point2D(transformed_image.ImageWidth - transform.RightMergeSize, top), transform.RightMergeSize, height);
+                Box2D roiLeft = new Box2D(new Point2D(0, top), transform.LeftMergeSize, height);
+                Box2D roiRight = new Box2D(new Point2D(transformed_image.ImageWidth - transform.RightMergeSize, top), transform.RightMergeSize, height);
                 ScalingCorrection scalingCorrection = new ScalingCorrection();
                 scalingCorrection.ImagingModeName = images[index].CaptureMode.Name;
-                scalingCorrection.LeftAverage = transformed_image.GetMean(roiRight);
-                scalingCorrection.RightAverage = transformed_image.GetMean(roiLeft);
+                scalingCorrection.LeftAverage = transformed_image.GetMean(roiLeft);
+                scalingCorrection.RightAverage = transformed_image.GetMean(roiRight);
                 // XLeft and XRight bound the span that ScaleImage ramps between the left and right
                 // gains. The overlap on an outer edge is excluded.
                 if (images[index].ChannelInfo.ChannelScanIndex == 1)
@@ -528,7 +528,7 @@ namespace BranoTro.ImageProcessing
             }
 
             // 5.5 Montage images
-            int current_montage_top = 0;
+            int current_montage_x = 0;
 
             for (int i = 0; i < transformed_images.Count; i++)
             {
@@ -546,12 +546,12 @@ namespace BranoTro.ImageProcessing
                 t_o.ScalingCorrections.Add(scalingCorrections[i]);
                 current_transformed_scan.ScaleImage(transformed_images[i], scalingCorrections[i].XLeft, scalingCorrections[i].XRight, scalingCorrections[i].LeftScaling, scalingCorrections[i].RightScaling);
 
-                montaged_image.CopyAndMergeOrExtendImageData(current_montage_top, 0, current_transformed_scan, 0, 0, transformed_images[i].ImageWidth, montaged_image.ImageHeight, transform.LeftMergeSize, transform.LeftExtendSize / subsample, transform.ExtendPixelValue / subsample, transform.XExclusionStart / subsample, transform.XExclusionSize / subsample, transform.ExclusionGapSize / subsample, transform.ExclusionPixelValue / subsample);
+                montaged_image.CopyAndMergeOrExtendImageData(current_montage_x, 0, current_transformed_scan, 0, 0, transformed_images[i].ImageWidth, montaged_image.ImageHeight, transform.LeftMergeSize, transform.LeftExtendSize / subsample, transform.ExtendPixelValue / subsample, transform.XExclusionStart / subsample, transform.XExclusionSize / subsample, transform.ExclusionGapSize / subsample, transform.ExclusionPixelValue / subsample);
                 // The next scan starts where this one stops contributing. That point is its width
                 // minus the right overlap and the exclusion, plus any extension and gap. For
                 // example, width 1000, right merge 80, no exclusion or extension gives an advance
                 // of 920.
-                current_montage_top += transformed_images[i].ImageWidth - (transform.RightMergeSize + transform.XExclusionSize / subsample) + transform.LeftExtendSize / subsample + transform.ExclusionGapSize / subsample;
+                current_montage_x += transformed_images[i].ImageWidth - (transform.RightMergeSize + transform.XExclusionSize / subsample) + transform.LeftExtendSize / subsample + transform.ExclusionGapSize / subsample;
             }
 
             // For accurate physical size correction

@@ -64,12 +64,12 @@ namespace BranoTro.ImageProcessing
             int mergeAreaRightWidth = parameters.HalfOverlapInPixels - delta / 2;
             // For example, with a 2000-pixel image and a 200-pixel overlap, the middle-image merge
             // width is 2000 - 200 + 60 = 1860.
-            int lastuHeight = images[0].ImageWidth - parameters.OverlapInPixels + delta;
+            int middleMergeWidth = images[0].ImageWidth - parameters.OverlapInPixels + delta;
 
             // With no exclude range both ends are -1, which gives a degenerate range at -1.
-            int AlignStart = excludeRangeX == null ? -1 : (int)(excludeRangeX.Start / parameters.Pixel_Resolution.X);
-            int AlignEnd = excludeRangeX == null ? -1 : (int)(excludeRangeX.End / parameters.Pixel_Resolution.X);
-            Range AlignmentRange = new Range(AlignStart, AlignEnd);
+            int excludeStart = excludeRangeX == null ? -1 : (int)(excludeRangeX.Start / parameters.Pixel_Resolution.X);
+            int excludeEnd = excludeRangeX == null ? -1 : (int)(excludeRangeX.End / parameters.Pixel_Resolution.X);
+            Range excludeRange = new Range(excludeStart, excludeEnd);
             Range noAlignmentRange = new Range(noAlignmentStart, noAlignmentEnd);
 
             int endChannelEnd = (int)(x_size / parameters.Pixel_Resolution.X);
@@ -83,9 +83,9 @@ namespace BranoTro.ImageProcessing
             {
                 // Images that already have a matching transform are skipped, and a zero rotation
                 // is recorded for them so that rotations stays indexed by i.
-                ImageTransform emptyTransform = ImageTransform.FindMatchedTransform(images[i], existingTransforms);
+                ImageTransform matchedTransform = ImageTransform.FindMatchedTransform(images[i], existingTransforms);
 
-                if (emptyTransform != null) { rotations.Add(0); continue; }
+                if (matchedTransform != null) { rotations.Add(0); continue; }
 
                 // i counts processed order and indexes rotations, while indexID picks the image.
                 // Keep these two apart.
@@ -130,7 +130,7 @@ namespace BranoTro.ImageProcessing
                     else
                     {
                         roi_merged = new Box2D(new Point2D(mergeAreaRightWidth, parameters.UpChannel),
-                        lastuHeight, parameters.ChannelHeight);
+                        middleMergeWidth, parameters.ChannelHeight);
                     }
 
                     shiftAreaRightBox = new Box2D(new Point2D(images[indexID].ImageWidth - parameters.OverlapInPixels, parameters.UpChannel),
@@ -147,9 +147,9 @@ namespace BranoTro.ImageProcessing
                     // The exclude range is converted into this image's local x. Adding
                     // HalfOverlapInPixels accounts for the half overlap that was trimmed from the
                     // left.
-                    if (currentImageXRange.Overlap(AlignmentRange))
+                    if (currentImageXRange.Overlap(excludeRange))
                     {
-                        currentImageRange = new Range(AlignmentRange.Start - tx + parameters.HalfOverlapInPixels, AlignmentRange.End - tx + parameters.HalfOverlapInPixels);
+                        currentImageRange = new Range(excludeRange.Start - tx + parameters.HalfOverlapInPixels, excludeRange.End - tx + parameters.HalfOverlapInPixels);
 
                         // Only one clamp side is applied. When the range lies fully inside the
                         // image, the rotation patch is instead narrowed to the margin left of the
@@ -271,9 +271,9 @@ namespace BranoTro.ImageProcessing
                     // There are three cases. The exclude range can cover the image's right end,
                     // its left start, or lie wholly inside it. Merging is turned off on the side
                     // that is excluded.
-                    if (AlignmentRange.Start < currentImageXRange.End && currentImageXRange.End < AlignmentRange.End)
+                    if (excludeRange.Start < currentImageXRange.End && currentImageXRange.End < excludeRange.End)
                     {
-                        XExclusionStart = (int)(AlignmentRange.Start - tx);
+                        XExclusionStart = (int)(excludeRange.Start - tx);
                         XExclusionSize = (int)roi_merged.XSize - delta / 2 - XExclusionStart;
                         // leftMergeSize is never changed from 0, so ExclusionGapSize is always 0
                         // here.
@@ -281,18 +281,18 @@ namespace BranoTro.ImageProcessing
                         leftMerge = delta / 2;
                         rightMerge = 0;
                     }
-                    else if (AlignmentRange.Start < currentImageXRange.Start && currentImageXRange.Start < AlignmentRange.End)
+                    else if (excludeRange.Start < currentImageXRange.Start && currentImageXRange.Start < excludeRange.End)
                     {
                         XExclusionStart = 0;
-                        XExclusionSize = (int)(AlignmentRange.End - tx) + delta / 2;
+                        XExclusionSize = (int)(excludeRange.End - tx) + delta / 2;
                         ExclusionGapSize = leftMergeSize / 2;
                         leftMerge = 0;
                         rightMerge = delta / 2;
                     }
-                    else if (currentImageXRange.Start < AlignmentRange.Start && AlignmentRange.End < currentImageXRange.End)
+                    else if (currentImageXRange.Start < excludeRange.Start && excludeRange.End < currentImageXRange.End)
                     {
-                        XExclusionStart = (int)(AlignmentRange.Start - tx);
-                        XExclusionSize = (int)(AlignmentRange.End - AlignmentRange.Start);
+                        XExclusionStart = (int)(excludeRange.Start - tx);
+                        XExclusionSize = (int)(excludeRange.End - excludeRange.Start);
                         ExclusionGapSize = leftMergeSize;
                         leftMerge = delta / 2;
                         rightMerge = delta / 2;
@@ -336,7 +336,7 @@ namespace BranoTro.ImageProcessing
             double minSplitterPosition = double.MaxValue;
             double minChannelEndPosition = double.MaxValue;
             double maxChannelEndPosition = double.MinValue;
-            double minYPosition = 0;
+            double lastImageLeftPos = 0;
           
 
             foreach (ImageTransform imageTransform in imageTransforms)
@@ -372,7 +372,7 @@ namespace BranoTro.ImageProcessing
 
                     // Only the last-seen end image's left ROI edge is kept, so with several
                     // channels this value comes from the final one in the list.
-                    minYPosition = (montageImageTransform.ROI.Origin.X + montageImageTransform.LeftMergeSize);
+                    lastImageLeftPos = (montageImageTransform.ROI.Origin.X + montageImageTransform.LeftMergeSize);
                 }
                 
             }
@@ -394,23 +394,23 @@ namespace BranoTro.ImageProcessing
                 adjSplitterPos = -displayRangeMinXPos;
             }
 
-            double adjYPos = 0;
+            double adjChannelEndPos = 0;
 
             if (displayRangeMaxXPos > 0)
             {
-                adjYPos = Math.Min(imageWidth - maxChannelEndPosition, displayRangeMaxXPos);
+                adjChannelEndPos = Math.Min(imageWidth - maxChannelEndPosition, displayRangeMaxXPos);
             }
             else
             {
                 // The end is cropped only while the cropped end stays right of the last image's
                 // left edge. Otherwise it is left as is.
-                if (minChannelEndPosition + displayRangeMaxXPos > minYPosition)
+                if (minChannelEndPosition + displayRangeMaxXPos > lastImageLeftPos)
                 {
-                    adjYPos = displayRangeMaxXPos;
+                    adjChannelEndPos = displayRangeMaxXPos;
                 }
                 else
                 {
-                    adjYPos = 0;
+                    adjChannelEndPos = 0;
                 }
             }
             foreach (int channel in alignedChannels)
@@ -426,7 +426,7 @@ namespace BranoTro.ImageProcessing
                     }
                     else if (imageTransform.ScanIndex == imageTransform.NumberOfScansPerChannel && imageTransform.Channel == channel)
                     {
-                        double newRightPos = (imageWidth - (montageImageTransform.ChannelEndPosition + adjYPos));
+                        double newRightPos = (imageWidth - (montageImageTransform.ChannelEndPosition + adjChannelEndPos));
                         montageImageTransform.AdjustRightSideROI(newRightPos);
                     }
                 }

@@ -29,20 +29,20 @@ namespace BranoTro.ImageProcessing
             // Reading from one copy and writing to the other keeps already-eroded pixels from
             // feeding later windows. The border of halfKernalSize pixels keeps its original
             // values.
-            LxImage image_out = image.Copy(true);
+            LxImage image_in = image.Copy(true);
             LxImage image_ret = image.Copy(true);
 
             int halfKernalSize = kernel_size / 2;
             int left = halfKernalSize;
             int top = halfKernalSize;
-            int right = image_out.ImageWidth - halfKernalSize - 1;
-            int bottom = image_out.ImageHeight - halfKernalSize - 1;
+            int right = image_in.ImageWidth - halfKernalSize - 1;
+            int bottom = image_in.ImageHeight - halfKernalSize - 1;
 
             int[] window = new int[kernel_size * kernel_size];
 
             if (image.PixelByteDepth == 1)
             {
-                byte[] in_image = (byte[])image_out.ImageData;
+                byte[] in_image = (byte[])image_in.ImageData;
                 byte[] out_image = (byte[])image_ret.ImageData;
 
                 for (int r = top; r <= bottom; r++)
@@ -56,7 +56,7 @@ namespace BranoTro.ImageProcessing
                         // c) the window covers rows r-1..r+1 and columns c-1..c+1.
                         for (int x = -halfKernalSize; x <= halfKernalSize; x++)
                         {
-                            int inImageIndex = c - halfKernalSize + (r + x) * image_out.ImageWidth;
+                            int inImageIndex = c - halfKernalSize + (r + x) * image_in.ImageWidth;
 
                             for (int y = -halfKernalSize; y <= halfKernalSize; y++)
                             {
@@ -74,19 +74,19 @@ namespace BranoTro.ImageProcessing
             }
             else
             {
-                ushort[] in_image = (ushort[])image_out.ImageData;
+                ushort[] in_image = (ushort[])image_in.ImageData;
                 ushort[] out_image = (ushort[])image_ret.ImageData;
 
                 for (int r = top; r <= bottom; r++)
                 {
-                    int retImageIndex = r * image_out.ImageWidth + left;
+                    int retImageIndex = r * image_in.ImageWidth + left;
 
                     for (int c = left; c <= right; c++)
                     {
                         int wi = 0;
                         for (int x = -halfKernalSize; x <= halfKernalSize; x++)
                         {
-                            int inImageIndex = c - halfKernalSize + (r + x) * image_out.ImageWidth;
+                            int inImageIndex = c - halfKernalSize + (r + x) * image_in.ImageWidth;
 
                             for (int y = -halfKernalSize; y <= halfKernalSize; y++)
                             {

@@ -62,19 +62,19 @@ namespace BranoTro.ImageProcessing
 
                 Emgu.CV.Mat templMatrix = LxImage.LxImageToCvImage(templateImage);
 
-                double t1 = 0, t2 = 0;
-                System.Drawing.Point p1 = new System.Drawing.Point();
-                System.Drawing.Point p2 = new System.Drawing.Point();
+                double minVal = 0, maxVal = 0;
+                System.Drawing.Point maxLoc = new System.Drawing.Point();
+                System.Drawing.Point minLoc = new System.Drawing.Point();
 
                 Emgu.CV.Mat matchResult = new Emgu.CV.Mat();
                 Emgu.CV.CvInvoke.MatchTemplate(imageMatrix, templMatrix, matchResult,
                     Emgu.CV.CvEnum.TemplateMatchingType.CcoeffNormed);
-                // The out parameters are min value, max value, min location, max location, so p1
-                // receives the best location and t2 the best score. With CcoeffNormed the score
+                // The out parameters are min value, max value, min location, max location, so maxLoc
+                // receives the best location and maxVal the best score. With CcoeffNormed the score
                 // lies in [-1, 1], and a higher value means a better match.
-                Emgu.CV.CvInvoke.MinMaxLoc(matchResult, ref t1, ref t2, ref p2, ref p1);
+                Emgu.CV.CvInvoke.MinMaxLoc(matchResult, ref minVal, ref maxVal, ref minLoc, ref maxLoc);
 
-                if (t2 > maxMatch)
+                if (maxVal > maxMatch)
                 {
                     // The reference position is scaled by the same ratios as the template, so the
                     // offset stays in image pixels. Example: a reference point at (10, 20) with
@@ -83,11 +83,11 @@ namespace BranoTro.ImageProcessing
                         imageTemplates.ReferencePositions[iTemplate].X * xRatio,
                         imageTemplates.ReferencePositions[iTemplate].Y * yRatio);
 
-                    maxMatch = t2;                   
+                    maxMatch = maxVal;                   
                     // MinMaxLoc gives the template's top-left corner; adding the reference
                     // position turns it into the location of the reference point inside the image.
-                    matchLocation.X = p1.X + referencePosition.X;
-                    matchLocation.Y = p1.Y + referencePosition.Y;
+                    matchLocation.X = maxLoc.X + referencePosition.X;
+                    matchLocation.Y = maxLoc.Y + referencePosition.Y;
                 }
             }
             matchingScore = maxMatch;
@@ -121,18 +121,18 @@ namespace BranoTro.ImageProcessing
             Emgu.CV.Mat imageMatrix = LxImage.LxImageToCvImage(image);
             Emgu.CV.Mat templMatrix = LxImage.LxImageToCvImage(templateImage);
 
-            double t1 = 0, t2 = 0;
-            System.Drawing.Point p1 = new System.Drawing.Point();
-            System.Drawing.Point p2 = new System.Drawing.Point();
+            double minVal = 0, maxVal = 0;
+            System.Drawing.Point maxLoc = new System.Drawing.Point();
+            System.Drawing.Point minLoc = new System.Drawing.Point();
 
             Emgu.CV.Mat matchResult = new Emgu.CV.Mat();
             Emgu.CV.CvInvoke.MatchTemplate(imageMatrix, templMatrix, matchResult,
                 Emgu.CV.CvEnum.TemplateMatchingType.CcoeffNormed);
-            Emgu.CV.CvInvoke.MinMaxLoc(matchResult, ref t1, ref t2, ref p2, ref p1);
+            Emgu.CV.CvInvoke.MinMaxLoc(matchResult, ref minVal, ref maxVal, ref minLoc, ref maxLoc);
 
-            matchingScore = t2;
+            matchingScore = maxVal;
             // This is the top-left corner of the best match, with no reference offset added.
-            return new Point2D(p1.X, p1.Y);
+            return new Point2D(maxLoc.X, maxLoc.Y);
         }
 
         /// <summary>
