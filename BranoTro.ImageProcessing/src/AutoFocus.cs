@@ -726,7 +726,7 @@ namespace BranoTro.ImageProcessing
                     {
                         // The subtraction is done in double so it can go negative. It is then
                         // clamped to the ushort range 0..65535.
-                        var d = (double)(c_data[j] - (median_k * t_data[j] + median_offset));
+                        var d = c_data[j] - (median_k * t_data[j] + median_offset);
                         if (d < 0)
                             c_data[j] = 0;
                         else if (d > 65535)
