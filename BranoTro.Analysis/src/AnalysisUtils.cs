@@ -483,10 +483,10 @@ namespace BranoTro.Analysis
             // Peaks are only kept if they are no taller than the highest level outside the range.
             // They must also reach 40% of that level plus the in-range minimum.
             double max_thresh_for_peaks = Math.Max(densityArrayTop.Max(), densityArrayBottom.Max());
-            double min_from_cont = densityArray.Min();
+            double min_in_range = densityArray.Min();
 
             //calculate thresholds for peaks
-            double min_thresh_for_peaks = (min_from_cont + max_thresh_for_peaks) * 2d / 5d;
+            double min_thresh_for_peaks = (min_in_range + max_thresh_for_peaks) * 2d / 5d;
 
             // Filter out peaks with heigh less than min threshold or more than max thresold
             peaks = peaks.Where(x => x.Y >= min_thresh_for_peaks && x.Y <= max_thresh_for_peaks).ToList();
@@ -534,10 +534,10 @@ namespace BranoTro.Analysis
                 // The profile value at each anchor is scaled by the lower outside-range maximum
                 // divided by the background height there. This scaling uses the background image,
                 // not the profile.
-                double bkgd_difference = Math.Min(densityArrayTop.Max(), densityArrayBottom.Max()) / boundary_densityPeaks[i].Y;
+                double bkgd_scale = Math.Min(densityArrayTop.Max(), densityArrayBottom.Max()) / boundary_densityPeaks[i].Y;
                 // Peak X is relative to the range, so start_row is added to index the full
                 // profile.
-                y_peak_profile[i] = profile[(int)(start_row + boundary_densityPeaks[i].X)] * bkgd_difference;
+                y_peak_profile[i] = profile[(int)(start_row + boundary_densityPeaks[i].X)] * bkgd_scale;
                 x_peak_profile[i] = start_row + boundary_densityPeaks[i].X;
                 interpolation_positions.Add(start_row + (int)boundary_densityPeaks[i].X);
             }

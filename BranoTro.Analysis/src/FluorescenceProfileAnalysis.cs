@@ -101,7 +101,7 @@ namespace BranoTro.Analysis
             if (raw_sample_imgs == null || (!raw_sample_imgs.Any()))
             { throw new NullReferenceException(BranoTroStrings.ERROR_NoProfileAnalysisData); }
 
-            int sample_img_id = 1; //Index with the original source increasing by 1. 
+            int subsample = 1;
             List<int> channel_scans = raw_sample_imgs.Select(x => x.ChannelInfo.ChannelScanIndex).Distinct().OrderBy(x => x).ToList(); //Get unique channel scan index
             // With two or more distinct scan indices the second one is used to find the menisci,
             // otherwise the only one. Its value is then matched against CartridgeScanIndex, not
@@ -112,7 +112,7 @@ namespace BranoTro.Analysis
             Meniscus lead_meniscus = null;
             Meniscus trail_meniscus = null;
 
-            string bkgrnd_filename = "";
+            string warning_message = "";
             double min_matching_score = 0.75;
 
             AnalysisParameterDouble min_crstlk_factor_param = (AnalysisParameterDouble)AnalysisParameter.FindParameter(analysisParameters, ed.CartridgeDefinition.CartridgeParameterType, "MinCrossTalkFactor");
@@ -163,7 +163,7 @@ namespace BranoTro.Analysis
                 List<LxImage> metadataMontageUnFiltered = Montage.MontageChannelImagesForEachImagingMode(sample_metadata_images, ed.CartridgeDefinition.SeparationChannels[0].SeparationChannel.XSize,
                                                                                                              ed.CartridgeDefinition.SeparationChannels[0].SeparationChannel.YSize, ed.CartridgeDefinition.SeparationChannels[0].SplitterLength,
                                                                                                              ed.CartridgeDefinition.CartridgeParameterType, ed.ImageTransforms.ToList(),
-                                                                                                             sample_img_id, out outXform);
+                                                                                                             subsample, out outXform);
                 TotalProgress += (0.1 * progressPerSample);
                 LxImage montageImage = metadataMontageUnFiltered[0];
                 // These menisci come from the levitation scan and are passed later as seeds for
@@ -185,14 +185,14 @@ namespace BranoTro.Analysis
                 Point2D[] TotalProfile = GetTotalProfile(display_imgs[j], profile_calculation_range_mm_param.Value, curve_smoothing_mergewindow_mm_param.Value);
                 // Crosstalk values are attached to every mode except the one flagged as possibly
                 // carrying crosstalk. If no stain is flagged, every profile gets them.
-                Tuple<double, double> lc_values = (display_imgs[j].CaptureMode.Name != imaging_mode_with_crstlk ? crstlk_values : null);
-                ProfileResult result = new ProfileResult(TotalProfile, display_imgs[j].CaptureMode.Name, display_imgs[j].ChannelInfo.DyeName, ed.CartridgeDefinition.CartridgeParameterType, sample.SplitValue, lc_values);
+                Tuple<double, double> xtalk_correction = (display_imgs[j].CaptureMode.Name != imaging_mode_with_crstlk ? crstlk_values : null);
+                ProfileResult result = new ProfileResult(TotalProfile, display_imgs[j].CaptureMode.Name, display_imgs[j].ChannelInfo.DyeName, ed.CartridgeDefinition.CartridgeParameterType, sample.SplitValue, xtalk_correction);
                 profileResults.Add(result);
                 // Each display image adds 5% of the sample's progress share.
                 TotalProgress += (0.05 * progressPerSample);
             }
             display_imgs = AutoContrastAndSubsampleResultImage(display_imgs, autocontrast_yrange_mm_param.Value);
-            FluorescenceProfileSampleResult resultSample = new FluorescenceProfileSampleResult(AnalysisType.Profile, ed.CartridgeDefinition.CartridgeParameterType, sample.Name, sample.Channel, sample.AgentConcentration, sample.SplitValue, profileResults, display_imgs, bkgrnd_filename);
+            FluorescenceProfileSampleResult resultSample = new FluorescenceProfileSampleResult(AnalysisType.Profile, ed.CartridgeDefinition.CartridgeParameterType, sample.Name, sample.Channel, sample.AgentConcentration, sample.SplitValue, profileResults, display_imgs, warning_message);
             #endregion
 
             // Raw pixel data is dropped once the sample is done to bound memory. A later pass
@@ -238,8 +238,8 @@ namespace BranoTro.Analysis
             // Continuing the example: the kernel rises from 0 over rows 50 to 150, stays at 1 up
             // to 450, and falls back to 0 by 550.
             int taper_plateau_start_pos = start_y + smoothingWindowPixels;
-            int taper_end_pos = end_y - smoothingWindowPixels;
-            int taper_plateau_end_pos = end_y + smoothingWindowPixels;
+            int taper_plateau_end_pos = end_y - smoothingWindowPixels;
+            int taper_end_pos = end_y + smoothingWindowPixels;
 
             // Kernel indices are written directly, so start_y minus the window must be at least 0.
             // End_y plus the window must not exceed the profile length.
@@ -251,14 +251,14 @@ namespace BranoTro.Analysis
                 // At the left taper this yields 0, 0.02, 0.04, and so on, for a 100-pixel ramp.
                 filtering_kernel[k] = ((float)(k - taper_start_pos) / (float)(taper_plateau_start_pos - taper_start_pos));
             }
-            for (int k = taper_plateau_start_pos; k < taper_end_pos; k++)
+            for (int k = taper_plateau_start_pos; k < taper_plateau_end_pos; k++)
             {
                 filtering_kernel[k] = 1.0f;
             }
             //Adjust for a linear fall in the falling half of the kernel
-            for (int k = taper_end_pos; k < taper_plateau_end_pos; k++)
+            for (int k = taper_plateau_end_pos; k < taper_end_pos; k++)
             {
-                filtering_kernel[k] = 1.0f - ((float)(k - taper_end_pos) / (float)(taper_plateau_end_pos - taper_end_pos));
+                filtering_kernel[k] = 1.0f - ((float)(k - taper_plateau_end_pos) / (float)(taper_end_pos - taper_plateau_end_pos));
             }
 
             for (int i = 0; i < totalprofile.Length; i++)
@@ -267,9 +267,9 @@ namespace BranoTro.Analysis
                 // Example: with a height of 1000 and 0.01 mm per pixel, row 0 maps to -5 mm and
                 // row 500 to 0.
                 result[i].X = (i - montage_image.ImageHeight / 2) * montage_image.CaptureMode.PixelResolution.Y;
-                // Row taper_plateau_end_pos itself is kept, but its kernel value was never set, so
+                // Row taper_end_pos itself is kept, but its kernel value was never set, so
                 // it stays 0.
-                if (i < taper_start_pos || i > taper_plateau_end_pos)
+                if (i < taper_start_pos || i > taper_end_pos)
                 {
                     result[i].Y = 0.0f;
                 }
@@ -287,7 +287,7 @@ namespace BranoTro.Analysis
         {
             Box2D displayROI = null;
             int lead_meniscus_location = 0, trailMeniscusLocation;
-            int sample_img_id = 1; //Index with the original source increasing by 1. 
+            int subsample = 1;
             int left_vicinity_limit = 100;
             // The bubble height is converted using the first image's resolution. All images of the
             // sample are assumed to share it.
@@ -326,14 +326,14 @@ namespace BranoTro.Analysis
             last_full_channel_scan_fluoro_imgs = CrossTalk.EstimateAndRemoveCrossTalk(last_full_channel_scan_fluoro_imgs, imaging_mode_with_crstlk, min_crstlk_factor, min_corr_crstlk, out crstlk_values);
             TotalProgress += (0.05 * progress_per_sample);
             List<ImageTransform> outXform;
-            List<LxImage> MagicMontage = Montage.MontageChannelImagesForEachImagingMode(last_full_channel_scan_fluoro_imgs, ed.CartridgeDefinition.SeparationChannels[0].SeparationChannel.XSize,
+            List<LxImage> montages = Montage.MontageChannelImagesForEachImagingMode(last_full_channel_scan_fluoro_imgs, ed.CartridgeDefinition.SeparationChannels[0].SeparationChannel.XSize,
                                                                                            ed.CartridgeDefinition.SeparationChannels[0].SeparationChannel.YSize, ed.CartridgeDefinition.SeparationChannels[0].SplitterLength,
                                                                                            ed.CartridgeDefinition.CartridgeParameterType, ed.ImageTransforms.ToList(),
-                                                                                           sample_img_id, out outXform);
+                                                                                           subsample, out outXform);
             TotalProgress += (0.1 * progress_per_sample);
             // The metadata-mode montage serves only to locate the menisci. It is not part of the
             // returned images.
-            LxImage montage_image_w_ill_on = MagicMontage.Find(x => x.CaptureMode.Name == ImagingModeName.Metadata);
+            LxImage montage_image_w_ill_on = montages.Find(x => x.CaptureMode.Name == ImagingModeName.Metadata);
             // The flag false refines the earlier levitation meniscus rather than searching from
             // scratch. A null result falls back below.
             Meniscus refined_lead_meniscus = Meniscus.FindLevitationLeadMeniscusFromMontage(montage_image_w_ill_on, ed.CartridgeDefinition, min_matching_score, lead_meniscus, false);
@@ -357,7 +357,7 @@ namespace BranoTro.Analysis
             {
                 // The bubble search covers only the left third, starting left_vicinity_limit
                 // pixels in. The offset is added back to get image coordinates.
-                Bubble bubble = Bubble.FindBubble(montage_image_w_ill_on.ImageFromROI(0, 0, montage_image_w_ill_on.ImageWidth / 3, montage_image_w_ill_on.ImageHeight), left_vicinity_limit, min_bubble_height_pixels, sample_img_id, 0, 255, ThresholdType.Triangle);
+                Bubble bubble = Bubble.FindBubble(montage_image_w_ill_on.ImageFromROI(0, 0, montage_image_w_ill_on.ImageWidth / 3, montage_image_w_ill_on.ImageHeight), left_vicinity_limit, min_bubble_height_pixels, subsample, 0, 255, ThresholdType.Triangle);
                 if (bubble.IsBubbleFound)
                 {
                     lead_meniscus_location = left_vicinity_limit + (int)(bubble.BubbleLocation.Origin.X + bubble.BubbleLocation.XSize);
@@ -388,7 +388,7 @@ namespace BranoTro.Analysis
                 int right_vicinity_limit = montage_image_w_ill_on.ImageWidth - (montage_image_w_ill_on.ImageWidth / 3);
                 // The right-hand search covers the last third. The bubble's left edge plus that
                 // third's offset gives the absolute trailing position.
-                Bubble bubble = Bubble.FindBubble(montage_image_w_ill_on.ImageFromROI(right_vicinity_limit, 0, montage_image_w_ill_on.ImageWidth / 3, montage_image_w_ill_on.ImageHeight), 0, min_bubble_height_pixels, sample_img_id, 0, 255, ThresholdType.Triangle);
+                Bubble bubble = Bubble.FindBubble(montage_image_w_ill_on.ImageFromROI(right_vicinity_limit, 0, montage_image_w_ill_on.ImageWidth / 3, montage_image_w_ill_on.ImageHeight), 0, min_bubble_height_pixels, subsample, 0, 255, ThresholdType.Triangle);
                 if (bubble.IsBubbleFound)
                 {
                     trailMeniscusLocation = (right_vicinity_limit + (int)bubble.BubbleLocation.Origin.X) - lead_meniscus_location;
@@ -406,11 +406,11 @@ namespace BranoTro.Analysis
             // boundaries.
             displayROI = new Box2D(new Point2D(lead_meniscus_location, 0), trailMeniscusLocation, montage_image_w_ill_on.ImageHeight);
 
-            //Extract LeadMeniscus and TrailMeniscus for each image in MagicMontage and each imaging mode (where Incandescent is Metadata)
+            //Extract LeadMeniscus and TrailMeniscus for each image in montages and each imaging mode (where Incandescent is Metadata)
             List<LxImage> selected_ss_imgs = new List<LxImage>();
             // Only fluorescence montages are cropped, ordered DartClassic, then Multifluor, then
             // all others. This sets the order of the profiles and display images.
-            foreach (LxImage img in MagicMontage.Where(x => x.CaptureMode.IsFluorescence).ToList().OrderBy(x => AnalysisOrder(x.CaptureMode.Name)).ToList())
+            foreach (LxImage img in montages.Where(x => x.CaptureMode.IsFluorescence).ToList().OrderBy(x => AnalysisOrder(x.CaptureMode.Name)).ToList())
             {
                 LxImage xcut = img.ImageFromROI((int)displayROI.Origin.X, 0, (int)displayROI.XSize, img.ImageHeight);
                 selected_ss_imgs.Add(xcut);
@@ -437,8 +437,8 @@ namespace BranoTro.Analysis
                 if (img != null)
                 {
                     // Contrast limits depend on the imaging mode, so Name must have a value here.
-                    var lxModeLUT = LxImage.GetAutoContrastMinMax(img.CaptureMode.Name);
-                    img = img.AutoContrast(out Common.Range _, lxModeLUT.Start, lxModeLUT.End, YRange);
+                    var autocontrast_range = LxImage.GetAutoContrastMinMax(img.CaptureMode.Name);
+                    img = img.AutoContrast(out Common.Range _, autocontrast_range.Start, autocontrast_range.End, YRange);
 
                     ss_images.Add(img);
                 }

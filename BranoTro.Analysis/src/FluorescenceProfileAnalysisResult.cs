@@ -148,14 +148,14 @@ namespace BranoTro.Analysis
             AnalysisParameterRange separationFactorSplitLineRange = (AnalysisParameterRange)AnalysisParameter.FindParameter(FractionationAnalysis.AnalysisParameters,
                 CartridgeParameterType, "SeparationFactorSplitLineRange");
 
-            AnalysisParameterDouble promProminentPeakFactor = (AnalysisParameterDouble)AnalysisParameter.FindParameter(
+            AnalysisParameterDouble prominentPeakFactor = (AnalysisParameterDouble)AnalysisParameter.FindParameter(
                 FluorescenceProfileAnalysis.AnalysisParameters, CartridgeParameterType, "ProminentPeakFactor");
 
             AnalysisUtils.GetFractions(splitline, rawDensityProfile, separationFactorSplitLineRange.Value,
-                out var topFraction, out var bottomFraction, out var pFraction);
+                out var topFraction, out var bottomFraction, out var separationFactor);
 
 
-            AnalysisUtils.GetPeaksAndPeaksFWHM(splitline, rawDensityProfile, promProminentPeakFactor.Value,
+            AnalysisUtils.GetPeaksAndPeaksFWHM(splitline, rawDensityProfile, prominentPeakFactor.Value,
                 out var topPeakLocation, out var bottomPeakLocation, out var topPeakFWHM, out var bottomPeakFWHM);
 
             List<Tuple<string, string>> results = new List<Tuple<string, string>>
@@ -223,12 +223,12 @@ namespace BranoTro.Analysis
                 // so the two run in opposite directions.
                 var p = NormalizedDensityInSplitlineCoord( density_profile, false);                
 
-                var ix = new double[density_profile.Length];
+                var profile_values = new double[density_profile.Length];
 
-                for (var n = 0; n < ix.Length; n++)
-                    ix[n] = p[n].Y;
+                for (var n = 0; n < profile_values.Length; n++)
+                    profile_values[n] = p[n].Y;
 
-                profiles.Add(ix);
+                profiles.Add(profile_values);
             }
 
             return profiles;
@@ -410,10 +410,10 @@ namespace BranoTro.Analysis
         public bool GetPeaksAndPeaksFWHM(double splitlineValue,
             string cartridgeParameterType, out Point2D topPeakLocation, out Point2D bottomPeakLocation, out double topPeakFWHM, out double bottomPeakFWHM)
         {
-            AnalysisParameterDouble promProminentPeakFactor = (AnalysisParameterDouble)AnalysisParameter.FindParameter(
+            AnalysisParameterDouble prominentPeakFactor = (AnalysisParameterDouble)AnalysisParameter.FindParameter(
                 FluorescenceProfileAnalysis.AnalysisParameters,  cartridgeParameterType, "ProminentPeakFactor");
 
-            return AnalysisUtils.GetPeaksAndPeaksFWHM(splitlineValue, RawTotalProfile, promProminentPeakFactor.Value,
+            return AnalysisUtils.GetPeaksAndPeaksFWHM(splitlineValue, RawTotalProfile, prominentPeakFactor.Value,
                 out topPeakLocation, out bottomPeakLocation, out topPeakFWHM, out bottomPeakFWHM);
         }
     }

@@ -155,13 +155,13 @@ namespace BranoTro.Analysis
             }
 
             // Variables to find levitation meniscus from 2nd scan
-            int processed_fullchannel_img_idx = 1;
+            int subsample = 1;
             int levitation_scan_idx = 2;
-            double sample_startX_search_range_factor = 0.75;
-            double sample_startX_subsequent_frame_search_range_factor = 0.5;
-            int background_median_filter_size = 20; // in pixels
+            double min_matching_score = 0.75;
+            double subsequent_min_matching_score = 0.5;
+            int background_outlier_threshold = 20;
             int background_avg_filter_size = 5;
-            bool debug_display_smooth = false;
+            bool is_outlier_bright = false;
 
             // Load Analysis parameters
             string cartridge_parameter_type = experimentData.CartridgeDefinition.CartridgeParameterType;
@@ -170,7 +170,7 @@ namespace BranoTro.Analysis
             string analysis_alert_msg = "";
             AnalysisParameterDouble num_darkframes = (AnalysisParameterDouble)AnalysisParameter.FindParameter(analysisParameters, cartridge_parameter_type, "NumberOfDarkArtifactImageThreshold");
             AnalysisParameterDouble min_bubble_height_mm = (AnalysisParameterDouble)AnalysisParameter.FindParameter(analysisParameters, cartridge_parameter_type, "MinimumBubbleHeightInMM");
-            bool dark_image_warning = false;
+            bool bubble_free_frame_found = false;
             List<Bubble> bubbles_per_darkframe = new();
 
             // Keep names for images in list
@@ -196,7 +196,7 @@ namespace BranoTro.Analysis
             }
 
             // Step #1: find droplet sample flow early meniscus 
-            Meniscus levitationLeadMeniscus = BranoTro.ImageProcessing.Meniscus.FindLevitationLeadMeniscusFromMontage(levitation_img, experimentData.CartridgeDefinition, sample_startX_search_range_factor, null);
+            Meniscus levitationLeadMeniscus = BranoTro.ImageProcessing.Meniscus.FindLevitationLeadMeniscusFromMontage(levitation_img, experimentData.CartridgeDefinition, min_matching_score, null);
 
             // Progress budget per sample: 0.05 + 0.05 for the levitation menisci, 0.4 spread
             // across flow frames, 0.1 each for three flow menisci, background, and profile. The
@@ -204,7 +204,7 @@ namespace BranoTro.Analysis
             TotalProgress += 0.05 * progressPerSample;
 
             // Step #2: find droplet sample flow trail meniscus 
-            Meniscus levitationTrailMeniscus = BranoTro.ImageProcessing.Meniscus.FindLevitationTrailMeniscusFromMontage(levitation_img, experimentData.CartridgeDefinition, sample_startX_search_range_factor, null);
+            Meniscus levitationTrailMeniscus = BranoTro.ImageProcessing.Meniscus.FindLevitationTrailMeniscusFromMontage(levitation_img, experimentData.CartridgeDefinition, min_matching_score, null);
 
             TotalProgress += 0.05 * progressPerSample;
 
@@ -214,22 +214,22 @@ namespace BranoTro.Analysis
             // Step #3: extract 5th scan images
             double progress_per_flow_image = 0.4 * progressPerSample / raw_sample_flow_images.Count;
             ImageTransform channel_transform = null;
-            foreach (LxImage processed_sample_img in raw_sample_flow_images)
+            foreach (LxImage raw_sample_flow_img in raw_sample_flow_images)
             {
-                if (processed_sample_img.ImageData == null)
+                if (raw_sample_flow_img.ImageData == null)
                 {
                     // Attempt to load the missing image
-                    if (!processed_sample_img.RetrieveImageData(experimentData.ExperimentFullPathFolderName, processed_sample_img.ImageFilename))
+                    if (!raw_sample_flow_img.RetrieveImageData(experimentData.ExperimentFullPathFolderName, raw_sample_flow_img.ImageFilename))
                     {
-                        throw new Exception(string.Format(BranoTroStrings.MissingImageForAnalysis, processed_sample_img.ImageFilename));
+                        throw new Exception(string.Format(BranoTroStrings.MissingImageForAnalysis, raw_sample_flow_img.ImageFilename));
                     }
                 }
                 // Getting the separation channels and cropping only the one for this sample
-                List<LxImage> processed_sample_img_frame = new() { processed_sample_img };
+                List<LxImage> raw_sample_flow_img_frame = new() { raw_sample_flow_img };
 
                 // Crops the channel for this sample from each 5th scan frame using the first
                 // separation channel's geometry. Only the first returned image is kept.
-                sample_flow_images.Add(BranoTro.ImageProcessing.Montage.ExtractChannelFixedPositionImagesForEachImagingMode(processed_sample_img_frame, experimentData.CartridgeDefinition.SeparationChannels[0].SeparationChannel.YSize, experimentData.CartridgeDefinition.SeparationChannels[0].SplitterLength, cartridge_parameter_type, experimentData.ImageTransforms.ToList(), processed_fullchannel_img_idx, false, ref bkgd_img_cropped_from_xy, ref channel_transform, false).First());
+                sample_flow_images.Add(BranoTro.ImageProcessing.Montage.ExtractChannelFixedPositionImagesForEachImagingMode(raw_sample_flow_img_frame, experimentData.CartridgeDefinition.SeparationChannels[0].SeparationChannel.YSize, experimentData.CartridgeDefinition.SeparationChannels[0].SplitterLength, cartridge_parameter_type, experimentData.ImageTransforms.ToList(), subsample, false, ref bkgd_img_cropped_from_xy, ref channel_transform, false).First());
 
                 TotalProgress += progress_per_flow_image;
             }
@@ -239,13 +239,13 @@ namespace BranoTro.Analysis
             double flow_distance_per_sec_mm = experimentData.CartridgeDefinition.GetFlowDistancePerSec(); // generates mm per sec
             AnalysisParameterDouble sampleflow_leadmeniscus_estimated_duration = (AnalysisParameterDouble)AnalysisParameter.FindParameter(analysisParameters, cartridge_parameter_type, "SampleflowLeadMeniscusEstimatedDuration"); // in secs
 
-            Meniscus sampleflow_early_leadmeniscus = BranoTro.ImageProcessing.Meniscus.FindSampleFlowEarlyLeadMeniscus(sample_flow_images, experimentData.CartridgeDefinition, sampleflow_leadmeniscus_estimated_duration.Value, sample_startX_search_range_factor, levitationLeadMeniscus, true);
+            Meniscus sampleflow_early_leadmeniscus = BranoTro.ImageProcessing.Meniscus.FindSampleFlowEarlyLeadMeniscus(sample_flow_images, experimentData.CartridgeDefinition, sampleflow_leadmeniscus_estimated_duration.Value, min_matching_score, levitationLeadMeniscus, true);
             TotalProgress += 0.1 * progressPerSample;
 
-            Meniscus sampleflowLeadMeniscus = BranoTro.ImageProcessing.Meniscus.FindSampleFlowLeadMeniscus(sample_flow_images, experimentData.CartridgeDefinition, sampleflow_leadmeniscus_estimated_duration.Value, sample_startX_subsequent_frame_search_range_factor, false);
+            Meniscus sampleflowLeadMeniscus = BranoTro.ImageProcessing.Meniscus.FindSampleFlowLeadMeniscus(sample_flow_images, experimentData.CartridgeDefinition, sampleflow_leadmeniscus_estimated_duration.Value, subsequent_min_matching_score, false);
             TotalProgress += 0.1 * progressPerSample;
 
-            Meniscus sampleflowTrailMeniscus = BranoTro.ImageProcessing.Meniscus.FindSampleFlowTrailMeniscus(sample_flow_images, experimentData.CartridgeDefinition, sample_startX_search_range_factor, false);
+            Meniscus sampleflowTrailMeniscus = BranoTro.ImageProcessing.Meniscus.FindSampleFlowTrailMeniscus(sample_flow_images, experimentData.CartridgeDefinition, min_matching_score, false);
             TotalProgress += 0.1 * progressPerSample;
 
             // Step #5: Load the background and profile parameters
@@ -287,11 +287,11 @@ namespace BranoTro.Analysis
                 for (int i = 0; i < processed_images.Count; ++i)
                 {
                     // Frames with no bubble are the ones used for the background.
-                    // dark_image_warning records that at least one such frame exists, and later
+                    // bubble_free_frame_found records that at least one such frame exists, and later
                     // makes the profile skip the bubble frames.
                     if (!bubbles_per_darkframe[i].IsBubbleFound)
                     {
-                        dark_image_warning = true;
+                        bubble_free_frame_found = true;
                         // Add this image to the background
                         processed_slim_background_images.Add(processed_images[i]);
                     }
@@ -310,7 +310,7 @@ namespace BranoTro.Analysis
                 // Bubbles found in all scans. Use the entire scans
                 if (processed_slim_background_images.Count == 0)
                 {
-                    dark_image_warning = false;
+                    bubble_free_frame_found = false;
                     processed_slim_background_images = processed_images;
                 }
 
@@ -320,7 +320,7 @@ namespace BranoTro.Analysis
                 bkgd_img = BranoTro.ImageProcessing.Background.Extract(processed_slim_background_images, BackgroundExtractionMethod.MaxAndMedian, exclude_yrange, maximumBackgroundCorrectionFactor.Value);
 
                 // Do smoothing to remove noise (and remove any jaggedness due to similar structure as droplet across background and fillat)
-                bkgd_img = AnalysisUtils.SmoothBackground(bkgd_img, background_avg_filter_size, background_median_filter_size, debug_display_smooth, background_avg_filter_size, exclude_yrange);
+                bkgd_img = AnalysisUtils.SmoothBackground(bkgd_img, background_avg_filter_size, background_outlier_threshold, is_outlier_bright, background_avg_filter_size, exclude_yrange);
             }
             TotalProgress += 0.1 * progressPerSample;
 
@@ -333,7 +333,7 @@ namespace BranoTro.Analysis
             Range profileCalculationYRange = profileCalculationYRangeParameter.Value;
             Point2D[] flow_profile;
 
-            flow_profile = SubtractBackgroundAndGetProfile(sample_flow_images, bkgd_img, bubbles_per_darkframe, sampleflow_early_leadmeniscus, sampleflowLeadMeniscus, sampleflowTrailMeniscus, profileCalculationYRange, flow_distance_per_sec_mm, dark_image_warning);
+            flow_profile = SubtractBackgroundAndGetProfile(sample_flow_images, bkgd_img, bubbles_per_darkframe, sampleflow_early_leadmeniscus, sampleflowLeadMeniscus, sampleflowTrailMeniscus, profileCalculationYRange, flow_distance_per_sec_mm, bubble_free_frame_found);
             
             // Get specific analysis parameters for profiles
             AnalysisParameterDouble neighbor_merge_window_mm = (AnalysisParameterDouble)AnalysisParameter.FindParameter(analysisParameters, cartridge_parameter_type, "CurveSmoothingMergeWindowInMM");
@@ -376,7 +376,7 @@ namespace BranoTro.Analysis
         private LxImage GenerateDisplayImage(List<LxImage> processed_smple_imgs, ExperimentData ed, Meniscus levitationLeadMeniscus, Meniscus levitationTrailMeniscus, double min_bubble_height_mm)
         {
             // Variables to find levitation meniscus from 2nd scan
-            int processed_fullchannel_img_idx = 1;
+            int subsample = 1;
             int bubble_search_offset_x = 100;
             double min_bubble_height_px = min_bubble_height_mm / processed_smple_imgs[0].CaptureMode.PixelResolution.Y;
 
@@ -392,10 +392,10 @@ namespace BranoTro.Analysis
                 }
             }
 
-            double sample_startX_search_range_factor = 0.75;
+            double min_matching_score = 0.75;
 
-            Meniscus levitationLeadMeniscusDisplayImage = BranoTro.ImageProcessing.Meniscus.FindLevitationLeadMeniscusFromMontage(img, ed.CartridgeDefinition, sample_startX_search_range_factor, levitationLeadMeniscus, false);
-            Meniscus levitationTrailMeniscusDisplayImage = BranoTro.ImageProcessing.Meniscus.FindLevitationTrailMeniscusFromMontage(img, ed.CartridgeDefinition, sample_startX_search_range_factor, levitationTrailMeniscus, false);
+            Meniscus levitationLeadMeniscusDisplayImage = BranoTro.ImageProcessing.Meniscus.FindLevitationLeadMeniscusFromMontage(img, ed.CartridgeDefinition, min_matching_score, levitationLeadMeniscus, false);
+            Meniscus levitationTrailMeniscusDisplayImage = BranoTro.ImageProcessing.Meniscus.FindLevitationTrailMeniscusFromMontage(img, ed.CartridgeDefinition, min_matching_score, levitationTrailMeniscus, false);
 
             #region Generate Lead Edge Meniscus
 
@@ -418,7 +418,7 @@ namespace BranoTro.Analysis
                 int ROIWIDTH = WIDTH_BUBBLE_SEARCH;
                 int ROIXLOC = 0;
 
-                Bubble bubble = Bubble.FindBubble(img.ImageFromROI(ROIXLOC, 0, ROIWIDTH, img.ImageHeight), bubble_search_offset_x, min_bubble_height_px, processed_fullchannel_img_idx, 0, byte.MaxValue, Emgu.CV.CvEnum.ThresholdType.Triangle);
+                Bubble bubble = Bubble.FindBubble(img.ImageFromROI(ROIXLOC, 0, ROIWIDTH, img.ImageHeight), bubble_search_offset_x, min_bubble_height_px, subsample, 0, byte.MaxValue, Emgu.CV.CvEnum.ThresholdType.Triangle);
 
                 if (bubble.IsBubbleFound)
                 {
@@ -457,7 +457,7 @@ namespace BranoTro.Analysis
                 int ROIWIDTH = WIDTH_BUBBLE_SEARCH;
                 int ROIXLOC = ptrail_edge;
 
-                Bubble bubble = Bubble.FindBubble(img.ImageFromROI(ROIXLOC, 0, ROIWIDTH, img.ImageHeight), 0, min_bubble_height_px, processed_fullchannel_img_idx, 0, byte.MaxValue, Emgu.CV.CvEnum.ThresholdType.Triangle);
+                Bubble bubble = Bubble.FindBubble(img.ImageFromROI(ROIXLOC, 0, ROIWIDTH, img.ImageHeight), 0, min_bubble_height_px, subsample, 0, byte.MaxValue, Emgu.CV.CvEnum.ThresholdType.Triangle);
 
                 if (bubble.IsBubbleFound)
                 {
@@ -483,8 +483,8 @@ namespace BranoTro.Analysis
         private void ApplyMeniscusBinaryMask(List<LxImage> images, LxImage bkgd_img, Meniscus sampleflow_early_leadmeniscus)
         {
 
-            LxImage board_img;
-            Mat board_mat;
+            LxImage early_lead_img;
+            Mat early_lead_mat;
             Mat bkgd_mat;
 
             Mat bkgd_mask_mat = new Mat();
@@ -496,19 +496,19 @@ namespace BranoTro.Analysis
                 int sampleflow_early_leadmeniscus_index = images.FindIndex(x => x.ChannelInfo.CartridgeScanIndex == sampleflow_early_leadmeniscus.CartridgeScanIndex);
                 // A copy is taken because the list entry is replaced below, while its ChannelInfo,
                 // CaptureMode and CaptureTime are still needed afterwards.
-                board_img = images[sampleflow_early_leadmeniscus_index].Copy(true);
+                early_lead_img = images[sampleflow_early_leadmeniscus_index].Copy(true);
 
-                board_mat = LxImage.LxImageToCvImage(board_img, Emgu.CV.CvEnum.DepthType.Cv16U);
+                early_lead_mat = LxImage.LxImageToCvImage(early_lead_img, Emgu.CV.CvEnum.DepthType.Cv16U);
                 Mat sf_early_lm_mask_mat = LxImage.LxImageToCvImage(sampleflow_early_leadmeniscus.MeniscusMask, Emgu.CV.CvEnum.DepthType.Cv16U);
                 
                 // Convert the background image
                 bkgd_mat = LxImage.LxImageToCvImage(bkgd_img, Emgu.CV.CvEnum.DepthType.Cv16U);
 
                 // Get sample channel image that covers the lead meniscus
-                Rectangle roi_lead_meniscus = new Rectangle((int)sampleflow_early_leadmeniscus.MeniscusLocation.Origin.X, 0, sf_early_lm_mask_mat.Cols,  board_img.ImageHeight);
+                Rectangle roi_lead_meniscus = new Rectangle((int)sampleflow_early_leadmeniscus.MeniscusLocation.Origin.X, 0, sf_early_lm_mask_mat.Cols,  early_lead_img.ImageHeight);
 
                 // Crop the region of interest (Lead edge) from the first image of the list
-                Mat roi_leadmeniscus_mat = ImageProcessingUtils.CropImage(board_mat, roi_lead_meniscus);
+                Mat roi_leadmeniscus_mat = ImageProcessingUtils.CropImage(early_lead_mat, roi_lead_meniscus);
 
                 // Apply a binary mask to mask out that black parts of the mask and thus keep the pixel values from the original image
                 CvInvoke.BitwiseAnd(roi_leadmeniscus_mat, sf_early_lm_mask_mat, roi_leadmeniscus_mat);
@@ -526,21 +526,21 @@ namespace BranoTro.Analysis
                 CvInvoke.Add(roi_leadmeniscus_mat, background_cropped_leadmeniscus_mat, bkgd_I_mat);
 
                 // Crop the section covering images to the left of the lead meniscus - if sample flow start marker is not on this leftmost column
-                roi_lead_meniscus = new Rectangle(0, 0, (int)sampleflow_early_leadmeniscus.MeniscusLocation.Origin.X, board_img.ImageHeight);
+                roi_lead_meniscus = new Rectangle(0, 0, (int)sampleflow_early_leadmeniscus.MeniscusLocation.Origin.X, early_lead_img.ImageHeight);
                 if (roi_lead_meniscus.Width > 0)
                 {
-                    roi_leadmeniscus_mat = ImageProcessingUtils.CropImage(board_mat, roi_lead_meniscus);
+                    roi_leadmeniscus_mat = ImageProcessingUtils.CropImage(early_lead_mat, roi_lead_meniscus);
                     CvInvoke.HConcat(roi_leadmeniscus_mat, bkgd_I_mat, bkgd_I_mat);
                 }
 
                 // Crop the section covering images to the right of the lead meniscus - if sample flow start marker is not on this rightmost column
                 int remaing_width_pos = (int)(sampleflow_early_leadmeniscus.MeniscusLocation.Origin.X + sampleflow_early_leadmeniscus.MeniscusLocation.XSize);
-                int remaing_width = board_img.ImageWidth - remaing_width_pos;
+                int remaing_width = early_lead_img.ImageWidth - remaing_width_pos;
 
-                roi_lead_meniscus = new Rectangle(remaing_width_pos, 0, remaing_width, board_img.ImageHeight);
+                roi_lead_meniscus = new Rectangle(remaing_width_pos, 0, remaing_width, early_lead_img.ImageHeight);
                 if (roi_lead_meniscus.Width > 0)
                 {
-                    roi_leadmeniscus_mat = ImageProcessingUtils.CropImage(board_mat, roi_lead_meniscus);
+                    roi_leadmeniscus_mat = ImageProcessingUtils.CropImage(early_lead_mat, roi_lead_meniscus);
                     CvInvoke.HConcat(bkgd_I_mat, roi_leadmeniscus_mat, bkgd_I_mat);
                 }
 
@@ -548,9 +548,9 @@ namespace BranoTro.Analysis
                 images[sampleflow_early_leadmeniscus_index] = LxImage.CvImageToLxImage(bkgd_I_mat);
 
                 // Add back the channel info
-                images[sampleflow_early_leadmeniscus_index].ChannelInfo = board_img.ChannelInfo;
-                images[sampleflow_early_leadmeniscus_index].CaptureMode = board_img.CaptureMode;
-                images[sampleflow_early_leadmeniscus_index].CaptureTime = board_img.CaptureTime;
+                images[sampleflow_early_leadmeniscus_index].ChannelInfo = early_lead_img.ChannelInfo;
+                images[sampleflow_early_leadmeniscus_index].CaptureMode = early_lead_img.CaptureMode;
+                images[sampleflow_early_leadmeniscus_index].CaptureTime = early_lead_img.CaptureTime;
 
                 AnalysisUtils.DebugDisplayImage(bkgd_I_mat, null, "Masked Lead Mensicus Image");
             }
@@ -561,7 +561,7 @@ namespace BranoTro.Analysis
         /// </summary>
         private Point2D[] SubtractBackgroundAndGetProfile(List<LxImage> images, LxImage bkgd_img, List<Bubble> imgs_with_bubbles, Meniscus sampleflowEarlyLeadMeniscus, Meniscus sampleflowLeadMeniscus, Meniscus sampleflowTrailMeniscus, Range profileCalculationRange, double flow_distance_per_sec_mm, bool is_bubble_present)
         {
-            LxImage img, bkgd_img_cropped;
+            LxImage img, subtracted_img;
             Box2D roi = new Box2D();
             Point2D[] profile = new Point2D[bkgd_img.ImageHeight];
 
@@ -650,10 +650,10 @@ namespace BranoTro.Analysis
                 }
 
                 // Subtract the background
-                bkgd_img_cropped = AnalysisUtils.GetSubtractedImage(bkgd_img, img, roi);
+                subtracted_img = AnalysisUtils.GetSubtractedImage(bkgd_img, img, roi);
 
                 // Get its vertical profile
-                double[] profile_temp = bkgd_img_cropped.GetVerticalProfile();
+                double[] profile_temp = subtracted_img.GetVerticalProfile();
 
                 // Add this to the total profile
                 background_corrected_profile = background_corrected_profile.Zip(profile_temp, (a, b) => a + b).ToArray();

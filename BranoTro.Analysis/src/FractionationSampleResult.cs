@@ -338,11 +338,11 @@ namespace BranoTro.Analysis
             // The profile is written in reverse: the last raw point becomes the first output
             // point. X runs from 50 down to -50, so with 5 points the X values are 50, 25, 0, -25,
             // -50. A single-point profile divides by zero here and gives a non-finite X.
-            for (int index = size - 1, value = 0; index >= 0; index--, value++)
+            for (int index = size - 1, point_idx = 0; index >= 0; index--, point_idx++)
             {
-                coord[value] = new();
-                coord[value].X = 50 - index * 100 / (size - 1.0);
-                coord[value].Y = 100 * Math.Max(0, RawTotalProfile[index].Y) / yTotal;
+                coord[point_idx] = new();
+                coord[point_idx].X = 50 - index * 100 / (size - 1.0);
+                coord[point_idx].Y = 100 * Math.Max(0, RawTotalProfile[index].Y) / yTotal;
             }
 
             return coord;

@@ -157,15 +157,15 @@ namespace BranoTro.Analysis
             string messagesResult = "";
 
             // Get parameters' values
-            AnalysisParameterDouble analysisParameterDoubleItem = (AnalysisParameterDouble)AnalysisParameter.FindParameter(analysisParameters, cartridgeParameterType, "NumberOfDarkArtifactImageThreshold");
-            const int TRANSFORM_INDEX = 2;
+            AnalysisParameterDouble darkArtifactImageThreshold = (AnalysisParameterDouble)AnalysisParameter.FindParameter(analysisParameters, cartridgeParameterType, "NumberOfDarkArtifactImageThreshold");
+            const int SUBSAMPLE = 2;
             // extract the channel from the sample
             int start_scan_index = 1;
             int end_scan_index = sampleImages[sampleImages.Count - 1].ChannelInfo.CartridgeScanIndex;
             Meniscus sampleflowTrailMeniscus = null;
             List<Bubble> bubbles = new List<Bubble>();
             List<LxImage> all_darkcopy_imgs = new List<LxImage>();
-            List<LxImage> all_darkcopy_imgs_bubble_found = new List<LxImage>();
+            List<LxImage> sample_flow_roi_imgs = new List<LxImage>();
             List<LxImage> all_bg_blur_imgs = new List<LxImage>();
             List<ImagingModeEx> img_modes = new List<ImagingModeEx>();
             Point2D profileOrigin = null;
@@ -178,7 +178,7 @@ namespace BranoTro.Analysis
             List<ImagingModeEx> imagingModes;
             double progressPerMode;
             double totalTimeInSecBeforeBeginning = 0;
-            double cropAmount = 0.6;
+            double minMatchingScore = 0.6;
             List<LxImage> actual_sample_images = new List<LxImage>();
 
             // extract images from two channels
@@ -204,7 +204,7 @@ namespace BranoTro.Analysis
                                                                                                 experimentData.CartridgeDefinition.SeparationChannels[0].SplitterLength,
                                                                                                 cartridgeType,
                                                                                                 experimentData.ImageTransforms.ToList(),
-                                                                                                TRANSFORM_INDEX, false, ref profileOrigin, ref imageTransform, false).First());
+                                                                                                SUBSAMPLE, false, ref profileOrigin, ref imageTransform, false).First());
 
                 TotalProgress += progressPerRawImage;
             }
@@ -212,7 +212,7 @@ namespace BranoTro.Analysis
             // Extract sampleflow leading and trailing meniscus
             AnalysisParameterDouble analysisParameterDouble_Memiscus = (AnalysisParameterDouble)AnalysisParameter.FindParameter(analysisParameters, cartridgeParameterType, "SampleflowLeadMeniscusEstimatedDuration");
             sampleflowTrailMeniscus = Meniscus.FindSampleFlowTrailMeniscus(actual_sample_images, experimentData.CartridgeDefinition,
-                cropAmount, false);
+                minMatchingScore, false);
             // Finds the image whose scan index equals the trail meniscus scan index and takes one
             // less, so the last analysed frame is the one just before the trailing meniscus. Find
             // returns null when no image carries that index, and the ChannelInfo access then
@@ -300,7 +300,7 @@ namespace BranoTro.Analysis
                                                                                                 experimentData.CartridgeDefinition.SeparationChannels[0].SplitterLength,
                                                                                                 cartridgeType,
                                                                                                 experimentData.ImageTransforms.ToList(),
-                                                                                                TRANSFORM_INDEX, false, ref profileOrigin, ref imageTransform, false).First());
+                                                                                                SUBSAMPLE, false, ref profileOrigin, ref imageTransform, false).First());
                             // The raw pixel data is released once its montage copy exists, to
                             // limit memory over long runs. A later pass over this image has to
                             // retrieve it again.
@@ -314,18 +314,18 @@ namespace BranoTro.Analysis
                 LxImage channelBg = null;
                 if (!mode.IsFluorescence)
                 {
-                    bool doBgTrackingCorrection = false;
+                    bool isOutlierBright = false;
 
                     // Set default for bg smooth parameters
-                    int numIters = 5;
-                    int filterSize = 5;
-                    int numSpacePixelsFromSidesToAvoid = 20;
+                    int minimumKernelSize = 5;
+                    int outlierKernelSize = 5;
+                    int outlierThreshold = 20;
 
                     // assign to default in case no parameters are found for the particular cartridge type (e.g. Standard)
                     AnalysisParameterRange excludeBackgroundYRangeInMM = (AnalysisParameterRange)AnalysisParameter.FindParameter(analysisParameters, cartridgeParameterType, "ExclusionBackgroundYRangeInMM");
                     AnalysisParameterDouble maxBgCorrectionFactor = (AnalysisParameterDouble)AnalysisParameter.FindParameter(analysisParameters, cartridgeParameterType, "MaximumBackgroundCorrectionFactor");
 
-                    int number_of_iamges_no_mask = 0;
+                    int number_of_images_with_bubble = 0;
                     all_darkcopy_imgs = new List<LxImage>();
 
                     for (int j = 0; j < transformed_smple_imgs.Count; j++) //transformed
@@ -339,14 +339,14 @@ namespace BranoTro.Analysis
                         }
                         else
                         {
-                            number_of_iamges_no_mask += 1;
+                            number_of_images_with_bubble += 1;
                         }
                     }
                     // The count holds frames where a bubble was found and is compared against the
                     // NumberOfDarkArtifactImageThreshold value. Reaching the threshold in any
                     // non-fluorescence mode sets the dark artifact warning, and later modes never
                     // clear it.
-                    if (number_of_iamges_no_mask >= analysisParameterDoubleItem.Value)
+                    if (number_of_images_with_bubble >= darkArtifactImageThreshold.Value)
                     {
                         messagesResult = BranoTroStrings.LevitationDarkArtifactWarning;
                     }
@@ -356,13 +356,13 @@ namespace BranoTro.Analysis
                     // than a copy.
                     if (all_darkcopy_imgs.Count == 0)
                         all_darkcopy_imgs = transformed_smple_imgs; // use all available images if no consecutive frame for background extraction could be found
-                    Range outRange = excludeBackgroundYRangeInMM?.Value;
-                    channelBg = Background.Extract(all_darkcopy_imgs, BackgroundExtractionMethod.MaxAndMedian, outRange, maxBgCorrectionFactor.Value); // 3rd parameter is to exclude those mask's y coordinates
+                    Range exclusionRange = excludeBackgroundYRangeInMM?.Value;
+                    channelBg = Background.Extract(all_darkcopy_imgs, BackgroundExtractionMethod.MaxAndMedian, exclusionRange, maxBgCorrectionFactor.Value); // 3rd parameter is to exclude those mask's y coordinates
                 
                     channelBg.CaptureMode = transformed_smple_imgs[0].CaptureMode;
 
                     // Smooth the background image
-                    channelBg = AnalysisUtils.SmoothBackground(channelBg, filterSize, numSpacePixelsFromSidesToAvoid, doBgTrackingCorrection, numIters, outRange);
+                    channelBg = AnalysisUtils.SmoothBackground(channelBg, outlierKernelSize, outlierThreshold, isOutlierBright, minimumKernelSize, exclusionRange);
 
                     AnalysisUtils.DebugDisplayImage(null, channelBg, "Background Image");
                 }
@@ -391,30 +391,30 @@ namespace BranoTro.Analysis
                 }
 
                 // Only frames in the first third of the analysis window go into the profile
-                // images. Example: start 10 and end 40 give limitY = 10 + 30/3 = 20.
-                int limitY = start_scan_index + (end_scan_index - start_scan_index) / 3;
+                // images. Example: start 10 and end 40 give limitScanIndex = 10 + 30/3 = 20.
+                int limitScanIndex = start_scan_index + (end_scan_index - start_scan_index) / 3;
                 for (int i = 0; i < transformed_smple_imgs.Count; i++)
                 {
-                    if (transformed_smple_imgs[i].ChannelInfo.CartridgeScanIndex <= limitY)
+                    if (transformed_smple_imgs[i].ChannelInfo.CartridgeScanIndex <= limitScanIndex)
                     {
                         // Bubble frames are matched by scan index here, as in the background step
                         // above.
                         if (!bubbles.Exists(x => x.ScanIndex == transformed_smple_imgs[i].ChannelInfo.CartridgeScanIndex && x.IsBubbleFound == true))
                         {
                             LxImage tmp = transformed_smple_imgs[i].ImageFromROI((int)roi.Origin.X, (int)roi.Origin.Y, (int)roi.XSize, (int)roi.YSize);
-                            all_darkcopy_imgs_bubble_found.Add(tmp);
+                            sample_flow_roi_imgs.Add(tmp);
                         }
                     }
                 }
                 // When no early bubble-free frame exists, the first windowed frame is still
                 // cropped so the result holds at least one profile image.
-                // all_darkcopy_imgs_bubble_found spans all modes, so this fallback applies only
+                // sample_flow_roi_imgs spans all modes, so this fallback applies only
                 // while the list is still empty.
-                if (all_darkcopy_imgs_bubble_found.Count == 0)
+                if (sample_flow_roi_imgs.Count == 0)
                 {
                     // use first consecutive frame for mask computation if no consecutive frame for background extraction could be found
                     LxImage imageroi = transformed_smple_imgs[0].ImageFromROI((int)roi.Origin.X, (int)roi.Origin.Y, (int)roi.XSize, (int)roi.YSize);
-                    all_darkcopy_imgs_bubble_found.Add(imageroi);
+                    sample_flow_roi_imgs.Add(imageroi);
                 }
                 img_modes.Add(mode);
                 TotalProgress += progressPerMode;
@@ -429,7 +429,7 @@ namespace BranoTro.Analysis
                                                                                 sample.Channel,
                                                                                 sample.AgentConcentration,
                                                                                 sample.SplitValue,
-                                                                                all_darkcopy_imgs_bubble_found,
+                                                                                sample_flow_roi_imgs,
                                                                                 all_bg_blur_imgs,
                                                                                 messagesResult);
             LCLog.Debug($"End Levitation Analysis : Experiment Name = {experimentData.ExperimentName}, Sample Name = {sample.Name}, Channel = {sample.Channel}");

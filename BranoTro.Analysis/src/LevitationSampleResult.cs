@@ -24,9 +24,9 @@ namespace BranoTro.Analysis
 
         public LevitationSampleResult() { }
 
-        public LevitationSampleResult(AnalysisType type, string cartridgeParameterBase, string sampleName, int channel, double agentConcentration,
+        public LevitationSampleResult(AnalysisType type, string cartridgeParameterType, string sampleName, int channel, double agentConcentration,
             double sampleSplitlineValue, List<LxImage> sampleFlowImages, List<LxImage> backgroundImages, string warningMessage)
-            : base(type, cartridgeParameterBase, sampleName, channel, agentConcentration, sampleSplitlineValue, null, warningMessage)
+            : base(type, cartridgeParameterType, sampleName, channel, agentConcentration, sampleSplitlineValue, null, warningMessage)
         {
             ResultImages = new List<LxImage>();
             // One contrast range is passed by reference to every sample flow AutoContrast call in
@@ -431,28 +431,28 @@ namespace BranoTro.Analysis
             // exactly as the subtraction produced it.
             if (range_param == null || merge_window_param == null || peak_factor_param == null)
                 return;
-            List<int> derivative_pos_maxima;
+            List<int> interpolation_positions;
             double[] smthed_bg_profile = AnalysisUtils.SmoothDensityProfileCurve(bkgd_image, total_density_profile,
-                range_param.Value, merge_window_param.Value, peak_factor_param.Value, 0.05, out derivative_pos_maxima);
+                range_param.Value, merge_window_param.Value, peak_factor_param.Value, 0.05, out interpolation_positions);
             int[] p_bkgd_image_data = LxIntImage.LxImageToLxIntImage(bkgd_image).ImageData;
 
             System.Random random_number = new System.Random();
 
-            // Each pair of consecutive derivative maxima bounds a band of rows. Pixels in the band
+            // Each pair of consecutive interpolation positions bounds a band of rows. Pixels in the band
             // are blended between the values at the two band edges, weighted by how far down the
             // band the row lies.
-            for (int i = 0; i < derivative_pos_maxima.Count - 1; i++)
+            for (int i = 0; i < interpolation_positions.Count - 1; i++)
             {
-                int start_index = derivative_pos_maxima[i];
-                int end_index = derivative_pos_maxima[i + 1];
+                int start_index = interpolation_positions[i];
+                int end_index = interpolation_positions[i + 1];
                 int image_width = density_image.ImageWidth;
                 int bkgd_offset = random_number.Next(-100, 100);
                 int random_offset_range = 0;
                 for (int index = start_index; index <= end_index; index++)
                 {
-                    int background_index = index * image_width;
-                    int vw_start_index = start_index * image_width;
-                    int vw_end_index = end_index * image_width;
+                    int pixel_index = index * image_width;
+                    int start_row_pixel_index = start_index * image_width;
+                    int end_row_pixel_index = end_index * image_width;
                     for (int col = 0; col < image_width; col++)
                     {
                         // The random column offset is redrawn after every 11 columns. Within a
@@ -465,15 +465,15 @@ namespace BranoTro.Analysis
                         // linear_dy goes from 0 at start_index to 1 at end_index. With start 10
                         // and end 20, row 15 gives 0.5.
                         double linear_dy = (index - start_index) / (double)(end_index - start_index);
-                        double random_bkgd_value = p_bkgd_image_data[vw_start_index + bkgd_offset] * (1d - linear_dy) + p_bkgd_image_data[vw_end_index + bkgd_offset] * linear_dy;
+                        double random_bkgd_value = p_bkgd_image_data[start_row_pixel_index + bkgd_offset] * (1d - linear_dy) + p_bkgd_image_data[end_row_pixel_index + bkgd_offset] * linear_dy;
                         double smthed_bkgd_value = total_density_profile[start_index] * (1d - linear_dy) + total_density_profile[end_index] * linear_dy;
                         // The weight grows with the interpolated edge profile relative to the
                         // row's own profile. Math.Max(1, ...) keeps the denominator at least 1.
                         double weighted_dy = smthed_bkgd_value / Math.Max(1, smthed_bkgd_value + total_density_profile[index]);
-                        p_density_image_data[background_index] = (int)(p_bkgd_image_data[background_index + bkgd_offset] * (1d - weighted_dy) + random_bkgd_value * weighted_dy);
-                        background_index++;
-                        vw_start_index++;
-                        vw_end_index++;
+                        p_density_image_data[pixel_index] = (int)(p_bkgd_image_data[pixel_index + bkgd_offset] * (1d - weighted_dy) + random_bkgd_value * weighted_dy);
+                        pixel_index++;
+                        start_row_pixel_index++;
+                        end_row_pixel_index++;
                         random_offset_range++;
                     }
                 }
@@ -482,20 +482,20 @@ namespace BranoTro.Analysis
             double[] smoothed_density_profile = density_image.GetVerticalProfile();
             // The exclusion range is in millimetres and becomes rows by dividing by the vertical
             // pixel size. For example, 1.0 mm at 0.01 mm per pixel gives row 100.
-            int merge_window_start = (int)(range_param.Value.Start / bkgd_image.CaptureMode.PixelResolution.Y);
-            int merge_window_end = (int)(range_param.Value.End / bkgd_image.CaptureMode.PixelResolution.Y);
-            for (int dr = merge_window_start; dr <= merge_window_end; dr++)
+            int exclusion_row_start = (int)(range_param.Value.Start / bkgd_image.CaptureMode.PixelResolution.Y);
+            int exclusion_row_end = (int)(range_param.Value.End / bkgd_image.CaptureMode.PixelResolution.Y);
+            for (int dr = exclusion_row_start; dr <= exclusion_row_end; dr++)
             {
-                int background_index = dr * density_image.ImageWidth;
+                int pixel_index = dr * density_image.ImageWidth;
                 int col = 0;
                 while (col < density_image.ImageWidth)
                 {
-                    // Every pixel in a row of the merge window is scaled so that the row's profile
+                    // Every pixel in a row of the exclusion range is scaled so that the row's profile
                     // matches the smoothed background profile. A row whose profile is 0 or less is
                     // filled with the smoothed value instead.
-                    p_density_image_data[background_index] = smoothed_density_profile[dr] > 0 ? (int)(p_density_image_data[background_index] * smthed_bg_profile[dr] / smoothed_density_profile[dr]) : (int)smthed_bg_profile[dr];
+                    p_density_image_data[pixel_index] = smoothed_density_profile[dr] > 0 ? (int)(p_density_image_data[pixel_index] * smthed_bg_profile[dr] / smoothed_density_profile[dr]) : (int)smthed_bg_profile[dr];
                     col++;
-                    background_index++;
+                    pixel_index++;
                 }
             }
         }
