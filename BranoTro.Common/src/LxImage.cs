@@ -270,13 +270,13 @@ namespace BranoTro.Common
 
                 if (shift > 0) // positive shift
                 {
-                    dest_index = Math.Max(ImageHeight - 1 - shift - i, 0);
-                    src_index = ImageHeight - 1 - i;
+                    src_index = Math.Max(ImageHeight - 1 - shift - i, 0);
+                    dest_index = ImageHeight - 1 - i;
                 }
                 else  // negative shift
                 {
-                    dest_index = Math.Min(i - shift, ImageHeight - 1);
-                    src_index = i;
+                    src_index = Math.Min(i - shift, ImageHeight - 1);
+                    dest_index = i;
                 }
 
                 if (PixelByteDepth == 1)
@@ -284,12 +284,12 @@ namespace BranoTro.Common
                     byte[] img = (byte[])ImageData;
                     // Only ImageWidth values per row are moved, so this is written for mono
                     // images.
-                    for (int j = 0; j < ImageWidth; j++) img[j + src_index * ImageWidth] = img[j + dest_index * ImageWidth];
+                    for (int j = 0; j < ImageWidth; j++) img[j + dest_index * ImageWidth] = img[j + src_index * ImageWidth];
                 }
                 else
                 {
                     ushort[] img = (ushort[])ImageData;
-                    for (int j = 0; j < ImageWidth; j++) img[j + src_index * ImageWidth] = img[j + dest_index * ImageWidth];
+                    for (int j = 0; j < ImageWidth; j++) img[j + dest_index * ImageWidth] = img[j + src_index * ImageWidth];
                 }
             }
 

@@ -206,11 +206,11 @@ namespace BranoTro.Common
 
         public override Transform2DOperation Copy()
         {
-            Transform2DXformMatrix scale;
+            Transform2DXformMatrix xform;
 
-            scale = new Transform2DXformMatrix(this._xform);
+            xform = new Transform2DXformMatrix(this._xform);
 
-            return scale;
+            return xform;
         }
     }
 

@@ -307,11 +307,11 @@ namespace BranoTro.Common
 
         public override Transform3DOperation Copy()
         {
-            Transform3DXformMatrix scale;
+            Transform3DXformMatrix xform;
 
-            scale = new Transform3DXformMatrix(this._xform);
+            xform = new Transform3DXformMatrix(this._xform);
 
-            return scale;
+            return xform;
         }
     }
 
@@ -574,27 +574,27 @@ namespace BranoTro.Common
                 offsetDest.Z += rotatedDest[i].Z / pointNum;
             }
 
-            MathNet.Spatial.Euclidean.Vector3D[] unitVectorSource = new MathNet.Spatial.Euclidean.Vector3D[pointNum];
-            MathNet.Spatial.Euclidean.Vector3D[] unitVectorDest = new MathNet.Spatial.Euclidean.Vector3D[pointNum];
-            double alongElasticIndex = 0;
+            MathNet.Spatial.Euclidean.Vector3D[] centeredSource = new MathNet.Spatial.Euclidean.Vector3D[pointNum];
+            MathNet.Spatial.Euclidean.Vector3D[] centeredDest = new MathNet.Spatial.Euclidean.Vector3D[pointNum];
+            double uniformScale = 0;
             for (int i = 0; i < pointNum; ++i)
             {
-                unitVectorSource[i] = new MathNet.Spatial.Euclidean.Vector3D(src[i].X - offsetSrc.X,
+                centeredSource[i] = new MathNet.Spatial.Euclidean.Vector3D(src[i].X - offsetSrc.X,
                                                                                     src[i].Y - offsetSrc.Y,
                                                                                     src[i].Z - offsetSrc.Z);
-                unitVectorDest[i] = new MathNet.Spatial.Euclidean.Vector3D(rotatedDest[i].X - offsetDest.X,
+                centeredDest[i] = new MathNet.Spatial.Euclidean.Vector3D(rotatedDest[i].X - offsetDest.X,
                                                                                     rotatedDest[i].Y - offsetDest.Y,
                                                                                     rotatedDest[i].Z - offsetDest.Z);
 
                 // Mean ratio of src to dest distances from their centroids, used as a uniform
                 // scale; a dest point on its centroid divides by zero.
-                alongElasticIndex += unitVectorSource[i].Length / unitVectorDest[i].Length / pointNum;
+                uniformScale += centeredSource[i].Length / centeredDest[i].Length / pointNum;
             }
 
             // CalculateRotation is given dest then src, so its signed result is the step that
             // turns dest toward src about the source normal. The step below turns about the
             // positive axis, so the sign flips when the normal points the other way.
-            double rotation = CalculateRotation(unitVectorDest, unitVectorSource, cross_prod_source_normalized);
+            double rotation = CalculateRotation(centeredDest, centeredSource, cross_prod_source_normalized);
             if ((counterclkwise_rz_x_axis && cross_prod_source_normalized.X < 0) || (counterclkwise_rz_y_axis && cross_prod_source_normalized.Y < 0) || (counterclkwise_rz_z_axis && cross_prod_source_normalized.Z < 0))
                 rotation = -rotation;
             
@@ -618,10 +618,10 @@ namespace BranoTro.Common
             }
             // Offset is set so that the scaling after it lands the dest centroid on the src
             // centroid: (c - d + s/k)·k = s when c = d. Here k is the scale.
-            trans.AddOperation(new Transform3DTranslation(new Point3D(-offsetDest.X + offsetSrc.X / alongElasticIndex,
-                                                                        -offsetDest.Y + offsetSrc.Y / alongElasticIndex,
-                                                                        -offsetDest.Z + offsetSrc.Z / alongElasticIndex)));
-            trans.AddOperation(new Transform3DScaling(new Point3D(alongElasticIndex, alongElasticIndex, alongElasticIndex)));
+            trans.AddOperation(new Transform3DTranslation(new Point3D(-offsetDest.X + offsetSrc.X / uniformScale,
+                                                                        -offsetDest.Y + offsetSrc.Y / uniformScale,
+                                                                        -offsetDest.Z + offsetSrc.Z / uniformScale)));
+            trans.AddOperation(new Transform3DScaling(new Point3D(uniformScale, uniformScale, uniformScale)));
             Transform3D trans3D = new Transform3D();
             // The result wraps the inverse of the built chain in one matrix step, so only that
             // matrix is serialized, not the separate steps.

@@ -210,8 +210,8 @@ namespace BranoTro.Common.DataModel.Protocol
             _levitationDurationMinutes = 0;
 
             // find step that has flow operation, to extract duration
-            var stepDuration = Steps.Where(x => x.Operations.Any(y => y.InstrumentOperationID == ProtocolOperationType.INIT_LEVITATION));
-            foreach (var step in stepDuration)
+            var levitationSteps = Steps.Where(x => x.Operations.Any(y => y.InstrumentOperationID == ProtocolOperationType.INIT_LEVITATION));
+            foreach (var step in levitationSteps)
             {
                 if (!string.IsNullOrWhiteSpace(step.DurationKey) && DurationOverrides.ContainsKey(step.DurationKey))
                 {
@@ -302,17 +302,17 @@ namespace BranoTro.Common.DataModel.Protocol
                     // Operations that never started or were skipped for this run produce no row.
                     if (!op.IsNoOpForThisRun && op.StartedTime.HasValue)
                     {
-                        var tuple = new List<Tuple<string, string>>();
-                        tuple.Add(new Tuple<string, string>("Section", "Run Protocol Details"));
-                        tuple.Add(new Tuple<string, string>("Step Name", step.Name));
-                        tuple.Add(new Tuple<string, string>("Operation Name", op.Name));
-                        tuple.Add(new Tuple<string, string>("Op Start Time", op.StartedTime.Value.ToString("G")));
+                        var row = new List<Tuple<string, string>>();
+                        row.Add(new Tuple<string, string>("Section", "Run Protocol Details"));
+                        row.Add(new Tuple<string, string>("Step Name", step.Name));
+                        row.Add(new Tuple<string, string>("Operation Name", op.Name));
+                        row.Add(new Tuple<string, string>("Op Start Time", op.StartedTime.Value.ToString("G")));
                         // An operation that has started but not completed has an empty
                         // duration.
-                        tuple.Add(new Tuple<string, string>("Op Duration (s)", op.CompletedTime.HasValue ? (op.CompletedTime.Value - op.StartedTime.Value).TotalSeconds.ToString("F0") : string.Empty));
+                        row.Add(new Tuple<string, string>("Op Duration (s)", op.CompletedTime.HasValue ? (op.CompletedTime.Value - op.StartedTime.Value).TotalSeconds.ToString("F0") : string.Empty));
 
 
-                        rows.Add(tuple);
+                        rows.Add(row);
                     }
                 }
             }

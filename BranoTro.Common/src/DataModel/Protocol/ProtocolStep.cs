@@ -122,16 +122,16 @@ namespace BranoTro.Common.DataModel.Protocol
         /// <returns>A list of ProtocolParameters.</returns>
         public IEnumerable<ProtocolParameter> GetProtocolParameterByName(string name)
         {
-            var names = new List<ProtocolParameter>();
+            var parameters = new List<ProtocolParameter>();
 
             // Search top-level parameters first.
-            names.AddRange(InputParameters.Where(x => x.Name == name));
+            parameters.AddRange(InputParameters.Where(x => x.Name == name));
 
             // Search operation-level parameters.
             foreach (ProtocolOperation operation in Operations)
-                names.AddRange(operation.GetProtocolParameterByName(name));
+                parameters.AddRange(operation.GetProtocolParameterByName(name));
 
-            return names;
+            return parameters;
         }
 
         /// <summary>
