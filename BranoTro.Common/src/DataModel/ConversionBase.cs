@@ -337,14 +337,14 @@ namespace BranoTro.Common.DataModel
 
         public static double Kelvin2Celsius(double kelvin)
         {
-            return (double)kelvin - 273;
+            return kelvin - 273;
         }
 
         public static double Celsius2Kelvin(double celsius)
         {
             // Uses 273 rather than 273.15; Kelvin2Celsius uses the same offset, so the two cancel
             // out.
-            return (double)celsius + 273;
+            return celsius + 273;
         }
     }
 }
