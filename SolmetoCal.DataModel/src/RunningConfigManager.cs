@@ -114,9 +114,9 @@ namespace SolmetoCal.DataModel
         {
             // Calls DateTime.Now again through GetTestPath, so this can differ from a path built
             // by an earlier GetTestPath call.
-            var folderName = GetTestPath(folderPrefix, instrumentSerialNumber);
+            var testPath = GetTestPath(folderPrefix, instrumentSerialNumber);
             var historyPath = GetApplicationHistoryLocation();
-            return PathHelper.GetRelativePath(historyPath, folderName);
+            return PathHelper.GetRelativePath(historyPath, testPath);
         }
 
         /// <summary>

@@ -749,7 +749,7 @@ namespace SolmetoCal.DataModel
             if (startData == null || endData == null)
                 return false;
 
-            var power = new double[execStep.ModelStep.ControlChannels.Length];
+            var ratio = new double[execStep.ModelStep.ControlChannels.Length];
             var ambientTemperature = GetAmbientTemperature(execSteps);
 
             if (execStep.ModelStep.DeviceID == "Main")
@@ -758,17 +758,17 @@ namespace SolmetoCal.DataModel
                 var voltage = endData[MainOutputVoltageCH1];
                 var mainPower = current * voltage;
 
-                power[0] = mainPower / ambientTemperature;
-                resultsForExport.Add(new Tuple<string, string>("Main CH1 Power-To-Ambient Ratio", power[0].ToString("F2")));
+                ratio[0] = mainPower / ambientTemperature;
+                resultsForExport.Add(new Tuple<string, string>("Main CH1 Power-To-Ambient Ratio", ratio[0].ToString("F2")));
 
-                if (power.Length == 2)
+                if (ratio.Length == 2)
                 {
                     current = endData[MainOutputCurrentCH2];
                     voltage = endData[MainOutputVoltageCH2];
                     mainPower = current * voltage;
 
-                    power[1] = mainPower / ambientTemperature;
-                    resultsForExport.Add(new Tuple<string, string>("Main CH2 Power-To-Ambient Ratio", power[1].ToString("F2")));
+                    ratio[1] = mainPower / ambientTemperature;
+                    resultsForExport.Add(new Tuple<string, string>("Main CH2 Power-To-Ambient Ratio", ratio[1].ToString("F2")));
                 }
 
                 // Only Main exports and reports the ambient temperature used. For AC, the divisor
@@ -780,27 +780,27 @@ namespace SolmetoCal.DataModel
                 var current = endData[ACOutputCurrent];
                 var voltage = endData[ACOutputVoltage];
                 var acPower = current * voltage;
-                power[0] = acPower / ambientTemperature;
-                resultsForExport.Add(new Tuple<string, string>("AC Power-To-Ambient Ratio", power[0].ToString("F2")));
+                ratio[0] = acPower / ambientTemperature;
+                resultsForExport.Add(new Tuple<string, string>("AC Power-To-Ambient Ratio", ratio[0].ToString("F2")));
             }            
 
             // The ratio is tested on each channel against Limits[0].
-            var limitPower = execStep.ModelStep.PerformanceCriteria.Limits[0];
-            passed = limitPower.Contain(power[0]);
-            if (power.Length == 2)
-                passed &= limitPower.Contain(power[1]);
+            var limitRatio = execStep.ModelStep.PerformanceCriteria.Limits[0];
+            passed = limitRatio.Contain(ratio[0]);
+            if (ratio.Length == 2)
+                passed &= limitRatio.Contain(ratio[1]);
 
             var oOT = passed ? "" : _oOT;
-            if (power.Length == 2)
+            if (ratio.Length == 2)
             {
-                formatedResults = "Ratio (CH1, CH2):  " + power[0].ToString("F2") + ", " + power[1].ToString("F2");
-                resultsForReport.Add("    " + limitPower.Name + " (CH1, CH2):  " + power[0].ToString("F2") + ", " + power[1].ToString("F2") + " " + oOT);
+                formatedResults = "Ratio (CH1, CH2):  " + ratio[0].ToString("F2") + ", " + ratio[1].ToString("F2");
+                resultsForReport.Add("    " + limitRatio.Name + " (CH1, CH2):  " + ratio[0].ToString("F2") + ", " + ratio[1].ToString("F2") + " " + oOT);
                 resultsForReport.Add("    Ambient Temperature:  " + ambientTemperature.ToString("F2") + " " + (char)176 + "C");     
             }
             else
             {
-                formatedResults = "Ratio:  " + power[0].ToString("F2");
-                resultsForReport.Add("    " + limitPower.Name + ":  " + power[0].ToString("F2") + oOT);
+                formatedResults = "Ratio:  " + ratio[0].ToString("F2");
+                resultsForReport.Add("    " + limitRatio.Name + ":  " + ratio[0].ToString("F2") + oOT);
             }
 
             return passed;

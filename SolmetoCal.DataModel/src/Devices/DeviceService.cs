@@ -77,15 +77,15 @@ namespace SolmetoCal.DataModel.Devices
             {
                 // A reported device matching a saved name is merged field by field rather than
                 // added twice.
-                var savedDevice = savedDevices.FindIndex(x => x.Name == deviceDto.Name);
-                if (savedDevice == -1)
+                var savedDeviceIndex = savedDevices.FindIndex(x => x.Name == deviceDto.Name);
+                if (savedDeviceIndex == -1)
                 {
                     savedDevices.Add(deviceDto);
                     hasChanges = true;
                     continue;
                 }
 
-                var saved = savedDevices[savedDevice];
+                var saved = savedDevices[savedDeviceIndex];
                 var newDevice = new DeviceDto
                 {
                     Name = deviceDto.Name,
@@ -99,7 +99,7 @@ namespace SolmetoCal.DataModel.Devices
                 // Only a real difference replaces the saved entry and marks the list changed.
                 if (!saved.Equals(newDevice))
                 {
-                    savedDevices[savedDevice] = newDevice;
+                    savedDevices[savedDeviceIndex] = newDevice;
                     hasChanges = true;
                 }
             }

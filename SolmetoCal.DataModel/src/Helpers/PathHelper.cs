@@ -17,7 +17,7 @@ namespace SolmetoCal.DataModel.Helpers
         {
             // The Uri constructor requires an absolute path. A relative path throws
             // UriFormatException.
-            var baseUri = new Uri(path);
+            var pathUri = new Uri(path);
             //if there is no trailing slash then add one
             if (!relativeTo.EndsWith(Path.DirectorySeparatorChar.ToString()))
             {
@@ -26,7 +26,7 @@ namespace SolmetoCal.DataModel.Helpers
                 relativeTo += Path.DirectorySeparatorChar;
             }
             var relativeToUri = new Uri(relativeTo);
-            var relativeSrcUri = relativeToUri.MakeRelativeUri(baseUri);
+            var relativeSrcUri = relativeToUri.MakeRelativeUri(pathUri);
             // Uri output uses '/' and percent escapes. Both are turned back, so C:\data with
             // C:\data\a b\x.txt gives "a b\x.txt".
             var relativeSrcPath = Uri.UnescapeDataString(relativeSrcUri.ToString().Replace('/', Path.DirectorySeparatorChar));

@@ -418,7 +418,7 @@ namespace SolmetoCal.DataModel.Limits
                         .ToList();
                     // Unlike the other sections, First is used here. A missing parameter throws
                     // InvalidOperationException rather than NullReferenceException.
-                    double fiducialImageQualityThreshold = Convert.ToDouble(opticalFocusUniformityItemParameters
+                    double minImageQuality = Convert.ToDouble(opticalFocusUniformityItemParameters
                         .First(p => p.name == "minImageQuality")
                         .Value);
                     // Both MTF difference limits are upper bounds only, so there is no minimum.
@@ -434,7 +434,7 @@ namespace SolmetoCal.DataModel.Limits
                             .First(p => p.name == "LR_MaxMTFPosDiff")
                             .Value)
                         );
-                    limit = new OpticalFocusUniformityTestLimits(fiducialImageQualityThreshold, maxDiffLimits, maxPosDiffLimits);
+                    limit = new OpticalFocusUniformityTestLimits(minImageQuality, maxDiffLimits, maxPosDiffLimits);
                     break;
                 }
                 case SolmetoCalTestType.OpticsAlignment:
@@ -508,11 +508,11 @@ namespace SolmetoCal.DataModel.Limits
                             .Where(p => p.name == "OriginStageZRelTol")
                             .FirstOrDefault()
                             .Value);
-                        // The three magnet bounds are never read from the configuration. They are
+                        // The three stage bounds are never read from the configuration. They are
                         // fixed at NaN on both sides, and any comparison with NaN is false.
-                        BoundLimitDoubleSided<double> topBottomMagnetAlignmentZDiff = new BoundLimitDoubleSided<double>(Double.NaN, Double.NaN);
-                        BoundLimitDoubleSided<double> topBottomMagnetAlignmentTotalDist = new BoundLimitDoubleSided<double>(Double.NaN, Double.NaN);
-                        BoundLimitDoubleSided<double> bottomMagnetXOffset = new BoundLimitDoubleSided<double>(Double.NaN, Double.NaN);
+                        BoundLimitDoubleSided<double> xStageTol = new BoundLimitDoubleSided<double>(Double.NaN, Double.NaN);
+                        BoundLimitDoubleSided<double> yStageTol = new BoundLimitDoubleSided<double>(Double.NaN, Double.NaN);
+                        BoundLimitDoubleSided<double> zStageTol = new BoundLimitDoubleSided<double>(Double.NaN, Double.NaN);
                         BoundLimitDoubleSided<double> spotFocusLimits = new BoundLimitDoubleSided<double>(
                             Convert.ToDouble(instrumentOriginCalibrationParams
                                 .Where(p => p.name == "FluoroTargetFocusLowerLimit")
@@ -544,9 +544,9 @@ namespace SolmetoCal.DataModel.Limits
                                 .Value)
                         );
                         limit = new InstrumentOriginCalibrationTestLimits(
-                            topBottomMagnetAlignmentZDiff,
-                            topBottomMagnetAlignmentTotalDist,
-                            bottomMagnetXOffset,
+                            xStageTol,
+                            yStageTol,
+                            zStageTol,
                             spotFocusLimits,
                             spotXLimits,
                             spotYLimits,
@@ -611,19 +611,19 @@ namespace SolmetoCal.DataModel.Limits
                             .Where(i => i.name == "PressureSensors")
                             .SelectMany(i => i.parameter))
                         .ToList();
-                    Dictionary<string,int> protocolMap = new Dictionary<string,int>();
+                    Dictionary<string,int> outletToSensorMapping = new Dictionary<string,int>();
                     // Each key pairs two indices, for example "1,1" to "2,4", eight entries in
                     // all. Each value is the parameter of the same name converted to Int16. A
                     // missing parameter throws NullReferenceException, and a value outside
                     // -32768..32767 throws OverflowException.
-                    protocolMap["1,1"] = Convert.ToInt16(pumpConnectionsItemParameterItems.Where(p => p.name == "1,1").FirstOrDefault().Value);
-                    protocolMap["1,2"] = Convert.ToInt16(pumpConnectionsItemParameterItems.Where(p => p.name == "1,2").FirstOrDefault().Value);
-                    protocolMap["1,3"] = Convert.ToInt16(pumpConnectionsItemParameterItems.Where(p => p.name == "1,3").FirstOrDefault().Value);
-                    protocolMap["1,4"] = Convert.ToInt16(pumpConnectionsItemParameterItems.Where(p => p.name == "1,4").FirstOrDefault().Value);
-                    protocolMap["2,1"] = Convert.ToInt16(pumpConnectionsItemParameterItems.Where(p => p.name == "2,1").FirstOrDefault().Value);
-                    protocolMap["2,2"] = Convert.ToInt16(pumpConnectionsItemParameterItems.Where(p => p.name == "2,2").FirstOrDefault().Value);
-                    protocolMap["2,3"] = Convert.ToInt16(pumpConnectionsItemParameterItems.Where(p => p.name == "2,3").FirstOrDefault().Value);
-                    protocolMap["2,4"] = Convert.ToInt16(pumpConnectionsItemParameterItems.Where(p => p.name == "2,4").FirstOrDefault().Value);
+                    outletToSensorMapping["1,1"] = Convert.ToInt16(pumpConnectionsItemParameterItems.Where(p => p.name == "1,1").FirstOrDefault().Value);
+                    outletToSensorMapping["1,2"] = Convert.ToInt16(pumpConnectionsItemParameterItems.Where(p => p.name == "1,2").FirstOrDefault().Value);
+                    outletToSensorMapping["1,3"] = Convert.ToInt16(pumpConnectionsItemParameterItems.Where(p => p.name == "1,3").FirstOrDefault().Value);
+                    outletToSensorMapping["1,4"] = Convert.ToInt16(pumpConnectionsItemParameterItems.Where(p => p.name == "1,4").FirstOrDefault().Value);
+                    outletToSensorMapping["2,1"] = Convert.ToInt16(pumpConnectionsItemParameterItems.Where(p => p.name == "2,1").FirstOrDefault().Value);
+                    outletToSensorMapping["2,2"] = Convert.ToInt16(pumpConnectionsItemParameterItems.Where(p => p.name == "2,2").FirstOrDefault().Value);
+                    outletToSensorMapping["2,3"] = Convert.ToInt16(pumpConnectionsItemParameterItems.Where(p => p.name == "2,3").FirstOrDefault().Value);
+                    outletToSensorMapping["2,4"] = Convert.ToInt16(pumpConnectionsItemParameterItems.Where(p => p.name == "2,4").FirstOrDefault().Value);
                     double outletOffLimit = Convert.ToDouble(pumpConnectionsItemParameterItems.Where(p => p.name == "outletOffLimit").FirstOrDefault().Value);
                     BoundLimitDoubleSided<double> targetPressureLimits = new BoundLimitDoubleSided<double>(
                         Convert.ToDouble(pumpConnectionsItemParameterItems
@@ -635,7 +635,7 @@ namespace SolmetoCal.DataModel.Limits
                             .FirstOrDefault()
                             .Value)
                     );
-                    limit = new PumpConnectionsTestLimits(outletOffLimit, targetPressureLimits, protocolMap);
+                    limit = new PumpConnectionsTestLimits(outletOffLimit, targetPressureLimits, outletToSensorMapping);
                     break;
                 }
                 case SolmetoCalTestType.TCMControlTest:

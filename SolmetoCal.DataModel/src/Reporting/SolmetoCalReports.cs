@@ -47,7 +47,7 @@ namespace SolmetoCal.DataModel.Reporting
         /// <summary>
         /// Declared async void, so callers cannot await the save or catch its exceptions.
         /// </summary>
-        public async void Add(ISolmetoCalReport solmetoCalResult)
+        public async void Add(ISolmetoCalReport solmetoCalReport)
         {
             await _changeLock.WaitAsync();
             try
@@ -57,7 +57,7 @@ namespace SolmetoCal.DataModel.Reporting
                     await Load();
                 }
 
-                _reports.Add(solmetoCalResult);
+                _reports.Add(solmetoCalReport);
                 await _repository.Persist(_reports);
             }
             finally
@@ -66,7 +66,7 @@ namespace SolmetoCal.DataModel.Reporting
             }
         }
 
-        public async void Update(ISolmetoCalReport solmetoCalResult)
+        public async void Update(ISolmetoCalReport solmetoCalReport)
         {
             await _changeLock.WaitAsync();
             try
@@ -77,8 +77,8 @@ namespace SolmetoCal.DataModel.Reporting
                 }
 
                 // Matches ids exactly, while Get and Delete ignore case.
-                int index = _reports.FindIndex(r => r.Id == solmetoCalResult.Id);
-                _reports[index] = solmetoCalResult;
+                int index = _reports.FindIndex(r => r.Id == solmetoCalReport.Id);
+                _reports[index] = solmetoCalReport;
                 await _repository.Persist(_reports);
             }
             finally

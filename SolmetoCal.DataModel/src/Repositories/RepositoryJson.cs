@@ -38,26 +38,26 @@ namespace SolmetoCal.DataModel.Repositories
 
         public async Task<List<T>> Get<T>()
         {
-            List<T> files;
+            List<T> items;
 
             // A missing file means nothing has been saved yet and yields an empty list, not an
             // error.
             if (File.Exists(_jsonPathAndFile))
             {
-                files = await Task.FromResult(Serialization.FromJsonFile<List<T>>(_jsonPathAndFile));
+                items = await Task.FromResult(Serialization.FromJsonFile<List<T>>(_jsonPathAndFile));
                 // An unreadable file publishes an error event and the null is returned to the
                 // caller as is.
-                if (files == null)
+                if (items == null)
                 {
                     EventAggregator.GetEvent<SolmetoCalResultsErrorEvent>().Publish($"Error reading result file: {_jsonPathAndFile}");
                 }
             }
             else
             {
-                files = new List<T>();
+                items = new List<T>();
             }
 
-            return files;
+            return items;
         }
 
         public async Task<bool> Persist<T>(List<T> data)

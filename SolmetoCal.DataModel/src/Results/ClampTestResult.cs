@@ -29,9 +29,9 @@ namespace SolmetoCal.DataModel.Results
         /// The fourth argument is passed in the base slot the other results fill with
         /// brineToVersion.
         /// </summary>
-        public ClampTestResult(string instrumentSerialNumber, string instrumentName, string coreSerialNumber, string solmetoCalVersion, 
+        public ClampTestResult(string instrumentSerialNumber, string instrumentName, string coreSerialNumber, string brineToVersion, 
             string username, string notes, bool success)
-            : base(SolmetoCalTestType.Clamp, instrumentSerialNumber, instrumentName, coreSerialNumber, solmetoCalVersion, username, notes)
+            : base(SolmetoCalTestType.Clamp, instrumentSerialNumber, instrumentName, coreSerialNumber, brineToVersion, username, notes)
         {
             Success = success;
         }

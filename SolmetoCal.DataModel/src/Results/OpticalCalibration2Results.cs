@@ -63,18 +63,18 @@ namespace SolmetoCal.DataModel.Results
 
         public Dictionary<string, EvalResult> EvaluateAll()
         {
-            OpticalCalibration2TestLimits imageSensorLimits = CurrentTestLimits as OpticalCalibration2TestLimits;
+            OpticalCalibration2TestLimits testLimits = CurrentTestLimits as OpticalCalibration2TestLimits;
             Dictionary<String, EvalResult> result = new Dictionary<string, EvalResult>();
 
             // Returns an empty dictionary when the limits are not of this type or the data is
             // missing, so callers must check for the keys before reading them.
-            if (imageSensorLimits != null && BottomCalibrationResultsData != null)
+            if (testLimits != null && BottomCalibrationResultsData != null)
             {
                 // X and Y are kept as separate entries here, even though the report combines them
                 // into one line.
-                result["ImagingOffsetX"] = imageSensorLimits.FluoroTargetXCenter.Evaluate(BottomCalibrationResultsData.DetectedImagingOffset.X) ? EvalResult.Pass : EvalResult.Fail;
-                result["ImagingOffsetY"] = imageSensorLimits.FluoroTargetYCenter.Evaluate(BottomCalibrationResultsData.DetectedImagingOffset.Y) ? EvalResult.Pass : EvalResult.Fail;
-                result["Focus"] = imageSensorLimits.FocusLimit.Evaluate(BottomCalibrationResultsData.DetectedFocus) ? EvalResult.Pass : EvalResult.Fail;
+                result["ImagingOffsetX"] = testLimits.FluoroTargetXCenter.Evaluate(BottomCalibrationResultsData.DetectedImagingOffset.X) ? EvalResult.Pass : EvalResult.Fail;
+                result["ImagingOffsetY"] = testLimits.FluoroTargetYCenter.Evaluate(BottomCalibrationResultsData.DetectedImagingOffset.Y) ? EvalResult.Pass : EvalResult.Fail;
+                result["Focus"] = testLimits.FocusLimit.Evaluate(BottomCalibrationResultsData.DetectedFocus) ? EvalResult.Pass : EvalResult.Fail;
             }
 
             return result;
@@ -87,7 +87,7 @@ namespace SolmetoCal.DataModel.Results
             EvalResult result = EvalResult.NA;
             StringBuilder evalString = new StringBuilder();
 
-            if (CurrentTestLimits is OpticalCalibration2TestLimits imageSensorLimits)
+            if (CurrentTestLimits is OpticalCalibration2TestLimits testLimits)
             {
                 // Starts as Pass and is only lowered to Fail, so either the offset check or the
                 // focus check can fail the test.
@@ -103,7 +103,7 @@ namespace SolmetoCal.DataModel.Results
 
                     // X and Y are judged together. If either axis is out of range, the whole
                     // offset pair is marked out of tolerance.
-                    if (!imageSensorLimits.FluoroTargetXCenter.Evaluate(BottomCalibrationResultsData.DetectedImagingOffset.X) || !imageSensorLimits.FluoroTargetYCenter.Evaluate(BottomCalibrationResultsData.DetectedImagingOffset.Y))
+                    if (!testLimits.FluoroTargetXCenter.Evaluate(BottomCalibrationResultsData.DetectedImagingOffset.X) || !testLimits.FluoroTargetYCenter.Evaluate(BottomCalibrationResultsData.DetectedImagingOffset.Y))
                     {
                         result = EvalResult.Fail;
                         // Offsets are rounded to whole pixels. For example, (12.6, -3.4) is
@@ -115,7 +115,7 @@ namespace SolmetoCal.DataModel.Results
                         evalString.AppendLine("Imaging Offset (px): (" + BottomCalibrationResultsData.DetectedImagingOffset.X.ToString("F0") + "," + BottomCalibrationResultsData.DetectedImagingOffset.Y.ToString("F0") + ")");
                     }
 
-                    if (!imageSensorLimits.FocusLimit.Evaluate(BottomCalibrationResultsData.DetectedFocus))
+                    if (!testLimits.FocusLimit.Evaluate(BottomCalibrationResultsData.DetectedFocus))
                     {
                         result = EvalResult.Fail;
                         // Focus is shown in millimetres to three decimals. For example, 0.12345 is

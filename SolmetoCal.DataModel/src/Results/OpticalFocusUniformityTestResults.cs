@@ -63,22 +63,22 @@ namespace SolmetoCal.DataModel.Results
 					// if either column has no target in those rows.
 					// Example: left 0.40 and right 0.35 give a diff of 0.050.
 					bool lr_targets_found = included_xpos.All(x => MTFResults.Any(r => r.Xpos == x && included_ypos.Any(y => y == r.Ypos)));
-					double left_MTF_average = lr_targets_found ? Math.Abs(MTFResults.Where(r => r.Xpos == included_xpos[0] && included_ypos.Any(y => y == r.Ypos)).Average(r => r.ModulationRatio) - MTFResults.Where(r => r.Xpos == included_xpos[1] && included_ypos.Any(y => y == r.Ypos)).Average(r => r.ModulationRatio)) : double.NaN;
+					double lr_MTF_diff = lr_targets_found ? Math.Abs(MTFResults.Where(r => r.Xpos == included_xpos[0] && included_ypos.Any(y => y == r.Ypos)).Average(r => r.ModulationRatio) - MTFResults.Where(r => r.Xpos == included_xpos[1] && included_ypos.Any(y => y == r.Ypos)).Average(r => r.ModulationRatio)) : double.NaN;
 					// Same column pairing as the MTF diff, applied to the focus position of peak
 					// modulation.
-					double left_MTFFocusPosition_average = lr_targets_found ? Math.Abs(MTFResults.Where(r => r.Xpos == included_xpos[0] && included_ypos.Any(y => y == r.Ypos)).Average(r => r.MRPosition) - MTFResults.Where(r => r.Xpos == included_xpos[1] && included_ypos.Any(y => y == r.Ypos)).Average(r => r.MRPosition)) : double.NaN;
+					double lr_MTFFocusPosition_diff = lr_targets_found ? Math.Abs(MTFResults.Where(r => r.Xpos == included_xpos[0] && included_ypos.Any(y => y == r.Ypos)).Average(r => r.MRPosition) - MTFResults.Where(r => r.Xpos == included_xpos[1] && included_ypos.Any(y => y == r.Ypos)).Average(r => r.MRPosition)) : double.NaN;
 
-					formatedTestData.Append("Left-right MTF diff: " + left_MTF_average.ToString("F3"));
+					formatedTestData.Append("Left-right MTF diff: " + lr_MTF_diff.ToString("F3"));
 					// Each failed limit sets Fail and marks its own line, so both differences are
 					// always reported.
-					if(!currentTestLimits.LR_MaxMTFDiff.Evaluate(left_MTF_average))
+					if(!currentTestLimits.LR_MaxMTFDiff.Evaluate(lr_MTF_diff))
 					{
 						resultValue = EvalResult.Fail;
 						formatedTestData.Append(" - OUT OF TOLERANCE");
 					}
 
-					formatedTestData.Append("\nLeft-right MTF focus position diff: " + left_MTFFocusPosition_average.ToString("F3"));
-					if(!currentTestLimits.LR_MaxMTFFocusDiff.Evaluate(left_MTFFocusPosition_average))
+					formatedTestData.Append("\nLeft-right MTF focus position diff: " + lr_MTFFocusPosition_diff.ToString("F3"));
+					if(!currentTestLimits.LR_MaxMTFFocusDiff.Evaluate(lr_MTFFocusPosition_diff))
 					{
 						resultValue = EvalResult.Fail;
 						formatedTestData.Append(" - OUT OF TOLERANCE");

@@ -192,8 +192,8 @@ namespace SolmetoCal.DataModel.Results
 
 				// Values are taken as magnitudes, so readings read as absolute pressures whatever
 				// their sign.
-				var minRampUpPressure = rampUpResults.Select(Math.Abs).Max();
-				list.Add(new Tuple<string, string>($"{record.Key} Ramp up", minRampUpPressure.ToString("F2")));
+				var maxRampUpPressure = rampUpResults.Select(Math.Abs).Max();
+				list.Add(new Tuple<string, string>($"{record.Key} Ramp up", maxRampUpPressure.ToString("F2")));
 				var minSteadyPressure = steadyPressureResults.Select(Math.Abs).Min();
 				var maxSteadyPressure = steadyPressureResults.Select(Math.Abs).Max();
 				list.Add(new Tuple<string, string>($"{record.Key} Steady Min Pressure", minSteadyPressure.ToString("F2")));

@@ -155,9 +155,9 @@ namespace SolmetoCal.DataModel.Results
 					outletIndexCounter++;
 				}
 				outletIndexCounter = 0;
-				// Despite its name, this counts failing channels. The OFF pass line is written
+				// This counts failing channels. The OFF pass line is written
 				// only when the count is zero.
-				var passingOffChannels = 0;
+				var failingOffChannels = 0;
 				foreach (var val in record.Value)
 				{
 					if (outletIndexCounter != outletIndex)
@@ -166,12 +166,12 @@ namespace SolmetoCal.DataModel.Results
 						{
 							stringToInspect += $"      OFF test failed. Sensor {outletIndexCounter + 1} pressure: {val.ToString("F2")} is below Off limit.\n";
 							result = EvalResult.Fail;
-							passingOffChannels += 1;
+							failingOffChannels += 1;
 						}
 					}
 					outletIndexCounter++;
 				}
-				if (passingOffChannels == 0)
+				if (failingOffChannels == 0)
 				{
 					stringToInspect += "      OFF test passed. All other Sensors are above OFF pressure limit.\n";
 				}

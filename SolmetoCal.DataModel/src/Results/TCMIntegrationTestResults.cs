@@ -614,11 +614,11 @@ namespace SolmetoCal.DataModel.Results
 
 			result = new CriteriaResult(stateName);
 			result.CriteriaName = "Ambient RH Max (%)";
-			var min = stateData.Values.SelectMany(d => d.AdditionalSensors.Where(s => s.Key == TCMDataLabels.InstrumentHumidity).Select(s => s.Value.Item2)).Max();
-			result.Values = new double[] { min };
+			var maxHumidity = stateData.Values.SelectMany(d => d.AdditionalSensors.Where(s => s.Key == TCMDataLabels.InstrumentHumidity).Select(s => s.Value.Item2)).Max();
+			result.Values = new double[] { maxHumidity };
 			// Only the highest humidity reading in the state is compared, and a value equal to the
 			// limit passes.
-			result.Result = min <= limit.AmbientRHMax ? EvalResult.Pass : EvalResult.Fail;
+			result.Result = maxHumidity <= limit.AmbientRHMax ? EvalResult.Pass : EvalResult.Fail;
 			evals.Add(result);
             return evals;
 		}
