@@ -77,7 +77,7 @@ namespace SolmetoCal.DataModel.Limits
             Dictionary<string, List<string>> dictionary = new Dictionary<string, List<string>>();
             foreach (var item in PerformanceCriteria ?? new List<NamedRange>())
             {
-                var tempstr = $"    {item.Name}: [{((Range)item).Start}, {((Range)item).End}]";
+                var tempstr = $"    {item.Name}: [{item.Start}, {item.End}]";
                 if (dictionary.ContainsKey(item.Category))
                 {
                     dictionary[item.Category].Add(tempstr);

@@ -174,7 +174,7 @@ namespace SolmetoCal.DataModel.Results
 
                 // Export titles use PairID, unlike the report and EvaluateAll, which count pairs
                 // from 1.
-                var title = $"Magnet Notch #{((MagnetNotchPair)pair).PairID}";
+                var title = $"Magnet Notch #{pair.PairID}";
 
                 list.Add(new Tuple<string, string>($"{title} Gap", notchGap.ToString("F3")));
                 list.Add(new Tuple<string, string>($"{title} Offset", notchOffset.ToString("F3")));
