@@ -478,14 +478,14 @@ namespace IxraNo.ViewModels
             }
             try
             {
-                var fractionationImage = getImage(this.ImageCaptureWidth);
-                if(fractionationImage == null)
+                var screenBitmap = getImage(this.ImageCaptureWidth);
+                if(screenBitmap == null)
                 {
                     throw new Exception("Failed to capture image");
                 }
                 var generator = new PDFReportGenerator();
                 // The optional Title is passed as null when no menu is set.
-                await generator.PreparePDF(Utility.BitmapSource2Bitmap(fractionationImage), _experimentRunDataVM.ExperimentRunData.ExperimentData, MenuItemVM?.Title);
+                await generator.PreparePDF(Utility.BitmapSource2Bitmap(screenBitmap), _experimentRunDataVM.ExperimentRunData.ExperimentData, MenuItemVM?.Title);
                 await generator.SavePDF(path);
                 ToastNotifications.ShowInfoToast(string.Format(BranoTro.Common.Strings.Properties.BranoTroStrings.SUCCESS_ViewReportCompleted, path), true);
             }

@@ -328,15 +328,15 @@ namespace IxraNo.ViewModels
                 {
                     PDFReportGenerator pDFReportGenerator = new PDFReportGenerator();
                     pDFReportGenerator.PrepareSummaryReportPDF(this._experimentRunDataVM.ExperimentRunData.ExperimentData, this._experimentRunDataVM.ExperimentRunData.FinalImageSet).Wait();
-                    string reportFullfilePath = System.IO.Path.Combine(this._experimentRunDataVM.ExperimentRunData.ExperimentData.ExperimentFullPathFolderName, this._experimentRunDataVM.ExperimentRunData.ExperimentData.ReportSubFolder);
+                    string reportFolderPath = System.IO.Path.Combine(this._experimentRunDataVM.ExperimentRunData.ExperimentData.ExperimentFullPathFolderName, this._experimentRunDataVM.ExperimentRunData.ExperimentData.ReportSubFolder);
                     // The report file name is the experiment folder name with a _RunSummary.pdf
                     // suffix, saved in the report subfolder.
                     string reportFilename = this._experimentRunDataVM.ExperimentRunData.ExperimentData.ExperimentFolderName + "_RunSummary.pdf";
-                    pDFReportGenerator.SavePDF(System.IO.Path.Combine(reportFullfilePath, reportFilename)).Wait();
+                    pDFReportGenerator.SavePDF(System.IO.Path.Combine(reportFolderPath, reportFilename)).Wait();
                     if (this._experimentRunDataVM.ExperimentRunData.ExperimentData.ExperimentType == ExperimentType.Viability)
                     {
                         // Image files are written only for viability runs.
-                        pDFReportGenerator.SaveImageFiles(reportFullfilePath);
+                        pDFReportGenerator.SaveImageFiles(reportFolderPath);
                     }
                     ToastNotifications.ShowInfoToast(string.Format(BranoTroStrings.ExperimentReportUpdateSuccessful, this._experimentRunDataVM.ExperimentName), true);
                 }

@@ -417,16 +417,16 @@ namespace IxraNo.ViewModels
         {
             foreach (var protocolstep in _runData.ExperimentData.Protocol.Steps)
             {
-                ExperimentRunStepVM handler = new ExperimentRunStepVM(protocolstep);
+                ExperimentRunStepVM stepVM = new ExperimentRunStepVM(protocolstep);
                 // Deferred query: Any() runs it once, and SetStepImageSets runs it again.
                 var sets = _runData.ImageScanSets.Where(x => x.StepID == protocolstep.StepID);
                 // Every protocol step goes into RunSteps. Only steps with image sets also go into
                 // ImageRunSteps, and both collections then hold the same instance.
-                _runSteps.Add(handler);
+                _runSteps.Add(stepVM);
                 if (sets.Any())
                 {
-                    handler.SetStepImageSets(sets);
-                    _imageRunSteps.Add(handler);
+                    stepVM.SetStepImageSets(sets);
+                    _imageRunSteps.Add(stepVM);
                 }
             }
         }

@@ -787,7 +787,7 @@ namespace IxraNo.ViewModels
             if (SelectedLevitationData == null || !_selectedLevitationScanIndex.HasValue)
                 return;
 
-            var laminarZone = new LineSeries { XAxisKey = "X", YAxisKey = "Y" };
+            var lineSeries = new LineSeries { XAxisKey = "X", YAxisKey = "Y" };
             // Only the last density profile is plotted. If there is none, an empty series is still
             // added.
             var profile = SelectedLevitationData.DensityProfiles?.LastOrDefault();
@@ -800,12 +800,12 @@ namespace IxraNo.ViewModels
                     // last point sits at 100/Length and never reaches 0. The result stays within
                     // the fixed 0–100 Y axis.
                     var y = (profile.Length - i) / (double)profile.Length * 100;
-                    laminarZone.Points.Add(new DataPoint(profile[i], y));
+                    lineSeries.Points.Add(new DataPoint(profile[i], y));
                 }
             }
-            laminarZone.Color = OxyColors.White;
-            laminarZone.StrokeThickness = 3;
-            LevitationPlotModel.Series.Add(laminarZone);
+            lineSeries.Color = OxyColors.White;
+            lineSeries.StrokeThickness = 3;
+            LevitationPlotModel.Series.Add(lineSeries);
             LevitationPlotModel.TextColor = OxyPlot.OxyColor.FromRgb(255, 255, 255);
             LevitationPlotModel.InvalidatePlot(true);
         }
@@ -837,7 +837,7 @@ namespace IxraNo.ViewModels
             if (SelectedTransformedData == null || !_selectedLevitationScanIndex.HasValue)
                 return;
 
-            var laminarZone = new LineSeries { XAxisKey = "X", YAxisKey = "Y" };
+            var lineSeries = new LineSeries { XAxisKey = "X", YAxisKey = "Y" };
             var profile = SelectedTransformedData.DensityProfiles?.LastOrDefault();
             if (profile != null)
             {
@@ -846,12 +846,12 @@ namespace IxraNo.ViewModels
                     // Same height mapping as the levitation curve: for length 4, heights are 100,
                     // 75, 50 and 25, with profile[0] at the top, on the fixed 0–100 axis.
                     var y = (profile.Length - i) / (double)profile.Length * 100;
-                    laminarZone.Points.Add(new DataPoint(profile[i], y));
+                    lineSeries.Points.Add(new DataPoint(profile[i], y));
                 }
             }
-            laminarZone.Color = OxyColors.White;
-            laminarZone.StrokeThickness = 3;
-            TranformedPlotModel.Series.Add(laminarZone);
+            lineSeries.Color = OxyColors.White;
+            lineSeries.StrokeThickness = 3;
+            TranformedPlotModel.Series.Add(lineSeries);
             TranformedPlotModel.TextColor = OxyPlot.OxyColor.FromRgb(255, 255, 255);
             TranformedPlotModel.InvalidatePlot(true);
         }

@@ -67,7 +67,7 @@ namespace IxraNo.ViewModels {
 
             // The "Y" axis carries the profile position as a percentage, which AddLine always maps
             // into 0–100.
-            LinearAxis xaxis = new LinearAxis() {
+            LinearAxis yAxis = new LinearAxis() {
                 Key = "Y",
                 Position = AxisPosition.Right,
                 AxislineColor = OxyColors.Transparent,
@@ -81,7 +81,7 @@ namespace IxraNo.ViewModels {
 
             // StartPosition 1 and EndPosition 0 reverse the density axis, so higher values are
             // drawn further to the left.
-            LinearAxis xaxis2 = new LinearAxis() {
+            LinearAxis xAxis = new LinearAxis() {
                 Key = "X",
                 Position = AxisPosition.Bottom,
                 AxislineColor = OxyColors.Transparent,
@@ -95,8 +95,8 @@ namespace IxraNo.ViewModels {
 
             // Order matters: UpdateChart reaches the "X" axis as Axes[0], so it must be added
             // before the "Y" axis.
-            FlourescencePlotModel.Axes.Add(xaxis2);
-            FlourescencePlotModel.Axes.Add(xaxis);
+            FlourescencePlotModel.Axes.Add(xAxis);
+            FlourescencePlotModel.Axes.Add(yAxis);
         }
 
         public PlotModel FlourescencePlotModel {
@@ -363,9 +363,9 @@ namespace IxraNo.ViewModels {
                     // Each profile value becomes an X value and its index becomes a Y position
                     // from 100 down toward 0. With 4 points, indices 0..3 map to Y 100, 75, 50,
                     // 25, so the first point sits at the top of the fixed 0–100 "Y" axis.
-                    var p1 = (((double)points.Length - (double)x) / (double)points.Length) * 100;
+                    var y = (((double)points.Length - (double)x) / (double)points.Length) * 100;
 
-                    backGroundseries.Points.Add(new DataPoint(points[x], p1));
+                    backGroundseries.Points.Add(new DataPoint(points[x], y));
                 }
 
                 backGroundseries.StrokeThickness = stroke + 3;
@@ -380,9 +380,9 @@ namespace IxraNo.ViewModels {
             };
 
             for (int x = 0; x < points.Length; x++) {
-                var p1 = (((double)points.Length - (double)x) / (double)points.Length) * 100;
+                var y = (((double)points.Length - (double)x) / (double)points.Length) * 100;
 
-                series.Points.Add(new DataPoint(points[x], p1));
+                series.Points.Add(new DataPoint(points[x], y));
             }
 
             series.StrokeThickness = 3;
