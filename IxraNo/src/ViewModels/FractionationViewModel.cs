@@ -232,7 +232,7 @@ namespace IxraNo.ViewModels
                 // Maps sample index to a vertical position from 100 down to just above 0, so the
                 // first point sits at the top and the last near the bottom. With 4 points, y runs
                 // 100, 75, 50, 25; the value 0 is never reached.
-                double y = ((double)(points.Length - i) / (double)points.Length) * 100;
+                double y = ((double)(points.Length - i) / points.Length) * 100;
                 lineSeries.Points.Add(new DataPoint(points[i], y));
             }
             lineSeries.Color = OxyColors.White;

@@ -363,7 +363,7 @@ namespace IxraNo.ViewModels {
                     // Each profile value becomes an X value and its index becomes a Y position
                     // from 100 down toward 0. With 4 points, indices 0..3 map to Y 100, 75, 50,
                     // 25, so the first point sits at the top of the fixed 0–100 "Y" axis.
-                    var y = (((double)points.Length - (double)x) / (double)points.Length) * 100;
+                    var y = (((double)points.Length - x) / points.Length) * 100;
 
                     backGroundseries.Points.Add(new DataPoint(points[x], y));
                 }
@@ -380,7 +380,7 @@ namespace IxraNo.ViewModels {
             };
 
             for (int x = 0; x < points.Length; x++) {
-                var y = (((double)points.Length - (double)x) / (double)points.Length) * 100;
+                var y = (((double)points.Length - x) / points.Length) * 100;
 
                 series.Points.Add(new DataPoint(points[x], y));
             }
