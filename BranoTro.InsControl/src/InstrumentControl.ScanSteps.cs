@@ -463,10 +463,11 @@ namespace BranoTro.InsControl
             var startZStackMsg = FunctionalCommand.RunActions(commandMsg);
 
             var commandBarcode = _functionalCommand.RunQuery(new CommandMessage(CommandType.GET_CARTRIDGE_BARCODE_PRESENT));
-            // Unlike the other scans, this wait polls every 100 ms and does not check
-            // cancellation, so it ends only when the barcode is present or the query fails.
+            // Unlike the other scans, this wait polls every 100 ms. It ends when the barcode is
+            // present, the query fails, or cancellation is requested.
             while (commandBarcode.IsStatusCodeOK && commandBarcode.GetQueryValueBool() != true)
             {
+                if (args.CancelTokens.IsCancellationRequested) break;
                 Thread.Sleep(100);
                 commandBarcode =
                     _functionalCommand.RunQuery(new CommandMessage(CommandType.GET_CARTRIDGE_BARCODE_PRESENT));

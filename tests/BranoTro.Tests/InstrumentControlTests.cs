@@ -262,6 +262,23 @@ namespace BranoTro.Tests
         }
 
         [Fact]
+        public void ZStackStep_EndsCancelledWhileTheCartridgeIsOut()
+        {
+            Initialize(_instrument);
+            var engine = _container.Resolve<ProtocolEngine>();
+            var ended = new BlockingCollection<string>();
+            engine.ProtocolCancelled += (s, e) => ended.Add("cancelled");
+            var zstack = Op("zstack");
+            zstack.InstrumentOperationID = ProtocolOperationType.IOP_3DScan;
+            zstack.InputParameters.Add(new ProtocolParameter("PerformZScan", true));
+            Send(Start(Protocol(Step("ZSTACK", null, zstack))));
+            Assert.True(SpinWait.SpinUntil(() => engine.ActiveProtocol?.GetActiveProtocolStep()?.StepID == "ZSTACK", Wait));
+
+            Send(Command(CommandType.PROTOCOL_CANCEL_COMMAND, ParamsId.ProtocolGuid, engine.ActiveProtocol.GUID.ToString()));
+            Assert.True(ended.TryTake(out _, Wait), "the z-stack step did not end after CANCEL");
+        }
+
+        [Fact]
         public void Replies_CarryTheOutcomeOfTheirOwnCommand()
         {
             Initialize(_instrument);
