@@ -258,6 +258,8 @@ namespace BranoTro.InsControl
                     _systemConfig?.MgCore?.InstalledCoreConfig?.ThermalControlUnit?.SetLastUnfinishedPostRun(null);
                 }
             }
+            // Taken before the stored copy below is forced to completed, as it is the same object.
+            bool isCompleted = data.Item2.IsCompleted;
             // Experiment Temperature Protocol Completes (No matter Completed or Canceled)
             if (data.Item1.Type == TemperatureProtocolType.Control & this.InstrumentData?.ActiveExperiment != null)
             {
@@ -316,7 +318,7 @@ namespace BranoTro.InsControl
             }
             // If Run Protocol completed by the background scheduler
             if (data.Item1.Type == TemperatureProtocolType.Control & this.InstrumentData?.ActiveExperiment != null
-                && data.Item2.IsCompleted)
+                && isCompleted)
             {
                 // This handles thermal regulation that ended while the protocol is still on a
                 // step. A levitation step is checked first and takes priority over

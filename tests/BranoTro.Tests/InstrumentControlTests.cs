@@ -279,6 +279,22 @@ namespace BranoTro.Tests
         }
 
         [Fact]
+        public void RunTemperatureStoppedDuringLevitation_IsNotReportedAsEnded()
+        {
+            Initialize(_instrument);
+            var levitation = Step("LEVITATE", null, Op("prompt", ProtocolAdvance.NEXT));
+            levitation.IsLevitationStep = true;
+            Send(Start(Protocol(levitation)));
+            WaitForManual(_container.Resolve<ProtocolEngine>(), "LEVITATE");
+
+            // The run's temperature protocol ends cancelled, as the thermal executor reports a stop.
+            var protocol = Serialization.FromJson<BranoTro.Common.DataModel.TemperatureControlProtocol>("{\"Type\":\"Control\"}");
+            var executed = new BranoTro.Common.DataModel.ExecutedTemperatureControlProtocol(protocol) { IsCompleted = false };
+            _container.Resolve<IEventAggregator>().GetEvent<BranoTro.Common.Event.TemperatureProtocolCompletion>().Publish((protocol, executed));
+            Assert.False(_instrument.InstrumentData.ActiveExperiment.TemperatureProtocolEndedDuringLevitation);
+        }
+
+        [Fact]
         public void Replies_CarryTheOutcomeOfTheirOwnCommand()
         {
             Initialize(_instrument);
