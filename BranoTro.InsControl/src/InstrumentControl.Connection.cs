@@ -425,7 +425,13 @@ namespace BranoTro.InsControl
                 {
                     throw new ArgumentNullException("File path not specified.");
                 }
-                string file = cmd.CommandParams[ApiConstants.apiKeys[ParamsId.FilePath]];
+                string file = Path.GetFullPath(cmd.CommandParams[ApiConstants.apiKeys[ParamsId.FilePath]]);
+                // Only files of the log folder, which the log listing names, are sent.
+                string logFolder = Path.GetFullPath(BranoTroEnvironment.GetApplicationPath(BranoTroPath.InstrumentLogFileDir)).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
+                if (!file.StartsWith(logFolder, StringComparison.OrdinalIgnoreCase))
+                {
+                    throw new UnauthorizedAccessException("File is outside the log folder.");
+                }
 
                 if (!File.Exists(file))
                 {
