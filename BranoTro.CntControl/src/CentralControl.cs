@@ -2974,7 +2974,7 @@ namespace BranoTro.CntControl
                 {
                     fullPath = Path.Combine(destinationPath, relativePath);
                 }
-                if (!IsWithinFolder(destinationPath, fullPath))
+                if (insData?.DownloadFolder == null || !IsWithinFolder(insData.DownloadFolder, fullPath))
                 {
                     throw new ArgumentException(BranoTroStrings.NOTIFICATION_Target_Path_Not_Found);
                 }
@@ -3043,6 +3043,10 @@ namespace BranoTro.CntControl
                         throw new ArgumentNullException(BranoTroStrings.NOTIFICATION_Target_Path_Not_Found);
                     }
                     string destinationPath = cmd.CommandParams[ApiConstants.apiKeys[ParamsId.PARAM_DESTINATION_FOLDER]];
+                    if (insData.DownloadFolder == null || !IsWithinFolder(insData.DownloadFolder, destinationPath))
+                    {
+                        throw new ArgumentException(BranoTroStrings.NOTIFICATION_Target_Path_Not_Found);
+                    }
                     DriveInfo logFolderDrive = new DriveInfo(Path.GetPathRoot(destinationPath));
                     if (logFolderDrive == null || logFolderDrive.AvailableFreeSpace < minFreeSpace)
                     {

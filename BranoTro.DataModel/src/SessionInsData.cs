@@ -165,6 +165,10 @@ namespace BranoTro.DataModel
             }
         }
         /// <summary>
+        /// folder the central chose for the files it asked the instrument for; returned files are written only inside it
+        /// </summary>
+        public string DownloadFolder { get; set; }
+        /// <summary>
         /// instrument connected to remote session
         /// </summary>
         public bool IsConnected => _instrumentConnectionState == ConnectionState.Connected;

@@ -72,6 +72,7 @@ namespace BranoTro.Tests
                 // As the instrument tile's log download (BranoTro.UI InstrumentViewModel) sends it.
                 var request = new CommandMessage(CommandType.DownloadLogFiles);
                 request.CommandParams[ApiConstants.apiKeys[ParamsId.FullPathDownload]] = target;
+                session.DownloadFolder = target;
                 request.TargetIPAddress = session.IPAddress;
                 session.RequestFileDownload = true;
                 _container.Resolve<CentralControl>().SendToInstrument(request);

@@ -792,6 +792,7 @@ namespace SolmetoCal.ViewModels
                             // The destination folder is passed under the target path key, which
                             // the central's download-logs reply handler reads.
                             msg.CommandParams[BranoTro.MessagingInterfaces.ApiConstants.apiKeys[BranoTro.MessagingInterfaces.ParamsId.PARAM_DESTINATION_FOLDER]] = detinationFolder;
+                            sessionInsData.DownloadFolder = detinationFolder;
                             msg.TargetIPAddress = sessionInsData.IPAddress;
                             // send it to the target device
                             _centralController.SendToInstrument(msg);

@@ -1118,6 +1118,7 @@ namespace BranoTro.UI.ViewModels.Instruments
 
 					var logPath = System.IO.Path.Combine( desitinationPath, nameString );
 					msg.CommandParams[ApiConstants.apiKeys[ParamsId.FullPathDownload]] = logPath;
+					_insData.DownloadFolder = logPath;
 					msg.TargetIPAddress = _insData.IPAddress;
 					CentralControl.SendToInstrument(msg);
 
