@@ -111,11 +111,10 @@ namespace BrineTo.DataModel
         }
 
         /// <summary>
-        /// Used only by Copy. The type is always Temperature, so a copied sensor of any other type
-        /// loses its type.
+        /// Used only by Copy, which passes the source sensor's type.
         /// </summary>
-        private ChannelSensor(string label, int lineID, ConversionBase conversion, string unit, int? channel, int? positionID, Color? color, LineChartMarkerShape markerShape, int markerSize, double rawValue)
-            : base(label, lineID, conversion, unit, SensorType.Temperature)
+        private ChannelSensor(string label, int lineID, ConversionBase conversion, string unit, int? channel, int? positionID, Color? color, LineChartMarkerShape markerShape, int markerSize, double rawValue, SensorType type)
+            : base(label, lineID, conversion, unit, type)
         {
             Channel = channel;
             PositionID = positionID;
@@ -138,7 +137,7 @@ namespace BrineTo.DataModel
 
         private ChannelSensor Copy()
         {
-            return new ChannelSensor(Label, LineID, Conversion, Unit, Channel, PositionID, DisplayColor, DisplayMarkerShape, DisplayMarkerSize, RawValue);
+            return new ChannelSensor(Label, LineID, Conversion, Unit, Channel, PositionID, DisplayColor, DisplayMarkerShape, DisplayMarkerSize, RawValue, Type);
         }
 
         #region Public Methods

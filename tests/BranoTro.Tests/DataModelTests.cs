@@ -123,6 +123,14 @@ namespace BranoTro.Tests
         }
 
         [Fact]
+        public void ChannelSensorCopyList_KeepsTheSensorType()
+        {
+            var humidity = new ChannelSensor("RH", 3, null, "%", null, null, SensorType.Humidity);
+
+            Assert.Equal(SensorType.Humidity, ChannelSensor.CopyList(new List<ChannelSensor> { humidity }).Single().Type);
+        }
+
+        [Fact]
         public void CentralSystemData_ReadsLaunchArguments()
         {
             var data = new CentralSystemData();
