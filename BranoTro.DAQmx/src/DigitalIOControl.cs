@@ -146,14 +146,13 @@ namespace BranoTro.DAQmx
             {
                 bool lineState;
                 string key = ApiConstants.apiKeys[paramName];
-                // Parsed values are packed in order without gaps, so a skipped line moves the
-                // later ones down. For example, if only lines 0 and 2 are sent, line 2's value
-                // lands in config[1], and the trailing entries stay false, meaning input.
+                // Each line keeps its own entry; a line that is absent or does not parse stays
+                // false, meaning input.
                 if (cmd.CommandParams.ContainsKey(key) && Boolean.TryParse(cmd.CommandParams[key], out lineState))
                 {
                     config[index] = lineState;
-                    index++;
                 }
+                index++;
             }
 
             if (_NIDriver.ConfigDIOLines(config))

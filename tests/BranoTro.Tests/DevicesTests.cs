@@ -135,6 +135,21 @@ namespace BranoTro.Tests
         }
 
         [Fact]
+        public void Dio_ConfigWithoutALine_LeavesTheOtherLinesOnTheirOwnDirections()
+        {
+            var ins = _devices.Instrument;
+            // The simulated board's layout (lines 4 to 6 outputs), with line 0 left out.
+            var config = new CommandMessage(CommandType.NI_CONFIG_REQ);
+            for (ParamsId line = ParamsId.NI_LINE_1; line <= ParamsId.NI_LINE_11; line++)
+                config.CommandParams[Key(line)] = (line >= ParamsId.NI_LINE_4 && line <= ParamsId.NI_LINE_6) ? "true" : "false";
+            Assert.Equal(StatusCode.OK, ins.Send(config).CommandStatusCode);
+
+            var set = new CommandMessage(CommandType.NI_DO_SETL_REQ);
+            set.CommandParams[Key(ParamsId.NI_LINE_6)] = "false";
+            Assert.Equal(StatusCode.OK, ins.Send(set).CommandStatusCode);
+        }
+
+        [Fact]
         public void DoorAndCartridge_FollowTheSimulatedInstrument()
         {
             var ins = _devices.Instrument;
