@@ -593,19 +593,24 @@ namespace BranoTro.XYZStage
                
 
                 // The previous safety-check state is returned and captured here so it can be put
-                // back once the move is done. The check is re-enabled only if the move returns
-                // normally. If parsing, conversion or the move throws, nothing here catches it, so
-                // the exception leaves this handler.
+                // back once the move is done, also when the conversion or the move throws. Nothing
+                // here catches the exception, so it still leaves this handler.
                 Boolean checkStatus = _motorManager.EnablePositionSafetyCheck(safetyCheckEnabled);
-                if (isDeviceFormat == true)
+                try
                 {
-                    pos = InstrumentControl.SystemConfig.XYZStage.DevicePositionToAxisPosition(pos);
-                }
+                    if (isDeviceFormat == true)
+                    {
+                        pos = InstrumentControl.SystemConfig.XYZStage.DevicePositionToAxisPosition(pos);
+                    }
 
-                moveStatus = XYZStage.Move(pos, XYZStageWaitType.BLOCK);
-                // This puts back the safety-check state captured before the move, so an
-                // XYZ_ORIGIN_SAFETYCHECK_STATUS override only lasts for this one command.
-                _motorManager.EnablePositionSafetyCheck(checkStatus);
+                    moveStatus = XYZStage.Move(pos, XYZStageWaitType.BLOCK);
+                }
+                finally
+                {
+                    // This puts back the safety-check state captured before the move, so an
+                    // XYZ_ORIGIN_SAFETYCHECK_STATUS override only lasts for this one command.
+                    _motorManager.EnablePositionSafetyCheck(checkStatus);
+                }
             }
             
 
