@@ -277,10 +277,17 @@ namespace BranoTro.XYZStage
                 }
                 else if (InstrumentAxis.NONE != axis)
                 {
-                    moveStatus = XYZStage.Move(
-                                        axis,
-                                        pos,
-                                        XYZStageWaitType.BLOCK);
+                    if (movementType == MovementType.ABSOLUTE)
+                    {
+                        moveStatus = XYZStage.Move(
+                                            axis,
+                                            pos,
+                                            XYZStageWaitType.BLOCK);
+                    }
+                    else
+                    {
+                        moveStatus = XYZStage.MoveBy(axis, pos, XYZStageWaitType.BLOCK);
+                    }
                     resultPos = XYZStage.GetAxisPosition(axis);
                 }
                 else if (deviceID != -1)

@@ -73,6 +73,22 @@ namespace BranoTro.Tests
         }
 
         [Fact]
+        public void Stage_RelativeAxisMove_MovesByTheDistance()
+        {
+            var ins = new Instrument("xyzstage", "clamp");
+            var stage = ins.Add(new XYZStageControl(ins, ins.Data), CommandType.CONTROL_ZABERMOTOR_START, CommandType.CONTROL_ZABERMOTOR_END);
+            stage.XYZStage.Move(InstrumentAxis.Y, 5);
+
+            var move = new CommandMessage(CommandType.XYZ_STAGE_MOVE_TO_POSTION);
+            move.CommandParams[Key(ParamsId.MOVEMENT_TYPE)] = "Relative";
+            move.CommandParams[Key(ParamsId.AXIS)] = "Y";
+            move.CommandParams[Key(ParamsId.POSITION)] = "2";
+
+            Assert.Equal(StatusCode.SUCCESS, ins.Send(move).CommandStatusCode);
+            Assert.Equal(7.0, stage.XYZStage.GetAxisPosition(InstrumentAxis.Y));
+        }
+
+        [Fact]
         public void Stage_MoveToMaxAndStringCommand_WorkOnTheSimulatedStage()
         {
             var ins = new Instrument("xyzstage", "clamp");
