@@ -211,6 +211,39 @@ namespace BranoTro.Tests
             Assert.Equal("%PDF-", System.Text.Encoding.ASCII.GetString(head));
         }
 
+        /// <summary>
+        /// A selected instrument on loopback that nothing answers: what a screen sends shows in its status text. The
+        /// caller removes it from the shared list.
+        /// </summary>
+        private static SessionInsData SilentInstrument(IUnityContainer container)
+        {
+            var central = container.Resolve<CentralControl>();
+            central.SystemData.CentralPCConfig.InstrumentPort = FreePort();
+            var session = new SessionInsData { IPAddress = Loopback };
+            central.SystemData.ListInsData.Add(session);
+            central.UpdateActiveInstrument(session.InstrumentID);
+            return session;
+        }
+
+        [Fact]
+        public void StageMotorsScreen_JogToMinInStepMode_SendsTheDistanceTowardMin()
+        {
+            var container = AppContainer();
+            var session = SilentInstrument(container);
+            try
+            {
+                // Step mode is the screen's default; the stage moves a step jog by the signed value it is sent.
+                var screen = new StageMotorsViewModel(null, null) { SessionInsData = session, IsOpenOK = true,
+                    SelectedDevice = new MimeliaDeviceModel { DeviceNumber = 1 }, MovementStr = "5" };
+                screen.JogToMinPositionCommand.Execute();
+                Assert.Contains("position ==> -5", session.StatusText);
+            }
+            finally
+            {
+                container.Resolve<CentralSystemData>().ListInsData.Remove(session);
+            }
+        }
+
         [Fact]
         public void ConnectionAndLightSourceScreens_DriveTheSimulatedInstrument_OverLoopback()
         {

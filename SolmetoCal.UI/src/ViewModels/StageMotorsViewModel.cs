@@ -85,8 +85,7 @@ namespace SolmetoCal.UI.ViewModels
         public string VelocityStr { get; set; }
 
         /// <summary>
-        /// True sends jog distances as STEPS, false as MILIMETERS. It also decides whether the
-        /// min-jog value gets a minus sign.
+        /// True sends jog distances as STEPS, false as MILIMETERS.
         /// </summary>
         public bool BooleanProperty { get; set; } = true;
 
@@ -314,12 +313,11 @@ namespace SolmetoCal.UI.ViewModels
                 msg.CommandParams.Add(ApiConstants.apiKeys[ParamsId.MimeliaDeviceNumber], SelectedDevice.DeviceNumber.ToString());
                 MovementType t = BooleanProperty ? MovementType.STEPS : MovementType.MILIMETERS;
                 msg.CommandParams.Add(ApiConstants.apiKeys[ParamsId.MovementType], t.ToString());
-                // In step mode the value goes out unchanged. In millimetre mode a leading "-" is
-                // prefixed to express the min direction, e.g. "2.5" becomes "-2.5". A value that
-                // is already negative would become "--2.5".
+                // In both modes a leading "-" is prefixed to express the min direction, e.g. "2.5"
+                // becomes "-2.5". A value that is already negative would become "--2.5".
                 if (t == MovementType.STEPS)
                 {
-                    msg.CommandParams.Add(ApiConstants.apiKeys[ParamsId.MovementValue], MovementStr);
+                    msg.CommandParams.Add(ApiConstants.apiKeys[ParamsId.MovementValue], $"-{MovementStr}");
                 }
                 else
                 {
