@@ -245,6 +245,27 @@ namespace BranoTro.Tests
         }
 
         [Fact]
+        public void ProtocolScreen_AProtocolUpdateAfterAFileIsLoaded_StillTransmitsTheFile()
+        {
+            var container = AppContainer();
+            var session = SilentInstrument(container);
+            try
+            {
+                var screen = new ProtocolViewModel(null);
+                screen.ProtocolJSON = Serialization.ToJson(new BranoTro.Common.DataModel.Protocol.InstrumentProtocol { Name = "From file" });
+                // The instrument reports its protocol state: none running.
+                screen.EventAggregator.GetEvent<BranoTro.Common.Event.ProtocolChangedReturnEvent>().Publish(session.InstrumentID);
+                Assert.True(screen.TransmitProtocolCommand.CanExecute());
+                screen.TransmitProtocolCommand.Execute();
+                Assert.Equal("From file", session.ActiveProtocol?.Name);
+            }
+            finally
+            {
+                container.Resolve<CentralSystemData>().ListInsData.Remove(session);
+            }
+        }
+
+        [Fact]
         public void ConnectionAndLightSourceScreens_DriveTheSimulatedInstrument_OverLoopback()
         {
             // The simulated instrument (BranoTro.InsControl, every device simulated) runs in its own application domain, since both

@@ -105,10 +105,11 @@ namespace SolmetoCal.UI.ViewModels
 
 
 		private InstrumentProtocol _protocol;
+		private InstrumentProtocol _activeProtocol;
 		public InstrumentProtocol ActiveProtocol
 		{
-			get { return _protocol; }
-			set { SetProperty(ref _protocol, value); }
+			get { return _activeProtocol; }
+			set { SetProperty(ref _activeProtocol, value); }
 		}
 
 		private ProtocolStep _activeStep;
