@@ -266,6 +266,29 @@ namespace BranoTro.Tests
         }
 
         [Fact]
+        public void ProtocolScreen_AnotherInstrumentsProtocol_IsNotShownForTheSelectedOne()
+        {
+            var container = AppContainer();
+            var session = SilentInstrument(container);
+            var other = new SessionInsData { IPAddress = "127.0.0.2", ActiveExperiment = new BranoTro.Experiment.ExperimentData() };
+            other.ActiveExperiment.SetInstrumentProtocol(new BranoTro.Common.DataModel.Protocol.InstrumentProtocol { Name = "Other" },
+                BranoTro.Common.Temperature.Ambient);
+            container.Resolve<CentralSystemData>().ListInsData.Add(other);
+            try
+            {
+                var screen = new ProtocolViewModel(null);
+                screen.EventAggregator.GetEvent<BranoTro.Common.Event.ProtocolChangedReturnEvent>().Publish(other.InstrumentID);
+                Assert.Null(screen.ActiveProtocol);
+                Assert.False(screen.EnableCancel);
+            }
+            finally
+            {
+                container.Resolve<CentralSystemData>().ListInsData.Remove(session);
+                container.Resolve<CentralSystemData>().ListInsData.Remove(other);
+            }
+        }
+
+        [Fact]
         public void ConnectionAndLightSourceScreens_DriveTheSimulatedInstrument_OverLoopback()
         {
             // The simulated instrument (BranoTro.InsControl, every device simulated) runs in its own application domain, since both

@@ -204,7 +204,8 @@ namespace SolmetoCal.UI.ViewModels
 
 		/// <summary>
 		/// Every button is reset and the active protocol cleared first, so a missing instrument or
-		/// protocol leaves only Transmit enabled.
+		/// protocol leaves only Transmit enabled. The state shown is always the selected
+		/// instrument's, whichever instrument's protocol changed.
 		/// </summary>
 		protected void OnProtocolUpdateReturn(Guid instrumentID)
 		{
@@ -217,7 +218,7 @@ namespace SolmetoCal.UI.ViewModels
 			this.ActiveStep = null;	
 			this.ActiveOperation = null;
 
-			var instrument = _centralController.SystemData.ListInsData.FirstOrDefault(x => x.InstrumentID==instrumentID);
+			var instrument = _centralController.SystemData.ListInsData.FirstOrDefault(x => x.InstrumentID==_centralController.ActiveInstrumentID);
 			if (instrument ==null || instrument.ActiveProtocol == null)
 			{
 				return;
