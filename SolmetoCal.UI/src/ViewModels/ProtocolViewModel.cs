@@ -258,11 +258,17 @@ namespace SolmetoCal.UI.ViewModels
 			openFileDialog.Filter = "Protocol files (*.pcl)|*.pcl|All files (*.*)|*.*";
 			if (openFileDialog.ShowDialog() == true)
 			{
-				ProtocolFilePath = openFileDialog.FileName;
-
-				// ReadAllText errors are not caught here; the path is set first, so a failed read
-				// leaves ProtocolFilePath pointing at a file whose text was never loaded.
-				ProtocolJSON = System.IO.File.ReadAllText(openFileDialog.FileName);
+				// The path is set only once the text is read, so a failed read leaves the last
+				// loaded file and its protocol in place.
+				try
+				{
+					ProtocolJSON = System.IO.File.ReadAllText(openFileDialog.FileName);
+					ProtocolFilePath = openFileDialog.FileName;
+				}
+				catch (Exception e)
+				{
+					ToastNotifications.ShowErrorToast("Error reading protocol file: " + e.Message + ".", false);
+				}
 			}
 		}
 
