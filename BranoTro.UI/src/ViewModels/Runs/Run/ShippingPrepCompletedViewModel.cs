@@ -107,7 +107,7 @@ namespace BranoTro.UI.ViewModels.Runs.Run
                 return;
             }
 
-            if( InsData.InstrumentConnectionState == ConnectionState.Disconnected )
+            if( InsData.InstrumentConnectionState != ConnectionState.Disconnected )
             {
                 InstructionMessage = BranoTroStrings.ShippingPrepWaitingForDisconnect;
                 ShowIcon = false;
