@@ -632,9 +632,8 @@ namespace BranoTro.ImageProcessing
         public static List<LxImage> EstimateAndRemoveCrossTalk(List<LxImage> images, ImagingModeName? imaging_mode_with_crstlk, double min_crstlk_factor, double min_r, out Tuple<double,double> crstlk_values)
         {
             crstlk_values = null;
-            // Target and crosstalk images are paired by their position after sorting by
-            // ChannelScanIndex. Both lists must line up one-to-one for crosstalk[i] to match
-            // target[i].
+            // Target and crosstalk images are paired by their ChannelScanIndex, so each image of
+            // every other fluorescence channel meets the target image of its own scan.
             var target = images.FindAll(x => x.CaptureMode.Name== imaging_mode_with_crstlk).OrderBy(x => x.ChannelInfo.ChannelScanIndex).ToList();
             var crosstalk = images.FindAll(x => x.CaptureMode.IsFluorescence && x.CaptureMode.Name!= imaging_mode_with_crstlk ).OrderBy(x => x.ChannelInfo.ChannelScanIndex).ToList();
             // With nothing to pair, the input list is returned unchanged.
@@ -681,7 +680,7 @@ namespace BranoTro.ImageProcessing
                     var middle_fhwm_section = new Box2D(new Point2D(section_left, start), Math.Min(section_width, width - section_left), end - start);
                     // Equally Space Points Across FWHM
                     var t_section= target[i].ConvertToArrayAndSubsampleWithAverage(middle_fhwm_section, points, points);
-                    var c_section= crosstalk[i].ConvertToArrayAndSubsampleWithAverage(middle_fhwm_section, points, points);
+                    var c_section= crosstalk.Find(x => x.ChannelInfo.ChannelScanIndex == target[i].ChannelInfo.ChannelScanIndex).ConvertToArrayAndSubsampleWithAverage(middle_fhwm_section, points, points);
                  
                     //point-to-point cross correlation
                     Correlation.CrossCorrelation(t_section, c_section, 0, out double r);
@@ -715,13 +714,13 @@ namespace BranoTro.ImageProcessing
                 crstlk_values = new Tuple<double, double>(median_k, median_offset);
                 LCLog.Debug(string.Format("Median K: {0},  Median O: {1}", median_k, median_offset));
 
-                for (int i = 0; i < target.Count; i++)
+                for (int i = 0; i < crosstalk.Count; i++)
                 {
                     // ImageData is assumed to be 16-bit. Values are corrected in place in the
                     // crosstalk array.
-                    var t_data = (ushort[])target[i].ImageData;
+                    var t_data = (ushort[])target.Find(x => x.ChannelInfo.ChannelScanIndex == crosstalk[i].ChannelInfo.ChannelScanIndex).ImageData;
                     var c_data = (ushort[])crosstalk[i].ImageData;
-                    var count = target[i].ImageWidth * target[i].ImageHeight;
+                    var count = crosstalk[i].ImageWidth * crosstalk[i].ImageHeight;
                     for (int j = 0; j < count; j++)
                     {
                         // The subtraction is done in double so it can go negative. It is then

@@ -459,6 +459,36 @@ namespace BranoTro.Tests
         }
 
         [Fact]
+        public void CrossTalk_IsRemovedFromEachOtherChannelWithTheTargetOfItsScan()
+        {
+            ImagingModeEx green = new ImagingModeEx { Name = ImagingModeName.GreenFluorescence, IsFluorescence = true, PixelResolution = new Point2D(PixelMm, PixelMm) };
+            ImagingModeEx red = new ImagingModeEx { Name = ImagingModeName.RedFluorescence, IsFluorescence = true, PixelResolution = new Point2D(PixelMm, PixelMm) };
+            ImagingModeEx dart = new ImagingModeEx { Name = ImagingModeName.DartClassic, IsFluorescence = true, PixelResolution = new Point2D(PixelMm, PixelMm) };
+            List<LxImage> images = new List<LxImage>();
+            for (int scan = 1; scan <= 3; scan++)
+                foreach (ImagingModeEx mode in new[] { green, red, dart })
+                {
+                    LxImage image = new LxImage(160, 64, 2, false);
+                    ushort[] data = (ushort[])image.ImageData;
+                    for (int y = 0; y < 64; y++)
+                        for (int x = 0; x < 160; x++)
+                        {
+                            int target = scan * (100 + x + (Math.Abs(y - 32) < 8 ? 1000 : 0));
+                            data[x + y * 160] = (ushort)(mode == green ? target : 2 * target + 10);
+                        }
+                    image.CaptureMode = mode;
+                    image.ChannelInfo = new ChannelInfo { Channel = 1, ChannelScanIndex = scan, NumberOfScansPerChannel = 3, CartridgeScanIndex = 1 };
+                    images.Add(image);
+                }
+
+            // Each red and each dart image leaks twice its own scan's green plus 10.
+            CrossTalk.EstimateAndRemoveCrossTalk(images, ImagingModeName.GreenFluorescence, 0.01, 0.5, out Tuple<double, double> values);
+
+            Assert.Equal(2, values.Item1, 3);
+            Assert.All(images.Where(x => x.CaptureMode != green), x => Assert.True(((ushort[])x.ImageData).Max() <= 1));
+        }
+
+        [Fact]
         public void SmoothBackground_ExclusionRangeCloseToTheImageEnds()
         {
             LxImage background = NewImage(40, 100, (x, y) => 100 + (x + y) % 7);
