@@ -673,8 +673,8 @@ namespace IxraNo.Controls
                         (ShowBrightfield || !AllowToggleBrightfield) && haveBrightfield
                             ? ImagingModeName.Brightfield
                             : (ImagingModeName?) null,
-                        ShowGreenfield && haveGreenfield ? ImagingModeName.GreenFluorescence : (ImagingModeName?) null,
-                        ShowRedfield && haveRedfield ? ImagingModeName.RedFluorescence : (ImagingModeName?) null);
+                        (ShowGreenfield || !AllowToggleGreenfield) && haveGreenfield ? ImagingModeName.GreenFluorescence : (ImagingModeName?) null,
+                        (ShowRedfield || !AllowToggleRedfield) && haveRedfield ? ImagingModeName.RedFluorescence : (ImagingModeName?) null);
 
                     Parallel.ForEach(channelImages, (images) =>
                     {
