@@ -437,7 +437,7 @@ namespace BranoTro.Experiment.UI.Controls
                     _selectedImageSet = value;
                     int? thisScanType = null;
 
-                    if (SelectedImageSet != null && SelectedImageSet.Images != null)
+                    if (SelectedImageSet != null && SelectedImageSet.Images != null && SelectedImageSet.Images.Any())
                     {
                         thisScanType = (int?)SelectedImageSet.Images.FirstOrDefault()?.ChannelInfo?.ChannelScanType;
 
