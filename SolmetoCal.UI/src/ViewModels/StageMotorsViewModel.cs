@@ -315,14 +315,7 @@ namespace SolmetoCal.UI.ViewModels
                 msg.CommandParams.Add(ApiConstants.apiKeys[ParamsId.MovementType], t.ToString());
                 // In both modes a leading "-" is prefixed to express the min direction, e.g. "2.5"
                 // becomes "-2.5". A value that is already negative would become "--2.5".
-                if (t == MovementType.STEPS)
-                {
-                    msg.CommandParams.Add(ApiConstants.apiKeys[ParamsId.MovementValue], $"-{MovementStr}");
-                }
-                else
-                {
-                    msg.CommandParams.Add(ApiConstants.apiKeys[ParamsId.MovementValue], $"-{MovementStr}");
-                }
+                msg.CommandParams.Add(ApiConstants.apiKeys[ParamsId.MovementValue], $"-{MovementStr}");
                 msg.TargetIPAddress = SessionInsData.IPAddress;
 
                 _centralController.SendToInstrument(msg);
