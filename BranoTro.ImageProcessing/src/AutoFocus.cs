@@ -659,6 +659,7 @@ namespace BranoTro.ImageProcessing
 
                 int height = target[i].ImageHeight;
                 int width = target[i].ImageWidth;
+                var crosstalkOfScan = crosstalk.Find(x => x.ChannelInfo.ChannelScanIndex == target[i].ChannelInfo.ChannelScanIndex);
                 // For example, a width of 2048 gives a section width of 128, and sections =
                 // ceil(1920/128) = 15. Sections step across the image with no overlap.
                 int section_width = Math.Min(width / 16,256); //each section width
@@ -680,7 +681,7 @@ namespace BranoTro.ImageProcessing
                     var middle_fhwm_section = new Box2D(new Point2D(section_left, start), Math.Min(section_width, width - section_left), end - start);
                     // Equally Space Points Across FWHM
                     var t_section= target[i].ConvertToArrayAndSubsampleWithAverage(middle_fhwm_section, points, points);
-                    var c_section= crosstalk.Find(x => x.ChannelInfo.ChannelScanIndex == target[i].ChannelInfo.ChannelScanIndex).ConvertToArrayAndSubsampleWithAverage(middle_fhwm_section, points, points);
+                    var c_section= crosstalkOfScan.ConvertToArrayAndSubsampleWithAverage(middle_fhwm_section, points, points);
                  
                     //point-to-point cross correlation
                     Correlation.CrossCorrelation(t_section, c_section, 0, out double r);
