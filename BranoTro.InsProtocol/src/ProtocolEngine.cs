@@ -983,13 +983,13 @@ namespace BranoTro.InsProtocol
             }
 
             #region User Advance/Goto Step Command Events
-            if (operation.AdvanceType == ProtocolAdvance.NEXT && !operation.NextCommand.Value)
+            if (operation.AdvanceType == ProtocolAdvance.NEXT && operation.NextCommand != null && !operation.NextCommand.Value)
             {
                 bool wasUnset = false;
                 if (!operation.NextCommand.Enabled)
                 {
                     operation.NextCommand.Enabled = true;
-                    if (!string.IsNullOrWhiteSpace(step.StepOnGoto))
+                    if (!string.IsNullOrWhiteSpace(step.StepOnGoto) && operation.GotoCommand != null)
                     {
                         operation.GotoCommand.Enabled = true;
                     }
@@ -1007,7 +1007,7 @@ namespace BranoTro.InsProtocol
                 if (wasUnset)
                 {
                     operation.NextCommand.Enabled = false;
-                    if (!string.IsNullOrWhiteSpace(step.StepOnGoto))
+                    if (!string.IsNullOrWhiteSpace(step.StepOnGoto) && operation.GotoCommand != null)
                     {
                         operation.GotoCommand.Enabled = false;
                     }

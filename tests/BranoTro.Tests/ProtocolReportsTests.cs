@@ -139,6 +139,23 @@ namespace BranoTro.Tests
         }
 
         [Fact]
+        public void Next_moves_on_from_a_step_with_a_goto_target_when_its_operation_offers_no_goto()
+        {
+            var prompt = Op("ask", ProtocolAdvance.NEXT);
+            prompt.GotoCommand = null;
+            var ask = Step("ASK", "NORMAL", prompt);
+            ask.StepOnGoto = "SHORTCUT";
+            var protocol = Protocol(ask, Step("NORMAL", null, Op("normal-1")), Step("SHORTCUT", null, Op("shortcut-1")));
+
+            _engine.RunProtocol(protocol);
+            WaitingForNext(prompt);
+            _engine.ApplyOperationNextCommand(prompt.GUID);
+
+            Assert.Equal("completed", Ended());
+            Assert.Equal(new[] { "ask", "normal-1" }, _ran.ToArray());
+        }
+
+        [Fact]
         public void Back_runs_the_back_operations_and_repeats_the_step_from_the_back_operation()
         {
             var fill = Op("fill");
@@ -238,6 +255,21 @@ namespace BranoTro.Tests
             _engine.RunProtocol(second);
             Assert.Equal("completed", Ended());
             Assert.Equal("again-1", _ran.Last());
+        }
+
+        [Fact]
+        public void An_operation_that_fails_without_a_next_command_aborts_the_run()
+        {
+            _engine.RegisterOperationHandler(ProtocolOperationType.IOP_StartPostRunHeating, args => args.ValidateOnly);
+            var heat = Op("heat");
+            heat.InstrumentOperationID = ProtocolOperationType.IOP_StartPostRunHeating;
+            heat.NextCommand = null;
+            var protocol = Protocol(Step("HEAT", null, heat));
+
+            _engine.RunProtocol(protocol);
+
+            Assert.Equal("aborted", Ended());
+            Assert.Equal(ProtocolState.ABORTED, protocol.State);
         }
 
         private static (int pages, bool landscape) ReadPdf(string path)

@@ -363,7 +363,7 @@ namespace BrineTo.ViewModels
                 }
                 else
                 {
-                    if (e.Operation.NextCommand.OnInstrument)
+                    if (e.Operation.NextCommand?.OnInstrument ?? false)
                     {
                         EnableNextButton = e.Operation.NextCommand.Enabled;
                         ShowNextButton = true;
@@ -607,7 +607,7 @@ namespace BrineTo.ViewModels
 
                     // Checked again against the protocol's current operation, because the button
                     // state can lag behind the engine.
-                    if (operation.NextCommand.Enabled)
+                    if (operation.NextCommand?.Enabled ?? false)
                     {
                         CommandMessage request = new CommandMessage(CommandType.CONTINUE_INSTRUMENT_PROTOCOL);
                         request.CommandParams.Add(ApiConstants.apiKeys[ParamsId.OPERATION_ID], operation.GUID.ToString());

@@ -484,7 +484,7 @@ namespace BranoTro.UI.ViewModels.Runs
                         {
                             SetActiveOperationVM("ABORTED_OPERATION", op);
                             IsComplete = false;
-                            EnableNextButton = op.NextCommand.Enabled;
+                            EnableNextButton = op.NextCommand?.Enabled ?? false;
                             EnableCancelButton = false;
                             return;
                         }
@@ -537,10 +537,10 @@ namespace BranoTro.UI.ViewModels.Runs
                 return;
             };
 
-            // GotoCommand is null-checked because not every operation offers Goto. A missing Goto
-            // command means Goto is disabled.
+            // GotoCommand and NextCommand are null-checked because not every operation offers
+            // them. A missing command means its button is disabled.
             EnableGotoButton = op.GotoCommand?.Enabled ?? false;
-            EnableNextButton = op.NextCommand.Enabled;
+            EnableNextButton = op.NextCommand?.Enabled ?? false;
             EnableBackButton = op.BackCommand.Enabled;
             EnableCancelButton = op.CancelCommand.Enabled;
             UserPrompt = op.AdvancePrompt;
