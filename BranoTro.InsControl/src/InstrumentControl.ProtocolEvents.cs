@@ -293,9 +293,16 @@ namespace BranoTro.InsControl
                     if (Directory.Exists(path))
                     {
                         // The recursive delete removes subfolders and the experiment logs under
-                        // the folder. If it fails, the catch logs the error, and the cancelled
-                        // broadcast below is not sent.
-                        Directory.Delete(path, true);
+                        // the folder. If it fails, the error is logged, and the cancelled
+                        // broadcast below is still sent.
+                        try
+                        {
+                            Directory.Delete(path, true);
+                        }
+                        catch (System.Exception ex2)
+                        {
+                            LCLog.Error(ex2.Message, ex2);
+                        }
                     }
                 }
 
@@ -321,7 +328,8 @@ namespace BranoTro.InsControl
         private void ProtocolEngine_ProtocolAborted(object sender, ProtocolEngineEventArgs e)
         {
             // Same cleanup as cancel, but without the forced garbage collection before the delete.
-            // The aborted broadcast is sent only if every step succeeds.
+            // The aborted broadcast is sent unless a step before it fails; a failed delete is
+            // only logged.
             try
             {
                 this._imagingModule.OnReturnImageList -= ProcessImageListReturn;
@@ -341,7 +349,14 @@ namespace BranoTro.InsControl
 
                     if (Directory.Exists(path))
                     {
-                        Directory.Delete(path, true);
+                        try
+                        {
+                            Directory.Delete(path, true);
+                        }
+                        catch (System.Exception ex2)
+                        {
+                            LCLog.Error(ex2.Message, ex2);
+                        }
                     }
                 }
 
