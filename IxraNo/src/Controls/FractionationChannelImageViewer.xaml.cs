@@ -649,12 +649,16 @@ namespace IxraNo.Controls
 
         private double _displayImageRatio = 1.0;
 
+        private int _imageListRebuild;
+
         /// <summary>
         /// Rebuilds the fused per-channel images from the selected set, the mode flags and the
-        /// contrast choice, then refreshes the derived channel lists and the scroll map.
+        /// contrast choice, then refreshes the derived channel lists and the scroll map. A rebuild
+        /// that a later call overtakes while it runs is dropped.
         /// </summary>
         private async void UpdateSelectedImageList()
         {
+            var rebuild = ++_imageListRebuild;
             var imageRatio = 1.0;
             var experimentImages = new ConcurrentBag<ExperimentImage>();
             
@@ -736,6 +740,11 @@ namespace IxraNo.Controls
                         }
                     });
                 });
+
+                if (rebuild != _imageListRebuild)
+                {
+                    return;
+                }
             }
             else
             {
