@@ -271,7 +271,9 @@ namespace BranoTro.Tests
             var zstack = Op("zstack");
             zstack.InstrumentOperationID = ProtocolOperationType.IOP_3DScan;
             zstack.InputParameters.Add(new ProtocolParameter("PerformZScan", true));
-            Send(Start(Protocol(Step("ZSTACK", null, zstack))));
+            // The shipped cartridge, so the scan's images are processed and only CANCEL ends the step.
+            var cartridge = BranoTro.Common.DataModel.CartridgeConfig.Load(Path.Combine(BranoTroEnvironment.GetApplicationPath(BranoTroPath.ApplicationCatridge), "012.cdf"));
+            Send(Start(Protocol(Step("ZSTACK", null, zstack)), cartridge));
             Assert.True(SpinWait.SpinUntil(() => engine.ActiveProtocol?.GetActiveProtocolStep()?.StepID == "ZSTACK", Wait));
 
             Send(Command(CommandType.PROTOCOL_CANCEL_COMMAND, ParamsId.ProtocolGuid, engine.ActiveProtocol.GUID.ToString()));
@@ -408,11 +410,14 @@ namespace BranoTro.Tests
             return cmd;
         }
 
-        internal static CommandMessage Start(InstrumentProtocol protocol)
+        internal static CommandMessage Start(InstrumentProtocol protocol, BranoTro.Common.DataModel.CartridgeConfig cartridge = null)
         {
             var experiment = new ExperimentData { ExperimentName = "Bench run " + Guid.NewGuid().ToString("N").Substring(0, 6) };
-            var cartridge = new BranoTro.Common.DataModel.CartridgeConfig();
-            cartridge.SeparationChannels.Add(new BranoTro.Common.DataModel.CartridgeConfig.SeparationChannelConfig { Channel = 1 });
+            if (cartridge == null)
+            {
+                cartridge = new BranoTro.Common.DataModel.CartridgeConfig();
+                cartridge.SeparationChannels.Add(new BranoTro.Common.DataModel.CartridgeConfig.SeparationChannelConfig { Channel = 1 });
+            }
             experiment.SetCartridgeConfiguration(cartridge, ImagingModeName.Brightfield);
             experiment.SetInstrumentProtocol(protocol, default(Temperature));
             return Command(CommandType.RUN_START_COMMAND, ParamsId.experiment, experiment.ToJson());

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -57,6 +58,24 @@ namespace BranoTro.Tests
             }
         }
 
+        /// <summary>
+        /// The toasts' texts. With no UI thread, replies add toasts on their own threads while the test reads
+        /// them, so a read that meets an insert is taken again.
+        /// </summary>
+        private static List<string> ToastMessages(NotificationsViewModel toasts)
+        {
+            while (true)
+            {
+                try
+                {
+                    return toasts.Toasts.Select(t => t.Message).ToList();
+                }
+                catch (Exception e) when (e is ArgumentException || e is InvalidOperationException)
+                {
+                }
+            }
+        }
+
         [Fact]
         public void InstrumentLogs_ArriveOnTheCentralSide()
         {
@@ -78,8 +97,8 @@ namespace BranoTro.Tests
                 _container.Resolve<CentralControl>().SendToInstrument(request);
 
                 string completed = string.Format(BranoTroStrings.DownloadLogsCompleted, session.InstrumentProductInfo.InstrumentName, target);
-                Assert.True(SpinWait.SpinUntil(() => toasts.Toasts.ToList().Any(t => t.Message == completed), TimeSpan.FromSeconds(60)),
-                            string.Join(" | ", toasts.Toasts.ToList().Select(t => t.Message)));
+                Assert.True(SpinWait.SpinUntil(() => ToastMessages(toasts).Contains(completed), TimeSpan.FromSeconds(60)),
+                            string.Join(" | ", ToastMessages(toasts)));
                 Assert.Equal("instrument log line", File.ReadAllText(Path.Combine(target, "LinkTest", logName)));
                 Assert.False(session.RequestFileDownload);
             }
